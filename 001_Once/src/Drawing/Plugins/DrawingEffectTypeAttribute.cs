@@ -1,0 +1,24 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using Once.Drawing.Effects;
+
+namespace Once.Drawing.Plugins
+{
+    /// <summary>
+    /// Inherited is false, so a subclass of a marked effect carries no key unless it has its own
+    /// attribute.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
+    public sealed class DrawingEffectTypeAttribute : Attribute
+    {
+        public DrawingEffectTypeAttribute(string key, string displayName)
+        {
+            Key = key;
+            DisplayName = displayName;
+        }
+
+        public string Key { get; }
+
+        public string DisplayName { get; }
+    }
+}
