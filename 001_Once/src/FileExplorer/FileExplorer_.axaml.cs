@@ -7,7 +7,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
-using Once.VideoAnalyser.Localization;
 using StorageInterfaces;
 using System;
 using System.Collections.Generic;

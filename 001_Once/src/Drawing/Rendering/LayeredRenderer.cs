@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Numerics;
 using System.Runtime.InteropServices;
 using Once.Drawing.Animation;
-using Once.Drawing.Backgrounds;
 using Once.Drawing.Capabilities;
 using Once.Drawing.Effects;
 using Once.Drawing.Symbols;

@@ -9,7 +9,6 @@ using System.Linq;
 using Avalonia.Platform.Storage;
 using NLog;
 using System.Runtime.ExceptionServices;
-using Once.VideoAnalyser.AI;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 

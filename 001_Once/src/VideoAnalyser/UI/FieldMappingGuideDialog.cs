@@ -8,7 +8,6 @@ using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Common;
 using Once.VideoAnalyser.UI.Controls;
 using Once.VideoAnalyser.UI.Dialogs.Help;
-using Once.VideoAnalyser.Utils;
 using System;
 
 namespace Once.VideoAnalyser.UI;

@@ -2,7 +2,6 @@ using Once.Drawing.Animation;
 using Once.Drawing.Editing;
 using Once.Drawing.Rendering;
 using Once.Drawing.Serialization;
-using Once.Drawing.Symbols.Tracking;
 using Once.Drawing.Timeline;
 using SkiaSharp;
 

@@ -1,5 +1,4 @@
 using System;
-using Once.Drawing.Capabilities;
 using Once.Drawing.Editing;
 using Once.Drawing.Rendering;
 using Once.Drawing.Serialization;

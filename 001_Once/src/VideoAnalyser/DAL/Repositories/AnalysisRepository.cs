@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.IO.Compression;
 using Once.VideoAnalyser.DAL.AnalysisRW;
 using Once.VideoAnalyser.Database.db;
-using Once.VideoAnalyser.FileExplorer;
 using Once.VideoAnalyser.Infrastructure.Enums;
 using Once.VideoAnalyser.Infrastructure.Resources;
 using StorageInterfaces;

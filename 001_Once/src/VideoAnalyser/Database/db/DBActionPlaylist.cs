@@ -2,7 +2,6 @@ using System;
 using System.Collections.Specialized;
 using System.Collections.ObjectModel;
 
-using Once.VideoAnalyser.Database.services;
 
 namespace Once.VideoAnalyser.Database.db
 {

@@ -3,12 +3,9 @@ using System.Linq;
 
 using System.Collections.Generic;
 
-using Once.VideoAnalyser.Database.services;
 using Once.VideoAnalyser.Infrastructure.Enums;
-using Once.VideoAnalyser.Infrastructure.Logging;
 using Once.VideoAnalyser.UI.Common;
 
-using Once.VideoAnalyser.Common;
 using Once.VideoAnalyser.AI;
 using Once.VideoAnalyser.Infrastructure;
 

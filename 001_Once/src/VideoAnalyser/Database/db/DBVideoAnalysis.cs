@@ -6,7 +6,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text.Json.Serialization;
 using Once.VideoAnalyser.Infrastructure.Enums;
-using Once.VideoAnalyser.Infrastructure.Models;
 
 /// <summary>
 /// Analysis record holding tagged actions and playlists; adding to either collection links the item

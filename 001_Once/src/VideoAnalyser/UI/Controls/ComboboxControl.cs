@@ -12,7 +12,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Nornevia.Controls;
-using Once.VideoAnalyser.UI.Views.VideoAnalysis._1;
 using ReactiveUI;
 using System;
 using System.Collections.Generic;

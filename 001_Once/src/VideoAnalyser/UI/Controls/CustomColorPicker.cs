@@ -9,7 +9,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Rendering.SceneGraph;
 using Avalonia.Skia;
-using Once.VideoAnalyser.UI.Controls.Extensions;
 using SkiaSharp;
 
 namespace Once.VideoAnalyser.UI.Controls;

@@ -1,7 +1,5 @@
-using Once.Audio;
 using Once.Drawing;
 using Nornevia;
-using Nornevia.Text;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -10,19 +8,12 @@ using Avalonia.Threading;
 using SkiaSharp;
 using Once.Drawing.Rendering;
 using Once.Drawing.Timeline;
-using Once.Drawing.Database;
 using Once.Drawing.Animation;
 using Once.VideoAnalyser.Database;
 using Once.VideoAnalyser.Database.db;
-using Once.VideoAnalyser.ViewModels.Draw;
-using Once.VideoAnalyser.ViewModels;
-using Once.VideoAnalyser.Localization;
-using Once.VideoAnalyser.UI.Services;
 using Once.VideoAnalyser.UI.Views;
 using Once.VideoAnalyser.UI.Views.Draw;
 using Once.VideoAnalyser.UI.Views.Draw.Toolbar;
-using Once.VideoAnalyser.ViewModels.Tracking;
-using Once.VideoAnalyser.ViewModels.Review;
 using Once.Drawing.Tracking;
 
 namespace Once.VideoAnalyser.UI.Controls

@@ -16,9 +16,6 @@ using Once.Drawing.Editing;
 using Once.Drawing.Rendering;
 using Once.Drawing.Timeline;
 using Once.Drawing.Tracking;
-using Once.VideoAnalyser.AI;
-using Once.VideoAnalyser.Core.Constants;
-using Once.VideoAnalyser.Localization;
 using SkiaSharp;
 
 namespace Once.VideoAnalyser.UI.Controls;

@@ -10,17 +10,12 @@ using Once.CoachBoard;
 using Once.Drawing;
 using Once.Drawing.Effects;
 using Once.Drawing.Rendering;
-using Once.Drawing.Themes;
 using Once.Drawing.Timeline;
 using Once.VideoAnalyser.AI;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.DrawingSymbols;
-using Once.VideoAnalyser.UI.Gestures;
 using Once.VideoAnalyser.UI.Views.Draw;
-using Once.VideoAnalyser.UI.Controls.Widgets;
 using Once.VideoAnalyser.UI.Views.Draw.Toolbar;
-using Once.VideoAnalyser.UI.Views.Draw.Toolbar.Drawing;
-using Once.VideoAnalyser.UI.Views.Windows;
 using SkiaSharp;
 using static Once.Drawing.DrawingSymbol;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Avalonia.Input;
 using Avalonia.Media;
 using SkiaSharp;
-using Once.Diagnostics.Logging;
 using Once.Drawing;
 using Once.Drawing.Rendering;
 using Once.Drawing.Symbols;

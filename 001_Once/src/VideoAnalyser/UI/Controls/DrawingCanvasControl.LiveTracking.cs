@@ -5,11 +5,8 @@ using Once.Drawing.Animation;
 using Once.Drawing.Rendering;
 using Once.Drawing.Tracking;
 using Once.Drawing.Timeline;
-using Once.VideoAnalyser.AI;
 using Once.VideoAnalyser.UI.DrawingSymbols;
 using Once.VideoAnalyser.UI.DrawingSymbols.Migration;
-using Once.VideoAnalyser.UI.DrawingSymbols.Rendering;
-using Once.VideoAnalyser.UI.Interop;
 using SkiaSharp;
 
 namespace Once.VideoAnalyser.UI.Controls;

@@ -1,4 +1,3 @@
-using Once.VideoAnalyser.Localization;
 using ReactiveUI;
 using SkiaSharp;
 using System;

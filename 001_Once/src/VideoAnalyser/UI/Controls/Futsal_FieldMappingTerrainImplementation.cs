@@ -1,5 +1,4 @@
 using SkiaSharp;
-using Once.VideoAnalyser.UI.Resources;
 using System;
 using System.Numerics;
 

@@ -1,4 +1,3 @@
-using Once.VideoAnalyser.Models;
 using System.Windows.Input;
 using Avalonia;
 using Avalonia.Controls;

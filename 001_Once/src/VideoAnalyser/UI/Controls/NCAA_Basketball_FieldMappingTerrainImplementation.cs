@@ -2,7 +2,7 @@ using System.Linq;
 using SkiaSharp;
 using Avalonia;
 using Once.CoachBoard;
-using StorageInterface;
+using StorageInterfaces;
 
 
 

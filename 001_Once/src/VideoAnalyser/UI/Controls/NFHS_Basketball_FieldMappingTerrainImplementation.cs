@@ -1,7 +1,7 @@
 using SkiaSharp;
 using Avalonia;
 using Once.CoachBoard;
-using StorageInterface;
+using StorageInterfaces;
 
 
 namespace Once.VideoAnalyser.UI.Controls

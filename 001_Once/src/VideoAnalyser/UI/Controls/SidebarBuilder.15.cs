@@ -7,7 +7,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Once.Drawing;
 using Once.Drawing.Editing;
-using Once.VideoAnalyser.Localization;
 
 namespace Once.VideoAnalyser.UI.Controls;
 

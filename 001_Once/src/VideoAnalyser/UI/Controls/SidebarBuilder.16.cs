@@ -14,7 +14,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using SkiaSharp;
-using Once.CoachBoard.UI.Controls.Color;
 using Once.Drawing;
 using Once.Drawing.Editing;
 using Once.Drawing.Effects;

@@ -13,7 +13,6 @@ using Avalonia.VisualTree;
 using Once.Drawing;
 using Once.Drawing.Editing;
 using Once.Drawing.Effects;
-using Once.Drawing.Styling;
 using Once.Drawing.Timeline;
 
 namespace Once.VideoAnalyser.UI.Controls;

@@ -14,8 +14,6 @@ using Once.Drawing.Editing;
 using Once.Drawing.Timeline;
 using System.Collections.Generic;
 using System;
-using Once.UI.Colors;
-using Once.UI.Controls;
 using SkiaSharp;
 
 namespace Once.VideoAnalyser.UI.Controls;

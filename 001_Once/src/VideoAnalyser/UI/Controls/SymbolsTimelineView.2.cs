@@ -9,7 +9,6 @@ using Avalonia.Threading;
 using Once.Drawing;
 using Once.Drawing.Effects;
 using Once.Drawing.Editing;
-using Once.Drawing.Recording;
 using Once.Drawing.Timeline;
 using Once.VideoAnalyser.Localization;
 using SkiaSharp;

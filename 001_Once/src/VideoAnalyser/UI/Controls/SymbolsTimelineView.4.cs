@@ -11,10 +11,8 @@ using Once.Drawing.Timeline;
 using Avalonia.Skia;
 using Once.CoachBoard;
 using Once.VideoAnalyser.UI.Dialogs;
-using Once.VideoAnalyser.UI.Drawing.SkiaSymbols;
-using Once.VideoAnalyser.UI.ImageDraw;
 using SkiaSharp;
-using StorageInterface;
+using StorageInterfaces;
 
 namespace Once.VideoAnalyser.UI.Controls;
 

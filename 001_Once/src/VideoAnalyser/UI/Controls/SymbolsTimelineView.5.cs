@@ -8,7 +8,6 @@ using Once.Drawing;
 using Once.Drawing.Animation;
 using Once.Drawing.Effects;
 using Once.Drawing.Timeline;
-using Once.VideoAnalyser.UI.Hints;
 using SkiaSharp;
 
 namespace Once.VideoAnalyser.UI.Controls;

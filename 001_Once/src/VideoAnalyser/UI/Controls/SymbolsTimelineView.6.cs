@@ -13,9 +13,7 @@ using Avalonia.Threading;
 using Once.Drawing;
 using Once.Drawing.Effects;
 using Once.Drawing.Serialization;
-using Once.Drawing.Tools;
 using Once.Drawing.Timeline;
-using Once.VideoAnalyser.UI.Resources;
 
 namespace Once.VideoAnalyser.UI.Controls;
 

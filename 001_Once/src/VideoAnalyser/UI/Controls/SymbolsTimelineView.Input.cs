@@ -7,7 +7,6 @@ using Avalonia.Input;
 using Once.Drawing;
 using Once.Drawing.Effects;
 using Once.Drawing.Timeline;
-using Tools;
 
 namespace Once.VideoAnalyser.UI.Controls;
 

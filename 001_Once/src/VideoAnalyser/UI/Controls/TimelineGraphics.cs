@@ -10,7 +10,7 @@ using SkiaSharp;
 using System.Collections.Generic;
 using System;
 using ReactiveUI;
-using StorageInterface;
+using StorageInterfaces;
 using System.Linq;
 using Once.VideoAnalyser.UI.ViewModels;
 using Once.Drawing;
@@ -20,13 +20,9 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Skia.Helpers;
 using Once.Drawing.Effects;
-using Once.Drawing.Brushes;
 using Avalonia.Controls.Metadata;
 using Avalonia.Threading;
-using Once.Analyzer;
-using Once.ML;
 using Avalonia.Animation;
-using Once.VideoAnalyser.UI.Timeline;
 
 namespace Once.VideoAnalyser.UI.Controls;
 

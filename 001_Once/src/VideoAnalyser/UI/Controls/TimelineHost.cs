@@ -10,7 +10,7 @@ using SkiaSharp;
 using System.Collections.Generic;
 using System;
 using ReactiveUI;
-using StorageInterface;
+using StorageInterfaces;
 using Once.VideoAnalyser.UI.ViewModels;
 using Once.Drawing;
 using Avalonia.Media.Imaging;
@@ -19,13 +19,9 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Skia.Helpers;
 using Once.Drawing.Effects;
-using Once.Drawing.Brushes;
 using Avalonia.Controls.Metadata;
 using Avalonia.Threading;
-using Once.Analyzer;
-using Once.ML;
 using Avalonia.Animation;
-using Once.VideoAnalyser.UI.Timeline;
 namespace Once.VideoAnalyser.UI.Controls;
 
 /// <summary>Everything the stage gives the timeline, gathered in one place: the rows are built

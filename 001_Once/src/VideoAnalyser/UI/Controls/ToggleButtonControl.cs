@@ -11,7 +11,6 @@ using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Animation;
-using Once.VideoAnalyser.Utils;
 
 namespace Once.VideoAnalyser.UI.Controls;
 public class ToggleButtonControl : UserControl

@@ -20,7 +20,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 
 using Once.VideoAnalyser.Infrastructure;
-using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Core;
 using Once.VideoAnalyser.UI.Dialogs;

@@ -14,7 +14,6 @@ using Avalonia.VisualTree;
 using Once.CoachBoard;
 using Once.VideoAnalyser.DAL.Repositories;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
-using Once.VideoAnalyser.Infrastructure.AppEditions.VAFreeTrial;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Dialogs;
 using Once.VideoAnalyser.UI.Dialogs.EditActionTime;
@@ -23,18 +22,15 @@ using Once.VideoAnalyser.UI.Dialogs.Help;
 using Once.VideoAnalyser.UI.Dialogs.MessageBox;
 using Once.VideoAnalyser.UI.Dialogs.NewActionPlaylist;
 using Once.VideoAnalyser.UI.Dialogs.NewAnalysisProject;
-using Once.VideoAnalyser.UI.Dialogs.NewTrainingProject;
 using Once.VideoAnalyser.UI.Dialogs.ReplaceAnalysisConfiguration;
 using Once.VideoAnalyser.UI.Dialogs.SearchAction;
 using Once.VideoAnalyser.UI.Dialogs.TrackingProgress;
-using Once.VideoAnalyser.UI.Dialogs.TrackingSettings;
 using Once.VideoAnalyser.UI.Dialogs.VideoExportProgress;
 using Once.VideoAnalyser.UI.Windows.LicenceActivation;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
-using Once.VideoAnalyser.UI.Extenstions;
 
 namespace Once.VideoAnalyser.UI.Core
 {

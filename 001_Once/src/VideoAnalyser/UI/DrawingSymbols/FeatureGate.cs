@@ -5,7 +5,6 @@ using System.Linq;
 using Once.Drawing;
 using Once.Drawing.Effects;
 using Once.Drawing.Tracking;
-using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Controls;
 using Once.VideoAnalyser.UI.DrawingSymbols.Creation;
 using Once.VideoAnalyser.UI.Views.Draw.Toolbar;

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Rendering.SceneGraph;
 using Avalonia.Threading;
-using Once.VideoAnalyser.Infrastructure.General;
 using SkiaSharp;
 using System;
 

@@ -7,10 +7,8 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Once.VideoAnalyser.Database.db;
 using Once.VideoAnalyser.Infrastructure.Enums;
-using Once.VideoAnalyser.Infrastructure.Helpers;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Common;
-using Once.VideoAnalyser.UI.Extensions;
 
 namespace Once.VideoAnalyser.UI.ViewModels
 {

@@ -1,6 +1,5 @@
 using System;
 using Once.VideoAnalyser.UI.Common;
-using Once.VideoAnalyser.UI.Enums;
 
 namespace Once.VideoAnalyser.UI.ViewModels
 {

@@ -7,7 +7,6 @@ using Once.VideoAnalyser.UI.Views.Draw;
 using Avalonia.Threading;
 using Once.VideoAnalyser.UI.Controls;
 using SkiaSharp;
-using Once.VideoAnalyser.AI;
 using System;
 using Once.CoachBoard.UI.Core;
 using Once.CoachBoard.DAL.Repositories;

@@ -4,9 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
-using Once.VideoAnalyser.Infrastructure.Lib;
 using Once.VideoAnalyser.UI.Controls;
-using Once.VideoAnalyser.UI.Util;
 
 
 namespace Once.VideoAnalyser.UI.Dialogs.MessageBox;

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.Infrastructure.Resources;
 using Once.VideoAnalyser.UI.Common;
 

@@ -1,11 +1,9 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
-using Once.VideoAnalyser.Infrastructure.Lib;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Common;
 using Once.VideoAnalyser.UI.Controls;
-using Once.VideoAnalyser.UI.Util;
 using System;
 using System.Threading.Tasks;
 

@@ -1,5 +1,4 @@
 using Once.VideoAnalyser.Database.db;
-using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Common;
 using Once.VideoAnalyser.UI.Dialogs.NewAnalysisProject.Commands;
 using Once.VideoAnalyser.UI.ViewModels;

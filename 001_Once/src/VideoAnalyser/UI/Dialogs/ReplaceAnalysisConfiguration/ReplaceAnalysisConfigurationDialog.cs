@@ -3,13 +3,9 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Threading;
-using Once.VideoAnalyser.Infrastructure.AppEditions;
-using Once.VideoAnalyser.Infrastructure.Configuration;
-using Once.VideoAnalyser.Infrastructure.Video;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Common;
 using Once.VideoAnalyser.UI.Controls;
-using Once.VideoAnalyser.UI.Panels.Messaging;
 using System;
 using System.Threading.Tasks;
 

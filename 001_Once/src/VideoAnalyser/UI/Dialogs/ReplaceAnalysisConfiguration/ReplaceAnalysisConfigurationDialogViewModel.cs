@@ -1,15 +1,6 @@
 using Avalonia.Controls;
-using Once.VideoAnalyser.Domain.AiTemplate.Analysis;
-using Once.VideoAnalyser.Domain.AiTemplate.Configuration;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
-using Once.VideoAnalyser.Infrastructure.Configuration;
-using Once.VideoAnalyser.Infrastructure.System;
-using Once.VideoAnalyser.Infrastructure.Video;
-using Once.VideoAnalyser.Infrastructure.VideoFile;
-using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Common;
-using Once.VideoAnalyser.UI.Panels.Messaging;
-using Once.VideoAnalyser.UI.Panels.Welcome;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;

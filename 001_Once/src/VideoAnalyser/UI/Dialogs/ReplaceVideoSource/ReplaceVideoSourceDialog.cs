@@ -7,12 +7,8 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Microsoft.Win32;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
-using Once.VideoAnalyser.Infrastructure.Configuration;
-using Once.VideoAnalyser.Infrastructure.System;
-using Once.VideoAnalyser.Infrastructure.VideoFile;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Controls;
-using Once.VideoAnalyser.UI.Panels.Messaging;
 using System;
 using System.IO;
 

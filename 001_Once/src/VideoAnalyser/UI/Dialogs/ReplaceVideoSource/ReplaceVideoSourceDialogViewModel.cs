@@ -1,13 +1,6 @@
 using Avalonia.Controls;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
-using Once.VideoAnalyser.Infrastructure.Analysis;
-using Once.VideoAnalyser.Infrastructure.Configuration;
-using Once.VideoAnalyser.Infrastructure.Settings;
-using Once.VideoAnalyser.Infrastructure.System;
-using Once.VideoAnalyser.Infrastructure.VideoFile;
-using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Common;
-using Once.VideoAnalyser.UI.Panels.Messaging;
 using System;
 
 namespace Once.VideoAnalyser.UI.Dialogs.ReplaceVideoSource;

@@ -5,7 +5,6 @@ using Once.VideoAnalyser.UI.Common;
 using Avalonia.Input.Platform;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Controls;
-using Once.VideoAnalyser.Common;
 
 namespace Once.VideoAnalyser.UI.Dialogs.VideoExportProgress;
 

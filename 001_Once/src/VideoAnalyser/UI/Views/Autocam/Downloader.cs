@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Reactive.Subjects;
 using System.Runtime.InteropServices;
 using System.Threading;
-using Once.VideoAnalyser.Infrastructure.Static;
 using Once.VideoAnalyser.UI.Common;
 
 namespace Once.VideoAnalyser.UI.Views.Autocam;

@@ -6,7 +6,6 @@ using Once.VideoAnalyser.DAL.Repositories;
 using Once.VideoAnalyser.Database.db;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.Infrastructure.Enums;
-using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Common;
 using Once.VideoAnalyser.UI.ViewModels;
 

@@ -21,7 +21,6 @@ using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Controls;
 using Once.VideoAnalyser.UI.ViewModels;
 using Once.VideoAnalyser.UI.Views.LiveAnalysis;
-using Once.VideoAnalyser.UI.Views.Util;
 using ReactiveUI;
 using System;
 using System.Collections.Generic;

@@ -8,8 +8,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Controls;
-using Once.VideoAnalyser.UI.Models.AnalysisActions;
-using Once.VideoAnalyser.UI.Models.Canvas;
 using Once.VideoAnalyser.UI.ViewModels;
 using System;
 using System.Linq;

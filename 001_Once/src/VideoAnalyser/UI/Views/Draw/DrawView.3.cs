@@ -11,7 +11,6 @@ using Avalonia.Threading;
 using Once.VideoAnalyser.Infrastructure.Enums;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Controls;
-using Once.VideoAnalyser.UI.Helpers;
 using Once.VideoAnalyser.UI.ViewModels;
 using Once.VideoAnalyser.UI.Views.LiveAnalysis.Controls;
 

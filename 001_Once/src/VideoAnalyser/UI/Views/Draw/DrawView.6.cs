@@ -8,13 +8,8 @@ using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Once.VideoAnalyser.UI.Common;
-using Once.VideoAnalyser.UI.Converters;
 using Once.VideoAnalyser.UI.ViewModels;
-using Once.VideoAnalyser.UI.ViewModels.AI;
-using Once.VideoAnalyser.UI.ViewModels.Common;
-using Once.VideoAnalyser.UI.ViewModels.Common.Types;
 using Once.VideoAnalyser.UI.Views.LiveAnalysis.Controls;
-using Once.VideoAnalyser.Utilities.Localization;
 using System;
 
 namespace Once.VideoAnalyser.UI.Views.Draw

@@ -17,8 +17,6 @@ using ReactiveUI.Avalonia;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Controls;
 using Once.VideoAnalyser.UI.Hud;
-using Once.VideoAnalyser.UI.Models;
-using Once.VideoAnalyser.UI.ViewModels.Draw;
 
 namespace Once.VideoAnalyser.UI.Views.Draw
 {

@@ -1,5 +1,5 @@
 using System.Linq;
-using StorageInterface;
+using StorageInterfaces;
 using System.Collections.Generic;
 using Avalonia.Controls;
 using Once.VideoAnalyser.Database.db;
@@ -11,9 +11,7 @@ using Once.VideoAnalyser.UI.ViewModels;
 using Once.VideoAnalyser.UI.VideoPlayer;
 using SkiaSharp;
 using System.Runtime.CompilerServices;
-using Once.VideoAnalyser.PLATFORM;
 using ReactiveUI;
-using Once.VideoAnalyser.Utilities;
 using System;
 using Once.Drawing.Serialization;
 

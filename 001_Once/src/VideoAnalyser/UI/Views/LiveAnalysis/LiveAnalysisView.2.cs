@@ -10,7 +10,6 @@ using Avalonia.Styling;
 using Nornevia;
 using Nornevia.Controls;
 using Once.VideoAnalyser.UI.Controls;
-using Once.VideoAnalyser.UI.Views.LiveView;
 using Once.VideoAnalyser.Database.db;
 using Once.VideoAnalyser.Infrastructure.Enums;
 using Once.VideoAnalyser.Localization;
@@ -19,11 +18,8 @@ using SkiaSharp;
 using System;
 using System.IO;
 using System.Linq;
-using Once.VideoAnalyser.Constants;
-using Once.VideoAnalyser.Services;
 using Once.VideoAnalyser.UI.Common;
-using Once.VideoAnalyser.UI.Services;
-using StorageInterface;
+using StorageInterfaces;
 
 namespace Once.VideoAnalyser.UI.Views.LiveAnalysis;
 

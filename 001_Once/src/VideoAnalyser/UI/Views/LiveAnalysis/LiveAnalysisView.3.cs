@@ -13,11 +13,8 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Styling;
-using Once.VideoAnalyser.Infrastructure.Constants;
-using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Common;
 using Once.VideoAnalyser.UI.ViewModels;
-using Once.VideoAnalyser.UI.ViewModels.LiveAnalysis;
 using Once.VideoAnalyser.UI.Views.LiveAnalysis.Controls;
 using ImageControl = Once.VideoAnalyser.UI.Controls.ImageControl;
 

@@ -10,8 +10,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using NLog;
 using Once.CoachBoard.UIComponents;
-using Once.Nornevia.CoachBoard;
-using Once.VideoAnalyser.Common;
 using Once.VideoAnalyser.Infrastructure;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.Infrastructure.DataDownload;

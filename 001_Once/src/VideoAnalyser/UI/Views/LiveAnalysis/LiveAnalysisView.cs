@@ -22,9 +22,7 @@ using Once.VideoAnalyser.UI.ViewModels;
 using Nornevia;
 using System.Collections.Concurrent;
 using Avalonia.Controls.Shapes;
-using Once.VideoAnalyser.UI.Views.Classify;
 using Avalonia.Threading;
-using Once.VideoAnalyser.UI.Models;
 using ReactiveUI;
 using System.Reactive.Disposables;
 using System.Threading;
@@ -34,8 +32,6 @@ using System.Text.Json;
 using static Once.VideoAnalyser.AI.Backends.RTVideoAIBackend;
 using System.Windows.Input;
 using Key = Avalonia.Input.Key;
-using Once.VideoAnalyser.UI.Views.LiveAnalysis.Models;
-using Once.Localization;
 
 namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
 {

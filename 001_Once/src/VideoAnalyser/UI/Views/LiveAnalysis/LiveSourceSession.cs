@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using Once.VideoAnalyser.Application;
 using Once.VideoAnalyser.Database.db;
 using Once.VideoAnalyser.UI.VideoPlayer;
 

@@ -15,7 +15,6 @@ using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Rendering.SceneGraph;
 using Avalonia.Skia;
-using Once.VideoAnalyser.UI.Services;
 using Once.VideoAnalyser.UI.ViewModels;
 using SkiaSharp;
 using Enums = Once.VideoAnalyser.Infrastructure.Enums;

@@ -1,5 +1,4 @@
 using Once.VideoAnalyser.Infrastructure.Enums;
-using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Common;
 using Once.VideoAnalyser.UI.ViewModels;
 using Once.VideoAnalyser.UI.Views.Configurations;

@@ -11,7 +11,6 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Controls;
-using Once.VideoAnalyser.UI.Enums;
 using Once.VideoAnalyser.UI.ViewModels;
 using System;
 

@@ -2,7 +2,6 @@ using Once.VideoAnalyser.Infrastructure;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Common;
-using Once.VideoAnalyser.UI.Enums;
 using Once.VideoAnalyser.UI.ViewModels;
 using Once.VideoAnalyser.UI.Windows.Main;
 using Once.VideoAnalyser.UI.Windows.LicenceActivation;

@@ -10,7 +10,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using Once.VideoAnalyser.DAL.Directories;
 using Once.VideoAnalyser.DAL.Repositories;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Controls;

@@ -12,7 +12,6 @@ using Once.VideoAnalyser.UI.Views.LiveAnalysis;
 using Once.VideoAnalyser.UI.Views.NewAnalysis.Commands;
 using Once.VideoAnalyser.UI.Views.NewOnlyDrawAnalysis;
 using Once.VideoAnalyser.UI.Views.Settings;
-using StorageInterface.Storage.Enum;
 using StorageInterfaces;
 using System;
 using System.Collections.Generic;

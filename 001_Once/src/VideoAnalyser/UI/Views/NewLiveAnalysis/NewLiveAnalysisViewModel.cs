@@ -1,6 +1,5 @@
 using Once.VideoAnalyser.Database.db;
 using Once.VideoAnalyser.DAL.Repositories;
-using Once.VideoAnalyser.FileManager;
 using Once.VideoAnalyser.Infrastructure;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.UI.Common;

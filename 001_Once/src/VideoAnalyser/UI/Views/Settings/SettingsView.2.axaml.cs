@@ -13,12 +13,10 @@ using Avalonia.Threading;
 using DynamicData;
 using Once.VideoAnalyser.Infrastructure;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
-using Once.VideoAnalyser.Infrastructure.Concretions.Responses.YTDLP;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Controls;
 using Once.VideoAnalyser.UI.Dialogs;
 using Once.VideoAnalyser.UI.Dialogs.CustomUserControl;
-using Once.VideoAnalyser.UI.Dialogs.Misc;
 
 namespace Once.VideoAnalyser.UI.Views.Settings;
 

@@ -16,7 +16,6 @@ using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Common;
 using Once.VideoAnalyser.UI.Controls;
-using Once.VideoAnalyser.UI.ViewModels.Settings;
 using System.Diagnostics;
 
 namespace Once.VideoAnalyser.UI.Views.Settings;

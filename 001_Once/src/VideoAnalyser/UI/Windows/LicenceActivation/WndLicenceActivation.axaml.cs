@@ -5,9 +5,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
 using Avalonia.Markup.Xaml;
 using Once.VideoAnalyser.UI.Common;
-using Once.VideoAnalyser.UI.Common.Colorfull.Services;
-using Once.VideoAnalyser.UI.Common.Navigation;
-using Once.VideoAnalyser.UI.Windows.Dialogs;
 
 namespace Once.VideoAnalyser.UI.Windows.LicenceActivation;
 

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Mail;
 using Once.VideoAnalyser.UI.Common;
-using Once.VideoAnalyser.UI.Enums;
 using Once.VideoAnalyser.UI.Windows.LicenceActivation.Commands;
 using Once.VideoAnalyser.Infrastructure;
-using Once.VideoAnalyser.UI.Infrastructure;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Input;
 using Once.Drawing;
-using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Controls;
 using Once.VideoAnalyser.UI.DrawingSymbols;
 using Once.VideoAnalyser.UI.DrawingSymbols.Creation;

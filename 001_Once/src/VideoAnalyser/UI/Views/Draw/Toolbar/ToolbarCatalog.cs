@@ -9,7 +9,6 @@ using Once.Drawing.Symbols;
 using Once.Drawing.Effects;
 using Once.Drawing.Symbols.Areas;
 using Once.Drawing.Symbols.Compounds;
-using Once.Drawing.Symbols.Fills;
 using Once.Drawing.Symbols.Freehand;
 using Once.Drawing.Symbols.Images;
 using Once.Drawing.Symbols.Lines;

@@ -10,7 +10,6 @@ using Once.VideoAnalyser.UI.Common;
 using Once.VideoAnalyser.UI.ViewModels;
 using Once.VideoAnalyser.UI.Views.LiveAnalysis;
 using Once.VideoAnalyser.UI.Views.Settings;
-using StorageInterface.Storage.Enum;
 using StorageInterfaces;
 using Avalonia.Threading;
 

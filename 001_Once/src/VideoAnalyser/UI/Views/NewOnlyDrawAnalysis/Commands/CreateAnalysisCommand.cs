@@ -4,7 +4,6 @@ using Once.VideoAnalyser.Infrastructure;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.Infrastructure.Enums;
 using Once.VideoAnalyser.Infrastructure.Resources;
-using Once.VideoAnalyser.Infrastructure.Services;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Common;
 using Once.VideoAnalyser.UI.Views.LiveAnalysis;

@@ -1,4 +1,3 @@
-using Once.VideoAnalyser.Infrastructure.Services;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Common;
 

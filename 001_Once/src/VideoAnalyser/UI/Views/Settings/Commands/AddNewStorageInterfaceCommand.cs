@@ -1,7 +1,6 @@
 using Avalonia.Layout;
 using Once.VideoAnalyser.DAL.Repositories;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
-using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Common;
 using StorageInterfaces;
 using System;

@@ -4,7 +4,6 @@ using Once.VideoAnalyser.Infrastructure;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.UI.Common;
 using Once.VideoAnalyser.UI.Views.Settings;
-using Once.VideoAnalyser.Localization;
 
 namespace Once.VideoAnalyser.UI.Views.Settings.Commands
 {

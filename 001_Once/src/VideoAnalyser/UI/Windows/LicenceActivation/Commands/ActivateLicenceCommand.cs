@@ -4,17 +4,12 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Once.VideoAnalyser.DAL;
-using Once.VideoAnalyser.HelperClasses.Models;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Common;
-using Once.VideoAnalyser.UI.Common.Colorfull;
-using Once.VideoAnalyser.UI.Common.Colorfull.Models;
-using Once.VideoAnalyser.UI.Windows.Dialogs;
 using Once.VideoAnalyser.UI.Windows.LicenceActivation.Commands;
 using Once.VideoAnalyser.UI.Windows.Main;
 using Once.VideoAnalyser.Infrastructure;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
-using Once.VideoAnalyser.Infrastructure.Resources;
 
 namespace Once.VideoAnalyser.UI.Windows.LicenceActivation.Commands;
 

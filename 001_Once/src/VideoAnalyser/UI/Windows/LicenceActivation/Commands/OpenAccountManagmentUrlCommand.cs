@@ -1,9 +1,7 @@
 using System;
 using Avalonia.Controls;
 using Once.VideoAnalyser.UI.Common;
-using Once.VideoAnalyser.UI.Windows.Dialogs;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
-using Once.VideoAnalyser.Infrastructure.Resources;
 
 namespace Once.VideoAnalyser.UI.Windows.LicenceActivation.Commands;
 
