@@ -402,7 +402,7 @@ internal sealed partial class SidebarBuilder
 		}
 	}
 
-	private sealed class ChoiceButtons
+	private sealed class ChoiceButtonsState
 	{
 		public List<(string choice, Button button)> buttons;
 		public bool rim;
@@ -433,7 +433,7 @@ internal sealed partial class SidebarBuilder
 	private sealed class ChoiceButton
 	{
 		public string key;
-		public SidebarBuilder.ChoiceButtons choices;
+		public SidebarBuilder.ChoiceButtonsState choices;
 
 		internal void Pick()
 		{

@@ -65,7 +65,6 @@ internal sealed partial class SymbolsTimelineView : UserControl
         public List<KeyGroup> Keys = new();
         public List<KeyGroup> LockedKeys = new();
     }
-    private sealed record SelectionPlaces(List<int> Symbols, List<int> Keys, List<(int Index, int Pause)> Effects, int EffectWindow, int Pause, int Segment);
 
     private sealed record ClipSnap(double X0, double X1, bool Selected, string Label, SKBitmap? Thumb, (double Width, double Height)? Data, bool Shown = false, string Detail = "", double IntroPx = 0, double OutroPx = 0, bool? EffectRowsShown = null, SKPath? ToolIcon = null, bool Hovered = false, SKColor? Color = null, double FullRowPx = 0, bool Locked = false);
     private sealed record KeySnap(double X, bool Auto, bool Selected, int Count, bool Collapsed, KeyInterpolation? Mode, bool Locked = false);

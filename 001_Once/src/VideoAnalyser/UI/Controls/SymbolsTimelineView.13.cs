@@ -12,7 +12,6 @@ namespace Once.VideoAnalyser.UI.Controls
 {
     internal sealed partial class SymbolsTimelineView : UserControl
     {
-        private sealed partial record KeySnap;
         /// <summary>
         /// X0 and X1 are horizontal positions; Locked defaults to false when omitted.
         /// </summary>

@@ -1,6 +1,7 @@
 using Once.VideoAnalyser.Infrastructure;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.UI.Common;
+using Once.VideoAnalyser.UI.Core;
 using System.Collections.Generic;
 using System.Linq;
 using Once.VideoAnalyser.UI.Views.Draw;

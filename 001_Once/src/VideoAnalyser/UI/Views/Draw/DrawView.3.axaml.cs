@@ -316,7 +316,7 @@ public partial class DrawView : UserControl
         };
     }
 
-    private static FuncControlTemplate<MenuItem> CreateMenuItemTemplate(PlacementMode submenuSide)
+    private static FuncControlTemplate<MenuItem> CreateIconMenuItemTemplate(PlacementMode submenuSide)
     {
         return new FuncControlTemplate<MenuItem>((menuItem, scope) =>
         {

@@ -18,6 +18,7 @@ using System.Linq;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Common;
 using Once.VideoAnalyser.UI.Controls;
+using Once.VideoAnalyser.UI.ViewModels;
 using Once.VideoAnalyser.UI.Dialogs.SearchAction;
 using Avalonia.Styling;
 using Avalonia.Controls.Primitives.PopupPositioning;

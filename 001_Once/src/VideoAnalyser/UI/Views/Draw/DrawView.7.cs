@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reactive.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Controls.Converters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;

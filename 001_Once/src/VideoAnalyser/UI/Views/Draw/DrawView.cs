@@ -80,7 +80,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
 
         // --- Hover-while-paused keyframe preview ---
         // A separate VideoPlayer used only for hover preview.
-        private VideoPlayer? _hoverPlayer;
+        private Nornevia.VideoPlayer? _hoverPlayer;
         private string? _hoverPlayerVideoPath;   // source the hover player is currently opened on
         private SKBitmap? _hoverBitmap;                 // latest decoded preview frame
         private float? _hoverFraction;                  // 0..1 marker position, null = hide the preview

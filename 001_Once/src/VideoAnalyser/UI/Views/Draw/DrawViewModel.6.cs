@@ -475,7 +475,6 @@ public partial class DrawViewModel : ViewModelBase
     public DrawingToolCategory? CategoryNamed(string name) => DrawingToolCategories?.FirstOrDefault(category => category.Name == name);
 
     private bool showSettings = true;
-    private bool isVideoSliderVisible = true;
     public bool ShowDrawingsDuringPlay = true;
     private readonly LinkOpenRecovery linkRecovery = new();
     public DrawViewModel()

@@ -59,16 +59,8 @@ public partial class DrawViewModel : ViewModelBase
     private bool _playsPlaylists;
     private IEnumerable<VideoActionViewModel> filteredActions;
     private bool _refreshingPlaylistFilters;
-    private ObservableCollection<ActionPlaylistViewModel> actionPlaylists;
-    private ObservableCollection<VideoActionViewModel> actions;
     private List<VideoActionViewModel> currentPlaylist;
     private VideoActionViewModel currentVideoAction;
-    private bool isActionVideoRemarkEnabled;
-    private bool includeActionVideoNote;
-    private bool includeLabels;
-    private bool includeActionVideoCategoryName;
-    private bool includeActionVideoActionName;
-    private bool includeActionVideoActionNumber;
     /// <summary>
     /// Settings keys under which the speed badge's visibility, value and colour options are stored.
     /// The matching nullable fields hold the value until it is loaded.
@@ -79,23 +71,16 @@ public partial class DrawViewModel : ViewModelBase
     private bool? showSpeed;
     private bool? showSpeedValue;
     private bool? showSpeedColor;
-    private List<DrawingToolCategory> drawingToolCategories;
     private DrawingToolCategory selectedDrawingToolCategory;
     private DrawingToolCategory lastSelectedCategory;
-    private bool isPopupVisible;
-    private bool isFieldMappingActive;
-    private bool isEditVideoActionVisible;
     private volatile bool _suppressEditPanelAutoHide;
     private bool _editTimeSwitchInProgress;
-    private bool isCoachBoardOptionsIsSelected;
     public PresentationWindow PresentationWindow;
     public DrawingCanvasControl DCC;
     /// <summary>
     /// Upper bound on the recent-symbol list that the view keeps.
     /// </summary>
     private const int MaxRecentSymbols = 20;
-    private ObservableCollection<SymbolTemplate> pinnedRecentSymbols;
-    private SymbolTemplate selectedRecentSymbol;
     private DrawnStyle drawnStyle;
     public EventHandler<(SKBitmap, double)> OnNewBitmap;
     public Action OtherCleanUp;

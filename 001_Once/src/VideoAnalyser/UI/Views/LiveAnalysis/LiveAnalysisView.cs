@@ -68,7 +68,7 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
         private GridSplitter sidebarSplitter;
         private Grid _actionsTabContent;
         private StackPanel _actionsTopBar;
-        private VideoPlayer? _hoverPlayer;
+        private Nornevia.VideoPlayer? _hoverPlayer;
         private SKBitmap? _hoverBitmap;
         private float? _hoverFraction;
         private CancellationTokenSource? _hoverCts;

@@ -69,7 +69,7 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
         /// </summary>
         public event EventHandler FocusEvent;
 
-        public VideoPlayerControl VideoPlayerControl;
+        public Once.VideoAnalyser.UI.VideoPlayer.VideoPlayerControl VideoPlayerControl;
         public VideoPlayerSliderControl VideoPlayerSliderControl;
 
         // Frame / link recovery state

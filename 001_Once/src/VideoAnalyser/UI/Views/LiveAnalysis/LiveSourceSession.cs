@@ -20,7 +20,7 @@ public sealed class LiveSourceSession
     public DBVideoAnalysis Analysis = null!;
 
     /// <summary>Видеоплеер этого источника.</summary>
-    public VideoPlayer SourcePlayer = null!;
+    public VideoPlayer.VideoPlayer SourcePlayer = null!;
 
     /// <summary>Источник отмены для этого источника.</summary>
     public CancellationTokenSource Cts = new();

@@ -33,7 +33,7 @@ public class MainView : UserControl
         });
         // The view creates its own view model, so every binding below resolves against a new
         // MainViewModel for each MainView instance.
-        DataContext = new Once.VideoAnalyser.UI.ViewModels.MainViewModel();
+        DataContext = new MainViewModel();
         Content = new Grid
         {
             RowDefinitions =
