@@ -1,4 +1,5 @@
 using SkiaSharp;
+using Once.Drawing.Timeline;
 
 namespace Once.Drawing.Animation;
 

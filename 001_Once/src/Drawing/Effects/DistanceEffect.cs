@@ -49,7 +49,7 @@ public sealed class DistanceEffect : MeasureLabelEffectBase
         return nodeIndex - 1;
     }
 
-    protected override IReadOnlyList<(SKPoint Anchor, string Text)> Anchors(
+    protected override IReadOnlyList<(SKPoint, string)> Anchors(
         DrawingSymbol owner, RenderContext ctx)
     {
         if (owner is not IEdgePointIterator edges)

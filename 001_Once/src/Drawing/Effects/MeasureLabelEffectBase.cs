@@ -494,7 +494,7 @@ public abstract class MeasureLabelEffectBase : DrawingEffectBase, IPostDrawEffec
     /// Leader from each measured anchor to its free label (label-local; the editor translates to its annotation space), so a moved
     /// label keeps visibly measuring its base.
     /// </summary>
-    public sealed override IEnumerable<(SKPoint Anchor, SKPoint Label)> GetLeaderLines(DrawingSymbol owner)
+    public sealed override IEnumerable<(SKPoint From, SKPoint To)> GetLeaderLines(DrawingSymbol owner)
     {
         var drawn = _drawn; // the positions the user actually saw
         if (drawn is null)

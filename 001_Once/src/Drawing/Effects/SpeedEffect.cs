@@ -52,7 +52,7 @@ public sealed class SpeedEffect : MeasureLabelEffectBase
 
     protected override SKPoint DefaultOffset(int index) => new(0f, -0.06f);
 
-    protected override IReadOnlyList<(SKPoint Position, string Text)> Anchors(
+    protected override IReadOnlyList<(SKPoint, string)> Anchors(
         DrawingSymbol owner, RenderContext ctx)
     {
         if (owner is not IMotionSubjects subjects) return Array.Empty<(SKPoint, string)>();

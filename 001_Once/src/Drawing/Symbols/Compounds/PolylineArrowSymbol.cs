@@ -103,7 +103,7 @@ public sealed class PolylineArrowSymbol : PolyBase
         set => SetField(ref _endCap, value ?? new NoCap());
     }
 
-    protected override (ILineCap Start, ILineCap End) ResolveCaps(RenderContext ctx)
+    protected override (ILineCap Tail, ILineCap Tip) ResolveCaps(RenderContext ctx)
     {
         // These drawn caps must be resolved before CapHandles runs, because the handles use the
         // same reduced forms as the geometry.

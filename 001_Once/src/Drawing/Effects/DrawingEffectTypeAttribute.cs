@@ -1,8 +1,7 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
-using Once.Drawing.Effects;
 
-namespace Once.Drawing.Plugins
+namespace Once.Drawing.Effects
 {
     /// <summary>
     /// Inherited is false, so a subclass of a marked effect carries no key unless it has its own

@@ -1,0 +1,7 @@
+namespace Once.Drawing;
+
+/// <summary>A symbol whose random look is drawn from a seed.</summary>
+public interface IRandomSeeded
+{
+    int Seed { get; set; }
+}
