@@ -686,7 +686,7 @@ public abstract class DrawingSymbol : INotifyPropertyChanged
     /// <summary>
     /// The resolved window as a (start, end) presentation span under the given pauses. Null → never visible.
     /// </summary>
-    public (double pres, double end)? ResolvedPres(PauseTimeline pauses, double frameSeconds)
+    public (double Start, double End)? ResolvedPres(PauseTimeline pauses, double frameSeconds)
     {
         TimelineWindow? window = ResolvedWindow(frameSeconds);
         return window.HasValue ? window.Value.Presentation(pauses) : null;
@@ -966,7 +966,7 @@ public abstract class DrawingSymbol : INotifyPropertyChanged
         if (ctx.TimelinePreviewMode)
         {
             // An open window start counts as 0, so the preview clock is the raw ClockFor value.
-            double start = ResolvedPres(ctx.Pauses, ctx.FrameSeconds)?.pres ?? 0.0;
+            double start = ResolvedPres(ctx.Pauses, ctx.FrameSeconds)?.Start ?? 0.0;
             return Math.Max(0.0, ClockFor(ctx) - (double.IsInfinity(start) ? 0.0 : start));
         }
 
@@ -991,7 +991,7 @@ public abstract class DrawingSymbol : INotifyPropertyChanged
         {
             // The intro starts at the later of the window start and ctx.IntroFloor. An open start
             // (−∞) counts as 0, so elapsed time is measured from the clock origin.
-            double start = Math.Max(ResolvedPres(ctx.Pauses, ctx.FrameSeconds)?.pres ?? double.NegativeInfinity, ctx.IntroFloor);
+            double start = Math.Max(ResolvedPres(ctx.Pauses, ctx.FrameSeconds)?.Start ?? double.NegativeInfinity, ctx.IntroFloor);
             if (double.IsInfinity(start))
             {
                 start = 0.0;

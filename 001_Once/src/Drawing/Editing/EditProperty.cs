@@ -91,13 +91,26 @@ public sealed class NumberEditProperty : EditProperty<float>
 public sealed class EnumEditProperty : EditProperty<string>
 {
     public EnumEditProperty(string key, string name, Func<string> get, Action<string> set,
-        IReadOnlyList<string> options, bool structural = false, bool keyable = false)
+        IReadOnlyList<string> options, bool structural = false, bool keyable = false,
+        bool orderedKeys = false, bool valueLabelCatalog = false, bool valuesAreFonts = false)
         : base(EditPropertyKind.Enum, key, name, get, set)
     {
         Options = options;
         Structural = structural;
         Keyable = keyable;
+        OrderedKeys = orderedKeys;
+        ValueLabelCatalog = valueLabelCatalog;
+        ValuesAreFonts = valuesAreFonts;
     }
+
+    // The options keep their catalog order (not sorted for display).
+    public bool OrderedKeys { get; }
+
+    // The option labels are label keys of their own.
+    public bool ValueLabelCatalog { get; }
+
+    // The options are font family names, shown in their own font.
+    public bool ValuesAreFonts { get; }
 
     public IReadOnlyList<string> Options { get; }
 
@@ -146,7 +159,7 @@ public static class EditProperties
     // front of the inner key and name; the getter and setter bind through the
     // inner property untouched. Null group keeps the inner one; the
     // localization key is kept only when the name is not prefixed.
-    public static EditProperty Prefixed(EditProperty property, string keyPrefix, string namePrefix,
+    public static EditProperty Prefixed(EditProperty property, string keyPrefix, string namePrefix = "",
         EditGroup? group = null)
     {
         // Plain concatenation adds no separator, so the caller's prefix must include one if keys

@@ -64,23 +64,23 @@ public sealed record CameraPerspective(float Tilt, float Perspective) : IPerspec
         // An owner with no CameraPerspective reads as Default. The first set replaces its
         // perspective with a CameraPerspective.
         CameraPerspective Ensure() => owner.Perspective as CameraPerspective ?? Default;
-        yield return new NumberEditProperty(id: "tilt",
-                                            label: "Tilt",
+        yield return new NumberEditProperty(key: "tilt",
+                                            name: "Tilt",
                                             get: () => Ensure().Tilt,
                                             set: value => owner.Perspective = Ensure() with { Tilt = Math.Clamp(value, -MaxTilt, MaxTilt) },
-                                            minimum: -MaxTilt,
-                                            maximum: MaxTilt)
+                                            min: -MaxTilt,
+                                            max: MaxTilt)
         {
             Unit = NumberUnit.Degrees,
             LabelKey = nameof(DrawSidebar_Tilt),
             Group = EditGroup.Camera,
         };
-        yield return new NumberEditProperty(id: "perspective",
-                                            label: "Perspective",
+        yield return new NumberEditProperty(key: "perspective",
+                                            name: "Perspective",
                                             get: () => Ensure().Perspective,
                                             set: value => owner.Perspective = Ensure() with { Perspective = Math.Clamp(value, 0, MaxPerspective) },
-                                            minimum: 0,
-                                            maximum: MaxPerspective)
+                                            min: 0,
+                                            max: MaxPerspective)
         {
             Unit = NumberUnit.Degrees,
             LabelKey = nameof(DrawSidebar_Perspective),

@@ -86,7 +86,7 @@ public static partial class LayeredRenderer
         foreach (var (symbol, edge) in list)
             WithSymbol(canvas, symbol, ctx, symbol.DrawShadow, SlotShadow, edge);
         foreach (var (symbol, edge) in list)
-            WithSymbol(canvas, symbol, ctx, c => symbol.DrawPreEffects(c, partialIntro: true), SlotPre, edge);
+            WithSymbol(canvas, symbol, ctx, c => symbol.DrawPreEffects(c, chromaKeyed: true), SlotPre, edge);
         foreach (var (symbol, edge) in list)
             WithSymbol(canvas, symbol, ctx, symbol.DrawChroma, SlotChroma, edge);
 
@@ -104,8 +104,8 @@ public static partial class LayeredRenderer
         }
 
         foreach (var (symbol, edge) in list)
-            if (symbol.HasPreEffects(partialIntro: false, ctx))
-                WithSymbol(canvas, symbol, ctx, c => symbol.DrawPreEffects(c, partialIntro: false), SlotPre, edge);
+            if (symbol.HasPreEffects(chromaKeyed: false, ctx))
+                WithSymbol(canvas, symbol, ctx, c => symbol.DrawPreEffects(c, chromaKeyed: false), SlotPre, edge);
         foreach (var (symbol, edge) in list)
             if (!symbol.EffectiveChroma(ctx) || SlotOverridden(symbol, SlotChroma))
                 WithSymbol(canvas, symbol, ctx, symbol.DrawMain, SlotMain, edge);
@@ -150,7 +150,7 @@ public static partial class LayeredRenderer
             WithSymbol(canvas, symbol, symCtx, symbol.DrawShadow, SlotShadow, edge);
         foreach (var (symbol, symCtx, edge) in list)
             WithSymbol(canvas, symbol, symCtx,
-                c => symbol.DrawPreEffects(c, partialIntro: true), SlotPre, edge);
+                c => symbol.DrawPreEffects(c, chromaKeyed: true), SlotPre, edge);
         foreach (var (symbol, symCtx, edge) in list)
             WithSymbol(canvas, symbol, symCtx, symbol.DrawChroma, SlotChroma, edge);
         // The mask decision uses each symbol's own context, but the mask image and the canvas size
@@ -167,9 +167,9 @@ public static partial class LayeredRenderer
                     new SKRect(0, 0, ctx.CanvasSize.Width, ctx.CanvasSize.Height));
         }
         foreach (var (symbol, symCtx, edge) in list)
-            if (symbol.HasPreEffects(partialIntro: false, symCtx))
+            if (symbol.HasPreEffects(chromaKeyed: false, symCtx))
                 WithSymbol(canvas, symbol, symCtx,
-                    c => symbol.DrawPreEffects(c, partialIntro: false), SlotPre, edge);
+                    c => symbol.DrawPreEffects(c, chromaKeyed: false), SlotPre, edge);
         foreach (var (symbol, symCtx, edge) in list)
             if (!symbol.EffectiveChroma(symCtx) || SlotOverridden(symbol, SlotChroma))
                 WithSymbol(canvas, symbol, symCtx, symbol.DrawMain, SlotMain, edge);
@@ -286,7 +286,7 @@ public static partial class LayeredRenderer
                     var hull = (s as IAlphaAware)?.MaskRegion(frame);
                     if (hull != null) hullUnion = hullUnion == null ? hull : SKRect.Union(hullUnion.Value, hull.Value);
                     bool drawsShadow = SlotMayDraw(s, SlotShadow, frame);
-                    bool drawsPre = s.HasPreEffects(partialIntro: true, frame);
+                    bool drawsPre = s.HasPreEffects(chromaKeyed: true, frame);
                     bool drawsChroma = SlotMayDraw(s, SlotChroma, frame);
                     if (drawsShadow || drawsPre || drawsChroma)
                     {
@@ -300,7 +300,7 @@ public static partial class LayeredRenderer
                         probeCtx.BaseImage = null;
                         probeCtx.AlphaMask = null;
                         if (drawsShadow) s.DrawShadow(probeCtx);
-                        if (drawsPre) s.DrawPreEffects(probeCtx, partialIntro: true);
+                        if (drawsPre) s.DrawPreEffects(probeCtx, chromaKeyed: true);
                         if (drawsChroma) s.DrawChroma(probeCtx);
                         _canvas.RestoreToCount(save);
                         painted = true;
@@ -472,7 +472,7 @@ public static partial class LayeredRenderer
 
     private static bool DrawsUnderPlayers(DrawingSymbol symbol, RenderContext ctx) =>
         SlotMayDraw(symbol, SlotShadow, ctx)
-        || symbol.HasPreEffects(partialIntro: true, ctx)
+        || symbol.HasPreEffects(chromaKeyed: true, ctx)
         || SlotMayDraw(symbol, SlotChroma, ctx);
 
     /// <summary>
@@ -482,7 +482,7 @@ public static partial class LayeredRenderer
     public static bool NeedsPlayersMask(DrawingSymbol symbol, RenderContext ctx)
     {
         if (!IsRenderable(symbol, ctx)) return false;
-        if (symbol.HasPreEffects(partialIntro: true, ctx) || SlotMayDraw(symbol, SlotChroma, ctx))
+        if (symbol.HasPreEffects(chromaKeyed: true, ctx) || SlotMayDraw(symbol, SlotChroma, ctx))
             return true;
         return symbol is IAlphaAware alphaAware && alphaAware.MaskRegion(ctx).HasValue;
     }
@@ -681,6 +681,42 @@ public static partial class LayeredRenderer
     }
 
     /// <summary>
+    /// Draws the symbols, all slots, into one layer and tints only their pixels in the look:
+    /// a light wash, or light and dark diagonal stripes.
+    /// </summary>
+    private static void DrawLit(RenderContext ctx,
+        IReadOnlyList<(DrawingSymbol symbol, RenderContext ctx, EdgeFx? edge)> list, HighlightLook look)
+    {
+        var canvas = ctx.Canvas;
+        var bounds = new SKRect(0, 0, ctx.CanvasSize.Width, ctx.CanvasSize.Height);
+        int save = canvas.Save();
+        canvas.SetMatrix(SKMatrix.Identity);
+        canvas.SaveLayer(bounds, null);
+        DrawSlots(canvas, canvas, list);
+        canvas.SetMatrix(SKMatrix.Identity);
+        // SrcATop keeps the tint on the symbols' own pixels.
+        using var paint = new SKPaint { BlendMode = SKBlendMode.SrcATop, IsAntialias = true };
+        if (look == HighlightLook.Highlight)
+        {
+            paint.Color = HighlightLight.WithAlpha(HighlightAlpha);
+            canvas.DrawRect(bounds, paint);
+        }
+        else
+        {
+            const float band = 6f;
+            paint.Style = SKPaintStyle.Stroke;
+            paint.StrokeWidth = band;
+            int n = 0;
+            for (float x = -bounds.Height; x < bounds.Width; x += band, n++)
+            {
+                paint.Color = (n % 2 == 0 ? HighlightLight : HighlightDark).WithAlpha(StripesAlpha);
+                canvas.DrawLine(x, bounds.Height, x + bounds.Height, 0, paint);
+            }
+        }
+        canvas.RestoreToCount(save);
+    }
+
+    /// <summary>
     /// Draws the under-player slots (shadow, pre-effects, chroma) onto <paramref name="keyed"/>
     /// and the front slots (late pre-effects, main, post-effects) onto <paramref name="front"/>.
     /// </summary>
@@ -696,13 +732,13 @@ public static partial class LayeredRenderer
             WithSymbolCore(keyed, symbol, keyedCtx, symbol.DrawShadow, SlotShadow, edge);
         foreach (var (symbol, _, keyedCtx, _, edge) in list)
             WithSymbolCore(keyed, symbol, keyedCtx,
-                c => symbol.DrawPreEffects(c, partialIntro: true), SlotPre, edge);
+                c => symbol.DrawPreEffects(c, chromaKeyed: true), SlotPre, edge);
         foreach (var (symbol, _, keyedCtx, _, edge) in list)
             WithSymbolCore(keyed, symbol, keyedCtx, symbol.DrawChroma, SlotChroma, edge);
         foreach (var (symbol, ctx, _, frontCtx, edge) in list)
-            if (symbol.HasPreEffects(partialIntro: false, ctx))
+            if (symbol.HasPreEffects(chromaKeyed: false, ctx))
                 WithSymbolCore(front, symbol, frontCtx,
-                    c => symbol.DrawPreEffects(c, partialIntro: false), SlotPre, edge);
+                    c => symbol.DrawPreEffects(c, chromaKeyed: false), SlotPre, edge);
         foreach (var (symbol, ctx, _, frontCtx, edge) in list)
             if (!symbol.EffectiveChroma(ctx) || SlotOverridden(symbol, SlotChroma))
                 WithSymbolCore(front, symbol, frontCtx, symbol.DrawMain, SlotMain, edge);

@@ -2,6 +2,7 @@ using Once.Drawing.Animation;
 using Once.Drawing.Timeline;
 using SkiaSharp;
 using System.Globalization;
+using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;

@@ -111,7 +111,7 @@ public abstract class TrackedBoxSymbol : TrackableStaticSymbol
     /// The box drag handles, limited to <see cref="MinSize"/>.
     /// </summary>
     public override IEnumerable<EditHandle> GetHandles()
-        => BoxHandles.For(GetBoundingBox(), MinSize, allowReset: false,
+        => BoxHandles.For(GetBoundingBox(), MinSize, edgeHandles: false,
                           BeginBoxEdit());
 
     /// <summary>

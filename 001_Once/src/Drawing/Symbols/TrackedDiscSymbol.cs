@@ -237,11 +237,11 @@ public abstract partial class TrackedDiscSymbol : TrackableStaticSymbol, INodeBo
         CopyDiscStateTo(blank);
         foreach (EditProperty source in GetEditProperties())
         {
-            // Only base-target values are carried over, and each is matched by key. A key the
-            // blank does not have is skipped.
-            if (source.Kind != EditTarget.Base) continue;
+            // Only values are carried over (actions hold none), and each is matched by key. A key
+            // the blank does not have is skipped.
+            if (source is ActionEditProperty) continue;
             foreach (EditProperty design in blank.GetEditProperties())
-                if (design.Kind == EditTarget.Base && design.Key == source.Key)
+                if (design.Key == source.Key)
                 {
                     design.SetBoxed(source.GetBoxed());
                     break;
@@ -340,4 +340,12 @@ public abstract partial class TrackedDiscSymbol : TrackableStaticSymbol, INodeBo
 
     /// <summary>The radius and shape the body was last drawn at.</summary>
     private sealed record DrawnDisc(float Radius, DiscShape Shape);
+
+    /// <summary>
+    /// The radius and projection of the last draw; before any draw, the authored radius under the
+    /// symbol's own camera on the reference canvas.
+    /// </summary>
+    private DrawnDisc DrawnOrAuthored => _drawn ?? new DrawnDisc(Radius,
+        DiscShape.Under((this as IPerspectiveAware)?.Perspective?.GetMatrix() ?? SKMatrix.Identity, ReferenceCanvas,
+            Position, DrawnRadiusScale, StackPx(ReferenceCanvas.Height)));
 }

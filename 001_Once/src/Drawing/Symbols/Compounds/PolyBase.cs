@@ -110,7 +110,7 @@ public abstract class PolyBase : StaticSymbol, ITrackable, IEdgePointIterator, I
     /// <summary>
     /// Wraps bare centres in plain nodes and sets them as the chain.
     /// </summary>
-    public void SetCenters(IEnumerable<SkiaSharp.SKPoint> centers)
+    public void SetCenters(params IEnumerable<SkiaSharp.SKPoint> centers)
     {
         var nodes = new List<PolyNode>();
         foreach (var c in centers)

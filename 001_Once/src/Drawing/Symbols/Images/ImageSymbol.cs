@@ -362,7 +362,7 @@ public class ImageSymbol : TrackedBoxSymbol, IOverlayable, IRotatable
             yield return new EditHandle(inner.Kind, toAuthored(inner.Position), dragged =>
             {
                 if (fromAuthored(dragged) is { } authored) inner.OnDrag(authored);
-            }, inner.Id, Preview: drawn);
+            }, inner.Id, preview: drawn);
         }
 
         // The rotate handle sits just above the top edge's middle, in fractions of the canvas.

@@ -146,6 +146,16 @@ public sealed partial class TerrainImageSymbol : ImageSymbol, INeedsTerrain
                    out _); // the center must project onto the terrain
     }
 
+    // Stores the drawn quad (pixels) as canvas fractions with this pass's displacement taken off,
+    // the space GetDrawnBox and MeetsBox test in.
+    private void CacheQuad(SKPoint[] raw, float cw, float ch, SKPoint disp)
+    {
+        var rel = new SKPoint[raw.Length];
+        for (int i = 0; i < raw.Length; i++)
+            rel[i] = new SKPoint(raw[i].X / cw - disp.X, raw[i].Y / ch - disp.Y);
+        _quadRel = rel;
+    }
+
     private void ClearMapped()
     {
         _adapter = null;

@@ -356,7 +356,7 @@ public sealed partial class PlayerMoveSymbol : TrackedBoxSymbol , IAlphaAware, I
             shaped = partial;
         }
 
-        using SKPath outline = LineRenderer.BuildOutline(shaped, thickness, fill, startCap, endCap, SKStrokeJoin.Miter, animate: false);
+        using SKPath outline = LineRenderer.BuildOutline(shaped, thickness, fill, startCap, endCap, SKStrokeJoin.Miter, closed: false);
         // The outline is built by now, so the partial path can be disposed early; when the whole
         // arrow is used, partial stays null.
         partial?.Dispose();
@@ -558,6 +558,27 @@ public sealed partial class PlayerMoveSymbol : TrackedBoxSymbol , IAlphaAware, I
         }
         return (start, drawn.Bend == 0 ? null : ControlPoint(start, end, drawn.Bend), end);
     }
+    // Whether the box touches the connector's stroke, tested in the connector's isotropic space
+    // along its line or, when bent, along its quadratic curve.
+    private bool ConnectorMeets(SKRect box)
+    {
+        if (ConnectorIso() is not var (start, control, end)) return false;
+        var isoBox = new SKRect(box.Left * _lastAspect, box.Top, box.Right * _lastAspect, box.Bottom);
+        SKPoint[] chain;
+        if (control is { } c)
+        {
+            chain = new SKPoint[17];
+            for (int i = 0; i < chain.Length; i++)
+            {
+                float t = i / 16f, u = 1 - t;
+                chain[i] = new SKPoint(u * u * start.X + 2 * u * t * c.X + t * t * end.X,
+                                       u * u * start.Y + 2 * u * t * c.Y + t * t * end.Y);
+            }
+        }
+        else chain = [start, end];
+        return GizmoMath.ChainMeetsRect(chain, false, _thickness * _lastAspect / 2, isoBox);
+    }
+
 	/// <summary>
 	/// A box selection picks the symbol up if it touches the root, the destination or the
 	/// connector.

@@ -79,11 +79,11 @@ public abstract class SpotlightBaseSymbol : StaticSymbol
     {
         yield return new EditHandle(HandleKind.Move, Position,
             p => Position = p,
-            key: "source");
+            id: "source");
         var lengthPoint = new SKPoint(Position.X, Position.Y + Length);
         yield return new EditHandle(HandleKind.Resize, lengthPoint,
             p => Length = Math.Max(0.02f, p.Y - Position.Y),
-            key: "length");
+            id: "length");
     }
 
     protected override IEnumerable<EditProperty> OwnEditProperties()

@@ -654,7 +654,7 @@ public abstract class TextBaseSymbol : TrackableStaticSymbol, IOverlayable, IRot
                 + GizmoMath.AngleDegRel(center, dragged, aspect) - startAngle,
             "rotate", false, null,
             // Unmapped frames pivot the handle about the centre.
-            Pivot: !gizmo.Mapped ? center : null);
+            pivot: !gizmo.Mapped ? center : null);
 
         yield return ScaleHandle();
     }
