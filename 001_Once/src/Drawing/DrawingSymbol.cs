@@ -560,6 +560,24 @@ public abstract class DrawingSymbol : INotifyPropertyChanged
         PendingEditKeys?.Remove(key);
     }
 
+    /// <summary>
+    /// The playhead moved from one moment to another: edits left pending are dropped, and each
+    /// dropped key's property takes its keyed value at the new moment again.
+    /// </summary>
+    public void ApplyFrameChange(TimelineTime from, TimelineTime to)
+    {
+        if (PendingEditKeys is not { Count: > 0 } pending) return;
+        var dropped = new List<string>(pending);
+        pending.Clear();
+        foreach (string key in dropped)
+        {
+            if (Timeline?.FindTrack(key) is { Frames.Count: > 0 } track && FindEditProperty(key) is { } property
+                && track.Resolve(to, null).ToBoxed() is { } value)
+                property.SetBoxed(value);
+        }
+        Invalidate();
+    }
+
     // Fields the active drag gesture is driving right now (set by BeginDrag, cleared by EndDrag).
     private HashSet<string> _dragKeys;
 
@@ -691,6 +709,9 @@ public abstract class DrawingSymbol : INotifyPropertyChanged
         TimelineWindow? window = ResolvedWindow(frameSeconds);
         return window.HasValue ? window.Value.Presentation(pauses) : null;
     }
+
+    /// <summary>The resolved presentation span at the pauses' own frame length.</summary>
+    public (double Start, double End)? ResolvedPres(PauseTimeline pauses) => ResolvedPres(pauses, pauses.FrameSeconds);
 
     public bool IsVisible(RenderContext ctx)
     {

@@ -156,6 +156,23 @@ public static class IntroOutroStyles
     }
 
     /// <summary>
+    /// The intro length a setting asks for, without a natural pace to lean on: zero for none,
+    /// the chosen length (or zero) for natural, else the chosen length clamped into the generic
+    /// range, its default where nothing is chosen.
+    /// </summary>
+    public static double IntroSeconds(IntroSetting setting) => Chosen(CanonicalIntro(setting.Style), setting.Seconds);
+
+    /// <summary>The outro counterpart to <see cref="IntroSeconds"/>.</summary>
+    public static double OutroSeconds(OutroSetting setting) => Chosen(CanonicalOutro(setting.Style), setting.Seconds);
+
+    private static double Chosen(string canonicalKey, double? stored) => canonicalKey switch
+    {
+        None => 0,
+        Natural => stored ?? 0,
+        _ => Effective(Range(canonicalKey, 0), stored),
+    };
+
+    /// <summary>
     /// The intro length actually run, the chosen one clamped into its allowed range, the range's default
     /// where nothing is chosen; zero where the range itself is zero.
     /// </summary>
