@@ -1578,6 +1578,28 @@ public abstract class DrawingSymbol : INotifyPropertyChanged
 
     protected virtual IEnumerable<EditProperty> OwnEditProperties() => Array.Empty<EditProperty>();
 
+    /// <summary>
+    /// The symbol's selectable and variant choices by property key, as its edit properties hold
+    /// them now, so a captured look can lend its own.
+    /// </summary>
+    [JsonIgnore]
+    [IgnoreDataMember]
+    public (Dictionary<string, object> SelectableOptions, Dictionary<string, object> VariantProperties) PropertyGlossary
+    {
+        get
+        {
+            var selectable = new Dictionary<string, object>(StringComparer.Ordinal);
+            var variant = new Dictionary<string, object>(StringComparer.Ordinal);
+            foreach (var property in GetEditProperties())
+            {
+                if (property.Kind is EditPropertyKind.Selectable or EditPropertyKind.Variant && property.GetBoxed() is { } value)
+                    (property.Kind == EditPropertyKind.Variant ? variant : selectable)[property.Key] = value;
+            }
+            return (selectable, variant);
+        }
+    }
+
+
     public virtual IEnumerable<EditProperty> GetGeometryProperties() => Array.Empty<EditProperty>();
 
     public virtual IEnumerable<ActionEditProperty> GetContextActions()

@@ -63,7 +63,14 @@ public sealed class PropertyTrack
         return frame;
     }
 
-    public bool Remove(PropertyKeyFrame frame) => _frames.Remove(frame);
+    public bool Remove(PropertyKeyFrame frame)
+    {
+        // A new list, so a reader iterating Frames keeps a consistent one.
+        var rest = new List<PropertyKeyFrame>(_frames);
+        if (!rest.Remove(frame)) return false;
+        _frames = rest;
+        return true;
+    }
 
     /// <summary>Moves a key to another instant, keeping the time order.</summary>
     public void Move(PropertyKeyFrame frame, TimelineTime to)
