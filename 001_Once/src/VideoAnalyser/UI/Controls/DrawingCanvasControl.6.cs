@@ -18,8 +18,6 @@ using Avalonia.Threading;
 using Avalonia.Utilities;
 using Bitmap = Avalonia.Media.Imaging.Bitmap;
 using Point = Avalonia.Point;
-using Camera = Once.Drawing.Rendering.Camera;
-using OnceColor = Once.Drawing.Color;
 using Once.Drawing;
 using Once.Drawing.Animation;
 using Once.Drawing.Editing;
