@@ -5,6 +5,7 @@ using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Threading;
 using SkiaSharp;
+using Once.CoachBoard.UI;
 using Once.VideoAnalyser.Database.db;
 using Once.VideoAnalyser.DAL.Repositories;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
