@@ -40,11 +40,12 @@ public static class FieldRenderer
         canvas.DrawRect(left, top, right - left, h, line);
         canvas.DrawLine(cx, top, cx, bottom, line);
         canvas.DrawCircle(cx, cy, h * 0.135f, line);
+        // Penalty and goal areas at the pitch's proportions (105 x 68 m).
+        float length = right - left;
         foreach (var (x, dir) in new[] { (left, 1f), (right, -1f) })
         {
-            float box = h * 0.22f * (right - left) / h / 5.2f;
-            canvas.DrawRect(Math.Min(x, x + dir * box), cy - h * 0.3f, box, h * 0.6f, line);
-            canvas.DrawRect(Math.Min(x, x + dir * box / 3), cy - h * 0.13f, box / 3, h * 0.26f, line);
+            canvas.DrawRect(Math.Min(x, x + dir * length * 0.157f), cy - h * 0.296f, length * 0.157f, h * 0.593f, line);
+            canvas.DrawRect(Math.Min(x, x + dir * length * 0.052f), cy - h * 0.135f, length * 0.052f, h * 0.269f, line);
         }
         return bitmap;
     }
