@@ -93,7 +93,9 @@ public class CoachBoardViewModel : ViewModelBase
     /// <summary>Draws a board (its field, then its elements) on a canvas of <see cref="BoardSize"/>.</summary>
     public void DrawBoard(SKCanvas canvas, DBCoachBoard? board)
     {
-        var ctx = new RenderContext(canvas, new SKSize(BoardSize.Width, BoardSize.Height)) { BaseImage = GetFieldBitmap() };
+        // A still: the symbols' intros are pinned at their end, so they draw in full.
+        var ctx = Preview.Context(canvas, new SKSize(BoardSize.Width, BoardSize.Height));
+        ctx.BaseImage = GetFieldBitmap();
         var symbols = board?.DrawingElements.Select(ToSymbol).Where(s => s != null).ToList() ?? new List<DrawingSymbol?>();
         LayeredRenderer.Render(ctx, symbols!);
     }
