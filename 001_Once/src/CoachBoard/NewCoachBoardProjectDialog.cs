@@ -37,8 +37,8 @@ public class NewCoachBoardProjectDialog : UserControl
             });
         }
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Right };
-        buttons.Children.Add(new Button { Content = Labels.GetLabel("Common_Cancel"), [!Button.CommandProperty] = new Binding(nameof(NewProjectDialogViewModel.CancelCommand)) });
-        buttons.Children.Add(new Button { Content = Labels.GetLabel("Common_Save"), [!Button.CommandProperty] = new Binding(nameof(NewProjectDialogViewModel.SaveCommand)) });
+        buttons.Children.Add(new Button { Content = Labels.GetLabel("RenameActionDialog_Button_Cancel"), [!Button.CommandProperty] = new Binding(nameof(NewProjectDialogViewModel.CancelCommand)) });
+        buttons.Children.Add(new Button { Content = Labels.GetLabel("RenameActionDialog_Button_Ok"), [!Button.CommandProperty] = new Binding(nameof(NewProjectDialogViewModel.SaveCommand)) });
         form.Children.Add(buttons);
 
         Content = new Border

@@ -6,7 +6,7 @@ namespace Once.CoachBoard.Infrastructure.DatabaseModels;
 /// <summary>A training (coach-board project): its notes, its field and its tactical boards.</summary>
 public class DBTraining
 {
-    public const string CurrentDbVersion = "1";
+    private const string CurrentDbVersion = "1";
 
     /// <summary>The background designs a training may use.</summary>
     private static readonly HashSet<string> Designs = new() { "default", "grass" };

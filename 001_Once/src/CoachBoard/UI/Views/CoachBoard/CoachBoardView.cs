@@ -21,7 +21,7 @@ public class CoachBoardView : UserControl
 
         var bar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(10) };
         if (!commonViewModel.IsCoachBoardRunFromDrawView)
-            bar.Children.Add(BarButton(Labels.GetLabel("Common_Back"), (_, _) => commonViewModel.GoBack?.Invoke()));
+            bar.Children.Add(BarButton(Labels.GetLabel("ExportOptionsDialog_Button_Back"), (_, _) => commonViewModel.GoBack?.Invoke()));
         bar.Children.Add(new TextBlock { VerticalAlignment = VerticalAlignment.Center, FontSize = 16, Foreground = Brushes.White, [!TextBlock.TextProperty] = new Binding("Training.Title") });
         bar.Children.Add(BarButton(Labels.GetLabel("Training_TrainingsView_EditTrainingTitle"), (_, _) => commonViewModel.EditTraining?.Invoke()));
         bar.Children.Add(new Button { Content = "<", [!Button.CommandProperty] = new Binding(nameof(vm.PreviousBoardCommand)) });
@@ -51,7 +51,7 @@ public class CoachBoardView : UserControl
         if (DataContext is not CoachBoardViewModel vm)
             return;
         var notes = new TextBox { Text = vm.Training.Description, AcceptsReturn = true, MinHeight = 120, Width = 420 };
-        var ok = new Button { Content = Labels.GetLabel("Common_Ok"), HorizontalAlignment = HorizontalAlignment.Right };
+        var ok = new Button { Content = Labels.GetLabel("StdButtonOkLabel"), HorizontalAlignment = HorizontalAlignment.Right };
         var dialog = new Border
         {
             Background = new SolidColorBrush(Color.Parse("#2B2C2E")),
