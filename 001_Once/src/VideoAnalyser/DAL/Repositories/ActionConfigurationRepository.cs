@@ -69,7 +69,7 @@ public class ActionConfigurationRepository
         DBActionConfiguration? configuration = Configuration.LoadFromFile(filepath);
         if (configuration is not null && !configuration.HasStoredCategoryNames)
             // older files don't have these yet, fill them in memory
-            configuration.FillMissingCategoryNames(useLabels: true);
+            configuration.FillMissingCategoryNames(useGlobalNames: true);
         return configuration;
     }
 
@@ -106,7 +106,7 @@ public class ActionConfigurationRepository
             return;
 
         // older configurations: fill in the names and re-save the file
-        ac.FillMissingCategoryNames(useLabels: true);
+        ac.FillMissingCategoryNames(useGlobalNames: true);
         DatabaseContext.Log?.Invoke($"Migrating category names into configuration {ac.Id}");
         Configuration.SaveToFile(filePath, ac);
     }

@@ -14,6 +14,19 @@ using Once.VideoAnalyser.Infrastructure.Enums;
 public class DBVideoAnalysis
 {
     public const string NEW_ANALYSIS_DB_VERSION = "5.2.3";
+
+    // Values of Type: an analysis (live-analysis view), a draw project and a project combined from
+    // several videos (both in the draw view).
+    public const int TYPE_LIVE = 0;
+    public const int TYPE_DRAW = 1;
+    public const int TYPE_COMBINED = 2;
+
+    public static class VaType
+    {
+        // An analysis recorded from a live source; it opens in the live-analysis view.
+        public const int LiveAnalysis = 3;
+    }
+
     public string Id { get; set; }
     public string DbVersion { get; set; }
     public string Title { get; set; }
@@ -121,6 +134,12 @@ public class DBVideoAnalysis
     }
 
     public string ActionConfigurationId { get; set; }
+
+    /// <summary>The own actions, then the actions of every playlist.</summary>
+    public IEnumerable<DBVideoAction> AllActions()
+    {
+        return VideoActions.Concat(ActionPlaylists.SelectMany(p => p.VideoActions));
+    }
     
     
     public DBVideoAnalysis()

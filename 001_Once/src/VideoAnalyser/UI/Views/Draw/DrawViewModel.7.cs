@@ -22,13 +22,10 @@ using System.ComponentModel;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
-using VideoManager_Playlist = Once.VideoAnalyser.VideoManager.PlayList;
-using DomainPlayerLabel = Once.VideoAnalyser.Domain.Players.PlayerOrLabelViewModel;
 using Once.VideoAnalyser.Infrastructure;
 using Once.VideoAnalyser.UI.Views.Draw.Controls;
 using Once.VideoAnalyser.UI.Views.Draw.Toolbar;
 using StorageInterfaces;
-using static Once.VideoAnalyser.Infrastructure.Abuisness_Logic.PlayerDataManager;
 using System.Text.Json;
 
 namespace Once.VideoAnalyser.UI.Views.Draw;

@@ -212,7 +212,7 @@ namespace Once.VideoAnalyser.UI.Windows.Main
                             {
                                 // Captured-video analyses ask for confirmation before leaving;
                                 // other types go back at once.
-                                if ((vm as LiveAnalysisViewModel).VideoAnalysis?.Type == AnalysisType.CapturedVideoAnalysis)
+                                if ((vm as LiveAnalysisViewModel).VideoAnalysis?.Type == (int)AnalysisType.CapturedVideoAnalysis)
                                 {
                                     Dispatcher.UIThread.InvokeAsync(async () =>
                                     {
