@@ -154,7 +154,7 @@ namespace Once.VideoAnalyser.DAL
             }
 
             // Every pin read back is marked as pinned, whatever it was when saved.
-            return new SymbolTemplate(category, drawing, isPinned: true);
+            return new SymbolTemplate(category, drawing, available: true);
         }
 
         private static string Encode(string json)

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.CompilerServices;
 using ClosedXML.Excel;
 using Once.VideoAnalyser.Database.db;
