@@ -58,12 +58,8 @@ public class AnalysisFileTests
         string root = Dir();
         DBVideoAnalysis va = Sample();
         Assert.True(await Repo(root).Save(va, new StoragePath([name])));
-        if (name.EndsWith(".gz"))
-        {
-            // really gzipped: the plain reader cannot take it, the gzip stream can
-            using var gz = new GZipStream(File.OpenRead(Path.Combine(root, name)), CompressionMode.Decompress);
-            Assert.StartsWith("<?xml", new StreamReader(gz).ReadToEnd());
-        }
+        if (name.EndsWith(".gz")) // really gzipped
+            Assert.StartsWith("<?xml", new StreamReader(new GZipStream(File.OpenRead(Path.Combine(root, name)), CompressionMode.Decompress)).ReadToEnd());
 
         DBVideoAnalysis back = AnalysisRepository.LoadAnalysisFromLocalFile(Path.Combine(root, name))!;
 
@@ -105,10 +101,8 @@ public class AnalysisFileTests
         Assert.False(result.Stopped);
         DBVideoAnalysis back = AnalysisRepository.LoadAnalysisFromLocalFile(Path.Combine(root, "old.xml"))!;
         Assert.Equal("5.2.3", back.DbVersion);
-        string upgraded = back.VideoActions.Single().DrawingDocument;
-        Assert.DoesNotContain("distance", upgraded);
-        Assert.Contains("\"key\":\"fx:0:width\"", upgraded);
-        Assert.DoesNotContain("fx:0:x", upgraded);
+        Assert.Equal("{\"symbols\":[{\"type\":\"TerrainLine\",\"data\":{\"EffectsData\":[{\"kind\":\"glow\"}],\"Timeline\":{\"tracks\":[{\"key\":\"fx:0:width\"}]}}}]}",
+            back.VideoActions.Single().DrawingDocument);
         Assert.Equal(["Anna"], back.VideoActions.Single().PlayersAndLabels);
     }
 }

@@ -17,7 +17,7 @@ public class StatisticsTests
         using var book = new XLWorkbook(stream);
 
         IXLWorksheet totals = book.Worksheet(1);
-        object[] Row(int r, int to) => Enumerable.Range(1, to).Select(c => (object)totals.Cell(r, c).GetFormattedString()).ToArray();
+        string[] Row(int r, int to) => Enumerable.Range(1, to).Select(c => totals.Cell(r, c).GetFormattedString()).ToArray();
         // category, action, all, good, bad, then per player (Anna, counter, Ben): all, good, bad
         Assert.Equal([ActionTypeHelper.GetActionTypeLabel(ActionType.Attacking), "Goal", "2", "1", "0", "1", "1", "0", "1", "1", "0", "1", "0", "0"], Row(3, 14));
         Assert.Equal([ActionTypeHelper.GetActionTypeLabel(ActionType.Defending), "Tackle", "1", "0", "0", "0", "0", "0"], Row(4, 8));
