@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
+using System.IO;
 using System.IO.Compression;
+using FileExplorer;
 using Once.VideoAnalyser.DAL.AnalysisRW;
 using Once.VideoAnalyser.Database.db;
 using Once.VideoAnalyser.Infrastructure.Enums;
