@@ -104,5 +104,10 @@ public class AnalysisFileTests
         Assert.Equal("{\"symbols\":[{\"type\":\"TerrainLine\",\"data\":{\"EffectsData\":[{\"kind\":\"glow\"}],\"Timeline\":{\"tracks\":[{\"key\":\"fx:0:width\"}]}}}]}",
             back.VideoActions.Single().DrawingDocument);
         Assert.Equal(["Anna"], back.VideoActions.Single().PlayersAndLabels);
+
+        // a file from a newer version is left as it is
+        var newer = new DBVideoAnalysis { DbVersion = "9.1.0" };
+        Assert.False(AnalysisUpgrader.Upgrade(newer).Changed);
+        Assert.Equal("9.1.0", newer.DbVersion);
     }
 }

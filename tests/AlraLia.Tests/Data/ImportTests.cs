@@ -40,5 +40,7 @@ public class ImportTests
             Assert.Equal(expected, Actions(DatabaseContext.ConvertVideoAnalysis(path)!));
 
         Assert.Null(DatabaseContext.ConvertVideoAnalysis(Write("notes.txt", "nothing to import")));
+        // a CSV row with fewer than three fields rejects the whole file
+        Assert.Null(DatabaseContext.ConvertVideoAnalysis(Write("short.csv", "Goal,1,2\nCorner,5\n")));
     }
 }

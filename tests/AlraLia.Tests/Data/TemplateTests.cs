@@ -71,5 +71,11 @@ public class TemplateTests
         string exported = Path.Combine(dir, "..", "export.xml");
         Assert.True(ActionConfigurationRepository.ExportConfiguration(reloaded, exported));
         Assert.Equal(Text(edited), Text(ActionConfigurationRepository.ImportConfiguration(exported)!));
+
+        // an older file without categories gets every category name on import
+        File.WriteAllText(exported, "<actionconfiguration dbVersion=\"4.0.0\" id=\"o\" name=\"Old\"><actions><action id=\"1\" name=\"Run\" type=\"Other\" ordinal=\"0\" active=\"True\" /></actions><players /></actionconfiguration>");
+        DBActionConfiguration old = ActionConfigurationRepository.ImportConfiguration(exported)!;
+        Assert.Equal([ActionType.Attacking, ActionType.Defending, ActionType.Other], old.CategoryNames.Keys.Order());
+        Assert.Equal(ActionRecordingType.Singleclick, old.Actions.Single().RecordingType);
     }
 }
