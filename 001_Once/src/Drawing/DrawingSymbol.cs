@@ -560,6 +560,24 @@ public abstract class DrawingSymbol : INotifyPropertyChanged
         PendingEditKeys?.Remove(key);
     }
 
+    /// <summary>
+    /// The playhead moved from one moment to another: edits left pending are dropped, and each
+    /// dropped key's property takes its keyed value at the new moment again.
+    /// </summary>
+    public void ApplyFrameChange(TimelineTime from, TimelineTime to)
+    {
+        if (PendingEditKeys is not { Count: > 0 } pending) return;
+        var dropped = new List<string>(pending);
+        pending.Clear();
+        foreach (string key in dropped)
+        {
+            if (Timeline?.FindTrack(key) is { Frames.Count: > 0 } track && FindEditProperty(key) is { } property
+                && track.Resolve(to, null).ToBoxed() is { } value)
+                property.SetBoxed(value);
+        }
+        Invalidate();
+    }
+
     // Fields the active drag gesture is driving right now (set by BeginDrag, cleared by EndDrag).
     private HashSet<string> _dragKeys;
 
@@ -686,11 +704,14 @@ public abstract class DrawingSymbol : INotifyPropertyChanged
     /// <summary>
     /// The resolved window as a (start, end) presentation span under the given pauses. Null → never visible.
     /// </summary>
-    public (double pres, double end)? ResolvedPres(PauseTimeline pauses, double frameSeconds)
+    public (double Start, double End)? ResolvedPres(PauseTimeline pauses, double frameSeconds)
     {
         TimelineWindow? window = ResolvedWindow(frameSeconds);
         return window.HasValue ? window.Value.Presentation(pauses) : null;
     }
+
+    /// <summary>The resolved presentation span at the pauses' own frame length.</summary>
+    public (double Start, double End)? ResolvedPres(PauseTimeline pauses) => ResolvedPres(pauses, pauses.FrameSeconds);
 
     public bool IsVisible(RenderContext ctx)
     {
@@ -966,7 +987,7 @@ public abstract class DrawingSymbol : INotifyPropertyChanged
         if (ctx.TimelinePreviewMode)
         {
             // An open window start counts as 0, so the preview clock is the raw ClockFor value.
-            double start = ResolvedPres(ctx.Pauses, ctx.FrameSeconds)?.pres ?? 0.0;
+            double start = ResolvedPres(ctx.Pauses, ctx.FrameSeconds)?.Start ?? 0.0;
             return Math.Max(0.0, ClockFor(ctx) - (double.IsInfinity(start) ? 0.0 : start));
         }
 
@@ -991,7 +1012,7 @@ public abstract class DrawingSymbol : INotifyPropertyChanged
         {
             // The intro starts at the later of the window start and ctx.IntroFloor. An open start
             // (−∞) counts as 0, so elapsed time is measured from the clock origin.
-            double start = Math.Max(ResolvedPres(ctx.Pauses, ctx.FrameSeconds)?.pres ?? double.NegativeInfinity, ctx.IntroFloor);
+            double start = Math.Max(ResolvedPres(ctx.Pauses, ctx.FrameSeconds)?.Start ?? double.NegativeInfinity, ctx.IntroFloor);
             if (double.IsInfinity(start))
             {
                 start = 0.0;
@@ -1556,6 +1577,28 @@ public abstract class DrawingSymbol : INotifyPropertyChanged
     }
 
     protected virtual IEnumerable<EditProperty> OwnEditProperties() => Array.Empty<EditProperty>();
+
+    /// <summary>
+    /// The symbol's selectable and variant choices by property key, as its edit properties hold
+    /// them now, so a captured look can lend its own.
+    /// </summary>
+    [JsonIgnore]
+    [IgnoreDataMember]
+    public (Dictionary<string, object> SelectableOptions, Dictionary<string, object> VariantProperties) PropertyGlossary
+    {
+        get
+        {
+            var selectable = new Dictionary<string, object>(StringComparer.Ordinal);
+            var variant = new Dictionary<string, object>(StringComparer.Ordinal);
+            foreach (var property in GetEditProperties())
+            {
+                if (property.Kind is EditPropertyKind.Selectable or EditPropertyKind.Variant && property.GetBoxed() is { } value)
+                    (property.Kind == EditPropertyKind.Variant ? variant : selectable)[property.Key] = value;
+            }
+            return (selectable, variant);
+        }
+    }
+
 
     public virtual IEnumerable<EditProperty> GetGeometryProperties() => Array.Empty<EditProperty>();
 
