@@ -25,7 +25,6 @@ using Once.VideoAnalyser.UI.Views.Draw.Toolbar;
 using Once.VideoAnalyser.UI.ViewModels;
 using ReactiveUI;
 using SkiaSharp;
-using HQProcessFlow = Once.VideoAnalyser.Infrastructure.ProcessFlow.ProcessFlow;
 
 namespace Once.VideoAnalyser.UI.Views.Draw;
 
