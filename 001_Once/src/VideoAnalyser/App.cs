@@ -13,6 +13,7 @@ using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.Infrastructure.Logging;
 using Once.VideoAnalyser.Infrastructure.Resources;
 using Once.VideoAnalyser.UI.Core;
+using Once.VideoAnalyser.VideoManager;
 using Nornevia;
 using StorageInterfaces;
 
@@ -85,7 +86,7 @@ public class App : Application
         VideoExportManager.FFmpegPathProvider = () => ResourceManager.GetFFmpegPath();
 
         // Hook up font code provider to use application locale
-        Once.CoachBoard.UI.Helper.FontHelper.GetLanguageCode = FontHelper.GetLanguageCode;
+        Once.CoachBoard.UI.Helper.FontHelper.GetLanguageCode = Localization.Labels.GetLanguageCode;
 
         // Called last, after every static hook is set, so startup code reached from the base call
         // sees them assigned.

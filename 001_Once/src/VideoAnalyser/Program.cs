@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Nornevia;
 using Once.VideoAnalyser.VideoManager;
+using Once.VideoAnalyser.AI;
 using Once.VideoAnalyser.DAL;
 using Once.VideoAnalyser.DAL.Repositories;
 using Once.VideoAnalyser.Infrastructure;

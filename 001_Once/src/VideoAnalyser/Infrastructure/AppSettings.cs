@@ -256,7 +256,7 @@ public static class AppSettings
     {
         string path = FilePath;
         string temp = path + ".tmp";
-        File.WriteAllText(temp, JsonSerializer.Serialize(values, new JsonSerializerOptions { WriteIndented = true }), Encoding.UTF8);
+        File.WriteAllText(temp, JsonSerializer.Serialize(values, new JsonSerializerOptions { WriteIndented = true }));
         File.Move(temp, path, true);
     }
 }
