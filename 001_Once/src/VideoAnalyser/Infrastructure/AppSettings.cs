@@ -176,7 +176,7 @@ public static class AppSettings
 
     public static MovementPathDisplay GetMovementPathDisplay()
     {
-        return Enum.TryParse(Get(MovementPathDisplayKey), out MovementPathDisplay display) ? display : default;
+        return Enum.TryParse(Get(MovementPathDisplayKey), out MovementPathDisplay display) ? display : MovementPathFeature.DefaultDisplay;
     }
 
     /// <summary>
