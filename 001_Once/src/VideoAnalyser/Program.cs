@@ -57,7 +57,7 @@ internal class Program
 
         AiRuntime.PinSystemCrt(Logger.LogInfo);
 
-        Splat.Builder.AppBuilder appBuilder = ((Splat.Builder.AppBuilder)RxAppBuilder.CreateReactiveUIBuilder()).WithCoreServices();
+        Splat.Builder.IAppBuilder appBuilder = ((Splat.Builder.AppBuilder)RxAppBuilder.CreateReactiveUIBuilder()).WithCoreServices();
         appBuilder.BuildApp();
         // The tools folder sits next to the executable in a normal install; the path four levels
         // up is tried only when that folder is missing, and if neither exists startup goes on with
