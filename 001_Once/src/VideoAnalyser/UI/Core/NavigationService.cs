@@ -211,18 +211,14 @@ namespace Once.VideoAnalyser.UI.Core
                     path,
                     Console.WriteLine,
                     () => Avalonia.Threading.Dispatcher.UIThread.Post(() => W.Close()),
-                    videoCanOverWriteLogo: false,
-                    signalHandler: null,
                     backgroundColor: "#00000000",
-                    errorCallback: null,
-                    additionalArgs: new Dictionary<string, string>
+                    avoptions: new Dictionary<string, string>
                     {
                         { "protocol_whitelist", "file,crypto,data,http,https,srt,tcp,tls,async" }
                     },
-                    scalingModeChangedCallback: null,
                     cancellationToken: cts.Token,
-                    true,
-                    null);
+                    enableHoverThumbnail: true,
+                    configureSlider: null);
 
                 // A null control or player means the file could not be opened; the window W was
                 // never shown, so only the error window appears.
