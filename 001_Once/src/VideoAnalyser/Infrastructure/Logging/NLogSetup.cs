@@ -7,7 +7,7 @@ namespace Once.VideoAnalyser.Infrastructure.Logging;
 
 /// <summary>
 /// Sets up NLog once per process: one log file per session in the log folder of the data
-/// directory (ResourceManager.GetLogPath), plus the console.
+/// directory (ResourceManager.GetLogPath).
 /// </summary>
 public static class NLogSetup
 {
@@ -33,7 +33,6 @@ public static class NLogSetup
                 KeepFileOpen = false,
             };
             config.AddRule(LogLevel.Info, LogLevel.Fatal, file);
-            config.AddRule(LogLevel.Info, LogLevel.Fatal, new ConsoleTarget("console") { Layout = layout });
             LogManager.Configuration = config;
         }
     }
