@@ -105,5 +105,10 @@ namespace Once.VideoAnalyser.UI.Common
 
         public virtual void Dispose() {
         }
+
+        /// <summary>
+        /// A shallow copy; view models with state of their own override it.
+        /// </summary>
+        public virtual object Clone() => MemberwiseClone();
     }
 }

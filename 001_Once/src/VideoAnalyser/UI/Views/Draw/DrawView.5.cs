@@ -23,7 +23,6 @@ using Avalonia.Threading;
 using Avalonia.Interactivity;
 using Avalonia.Styling;
 using Once.VideoAnalyser.UI.Views.Draw.PlayerListMenu;
-using static Once.VideoAnalyser.UI.Views.Common.LoaderIndicatorView;
 using static Once.VideoAnalyser.UI.Views.Draw.YouTubeImportView;
 using Avalonia.Platform.Storage;
 using Path = System.IO.Path;
