@@ -42,6 +42,15 @@ internal class ColorControl : UserControl
     set => previewCanvas.IsVisible = value;
   }
   /// <summary>
+  /// True hides the palette panel (drawing preview and colour lists), leaving only the spectrum,
+  /// sliders and text boxes
+  /// </summary>
+  public bool IsPickerOnly
+  {
+    get => !panelBorder1.IsVisible;
+    set => panelBorder1.IsVisible = !value;
+  }
+  /// <summary>
   /// Gets/Sets the radius of the round panels shaping around the control
   /// </summary>
   public double PanelCornerRadius {
@@ -259,6 +268,7 @@ internal class ColorControl : UserControl
 
   private EyeDropColorPicker eyeDropColorPicker;
   bool valueLock;
+  IBrush inputBorderBrush = new SolidColorBrush(Colors.Transparent);
 
   TextBox[] RGBBox = new TextBox[4];
   System.Action<string, SKColor> setColor;
@@ -659,7 +669,7 @@ internal class ColorControl : UserControl
         byte.Parse(textBox.Text);//will cause exception if not a number
         Color_ValueChangedFromRGB();
       }
-      textBox.BorderBrush = new SolidColorBrush(Colors.Transparent);
+      textBox.BorderBrush = inputBorderBrush;
     }
     catch (Exception) {
       textBox.BorderBrush = new SolidColorBrush(Colors.Red);
@@ -743,7 +753,7 @@ internal class ColorControl : UserControl
     RGBBox[3].Text = customColor.B.ToString();
     // Any valid new color clears red error borders left by earlier bad input in every box.
     for (int i = 0; i < RGBBox.Length; i++) { //resetting border color to transparent
-      RGBBox[i].BorderBrush = new SolidColorBrush(Colors.Transparent);
+      RGBBox[i].BorderBrush = inputBorderBrush;
     }
     //making sure there is a color palette option first
     if (colorPaletteList.Count>0) {
@@ -820,6 +830,47 @@ internal class ColorControl : UserControl
     // After reloading, the first key's color drives the pickers and is reported back through
     // setColor.
     UpdateAllColors(colorPaletteList[0].Color);
+  }
+
+  /// <summary>
+  /// <see cref="UpdateControlData(Action{SKCanvas}, Action{string, SKColor}, Dictionary{string, string}, Dictionary{string, SKColor})"/> without a drawing preview.
+  /// </summary>
+  public void UpdateControlData(Action<string, SKColor> Setcolor, Dictionary<string, string> DispalyName, Dictionary<string, SKColor> ColorKey)
+  {
+    UpdateControlData(canvas => { }, Setcolor, DispalyName, ColorKey);
+  }
+
+  /// <summary>
+  /// Selects the palette of key and shows color in the pickers, without reporting it back
+  /// through the Setcolor delegate.
+  /// </summary>
+  public void ShowColor(string key, SKColor color)
+  {
+    int index = colorPaletteList.FindIndex(list => list.keyName == key);
+    if (index < 0) return;
+    colorPaletteList[selectedColorPaletteIndex].IsSelected = false;
+    selectedColorPaletteIndex = index;
+    colorPaletteList[selectedColorPaletteIndex].IsSelected = true;
+    var report = setColor;
+    setColor = (s, c) => { };
+    UpdateAllColors(new Color(color.Alpha, color.Red, color.Green, color.Blue));
+    setColor = report;
+  }
+
+  /// <summary>
+  /// Gives the hex and RGB text boxes the look of the surrounding panel: background, background
+  /// under the pointer and while focused, border and corners.
+  /// </summary>
+  public void SetInputBoxLook(IBrush background, IBrush hoverBackground, IBrush focusedBackground, IBrush border, CornerRadius corner)
+  {
+    inputBorderBrush = border;
+    foreach (TextBox box in RGBBox) {
+      box.Background = background;
+      box.Resources["TextControlBackgroundPointerOver"] = hoverBackground;
+      box.Resources["TextControlBackgroundFocused"] = focusedBackground;
+      box.BorderBrush = border;
+      box.CornerRadius = corner;
+    }
   }
 
   private void UpdateControlDataErrorChecks(Action<SKCanvas> DrawPreview, Action<string, SKColor> Setcolor, Dictionary<string, string> DispalyName, Dictionary<string, SKColor> ColorKey)

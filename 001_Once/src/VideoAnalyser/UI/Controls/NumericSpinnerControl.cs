@@ -97,9 +97,9 @@ public class NumericSpinnerControl : UserControl
 
         // Every change to the value or a limit runs ApplyLimits again. This keeps the value in
         // range and the buttons enabled or disabled to match.
-        GetObservable(ValueProperty).Subscribe(_ => ApplyLimits());
-        GetObservable(MinimumProperty).Subscribe(_ => ApplyLimits());
-        GetObservable(MaximumProperty).Subscribe(_ => ApplyLimits());
+        this.GetObservable(ValueProperty).Subscribe(_ => ApplyLimits());
+        this.GetObservable(MinimumProperty).Subscribe(_ => ApplyLimits());
+        this.GetObservable(MaximumProperty).Subscribe(_ => ApplyLimits());
     }
 
     private void ConstructControl()
@@ -135,10 +135,10 @@ public class NumericSpinnerControl : UserControl
             Margin = new Thickness(0, 0, 2, 0),
             FontSize = 11,
         };
-        _leading.Bind(TextBlock.TextProperty, GetObservable(LeadingTextProperty));
+        _leading.Bind(TextBlock.TextProperty, this.GetObservable(LeadingTextProperty));
         // ShowLeadingText drives visibility directly. When hidden, the Auto column collapses and
         // the value gets the freed width.
-        _leading.Bind(IsVisibleProperty, GetObservable(ShowLeadingTextProperty));
+        _leading.Bind(IsVisibleProperty, this.GetObservable(ShowLeadingTextProperty));
         Grid.SetColumn(_leading, 0);
         parent.Children.Add(_leading);
 
@@ -152,7 +152,7 @@ public class NumericSpinnerControl : UserControl
         };
         // The text follows every value change, including clamped corrections, through the
         // observable rather than a one-time copy.
-        valueInput.Bind(TextBlock.TextProperty, GetObservable(ValueProperty).Select(v => v.ToString()));
+        valueInput.Bind(TextBlock.TextProperty, this.GetObservable(ValueProperty).Select(v => v.ToString()));
         Grid.SetColumn(valueInput, 1);
         parent.Children.Add(valueInput);
 

@@ -23,6 +23,7 @@ using Once.VideoAnalyser.Infrastructure;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Core;
 using Once.VideoAnalyser.UI.Dialogs;
+using AppEditions = Once.VideoAnalyser.Infrastructure.AppEditions;
 
 namespace Once.VideoAnalyser.UI.Controls
 {
@@ -512,7 +513,7 @@ namespace Once.VideoAnalyser.UI.Controls
             {
                 dialogs.CloseDialog();
                 ApplyHideChoice(choice);
-            }), isModal: false);
+            }));
         }
 
         internal enum HideChoice { Cancel, UntilRestart, ForGood }
