@@ -129,7 +129,7 @@ public partial class DrawView : UserControl
         headerGrid.Children.Add(new Border
         {
             Height = 1,
-            Background = Controls.SidebarBuilder.FaceBorder,
+            Background = UI.Controls.SidebarBuilder.FaceBorder,
             IsHitTestVisible = false,
             VerticalAlignment = VerticalAlignment.Top,
             [Grid.ColumnSpanProperty] = 4

@@ -128,8 +128,8 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             // row keeps its own drag and click state.
             grid.PointerMoved += GridOnPointerMoved;
             grid.PointerReleased += GridOnPointerReleased;
-            grid.Children.Add(new Controls.CheckboxControl
-                { [Grid.ColumnProperty] = 0, [!Controls.CheckboxControl.IsCheckedProperty] = new Binding("IsSelected") { Source = actionPlaylist, Mode = BindingMode.TwoWay }, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Width = 16, Height = 16, Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType .Hand) });
+            grid.Children.Add(new UI.Controls.CheckboxControl
+                { [Grid.ColumnProperty] = 0, [!UI.Controls.CheckboxControl.IsCheckedProperty] = new Binding("IsSelected") { Source = actionPlaylist, Mode = BindingMode.TwoWay }, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Width = 16, Height = 16, Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType .Hand) });
 
             // this button sorts actions by time of the action
             grid.Children.Add(new ImageButtonControl
@@ -168,12 +168,12 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             // The toggle is hidden when the playlist has no actions. Its two-way ShowActions
             // binding is the same property that shows or hides the action list built in
             // CreatePlaylistActionsTemplate.
-            var btn = new Controls.ToggleButtonControl
+            var btn = new UI.Controls.ToggleButtonControl
             {
                 [Grid.ColumnProperty] = 3,
                 Width = 10,  
                 Height = 10,
-                [!Controls.ToggleButtonControl.IsCheckedProperty] = new Binding("ShowActions") { Source = actionPlaylist, Mode = BindingMode.TwoWay },
+                [!UI.Controls.ToggleButtonControl.IsCheckedProperty] = new Binding("ShowActions") { Source = actionPlaylist, Mode = BindingMode.TwoWay },
                 [!ToggleButtonControl.IsVisibleProperty] = new Binding("HasActions") { Source = actionPlaylist },
                 UncheckedImage= "CollapsedSectionTriangle|OnceColor-GreyLight",
                 UncheckedHoverImage= "CollapsedSectionTriangle|OnceColor-White",
@@ -192,7 +192,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                 [Grid.ColumnProperty] = 4,
                 Background = Avalonia.Media.Brushes.Transparent,
                 Padding = new Avalonia.Thickness(4),
-                Child = new Controls.ImageControl()
+                Child = new UI.Controls.ImageControl()
                 {
                     Source = "PlusIcon|OnceColor-GreyLight",
                     Width = 12,  
@@ -238,12 +238,12 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             ToolTip.SetTip(playButton, Labels.GetLabel("ActionPlaylist_Play"));
             grid.Children.Add(playButton);
 
-            var textBox = new Controls.LabelControl
+            var textBox = new UI.Controls.LabelControl
                 {
                     [Grid.ColumnProperty] = 6,
                     FontSize = 13,
                     VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-                    [!Controls.LabelControl.TextProperty] = new Binding("Title") { Source = actionPlaylist },
+                    [!UI.Controls.LabelControl.TextProperty] = new Binding("Title") { Source = actionPlaylist },
                     FontWeight = Avalonia.Media.FontWeight.Bold,
                     Margin = new Avalonia.Thickness(8, 0, 0, 0),
                     Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType .Hand)
@@ -279,7 +279,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                 Header = Labels.GetLabel("ActionPlaylist_Rename"),
                 Command = parentVm.EditPlaylistNameCommand,
                 CommandParameter = actionPlaylist,
-                Icon = new Controls.ImageControl()
+                Icon = new UI.Controls.ImageControl()
                 {
                     Source = "avares://AlraLia/Resources/Common/Icons/actions-menu/icon-menu-rename-action.png",
                     Width = 16,
@@ -294,7 +294,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                 Header = Labels.GetLabel("ActionPlaylist_Delete"),
                 Command = parentVm.DeletePlaylistCommand,
                 CommandParameter = actionPlaylist,
-                Icon = new Controls.ImageControl()
+                Icon = new UI.Controls.ImageControl()
                 {
                     Source = "avares://AlraLia/Resources/Common/Icons/actions-menu/icon-menu-delete-action.png",
                     Width = 16,
@@ -309,7 +309,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                 Header = Labels.GetLabel("ActionPlaylist_Duplicate"),
                 Command = parentVm.CopyPlaylistCommand,
                 CommandParameter = actionPlaylist,
-                Icon = new Controls.ImageControl()
+                Icon = new UI.Controls.ImageControl()
                 {
                     Source = "avares://AlraLia/Resources/Views/Icons/DrawView/icon-copy-grey.png",
                     Width = 16,
@@ -325,7 +325,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             {
                 Header = Labels.GetLabel("ActionPlaylist_Create"),
                 Command = parentVm.CreateNewPlaylistCommand,
-                Icon = new Controls.ImageControl()
+                Icon = new UI.Controls.ImageControl()
                 {
                     Source = "avares://AlraLia/Resources/Common/Icons/icon-plus-white.png",
                     Width = 16,
@@ -340,7 +340,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                 Header = Labels.GetLabel("ActionPlaylist_Play"),
                 Command = parentVm.PlayActionPlaylistCommand,
                 CommandParameter = actionPlaylist,
-                Icon = new Controls.ImageControl()
+                Icon = new UI.Controls.ImageControl()
                 {
                     Source = "avares://AlraLia/Resources/Common/Icons/video-player/icon-play.png",
                     Width = 16,
@@ -355,7 +355,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                 Header = Labels.GetLabel("Actions_AddMediaFromDisk"),
                 Command = parentVm.AddMediaFromDiskToPlaylistCommand,
                 CommandParameter = actionPlaylist,
-                Icon = new Controls.ImageControl()
+                Icon = new UI.Controls.ImageControl()
                 {
                     Source = "PlusIcon|OnceColor-GreyLight",
                     Width = 12,  

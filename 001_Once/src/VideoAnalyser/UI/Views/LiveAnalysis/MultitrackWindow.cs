@@ -262,7 +262,7 @@ public class MultitrackWindow : Window
     /// <summary>Builds a 14 px icon shape from the app's vector icon registry.</summary>
     private static Avalonia.Controls.Shapes.Path MakeIcon(string iconKey) => new()
     {
-        Data = Geometry.Parse(Controls.StringToIImageResolver.GetIconDrawingPath(iconKey)),
+        Data = Geometry.Parse(UI.Controls.StringToIImageResolver.GetIconDrawingPath(iconKey)),
         Fill = (Avalonia.Application.Current?.FindResource("BelroZo-White") as SolidColorBrush) ?? Brushes.White,
         Stretch = Stretch.Uniform,
         Width = 14,
