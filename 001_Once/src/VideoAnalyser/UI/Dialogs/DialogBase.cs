@@ -94,21 +94,21 @@ public abstract class DialogBase : UserControl
 
     private void UserControl_DimensionObservable()
     {
-        MaxHeightProperty.GetObservable(this).Subscribe(maxHeight =>
+        this.GetObservable(MaxHeightProperty).Subscribe(maxHeight =>
         {
             // A value of 0 or less is ignored, so MainGrid keeps its previous limit.
             if (maxHeight > 0 && MainGrid is not null)
                 MainGrid.MaxHeight = maxHeight;
         });
 
-        MaxWidthProperty.GetObservable(this).Subscribe(maxWidth =>
+        this.GetObservable(MaxWidthProperty).Subscribe(maxWidth =>
         {
             // Infinity is the unset default for MaxWidth, and it is never copied to MainGrid.
             if (maxWidth > 0 && maxWidth != double.PositiveInfinity && MainGrid is not null)
                 MainGrid.MaxWidth = maxWidth;
         });
 
-        WidthProperty.GetObservable(this).Subscribe(width =>
+        this.GetObservable(WidthProperty).Subscribe(width =>
         {
             // An unset Width is NaN, and NaN fails the "> 0" test, so auto width leaves MainGrid
             // unchanged.
@@ -116,13 +116,13 @@ public abstract class DialogBase : UserControl
                 MainGrid.Width = width;
         });
 
-        MinWidthProperty.GetObservable(this).Subscribe(minWidth =>
+        this.GetObservable(MinWidthProperty).Subscribe(minWidth =>
         {
             if (minWidth > 0 && minWidth != double.PositiveInfinity && MainGrid is not null)
                 MainGrid.MinWidth = minWidth;
         });
 
-        HeightProperty.GetObservable(this).Subscribe(height =>
+        this.GetObservable(HeightProperty).Subscribe(height =>
         {
             if (height > 0 && height != double.PositiveInfinity && MainGrid is not null)
                 MainGrid.Height = height;
