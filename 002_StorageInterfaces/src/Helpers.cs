@@ -7,15 +7,15 @@ namespace StorageInterfaces;
 public static class Helpers
 {
   /// <summary>
-  /// Runs the items with at most maxParallel operations at once and yields one result per item,
+  /// Runs the items with at most parallel operations at once and yields one result per item,
   /// keyed by the given selector, with a null exception on success.
   /// </summary>
-  public static async IAsyncEnumerable<(StoragePath, Exception?)> RunBatch<T>(IAsyncEnumerable<T> items, Func<T, StoragePath> key, Func<T, CancellationToken, Task> action, int maxParallel, [EnumeratorCancellation] CancellationToken ct = default)
+  public static async IAsyncEnumerable<(StoragePath, Exception?)> RunBatch<T>(IAsyncEnumerable<T> items, Func<T, StoragePath> key, Func<T, CancellationToken, Task> action, int parallel, [EnumeratorCancellation] CancellationToken ct = default)
   {
     var results = Channel.CreateUnbounded<(StoragePath, Exception?)>();
     var producer = Task.Run(async () =>
     {
-      using var gate = new SemaphoreSlim(maxParallel);
+      using var gate = new SemaphoreSlim(parallel);
       var running = new List<Task>();
       try
       {
@@ -37,6 +37,63 @@ public static class Helpers
     await foreach (var result in results.Reader.ReadAllAsync(ct))
       yield return result;
     await producer;
+  }
+
+  private const string Separator = "<::sep::>";
+
+  /// <summary>
+  /// Builds a storage from its definition "NAME&lt;::sep::&gt;KIND&lt;::sep::&gt;FIELDS...":
+  /// local: PATH; s3: URL, BUCKET, PREFIX, ACCESSKEY, SECRETKEY (or one s3://bucket/prefix URI);
+  /// webdav: SERVERURL, BASEPATH, USERNAME, PASSWORD; nextcloud: SHARELINK.
+  /// On failure the reason goes to log and false is returned.
+  /// </summary>
+  public static bool TryCreate(string storageDef, out StorageInterface? storage, Action<string> log)
+  {
+    storage = null;
+    string[] f = (storageDef ?? string.Empty).Split(Separator);
+    if (f.Length < 3 || string.IsNullOrWhiteSpace(f[0]))
+    {
+      log($"expected NAME{Separator}KIND{Separator}..., got {f.Length} field(s)");
+      return false;
+    }
+    try
+    {
+      storage = (f[1].ToLowerInvariant(), f.Length) switch
+      {
+        ("local", 3) => new LocalInterface(f[0], f[2]),
+        ("s3", 3) => new S3Interface(f[2]),
+        ("s3", 7) => new S3Interface(f[0], f[2], f[3], f[4], f[5], f[6]),
+        ("webdav", 6) => new WebDAVInterface(f[0], f[2], f[3], f[4], f[5]),
+        ("nextcloud", 3) => new WebDAVInterface(f[0], f[2]),
+        _ => null,
+      };
+    }
+    catch (Exception e)
+    {
+      log($"cannot create {f[1]} storage '{f[0]}': {e.Message}");
+      return false;
+    }
+    if (storage == null)
+      log($"unknown storage kind '{f[1]}' with {f.Length} fields");
+    return storage != null;
+  }
+
+  public enum EntryNameResult { OK, Empty, Reserved, InvalidCharacters }
+
+  /// <summary>
+  /// A file or folder name must be usable as a StoragePath segment on every backend: not blank,
+  /// not "." or "..", and without path separators, control characters or characters Windows
+  /// refuses.
+  /// </summary>
+  public static EntryNameResult ValidateFilename(string name)
+  {
+    if (string.IsNullOrWhiteSpace(name))
+      return EntryNameResult.Empty;
+    if (name is "." or "..")
+      return EntryNameResult.Reserved;
+    if (name.Any(ch => ch <= '\x1F' || ch == '\x7F' || "/\\:*?\"<>|".Contains(ch)))
+      return EntryNameResult.InvalidCharacters;
+    return EntryNameResult.OK;
   }
 
   public static async IAsyncEnumerable<GrepMatch> Grep(StorageInterface storage, StoragePath path, string pattern, bool ignoreCase, bool recursive, [EnumeratorCancellation] CancellationToken ct = default)

@@ -161,7 +161,7 @@ namespace StorageInterfaces
 					CreatedAt: resource.CreationDate is { } dt2
 						? new DateTimeOffset(dt2.ToUniversalTime())
 						: null,
-					BytesSize: resource.IsCollection ? null : (ulong?)resource.ContentLength
+					Size: resource.IsCollection ? null : (ulong?)resource.ContentLength
 				);
 			}
 		}
