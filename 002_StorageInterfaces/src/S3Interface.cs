@@ -232,13 +232,13 @@ namespace StorageInterfaces
                 // Remove prefix to get relative key
                 var relativeKey = o.Item1;
 
-                // Skip placeholder
-                if (relativeKey.EndsWith(PLACEHOLDER)) continue;
-
                 if (relativeKey.StartsWith(fullPrefix))
                 {
                     relativeKey = relativeKey.Substring(fullPrefix.Length);
                 }
+                // Skip this directory's placeholder; one in a subdirectory still lists that
+                // subdirectory, so an empty folder shows
+                if (relativeKey == PLACEHOLDER) continue;
                 // This shouldn't happen normally, but skip empty keys
                 if (string.IsNullOrEmpty(relativeKey)) continue;
 
@@ -543,7 +543,9 @@ namespace StorageInterfaces
                 BucketName = this.BucketName,
                 Key = key,
                 Expires = DateTime.UtcNow.AddDays(7), // Default to 7 days expiration
-                Verb = HttpVerb.GET
+                Verb = HttpVerb.GET,
+                // Links default to https; an http endpoint only answers on http
+                Protocol = this.Url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ? Protocol.HTTP : Protocol.HTTPS
             };
 
             return Task.FromResult(this.S3Client.GetPreSignedURL(request));
@@ -587,7 +589,8 @@ namespace StorageInterfaces
                 BucketName = this.BucketName,
                 Key = key,
                 Expires = DateTime.UtcNow.Add(duration),
-                Verb = HttpVerb.PUT
+                Verb = HttpVerb.PUT,
+                Protocol = this.Url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ? Protocol.HTTP : Protocol.HTTPS
             };
 
             return this.S3Client.GetPreSignedURL(request);
@@ -859,9 +862,10 @@ namespace StorageInterfaces
             if (isDirectory)
             {
                 // Leading and trailing slashes are trimmed before one slash is appended, so "a/b"
-                // and "a/b/" both become "a/b/". For the root with an empty base prefix the result
-                // is "/", not an empty string.
-                return key.Trim('/') + "/";
+                // and "a/b/" both become "a/b/". The root with an empty base prefix stays "", the
+                // prefix of every key in the bucket.
+                key = key.Trim('/');
+                return key.Length == 0 ? key : key + "/";
             }
 
             return key;
