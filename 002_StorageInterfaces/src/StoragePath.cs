@@ -37,6 +37,9 @@ public readonly record struct StoragePath {
     Segments = t;
   }
 
+  public StoragePath(params string[] segments) : this((IEnumerable<string>)segments) {
+  }
+
   public StoragePath Append(string segment) {
     return new StoragePath(Segments.Append(segment));
   }

@@ -33,6 +33,12 @@ public partial class FileExplorer_ : UserControl
     
     public static readonly StorageInterfaces.StoragePath BackupPath  = new StorageInterfaces.StoragePath(  new List<string>{".backup"});
 
+    /// <summary>
+    /// The trash, everything in it and the backup folder are deleted for good; any other item goes
+    /// to the trash first.
+    /// </summary>
+    public static bool DeletesOutright(StorageInterfaces.StoragePath path) => TrashPath.IsPrefixOf(path) || path == BackupPath;
+
     #region Events
 
     public event EventHandler<ErrorEventArgs> FileNotFound;
@@ -483,8 +489,8 @@ public partial class FileExplorer_
             [(Key.Up, KeyModifiers.Shift)] = async () => mainFileExplorer.MoveHighlightIndex(direction: false, true, false),
             [(Key.Up, cmd)] = async () => mainFileExplorer.MoveHighlightIndex(direction: false, false, true),
             [(Key.Up, KeyModifiers.Shift | cmd)] = async () => mainFileExplorer.MoveHighlightIndex(direction: false, true, true),
-            [(Key.Up, KeyModifiers.Alt)] = async () => await MoveFolderUp(moveSelectionIntoOld: true, false),
-            [(Key.Back, 0)] = async () => await MoveFolderUp(moveSelectionIntoOld: true, false),
+            [(Key.Up, KeyModifiers.Alt)] = async () => await MoveFolderUp(addHistory: true, false),
+            [(Key.Back, 0)] = async () => await MoveFolderUp(addHistory: true, false),
             [(Key.Left, KeyModifiers.Alt)] = async () => NavigationHistory_Undo(),
             [(Key.Right, KeyModifiers.Alt)] = async () => NavigationHistory_Redo(),
             [(Key.Enter, 0)] = async () => 

@@ -65,6 +65,9 @@ namespace FileExplorer
         readonly List<FileEntry> allFiles = [];
 
         public bool GroupSelected { get; set; } = true;
+
+        // When set, moves to the trash go ahead without asking
+        public bool onlySelectDeleteOverride = false;
         #endregion
 
         public FileExplorerList()
@@ -541,7 +544,7 @@ namespace FileExplorer
         /// Null clears every cached folder. A path removes just that folder, and removing a path
         /// that is not cached does nothing.
         /// </summary>
-        public void ClearCash(StoragePath? storagePath)
+        public void ClearCash(StoragePath? storagePath = null)
         {
             if (storagePath == null)
             {
@@ -800,7 +803,7 @@ namespace FileExplorer
         /// moves and becomes the new anchor. Shift and Ctrl together move the highlight without
         /// changing the selection. No modifier selects just the new row.
         /// </summary>
-        public void MoveHighlightIndex(bool moveDown, bool shift, bool contrl)
+        public void MoveHighlightIndex(bool direction, bool shift, bool contrl)
         {
             // 空リストなら動かさない
             if (visibleEntries.Count == 0)
@@ -819,7 +822,7 @@ namespace FileExplorer
                 visibleEntries[highlightFocusIndex].IsSelected = true;
             }
 
-            int value = moveDown == true ? 1 : -1;
+            int value = direction == true ? 1 : -1;
 
             int tmp = highlightFocusIndex + value;
             if (tmp < 0)

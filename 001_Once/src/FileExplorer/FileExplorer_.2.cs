@@ -136,7 +136,7 @@ namespace FileExplorer
             try
             {
                 StartProgressBar(ProcessingStatusText);
-                await mainFileExplorer.LoadList(GetAllItemsRecursively(currentLocation), currentLocation, additionalFileOperations, internalAdditionalFileOperations, cts, loadAllFiles: true);
+                await mainFileExplorer.LoadList(GetAllItemsRecursively(currentLocation), currentLocation, additionalFileOperations, internalAdditionalFileOperations, cts, showAllFiles: true);
                 // A cancelled load can still return normally with only part of the items. Throwing
                 // here sends that case into the catch, so a partial result is never marked as
                 // cached and the normal folder list is shown instead.
@@ -169,114 +169,6 @@ namespace FileExplorer
 
                 yield return item;
             }
-        }
-
-        /// <summary>
-        /// Walks one folder level: it yields the items of storagePath first, then recurses into
-        /// each child folder, so results arrive parent first and depth first. Loading stops as soon
-        /// as activelyLoadingFileList turns false, which the cancellation registration in
-        /// GetAllItemsRecursively or NavigationHistory_Reset can cause at any point between two
-        /// yields.
-        /// </summary>
-        private async IAsyncEnumerable<StorageInterface.DirectoryListItem> GetAllItemsRecursivelyInternal(StoragePath storagePath,[EnumeratorCancellation] CancellationToken cancellationToken = default)
-        {
-            // This is set again on every recursive call, so a nested level sets the flag back to
-            // true while it starts loading.
-            activelyLoadingFileList = true;
-            List<StorageInterface.DirectoryListItem> listDirs = new();
-            //  Return root files and folders
-            foreach (StorageInterface.DirectoryListItem item in await FileAccessService.GetDirectoryItemListAsync(storagePath, currentLocation.Root))
-            {
-                // When the search icon is visible, items that fail SearchFilter with the current
-                // search text are skipped. A skipped folder is never added to listDirs, so nothing
-                // below it is loaded.
-                if (searchIcon.IsVisible && !SearchFilter(new FileEntry(item, SearchFilter, null, negativeFilter), searchBox.Text)) continue;
-                if (!activelyLoadingFileList) yield break;
-                yield return item;
-                // Only items that report children and carry the folder icon are queued for
-                // recursion. Empty folders and other kinds of entries are yielded but never
-                // opened.
-                if (item.HasChildrens && item.IconData == SupportedIconData.Folder) { listDirs.Add(item); }
-            }
-            if(!activelyLoadingFileList) yield break;
-            if (listDirs.Count > 0)
-            {
-                if (!activelyLoadingFileList) yield break;
-                // The retry budget starts at the number of child folders, so a folder with 5
-                // subfolders allows 5 attempts. Without internet access it drops to a single
-                // attempt, so the walk does not keep retrying against unreachable online storage.
-                int remainingRetries = listDirs.Count;
-                if (!InternetAccessChecker.HasInternetAccess()) remainingRetries = 1;
-                //  Recursively return files and folders from all folders
-                foreach (StorageInterface.DirectoryListItem item in listDirs)
-                {
-                    // Each child folder starts from the shared remainingRetries, and enumeration
-                    // failures in earlier folders have already lowered that value.
-                    int retries = remainingRetries;
-                    IAsyncEnumerator<StorageInterface.DirectoryListItem>? innerItems = null;
-
-                    // The child path is built from the parent path plus the item name and written
-                    // back onto the item. This means later consumers of the item see its full
-                    // location and not just its name.
-                    item.StoragePath = new StoragePath(storagePath.Add(item.Name).ToArray());
-                    if(!activelyLoadingFileList) yield break;
-                    while(retries > 0)
-                    {
-                        retries--;
-                        try
-                        {
-                            // Creating the async enumerator runs none of the iterator body, so
-                            // this try block sees hardly any failures. Errors from the storage
-                            // call come up later, in MoveNextAsync.
-                            innerItems = GetAllItemsRecursivelyInternal(item.StoragePath).GetAsyncEnumerator();
-                            break;
-                        }
-                        catch
-                        {
-
-                        }
-                    }
-                    // If no enumerator could be created, this folder is skipped and the walk moves
-                    // on to the next sibling.
-                    if (innerItems is null) continue;
-                    while(true)
-                    {
-                        if(!activelyLoadingFileList) yield break;
-                        bool success = false;
-                        while (true)
-                        {
-                            retries--;
-                            try
-                            {
-                                // An exception while moving to the next item ends this subfolder.
-                                // The items yielded so far are kept, the shared retry budget goes
-                                // down by one, and the walk continues with the next sibling.
-                                success = await innerItems.MoveNextAsync();
-                                break;
-                            }
-                            catch
-                            {
-                                remainingRetries--;
-                                break;
-                            }
-                        }
-                        if (success)
-                        {
-                            StorageInterface.DirectoryListItem innerItem = innerItems.Current;
-
-                            if (!activelyLoadingFileList) yield break;
-                            yield return innerItem;
-                        }
-                        else
-                        {
-                            break;
-                        }
-                    }
-                    // The inner enumerator is disposed only when its folder is fully read or
-                    // fails. The yield break paths above leave it undisposed.
-                    await innerItems.DisposeAsync();
-                }
-            }            
         }
 
         public void DeselectAll() => mainFileExplorer.DeselectAll(null);

@@ -133,20 +133,20 @@ namespace FileExplorer
         {
             // The progress bar starts before the confirmation dialog and is ended on every path,
             // including cancel.
-            StartProgressBar(DeletingStatusText);
+            StartProgressBar(DeleteStatusText);
             bool cancelled = false;
 
             // When onlySelectDeleteOverride is set, the whole batch is trashed without asking.
             if (!mainFileExplorer.onlySelectDeleteOverride)
             {
-                cancelled = !await ConfirmTrashDialog(itemList);
+                cancelled = !await ConfirmMoveToTrashDialog(itemList);
             }
 
             if (!cancelled)
             {
                 foreach (StorageInterface.DirectoryListItem item in itemList)
                 {
-                    await MoveSingleItemToTrash(new FileEntry(item, "", mainFileExplorer), true);
+                    await MoveSingleItemToTrash(new FileEntry(item), true);
                 }
             }
 
@@ -156,7 +156,11 @@ namespace FileExplorer
             EndProgressBar();
         }
 
-        public async Task MoveSingleItemToTrash(FileEntry entry)
+        /// <summary>
+        /// Moves the item into the storage's trash folder under a free name; confirmed skips the
+        /// question when the caller has already asked for the whole batch.
+        /// </summary>
+        public async Task MoveSingleItemToTrash(FileEntry entry, bool confirmed = false)
         {
             StorageInterface.DirectoryListItem item = entry.Item;
             bool isDirectory = item.IsDirectory;
@@ -167,10 +171,11 @@ namespace FileExplorer
                 return;
             }
 
-            // A single item asks for its own confirmation unless the override flag is set.
-            if (!mainFileExplorer.onlySelectDeleteOverride)
+            // A single item asks for its own confirmation unless the batch asked already or the
+            // override flag is set.
+            if (!confirmed && !mainFileExplorer.onlySelectDeleteOverride)
             {
-                bool cancelled = !await ConfirmTrashDialog(new List<StorageInterface.DirectoryListItem> { item });
+                bool cancelled = !await ConfirmMoveToTrashDialog(new List<StorageInterface.DirectoryListItem> { item });
                 if (cancelled)
                 {
                     return;
@@ -179,10 +184,13 @@ namespace FileExplorer
             
             try
             {
-                ShellFileOperation shellFileOperation = new ShellFileOperation();
-                // The recycle-bin move goes through the shell using the path's string form, not
-                // through storageInterface.
-                shellFileOperation.MoveToRecycleFunction(item.Path.ToString());
+                // The move goes through the storage, as the item's path names a place in it and not
+                // in the machine's file system.
+                if (!await storageInterface.DirectoryExists(TrashPath))
+                    await storageInterface.DirectoryCreate(TrashPath);
+                StoragePath trashItem = TrashPath.Append(await AlternativeName(storageInterface, item.Path.Name, isDirectory, TrashPath, false));
+                if (isDirectory) await storageInterface.DirectoryMove(item.Path, trashItem);
+                else await storageInterface.FileMove(item.Path, trashItem);
                 await RefreshListPartial();
             }
             catch (Exception ex)
