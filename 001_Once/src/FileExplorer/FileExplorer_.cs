@@ -614,7 +614,7 @@ namespace FileExplorer
             
             try
             {
-                // Track streams for disposal on exception
+                // Track streams for disposal once the batch has ended
                 List<FileStream> downloadStreams = new();
                 try
                 {
@@ -639,8 +639,6 @@ namespace FileExplorer
                     // Dispose all streams
                     foreach (FileStream stream in downloadStreams)
                     {
-                        // Streams still open here belong to items the batch never finished, for
-                        // example after cancellation or an exception.
                         try { stream.Dispose(); } catch { }
                     }
                 }
@@ -779,7 +777,7 @@ namespace FileExplorer
             
             try
             {
-                // Track streams for disposal on exception
+                // Track streams for disposal once the batch has ended
                 List<FileStream> uploadStreams = new();
                 try
                 {
@@ -865,16 +863,16 @@ namespace FileExplorer
                     overallProgress?.Report(overallP);
                 });
                 
+                // The batch runs items in parallel and asks for the next one before this one is
+                // done, so the stream stays open; the caller disposes the tracked streams after
+                // the batch.
                 yield return (item.originalPath, stream, fileProgress);
-                // Dispose after the download is complete
-                stream.Dispose();
-                streamTracker.Remove(stream);
             }
         }
 
         /// <summary>
-        /// The upload counterpart. It opens each temp file for reading, and the same disposal and
-        /// tracking rules apply.
+        /// The upload counterpart. It opens each temp file for reading, and the same tracking rule
+        /// applies.
         /// </summary>
         private async IAsyncEnumerable<(Stream Content, StoragePath Path, IProgress<double> Progress)> CreateUploadEnumerable(
             List<(string localPath, StoragePath destPath)> items,
@@ -907,9 +905,6 @@ namespace FileExplorer
                 });
                 
                 yield return (stream, item.destPath, fileProgress);
-                // Dispose after the upload is complete
-                stream.Dispose();
-                streamTracker.Remove(stream);
             }
         }
 

@@ -1,0 +1,61 @@
+using System.IO;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using FileExplorer;
+using StorageInterfaces;
+using Xunit;
+
+namespace AlraLia.Tests.Storage;
+
+public class FileExplorerTests
+{
+    private static FileEntry Row(Window w, string name)
+    {
+        Dispatcher.UIThread.RunJobs();
+        w.UpdateLayout();
+        return w.GetVisualDescendants().OfType<Control>().Where(c => c.GetType().Name == "FileEntryView")
+            .Select(v => v.DataContext as FileEntry).Single(e => e?.DisplayName == name)!;
+    }
+
+    private static void Type(TextBox box, string text)
+    {
+        box.Text = text;
+        box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+    }
+
+    [AvaloniaFact]
+    public async Task Explorer_CreatesRenamesTransfersAndTrashes()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        var other = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(root, "a.mp4"), "x");
+        var explorer = new FileExplorer_();
+        var w = new Window { Content = explorer, Width = 900, Height = 600 };
+        w.Show();
+        await explorer.LoadStorageInterface(new LocalInterface("Mine", root));
+
+        await explorer.CreateNewFolder();
+        var folder = Row(w, "New folder");
+        folder.RenameTask = s => explorer.RenameFileEntry(folder, s);
+        folder.ValidateName = s => Helpers.ValidateFilename(s) == Helpers.EntryNameResult.OK ? null : "bad";
+        var box = w.GetVisualDescendants().OfType<TextBox>().Single(b => b.IsVisible && b.Text == "New folder");
+        Type(box, "a/b");
+        Assert.True(box.IsVisible);
+        Type(box, "Games");
+        for (int i = 0; i < 100 && !Directory.Exists(Path.Combine(root, "Games")); i++) { await Task.Delay(20); Dispatcher.UIThread.RunJobs(); }
+        Assert.True(Directory.Exists(Path.Combine(root, "Games")));
+
+        Row(w, "a.mp4").IsSelected = true;
+        Assert.True(await explorer.TransferSelectedFilesBetweenInterfaces(new LocalInterface("Other", other)));
+        Assert.True(File.Exists(Path.Combine(other, "a.mp4")));
+
+        await explorer.MoveSelectedToTrash();
+        Assert.True(File.Exists(Path.Combine(root, ".trash", "a.mp4")));
+        Assert.True(FileExplorer_.DeletesOutright(new StoragePath(".trash", "a.mp4")));
+        Assert.False(FileExplorer_.DeletesOutright(new StoragePath("Games")));
+        w.Close();
+    }
+}
