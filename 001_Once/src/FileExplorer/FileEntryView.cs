@@ -286,7 +286,6 @@ namespace FileExplorer
                 if (error != null)
                 {
                     ToolTip.SetTip(renameBox, error);
-                    ToolTip.SetIsOpen(renameBox, true);
                     return;
                 }
             }
@@ -305,7 +304,6 @@ namespace FileExplorer
         private void EndRename()
         {
             isRenaming = false;
-            ToolTip.SetIsOpen(renameBox, false);
             ToolTip.SetTip(renameBox, null);
             renameBox.IsVisible = false;
             nameText.IsVisible = true;
