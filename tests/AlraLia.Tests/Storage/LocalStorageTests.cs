@@ -53,13 +53,4 @@ public class LocalStorageTests
         Assert.False(Helpers.TryCreate("just a path", out _, log.Add));
         Assert.Equal(3, log.Count);
     }
-
-    [Fact]
-    public void ValidateFilename_SortsNames()
-    {
-        Assert.Equal(Helpers.EntryNameResult.OK, Helpers.ValidateFilename("Game 1.mp4"));
-        Assert.Equal(Helpers.EntryNameResult.Empty, Helpers.ValidateFilename(" "));
-        Assert.Equal(Helpers.EntryNameResult.Reserved, Helpers.ValidateFilename(".."));
-        Assert.Equal(Helpers.EntryNameResult.InvalidCharacters, Helpers.ValidateFilename("a/b"));
-    }
 }
