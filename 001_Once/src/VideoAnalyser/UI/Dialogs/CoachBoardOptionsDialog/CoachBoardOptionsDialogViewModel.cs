@@ -443,7 +443,7 @@ namespace Once.VideoAnalyser.UI.Dialogs.CoachBoardOptionsDialog
                 await repository.AddOrUpdate(training);
                 await repository.Save(VideoAnalyserApplication.UserBaseManager.LicenceProductIsFeatureAvailable("CoachBoardPRO_SaveAllAnimatedFrames"));
 
-                var dialogService = new DialogService();
+                var dialogService = new Once.CoachBoard.UI.Core.DialogService();
                 dialogService.SetViewHolder(viewModel.DialogService.GetViewHolder());
                 dialogService.SetDialogContainer(viewModel.DialogService.GetDialogContainer());
                 // An expired licence gets an empty feature list.

@@ -132,7 +132,7 @@ public partial class SettingsView : UserControl
             // The picked path is written to the text field and then committed, so the field and
             // the stored setting match.
             settingsVm.CustomYtDlpPathText = path;
-            settingsVm.CommitCustomYtDlpPath();
+            settingsVm.CommitCustomYtDlpPath(true);
         }
     }
 

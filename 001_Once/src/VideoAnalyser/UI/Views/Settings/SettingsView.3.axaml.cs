@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
@@ -10,6 +11,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Nornevia.Controls;
 using Once.VideoAnalyser.Localization;
@@ -481,7 +483,7 @@ namespace Once.VideoAnalyser.UI.Views.Settings
                         FileTypeChoices = new[] { new Avalonia.Platform.Storage.FilePickerFileType("zip") { Patterns = new[] { "*.zip" } } },
                         SuggestedFileName = logFile.DisplayName,
                         DefaultExtension = ".zip",
-                        EnsureOverwrite = true
+                        ShowOverwritePrompt = true
                     });
 
                     if (targetFile is null)

@@ -1,10 +1,14 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using Avalonia.Styling;
+using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Controls;
+using Once.VideoAnalyser.UI.Windows.LicenceActivation;
 
 namespace Once.VideoAnalyser.UI.Views.Settings;
 
@@ -123,6 +127,62 @@ public partial class SettingsView : UserControl
             BackgroundSizing = BackgroundSizing.InnerBorderEdge
         };
         return borderLine;
+    }
+
+    /// <summary>
+    /// The licence block: the key field bound to the licence view model's Token, one button that
+    /// activates or deactivates as the other licence windows do, and the warning border.
+    /// </summary>
+    private Grid CreateLicenceSection()
+    {
+        var section = new Grid() { Margin = new Thickness(25, 20, 25, 20), RowDefinitions = new RowDefinitions("Auto, Auto, Auto") };
+        section.Children.Add(new TextBlock()
+        {
+            Text = Labels.GetLabel("LicenceActivation_EnterLicenceTitle"),
+            FontSize = 14,
+            FontWeight = FontWeight.Bold
+        });
+
+        licenceKeyContainer = new Grid() { [Grid.RowProperty] = 1, Margin = new Thickness(0, 10, 0, 0), ColumnDefinitions = new ColumnDefinitions("*, Auto") };
+        section.Children.Add(licenceKeyContainer);
+
+        LicenceKeyTxt = new TextBox()
+        {
+            Name = "LicenceKeyTxt",
+            Classes = { "Once-TextboxDark", "Once-Textbox" },
+            MaxLength = 0,
+            Watermark = "XXXXXXXXXXXXXXXXXXXXXXXXXXXXXXXX",
+            [!TextBox.TextProperty] = new Binding("LicenceViewModel.Token") { Mode = BindingMode.TwoWay }
+        };
+        WindowLicenceActivation.EnableSafePaste(LicenceKeyTxt);
+        licenceKeyContainer.Children.Add(LicenceKeyTxt);
+
+        // The button follows IsLicenceActive: an active licence is deactivated, otherwise the key
+        // in the field is activated.
+        var licenceButton = new Button()
+        {
+            [Grid.ColumnProperty] = 1,
+            Margin = new Thickness(10, 0, 0, 0),
+            Classes = { "Once-ButtonGreenBorder" },
+            [!ContentProperty] = new Binding("LicenceViewModel.IsLicenceActive")
+            {
+                Converter = new FuncValueConverter<bool, string>(active => Labels.GetLabel(active ? "StartDeactivate" : "StartActivate"))
+            }
+        };
+        licenceButton.Click += (s, e) =>
+        {
+            if (DataContext is not SettingsViewModel vm)
+                return;
+            var command = vm.LicenceViewModel.IsLicenceActive ? vm.LicenceViewModel.DeactivateLicenceCommand : vm.LicenceViewModel.ActivateLicenceCommand;
+            if (command.CanExecute(null))
+                command.Execute(null);
+        };
+        licenceKeyContainer.Children.Add(licenceButton);
+
+        warningBorder = new Border() { [Grid.RowProperty] = 2, Margin = new Thickness(0, 10, 0, 0) };
+        section.Children.Add(warningBorder);
+
+        return section;
     }
 
     private void ConstructControl()
