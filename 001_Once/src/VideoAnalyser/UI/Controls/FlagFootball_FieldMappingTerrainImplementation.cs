@@ -171,7 +171,7 @@ namespace Once.VideoAnalyser.UI.Controls
             SKCanvas canvas,
             float width,
             float height,
-            System.Func<(float x, float y), (float xm, float ym)>? ptMapInput = null)
+            System.Func<(float x, float y), (float x, float y)>? ptMapInput = null)
         {
             // Offset is in meters, like width and height, until it is scaled below.
             var offsetx = (float)Offset;

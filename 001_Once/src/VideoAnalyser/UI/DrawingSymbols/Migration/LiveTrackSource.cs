@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Once.Drawing.Animation;
+using Nornevia;
 using Once.VideoAnalyser.AI;
 using Once.VideoAnalyser.Infrastructure;
 using NLog;
@@ -50,6 +51,7 @@ namespace Once.VideoAnalyser.UI.DrawingSymbols.Migration
                 {
                     StatusMessageLogging = m => Log.Info(m)
                 };
+                trackProducer.Bind(frameProducer, toTime);
 
                 // A zero-length interval makes this zero, so the progress ratio becomes infinite
                 // or NaN, and Math.Clamp keeps a finite value in range.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
+using Nornevia;
 using Once.VideoAnalyser.AI;
 using Once.VideoAnalyser.Infrastructure;
 using Once.VideoAnalyser.UI.Controls;
@@ -41,6 +42,7 @@ namespace Once.VideoAnalyser.UI.DrawingSymbols.Migration
                 {
                     StatusMessageLogging = m => Log.Info(m)
                 };
+                frameProducer.FrameRead += scratch.TakeFrame;
 
                 double span = toTime - fromTime;
                 List<double> mapped = new List<double>();

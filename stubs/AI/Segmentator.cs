@@ -1,0 +1,26 @@
+// Stand-in for the maker's model-based player segmentation (chroma keying; an ONNX model run by
+// the AI runtime). No model or runtime ships, so every instance reports its initialisation error
+// through InitError and the caller turns chroma keying off; ReplaceImageChannel leaves the image.
+using System;
+using Once.VideoAnalyser;
+
+namespace Once.Analytics.Analysis.Segmentation;
+
+public sealed class Segmentator : IDisposable
+{
+    public Segmentator(string modelPath)
+    {
+        AiRuntime.EnsureAvailable();
+        InitError = $"the segmentation model '{modelPath}' cannot run: {AiRuntime.LastError}";
+    }
+
+    public string InitError { get; }
+
+    public unsafe void ReplaceImageChannel(byte* pixels, int height, int width, int rowBytes, int targetChannel, int sourceChannel)
+    {
+    }
+
+    public void Dispose()
+    {
+    }
+}
