@@ -32,8 +32,8 @@ public interface ITracker
 
 /// <summary>
 /// Template tracker: the box's grey pattern, on a grid of at most CellsAcross cells a side, is
-/// searched by normalised cross-correlation around its last place, refined to sub-cell precision,
-/// and slowly blended with what it finds so it follows changes of look.
+/// searched by normalised cross-correlation around its last place, and slowly blended with what
+/// it finds so it follows changes of look.
 /// </summary>
 public sealed class TrackerCSRT : ITracker
 {
@@ -52,7 +52,7 @@ public sealed class TrackerCSRT : ITracker
         _cell = Math.Max(1f, Math.Max(box.Width, box.Height) / CellsAcross);
         _cols = Math.Max(2, (int)Math.Round(box.Width / _cell));
         _rows = Math.Max(2, (int)Math.Round(box.Height / _cell));
-        _template = Patch(frame, box.Left, box.Top);
+        _template = Patch(frame, box.Left, box.Top, _cols, _rows);
         Normalise(_template);
     }
 
@@ -62,13 +62,16 @@ public sealed class TrackerCSRT : ITracker
         int reach = Math.Max(4, Math.Max(_cols, _rows) / 2);
         float bestScore = float.MinValue;
         int bestX = 0, bestY = 0;
-        var scores = new float[2 * reach + 1, 2 * reach + 1];
+        // The cells of the whole search area are sampled once; each candidate is a window of them.
+        int areaCols = _cols + 2 * reach, areaRows = _rows + 2 * reach;
+        var area = Patch(frame, _box.Left - reach * _cell, _box.Top - reach * _cell, areaCols, areaRows);
+        var candidate = new float[_template.Length];
         for (int dy = -reach; dy <= reach; dy++)
             for (int dx = -reach; dx <= reach; dx++)
             {
-                var candidate = Patch(frame, _box.Left + dx * _cell, _box.Top + dy * _cell);
+                for (int r = 0; r < _rows; r++)
+                    Array.Copy(area, (r + dy + reach) * areaCols + dx + reach, candidate, r * _cols, _cols);
                 float score = Normalise(candidate) ? Correlate(candidate) : -1;
-                scores[dy + reach, dx + reach] = score;
                 if (score > bestScore)
                 {
                     bestScore = score;
@@ -83,18 +86,9 @@ public sealed class TrackerCSRT : ITracker
             return false;
         }
 
-        // parabola through the best score and its neighbours, per axis
-        float Refine(float before, float best, float after)
-        {
-            float curve = before - 2 * best + after;
-            return curve < 0 ? Math.Clamp(0.5f * (before - after) / curve, -0.5f, 0.5f) : 0;
-        }
-        int sx = bestX + reach, sy = bestY + reach;
-        float fx = sx > 0 && sx < 2 * reach ? Refine(scores[sy, sx - 1], bestScore, scores[sy, sx + 1]) : 0;
-        float fy = sy > 0 && sy < 2 * reach ? Refine(scores[sy - 1, sx], bestScore, scores[sy + 1, sx]) : 0;
-        _box.Offset((bestX + fx) * _cell, (bestY + fy) * _cell);
+        _box.Offset(bestX * _cell, bestY * _cell);
 
-        var found = Patch(frame, _box.Left, _box.Top);
+        var found = Patch(frame, _box.Left, _box.Top, _cols, _rows);
         if (Normalise(found))
         {
             for (int i = 0; i < _template.Length; i++)
@@ -105,13 +99,13 @@ public sealed class TrackerCSRT : ITracker
         return true;
     }
 
-    /// <summary>The mean grey of each cell of the box placed at (left, top); outside the frame counts as black.</summary>
-    private float[] Patch(GrayFrame frame, float left, float top)
+    /// <summary>The mean grey of each cell of a cols x rows grid placed at (left, top); outside the frame counts as black.</summary>
+    private float[] Patch(GrayFrame frame, float left, float top, int cols, int rows)
     {
-        var patch = new float[_cols * _rows];
+        var patch = new float[cols * rows];
         int step = Math.Max(1, (int)(_cell / 2));
-        for (int r = 0; r < _rows; r++)
-            for (int c = 0; c < _cols; c++)
+        for (int r = 0; r < rows; r++)
+            for (int c = 0; c < cols; c++)
             {
                 float sum = 0;
                 int n = 0;
@@ -123,7 +117,7 @@ public sealed class TrackerCSRT : ITracker
                             sum += frame.Pixels[iy * frame.Width + ix];
                         n++;
                     }
-                patch[r * _cols + c] = n > 0 ? sum / n : 0;
+                patch[r * cols + c] = n > 0 ? sum / n : 0;
             }
         return patch;
     }

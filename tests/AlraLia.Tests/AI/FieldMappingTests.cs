@@ -1,0 +1,74 @@
+using Once.VideoAnalyser.AI;
+using SkiaSharp;
+using Xunit;
+
+namespace AlraLia.Tests.AI;
+
+public class FieldMappingTests
+{
+    // A camera view of a 105 x 68 m pitch: terrain meters to video [0;1].
+    private static readonly double[] Camera = { 0.006, 0.002, 0.1, 0.0001, 0.009, 0.2, 0.00002, 0.004, 1 };
+
+    private static (double x, double y) ToVideo(double x, double y)
+    {
+        var w = Camera[6] * x + Camera[7] * y + Camera[8];
+        return ((Camera[0] * x + Camera[1] * y + Camera[2]) / w, (Camera[3] * x + Camera[4] * y + Camera[5]) / w);
+    }
+
+    [Fact]
+    public void FourExactPairsMapOtherPointsExactlyAfterStoring()
+    {
+        (double x, double y)[] terrain = { (0, 0), (105, 0), (105, 68), (0, 68) };
+        var mapper = new SimpleHomographyPointMapper();
+        Assert.Null(mapper.LearnMapping(terrain.Select(p => ToVideo(p.x, p.y)).ToArray(), terrain));
+        var field = new FieldMapper("Football", 105, 68);
+        field.TemporalPointMapper.Add(mapper, 12.5);
+
+        var loaded = FieldMapper.Deserialize(field.Serialize())!;
+        var ((x, y), found) = loaded.TemporalPointMapper.TransformPoint(ToVideo(52.5, 30), 13);
+        Assert.True(found);
+        Assert.Equal(52.5, x, 6);
+        Assert.Equal(30, y, 6);
+        Assert.False(loaded.TemporalPointMapper.TransformPoint(ToVideo(52.5, 30), 20).Item2);
+    }
+
+    [Fact]
+    public void RansacFindsTheHomographyPastOneOutlier()
+    {
+        (double x, double y)[] snaps = { (0, 0), (105, 0), (105, 68), (0, 68), (52.5, 34), (16.5, 20), (88.5, 48) };
+        var detections = snaps.Select((p, i) =>
+        {
+            var (vx, vy) = ToVideo(p.x, p.y);
+            var outlier = i == 4 ? 80 : 0;
+            return new DetectedKeypoint(i, (float)(vx * 1920 + outlier), (float)(vy * 1080), 0.9f);
+        }).ToArray();
+
+        var (h, inliers) = HomographyRansac.Estimate(detections, snaps, 200, 3, 1337);
+
+        Assert.NotNull(h);
+        Assert.Equal(new[] { true, true, true, true, false, true, true }, inliers);
+    }
+
+    [Fact]
+    public void TrackerFollowsAMovingSquare()
+    {
+        GrayFrame Frame(int left, int top)
+        {
+            var pixels = new float[200 * 150];
+            for (int y = 0; y < 150; y++)
+                for (int x = 0; x < 200; x++)
+                    pixels[y * 200 + x] = (x * 7 + y * 13) % 40
+                        + (x >= left && x < left + 20 && y >= top && y < top + 20 ? 180 : 0);
+            return new GrayFrame(200, 150, pixels);
+        }
+
+        var tracker = new TrackerCSRT();
+        tracker.Init(Frame(30, 40), new SKRect(26, 36, 54, 64));
+        var box = SKRect.Empty;
+        for (int i = 1; i <= 30; i++)
+            Assert.True(tracker.Update(Frame(30 + 3 * i, 40 + 2 * i), out box));
+
+        Assert.InRange(box.Left, 114, 118);
+        Assert.InRange(box.Top, 94, 98);
+    }
+}
