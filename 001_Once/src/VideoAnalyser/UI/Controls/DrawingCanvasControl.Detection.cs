@@ -58,7 +58,7 @@ public partial class DrawingCanvasControl
     {
         // The five boxes whose centres lie nearest the point are used, ranked by squared distance,
         // which orders the same as true distance. With fewer than five boxes all of them are used.
-        // With no boxes the result depends on what Median returns for an empty sequence.
+        // With no boxes both medians are 0.
         var nearest = boxes.OrderBy(b =>
         {
             var dx = (b.X1 + b.X2) / 2f - frameX;
@@ -67,6 +67,16 @@ public partial class DrawingCanvasControl
         }).Take(5).ToList();
         // Width and height take their medians separately, so the pair need not come from one box.
         return (Median(nearest.Select(b => (float)(b.X2 - b.X1))), Median(nearest.Select(b => (float)(b.Y2 - b.Y1))));
+    }
+
+    /// <summary>The middle value (the mean of the two middle ones for an even count); 0 for none.</summary>
+    private static float Median(IEnumerable<float> values)
+    {
+        var sorted = values.Order().ToArray();
+        if (sorted.Length == 0)
+            return 0;
+        int half = sorted.Length / 2;
+        return sorted.Length % 2 == 1 ? sorted[half] : (sorted[half - 1] + sorted[half]) / 2;
     }
 
     internal static SKSize BesideNeighbours(IReadOnlyList<(int X1, int Y1, int X2, int Y2)> boxes,

@@ -5,6 +5,7 @@ using Once.Drawing.Animation;
 using Once.Drawing.Rendering;
 using Once.Drawing.Tracking;
 using Once.Drawing.Timeline;
+using Once.VideoAnalyser.AI;
 using Once.VideoAnalyser.UI.DrawingSymbols;
 using Once.VideoAnalyser.UI.DrawingSymbols.Migration;
 using SkiaSharp;
