@@ -6,7 +6,7 @@ namespace Once.VideoAnalyser.AI;
 
 /// <summary>
 /// The field mapper as a consumer of a media set's frames (a frame producer's FrameRead): it keeps
-/// the newest frame within DemandSlack of the time it is asked for, and holds the producer back (up
+/// the frame nearest the time it is asked for (within DemandSlack), and holds the producer back (up
 /// to two seconds a frame) while the producer runs ahead of that time.
 /// </summary>
 public partial class FieldMapper
@@ -41,7 +41,9 @@ public partial class FieldMapper
         {
             if (frame.time > _newestDemandedTime + DemandSlack)
                 Monitor.Wait(_frameLock, TimeSpan.FromSeconds(2));
-            if (Math.Abs(frame.time - _newestDemandedTime) > DemandSlack)
+            // Only a frame nearer the demanded time than the one kept replaces it.
+            double off = Math.Abs(frame.time - _newestDemandedTime);
+            if (off > DemandSlack || _frame is not null && off > Math.Abs(_frameTime - _newestDemandedTime))
                 return;
             int length = frame.height * frame.width * frame.depth;
             if (_frame?.Length != length) _frame = new byte[length];

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Nornevia;
 using Once.VideoAnalyser.AI;
 using SkiaSharp;
@@ -15,7 +16,6 @@ namespace Once.VideoAnalyser.UI.DrawingSymbols.Migration
     /// </summary>
     public sealed class TrackProducer<T> : MediaSetInterface where T : ITracker, new()
     {
-        private readonly string _videoPath;
         private readonly object _lock = new();
         private readonly List<(double, double, double, double, double)> _track = new();
         private NorneviaFrameProducer? _producer;
@@ -25,9 +25,9 @@ namespace Once.VideoAnalyser.UI.DrawingSymbols.Migration
         private bool _running, _finished;
         private int _seeking;
 
+        /// <param name="videoPath">the video of the set; its frames come from the producer joined with Bind</param>
         public TrackProducer(string videoPath)
         {
-            _videoPath = videoPath;
         }
 
         public event Action<TrackProducer<T>, double>? Track;
@@ -38,7 +38,7 @@ namespace Once.VideoAnalyser.UI.DrawingSymbols.Migration
         public double? SeekTimeout { get; set; }
 
         /// <summary>True while a seek is being passed to the set's producer.</summary>
-        public bool IsBindingSeekInProgress => System.Threading.Volatile.Read(ref _seeking) > 0;
+        public bool IsBindingSeekInProgress => Volatile.Read(ref _seeking) > 0;
 
         /// <summary>Joins the producer whose frames this member tracks, up to <paramref name="until"/> seconds.</summary>
         public void Bind(NorneviaFrameProducer producer, double until)
@@ -51,14 +51,14 @@ namespace Once.VideoAnalyser.UI.DrawingSymbols.Migration
         /// <summary>Seeks the set; tracking starts at the first frame read after it.</summary>
         public void SeekTo(TimeSpan time)
         {
-            System.Threading.Interlocked.Increment(ref _seeking);
+            Interlocked.Increment(ref _seeking);
             try
             {
                 _producer?.SeekTo(time);
             }
             finally
             {
-                System.Threading.Interlocked.Decrement(ref _seeking);
+                Interlocked.Decrement(ref _seeking);
             }
         }
 
