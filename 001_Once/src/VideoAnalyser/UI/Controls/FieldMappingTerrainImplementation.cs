@@ -106,7 +106,7 @@ public abstract class FieldMappingTerrainImplementation
     }
 
     // Converts SKPath into a series of line segments
-    internal void DrawCurve(SKCanvas canvas, SKPath path, int resolution)
+    internal void DrawCurve(SKCanvas canvas, SKPath path, int resolution = 20)
     {
         using SKPath.Iterator iter = path.CreateIterator(false);
         // Four slots cover the most points any verb yields, which is a cubic's start, two controls

@@ -11,6 +11,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
+using Avalonia.Skia;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Once.VideoAnalyser.AI;

@@ -237,15 +237,15 @@ namespace Once.VideoAnalyser.UI.Controls
             // endzone end lines
             DrawLine(
                 canvas,
-                start: (offsetx + endZone, offsety + 0),
-                end: (offsetx + endZone, offsety + fieldHeight),
+                pt1: (offsetx + endZone, offsety + 0),
+                pt2: (offsetx + endZone, offsety + fieldHeight),
                 2 * 3);
             // The second end-zone line is the first one mirrored, at the same distance from the
             // right edge.
             DrawLine(
                 canvas,
-                start: (offsetx + fieldWidth - endZone, offsety + 0),
-                end: (offsetx + fieldWidth - endZone, offsety + fieldHeight),
+                pt1: (offsetx + fieldWidth - endZone, offsety + 0),
+                pt2: (offsetx + fieldWidth - endZone, offsety + fieldHeight),
                 2 * 3);
 
             // draw lines
