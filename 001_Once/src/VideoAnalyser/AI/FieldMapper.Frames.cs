@@ -11,7 +11,7 @@ namespace Once.VideoAnalyser.AI;
 /// </summary>
 public partial class FieldMapper
 {
-    /// <summary>Frames up to this far past the demanded time still belong to it.</summary>
+    /// <summary>Frames up to this far from the demanded time still belong to it.</summary>
     private const double DemandSlack = 0.25;
 
     private readonly object _frameLock = new();
