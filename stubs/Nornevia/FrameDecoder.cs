@@ -1,5 +1,5 @@
 // Part of the stand-in for the maker's native media engine (Nornevia): one ffmpeg process that
-// decodes a source from a given frame on and writes raw BGRA frames (h*w*4 bytes each) to a pipe.
+// decodes a source from a given frame on and writes raw frames (BGRA: h*w*4 bytes each) to a pipe.
 // The stream facts are read from ffmpeg's own report of its input and output on stderr.
 using System.Diagnostics;
 using System.IO;
@@ -35,7 +35,7 @@ internal sealed partial class FrameDecoder : IDisposable
     /// <param name="box">the largest output (height, width); the picture keeps its aspect and is never enlarged</param>
     /// <param name="firstIndex">index of the first frame to decode, counted from the source start at <paramref name="fps"/></param>
     public static FrameDecoder? Open(string path, Dictionary<string, string>? options, string? format, (int h, int w)? box,
-        long firstIndex, double fps, Action<string>? log, int timeoutMs = 20000)
+        long firstIndex, double fps, Action<string>? log, int timeoutMs = 20000, string pixelFormat = "bgra", (int h, int w)? size = null)
     {
         var args = new List<string> { "-nostdin", "-hide_banner", "-nostats", "-loglevel", "info" };
         args.AddRange(FFmpegUtils.InputArgs(options, format));
@@ -43,12 +43,14 @@ internal sealed partial class FrameDecoder : IDisposable
         if (firstIndex > 0)
             args.AddRange(["-ss", ((firstIndex - 0.5) / fps).ToString("0.######", CultureInfo.InvariantCulture)]);
         args.AddRange(["-i", path, "-map", "0:v:0", "-an", "-sn", "-dn"]);
-        if (box is var (h, w))
+        if (size is var (sh, sw))
+            args.AddRange(["-vf", $"scale={sw}:{sh}"]);
+        else if (box is var (h, w))
         {
             string s = $"min(1,min({w}/iw,{h}/ih))";
             args.AddRange(["-vf", $"scale=w='trunc(iw*{s}/2)*2':h='trunc(ih*{s}/2)*2'"]);
         }
-        args.AddRange(["-pix_fmt", "bgra", "-fps_mode", "passthrough", "-f", "rawvideo", "pipe:1"]);
+        args.AddRange(["-pix_fmt", pixelFormat, "-fps_mode", "passthrough", "-f", "rawvideo", "pipe:1"]);
 
         FrameDecoder d;
         try { d = new FrameDecoder(args, firstIndex); }
