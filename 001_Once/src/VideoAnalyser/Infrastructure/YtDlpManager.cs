@@ -248,7 +248,7 @@ public static class YtDlpManager
             // preset to false so a throw or cancel leaves a failed outcome recorded.
             lastAttemptUtc = DateTime.UtcNow;
             lastAttemptOk = false;
-            var (ok, updateOutput) = await ManagedProcess.RunAsync(CustomYtDlpPath, ["-U"], deadline, onOutput, cancel: ct);
+            var (ok, updateOutput) = await ManagedProcess.RunAsync(CustomYtDlpPath, ["-U"], deadline, onOutput, ct: ct);
             lastAttemptOk = ok;
             return (true, ok, updateOutput);
         }
@@ -506,7 +506,7 @@ public static class YtDlpManager
             : ["--js-runtimes", "deno:" + DenoManager.ExePath, "--format", format, "--get-url", resolverInput];
         var stdout = new StringBuilder();
         var (ok, stderr) = await ManagedProcess.RunAsync(
-            resolver, arguments, ResolveTimeout, cancel: default,
+            resolver, arguments, ResolveTimeout, ct: default,
             environment: IsCustomFlowSelected ? null : ChildEnvironment(),
             onStdoutLine: line => { lock (stdout) stdout.AppendLine(line); });
 

@@ -90,7 +90,7 @@ namespace Once.VideoAnalyser.UI.Controls
 
         // The mpv loop opened for previews. It is a field rather than a local of
         // Start so Stop and End can exit the loop again.
-        private VideoPlayer VideoPlayer;
+        private Nornevia.VideoPlayer VideoPlayer;
 
         // Latest preview frame, copied from the mpv output on mpv's thread whenever
         // a new frame is pushed.
@@ -176,7 +176,7 @@ namespace Once.VideoAnalyser.UI.Controls
             if (string.IsNullOrEmpty(videopath))
                 return;
 
-            var player = new VideoPlayer();
+            var player = new Nornevia.VideoPlayer();
             this.VideoPlayer = player;
 
             _ = Task.Run(async () =>
@@ -286,7 +286,7 @@ namespace Once.VideoAnalyser.UI.Controls
             Avalonia.Threading.Dispatcher.UIThread.Post(() => End(player, start, end, onExit, snapped, videoEnd, fps));
         }
 
-        private void End(VideoPlayer player, (Func<double>, Action<double>) start, (Func<double>, Action<double>) end,
+        private void End(Nornevia.VideoPlayer player, (Func<double>, Action<double>) start, (Func<double>, Action<double>) end,
             Action onExit, Action snapped, double videoEnd, double fps)
         {
             EndDrag();

@@ -1,0 +1,10 @@
+namespace Once.VideoAnalyser.Infrastructure.Enums;
+
+public enum VideoPlayerState
+{
+    UNDEFINED,
+    PLAYING,
+    PAUSED,
+    STOPPED,
+    ENDED
+}

@@ -1,0 +1,7 @@
+namespace Once.VideoAnalyser.UI.Dialogs.ExportAnalysisVideo;
+
+public enum ExportStep
+{
+    SelectExportType,
+    SetupActionsExport
+}

@@ -1,0 +1,8 @@
+namespace Once.VideoAnalyser.UI.Dialogs.ExportAnalysisVideo;
+
+public enum VideoExportType
+{
+    SingleVideoFile,
+    SingleVideoFolder,
+    MultipleVideoFolders
+}
