@@ -277,7 +277,7 @@ public class VideoExportManager : IDisposable
             // The text goes through a file, so none of it needs escaping for the filter.
             string textFile = Path.Combine(temp, $"{index:D4}.txt");
             File.WriteAllText(textFile, text);
-            filter += $",drawtext=textfile='{textFile.Replace("\\", "/").Replace(":", "\\:")}':fontcolor=white:fontsize=h/24:box=1:boxcolor=black@0.5:boxborderw=8:x=w/40:y=h-th-h/20";
+            filter += $",drawtext=textfile='{textFile.Replace("\\", "/").Replace(":", "\\:")}':expansion=none:fontcolor=white:fontsize=h/24:box=1:boxcolor=black@0.5:boxborderw=8:x=w/40:y=h-th-h/20";
         }
         args.AddRange(["-vf", filter, "-map", "0:v:0"]);
         if (audio)
