@@ -406,8 +406,11 @@ namespace Once.VideoAnalyser.UI.VideoPlayer
         }
 
         double _endFrame = double.NaN;
-        public void Play(double? start = null, double? end = null, double? vol = null, double? speed = null, Action onProcessed = null)
+        public void Play(double? start = null, double? end = null, double? vol = null, double? speed = null, Action onProcessed = null, Action onVideoPlayerEnded = null)
         {
+            // Runs once when this playback reaches its end (not when it is stopped).
+            OnVideoPlayerEnded = onVideoPlayerEnded;
+
             if (PassthroughPlayer is not null)
             {
                 throw new NotImplementedException();
@@ -461,6 +464,11 @@ namespace Once.VideoAnalyser.UI.VideoPlayer
 
 
 
+        private Action OnVideoPlayerEnded;
+
+        /// <summary>Plays from <paramref name="start"/> to <paramref name="end"/>.</summary>
+        public void PlaySegment(double start, double end) => Play(start, end);
+
         public bool HoldLastFrame()
         {
             if (LastFrameTime == _endFrame) // Already holding this frame
@@ -501,6 +509,8 @@ namespace Once.VideoAnalyser.UI.VideoPlayer
                 // Exchange makes OnLoopExit run at most once even if several loops finish.
                 var todo = System.Threading.Interlocked.Exchange(ref OnLoopExit, null);
                 todo?.Invoke();
+                if (!LMVP.ExitSignal)
+                    System.Threading.Interlocked.Exchange(ref OnVideoPlayerEnded, null)?.Invoke();
             });
         }
 
