@@ -10,12 +10,16 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using Once.Drawing.Rendering;
+using Once.Drawing.Timeline;
 using Once.VideoAnalyser.Communication.Mobile.Uploaders;
 using Once.VideoAnalyser.Database.db;
 using Once.VideoAnalyser.Infrastructure.Logging;
 using Once.VideoAnalyser.Infrastructure.Resources;
+using Once.VideoAnalyser.UI.DrawingSymbols.Migration;
 using Once.VideoAnalyser.UI.Views.NewLiveAnalysis;
 using Once.VideoAnalyser.VideoManager.ExportAPI;
+using SkiaSharp;
 
 namespace Once.VideoAnalyser.VideoManager;
 
@@ -225,14 +229,22 @@ public class VideoExportManager : IDisposable
                 var v = videos[i];
                 string piece = Path.Combine(temp, $"{i:D4}.mp4");
                 double seconds = ExportSeconds(v);
-                var args = PieceArguments(v, sources[i].path, sources[i].info, seconds, width, height, framerate, bitrate, audio, temp, i);
-                args.Add(piece);
                 double before = done;
-                var (ok, err) = await RunAsync(FFmpeg, args, line =>
+                void Report(double secondsDone)
                 {
-                    if (line.StartsWith("out_time_us=") && long.TryParse(line[12..], out var us) && total > 0)
-                        ProgressChanged?.Invoke(this, Math.Min(100, 100 * (before + us / 1e6) / total));
-                }, ct, p => Running = p);
+                    if (total > 0)
+                        ProgressChanged?.Invoke(this, Math.Min(100, 100 * (before + Math.Min(secondsDone, seconds)) / total));
+                }
+                bool drawn = includeDrawings && sources[i].info is not null && !ActionDocument.IsEmpty(v);
+                var args = PieceArguments(v, sources[i].path, sources[i].info, seconds, width, height, framerate, bitrate, audio, temp, i, drawn);
+                args.Add(piece);
+                var (ok, err) = drawn
+                    ? await ExportDrawn(v, sources[i].path, args, width, height, framerate, Report, ct)
+                    : await RunAsync(FFmpeg, args, line =>
+                    {
+                        if (line.StartsWith("out_time_us=") && long.TryParse(line[12..], out var us))
+                            Report(us / 1e6);
+                    }, ct, p => Running = p);
                 if (ct.IsCancellationRequested)
                     return false;
                 if (!ok)
@@ -259,16 +271,26 @@ public class VideoExportManager : IDisposable
     }
 
     private static List<string> PieceArguments(DBVideoAction v, string source, VideoInfo? info, double seconds, int width, int height,
-        double framerate, string bitrate, bool audio, string temp, int index)
+        double framerate, string bitrate, bool audio, string temp, int index, bool piped)
     {
         string Num(double d) => d.ToString("0.######", CultureInfo.InvariantCulture);
-        var args = new List<string> { "-hide_banner", "-loglevel", "error", "-y", "-nostdin", "-nostats", "-progress", "pipe:1" };
-        if (info is null)
-            args.AddRange(["-loop", "1", "-framerate", Num(framerate), "-t", Num(seconds), "-i", source]);
+        var args = new List<string> { "-hide_banner", "-loglevel", "error", "-y", "-nostats", "-progress", "pipe:1" };
+        if (piped)
+        {
+            // The frames with their drawings come through standard input; the sound is taken from
+            // the source only when the drawings hold no pauses or speed changes.
+            args.AddRange(["-f", "rawvideo", "-pix_fmt", "bgra", "-s", $"{width}x{height}", "-r", Num(framerate), "-i", "pipe:0"]);
+            if (audio)
+                args.AddRange(info?.HasAudioStream == true && ActionDocument.Load(v, 1 / framerate).Pauses.IsEmpty
+                    ? ["-ss", Num(v.StartTime), "-t", Num(seconds), "-i", source]
+                    : ["-f", "lavfi", "-i", "anullsrc=r=48000:cl=stereo"]);
+        }
+        else if (info is null)
+            args.AddRange(["-nostdin", "-loop", "1", "-framerate", Num(framerate), "-t", Num(seconds), "-i", source]);
         else
-            args.AddRange(["-ss", Num(v.StartTime), "-t", Num(seconds), "-i", source]);
+            args.AddRange(["-nostdin", "-ss", Num(v.StartTime), "-t", Num(seconds), "-i", source]);
         bool silent = audio && info?.HasAudioStream != true;
-        if (silent)
+        if (silent && !piped)
             args.AddRange(["-f", "lavfi", "-t", Num(seconds), "-i", "anullsrc=r=48000:cl=stereo"]);
 
         string filter = $"scale={width}:{height}:force_original_aspect_ratio=decrease,pad={width}:{height}:(ow-iw)/2:(oh-ih)/2,setsar=1,fps={Num(framerate)}";
@@ -281,11 +303,102 @@ public class VideoExportManager : IDisposable
         }
         args.AddRange(["-vf", filter, "-map", "0:v:0"]);
         if (audio)
-            args.AddRange(["-map", silent ? "1:a:0" : "0:a:0", "-c:a", "aac", "-ar", "48000", "-ac", "2"]);
+            args.AddRange(["-map", silent || piped ? "1:a:0" : "0:a:0", "-c:a", "aac", "-ar", "48000", "-ac", "2"]);
         else
             args.Add("-an");
         args.AddRange(["-c:v", "libx264", "-preset", "veryfast", "-b:v", bitrate, "-pix_fmt", "yuv420p", "-shortest"]);
         return args;
+    }
+
+    /// <summary>
+    /// Encodes an action with its drawings: the action's time runs through the pauses and speed
+    /// changes of its drawing document, each output frame is the video frame of that moment with
+    /// the symbols drawn over it, and the frames go to ffmpeg through standard input.
+    /// </summary>
+    private async Task<(bool, string)> ExportDrawn(DBVideoAction v, string source, List<string> args, int width, int height, double framerate,
+        Action<double> report, CancellationToken ct)
+    {
+        var document = ActionDocument.Load(v, 1 / framerate);
+        if (document.Error is not null)
+            Logger.LogInfo($"VideoExport: the drawings of '{v.ActionName}' cannot be read: {document.Error}");
+        var pauses = document.Pauses;
+        double first = pauses.ToPresentation(new TimelineTime(v.StartTime, 0));
+        int frames = (int)Math.Round((pauses.ToPresentation(new TimelineTime(v.EndTime, 0)) - first) * framerate);
+
+        var player = new Nornevia.VideoPlayer();
+        if (!await player.Open(source, null, null, (height, width), Logger.LogInfo, path => Task.FromResult(path)))
+            return (false, $"The video '{v.VideoFilepath}' cannot be read.");
+        var (fh, fw) = player.OutputResolution;
+        using var frame = new SKBitmap(fw, fh, SKColorType.Bgra8888, SKAlphaType.Premul);
+        using var composed = new SKBitmap(fw, fh, SKColorType.Bgra8888, SKAlphaType.Premul);
+        using var output = new SKBitmap(width, height, SKColorType.Bgra8888, SKAlphaType.Premul);
+        using var composedCanvas = new SKCanvas(composed);
+        using var outputCanvas = new SKCanvas(output);
+        double frameTime = double.NegativeInfinity;
+        player.OnNewFrame = f =>
+        {
+            unsafe { Buffer.MemoryCopy(f.pixels.ToPointer(), frame.GetPixels().ToPointer(), fw * fh * 4, fw * fh * 4); }
+            frameTime = f.time;
+        };
+        float scale = Math.Min((float)width / fw, (float)height / fh);
+        var fit = SKRect.Create((width - fw * scale) / 2, (height - fh * scale) / 2, fw * scale, fh * scale);
+
+        var psi = new ProcessStartInfo(FFmpeg) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in args)
+            psi.ArgumentList.Add(a);
+        using var encoder = Process.Start(psi)!;
+        Running = encoder;
+        var errors = encoder.StandardError.ReadToEndAsync(CancellationToken.None);
+        _ = encoder.StandardOutput.ReadToEndAsync(CancellationToken.None);
+        try
+        {
+            player.QueueMessages(new Nornevia.VideoPlayerMessage_Seek { Time = v.StartTime });
+            bool more = await player.ReadFrameAsync();
+            var stdin = encoder.StandardInput.BaseStream;
+            for (int k = 0; k < frames && !ct.IsCancellationRequested; k++)
+            {
+                var at = pauses.FromPresentation(first + k / framerate);
+                // The video moves on to the last frame at or before the moment; in a pause it holds.
+                while (more && frameTime + 0.5 / framerate < at.Video)
+                {
+                    double last = frameTime;
+                    player.QueueMessages(new Nornevia.VideoPlayerMessage_Continue());
+                    more = await player.ReadFrameAsync() && frameTime != last;
+                }
+                composedCanvas.DrawBitmap(frame, 0, 0);
+                var context = new RenderContext(composedCanvas, new SKSize(fw, fh))
+                {
+                    VideoTime = at.Video,
+                    PauseElapsed = at.Pause,
+                    AmbientTime = k / framerate,
+                    FrameRate = framerate,
+                    Pauses = pauses.IsEmpty ? null : pauses,
+                    PlayheadLive = true,
+                };
+                // No model ships for the players mask, so symbols that need it are drawn without it.
+                if (k == 0 && document.Symbols.Exists(s => LayeredRenderer.NeedsPlayersMask(s, context)))
+                    ChromaKeyingSkipped = true;
+                LayeredRenderer.Render(context, document.Symbols);
+                outputCanvas.Clear(SKColors.Black);
+                using (var image = SKImage.FromBitmap(composed))
+                    outputCanvas.DrawImage(image, fit, new SKSamplingOptions(SKFilterMode.Linear));
+                stdin.Write(output.GetPixelSpan());
+                report((double)k / framerate);
+            }
+            stdin.Close();
+        }
+        catch (IOException) { }
+        finally
+        {
+            player.Close();
+            if (ct.IsCancellationRequested)
+                try { encoder.Kill(true); } catch { }
+        }
+        await encoder.WaitForExitAsync(CancellationToken.None);
+        Running = null;
+        if (ct.IsCancellationRequested)
+            return (false, "cancelled");
+        return encoder.ExitCode == 0 ? (true, "") : (false, (await errors).Trim());
     }
 
     /// <summary>The lines of an action's overlay: category, number and name, labels, notes.</summary>
