@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using Nornevia;
 using Nornevia.Controls;
+using Once.VideoAnalyser.Infrastructure.Enums;
 using Xunit;
 
 namespace AlraLia.Tests.Video;
@@ -70,5 +71,31 @@ public class VideoPlayerTests
         Assert.Null(control);
         Assert.Null(player);
         Assert.Contains("Failed to open video", log);
+    }
+
+    [Fact]
+    public async Task Analysis_player_plays_a_clip_span_then_holds_its_last_frame()
+    {
+        string clip = MakeClip();
+        var player = new Once.VideoAnalyser.UI.VideoPlayer.VideoPlayer();
+        var times = new ConcurrentQueue<double>();
+        player.OnPixelsRefreshed += (_, frame) => times.Enqueue(frame.Item2);
+        await player.OpenVideo(clip);
+        Assert.Equal(2.0, player.GetVideoDuration(), 2);
+        Assert.Equal((160, 120), player.GetOriginalWidthHeight());
+
+        var ended = new TaskCompletionSource();
+        player.Play(0.4, 0.8, onVideoPlayerEnded: () => ended.TrySetResult());
+        await ended.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal(VideoPlayerState.ENDED, player.GetCurrentState());
+        Assert.Equal(Enumerable.Range(10, 11).Select(n => n / 25.0), times.Select(t => Math.Round(t, 3)));
+        Assert.True(player.HoldLastFrame());
+        for (int i = 0; i < 100 && (player.GetCurrentState() != VideoPlayerState.ENDED || !player.IsLoopActive); i++)
+            await Task.Delay(20);
+        Assert.True(player.IsLoopActive);
+        Assert.Equal(0.8, player.LastFrameTime, 3);
+        player.CloseVideo();
+        File.Delete(clip);
     }
 }
