@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Nornevia;
+using Nornevia.Controls;
 using System;
 using Avalonia;
 using System.Reflection;
@@ -164,6 +165,7 @@ namespace Once.VideoAnalyser.UI.Controls
             // Any previous player is detached first, so its frames can no longer land in Bitmap
             // once the state below is reset for the new video.
             Stop();
+            LastVideoPath = videopath;
 
             VideoEndTime = 0;
             VideoFps = 0;
@@ -240,6 +242,25 @@ namespace Once.VideoAnalyser.UI.Controls
                         this.VideoPlayer = null;
                 }
             });
+        }
+
+        private string LastVideoPath;
+
+        /// <summary>Loads the video of the range again, e.g. when another action is chosen while editing.</summary>
+        public void RestartEditing() => Start(LastVideoPath);
+
+        /// <summary>True while the slider places markers instead of the range; the main bar then does not snap to them.</summary>
+        public bool MarkerMode { get; set; }
+
+        /// <summary>The marker times the main bar snaps to.</summary>
+        public MarkerTicks TickSet => new(Markers.Select(m => m.Item1));
+
+        public sealed class MarkerTicks(IEnumerable<double> seconds)
+        {
+            private readonly long[] Ms = seconds.Select(t => (long)Math.Round(t * 1000)).ToArray();
+
+            /// <summary>The marker time (seconds) nearest to <paramref name="time"/>; null without markers.</summary>
+            public double? TryGetTimeMsNear(double time) => Ms.Length == 0 ? null : Ms.MinBy(ms => Math.Abs(ms / 1000.0 - time)) / 1000.0;
         }
 
         /// <summary>
@@ -1000,6 +1021,13 @@ namespace Once.VideoAnalyser.UI.Controls
 
             // Stage -1 is before the first seek; 2 is everything done.
             public int Stage { get; private set; } = -1;
+
+            /// <summary>Stage 0 seeks the range's start, stage 1 its end, each where a frame can still be decoded.</summary>
+            public EdgeSnap(double start, double end, double videoEnd, double fps)
+            {
+                Seeks[0] = SeekTime(start, videoEnd, fps);
+                Seeks[1] = SeekTime(end, videoEnd, fps);
+            }
 
             /// <summary>
             /// The edge frame mpv should seek to next, or null when both are done.
