@@ -5,6 +5,7 @@ using Avalonia.Rendering.SceneGraph;
 using Avalonia.Threading;
 using SkiaSharp;
 using System;
+using Nornevia.Controls;
 
 namespace Once.VideoAnalyser.UI.VideoPlayer;
 
