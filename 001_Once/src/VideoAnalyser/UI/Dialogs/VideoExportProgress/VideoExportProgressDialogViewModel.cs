@@ -282,6 +282,31 @@ public class VideoExportProgressDialogViewModel : ViewModelBase
         copyToClipboardControl = toggleButton;
     }
 
+    /// <summary>The stages an export goes through; ExportType counts them from EXPORTING on.</summary>
+    public enum VideoExportProgressState
+    {
+        EXPORTING = 1,
+        COMPLETE
+    }
+
+    public VideoExportProgressState CurrentState =>
+        ExportType >= (int)VideoExportProgressState.COMPLETE ? VideoExportProgressState.COMPLETE : VideoExportProgressState.EXPORTING;
+
+    /// <summary>Marks the running export as past its last stage.</summary>
+    public void Complete()
+    {
+        ExportType = (int)VideoExportProgressState.COMPLETE;
+    }
+
+    /// <summary>Resets the stage, progress and link of a finished export for the next one.</summary>
+    public void ClearAllStates()
+    {
+        ExportType = (int)VideoExportProgressState.EXPORTING;
+        Progress = 0;
+        URLGenerated = string.Empty;
+        ShortLink = string.Empty;
+    }
+
     public void EnqueueTask(Func<CancellationToken, Task> task)
     {
         // A new job after a finished batch clears the old failed state; during a running batch
