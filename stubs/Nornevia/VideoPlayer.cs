@@ -263,7 +263,12 @@ public class VideoPlayer
             if (d is null)
             {
                 d = FrameDecoder.Open(Path, Options, Format, Box, SeekIndex, SourceFps, Log);
-                if (d is null) return "error";
+                if (d is null)
+                {
+                    // The source can no longer be read: the player closes, so no loop restarts on it.
+                    Close();
+                    return "error";
+                }
                 Decoder = d;
                 if (!IsOpen) { d.Dispose(); return "closed"; }
             }
