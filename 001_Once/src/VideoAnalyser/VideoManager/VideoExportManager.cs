@@ -17,6 +17,7 @@ using Once.VideoAnalyser.Database.db;
 using Once.VideoAnalyser.Infrastructure.Logging;
 using Once.VideoAnalyser.Infrastructure.Resources;
 using Once.VideoAnalyser.UI.DrawingSymbols.Migration;
+using Once.VideoAnalyser.UI.Hud;
 using Once.VideoAnalyser.UI.Views.NewLiveAnalysis;
 using Once.VideoAnalyser.VideoManager.ExportAPI;
 using SkiaSharp;
@@ -44,6 +45,7 @@ public class VideoExportManager : IDisposable
     /// <summary>Set when drawings that need the AI chroma key were exported without it.</summary>
     public bool ChromaKeyingSkipped { get; private set; }
 
+    // The speed badge drawn over slow and fast segments of an exported drawing: shown, with its rate, in its colour.
     public bool ShowSpeed { get; set; }
     public bool ShowSpeedValue { get; set; }
     public bool ShowSpeedColor { get; set; }
@@ -379,6 +381,8 @@ public class VideoExportManager : IDisposable
                 if (k == 0 && document.Symbols.Exists(s => LayeredRenderer.NeedsPlayersMask(s, context)))
                     ChromaKeyingSkipped = true;
                 LayeredRenderer.Render(context, document.Symbols);
+                if (ShowSpeed && !pauses.IsEmpty && SpeedBadge.SegmentShown(pauses, at.Video) is { } segment)
+                    SpeedBadge.Draw(composedCanvas, new SKSize(fw, fh), segment, ShowSpeedValue, ShowSpeedColor);
                 outputCanvas.Clear(SKColors.Black);
                 using (var image = SKImage.FromBitmap(composed))
                     outputCanvas.DrawImage(image, fit, new SKSamplingOptions(SKFilterMode.Linear));
