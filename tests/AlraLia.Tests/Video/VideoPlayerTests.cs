@@ -98,4 +98,32 @@ public class VideoPlayerTests
         player.CloseVideo();
         File.Delete(clip);
     }
+
+    [Fact]
+    public async Task Live_source_is_recorded_while_it_plays()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        string url = $"rtmp://127.0.0.1:{((System.Net.IPEndPoint)probe.LocalEndpoint).Port}/live/test";
+        probe.Stop();
+        using var source = Process.Start("ffmpeg", ["-hide_banner", "-loglevel", "error", "-re", "-f", "lavfi", "-i", "testsrc=size=256x144:rate=30",
+            "-c:v", "flv", "-f", "flv", "-listen", "1", url])!;
+        await Task.Delay(1000);
+        string recording = Path.Combine(Path.GetTempPath(), $"alralia-live-{Guid.NewGuid():N}.mkv");
+        var player = new Once.VideoAnalyser.UI.VideoPlayer.VideoPlayer();
+
+        await player.OpenVideo(url);
+        Assert.True(player.IsLive());
+        Assert.True(player.AttachMediaEncoder(recording, "flv", "3000k"));
+        player.Play(null, null, 0, null, null);
+        await Task.Delay(2000);
+        player.CloseVideo();
+
+        double seconds = 0;
+        for (int i = 0; i < 50 && seconds < 1; i++, await Task.Delay(200))
+            seconds = FrameReader.GetDuration(recording);
+        source.Kill();
+        Assert.InRange(seconds, 1, 10);
+        File.Delete(recording);
+    }
 }
