@@ -182,7 +182,7 @@ namespace Once.VideoAnalyser.UI.Controls
                 MinHeight = 170,
                 MinWidth = 40,
                 WindowManagerAddShadowHint = false,
-                PlacementAnchor = PopupPositioning.PopupAnchor.Top,
+                PlacementAnchor = Avalonia.Controls.Primitives.PopupPositioning.PopupAnchor.Top,
                 PlacementTarget = controlBtn,
                 IsLightDismissEnabled = true
             };
