@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Nornevia;
+using Nornevia.Controls;
 using System;
 using Avalonia;
 using System.Reflection;
@@ -90,7 +91,7 @@ namespace Once.VideoAnalyser.UI.Controls
 
         // The mpv loop opened for previews. It is a field rather than a local of
         // Start so Stop and End can exit the loop again.
-        private VideoPlayer VideoPlayer;
+        private Nornevia.VideoPlayer VideoPlayer;
 
         // Latest preview frame, copied from the mpv output on mpv's thread whenever
         // a new frame is pushed.
@@ -164,6 +165,7 @@ namespace Once.VideoAnalyser.UI.Controls
             // Any previous player is detached first, so its frames can no longer land in Bitmap
             // once the state below is reset for the new video.
             Stop();
+            LastVideoPath = videopath;
 
             VideoEndTime = 0;
             VideoFps = 0;
@@ -176,7 +178,7 @@ namespace Once.VideoAnalyser.UI.Controls
             if (string.IsNullOrEmpty(videopath))
                 return;
 
-            var player = new VideoPlayer();
+            var player = new Nornevia.VideoPlayer();
             this.VideoPlayer = player;
 
             _ = Task.Run(async () =>
@@ -242,6 +244,25 @@ namespace Once.VideoAnalyser.UI.Controls
             });
         }
 
+        private string LastVideoPath;
+
+        /// <summary>Loads the video of the range again, e.g. when another action is chosen while editing.</summary>
+        public void RestartEditing() => Start(LastVideoPath);
+
+        /// <summary>True while the slider places markers instead of the range; the main bar then does not snap to them.</summary>
+        public bool MarkerMode { get; set; }
+
+        /// <summary>The marker times the main bar snaps to.</summary>
+        public MarkerTicks TickSet => new(Markers.Select(m => m.Item1));
+
+        public sealed class MarkerTicks(IEnumerable<double> seconds)
+        {
+            private readonly long[] Ms = seconds.Select(t => (long)Math.Round(t * 1000)).ToArray();
+
+            /// <summary>The marker time (seconds) nearest to <paramref name="time"/>; null without markers.</summary>
+            public double? TryGetTimeMsNear(double time) => Ms.Length == 0 ? null : Ms.MinBy(ms => Math.Abs(ms / 1000.0 - time)) / 1000.0;
+        }
+
         /// <summary>
         /// Detaches the current video player and asks its loop to exit.
         /// </summary>
@@ -286,7 +307,7 @@ namespace Once.VideoAnalyser.UI.Controls
             Avalonia.Threading.Dispatcher.UIThread.Post(() => End(player, start, end, onExit, snapped, videoEnd, fps));
         }
 
-        private void End(VideoPlayer player, (Func<double>, Action<double>) start, (Func<double>, Action<double>) end,
+        private void End(Nornevia.VideoPlayer player, (Func<double>, Action<double>) start, (Func<double>, Action<double>) end,
             Action onExit, Action snapped, double videoEnd, double fps)
         {
             EndDrag();
@@ -1000,6 +1021,13 @@ namespace Once.VideoAnalyser.UI.Controls
 
             // Stage -1 is before the first seek; 2 is everything done.
             public int Stage { get; private set; } = -1;
+
+            /// <summary>Stage 0 seeks the range's start, stage 1 its end, each where a frame can still be decoded.</summary>
+            public EdgeSnap(double start, double end, double videoEnd, double fps)
+            {
+                Seeks[0] = SeekTime(start, videoEnd, fps);
+                Seeks[1] = SeekTime(end, videoEnd, fps);
+            }
 
             /// <summary>
             /// The edge frame mpv should seek to next, or null when both are done.
