@@ -1,0 +1,89 @@
+using System.IO;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Once.VideoAnalyser.DAL.Repositories;
+using Once.VideoAnalyser.Infrastructure;
+using Once.VideoAnalyser.Infrastructure.AppEditions;
+using Once.VideoAnalyser.Infrastructure.Resources;
+using Once.VideoAnalyser.UI.Controls;
+using Once.VideoAnalyser.UI.Views.Settings;
+using Xunit;
+
+namespace AlraLia.Tests.Settings;
+
+public class SettingsTests
+{
+    // As StartApplication does before any view is shown.
+    private static SettingsViewModel NewSettings()
+    {
+        VideoAnalyserApplication.ActionConfigRepo ??= new ActionConfigurationRepository();
+        return new SettingsViewModel();
+    }
+
+    [AvaloniaFact]
+    public void SwappingThePauseAndTagPresetStoresBothKeysAndTheLiveViewReadsThem()
+    {
+        var vm = NewSettings();
+        vm.SelectedPauseAndRecordKey = vm.PauseAndRecordKeyOptions[1];
+
+        // The live analysis view reads the two bindings back this way.
+        var tag = KeyBindingConfiguration.CreateKeyBindingFromText("ShowTagActionPopupCommand_Tag", AppSettings.Get("ShowTagActionPopupCommand_Tag"));
+        var play = KeyBindingConfiguration.CreateKeyBindingFromText("VideoPlayerTogglePlayCommand_Tag", AppSettings.Get("VideoPlayerTogglePlayCommand_Tag"));
+        Assert.Equal(Key.Space, tag.KeyGesture.Key);
+        Assert.Equal(Key.LeftShift, play.KeyGesture.Key);
+
+        // A new settings screen finds the stored preset again.
+        var reopened = NewSettings();
+        Assert.Same(reopened.PauseAndRecordKeyOptions[1], reopened.SelectedPauseAndRecordKey);
+        vm.SelectedPauseAndRecordKey = vm.PauseAndRecordKeyOptions[0];
+        Assert.Equal(Key.LeftShift, KeyBindingConfiguration.CreateKeyBindingFromText("ShowTagActionPopupCommand_Tag", AppSettings.Get("ShowTagActionPopupCommand_Tag")).KeyGesture.Key);
+    }
+
+    [AvaloniaFact]
+    public void ADefaultPlaylistAddedInSettingsIsStored()
+    {
+        string name = "Corners " + Guid.NewGuid().ToString("N")[..6];
+        SettingsViewModel.DefaultPlaylists.Add(name);
+        try
+        {
+            AppSettings.Load();
+            Assert.Contains(name, AppSettings.Get("DefaultPlaylists").Split("<:::>"));
+        }
+        finally
+        {
+            SettingsViewModel.DefaultPlaylists.Remove(name);
+        }
+        Assert.DoesNotContain(name, AppSettings.Get("DefaultPlaylists"));
+    }
+
+    [AvaloniaFact]
+    public void TheLogSectionListsTheLogFiles()
+    {
+        string log = Path.Combine(Path.GetDirectoryName(ResourceManager.GetLogPath())!, "log_2001-01-02_09-00-00.txt");
+        File.WriteAllText(log, "line");
+        try
+        {
+            var vm = NewSettings();
+            Assert.True(vm.HasLogFiles);
+            var entry = Assert.Single(vm.LogFiles, f => f.FilePath == log);
+            Assert.Equal("02.01.2001 09:00:00", entry.DisplayName);
+            Assert.False(entry.IsCurrentSession);
+        }
+        finally
+        {
+            File.Delete(log);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task CloudLimitsStayUnknownWhenTheCloudCannotBeReached()
+    {
+        var limits = new CloudLimitsViewModel();
+        await limits.Load();
+
+        Assert.Equal("-", limits.MaximumFileSize);
+        Assert.Equal(long.MaxValue, limits.MaxFileBytes);
+        Assert.False(limits.IsStorageFull);
+        Assert.Equal(4, new CloudLimitsView(limits).Children.Count);
+    }
+}
