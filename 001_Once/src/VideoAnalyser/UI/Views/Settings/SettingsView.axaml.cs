@@ -261,6 +261,19 @@ public partial class SettingsView : UserControl
         CreateInterfaceSection(interfaceSettings);
         sp.Children.Add(CreateDivider());
 
+        // Opens the tutorial slides.
+        var showHelpBtn = new TextBlock()
+        {
+            Margin = new Thickness(25, 20, 0, 20),
+            Text = Labels.GetLabel("SettingsView_ShowTutorial"),
+            FontWeight = FontWeight.Bold,
+            TextDecorations = TextDecorations.Underline,
+            Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand)
+        };
+        showHelpBtn.PointerPressed += ShowHelpBtn_PointerPressed;
+        sp.Children.Add(showHelpBtn);
+        sp.Children.Add(CreateDivider());
+
         var hotkeysSection = new Border() { Margin = new Thickness(0, 2, 0, 2) };
         sp.Children.Add(hotkeysSection);
         CreateHotkeySection(hotkeysSection);
