@@ -9,17 +9,12 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Once.Drawing;
 using Once.Drawing.Timeline;
-using Once.Drawing.Timeline.Standard;
-using Once.VideoAnalyser.Common.Localization;
-using Once.VideoAnalyser.Common.Media;
-using Once.VideoAnalyser.Common.Timeline;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.ViewModels;
 using Once.VideoAnalyser.UI.Views.Draw.Toolbar;
 
 using Splat;
 using static System.Math;
-using ListItem=Once.VideoAnalyser.UI.ViewModels.ListItem;
 using Window=Avalonia.Controls.Window;
 
 namespace Once.VideoAnalyser.UI.Controls

@@ -12,8 +12,6 @@ using NLog;
 using Once.Drawing;
 using Once.Drawing.Editing;
 using Once.Drawing.Effects;
-using Once.Drawing.Presentation;
-using Once.Drawing.Solutions;
 using Once.Drawing.Symbols;
 using Once.Drawing.Symbols.Areas;
 using Once.Drawing.Symbols.Lines;

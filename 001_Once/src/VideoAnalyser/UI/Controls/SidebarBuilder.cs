@@ -241,7 +241,7 @@ internal sealed partial class SidebarBuilder
 	private (string Category, bool Player, NavigationMethod Method)? _introOutroRefocus;
 	/// <summary>A targeted seek knows its band AND which link is only visible (for exit bands); a
 	/// new selection carries no seek, so the header shows now.</summary>
-	private (IntroOutroBar.Seek Part, int Link, List<DrawingSymbol> Bands)? _seekNow;
+	private (IntroOutroBar.Seek Seek, int Page, List<DrawingSymbol> Members)? _seekNow;
 	/// <summary>The intro/outro selection header's bar - rebuilt away by any selection change,
 	/// so an in-place Duration refresh skips when the bar is gone.</summary>
 	private IntroOutroBar? _shownBar;

@@ -1,0 +1,7 @@
+namespace Once.VideoAnalyser.UI.Controls;
+
+/// <summary>The kinds of time band on the timeline: a pause, a slow-motion and a fast-motion segment.</summary>
+public enum BandKind { Pause, Slow, Fast }
+
+/// <summary>The easing of a timeline animation.</summary>
+public enum EaseKind { InOut, EaseIn, EaseOut }
