@@ -340,7 +340,7 @@ internal sealed class DocumentUndo
         return DocEquals(Snapshot(), before);
     }
 
-    public void Push(string label, object before, bool look) => Push(label, before, look, null);
+    public void Push(string label, object before, bool look = false) => Push(label, before, look, null);
 
     public void Push(string label, object before, bool look, Func<(Action Undo, Action Redo)?> alongside)
     {

@@ -13,41 +13,6 @@ namespace Once.VideoAnalyser.UI.Controls;
 
 public partial class DrawingCanvasControl : UserControl
 {
-    private sealed partial class SymbolBarButtonControl : Border
-    {
-        internal sealed partial class auu
-        {
-            #region Methods
-
-            /// <summary>
-            /// Marks the press handled even when inactive or not a left press, so the press never
-            /// bubbles to the canvas beneath the button.
-            /// </summary>
-            internal void Pressed(object? sender, PointerPressedEventArgs e)
-            {
-                e.Handled = true;
-                if (lhb._active && e.GetCurrentPoint(lhb).Properties.IsLeftButtonPressed)
-                    run();
-            }
-
-            internal void Entered(object? sender, PointerEventArgs e)
-            {
-                // Hover highlighting only applies while active; an inactive button keeps its
-                // normal fill.
-                if (lhb._active)
-                    lhb._icon.Fill = Highlighted;
-            }
-
-            /// <summary>
-            /// Resets the fill unconditionally, so a button deactivated while hovered still drops
-            /// its highlight on exit.
-            /// </summary>
-            internal void Exited(object? sender, PointerEventArgs e) => lhb._icon.Fill = Normal;
-
-            #endregion
-        }
-    }
-
     #region Fields and Properties
 
     internal sealed record PlacementSnap(

@@ -233,7 +233,7 @@ public partial class DrawingCanvasControl : UserControl
             {
                 // static: hold the symbol at the current time, then fold it into its pause
                 s.HoldAt(NewNowTime(), Pauses);
-                _pauses.HostInPause(s, fold: true);
+                _pauses.HostInPause(s, forceStatic: true);
             }
         }
         _undo.Push("behavior", before);

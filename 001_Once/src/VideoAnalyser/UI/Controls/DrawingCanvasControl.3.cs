@@ -575,7 +575,7 @@ namespace Once.VideoAnalyser.UI.Controls
             var hit = symbol.HitEffect(ShownContext(symbol), rel, postSlot);
             // This index is used against the live effect list, so the hit must come from the same
             // symbol.
-            return hit.Index < 0 || Gate.CanEffect(symbol.Effects[hit.Index]) ? hit : (-1, -1);
+            return hit.index < 0 || Gate.CanEffect(symbol.Effects[hit.index]) ? hit : (-1, -1);
         }
 
         private bool TryStartRegionHandleDrag(DrawingSymbol symbol, SKPoint rel, bool cornersOnly = false)

@@ -505,7 +505,7 @@ public partial class DrawingCanvasControl : UserControl
         DragLineCancel("pointer capture lost");
         FreehandCancel("pointer capture lost");
 
-        if (_movePhase is MoveCreatePhase.Armed or MoveCreatePhase.Dragging)
+        if (_movePhase is MoveCreatePhase.PressedRoot or MoveCreatePhase.DragBox)
         {
             MoveCreationCancel("pointer capture lost");
         }

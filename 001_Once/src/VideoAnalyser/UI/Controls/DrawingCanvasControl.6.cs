@@ -76,7 +76,7 @@ public partial class DrawingCanvasControl : UserControl
         // ScissorsLanding returns one of the cut's edges, so an edge at or before start is
         // reported as the start and anything else as the end.
         NewLog.Info($"PLAYHEAD scissors exit @{before.Video:F2}s - to the new {(edge <= start ? "start" : "end")} {edge:F2}s");
-        PlayheadSeek(new TimelineTime(edge, 0), hold: false);
+        PlayheadSeek(new TimelineTime(edge, 0));
     }
 
     /// <summary>

@@ -143,7 +143,7 @@ namespace Once.VideoAnalyser.UI.Controls
 						foreach( var symbol in withPending )
 							symbol.ApplyFrameChange( from, to );
 
-						Invalidate();
+						InvalidateVisual();
 					});
 				}
 			}
@@ -231,10 +231,10 @@ namespace Once.VideoAnalyser.UI.Controls
 
 				// Lit symbols are drawn over the ghosts so their thin strokes are not hidden
 				foreach( var symbol in litGhosts )
-					LayeredRenderer.DrawHighlight( GhostContext( tmpCanvas, ctx, symbol, selected: false ), symbol, _highlightLook, GhostAlpha );
+					LayeredRenderer.DrawHighlight( GhostContext( tmpCanvas, ctx, symbol ), symbol, _highlightLook, GhostAlpha );
 
 				if( litRight.Count > 0 )
-					drew	+= LayeredRenderer.DrawHighlight( ctx, litRight, _highlightLook, dimmed: active => !IsGroupMember( active ));
+					drew	+= LayeredRenderer.DrawHighlight( ctx, litRight, _highlightLook, fullLook: active => IsGroupMember( active ));
 
 				_perfHighlightMs += _perfClock.Elapsed.TotalMilliseconds - t2;
 

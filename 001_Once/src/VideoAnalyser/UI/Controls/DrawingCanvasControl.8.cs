@@ -182,7 +182,7 @@ namespace Once.VideoAnalyser.UI.Controls
                     return;
                 message = Labels.GetLabel("Drawing_TrackTerrain_MappedWithGaps");
                 foreach (var gap in gaps)
-                    message = message + "\n" + FormatVideoTime(gap.Item1) + " - " + FormatVideoTime(gap.Item2);
+                    message = message + "\n" + TimelineUi.FormatTime(gap.Item1) + " - " + TimelineUi.FormatTime(gap.Item2);
             }
             // After tracking, the done text is put before the notice.
             if (tracked)

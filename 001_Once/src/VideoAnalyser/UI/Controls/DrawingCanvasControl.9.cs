@@ -270,7 +270,7 @@ namespace Once.VideoAnalyser.UI.Controls
                 {
                     // Reports true only when the segment was actually added; other TimeAdd results
                     // count as not moved.
-                    bool moved = _pauses.AddSegment(video, rate, duration).result == PauseController.TimeAdd.Added;
+                    bool moved = _pauses.AddSegment(video, rate, duration).Result == PauseController.TimeAdd.Added;
                     _sidebar.RefreshBand();
                     return moved;
                 },

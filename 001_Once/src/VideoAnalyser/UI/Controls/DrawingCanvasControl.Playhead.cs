@@ -9,6 +9,7 @@ using Once.Drawing.Serialization;
 using Once.Drawing.Timeline;
 using Once.VideoAnalyser.Infrastructure;
 using Once.VideoAnalyser.Infrastructure.Enums;
+using AppEditions = Once.VideoAnalyser.Infrastructure.AppEditions;
 
 namespace Once.VideoAnalyser.UI.Controls
 {
@@ -466,14 +467,14 @@ namespace Once.VideoAnalyser.UI.Controls
                     bool resume = true;
                     // Only the bottom timeline has an axis that can hold the pause; a null hook
                     // means nothing holds it.
-                    if (SymbolsTimelinePlace == SymbolsTimeline.Bottom)
+                    if (SymbolsTimelinePlace == TimelinePlace.Docked)
                     {
                         var hold = AxisHoldsPause;
                         resume = hold == null || !hold(run.PauseId);
                     }
 
                     var folded = PauseController.PauseFoldDone(_playhead, Pauses, run, Environment.TickCount64,
-                        holdMs: 350, out var foldCommand, photoPresentation: resume, hold: !run.Released);
+                        foldMs: 350, out var foldCommand, axisFolded: resume, stripShown: !run.Released);
                     if (foldCommand == PlayheadCommand.Play)
                     {
                         NewLog.Info($"PLAYHEAD pause @{folded.At.Video:F2}s folded, video resumes");
@@ -520,7 +521,7 @@ namespace Once.VideoAnalyser.UI.Controls
                 var atActionEnd = DVM is { } viewModel
                                   && Math.Abs(viewModel.CurrentVideoTime - viewModel.CurrentVideoEndTime) < 0.05;
                 // The flag is read with Volatile.Read because it may be written on another thread.
-                var unwatch = PauseController.OpenPauseFlow(_basicTimelineOpen, Volatile.Read(in _realTimePreview), SymbolsTimelinePlace != SymbolsTimeline.Bottom);
+                var unwatch = PauseController.OpenPauseFlow(_basicTimelineOpen, Volatile.Read(in _realTimePreview), SymbolsTimelinePlace != TimelinePlace.Docked);
                 if (PauseController.RunOutFold(
                         previous, command, Pauses, unwatch, AxisHoldsPause,
                         atActionEnd,
@@ -566,7 +567,7 @@ namespace Once.VideoAnalyser.UI.Controls
                 var fold = new PauseController.PauseFold(Pauses.At(_playhead.At.Video).Id,
                     Environment.TickCount64, unwatch) { Released = true };
                 var moved = PauseController.PauseFoldDone(_playhead, Pauses, fold, fold.StartMs,
-                    holdMs: 0, out var command, photoPresentation: true, hold: false);
+                    foldMs: 0, out var command, axisFolded: true, stripShown: false);
                 // At the action's end the fold is marked Stayed at once, since the video has
                 // nowhere to go on.
                 PauseFoldNow = unwatch ? fold with { Stayed = true } : fold;
@@ -604,7 +605,7 @@ namespace Once.VideoAnalyser.UI.Controls
             }
             // With a seek pending, sameness is judged against where that seek heads, not the old
             // playhead, so a second seek to the same spot is not sent again.
-            var destination = _seekPending != 0 ? _seekWanted?.To
+            var destination = _seekPending != 0 ? _seekWanted?.Video
                                                 ?? _seekTarget : before.At.Video;
             var sameFrame = Math.Abs(moved.At.Video - destination) <= Pauses.AtTolerance;
             if (sameFrame && !quiet) NewLog.Info($"PLAYHEAD seek ({moved.At.Video:F2}s, +{moved.At.Pause:F2}s) same frame");

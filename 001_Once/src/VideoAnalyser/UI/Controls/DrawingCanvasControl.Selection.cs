@@ -443,7 +443,7 @@ public partial class DrawingCanvasControl : UserControl
     private double StopPlayheadForRun()
     {
         // A dormant player is also halted, so the run reads a fixed frame.
-        var holding = _playhead.Playing || PlayerTransport() == TimeHost.PlayerState.Dormant;
+        var holding = _playhead.Playing || PlayerTransport() == Transport.Ended;
         if (holding)
             PublishPlayhead(_playhead.Halt(), PlayheadCommand.HoldFrame, false);
 
@@ -457,7 +457,7 @@ public partial class DrawingCanvasControl : UserControl
     private void PlayAfterRun(string run)
     {
         // Playback is not toggled when already playing, since the command would pause it.
-        if (_playhead.Playing || PlayerTransport() == TimeHost.PlayerState.Dormant) return;
+        if (_playhead.Playing || PlayerTransport() == Transport.Ended) return;
 
         // A failing play command is logged and does not end the run.
         try { DVM?.VideoPlayerTogglePlayCommand?.Execute(null); }

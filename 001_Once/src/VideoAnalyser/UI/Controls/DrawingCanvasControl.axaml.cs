@@ -148,7 +148,7 @@ public partial class DrawingCanvasControl : UserControl
 
         _sidebar.Detach();
         if (_currentCategory != null) _currentCategory.CurrentChanged -= OnStyleChanged;
-        DVM?.EndDrawnStyle(keepOpen: true);
+        DVM?.EndDrawnStyle(kept: true);
         WatchCategories(null);
 
         Once.VideoAnalyser.Infrastructure.AppSettings.Changed -= OnAppSettingChanged;
@@ -240,7 +240,7 @@ public partial class DrawingCanvasControl : UserControl
         MoveCreationCancel("move-a-player");
         DragLineCancel("tool switch");
         FreehandCancel("tool switch");
-        if (category.Archetype != DrawingToolArchetype.None || TimeToolArmed) { Deselect(); }
+        if (category.Archetype != DrawingSymbols.Creation.CreationArchetype.None || TimeToolArmed) { Deselect(); }
         _sidebar.Update();
         DeselectAllRecentElements();
 

@@ -178,12 +178,12 @@ namespace Once.VideoAnalyser.UI.Controls
 
         private object? _cameraBefore;
         private CameraPerspective _cameraPressed;
-        private (Once.Drawing.DrawingSymbol, CameraPerspective)[]? _cameraValues;
+        private (Once.Drawing.DrawingSymbol Symbol, CameraPerspective Camera)[]? _cameraValues;
         private TimelineTime? _cameraAllMoment;
 
         private List<AllSize>? _allSizes;
         private object? _allSizeBefore;
-        private (float, float) _allSizeRange;
+        private (float Lo, float Hi) _allSizeRange;
         private float? _allSizeApplied;
         private int[]? _allSizeShown;
         private TimelineTime _allSizeAt;
@@ -370,7 +370,7 @@ namespace Once.VideoAnalyser.UI.Controls
 
         private double _seekTarget;
 
-        private (double sec, bool frameStep, bool edited)? _seekWanted;
+        private (double Video, bool Nearest, bool Quiet)? _seekWanted;
 
         /// <summary>The transport forwards this: true while any
         /// hold-the-playhead axis is active.</summary>

@@ -269,7 +269,7 @@ public partial class DrawingCanvasControl
             if (!ReferenceEquals(member, owner)
                 && SymbolMenu.OwnItem(member, entry.Action) is { } own)
                 RunActionWithStepKeys(member, own);
-        _undo.Push($"action {key}", revert, merge: false);
+        _undo.Push($"action {key}", revert, look: false);
         NewLog.Info($"ACTION {key} (menu){(members.Length > 1 ? $" x{members.Length}" : "")}");
         // Posted rather than called directly, so the sidebar rebuilds after the menu has finished
         // closing.
@@ -403,6 +403,6 @@ public partial class DrawingCanvasControl
     {
         var revert = _undo.Capture();
         _pauses.SetAllDurations(seconds);
-        _undo.Push(label, revert, merge: false);
+        _undo.Push(label, revert, look: false);
     }
 }

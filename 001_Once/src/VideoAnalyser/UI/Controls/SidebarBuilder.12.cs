@@ -232,7 +232,7 @@ internal sealed partial class SidebarBuilder {
             thickness ? property.Group == EditGroup.Line && property.Key == ThicknessKey
             : property.Group is EditGroup.Properties or EditGroup.Text && SizeKeys.Contains(property.Key));
 
-    internal static (float Low, float High)? AllSizeRange(DrawingSymbol symbol, EditProperty property) {
+    internal static (float Lo, float Hi)? AllSizeRange(DrawingSymbol symbol, EditProperty property) {
         var design = DesignSize(symbol.GetType(), property.Key) is { } fixedDesign && fixedDesign > 0
             ? fixedDesign : AsSize(property.GetBoxed());
         if (!(design > 0)) return null;

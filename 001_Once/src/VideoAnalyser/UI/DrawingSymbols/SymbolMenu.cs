@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Once.Drawing;
 using Once.Drawing.Editing;
+using Once.Drawing.Effects;
 using Once.Drawing.Symbols.Compounds;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Controls;
@@ -42,7 +43,7 @@ internal static class SymbolMenu
 {
     /// <summary>The lines of the menu for <paramref name="symbol"/>, in the order they show.</summary>
     public static List<SymbolMenuEntry> Items(DrawingSymbol symbol, DrawingSymbol[] members, List<SymbolMenuEntry> trackingLines,
-        SymbolMenuDocument document, bool canEdit, bool canEffect)
+        SymbolMenuDocument document, bool canEdit, Func<IDrawingEffect, bool> canEffect)
     {
         var items = new List<SymbolMenuEntry>();
         // The drawing's own actions change it, so they are offered only while editing is allowed.
@@ -65,7 +66,7 @@ internal static class SymbolMenu
 
     /// <summary>The member's own action under the key of <paramref name="action"/>, or null when it has none.</summary>
     public static ActionEditProperty? OwnItem(DrawingSymbol member, ActionEditProperty action) =>
-        OwnActions(member, true).FirstOrDefault(own => own.Key == action.Key);
+        OwnActions(member, _ => true).FirstOrDefault(own => own.Key == action.Key);
 
     /// <summary>The name of the toolbar category that holds drawings of this one's type, or null.</summary>
     public static string? PinCategory(DrawingSymbol symbol, IEnumerable<DrawingToolCategory>? categories) =>
@@ -107,12 +108,13 @@ internal static class SymbolMenu
     private static SymbolMenuEntry DocumentEntry(string key, string name, string labelKey, string icon, Action run, bool enabled) =>
         new(new ActionEditProperty(key, name, run) { LabelKey = labelKey }, icon, fromDocument: true, enabled: enabled);
 
-    private static IEnumerable<ActionEditProperty> OwnActions(DrawingSymbol symbol, bool withEffects)
+    private static IEnumerable<ActionEditProperty> OwnActions(DrawingSymbol symbol, Func<IDrawingEffect, bool> canEffect)
     {
         foreach (var property in symbol.GetEditProperties())
             if (property is ActionEditProperty action) yield return action;
-        if (!withEffects) yield break;
+        // An effect's actions are offered only where the licence allows that effect.
         for (int i = 0; i < symbol.Effects.Count; i++)
+            if (canEffect(symbol.Effects[i]))
             foreach (var property in symbol.Effects[i].GetEditProperties())
                 if (property is ActionEditProperty action)
                     yield return new ActionEditProperty($"fx:{i}:{action.Key}", action.Name, action.Run) { LabelKey = action.LabelKey };
