@@ -38,9 +38,9 @@ public partial class DrawingCanvasControl : UserControl
     /// <summary>Presses an effect drawn on <paramref name="symbol"/>: a hit on one of
     /// the effect's parts starts dragging its handle, any other hit opens the effect's
     /// page.</summary>
-    private bool TryPressEffect(DrawingSymbol symbol, SKPoint rel, bool post, bool requireHandle = false)
+    private bool TryPressEffect(DrawingSymbol symbol, SKPoint rel, bool sentinelOnly, bool turdletsFirst = false)
     {
-        var (effectIndex, partIndex) = HitEffect(symbol, rel, post);
+        var (effectIndex, partIndex) = HitEffect(symbol, rel, sentinelOnly);
         if (effectIndex < 0)
         {
             return false;
@@ -64,9 +64,9 @@ public partial class DrawingCanvasControl : UserControl
             }
         }
 
-        // With requireHandle set, a hit that finds no part handle is not taken, so the caller can
+        // With turdletsFirst set, a hit that finds no part handle is not taken, so the caller can
         // treat the press some other way.
-        if (requireHandle && handle == null)
+        if (turdletsFirst && handle == null)
         {
             return false;
         }

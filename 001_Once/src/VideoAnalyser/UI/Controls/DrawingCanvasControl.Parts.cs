@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Once.Drawing;
 using Once.Drawing.Rendering;
 using Once.VideoAnalyser.Infrastructure;
@@ -36,4 +37,7 @@ public partial class DrawingCanvasControl
         await CopySymbols(symbols);
         DeleteSymbolsFromTimeline(symbols.ToList());
     }
+
+    /// <summary>Whether the symbol belongs to the selected group, which is lit in the full look; other lit symbols (hovered ones) are dimmed.</summary>
+    private bool IsGroupMember(DrawingSymbol symbol) => Array.IndexOf(Volatile.Read(ref _selection), symbol) >= 0;
 }

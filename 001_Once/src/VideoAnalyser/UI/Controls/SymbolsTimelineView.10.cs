@@ -41,8 +41,8 @@ internal sealed partial class SymbolsTimelineView : UserControl {
             }
             // In the basic look a pointer in the lead padding before the action domain scrubs to
             // the domain's start instead of to a time outside it.
-            ScrubTo(Options.Look == TimelineLook.Basic && LeadPadScrub(point.X, RailWidthPx, TimeToX(ActionDomain().From))
-                ? ActionDomain().From : ScrubTimeAt(point.X), true);
+            ScrubTo(Options.Look == TimelineLook.Basic && LeadPadScrub(point.X, RailWidthPx, TimeToX(ActionDomain().Start))
+                ? ActionDomain().Start : ScrubTimeAt(point.X), true);
             break;
         case DragMode.Move: {
             // The whole selection moves together by the pointer's movement, as one undo step.
@@ -62,7 +62,7 @@ internal sealed partial class SymbolsTimelineView : UserControl {
                 break;
             }
             var range = TimelineKeying.MoveRange(MoveParts(pauses));
-            var clamped = Math.Clamp(delta, range.MinDelta, range.MaxDelta);
+            var clamped = Math.Clamp(delta, range.Low, range.High);
             // A clamped delta no longer lands on the snap target, so the snap line would mark a
             // time the selection isn't at.
             if (clamped != delta) _snapLineTime = null;  // The selection hit the edit domain: no claim.
@@ -80,7 +80,7 @@ internal sealed partial class SymbolsTimelineView : UserControl {
                 // or the start at grab, but never before the action domain. Without them the edit
                 // domain start is the floor.
                 var floor = Options.EditBounds != null
-                    ? Math.Max(Math.Min(Math.Min(EditDomainStart, ViewStart), _dragLeadStartAtGrab), ActionDomain().From)
+                    ? Math.Max(Math.Min(Math.Min(EditDomainStart, ViewStart), _dragLeadStartAtGrab), ActionDomain().Start)
                     : EditDomainStart;
                 // The upper bound keeps at least MinDurationSeconds before the fixed end; Math.Max
                 // keeps the clamp valid when the end already sits within that distance of the
@@ -89,7 +89,7 @@ internal sealed partial class SymbolsTimelineView : UserControl {
                 // The cage's minimum bounds the start, but never above where the start was at
                 // grab, so a symbol already outside its cage can still be trimmed back to its grab
                 // start.
-                start = Math.Max(start, Math.Min(TimelineKeying.DragCage(_dragLead, pauses).Min, _dragLeadStartAtGrab));
+                start = Math.Max(start, Math.Min(TimelineKeying.DragCage(_dragLead, pauses).Start, _dragLeadStartAtGrab));
                 _dragLead.Window = _dragLead.Window with { From = TimelineKeying.PlantStart(_dragLead, start, GripSeconds, pauses) };
                 InvalidateSelectionAndHost();
             }
@@ -100,12 +100,12 @@ internal sealed partial class SymbolsTimelineView : UserControl {
                     SnapTargets(new HashSet<DrawingSymbol> { _dragLead }), SnapX);
                 _snapLineTime = snapHit;
                 var ceiling = Options.EditBounds != null
-                    ? Math.Min(Math.Max(Math.Max(EditDomainEnd, ViewEnd), _dragLeadStartAtGrab + _dragLeadDurationAtGrab), ActionDomain().To)
+                    ? Math.Min(Math.Max(Math.Max(EditDomainEnd, ViewEnd), _dragLeadStartAtGrab + _dragLeadDurationAtGrab), ActionDomain().End)
                     : EditDomainEnd;
                 var end = Math.Clamp(frame, Math.Min(_dragLeadStartAtGrab + MinDurationSeconds, ceiling), ceiling);
                 // The cage's maximum bounds the end, but never below the end at grab, for the same
                 // reason as the left trim.
-                end = Math.Min(end, Math.Max(TimelineKeying.DragCage(_dragLead, pauses).Max, _dragLeadStartAtGrab + _dragLeadDurationAtGrab));
+                end = Math.Min(end, Math.Max(TimelineKeying.DragCage(_dragLead, pauses).End, _dragLeadStartAtGrab + _dragLeadDurationAtGrab));
                 _dragLead.Window = _dragLead.Window with { To = TimelineKeying.PlantEnd(_dragLead, end, GripSeconds, pauses) };
                 InvalidateSelectionAndHost();
             }
@@ -187,7 +187,7 @@ internal sealed partial class SymbolsTimelineView : UserControl {
                 // A pinned end counts as the clip end; a stored end past the clip is treated as
                 // the clip end too.
                 var otherEdge = Math.Min(window.IsToPinned ? clipEnd : pauses.ToPresentation(window.To), clipEnd);
-                var (frame, snapHit) = TimelineSnap.Apply(time, _pixelsPerSecond, _snapEnabled, SnapTargets([]), SnapX);
+                var (frame, snapHit) = TimelineSnap.Apply(time, _pixelsPerSecond, _snapEnabled, SnapTargets(new HashSet<DrawingSymbol>()), SnapX);
                 _snapLineTime = snapHit;
                 // The start keeps at least the minimum length before the other edge; Math.Max
                 // keeps the bounds valid when the window is shorter than that.
@@ -202,7 +202,7 @@ internal sealed partial class SymbolsTimelineView : UserControl {
                 var length = Math.Min(MinDurationSeconds, Math.Max(0.0, clipEnd - lead));
                 var window = _draggedEffect.VisibilityWindows[_selectedEffectWindow];
                 var otherEdge = Math.Max(pauses.ToPresentation(window.From), lead);
-                var (frame, snapHit) = TimelineSnap.Apply(time, _pixelsPerSecond, _snapEnabled, SnapTargets([]), SnapX);
+                var (frame, snapHit) = TimelineSnap.Apply(time, _pixelsPerSecond, _snapEnabled, SnapTargets(new HashSet<DrawingSymbol>()), SnapX);
                 _snapLineTime = snapHit;
                 var end = Math.Clamp(frame, Math.Min(clipEnd, otherEdge + length), clipEnd);
                 var clip = _draggedEffectSymbol.ResolvedPres(pauses, pauses.FrameSeconds);
@@ -264,7 +264,7 @@ internal sealed partial class SymbolsTimelineView : UserControl {
             var grabbedTracks = new HashSet<PropertyTrack>();
             foreach (var (track, _, _) in _keysAtGrab.Values) grabbedTracks.Add(track);
             var (frame, snapHit) = TimelineSnap.Apply(_dragKeyGrabPresentation + delta, _pixelsPerSecond, _snapEnabled,
-                SnapTargets([], _keysAtGrab.Keys, grabbedTracks), SnapX);
+                SnapTargets(new HashSet<DrawingSymbol>(), _keysAtGrab.Keys, grabbedTracks), SnapX);
             // Only the grabbed key snaps; the other keys keep their offsets from it.
             if (snapHit != null) delta = frame - _dragKeyGrabPresentation;
             _snapLineTime = snapHit;
@@ -326,7 +326,7 @@ internal sealed partial class SymbolsTimelineView : UserControl {
             break;
         }
         case DragMode.Rubber:
-            _rubber = (_rubber.X0, _rubber.Y0, point.X, point.Y);
+            _rubber = (_rubber.StartX, _rubber.StartY, point.X, point.Y);
             break;
         }
         // Bounds may have changed, so cached rows are dropped and rebuilt at the next paint.

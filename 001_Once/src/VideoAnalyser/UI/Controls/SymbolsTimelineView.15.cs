@@ -11,21 +11,21 @@ namespace Once.VideoAnalyser.UI.Controls;
 
 internal sealed partial class SymbolsTimelineView : UserControl
 {
-    internal enum DragMode { None, Scrub, Move, TrimLeft, TrimRight, MoveKeys, PauseMove, PauseResize, SegmentMove, SegmentTrimLeft, SegmentTrimRight, Rubber, Pan, RowDrag, EffectMove, EffectTrimLeft, EffectTrimRight, EffectRowDrag, IntroEdge, OutroEdge }
+    internal enum DragMode { None, Scrub, Move, TrimLeft, TrimRight, MoveKeys, PauseMove, PauseResize, SegmentMove, SegmentTrimLeft, SegmentTrimRight, Rubber, Pan, RowDrag, EffectMove, EffectTrimLeft, EffectTrimRight, EffectRowDrag, IntroEdge, OutroEdge, BandMove, BandResize, PauseBandMove }
 
     /// <summary>Which half of the ruler a press started on: the seek half, or the
     /// resize strip.</summary>
     internal enum RulerPress { None, Seek, Resize }
 
     /// <summary>Which part of the footprint strip a press started on.</summary>
-    internal enum FootPart { None, Seek, Resize, SegmentTrimLeft, SegmentTrimRight, SegmentBody, SegmentSelect }
+    internal enum FootPart { None, Seek, Resize, SegmentTrimLeft, SegmentTrimRight, SegmentBody, SegmentSelect, SegmentMove }
 
     /// <summary>What a press in the pause band owns: nothing, a pause's head, its
     /// body, or its resize edge.</summary>
-    internal enum PauseBandPress { Outside, Head, Body, Resize }
+    internal enum PauseBandPress { Outside, Head, Body, Resize, Playhead, Others }
 
     /// <summary>Whether a row group's toggle shows its rows as shown or hidden.</summary>
-    private enum RowsToggleState { None, Shown, Hidden }
+    private enum RowsToggleState { None, Shown, Hidden, NoEffects }
 
     // Paints the pieces of one repaint onto its canvas: the clip bars, the row
     // rail's icons, the selected row's rail and the hover pill.

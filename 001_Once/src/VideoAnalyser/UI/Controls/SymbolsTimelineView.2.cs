@@ -47,7 +47,7 @@ internal sealed partial class SymbolsTimelineView : UserControl
 
 	private Dictionary<DrawingSymbol, double> _clipStartsAtGrab = new();
 	private Dictionary<PropertyKeyFrame, (PropertyTrack, DrawingSymbol, double)> _keysAtGrab = new();
-	private List<(DrawingEffectBase, DrawingSymbol, TimelineWindow[])> _effectWindowsAtGrab = new();
+	private List<(DrawingEffectBase Effect, DrawingSymbol Symbol, TimelineWindow[] Windows)> _effectWindowsAtGrab = new();
 	private HashSet<DrawingSymbol> _rubberBase = new();
 	private HashSet<PropertyKeyFrame> _rubberBaseKeys = new();
 	private HashSet<DrawingEffectBase> _rubberBaseEffects = new();

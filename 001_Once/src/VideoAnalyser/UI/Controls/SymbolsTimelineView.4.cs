@@ -29,7 +29,7 @@ internal sealed partial class SymbolsTimelineView : UserControl
         if (part == FootPart.Resize)
             return (PauseBandPress.Resize, Guid.Empty);
         (Guid Id, bool Solo, double X0) band;
-        if (part == FootPart.Seek && BandAt(xPx, bands) is { Solo: true } at)
+        if (part == FootPart.Seek && BandAt(xPx, bands) is { Item2: true } at)
             band = at;
         else
             return (PauseBandPress.Outside, Guid.Empty);
@@ -395,7 +395,7 @@ internal sealed partial class SymbolsTimelineView : UserControl
 
     private void KeepInAxis()
     {
-        if (_drag is not Drag.None)
+        if (_drag is not DragMode.None)
             return;
         var fit = FitPixelsPerSecond;
         // Adopts a new zoom only when the fit changed, or when zoom is off and the view drifted

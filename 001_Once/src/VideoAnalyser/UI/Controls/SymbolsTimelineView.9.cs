@@ -76,7 +76,7 @@ namespace Once.VideoAnalyser.UI.Controls
             _appliedDelta = 0;
             _clipStartsAtGrab = new Dictionary<DrawingSymbol, double>();
             _keysAtGrab = new Dictionary<PropertyKeyFrame, (PropertyTrack, DrawingSymbol, double)>();
-            _effectWindowsAtGrab = new List<(DrawingEffectBase, DrawingSymbol, TimelineWindow[])>();
+            _effectWindowsAtGrab = new List<(DrawingEffectBase Effect, DrawingSymbol Symbol, TimelineWindow[] Windows)>();
             foreach (Row row in BuildRows())
             {
                 // A key is recorded at most once, because the dictionary is keyed by frame and a

@@ -182,7 +182,7 @@ internal sealed partial class SymbolsTimelineView : UserControl
 
     Guid _pauseClickId;
     PauseController.ResizeStart _pauseResizeStart;
-    (double X, double Y, double W, double H) _rubber;
+    (double StartX, double StartY, double EndX, double EndY) _rubber;
     internal TimelineViewOptions Options { get; }
 
     double _panScrollXAtGrab;

@@ -8,32 +8,11 @@ using Once.Drawing.Editing;
 using Once.Drawing.Effects;
 using Once.Drawing.Symbols.Compounds;
 using Once.VideoAnalyser.Localization;
-using Once.VideoAnalyser.UI.Controls;
+using Once.VideoAnalyser.UI.DrawingSymbols;
 using Once.VideoAnalyser.UI.DrawingSymbols.Creation;
 using Once.VideoAnalyser.UI.Views.Draw.Toolbar;
 
-namespace Once.VideoAnalyser.UI.DrawingSymbols;
-
-/// <summary>
-/// The document half of a drawing's menu: what acts on the document rather than inside one drawing.
-/// </summary>
-public sealed class SymbolMenuDocument(
-    Action<DrawingSymbol> cut,
-    Action<DrawingSymbol> copy,
-    Action<DrawingSymbol> delete,
-    Func<DrawingSymbol, string?> pin,
-    Action<DrawingSymbol, string> saveStyle,
-    Action<PolyBase, int> deleteNode,
-    int? node)
-{
-    public Action<DrawingSymbol> Cut { get; } = cut;
-    public Action<DrawingSymbol> Copy { get; } = copy;
-    public Action<DrawingSymbol> Delete { get; } = delete;
-    public Func<DrawingSymbol, string?> Pin { get; } = pin;
-    public Action<DrawingSymbol, string> SaveStyle { get; } = saveStyle;
-    public Action<PolyBase, int> DeleteNode { get; } = deleteNode;
-    public int? Node { get; } = node;
-}
+namespace Once.VideoAnalyser.UI.Controls;
 
 /// <summary>
 /// The right-button menu of a drawing: its own actions, the tracking lines, then the document
