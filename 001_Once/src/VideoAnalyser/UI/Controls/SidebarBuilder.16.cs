@@ -24,13 +24,13 @@ namespace Once.VideoAnalyser.UI.Controls;
 
 internal sealed partial class SidebarBuilder
 {
-	private sealed partial class bbf
+	private sealed partial class ColorRowState
 	{
-		internal void OnOpening(object a, EventArgs b)
+		internal void FlyoutOpening(object a, EventArgs b)
 		{
 			// Snapshot the colour before any change so Cancel can put it back when the edit run
 			// cannot be cancelled.
-			SKColor v = this.mzn();
+			SKColor v = this.Current();
 			this.before = v;
 			this.modelBefore.Clear();
 			// Only the fill-shine key keeps a per-symbol snapshot, taking both its own value and
@@ -39,14 +39,14 @@ internal sealed partial class SidebarBuilder
 			bool flag = this.key == SidebarBuilder.FillShineKey;
 			if (flag)
 			{
-				foreach (DrawingSymbol i in this.mzj.Members)
+				foreach (DrawingSymbol i in this.builder.Members)
 				{
 					this.modelBefore.Add((i, i.FindEditProperty(this.key)?.GetBoxed(), i.FindEditProperty(SidebarBuilder.AmbientKey)?.GetBoxed()));
 				}
 			}
 			// Hold the edit run open while the flyout shows, so every live change made in the
 			// picker joins one run that Cancel can drop as a whole.
-			this.mzj.HoldRun(this.run, true);
+			this.builder.HoldRun(this.run, true);
 			// The picker and swatches are built once, on the first opening; later openings only
 			// push the current colour into the existing picker.
 			bool flag3 = this.picker == null;
@@ -62,7 +62,7 @@ internal sealed partial class SidebarBuilder
 				};
 				this.picker.SetInputBoxLook(SidebarBuilder.PopupField, SidebarBuilder.PopupFieldHover, SidebarBuilder.PopupField, SidebarBuilder.FaceHoverBorder, SidebarBuilder.FaceCorner);
 				this.picker.EyeDropColorPicker.IsVisible = false;
-				this.picker.LostFocus += this.mzl ?? (this.mzl = new EventHandler<FocusChangedEventArgs>(this.OnPickerLostFocus));
+				this.picker.LostFocus += this.OnPickerLostFocus;
 				// UpdateControlData may report the starting colour back through OnPicked; the
 				// filling flag makes PickerFill ignore that echo so merely opening the flyout
 				// applies nothing.
@@ -89,7 +89,7 @@ internal sealed partial class SidebarBuilder
 					SidebarBuilder.PickerSwatch swatch = new SidebarBuilder.PickerSwatch();
 					swatch.fill = pickerFill;
 					swatch.choice = SidebarBuilder.Palette[j];
-					Button button = this.mzp(null, SidebarBuilder.HexOf(swatch.choice), new Action(swatch.Pick));
+					Button button = this.Swatch(null, SidebarBuilder.HexOf(swatch.choice), new Action(swatch.Pick));
 					button.Width = (button.Height = SidebarBuilder.PaletteSide);
 					this.palette.Add((swatch.choice, button, TimelineUi.Brush(swatch.choice)));
 					// A new horizontal row starts at every sixth swatch, so the palette wraps six
@@ -109,7 +109,7 @@ internal sealed partial class SidebarBuilder
 					(children[children.Count - 1] as StackPanel).Children.Add(button);
 				}
 				this.custom.Children.Insert(1, stackPanel2);
-				this.mzs(v);
+				this.Show(v);
 			}
 			else
 			{
@@ -121,33 +121,33 @@ internal sealed partial class SidebarBuilder
 		{
 			// Refresh is posted rather than run inline so it happens after the focus change has
 			// finished.
-			Dispatcher.UIThread.Post(this.mzk ?? (this.mzk = new Action(this.RefreshBinding)), default(DispatcherPriority));
+			Dispatcher.UIThread.Post(this.RefreshBinding, default(DispatcherPriority));
 		}
 
 		internal void RefreshBinding()
 		{
-			this.mzj.Refresh(this.binding, true);
+			this.builder.Refresh(this.binding, true);
 		}
 
 		internal void Cancel()
 		{
 			// When CancelRun succeeds the run's edits are already gone, and only the flyout is
 			// hidden; the manual restore runs only when the run could not be cancelled.
-			bool flag = this.mzj.CancelRun(this.run);
+			bool flag = this.builder.CancelRun(this.run);
 			if (!flag)
 			{
 				bool flag2 = this.key != SidebarBuilder.FillShineKey;
 				if (flag2)
 				{
-					this.mzt(this.before);
+					this.Apply(this.before);
 				}
 				else
 				{
 					// Fill shine is restored from the per-symbol snapshot inside an edit on the
 					// same run, because one colour cannot restore two properties on each member.
-					this.mzj.ApplyEdit(null, this.mzm ?? (this.mzm = new Action(this.RestoreModel)), this.run, false, null);
+					this.builder.ApplyEdit(null, this.RestoreModel, this.run, false, null);
 				}
-				this.mzj.Refresh(this.binding, true);
+				this.builder.Refresh(this.binding, true);
 			}
 			this.flyout.Hide();
 		}
@@ -172,15 +172,15 @@ internal sealed partial class SidebarBuilder
 			}
 		}
 
-		internal void Close()
+		internal void Confirm()
 		{
 			this.flyout.Hide();
 		}
 
-		internal void ShowShown(object value)
+		internal void Put(object value)
 		{
 			SKColor sklColor = (SKColor)value;
-			this.mzs(sklColor);
+			this.Show(sklColor);
 			// Do not overwrite the picker while the user is typing in one of its text boxes, or
 			// the input would be replaced mid-edit; the swatch highlight is still updated.
 			bool flag = this.picker == null || (this.picker.IsKeyboardFocusWithin && TopLevel.GetTopLevel(this.picker)?.FocusManager?.GetFocusedElement() is TextBox);
@@ -190,7 +190,7 @@ internal sealed partial class SidebarBuilder
 			}
 		}
 
-		internal void SizeSwatches(double width)
+		internal void Fit(double width)
 		{
 			// Swatch size comes from the width left after the label column.
 			double num = SidebarBuilder.SwatchSideFor(width - SidebarBuilder.LabelColumn);
@@ -206,38 +206,27 @@ internal sealed partial class SidebarBuilder
 			}
 		}
 
-		internal void OnSizeChanged(object a, SizeChangedEventArgs args)
+		internal void RowSizeChanged(object a, SizeChangedEventArgs args)
 		{
 			bool flag = args.WidthChanged;
 			if (flag)
 			{
-				this.SizeSwatches(args.NewSize.Width);
+				this.Fit(args.NewSize.Width);
 			}
-		}
-	}
-
-	private sealed class PaletteChoice
-	{
-		public SKColor choice;
-		public SidebarBuilder.bbf state;
-
-		internal void Pick()
-		{
-			this.state.mzt(this.state.mzo(this.choice));
 		}
 	}
 
 	private sealed class PickerFill
 	{
 		public bool filling;
-		public SidebarBuilder.bbf state;
+		public SidebarBuilder.ColorRowState state;
 
 		internal void OnPicked(string a, SKColor color)
 		{
 			bool flag = this.filling;
 			if (!flag)
 			{
-				this.state.mzv(color);
+				this.state.Preview(color);
 			}
 		}
 	}
@@ -250,9 +239,9 @@ internal sealed partial class SidebarBuilder
 		internal void Pick()
 		{
 			// Picking a preset applies it and also moves the picker to match, unlike
-			// PaletteChoice, which goes through mzt without touching the picker.
-			SKColor sklColor = this.fill.state.mzo(this.choice);
-			this.fill.state.mzv(sklColor);
+			// a row swatch, which goes through Apply without touching the picker.
+			SKColor sklColor = this.fill.state.Chosen(this.choice);
+			this.fill.state.Preview(sklColor);
 			this.fill.state.picker.ShowColor(this.fill.state.key, sklColor);
 		}
 	}

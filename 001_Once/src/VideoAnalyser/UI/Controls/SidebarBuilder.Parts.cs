@@ -1,8 +1,13 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Shapes;
+using Avalonia.Media;
+using Once.Drawing;
 using Once.Drawing.Timeline;
+using SkiaSharp;
 
 namespace Once.VideoAnalyser.UI.Controls;
 
@@ -67,5 +72,100 @@ internal sealed partial class SidebarBuilder
                 Longest = System.Math.Max(Longest, other.Longest),
             };
         }
+    }
+
+    /// <summary>
+    /// A colour row's state: the preset swatches, the no-colour and add swatches, and the flyout
+    /// with the custom picker whose live changes join one edit run that Cancel drops.
+    /// </summary>
+    private sealed partial class ColorRowState
+    {
+        public SidebarBuilder builder;
+        public bool inBlock;
+        public string key;
+        public string title;
+        public Binding binding;
+        public IBrush green;
+        public StackPanel custom;
+        public Flyout flyout;
+        public Path plus;
+        public Button add;
+        public Button none;
+        public List<(SKColor Color, Button Button, IBrush Brush)> choices;
+        public List<(SKColor Color, Button Button, IBrush Brush)> palette;
+        public StackPanel swatches;
+        public ColorControl picker;
+        public SKColor before;
+        public string run;
+        public List<(DrawingSymbol symbol, object value, object ambient)> modelBefore;
+        public Grid row;
+
+        /// <summary>The colour the property holds now.</summary>
+        internal SKColor Current() =>
+            binding.Fit(binding.Property.GetBoxed()) is SKColor color ? color : SKColors.White;
+
+        /// <summary>A swatch button: the content drawn in it, or the colour its tip names.</summary>
+        internal Button Swatch(Control content, string tip, Action pick)
+        {
+            var button = new Button
+            {
+                Width = PaletteSide,
+                Height = PaletteSide,
+                MinWidth = 0,
+                MinHeight = 0,
+                Padding = new Thickness(0),
+                BorderThickness = new Thickness(2),
+                BorderBrush = Brushes.Transparent,
+                CornerRadius = new CornerRadius(4),
+                Content = content,
+                Background = content is null && Color.TryParse(tip, out var color) ? new SolidColorBrush(color) : Brushes.Transparent,
+            };
+            ToolTip.SetTip(button, tip);
+            button.Click += (_, _) => pick();
+            return button;
+        }
+
+        /// <summary>Rims the swatch of the shown colour (the no-colour swatch for a transparent one).</summary>
+        internal void Show(SKColor color)
+        {
+            foreach (var (choice, button, _) in choices.Concat(palette))
+                button.BorderBrush = color.Alpha > 0 && choice.WithAlpha(color.Alpha) == color ? green : Brushes.Transparent;
+            if (none is not null) none.BorderBrush = color.Alpha == 0 ? green : Brushes.Transparent;
+        }
+
+        /// <summary>A preset as it is applied: it keeps the alpha of a see-through colour, and a colour that was none becomes solid.</summary>
+        internal SKColor Chosen(SKColor choice)
+        {
+            byte alpha = Current().Alpha;
+            return choice.WithAlpha(alpha == 0 ? (byte)255 : alpha);
+        }
+
+        /// <summary>Commits a colour as its own undo step.</summary>
+        internal void Apply(SKColor color)
+        {
+            builder.Commit(binding, color);
+            Show(color);
+        }
+
+        /// <summary>A live change from the picker, inside the held run.</summary>
+        internal void Preview(SKColor color)
+        {
+            builder.Commit(binding, color, keyable: false, undoKey: run);
+            Show(color);
+        }
+
+        internal void Pick(SKColor choice) => Apply(Chosen(choice));
+
+        internal void PickNone() => Apply(Current().WithAlpha(0));
+
+        /// <summary>The flyout closed: the held run ends as one step and the row shows the value.</summary>
+        internal void FlyoutClosed(object sender, EventArgs e)
+        {
+            builder.HoldRun(run, false);
+            builder.Refresh(binding, true);
+        }
+
+        /// <summary>The row left the tree: its flyout goes with it.</summary>
+        internal void AddDetached(object sender, VisualTreeAttachmentEventArgs e) => flyout.Hide();
     }
 }
