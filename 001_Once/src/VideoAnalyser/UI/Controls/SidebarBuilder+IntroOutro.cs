@@ -29,16 +29,16 @@ internal sealed partial class SidebarBuilder
     private void BuildIntroOutro(
         string undoPrefix,
         IReadOnlyList<string> introKeys,
-        System.Func<IntroSetting> intro, System.Func<OutroSetting> outro,
-        System.Func<double> naturalIntro, System.Func<double> naturalOutro,
-        System.Action<System.Action<IntroSetting, OutroSetting>> each,
-        System.Action<bool, string, double, System.Func<bool>> preview,
-        System.Action<string, double, string, double, System.Func<bool>> whole)
+        System.Func<IntroSetting> getIntro, System.Func<OutroSetting> getOutro,
+        System.Func<double> getIntroSeconds, System.Func<double> getOutroSeconds,
+        System.Action<System.Action<IntroSetting, OutroSetting>> write,
+        System.Action<bool, string, double, System.Func<bool>> previewEdge,
+        System.Action<string, double, string, double, System.Func<bool>> previewWhole)
     {
         // Each end's bar range comes from its style and the natural length the caller reports, so
         // a style whose range is empty shows "none" in place of a Seconds control.
-        var range = IntroOutroStyles.IntroRange(intro().Style, naturalIntro());
-        var exit = IntroOutroStyles.OutroRange(outro().Style, naturalOutro());
+        var range = IntroOutroStyles.IntroRange(getIntro().Style, getIntroSeconds());
+        var exit = IntroOutroStyles.OutroRange(getOutro().Style, getOutroSeconds());
         var bar = new IntroOutroBar { IntroRange = range, OutroRange = exit };
         _shownBar = bar;
         AutomationProperties.SetName(bar, Localized("IntroOutro"));
@@ -47,7 +47,7 @@ internal sealed partial class SidebarBuilder
         grid.Children.Add(bar);
         // The bar counts as alive only while it is attached to a visual root; previews and a
         // taken-over seek stop once a rebuild detaches it.
-        bar.Alive = () => bar.GetVisualRoot() is not null;
+        bar.Alive = () => bar.IsAttachedToVisualTree;
         // The members are copied now, so a later seek is matched against the set this bar was
         // built for, not whatever is selected by then.
         var members = Members.ToList();
@@ -74,38 +74,38 @@ internal sealed partial class SidebarBuilder
             DrawSelectedMembers();
         };
         EdgeEnd(bar, grid, true, undoPrefix, introKeys, range,
-                () => (object)intro(),
-                () => intro().Style,
+                () => (object)getIntro(),
+                () => getIntro().Style,
                 name =>
                 {
                     // Setting a style through each writes it to every member, then previews it at
                     // the seconds read back from the first intro.
-                    each((s, _) => s.Style = name);
-                    preview(true, name, IntroOutroStyles.IntroSeconds(intro()), bar.Alive);
+                    write((s, _) => s.Style = name);
+                    previewEdge(true, name, IntroOutroStyles.IntroSeconds(getIntro()), bar.Alive);
                 },
-                () => IntroOutroStyles.IntroSeconds(intro()),
-                seconds => each((s, _) => s.Seconds = seconds),
-                style => whole(style, IntroOutroStyles.IntroSeconds(intro()),
-                               outro().Style, IntroOutroStyles.OutroSeconds(outro()), bar.Alive));
+                () => IntroOutroStyles.IntroSeconds(getIntro()),
+                seconds => write((s, _) => s.Seconds = seconds),
+                style => previewWhole(style, IntroOutroStyles.IntroSeconds(getIntro()),
+                               getOutro().Style, IntroOutroStyles.OutroSeconds(getOutro()), bar.Alive));
         EdgeEnd(bar, grid, false, undoPrefix, IntroOutroStyles.OutroKeys, exit,
-                () => (object)outro(),
-                () => outro().Style,
+                () => (object)getOutro(),
+                () => getOutro().Style,
                 name =>
                 {
-                    each((_, s) => s.Style = name);
-                    preview(false, name, IntroOutroStyles.OutroSeconds(outro()), bar.Alive);
+                    write((_, s) => s.Style = name);
+                    previewEdge(false, name, IntroOutroStyles.OutroSeconds(getOutro()), bar.Alive);
                 },
-                () => IntroOutroStyles.OutroSeconds(outro()),
-                seconds => each((_, s) => s.Seconds = seconds),
-                style => whole(intro().Style, IntroOutroStyles.IntroSeconds(intro()),
-                               style, IntroOutroStyles.OutroSeconds(outro()), bar.Alive));
+                () => IntroOutroStyles.OutroSeconds(getOutro()),
+                seconds => write((_, s) => s.Seconds = seconds),
+                style => previewWhole(getIntro().Style, IntroOutroStyles.IntroSeconds(getIntro()),
+                               style, IntroOutroStyles.OutroSeconds(getOutro()), bar.Alive));
         // Play button = preview that end's style at its seconds.
         bar.Preview += isIntro =>
         {
-            var style = isIntro ? intro().Style : outro().Style;
-            var seconds = isIntro ? IntroOutroStyles.IntroSeconds(intro())
-                                    : IntroOutroStyles.OutroSeconds(outro());
-            preview(isIntro, style, seconds, bar.Alive);
+            var style = isIntro ? getIntro().Style : getOutro().Style;
+            var seconds = isIntro ? IntroOutroStyles.IntroSeconds(getIntro())
+                                    : IntroOutroStyles.OutroSeconds(getOutro());
+            previewEdge(isIntro, style, seconds, bar.Alive);
         };
         // A pending seek is taken over only on the same page, with the same member sequence, while
         // it has not run past its end by the bar's clock, and while the bar is attached.

@@ -553,7 +553,10 @@ internal sealed partial class SidebarBuilder
     /// <summary>
     /// A camera perspective together with whether there is any.
     /// </summary>
-    private readonly record struct CameraShown(CameraPerspective Common, bool Any);
+    private readonly record struct CameraShown(CameraPerspective Camera, bool Any)
+    {
+        public static CameraShown NoCamera => new(CameraPerspective.Default, false);
+    }
 
     /// <summary>One section of the sidebar: its heading, its body and the fields bound in it.</summary>
     private sealed class Section
@@ -564,6 +567,7 @@ internal sealed partial class SidebarBuilder
         public required string Key;
         public Func<string> Title;
         public bool Collapsible;
+        public bool Expanded = true;
         public readonly StackPanel Panel = new StackPanel { Spacing = 6 };
         public readonly StackPanel Body = new StackPanel { Spacing = 6 };
         public readonly List<Binding> Bindings = new List<Binding>();

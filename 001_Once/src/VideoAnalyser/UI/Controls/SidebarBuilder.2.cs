@@ -44,7 +44,7 @@ namespace Once.VideoAnalyser.UI.Controls
         /// null when the catalog has no button for it.</summary>
         internal static string ToolNameOf(string category)
             => ToolbarCatalog.ButtonOf(category) is { } button
-                ? Labels.GetLabel(button.localization)
+                ? Labels.GetLabel(button.Tooltip)
                 : null;
         private Control BuildSpeedPage()
         {
@@ -342,7 +342,7 @@ namespace Once.VideoAnalyser.UI.Controls
         {
             foreach (var (band, button, rule) in _kindButtons)
             {
-                rule.Background = band != lit ? Brushes.Transparent : TimelineUi.Brush(TimelineColors.Band(band).Band);
+                rule.Background = band != lit ? Brushes.Transparent : TimelineUi.Brush(TimelineColors.Band(band).Curve);
                 // The dimming is reapplied with the current hover state, so a tab under the
                 // pointer keeps its lifted opacity after the active kind changes.
                 DimKind(band, button, button.IsPointerOver);
@@ -394,7 +394,7 @@ namespace Once.VideoAnalyser.UI.Controls
             // The shared button states are applied first, so the border brushes set below are not
             // overwritten by them.
             ButtonStates(button, null);
-            var brush = TimelineUi.Brush(TimelineColors.Band(kind).Band);
+            var brush = TimelineUi.Brush(TimelineColors.Band(kind).Curve);
             button.BorderBrush = brush;
             button.Resources["ButtonBorderBrushPointerOver"] = button.Resources["ButtonBorderBrushPressed"] = brush;
         }
@@ -408,7 +408,7 @@ namespace Once.VideoAnalyser.UI.Controls
         private static Border BlockLine() => new() { Height = 1, Background = FaceBorder, Margin = new Thickness(0, 8, 0, 8) };
         private static Control KindGlyph(BandKind band)
             => new Picture(StaticPicturePx, 16,
-                (canvas, size) => TimelineUi.DrawBandGlyph(canvas, band, new SkiaSharp.SKRect(0, 0, size.Width, size.Height), TimelineColors.Band(band).Band),
+                (canvas, size) => TimelineUi.DrawBandGlyph(canvas, band, new SkiaSharp.SKRect(0, 0, size.Width, size.Height), TimelineColors.Band(band).Curve),
                 band.ToString()) { VerticalAlignment = VerticalAlignment.Center };
 
         /// <summary>The kind's sign on a tab, drawn scaled by <see cref="SignScale"/>.</summary>
@@ -420,7 +420,7 @@ namespace Once.VideoAnalyser.UI.Controls
                     // The canvas is scaled, so the box passed to the glyph is the drawing size
                     // divided by the same factor. This keeps the scaled glyph inside the picture.
                     canvas.Scale(SignScale);
-                    TimelineUi.DrawBandGlyph(canvas, band, GlyphBox(new SkiaSharp.SKSize(size.Width / SignScale, size.Height / SignScale)), TimelineColors.Band(band).Band, paint);
+                    TimelineUi.DrawBandGlyph(canvas, band, GlyphBox(new SkiaSharp.SKSize(size.Width / SignScale, size.Height / SignScale)), TimelineColors.Band(band).Curve, paint);
                 },
                 band.ToString()) { VerticalAlignment = VerticalAlignment.Center };
 

@@ -277,19 +277,19 @@ internal sealed partial class SidebarBuilder
         CameraShown shown = default;
         Button? copy = null, paste = null, reset = null;
         camera.DragStarted += perspective => CameraBegin?.Invoke(perspective);
-        camera.Changed += perspective => CameraWrite?.Invoke(perspective);
-        camera.DragEnded += () => CameraCommit?.Invoke();
+        camera.Changed += perspective => CameraTo?.Invoke(perspective);
+        camera.DragEnded += () => CameraEnd?.Invoke();
         copy = CameraButton("copyIcon", Localized("CameraCopy"),
-            () => _clipboard = new List<byte>(shown.Camera.Serialization().Save().ToArray()));
+            () => _copiedCamera = shown.Camera);
         // The paste button does nothing until something has been copied.
         paste = CameraButton("ProjectsIcon", Localized("CameraPaste"), () =>
         {
-            if (_clipboard is not null)
+            if (_copiedCamera is { } copied)
             {
-                CameraPasted?.Invoke(_clipboard);
+                CameraSet?.Invoke(_ => copied);
             }
         });
-        reset = CameraButton("UndoIcon", Localized("CameraReset"), () => CameraReset?.Invoke());
+        reset = CameraButton("UndoIcon", Localized("CameraReset"), () => CameraSet?.Invoke(_ => CameraPerspective.Default));
         StackPanel buttons = new() { Orientation = Orientation.Vertical, Spacing = 4, VerticalAlignment = VerticalAlignment.Top };
         buttons.Children.Add(copy);
         buttons.Children.Add(paste);
@@ -301,7 +301,7 @@ internal sealed partial class SidebarBuilder
             copy.IsEnabled = value.Any;
             // Paste is enabled once a copy exists, even with no targets. Copy and reset need at
             // least one target.
-            paste.IsEnabled = _clipboard is not null;
+            paste.IsEnabled = _copiedCamera is not null;
             reset.IsEnabled = value.Any;
         };
         // The frame is filled once at build time. Later updates come only through show.

@@ -13,6 +13,12 @@ namespace Once.VideoAnalyser.UI.Controls;
 
 internal sealed partial class SidebarBuilder
 {
+    /// <summary>True while a whole intro/outro run holds the action window; a seek that stops or is stopped frees it.</summary>
+    internal bool ActionWindowLocked { get; set; }
+
+    /// <summary>Draws the selected members again, as they stand now.</summary>
+    private void DrawSelectedMembers() => Invalidate();
+
     /// <summary>The margin that puts a style button on its end's icon slot of the bar, as laid out now.</summary>
     private static Thickness StyleButtonGapToBar(IntroOutroBar bar, Button button) => bar.StyleButtonMargin(button);
 

@@ -78,7 +78,7 @@ internal sealed partial class SidebarBuilder
 	public required Func<string, bool> CancelRun;
 	public required Action<EditProperty, Action, string, bool, StylePick> CommitEdit;
 	public required Action<DrawingSymbol, ActionEditProperty> RunAction;
-	public required Func<(double Min, double Max)> GetActionWindow;
+	public required Func<(double Before, double After)> GetActionWindow;
 	public required Action<System.Guid, double> PauseSetDuration;
 	public required Action<IReadOnlyList<DrawingSymbol>> EnsureFieldMapping;
 	public required Func<Func<DrawingSymbol, DrawingSymbol>, bool> SwapSelectedDesign;
@@ -238,7 +238,7 @@ internal sealed partial class SidebarBuilder
 	internal const string SubjectOnlyKey = "subjectOnly";
 	/// <summary>The subject-only glyph's path data: a head over shoulders.</summary>
 	internal const string SubjectOnlyFigure = "M4.7,4.6 A3.3,3.3 0 1 1 11.3,4.6 A3.3,3.3 0 1 1 4.7,4.6 Z M1.5,15.5 C1.5,11.2 4.4,9.3 8,9.3 C11.6,9.3 14.5,11.2 14.5,15.5 Z";
-	private (string Category, bool Player, NavigationMethod Method)? _introOutroRefocus;
+	private (string UndoPrefix, bool IsIntro, NavigationMethod Method)? _introOutroRefocus;
 	/// <summary>A targeted seek knows its band AND which link is only visible (for exit bands); a
 	/// new selection carries no seek, so the header shows now.</summary>
 	private (IntroOutroBar.Seek Seek, int Page, List<DrawingSymbol> Members)? _seekNow;
