@@ -1,0 +1,126 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Once.Drawing;
+using Once.Drawing.Symbols.Lines;
+using Once.Drawing.Symbols.Players;
+using Once.Drawing.Timeline;
+using Once.VideoAnalyser.Database.db;
+using Once.VideoAnalyser.UI.Controls;
+using Once.VideoAnalyser.UI.DrawingSymbols.Migration;
+using Once.VideoAnalyser.UI.Views.Draw;
+using SkiaSharp;
+using Xunit;
+
+namespace AlraLia.Tests.Canvas;
+
+public class CanvasTests
+{
+    // The canvas as the draw view creates it, on its view model, in a shown window.
+    private static (Window Window, DrawingCanvasControl Canvas, DrawViewModel Vm) Open()
+    {
+        var vm = new DrawViewModel();
+        var canvas = new DrawingCanvasControl(vm) { Name = "DrawingCanvasControl", Width = 640, Height = 360 };
+        vm.DCC = canvas;
+        var window = new Window { Width = 640, Height = 360, Content = canvas };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return (window, canvas, vm);
+    }
+
+    private static List<DrawingSymbol> Symbols(DrawingCanvasControl canvas) => canvas.DocumentNew().symbols;
+
+    private static void Tool(DrawViewModel vm, string name) =>
+        vm.SelectedDrawingToolCategory = vm.DrawingToolCategories.First(category => category.Name == name);
+
+    [AvaloniaFact]
+    public void ClickAndDragCreateAPlayerMarkAndALineThatDeleteUndoAndRedoTakeAwayAndBringBack()
+    {
+        var (window, canvas, vm) = Open();
+        Tool(vm, "PlayerHighlight");
+        window.MouseDown(new Point(200, 180), MouseButton.Left);
+        window.MouseUp(new Point(200, 180), MouseButton.Left);
+        Tool(vm, "PlayerMovement");
+        window.MouseDown(new Point(300, 100), MouseButton.Left);
+        window.MouseMove(new Point(400, 150));
+        window.MouseMove(new Point(500, 200));
+        window.MouseUp(new Point(500, 200), MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Contains(Symbols(canvas), symbol => symbol is PlayerCircle2Symbol or PlayerCircleSymbol);
+        var line = Assert.IsType<LineSymbol>(Symbols(canvas).Last());
+        Assert.True(line.End.X > line.Start.X);
+
+        vm.SelectAllSymbolsCommand.Execute(null);
+        canvas.DeleteSelectedNew();
+        Assert.Empty(Symbols(canvas));
+        canvas.UndoNew();
+        Assert.Equal(2, Symbols(canvas).Count);
+        canvas.RedoNew();
+        Assert.Empty(Symbols(canvas));
+    }
+
+    [AvaloniaFact]
+    public void CopyThenPasteAddsASecondNudgedDrawing()
+    {
+        var (window, canvas, vm) = Open();
+        Tool(vm, "PlayerHighlight");
+        window.MouseDown(new Point(200, 180), MouseButton.Left);
+        window.MouseUp(new Point(200, 180), MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+
+        vm.CopySymbolCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        vm.ImportImageCommand.Execute(canvas);
+        Dispatcher.UIThread.RunJobs();
+
+        var symbols = Symbols(canvas);
+        Assert.Equal(2, symbols.Count);
+        Assert.NotEqual(symbols[0].Position, symbols[1].Position);
+    }
+
+    [AvaloniaFact]
+    public void APropertyKeyedAtTwoTimesTakesTheInterpolatedValueBetween()
+    {
+        var (window, canvas, vm) = Open();
+        Tool(vm, "PlayerHighlight");
+        window.MouseDown(new Point(200, 180), MouseButton.Left);
+        window.MouseUp(new Point(200, 180), MouseButton.Left);
+        var symbol = Symbols(canvas).Single();
+        var pauses = canvas.DocumentNew().pauses;
+        var track = symbol.GetOrCreateTimeline().GetOrCreateTrack("opacity", PropertyValueKind.Float);
+        track.AddOrUpdate(new TimelineTime(1, 0), PropertyValue.Of(0f), KeyInterpolation.Linear, "test");
+        track.AddOrUpdate(new TimelineTime(3, 0), PropertyValue.Of(1f), KeyInterpolation.Linear, "test");
+
+        Assert.Equal(0.5f, (float)symbol.DrawnValue("opacity", new TimelineTime(2, 0), pauses, 1f)!, 3);
+    }
+
+    [AvaloniaFact]
+    public void OldActionDrawingsBecomeTodaysSymbolsAndAnInstantOneStandsInAPause()
+    {
+        var text = new DBDrawingElement { Type = "SimpleText2D", DrawingTimeStart = 4, DrawingTimeEnd = 4 };
+        text.SetValue("Text", "Press!");
+        text.Properties["Position"] = new double[] { 0.3, 0.4 };
+        var arrow = new DBDrawingElement { Type = "PlayerArrow", DrawingTimeStart = 2, DrawingTimeEnd = 6 };
+        arrow.Properties["StartPoint"] = new double[] { 0.1, 0.1 };
+        arrow.Properties["EndPoint"] = new double[] { 0.6, 0.5 };
+        var unknown = new DBDrawingElement { Type = "NoSuchDrawing" };
+
+        var (drawings, pauses, _) = LegacyActionConverter.Convert([text, arrow, unknown], 0, 10);
+
+        Assert.Equal("Press!", Assert.IsType<Once.Drawing.Symbols.Text.TextSymbol>(drawings[0]).Text);
+        var line = Assert.IsType<LineSymbol>(drawings[1]);
+        Assert.Equal(new SKPoint(0.6f, 0.5f), line.End);
+        Assert.Equal(2, drawings.Count);
+        // The instant text is hosted in a pause at 4 s: its presentation time runs on while the video stands.
+        var pause = Assert.Single(pauses.Pauses);
+        Assert.Equal(4, pause.Video, 2);
+        double standing = pauses.ToPresentation(new TimelineTime(4, 0));
+        Assert.Equal(standing + 1.5, pauses.ToPresentation(new TimelineTime(4, 1.5)), 3);
+        Assert.Equal(4, pauses.FromPresentation(standing + 1.5).Video, 2);
+        Assert.Equal(standing + pause.Duration + 1, pauses.ToPresentation(new TimelineTime(5, 0)), 2);
+    }
+}
