@@ -278,7 +278,7 @@ namespace Once.VideoAnalyser.UI.Controls
 			ClampScroll();
 			_hoverKey = null;																	// bounds changed under the pointer — drop the stale hover preview
 			RequestRedraw();
-			if (_drag == DragMode.None) UpdateHoverCursor(p, adding: AddsToSelection(e.KeyModifiers));
+			if (_drag == DragMode.None) UpdateHoverCursor(p, ctrl: AddsToSelection(e.KeyModifiers));
 			e.Handled = true;
 		}
 

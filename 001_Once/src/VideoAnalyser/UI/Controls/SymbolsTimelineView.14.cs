@@ -36,19 +36,19 @@ sealed partial class SymbolsTimelineView : UserControl
         RowsToggleState AllEffectRows = RowsToggleState.None)
     {
         public RowStack RowStack { get; init; }
-        public bool WholePixels { get; init; }
-        public (double LeftX, double WidthPx, double Fraction)? Progress { get; init; }
-        public string RulerNote { get; init; } = "";
-        public Guid ProgressPauseId { get; init; }
-        public (double TopH, double SubH)? HeadSpan { get; init; }
-        public (Guid Id, int Head)? SpeedHover { get; init; }
+        public bool WholePixels { get; set; }
+        public (double LeftX, double WidthPx, double Fraction)? Progress { get; set; }
+        public string RulerNote { get; set; } = "";
+        public Guid ProgressPauseId { get; set; }
+        public (double TopH, double SubH)? HeadSpan { get; set; }
+        public (Guid Id, int Head)? SpeedHover { get; set; }
         /// <summary>
         /// Defaults to an empty list rather than null, so iteration needs no null check unless an
         /// initializer assigns null.
         /// </summary>
-        public List<SpeedSnap> Speeds { get; init; } = [];
-        public BandSnap? Ghost { get; init; }
-        public DragPillSnap? DragPill { get; init; }
+        public List<SpeedSnap> Speeds { get; set; } = [];
+        public BandSnap? Ghost { get; set; }
+        public DragPillSnap? DragPill { get; set; }
     }
 
     sealed partial record DragPillSnap(double EdgeX, bool EndEdge, double RowTop, double RowBottom, double BarTop, double BarBottom, string Text);

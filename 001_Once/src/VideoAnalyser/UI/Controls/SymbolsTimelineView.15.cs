@@ -11,7 +11,7 @@ namespace Once.VideoAnalyser.UI.Controls;
 
 internal sealed partial class SymbolsTimelineView : UserControl
 {
-    internal enum DragMode { None, Scrub, Move, TrimLeft, TrimRight, MoveKeys, PauseMove, PauseResize, SegmentMove, SegmentTrimLeft, SegmentTrimRight, Rubber, Pan, RowDrag, EffectMove, EffectTrimLeft, EffectTrimRight, EffectRowDrag, IntroEdge, OutroEdge, BandMove, BandResize, PauseBandMove }
+    internal enum DragMode { None, Scrub, Move, TrimLeft, TrimRight, MoveKeys, PauseMove, PauseResize, SegmentMove, SegmentTrimLeft, SegmentTrimRight, Rubber, Pan, RowDrag, EffectMove, EffectTrimLeft, EffectTrimRight, EffectRowDrag, IntroEdge, OutroEdge, BandMove, BandResize }
 
     /// <summary>Which half of the ruler a press started on: the seek half, or the
     /// resize strip.</summary>

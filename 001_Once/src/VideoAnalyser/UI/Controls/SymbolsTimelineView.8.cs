@@ -269,7 +269,7 @@ namespace Once.VideoAnalyser.UI.Controls
         /// The nearest ruler edge grip under xPx: a speed segment's left or
         /// right edge, or an open pause's end.
         /// </summary>
-        private (DragMode, Guid)? BandGripAt(PauseTimeline pauses, double xPx)
+        private (DragMode Kind, Guid Id)? BandGripAt(PauseTimeline pauses, double xPx)
         {
             (double Distance, bool Over, DragMode Mode, Guid Id)? grip = null;
             void Offer(double edgePx, bool over, DragMode mode, Guid id)

@@ -119,7 +119,7 @@ internal sealed partial class SymbolsTimelineView
             LeaveBandByPress();
             RequestRedraw();
             _drag = DragMode.Scrub;
-            ScrubTo(ActionDomain().Start, followInShape: false);
+            ScrubTo(ActionDomain().Start);
             Capture(e);
             e.Handled = true;
             return;
@@ -131,7 +131,7 @@ internal sealed partial class SymbolsTimelineView
             // This is only the second click of a double-click, and only on a pause body that is
             // not collapsed. Any other click falls through to a drag.
             if (e.ClickCount == 2
-                && BandBodyAt(pauses, point.X) is { IsPause: true } sectionHit
+                && BandBodyAt(pauses, point.X) is { Pause: true } sectionHit
                 && pauses.Find(sectionHit.Id) is { } sectionPause
                 && Options.PauseCollapsed?.Invoke(sectionPause) != true)
             {
@@ -147,9 +147,9 @@ internal sealed partial class SymbolsTimelineView
             if (BandBodyAt(pauses, point.X) is { } ruleBody)
             {
                 // Pause moves off: a press only selects the pause.
-                if (ruleBody.IsPause && !Options.AllowPauseMove)
+                if (ruleBody.Pause && !Options.AllowPauseMove)
                 {
-                    ClearItemSelection(clips: false, effects: false, keys: false);
+                    ClearItemSelection();
                     SelectedBandId = ruleBody.Id;
                     RequestRedraw();
                     e.Handled = true;
@@ -157,8 +157,8 @@ internal sealed partial class SymbolsTimelineView
                 }
                 // The offset keeps the band still at the grab point. For example, a press at 12.5
                 // s on a band starting at 10 s moves its start to the pointer time minus 2.5 s.
-                _bandGrabOffsetSeconds = time - ruleBody.From;
-                BeginBandDrag(ruleBody.IsPause ? DragMode.PauseBandMove : DragMode.SegmentMove, ruleBody.Id);
+                _bandGrabOffsetSeconds = time - ruleBody.Start;
+                BeginBandDrag(ruleBody.Pause ? DragMode.PauseMove : DragMode.SegmentMove, ruleBody.Id);
                 return;
             }
             // A press on the strip that misses every band only leaves the band selection.
@@ -196,7 +196,7 @@ internal sealed partial class SymbolsTimelineView
                     // The extent is taken from the band layout, not from the raw segment, so the
                     // edge offset matches the drawn edges.
                     var extent = Bands.Extent(pauses, segment);
-                    double leftX = extent.From, rightX = extent.To;
+                    double leftX = extent.Start, rightX = extent.End;
                     _bandPressX = point.X;
                     _bandVideoAtGrab = segment.Video;
                     // The offset is measured to the grabbed edge: the right edge for a right trim,
@@ -230,7 +230,7 @@ internal sealed partial class SymbolsTimelineView
                 _pauseResizeGrabDx = point.X - px;
                 _bandPressX = point.X;
                 _bandArmed = false;
-                ClearItemSelection(clips: false, effects: false, keys: false);
+                ClearItemSelection();
                 SelectedBandId = pid; // the green band is a selection
                 // The host is told that the resize begins.
                 _pauseDurationAtGrab = pauses.Find(pid)?.Duration ?? 0.0;
@@ -254,8 +254,7 @@ internal sealed partial class SymbolsTimelineView
             {
                 // The tall handle: scrubbing, and nothing else.
                 _drag = DragMode.Scrub;
-                ScrubTo(ScrubTimeAt(point.X),
-                    followInShape: false);
+                ScrubTo(ScrubTimeAt(point.X));
                 Capture(e);
                 return;
             }
@@ -285,8 +284,7 @@ internal sealed partial class SymbolsTimelineView
             }
             RequestRedraw();
             _drag = DragMode.Scrub; // the plain speed scrub
-            ScrubTo(ScrubTimeAt(point.X),
-                followInShape: false);
+            ScrubTo(ScrubTimeAt(point.X));
             Capture(e);
             return;
         }
@@ -303,7 +301,7 @@ internal sealed partial class SymbolsTimelineView
         {
             LeaveBandByPress();
             _drag = DragMode.Scrub;
-            ScrubTo(ScrubTimeAt(point.X), followInShape: false);
+            ScrubTo(ScrubTimeAt(point.X));
             Capture(e);
             return;
         }
@@ -353,7 +351,7 @@ internal sealed partial class SymbolsTimelineView
                         e.Handled = true;
                         return;
                     }
-                    ClearItemSelection(clips: false, effects: false, keys: false);
+                    ClearItemSelection();
                     _selectedEffects.Add(rowEffect);
                     _selectedEffectWindow = -1;
                     // The options are opened for the effect's index within its symbol.
@@ -378,7 +376,7 @@ internal sealed partial class SymbolsTimelineView
                     }
                     if (!additive)
                     {
-                        ClearItemSelection(clips: false, effects: false, keys: false);
+                        ClearItemSelection();
                     }
                     _selection.Add(clicked.Symbol);
                     PushSelectionToCanvas();
@@ -438,7 +436,7 @@ internal sealed partial class SymbolsTimelineView
                         }
                         // A member of the selected set moves the whole set.
                         if (InGroup(effect)) { BeginGroupMoveByEffect(effect, hit.Symbol, -1, time); Capture(e); RequestRedraw(); return; }
-                        ClearItemSelection(clips: false, effects: false, keys: false);
+                        ClearItemSelection();
                         _selectedEffects.Add(effect);
                         _selectedEffectWindow = -1;
                         _host.OpenEffectOptions?.Invoke(hit.Symbol, hit.Symbol.EffectIndexOf(effect));
@@ -486,7 +484,7 @@ internal sealed partial class SymbolsTimelineView
                             return;
                         }
                         if (InGroup(effect)) { BeginGroupMoveByEffect(effect, hit.Symbol, w, time); Capture(e); RequestRedraw(); return; }
-                        ClearItemSelection(clips: false, effects: false, keys: false);
+                        ClearItemSelection();
                         _selectedEffects.Add(effect);
                         _selectedEffectWindow = w;
                         _host.OpenEffectOptions?.Invoke(hit.Symbol, hit.Symbol.EffectIndexOf(effect));
@@ -583,7 +581,7 @@ internal sealed partial class SymbolsTimelineView
                 // effects and keys, so they all move together.
                 bool inSet = _selection.Contains(hit.Symbol);
                 if (!inSet) { _selection.Clear(); _selection.Add(hit.Symbol); }
-                ClearItemSelection(clips: true, effects: inSet, keys: inSet);
+                ClearItemSelection(true, inSet, inSet);
                 _selectedEffectWindow = -1;
                 PushSelectionToCanvas();
                 {
@@ -629,7 +627,7 @@ internal sealed partial class SymbolsTimelineView
             if (border != null)
             {
                 // The resized pause becomes the selected band.
-                ClearItemSelection(clips: false, effects: false, keys: false);
+                ClearItemSelection();
                 SelectedBandId = border.Value;
                 // The host is told that the resize begins.
                 _pauseDurationAtGrab = pauses.Find(border.Value)?.Duration ?? 0.0;

@@ -128,7 +128,7 @@ internal sealed partial class SymbolsTimelineView : UserControl
     readonly SKPath _pinPath = new();
     List<Row> _rowsForNextPaint;
 
-    (double Start, double End)? _lastHeadSpan;
+    (double Left, double Right)? _lastHeadSpan;
     (Guid Id, int Edge)? _speedHover;
 
     Guid _lastProgressPauseId;
