@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Media;
 using Once.Drawing;
@@ -173,5 +174,32 @@ internal sealed partial class SidebarBuilder
 
         /// <summary>The row left the tree: its flyout goes with it.</summary>
         internal void AddDetached(object sender, VisualTreeAttachmentEventArgs e) => flyout.Hide();
+    }
+
+    /// <summary>The picker's parts and state: the offers, the pinned box, the slider and the value it writes.</summary>
+    internal sealed partial class Picker
+    {
+        private readonly Func<double, double> _positionOf;
+        private readonly Func<double, string> _label;
+        private readonly PickedValue _value;
+        private readonly Action<double> _moved;
+        private readonly List<double> _offered;
+        private readonly TextBlock _current;
+        private readonly Slider _slider;
+        private bool _putting;
+        private Action<bool>? _endTyping;
+
+        /// <summary>The pinned box that shows the value, in the row of offers.</summary>
+        public Border Current { get; }
+        /// <summary>The picker as it is laid out: the offers and box over the slider.</summary>
+        public Control View { get; }
+        /// <summary>Where each offer sits on the slider's track.</summary>
+        public IReadOnlyList<double> MarkPositions { get; }
+        /// <summary>The text box open in place of the pinned box while a value is typed.</summary>
+        public TextBox? Typing { get; private set; }
+        /// <summary>Whom a typed value is for; a value typed while the owner changed is dropped.</summary>
+        public Func<object>? Owner { get; set; }
+        /// <summary>Runs when an offer is chosen.</summary>
+        public Action<double>? Chosen { get; set; }
     }
 }
