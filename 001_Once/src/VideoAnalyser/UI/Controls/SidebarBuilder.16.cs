@@ -617,7 +617,7 @@ internal sealed partial class SidebarBuilder
 			{
 				string text = value as string;
 				Decorator decorator = this.content;
-				Layoutable layoutable;
+				Control layoutable;
 				if (text != null)
 				{
 					layoutable = new SidebarBuilder.StyleGlyph(text, this.part.Kind, 1.0);

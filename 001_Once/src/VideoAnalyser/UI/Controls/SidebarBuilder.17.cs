@@ -25,37 +25,37 @@ internal sealed partial class SidebarBuilder {
 			// The selected drawings may have been released while the grid was open; if so any held
 			// preview is put back and the pick only goes as far as clearing state.
 			string partKey = part.Property.Key;
-			bool live = nfa.Live (binding) && nfa.Live (target);
-			if (!live || !nfa.CanEdit ()) {
+			bool live = owner.Live (binding) && owner.Live (target);
+			if (!live || !owner.CanEdit ()) {
 				if (preview != null) {
-					nfm (preview);
+					Restore (preview);
 				}
 				preview = null;
-				nfo ();
+				EndPreviewRun ();
 				if (!live) {
 					return;
 				}
 			}
 			object value = part.ValueOf (key);
 			(StylePartKind, NavigationMethod) refocus = (part.Kind, how);
-			nfa._styleRefocus = refocus;
+			owner._styleRefocus = refocus;
 			// Posted at background priority so the refocus hint survives the edit and any focus
 			// handling it triggers, then clears only if no later pick replaced it.
 			Dispatcher.UIThread.Post (() => {
-				if (nfa._styleRefocus == refocus) {
-					nfa._styleRefocus = null;
+				if (owner._styleRefocus == refocus) {
+					owner._styleRefocus = null;
 				}
 			}, DispatcherPriority.Background);
 			EditProperty property = target.Property;
 			Dictionary<DrawingSymbol, object?> priors = new ();
-			foreach (DrawingSymbol member in nfa.Members) {
+			foreach (DrawingSymbol member in owner.Members) {
 				EditProperty? option = OptionOf (member, partKey);
 				if (option != null) {
 					// A member already showing a hovered preview has its drawn value replaced, so
 					// the value from before the preview is the true prior for undo.
 					HeldStyle? held = preview?.Find (heldStyle => ReferenceEquals (heldStyle.Member, member));
 					priors[member] = held is null
-						? member.DrawnValue (option.Key, nfa.GetNow (), nfa.Pauses, option.GetBoxed ()) ?? option.GetBoxed ()
+						? member.DrawnValue (option.Key, owner.GetNow (), owner.Pauses, option.GetBoxed ()) ?? option.GetBoxed ()
 						: held.Prior;
 				}
 			}
@@ -66,51 +66,50 @@ internal sealed partial class SidebarBuilder {
 				.Select (prior => prior.Key)
 				.ToHashSet ();
 			if (preview != null) {
-				nfm (preview
+				Restore (preview
 					.Where (heldStyle => !priors.ContainsKey (heldStyle.Member) || kept.Contains (heldStyle.Member))
 					.ToList ());
 			}
 			// When every member already has the key nothing is applied, so no empty undo step is
 			// recorded.
-			if (kept.Count < nfa.Members.Count) {
+			if (kept.Count < owner.Members.Count) {
 				EditProperty first;
 				// The edit is keyed on the anchor symbol; if it is unchanged, a property that only
 				// returns the value and ignores sets stands in, so the anchor is never rewritten.
-				if (!kept.Contains (nfa.Symbol)) {
-					first = Priored (property, priors.TryGetValue (nfa.Symbol, out object? earlier) ? earlier : property.GetBoxed ());
+				if (!kept.Contains (owner.Symbol)) {
+					first = Priored (property, priors.TryGetValue (owner.Symbol, out object? earlier) ? earlier : property.GetBoxed ());
 				} else {
-					first = new EditProperty<object> (property.Kind, property.Key, property.Name, () => value, _ => { });
-					first.Group = property.Group;
+					first = new EditProperty<object> (property.Kind, property.Key, property.Name, () => value, _ => { }) { Group = property.Group };
 				}
 				// Captured before the edit runs, since applying it changes each member's style
 				// component.
-				List<(DrawingSymbol, object?)> others = nfa.Members
+				List<(DrawingSymbol, object?)> others = owner.Members
 					.Where (member => !kept.Contains (member))
 					.Select (member => (member, StyleComponent (member, partKey)?.GetValue (member)))
 					.ToList ();
-				nfa.ApplyEdit (first, () => first.SetBoxed (value), partKey, true, new StylePick (partKey, kept, priors));
+				owner.ApplyEdit (first, () => first.SetBoxed (value), partKey, true, new StylePick (partKey, kept, priors));
 				// The prior flag is restored rather than cleared, so a pick made inside another
 				// apply leaves that outer apply still marked.
-				bool applying = nfa.Applying;
-				nfa.Applying = true;
+				bool applying = owner.Applying;
+				owner.Applying = true;
 				try {
 					foreach ((DrawingSymbol member, object? original) in others) {
 						PickedCap (member, partKey, original);
 						RecallStyle (member, partKey, original);
 					}
 				} finally {
-					nfa.Applying = applying;
+					owner.Applying = applying;
 				}
 			}
-			nfo ();
+			EndPreviewRun ();
 			binding.Shown = key;
-			nfi (key);
-			NewLog.Info ($"STYLE {partKey}={key}{nfa.GroupSuffix}");
+			ShowValue (key);
+			NewLog.Info ($"STYLE {partKey}={key}{owner.GroupSuffix}");
 		}
 
 		internal void Close (NavigationMethod how, bool focus = true)
 		{
-			nfp ();
+			EndPreview ();
 			popup.IsOpen = false;
 			if (focus) {
 				button.Focus (how);
@@ -119,9 +118,9 @@ internal sealed partial class SidebarBuilder {
 
 		internal void OnPopupClosed (object? sender, EventArgs e)
 		{
-			nfp ();
+			EndPreview ();
 			open = false;
-			nfd ();
+			ShowRim ();
 		}
 
 		internal void OnDetached (object? sender, VisualTreeAttachmentEventArgs e)
@@ -136,7 +135,7 @@ internal sealed partial class SidebarBuilder {
 				Close (how, true);
 				return;
 			}
-			if (!nfa.Live (binding)) {
+			if (!owner.Live (binding)) {
 				return;
 			}
 			string? shown = binding.Shown as string;
@@ -149,7 +148,7 @@ internal sealed partial class SidebarBuilder {
 			void previewHovered ()
 			{
 				if (!picked) {
-					nfl (hovered ?? keyed);
+					Preview (hovered ?? keyed);
 				}
 			}
 			grid.PointerEntered += (_, _) => inTiles = true;
@@ -238,7 +237,7 @@ internal sealed partial class SidebarBuilder {
 					NavigationMethod method = byKeys ? NavigationMethod.Tab : NavigationMethod.Pointer;
 					picked = true;
 					// The held previews are taken before Close, which releases them.
-					List<HeldStyle> held = nfn ();
+					List<HeldStyle> held = TakeHeld ();
 					Close (method, true);
 					Pick (key, method, held);
 				};
@@ -311,7 +310,7 @@ internal sealed partial class SidebarBuilder {
 				Child = content
 			};
 			open = true;
-			nfd ();
+			ShowRim ();
 			popup.IsOpen = true;
 			// An unknown shown key falls back to the first tile.
 			int at = shown == null ? 0 : Math.Max (0, part.Keys.ToList ().IndexOf (shown));
