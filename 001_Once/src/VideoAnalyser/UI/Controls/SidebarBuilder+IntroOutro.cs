@@ -47,7 +47,7 @@ internal sealed partial class SidebarBuilder
         grid.Children.Add(bar);
         // The bar counts as alive only while it is attached to a visual root; previews and a
         // taken-over seek stop once a rebuild detaches it.
-        bar.Alive = () => bar.IsAttachedToVisualTree;
+        bar.Alive = () => bar.IsAttachedToVisualTree();
         // The members are copied now, so a later seek is matched against the set this bar was
         // built for, not whatever is selected by then.
         var members = Members.ToList();

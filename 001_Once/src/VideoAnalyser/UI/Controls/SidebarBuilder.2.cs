@@ -408,7 +408,11 @@ namespace Once.VideoAnalyser.UI.Controls
         private static Border BlockLine() => new() { Height = 1, Background = FaceBorder, Margin = new Thickness(0, 8, 0, 8) };
         private static Control KindGlyph(BandKind band)
             => new Picture(StaticPicturePx, 16,
-                (canvas, size) => TimelineUi.DrawBandGlyph(canvas, band, new SkiaSharp.SKRect(0, 0, size.Width, size.Height), TimelineColors.Band(band).Curve),
+                (canvas, size) =>
+                {
+                    using var paint = new SkiaSharp.SKPaint { IsAntialias = true };
+                    TimelineUi.DrawBandGlyph(canvas, band, new SkiaSharp.SKRect(0, 0, size.Width, size.Height), TimelineColors.Band(band).Curve, paint);
+                },
                 band.ToString()) { VerticalAlignment = VerticalAlignment.Center };
 
         /// <summary>The kind's sign on a tab, drawn scaled by <see cref="SignScale"/>.</summary>

@@ -17,6 +17,9 @@ internal sealed partial class SidebarBuilder
     /// <summary>True while a whole intro/outro run holds the action window; a seek that stops or is stopped frees it.</summary>
     internal bool ActionWindowLocked { get; set; }
 
+    /// <summary>The effect whose page is open, as the standard effect base its intro and outro live on.</summary>
+    private Once.Drawing.Effects.DrawingEffectBase StandardEffect() => PageEffect as Once.Drawing.Effects.DrawingEffectBase;
+
     /// <summary>Draws the selected members again, as they stand now.</summary>
     private void DrawSelectedMembers() => Invalidate();
 

@@ -10,6 +10,7 @@ using Once.Drawing;
 using Once.Drawing.Timeline;
 using Avalonia.Skia;
 using Once.CoachBoard;
+using Once.CoachBoard.UI.Helper;
 using Once.VideoAnalyser.UI.Dialogs;
 using SkiaSharp;
 using StorageInterfaces;
@@ -591,7 +592,7 @@ internal sealed partial class SymbolsTimelineView : UserControl
     private void OnCapDragged(object? sender, OverviewSlider.CapTravel travel)
     {
         (_pixelsPerSecond, _scrollX) = TimelineUi.CapTravel(_pixelsPerSecond, ViewLength,
-            AxisPadPx + EndPadPx, ViewWidthPx, _scrollX, _slider.UsablePx, travel.EndCap, travel.TravelPx, MinZoom, MaxPixelsPerSecond);
+            AxisPadPx + EndPadPx, ViewWidthPx, _scrollX, _slider.UsablePx, travel.EndCap, travel.TravelPx, MinZoom, MaxPixelsPerSecond, Overextend.Start | Overextend.End);
         StopFollowing();
         ClampScroll();
         UpdateSlider();

@@ -10,6 +10,7 @@ using Once.Drawing.Effects;
 using Once.Drawing.Timeline;
 using SkiaSharp;
 
+using Once.CoachBoard.UI.Helper;
 namespace Once.VideoAnalyser.UI.Controls;
 
 /// <summary>
@@ -365,6 +366,19 @@ internal sealed partial class SymbolsTimelineView : UserControl
             }
 
             var rowByKey = new Dictionary<string, Row>();
+            // The property rows of the symbol (index -1) or of one of its effects, each routed by
+            // its track key so the keys of that track render on it.
+            List<Row> KeyframeRows(int index, DrawingEffectBase? effect, Dictionary<string, Row> byKey)
+            {
+                var trackRows = new List<Row>();
+                foreach (var track in TrackRows.For(symbol, index, pauses))
+                {
+                    var trackRow = new Row { Symbol = symbol, PresentationStart = start, PresentationEnd = end, Track = track, OfEffect = effect };
+                    byKey[track.Key] = trackRow;
+                    trackRows.Add(trackRow);
+                }
+                return trackRows;
+            }
             // Index -1 marks the symbol's own tracks. KeyframeRows fills rowByKey, which routes
             // each track's keys to its opened row.
             var effectKeyRows = Options.ShowKeyframeRows && _open.Contains(symbol)

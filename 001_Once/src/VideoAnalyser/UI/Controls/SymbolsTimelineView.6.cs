@@ -231,7 +231,7 @@ internal sealed partial class SymbolsTimelineView : UserControl
                     v => TimeToX(pauses.ToPresentation(new TimelineTime(v, 0))), VideoClockTick,
                     axisMap is { PausePixelsPerSecond: > 0 } ? (double?)axisMap.PausePixelsPerSecond : null,
                     axisMap?.AfterPause).Where(tick => !double.IsNaN(tick.X))
-                .Select(tick => (tick.X, text: tick.Label ?? "")).ToList()
+                .Select(tick => (tick.X, text: tick.Text ?? "")).ToList()
             : TimelineUi.ActionTicks(_pixelsPerSecond, dataStart, rulerStarts, rulerEnd, TimeToX);
         var progressAt = progressPause != null ? pauses.ToPresentation(new TimelineTime(progressPause.Video, 0)) : 0;
         // A stationary progress holds the playhead inside its pause. When the pause is shown in

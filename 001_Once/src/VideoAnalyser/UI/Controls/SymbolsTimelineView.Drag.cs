@@ -85,7 +85,7 @@ internal sealed partial class SymbolsTimelineView
 	{
 		var old = symbol.ResolvedPres(pauses);
 		// Within 1e-9 of the current start counts as no move, and the window comes back unchanged.
-		if (old != null && Math.Abs(presentationStart - old.Value.from) < 1e-9) return symbol.Window;
+		if (old != null && Math.Abs(presentationStart - old.Value.Start) < 1e-9) return symbol.Window;
 		var start = pauses.FromPresentation(presentationStart);
 		var window = symbol.Window;
 		// A window pinned at its end is rebuilt pinned at the new start.
@@ -94,8 +94,7 @@ internal sealed partial class SymbolsTimelineView
 		// An infinite span only shifts its start.
 		if (old is var (from, to) && !double.IsInfinity(to - from))
 			return new TimelineWindow(start, pauses.FromPresentation(presentationStart + (to - from)));
-		window.From = start;
-		return window;
+		return window with { From = start };
 	}
 
 	/// <summary>
