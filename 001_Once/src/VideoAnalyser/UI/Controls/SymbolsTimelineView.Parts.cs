@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Once.Drawing.Timeline;
 
 namespace Once.VideoAnalyser.UI.Controls;
@@ -23,5 +24,20 @@ partial class SymbolsTimelineView
         TakeGestureSnapshot();
         _drag = kind;
         RequestRedraw();
+    }
+
+    /// <summary>
+    /// The pill shown while a drawing hosted in a pause is dragged: at the dragged edge (the end
+    /// for a right trim, else the start), it reads how far into its pause that edge stands.
+    /// </summary>
+    private DragPillSnap DragSnap(int row, double start, double end, PauseInterval host)
+    {
+        bool endEdge = _drag == DragMode.TrimRight;
+        double edge = endEdge ? end : start;
+        double pauseStart = _host.GetPauses().ToPresentation(new TimelineTime(host.Video, 0));
+        double top = RowTop(row);
+        double bottom = top + _rowStack.Height(row);
+        string text = (edge - pauseStart).ToString("0.0", CultureInfo.CurrentCulture) + " s";
+        return new DragPillSnap(TimeToX(edge), endEdge, top, bottom, top + 4, bottom - 4, text);
     }
 }
