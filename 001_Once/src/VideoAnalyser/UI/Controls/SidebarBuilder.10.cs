@@ -213,7 +213,7 @@ internal sealed partial class SidebarBuilder {
         var fill = Of(EditGroup.Fill);
         // The first fill key has to be an enum of styles. Without one, the whole fill section,
         // including colours, is skipped.
-        if (fill.FirstOrDefault(property => property.Key == FillKeys[0]) is not EnumEditProperty style) return;
+        if (fill.FirstOrDefault(property => property.Key == Once.Drawing.Symbols.Lines.LineComponentCatalog.FillKeys[0]) is not EnumEditProperty style) return;
         var swap = fill.FirstOrDefault(property => property.Key == SwapFillKey);
         var choices = ChoiceButtons(style, key => {
             var bitmap = LineThumb("areafill:" + key, 52, 16, canvas =>

@@ -123,9 +123,9 @@ internal sealed partial class SidebarBuilder {
         // events handled themselves; press and drag start may both fire, and the held flag lets
         // begin run only once.
         slider.AddHandler(InputElement.PointerPressedEvent, (_, _) => Begin(), RoutingStrategies.Tunnel, true);
-        slider.AddHandler(Thumb.DragStartedEvent, (_, _) => Begin(), RoutingStrategies.Direct | RoutingStrategies.Bubble, true);
+        slider.AddHandler(Avalonia.Controls.Primitives.Thumb.DragStartedEvent, (_, _) => Begin(), RoutingStrategies.Direct | RoutingStrategies.Bubble, true);
         slider.AddHandler(InputElement.PointerReleasedEvent, (_, _) => End(), RoutingStrategies.Direct | RoutingStrategies.Bubble, true);
-        slider.AddHandler(Thumb.DragCompletedEvent, (_, _) => End(), RoutingStrategies.Direct | RoutingStrategies.Bubble, true);
+        slider.AddHandler(Avalonia.Controls.Primitives.Thumb.DragCompletedEvent, (_, _) => End(), RoutingStrategies.Direct | RoutingStrategies.Bubble, true);
         // Losing capture or leaving the visual tree also ends the hold, so a drag cut short never
         // leaves a run held open.
         slider.PointerCaptureLost += (_, _) => End();

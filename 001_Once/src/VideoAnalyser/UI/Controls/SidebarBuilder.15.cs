@@ -12,14 +12,6 @@ namespace Once.VideoAnalyser.UI.Controls;
 
 internal sealed partial class SidebarBuilder
 {
-    internal sealed partial record LinePreset
-    {
-        public string Shape { get => mmt; init => mmt = value; }
-        public string Fill { get => mmu; init => mmu = value; }
-        public string End { get => mmv; init => mmv = value; }
-        public string Name { get => mmw; init => mmw = value; }
-    }
-
     internal sealed record StylePart(
         StylePartKind Kind,
         EditProperty Property,

@@ -214,7 +214,7 @@ internal sealed partial class SidebarBuilder
         var colors = new List<EditProperty>();
         var others = new List<EditProperty>();
         foreach (var property in properties)
-            (property.Kind == EditKind.Color ? colors : others).Add(property);
+            (property.Kind == EditPropertyKind.Color ? colors : others).Add(property);
         return (colors, others);
     }
 

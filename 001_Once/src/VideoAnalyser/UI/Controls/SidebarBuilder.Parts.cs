@@ -14,6 +14,15 @@ namespace Once.VideoAnalyser.UI.Controls;
 
 internal sealed partial class SidebarBuilder
 {
+    // Caches of the drawn thumbs, by cache key, and of the toolbar entries, by design key; built once, reused.
+    private static readonly Dictionary<string, Avalonia.Media.Imaging.Bitmap?> _lineThumbs = new();
+    private static readonly Dictionary<string, Avalonia.Media.Imaging.Bitmap?> _toolbarThumbs = new();
+    private static readonly Dictionary<string, Avalonia.Media.Imaging.Bitmap?> _nodeThumbs = new();
+    private static readonly Dictionary<string, DrawingSymbol> _toolbarEntries = new();
+
+    /// <summary>Per drawing, the style components it last had of each part and kind, so switching back recalls their settings.</summary>
+    private readonly System.Runtime.CompilerServices.ConditionalWeakTable<DrawingSymbol, Dictionary<string, object>> _styleMemory = new();
+
     /// <summary>True while a whole intro/outro run holds the action window; a seek that stops or is stopped frees it.</summary>
     internal bool ActionWindowLocked { get; set; }
 
