@@ -539,7 +539,7 @@ internal sealed partial class SidebarBuilder
     /// <summary>
     /// A field and the property of its owner that it reads and writes.
     /// </summary>
-    private sealed class Binding
+    private sealed partial class Binding
     {
         public DrawingSymbol Owner;
         public EditProperty Property;

@@ -517,6 +517,7 @@ internal sealed partial class SidebarBuilder
 
     private Binding Add(Binding binding)
     {
+        binding.Builder = this;
         // Shown holds the fitted value, so later comparisons in Take and Refresh compare like with
         // like.
         binding.Shown = binding.Fit(Value(binding));

@@ -21,7 +21,7 @@ internal sealed partial class SidebarBuilder
     private static readonly Dictionary<string, DrawingSymbol> _toolbarEntries = new();
 
     /// <summary>Per drawing, the style components it last had of each part and kind, so switching back recalls their settings.</summary>
-    private readonly System.Runtime.CompilerServices.ConditionalWeakTable<DrawingSymbol, Dictionary<string, object>> _styleMemory = new();
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<DrawingSymbol, Dictionary<string, object>> _styleMemory = new();
 
     /// <summary>True while a whole intro/outro run holds the action window; a seek that stops or is stopped frees it.</summary>
     internal bool ActionWindowLocked { get; set; }
@@ -213,5 +213,20 @@ internal sealed partial class SidebarBuilder
         public Func<object>? Owner { get; set; }
         /// <summary>Runs when an offer is chosen.</summary>
         public Action<double>? Chosen { get; set; }
+    }
+
+    private sealed partial class Binding
+    {
+        /// <summary>The builder whose edits the binding commits through.</summary>
+        public SidebarBuilder Builder;
+        /// <summary>Whether the pointer is over the binding's control, or it has the keyboard.</summary>
+        public bool Hover;
+        public bool KeyFocus;
+
+        /// <summary>Commits a value to the bound property, as one edit.</summary>
+        public void Write(object value) => Builder?.Commit(this, value);
+
+        /// <summary>Stops the binding: refreshes no longer reach its control.</summary>
+        public void Unwatch() => Put = null;
     }
 }
