@@ -117,6 +117,18 @@ internal sealed partial class SidebarBuilder
             header.HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Left;
             header.Margin = new Thickness(0, 6, 0, 0);
             AutomationProperties.SetName(header, name);
+            // The folder's caption: a chevron that points right while collapsed and down while
+            // open, before the folder's name.
+            Control FolderCaption(bool collapsed) => new StackPanel
+            {
+                Orientation = Avalonia.Layout.Orientation.Horizontal,
+                Spacing = 6,
+                Children =
+                {
+                    new TextBlock { Text = collapsed ? "\u25B8" : "\u25BE", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center },
+                    new TextBlock { Text = name, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center },
+                },
+            };
             void paint()
             {
                 // The caption is given the collapsed state, the inverse of Expanded.

@@ -23,6 +23,9 @@ internal sealed partial class SidebarBuilder
     /// <summary>Per drawing, the style components it last had of each part and kind, so switching back recalls their settings.</summary>
     private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<DrawingSymbol, Dictionary<string, object>> _styleMemory = new();
 
+    /// <summary>A seconds field's column: as wide as the percent column the slider rows use.</summary>
+    private static ColumnDefinition FieldColumn() => new(PercentColumn, GridUnitType.Pixel);
+
     /// <summary>True while a whole intro/outro run holds the action window; a seek that stops or is stopped frees it.</summary>
     internal bool ActionWindowLocked { get; set; }
 
