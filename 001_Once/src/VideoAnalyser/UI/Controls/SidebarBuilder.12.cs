@@ -79,11 +79,11 @@ internal sealed partial class SidebarBuilder {
             percent.Text = SizeReadout(value, design, lo, hi).Text;
             // Show sets the slider while putting is true, so a value pushed in from the binding
             // updates the text but is never written back to the property.
-            if (!putting) property.Set(value);
+            if (!putting) Commit(binding, value);
         };
         var range = property as NumberEditProperty;
         var typed = TypedReadout(percent, () => $"{AsSize(binding.Shown) / design * 100:0}",
-            value => property.Set(SizeEntry(value, design, range?.Min, range?.Max)), PercentColumn, null, 0.0001);
+            value => Commit(binding, SizeEntry(value, design, range?.Min, range?.Max)), PercentColumn, null, 0.0001);
         ThinSlider(slider);
         return Row(label, SliderWithPercent(slider, typed, property.Key));
     }
@@ -346,7 +346,12 @@ internal sealed partial class SidebarBuilder {
             row.Dragging = true;
             row.Cancelled = false;
             row.TotalAtPress = row.Total;
-        }, () => row.Dragging = false);
+        }, () =>
+        {
+            row.Dragging = false;
+            // The drag's one gesture ends with the drag.
+            if (_sizeAllOpen) { AllSizeEnd?.Invoke(); _sizeAllOpen = false; }
+        });
         var typed = TypedReadout(percent, () => $"{row.Total * 100:0}", value => {
             // Only a positive percent can take a log; others leave the slider where it is.
             if (value > 0) slider.Value = Math.Clamp(Math.Log(value / 100, 4), -1, 1);
@@ -413,7 +418,7 @@ internal sealed partial class SidebarBuilder {
         binding.Editor = entry;
         var putting = false;
         foreach (var preset in presets.Take(3)) {
-            var button = PanelButton(ZoomPresetText(preset), () => numbers.Set(preset), $"{LabelOf(numbers)} {ZoomPresetText(preset)}");
+            var button = PanelButton(ZoomPresetText(preset), () => Commit(binding, preset), $"{LabelOf(numbers)} {ZoomPresetText(preset)}");
             AutomationProperties.SetName(button, $"{LabelOf(numbers)} {ZoomPresetText(preset)}");
             button.FontSize = 12;
             button.Padding = new(0);
@@ -465,7 +470,7 @@ internal sealed partial class SidebarBuilder {
             if (change.Property != RangeBase.ValueProperty || putting) return;
             var value = ZoomStep(slider.Value, min, max);
             entry.Text = ZoomText(value);
-            numbers.Set(value);
+            Commit(binding, value);
         };
         HoldDuringDrag(slider, numbers.Key);
         ThinSlider(slider);

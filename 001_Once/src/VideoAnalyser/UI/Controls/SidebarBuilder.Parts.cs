@@ -26,6 +26,31 @@ internal sealed partial class SidebarBuilder
     /// <summary>A seconds field's column: as wide as the percent column the slider rows use.</summary>
     private static ColumnDefinition FieldColumn() => new(PercentColumn, GridUnitType.Pixel);
 
+    /// <summary>The keys of the size measures the whole-selection size row scales.</summary>
+    private static readonly string[] SizeKeys = { "size", "width", "height", "length", "fontSize", RadiusKey, CirclesSizeKey };
+
+    private bool _sizeAllOpen;
+
+    /// <summary>Whether a track keys the line's fill: the "fill" style itself or one of its "fill-" properties.</summary>
+    private static bool IsFillTrack(string key) => key == "fill" || key.StartsWith("fill-", StringComparison.Ordinal);
+
+    /// <summary>
+    /// Scales every selected drawing's sizes (or thicknesses) to <paramref name="total"/> of what
+    /// they were: a drag keeps one gesture open across its moves; any other change is a gesture of its own.
+    /// </summary>
+    private void ApplySizeAll(bool thickness, double total, bool dragging)
+    {
+        if (!_sizeAllOpen)
+        {
+            AllSizeBegin?.Invoke(thickness);
+            _sizeAllOpen = true;
+        }
+        AllSizeTo?.Invoke((float)total);
+        if (dragging) return;
+        AllSizeEnd?.Invoke();
+        _sizeAllOpen = false;
+    }
+
     /// <summary>True while a whole intro/outro run holds the action window; a seek that stops or is stopped frees it.</summary>
     internal bool ActionWindowLocked { get; set; }
 
