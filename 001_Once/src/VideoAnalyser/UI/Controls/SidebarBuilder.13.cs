@@ -133,9 +133,9 @@ internal sealed partial class SidebarBuilder
         // Size and spacing rows appear only when the property is numeric and has at least one
         // preset.
         if (This("fontSize") is NumberEditProperty { Presets: { Count: > 0 } })
-            Into.Children.Add(Row(Localized("Size"), NumberEdit((NumberEditProperty)This("fontSize")!)));
+            Into.Children.Add(Row(Localized("Size"), NumberCombo((NumberEditProperty)This("fontSize")!)));
         if (This("lineSpacing") is NumberEditProperty { Presets: { Count: > 0 } })
-            Into.Children.Add(Row(Localized("Spacing"), NumberEdit((NumberEditProperty)This("lineSpacing")!)));
+            Into.Children.Add(Row(Localized("Spacing"), NumberCombo((NumberEditProperty)This("lineSpacing")!)));
         if (This("rotation") is { } rotation)
             Into.Children.Add(closeRotation
                 ? CloseRow(LineNumberRow(rotation))

@@ -31,6 +31,32 @@ internal sealed partial class SidebarBuilder
 
     private bool _sizeAllOpen;
 
+    /// <summary>One segment of a thin slider's thumb: an upright bar of the given height in the rim green.</summary>
+    private static Control SliderSegment(double height, double opacity, Avalonia.Controls.Primitives.Thumb owner) => new Border
+    {
+        Width = 4,
+        Height = height,
+        CornerRadius = new CornerRadius(2),
+        Background = Rim,
+        Opacity = opacity,
+        HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
+        VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+    };
+
+    /// <summary>The tooltip of a text alignment button.</summary>
+    private static string SwitchAlignment(string key) => Localized("TextAlignment_" + key);
+
+    /// <summary>A number as a number box shows it: to a thousandth at most.</summary>
+    private static string NumberPerthousand(float number) => number.ToString("0.###", System.Globalization.CultureInfo.CurrentCulture);
+
+    /// <summary>A typed number, its unit or any trailing text dropped; null when it holds no number.</summary>
+    private static float? ParsedNumberUnit(string? text)
+    {
+        if (string.IsNullOrWhiteSpace(text)) return null;
+        var number = new string(text.Trim().TakeWhile(c => char.IsDigit(c) || c is '.' or ',' or '-' or '+').ToArray());
+        return float.TryParse(number, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out var value) ? value : null;
+    }
+
     /// <summary>Whether a track keys the line's fill: the "fill" style itself or one of its "fill-" properties.</summary>
     private static bool IsFillTrack(string key) => key == "fill" || key.StartsWith("fill-", StringComparison.Ordinal);
 
