@@ -31,6 +31,12 @@ internal sealed partial class SidebarBuilder
 
     private bool _sizeAllOpen;
 
+    /// <summary>The two keys of the dashed toggle as a line style part: solid, then dashed.</summary>
+    private static readonly string[] DashedKeys = { "solid", DashedKey };
+
+    /// <summary>Runs after a choice or a fill part changes, so the owner can show the edit at once.</summary>
+    public Action? Preview;
+
     /// <summary>One segment of a thin slider's thumb: an upright bar of the given height in the rim green.</summary>
     private static Control SliderSegment(double height, double opacity, Avalonia.Controls.Primitives.Thumb owner) => new Border
     {

@@ -482,7 +482,7 @@ internal sealed partial class SidebarBuilder
 			{
 				symbol.DrawPreview(canvas, size);
 				if (symbol.GlobalOpacity < 1)
-					Preview.DrawOpacityBadge(canvas, size);
+					Once.Drawing.Rendering.Preview.DrawOpacityBadge(canvas, size);
 			}, symbol.GetType().Name) { Cursor = new Cursor(StandardCursorType.Hand) };
 			var name = new TextBlock
 			{
