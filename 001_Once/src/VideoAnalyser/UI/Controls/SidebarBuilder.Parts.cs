@@ -49,6 +49,40 @@ internal sealed partial class SidebarBuilder
         VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
     };
 
+    /// <summary>One of a numeric editor's own step buttons: it steps the value up (1) or down (-1), by the step rule when one is given, else by the editor's increment.</summary>
+    private static Button StepButton(NumericUpDown field, Func<decimal, int, decimal>? next, Action? stepped, string glyph, int direction)
+    {
+        var button = new Button
+        {
+            Content = glyph.Length > 0 ? glyph : direction > 0 ? "\u25B4" : "\u25BE",
+            FontSize = 8,
+            Padding = new Thickness(0),
+            MinHeight = 0,
+            MinWidth = 0,
+            Focusable = false,
+            Background = Brushes.Transparent,
+            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center,
+            VerticalContentAlignment = Avalonia.Layout.VerticalAlignment.Center,
+        };
+        button.Click += (_, _) =>
+        {
+            decimal value = field.Value ?? 0m;
+            decimal to = next?.Invoke(value, direction) ?? value + field.Increment * direction;
+            field.Value = Math.Clamp(to, field.Minimum, field.Maximum);
+            stepped?.Invoke();
+        };
+        return button;
+    }
+
+    /// <summary>Once the editor's template is in place, its step buttons go inside its text box, on the right.</summary>
+    private static void StepsTemplateApplied(NumericUpDown field, Avalonia.Controls.Primitives.UniformGrid steps,
+        Func<decimal, int, decimal>? next, Action? stepped, Avalonia.Controls.Primitives.TemplateAppliedEventArgs e)
+    {
+        if (e.NameScope.Find<TextBox>("PART_TextBox") is { } box && box.InnerRightContent is null)
+            box.InnerRightContent = steps;
+    }
+
     /// <summary>The tooltip of a text alignment button.</summary>
     private static string SwitchAlignment(string key) => Localized("TextAlignment_" + key);
 
