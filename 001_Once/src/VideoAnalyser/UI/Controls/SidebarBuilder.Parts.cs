@@ -83,6 +83,33 @@ internal sealed partial class SidebarBuilder
             box.InnerRightContent = steps;
     }
 
+    /// <summary>The keys of the component sections: those a symbol page builds per edit group, each titled with the part it changes.</summary>
+    private static readonly string[] ComponentKeys = new[]
+    {
+        Once.Drawing.Editing.EditGroup.Node, Once.Drawing.Editing.EditGroup.Appearance, Once.Drawing.Editing.EditGroup.Text,
+        Once.Drawing.Editing.EditGroup.Number, Once.Drawing.Editing.EditGroup.Image, Once.Drawing.Editing.EditGroup.Line,
+        Once.Drawing.Editing.EditGroup.Fill, Once.Drawing.Editing.EditGroup.Other,
+    }.Select(group => group.ToString()).ToArray();
+
+    /// <summary>
+    /// Puts the title icons (3D line, subject only, chroma key) in the title row of the first titled
+    /// component, or takes them out when no component is titled.
+    /// </summary>
+    private void PlaceTitleIcons()
+    {
+        var slot = _titledFirst?.TitleSlot;
+        foreach (var icon in new[] { _line3dIcon, _subjectOnlyIcon, _chromaIcon })
+        {
+            if (icon is null) continue;
+            if (icon.Parent is Panel owner && !ReferenceEquals(owner, slot)) owner.Children.Remove(icon);
+            if (slot is not null && icon.Parent is null)
+            {
+                icon.Margin = new Thickness(TitleIconGap, 0, 0, 0);
+                slot.Children.Add(icon);
+            }
+        }
+    }
+
     /// <summary>The tooltip of a text alignment button.</summary>
     private static string SwitchAlignment(string key) => Localized("TextAlignment_" + key);
 
