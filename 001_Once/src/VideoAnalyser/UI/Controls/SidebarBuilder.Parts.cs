@@ -7,6 +7,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Media;
 using Once.Drawing;
+using Once.Drawing.Editing;
 using Once.Drawing.Timeline;
 using SkiaSharp;
 
@@ -108,6 +109,35 @@ internal sealed partial class SidebarBuilder
                 slot.Children.Add(icon);
             }
         }
+    }
+
+    /// <summary>The line's style parts (start, line, end) side by side as one segmented row of picker buttons.</summary>
+    private Control StyleRow(List<StylePart> styles)
+    {
+        var row = new Grid();
+        for (int i = 0; i < styles.Count; i++)
+        {
+            row.ColumnDefinitions.Add(new ColumnDefinition(1, GridUnitType.Star));
+            var corner = new CornerRadius(i == 0 ? 4 : 0, i == styles.Count - 1 ? 4 : 0, i == styles.Count - 1 ? 4 : 0, i == 0 ? 4 : 0);
+            var frame = new Border { CornerRadius = corner, Background = Face, BorderBrush = FaceBorder, BorderThickness = new Thickness(1), Height = DesignRow };
+            frame.Child = StylePartButton(styles[i], frame, corner);
+            Grid.SetColumn(frame, i);
+            row.Children.Add(frame);
+        }
+        return row;
+    }
+
+    /// <summary>The style key a part shows: its property's value as a key.</summary>
+    private static object StylePartCell(StylePart part) => part.KeyOf(part.Property.GetBoxed());
+
+    /// <summary>Flips a switch property as one edit.</summary>
+    private void SwapState(EditProperty property) =>
+        ApplyEdit(property, () => property.SetBoxed(!(property.GetBoxed() is true)), property.Key, false);
+
+    /// <summary>The value a binding shows when the selected drawings disagree, so no one value can be shown.</summary>
+    private sealed class BindingUnset
+    {
+        public static readonly BindingUnset Value = new();
     }
 
     /// <summary>The tooltip of a text alignment button.</summary>
