@@ -12,8 +12,6 @@ using NLog;
 using Once.Drawing;
 using Once.Drawing.Editing;
 using Once.Drawing.Effects;
-using Once.Drawing.Presentation;
-using Once.Drawing.Solutions;
 using Once.Drawing.Symbols;
 using Once.Drawing.Symbols.Areas;
 using Once.Drawing.Symbols.Lines;
@@ -519,6 +517,7 @@ internal sealed partial class SidebarBuilder
 
     private Binding Add(Binding binding)
     {
+        binding.Builder = this;
         // Shown holds the fitted value, so later comparisons in Take and Refresh compare like with
         // like.
         binding.Shown = binding.Fit(Value(binding));
