@@ -388,16 +388,14 @@ namespace Once.VideoAnalyser.UI.Controls
         /// </summary>
         internal List<DrawingSymbol> UsualPass(List<DrawingSymbol> renderList, Guid gone, DrawingSymbol? creating)
         {
-            static bool Keep(DrawingSymbol symbol, DrawingSymbol? creating)
+            bool Keep(DrawingSymbol symbol, DrawingSymbol? creating)
             {
                 return !ReferenceEquals(symbol, creating)
-                    && symbol.PauseFrame is { } hold
-                    && hold.Pass == PauseStart.Glyph
-                    && symbol.PauseExists(1);
+                    && Pauses.HostOf(symbol)?.Id == gone;
             }
 
             // With no gone id, the list is returned as it is, not copied. Otherwise this drops
-            // held glyph-pass drawings other than the one being created.
+            // the drawings the folded-away pause hosts, other than the one being created.
             return gone == Guid.Empty ? renderList : renderList.FindAll(symbol => !Keep(symbol, creating));
         }
 
@@ -578,7 +576,7 @@ namespace Once.VideoAnalyser.UI.Controls
             return hit.index < 0 || Gate.CanEffect(symbol.Effects[hit.index]) ? hit : (-1, -1);
         }
 
-        private bool TryStartRegionHandleDrag(DrawingSymbol symbol, SKPoint rel, bool cornersOnly = false)
+        private bool TryStartRegionHandleDrag(DrawingSymbol symbol, SKPoint rel, bool offsetWins = false)
         {
             static bool Eligible(EditHandle handle, bool cornersOnly) => !cornersOnly
                 || handle.Kind == HandleKind.Resize || IsPitchHandle(handle);
@@ -590,7 +588,7 @@ namespace Once.VideoAnalyser.UI.Controls
 
             foreach (var h in GetRegionHandles(symbol))
             {
-                if (!Eligible(h, cornersOnly))
+                if (!Eligible(h, offsetWins))
                 {
                     continue;
                 }

@@ -653,6 +653,44 @@ public partial class DrawingCanvasControl : UserControl
     private static string RegionGizmoId(int targetIndex, string part)
         => $"region:{targetIndex}:{part}";
 
+    /// <summary>
+    /// The gizmo handles of a symbol's tracked targets where they are shown: a region's centre,
+    /// which moves it, and its corners, which resize it; a target on the pitch without a region
+    /// has its pin, which keys the pitch point under the pointer.
+    /// </summary>
+    private IEnumerable<EditHandle> GetRegionHandles(DrawingSymbol symbol)
+    {
+        if (symbol is not ITrackable trackable || ShownContext(symbol) is not { } ctx || ctx.PlayheadLive) yield break;
+        var clock = symbol.MotionClockFor(ctx);
+        for (var index = 0; index < trackable.TrackedTargets.Count; index++)
+        {
+            var target = trackable.TrackedTargets[index];
+            if (!target.IsTracked || !target.IsPlaced(ctx.FieldMapping, clock)) continue;
+            if (target.Position.DataExtent(ctx.FrameSeconds) is { } live && !live.Contains(new TimelineTime(ctx.VideoTime, 0d))) continue;
+            var origin = target.Position.GetPosition(clock, target.BasePosition);
+            if (RegionShown(target, ctx, clock) is not { } shown)
+            {
+                if (target is { Terrain: { Projection: { } map } terrain, SetAnimation: { } setAnimation })
+                    yield return new EditHandle(HandleKind.Move, origin, point =>
+                    {
+                        if (!map.ScreenToTerrain(point, clock, out var pitch)) return;
+                        terrain.Add(new KeyFrame(clock, pitch));
+                        setAnimation(terrain);
+                    }, RegionGizmoId(index, PitchHandlePart));
+                continue;
+            }
+            if (target.SetRegion is not { } setRegion) continue;
+            // The region is stored relative to the tracked position.
+            void Apply(SKRect box) => setRegion(new SKRect(box.Left - origin.X, box.Top - origin.Y, box.Right - origin.X, box.Bottom - origin.Y));
+            yield return new EditHandle(HandleKind.Move, new SKPoint(shown.MidX, shown.MidY), point =>
+                Apply(new SKRect(point.X - shown.Width / 2, point.Y - shown.Height / 2, point.X + shown.Width / 2, point.Y + shown.Height / 2)),
+                RegionGizmoId(index, "root"));
+            // Corners stay apart by twice their reach.
+            foreach (var corner in BoxHandles.For(shown, new SKSize(2 * RegionCornerHitRel, 2 * RegionCornerHitRel), false, Apply))
+                yield return new EditHandle(corner.Kind, corner.Position, corner.OnDrag, RegionGizmoId(index, corner.Id!), preview: corner.Preview);
+        }
+    }
+
     private static bool IsPitchHandle(EditHandle handle)
         => handle.Id is { } id && id.EndsWith(":pitch", StringComparison.Ordinal);
 

@@ -12,6 +12,8 @@ namespace Once.VideoAnalyser.UI.Controls;
 
 internal sealed partial class SidebarBuilder
 {
+    internal enum StylePartKind { Start, Line, End }
+
     internal sealed record StylePart(
         StylePartKind Kind,
         EditProperty Property,

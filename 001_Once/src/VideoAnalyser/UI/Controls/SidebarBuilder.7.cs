@@ -301,7 +301,7 @@ internal sealed partial class SidebarBuilder
         Dictionary<(Type Prototype, bool Animated), string> table = CategoryTable();
         // The symbol's own flow is tried first and the opposite flow second at each level, so a
         // closer type beats a matching flow on a base type.
-        bool animated = ToolbarCatalog.DesignKey(symbol).Animated;
+        bool animated = ToolbarCatalog.DesignKey(symbol).Chained;
         for (Type type = symbol.GetType(); type != null; type = type.BaseType)
         {
             if (table.ContainsKey((type, animated)))

@@ -42,6 +42,17 @@ internal sealed partial class SidebarBuilder
             });
     }
 
+    /// <summary>The line and arc arrow looks the design picker lays between the base shapes, as the drawings menu draws them.</summary>
+    private static readonly LinePreset[] LinePresets =
+    [
+        new("FieldLine:dashed", "FieldLine", DashedKey, "arrow", "LineShape_Dashed"),
+        new("FieldLine:wavy", "FieldLine", "wavy", "arrow", "LineShape_Wavy"),
+        new("FieldLine:plain", "FieldLine", "solid", "none", "LineShape_Plain"),
+        new("FieldLine:block", "FieldLine", "solid", "bar", "LineShape_Block"),
+        new("ParabolicArrow2:dashed", "ParabolicArrow2", DashedKey, "arrow", "LineShape_CurvedDashed"),
+        new("ParabolicArrow2:block", "ParabolicArrow2", "solid", "bar", "LineShape_CurvedBlock"),
+    ];
+
     /// <returns>The preset at <paramref name="key"/>, or <see langword="null"/> when the key is off the picker's list.</returns>
     private static LinePreset? LinePresetOf(string key) =>
         LinePresets.FirstOrDefault(preset => preset.Key == key);

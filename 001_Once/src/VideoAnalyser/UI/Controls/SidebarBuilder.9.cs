@@ -253,58 +253,38 @@ internal sealed partial class SidebarBuilder
         // With no offered kinds the section adds nothing at all.
         if (kinds.Count == 0)
             return;
+        var scope = new EffectScope { owner = this, registry = registry };
         foreach (var kind in kinds)
         {
-            var watch = Watch(() => State<bool>($"{StateKeys.EffectOpenPrefix}{kind}"));
-            var start = (bool)watch.Shown;
+            var effect = new EffectKind { kind = kind, scope = scope };
+            var entry = new EffectRow { effect = effect };
+            var start = EffectOn(Symbol!, kind);
             var row = new DockPanel { LastChildFill = true };
-            // The options button is shown only for an open row on a single selection; groups never
-            // get it.
+            // The options button is shown only for an effect that is on, on a single selection;
+            // groups never get it.
             if (start && !IsGroup)
-                row.Children.Add(RowButton(() => ToggleExpanded(watch), Localized("EffectOptionsTip")));
+                row.Children.Add(RowButton(effect.OpenPage, Localized("EffectOptionsTip")));
             var label = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-            var picture = Watch(() => State<bool>($"{StateKeys.EffectOpenPrefix}{kind}"));
-            var image = new Image { Width = StaticPicturePx, Height = StaticPicturePx, VerticalAlignment = VerticalAlignment.Center };
-            Thumb? thumb = null;
-            picture.Put = shown =>
-            {
-                image.Source = ResolvePicture(shown is true ? ExpandedImagePath : ClosedImagePath);
-                // The live thumbnail is attached only once, the first time the row is open while
-                // its effect is still attached; until then the open or closed picture is shown.
-                if (shown is true && thumb is null && CurrentEffect() is { } effect)
-                    thumb = Thumb.Attach(image, () => EffectThumb(effect));
-            };
-            picture.Put(picture.Shown);
-            // Leaving the visual tree frees the thumbnail and clears it, so a later open can
-            // attach a new one.
-            image.DetachedFromVisualTree += delegate { thumb?.Dispose(); thumb = null; };
-            label.Children.Add(image);
+            entry.image = new Image { Width = StaticPicturePx, Height = StaticPicturePx, VerticalAlignment = VerticalAlignment.Center };
+            // The picture is the symbol's own effect of the kind, else a fresh one of the kind.
+            var picture = Watch(effect.FirstOfKind);
+            picture.Put = entry.ShowThumb;
+            entry.ShowThumb(picture.Shown);
+            // Leaving the visual tree frees the thumbnail.
+            entry.image.DetachedFromVisualTree += entry.OnDetached;
+            label.Children.Add(entry.image);
             label.Children.Add(new TextBlock { Text = EffectName(kind), VerticalAlignment = VerticalAlignment.Center });
-            var checkBox = new CheckBox
+            entry.checkBox = new CheckBox
             {
                 Content = label,
                 IsChecked = start,
             };
-            CheckBoxStates(checkBox);
-            if (EffectTips.TryGetValue(kind, out var tip))
-                ToolTip.SetTip(row, Localized(tip));
-            watch.Put = shown =>
-            {
-                // The open state is stored under the watched key before the picture updates, so
-                // the next rebuild starts with the same state.
-                state[StateKey(watch.Source!)!] = shown;
-                picture.Put(shown);
-            };
-            checkBox.PropertyChanged += delegate (object? _, AvaloniaPropertyChangedEventArgs args)
-            {
-                // Changes made while the panel is building are ignored, so setting IsChecked at
-                // build time does not add or remove effects.
-                if (args.Property != Avalonia.Controls.Primitives.ToggleButton.IsCheckedProperty || Building)
-                    return;
-                if (checkBox.IsChecked == true) AddEffectKind(kind);
-                else RemoveEffectKind(kind);
-            };
-            row.Children.Add(checkBox);
+            CheckBoxStates(entry.checkBox);
+            // The checkbox follows the on flag; a change the flag already shows commits nothing.
+            entry.binding = Watch(effect.State);
+            entry.binding.Put = entry.ShowChecked;
+            entry.checkBox.PropertyChanged += entry.OnCheckedChanged;
+            row.Children.Add(entry.checkBox);
             Into.Children.Add(row);
         }
     }

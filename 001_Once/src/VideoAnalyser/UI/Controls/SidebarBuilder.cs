@@ -198,12 +198,12 @@ internal sealed partial class SidebarBuilder
 	public Action? AllSizeEnd;
 	/// <summary>The key the Appearance category stores the circles' size under.</summary>
 	internal const string CirclesSizeKey = "node-size";
-	private static System.Collections.Generic.IReadOnlyList<string[]> _discDesignRows = new[] { Get<string[]>("DiscDesigns")! };
-	private static string[] _magnifierShapes = Get<string[]>("MagnifierShapes")!;
-	private static string[] _lineShapes = Get<string[]>("LineGlyphShapes")!;
-	private static string[] _lineShapeCells = new[] { Get<string>("Design.LinePlain")!, Get<string>("Design.LineDashes")!, Get<string>("Design.LineArrow")!, Get<string>("Design.LineDouble")!, Get<string>("Design.LineBoth")! };
+	private static System.Collections.Generic.IReadOnlyList<string[]>? _discDesignRows;
+	private static string[]? _magnifierShapes;
+	private static string[]? _lineShapes;
+	private static string[]? _lineShapeCells;
 	private const string TextCategory = "Text2D";
-	private static string[] _textDesigns = ResourceLookup.ColorShapes;
+	private static string[]? _textDesigns;
 	internal const int DesignSide = 29, DesignRow = 36; // the picker tiles match the toolbar's swatches - one pick, one size
 	private const string SpotlightCategory = "Spotlight";
 	private const string HighlightCategory = "PlayerHighlight";
@@ -217,6 +217,8 @@ internal sealed partial class SidebarBuilder
 	private const string BlendSuffix = "-blend";
 	private const float FieldLimit = 10000; // what a panel field spans, so "large" props like a sprite's size fit
 	private bool _fillEndsClose;
+	/// <summary>The fill part rows that stand close under the row before them.</summary>
+	private static readonly HashSet<string> CloseRowLabels = ["DrawSidebar_Width", "DrawSidebar_Angle"];
 	private Grid? _opacityRow;
 	internal const string DashedKey = "dashed"; // a line drawn apart - the Dashed/Solid swatches' key
 	internal const string Line3DKey = "line3d";

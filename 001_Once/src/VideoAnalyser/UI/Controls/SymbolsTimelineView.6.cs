@@ -267,8 +267,8 @@ internal sealed partial class SymbolsTimelineView : UserControl
         // The speed bands in seconds, for the ruler.
         var speeds = !Options.PauseInRuler ? new List<SpeedSnap>()
             : bands.Where(band => band.Kind != BandKind.Pause && !band.Collapsed)
-                .Select(band => new SpeedSnap(XToTime(band.X0), XToTime(band.X1), band.Label, band.Groove,
-                    band.MergeHover, band.OutSpeed, band.Key)).ToList();
+                .Select(band => new SpeedSnap(band, LaneSpansOutside(band.X0, band.X1, bands),
+                    SpeedLabelAt(band, bands, RailWidthPx, _canvas.Bounds.Width, text => HeadMeasureFont.MeasureText(text)))).ToList();
         var snapX = _snapLineTime is { } snap ? TimeToX(snap) : (double?)null;
         var sweep = _drag == DragMode.Rubber ? _rubber : ((double, double, double, double)?)null;
         // The lane backdrop spans the action's domain, or starts at the rail when the axis map

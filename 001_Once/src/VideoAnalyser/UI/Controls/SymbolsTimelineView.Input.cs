@@ -177,7 +177,7 @@ internal sealed partial class SymbolsTimelineView
             List<(Guid Id, double X)> grips = RulerGrips(pauses);
             double widthPx = _canvas.Bounds.Width;
             List<(Guid Id, bool Movable, double From, double To, double Centre)> spans =
-                BandSpans(pauses, body: true);
+                BandSpans(pauses, true);
             (FootPart Part, Guid Id) hit = FootPartAt(point.X, point.Y, SpeedBandTopPx,
                 _canvas.Bounds.Height, RailWidthPx, widthPx,
                 grips.Select(grip => grip.X), _lastHeadSpan,
