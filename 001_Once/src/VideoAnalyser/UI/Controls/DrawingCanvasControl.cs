@@ -74,6 +74,9 @@ namespace Once.VideoAnalyser.UI.Controls
 
         public Func<bool>? IsPlayerSliderPointerPressedRegistered;
 
+        /// <summary>The seek bar's markers the view lays out, for the basic timeline.</summary>
+        public Func<IEnumerable<(double Time, string Text, string Colour)>>? MarkersFuncNew;
+
         public DispatcherTimer dispatcherTimer;
 
         private double CurrentVideoTime;
@@ -328,6 +331,7 @@ namespace Once.VideoAnalyser.UI.Controls
         public Once.VideoAnalyser.UI.Views.Draw.DrawViewModel DVM { get; private set; }
 
         public string CurrentVideoFilepath => DVM.CurrentVideoFilepath;
+        public Once.VideoAnalyser.UI.VideoPlayer.VideoPlayer? VideoPlayer => DVM?.VideoPlayer;
 
         public SKPoint CurrentVideoSize => DVM.CurrentVideoSize;
 

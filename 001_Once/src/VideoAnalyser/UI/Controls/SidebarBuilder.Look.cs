@@ -19,9 +19,9 @@ internal sealed partial class SidebarBuilder
 
     // A control's face, its rim and their hover and pressed shades.
     private static readonly IBrush Face = Solid(0x3A, 0x3C, 0x3E);
-    private static readonly IBrush FaceBorder = Solid(0x4A, 0x4C, 0x4E);
+    internal static readonly IBrush FaceBorder = Solid(0x4A, 0x4C, 0x4E);
     private static readonly IBrush FaceHover = Solid(0x48, 0x4A, 0x4C);
-    private static readonly IBrush FaceHoverBorder = Solid(0x6A, 0x6C, 0x6E);
+    internal static readonly IBrush FaceHoverBorder = Solid(0x6A, 0x6C, 0x6E);
     private static readonly IBrush FacePressed = Solid(0x2C, 0x2E, 0x30);
     private static readonly CornerRadius FaceCorner = new(4);
     private static readonly IBrush Hover = FaceHover;
