@@ -88,6 +88,21 @@ partial class SymbolsTimelineView
         }
         canvas.Restore();
 
+        // The speed band at the foot: each speed segment's lines outside the open pauses, and its label.
+        if (Options.PauseInRuler && SpeedBandHeightPx > 0)
+        {
+            paint.Color = TimelineColors.OutsideAxis;
+            canvas.DrawRect(new SKRect(0, (float)(height - SpeedBandHeightPx), width, height), paint);
+        }
+        foreach (var speed in snap.Speeds)
+        {
+            paint.Color = TimelineColors.Band(speed.Band.Kind).Key;
+            foreach (var (x0, x1) in speed.Lines)
+                canvas.DrawRect(SpeedLine(x0, x1, height, speed.Band.Selected), paint);
+            if (speed.Label is { } label)
+                canvas.DrawText(label.Text, (float)(label.Item2 - label.Item3), (float)SpeedBaseline(height, speed.Band.Selected), SKTextAlign.Left, HeadMeasureFont, paint);
+        }
+
         // The rail's edge, the snap guide, the rubber band, the hover pill and the playhead on top.
         paint.Color = TimelineColors.Border;
         canvas.DrawRect(new SKRect(rail - 1, 0, rail, height), paint);
