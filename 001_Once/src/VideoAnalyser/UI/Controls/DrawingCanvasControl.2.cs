@@ -404,7 +404,7 @@ public partial class DrawingCanvasControl : UserControl
     }
 
     /// <summary>Shows the symbol being created as a preview pinned to the playhead.</summary>
-    private void BeginCreationPreview(DrawingSymbol symbol, bool introPassed)
+    private void BeginCreationPreview(DrawingSymbol symbol, bool polyLike)
     {
         // static animations of created symbols read video-absolute time
         if (symbol.Animation is StaticAnimation stat)
@@ -413,9 +413,9 @@ public partial class DrawingCanvasControl : UserControl
         // committed or cancelled.
         symbol.Window = Once.Drawing.Timeline.TimelineWindow.PinnedTo(_playhead.At);
         StampCamera(symbol);
-        // Marking the intro as played shows a symbol placed mid-animation at rest instead of
-        // replaying its entrance.
-        if (introPassed)
+        // A symbol built up under the pointer has its intro marked as played, so it shows at rest
+        // instead of replaying its entrance.
+        if (polyLike)
             symbol.MarkIntroPlayed(_newAmbientClock.Elapsed.TotalSeconds); // a symbol placed mid-animation shows at rest
         _creationPreview = symbol;
         InvalidateVisual();

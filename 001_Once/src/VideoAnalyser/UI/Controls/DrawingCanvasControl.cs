@@ -119,7 +119,7 @@ namespace Once.VideoAnalyser.UI.Controls
         private const float MoveDragThresholdRel = 0.004f;
 
         private bool _detectRunning;
-        private (SKBitmap, double)? _detectPending;
+        private (SKBitmap Frame, double Time)? _detectPending;
         private long _pendingSince;
         private double _lastDetectVideoTime = double.NaN;
         private double _nativeFrameVideo = double.NaN;
