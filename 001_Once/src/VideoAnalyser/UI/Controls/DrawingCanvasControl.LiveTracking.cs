@@ -206,7 +206,7 @@ public partial class DrawingCanvasControl
                 // The engine was still parked at the held instant, where the playhead stopped for the run.
                 if (_playhead.At.Pause > 0)
                 {
-                    PublishPlayhead(_playhead with { At = new TimelineTime(_playhead.At.Video, 0) }, PlayheadCommand.None, playing: false);
+                    PublishPlayhead(_playhead with { At = new TimelineTime(_playhead.At.Video, 0) }, PlayheadCommand.None, false);
                 }
 
                 NewLog.Info("Live track: the symbol's auto pause dropped at the start of the run");
@@ -324,7 +324,7 @@ public partial class DrawingCanvasControl
         // The mapping outcome is announced only now the track applied and the run has closed.
         if (applied && fieldToMap is not null && mapping is not null)
         {
-            await ShowMappingNoticeAsync("Toolbar_ToolTracking_Tooltip", resuming: true,
+            await ShowMappingNoticeAsync("Toolbar_ToolTracking_Tooltip", tracked: true,
                 fieldToMap, startTime, endTime, mapping);
         }
 
@@ -415,7 +415,7 @@ public partial class DrawingCanvasControl
             window = symbol.Window;
             // A re-run only moves the end later, never earlier, so data from earlier runs stays
             // inside the window.
-            window.To = end.Video > symbol.Window.To.Video ? end : symbol.Window.To;
+            window = window with { To = end.Video > symbol.Window.To.Video ? end : symbol.Window.To };
         }
 
         _pauses.LeavePause(symbol, window);
@@ -511,7 +511,7 @@ public partial class DrawingCanvasControl
                 moveOffset(movedOffset);
                 if (movedKeyed)
                 {
-                    CommitKey(symbol, target.OffsetKey, PropertyValue.Of(movedOffset), PlayheadNow, discrete: true);
+                    CommitKey(symbol, target.OffsetKey, PropertyValue.Of(movedOffset), PlayheadNow, settled: true);
                 }
             }
         }
