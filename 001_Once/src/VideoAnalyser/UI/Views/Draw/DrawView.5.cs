@@ -22,7 +22,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.Interactivity;
 using Avalonia.Styling;
-using Once.VideoAnalyser.UI.Views.Draw.PlayerListMenu;
 using static Once.VideoAnalyser.UI.Views.Draw.YouTubeImportView;
 using Avalonia.Platform.Storage;
 using Path = System.IO.Path;
@@ -30,8 +29,6 @@ using Avalonia.Utilities;
 using SkiaSharp;
 using Once.VideoAnalyser.Localization;
 using NLog;
-using Once.VideoAnalyser.UI.Views.AI.Pop;
-using Once.VideoAnalyser.UI.Services.Media;
 
 
 namespace Once.VideoAnalyser.UI.Views.Draw

@@ -27,7 +27,6 @@ using Once.VideoAnalyser.UI.Controls;
 using Once.VideoAnalyser.UI.Hud;
 using Once.VideoAnalyser.UI.ViewModels;
 using Once.VideoAnalyser.UI.Views;
-using VideoFile = Once.VideoAnalyser.UI.ViewModels.VideoFile;
 using Dispatcher = Avalonia.Threading.Dispatcher;
 
 namespace Once.VideoAnalyser.UI.Views.Draw
