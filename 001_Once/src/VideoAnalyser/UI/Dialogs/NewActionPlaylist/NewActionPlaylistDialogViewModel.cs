@@ -23,8 +23,17 @@ public class NewActionPlaylistDialogViewModel : DialogViewModelBase
         }
     }
 
+    /// <summary>Whether the new playlist is to carry a description.</summary>
+    public bool AddDescription { get; set; }
+
     public NewActionPlaylistDialogViewModel()
     {
         CloseDialogCommand = new CloseDialogCommand(this);
+    }
+
+    /// <summary>Starts with a proposed playlist name.</summary>
+    public NewActionPlaylistDialogViewModel(string playlistName) : this()
+    {
+        PlaylistName = playlistName;
     }
 }

@@ -268,7 +268,7 @@ public partial class DrawView : UserControl
             // The accent colour is picked before the command runs, so the command reads the new
             // value.
             vm.SharedAccentColorName = vm.NextSharedAccentColorName();
-            vm.CreatePlaylistCommand.Execute(null);
+            vm.CreateNewPlaylistCommand.Execute(null);
             e.Handled = true;
         };
         playlistsHeader.Children.Add(createButton);

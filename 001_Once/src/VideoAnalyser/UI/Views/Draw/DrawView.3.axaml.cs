@@ -102,7 +102,7 @@ public partial class DrawView : UserControl
             });
         };
 
-        vm.ScissorsSelected += (_, _) =>
+        vm.IsEditVideoActionVisibleChanged += (_, _) =>
         {
             if (!vm.IsEditVideoActionVisible)
             {
@@ -144,8 +144,8 @@ public partial class DrawView : UserControl
             }
         };
 
-        vm.HotkeysEnabled += (sender, ee) => EnableHotkeys();
-        vm.HotkeysDisabled += (sender, ee) => DisableHotkeys();
+        vm.EnableHotkeysEvent += (sender, ee) => EnableHotkeys();
+        vm.DisableHotkeysEvent += (sender, ee) => DisableHotkeys();
 
         // Teardown unhooks the sliders, timeline and canvas callbacks first, and clears vm.DCC
         // last, because the handlers removed above still reach vm.DCC.

@@ -441,7 +441,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                         .Select(f => f.TryGetLocalPath())
                         .Where(path => !string.IsNullOrEmpty(path))
                         .ToArray();
-                    await vm.AddMediaToActionsFromPathsAsync(paths, node, null, null);
+                    await vm.CreateActionsFromPaths(paths, null, node, null);
                     return;
                 }
 

@@ -217,8 +217,8 @@ namespace Once.VideoAnalyser.UI.Views.Draw
 
             grid.Children.Add(border);
 
-            // The play button is hidden when the playlist has no actions. It calls PlayOnePlaylist
-            // directly, whereas the menu's play item goes through PlayActionPlaylistCommand.
+            // The play button is hidden when the playlist has no actions; like the menu's play
+            // item it goes through PlayActionPlaylistCommand.
             var playButton = new ImageButtonControl
             {
                 [Grid.ColumnProperty] = 5,
@@ -232,7 +232,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                 UseLayoutRounding = true,
                 [!ImageButtonControl.IsVisibleProperty] = new Binding("HasActions") { Source = actionPlaylist },
                 Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType .Hand),
-                Command = new RelayCommand<ActionPlaylistViewModel>(_ => parentVm.PlayOnePlaylist(actionPlaylist), null),
+                Command = new RelayCommand<ActionPlaylistViewModel>(_ => parentVm.PlayActionPlaylistCommand.Execute(actionPlaylist), null),
                 CommandParameter = actionPlaylist
             };
             ToolTip.SetTip(playButton, Labels.GetLabel("ActionPlaylist_Play"));

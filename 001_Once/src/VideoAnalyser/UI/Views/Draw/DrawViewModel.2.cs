@@ -295,7 +295,7 @@ public partial class DrawViewModel : ViewModelBase
 
         Dispatcher.UIThread.InvokeAsync(async () =>
         {
-            await DeleteActionDrawingsAsync(action.DBVideoAction);
+            await DeleteAllPreference(action.DBVideoAction);
         });
     }
 
@@ -311,7 +311,7 @@ public partial class DrawViewModel : ViewModelBase
 
             Dispatcher.UIThread.InvokeAsync(async () =>
             {
-                EditPlaylistNameDialogViewModel dialogresult = await DialogService.ShowEditPlaylistNameDialog(vm);
+                EditPlaylistNameDialogViewModel dialogresult = await DialogService.ShowEditPlaylistNameDialog(vm) as EditPlaylistNameDialogViewModel;
 
                 if (dialogresult != null)
                 {
@@ -339,9 +339,7 @@ public partial class DrawViewModel : ViewModelBase
 
         Dispatcher.UIThread.InvokeAsync(async () =>
         {
-            // Suppress clear-on-hide: this dialog hides/re-shows as the user navigates
-            // to the video list to pick a clip, and that must not wipe what was typed.
-            NewActionPlaylistDialogViewModel dialogresult = await DialogService.ShowNewActionPlaylistDialog(vm, keepChoicesOnHide: true);
+            NewActionPlaylistDialogViewModel dialogresult = await DialogService.ShowNewActionPlaylistDialog(vm) as NewActionPlaylistDialogViewModel;
 
             if (dialogresult != null)
             {
@@ -384,9 +382,7 @@ public partial class DrawViewModel : ViewModelBase
         if (playlist == null || playlist.DBPlaylist == null)
             return;
 
-        // The copy is added to the analysis at creation, so the suffix set below changes a
-        // playlist that is already listed.
-        DBActionPlaylist dB_VideoPlaylist = DBActionPlaylist.CreateCopy(playlist.DBPlaylist, addToAnalysisList: true);
+        DBActionPlaylist dB_VideoPlaylist = DBActionPlaylist.CreateCopy(playlist.DBPlaylist);
         if (dB_VideoPlaylist == null)
             return;
 

@@ -287,6 +287,7 @@ public partial class DrawViewModel : ViewModelBase
 
             PlaylistPlayNextActionCommand.RaiseCanExecuteChanged();
             PlaylistPlayPreviousActionCommand.RaiseCanExecuteChanged();
+            CurrentVideoActionChanged?.Invoke(this, EventArgs.Empty);
         }
 
     }

@@ -250,7 +250,7 @@ public partial class DrawViewModel : ViewModelBase
         CutSymbolCommand = new RelayCommand<object>(_ => DCC?.CutSelectionNew(), _ => IsInEditMode);
         SelectAllSymbolsCommand = new RelayCommand<object>(_ => DCC?.SelectVisibleNew(), _ => IsInEditMode);
         MakeScreenshotCommand = new RelayCommand(ExecuteMakeScreenshot, () => IsInEditMode);
-        ImportImageCommand = new RelayCommand<object>(ExecuteImportImage, _ => IsInEditMode);
+        ImportImageCommand = new RelayCommand<object>(ImportImage, _ => IsInEditMode);
         ShowPreviousVideoDrawingCommand = new RelayCommand<object>(ExecuteShowPreviousVideoDrawing, CanExecuteShowPreviousVideoDrawing);
         ShowNextVideoDrawingCommand = new RelayCommand<object>(ExecuteShowNextVideoDrawing, CanExecuteShowNextVideoDrawing);
         UndoSymbolOperationCommand = new RelayCommand<object>(ExecuteUndoSymbolOperation, _ => IsUndoEnabled);
