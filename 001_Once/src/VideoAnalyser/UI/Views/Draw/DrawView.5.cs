@@ -22,7 +22,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.Interactivity;
 using Avalonia.Styling;
-using static Once.VideoAnalyser.UI.Views.Draw.YouTubeImportView;
 using Avalonia.Platform.Storage;
 using Path = System.IO.Path;
 using Avalonia.Utilities;

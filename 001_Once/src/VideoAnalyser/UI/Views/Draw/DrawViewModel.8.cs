@@ -11,6 +11,7 @@ using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Common;
 using Once.VideoAnalyser.UI.Dialogs.Common;
 using Once.VideoAnalyser.UI.Dialogs.ExportOptions;
+using Once.VideoAnalyser.UI.Dialogs.ExportAnalysisVideo;
 using Once.VideoAnalyser.UI.Dialogs.NewActionPlaylist;
 using Once.VideoAnalyser.UI.DrawingSymbols.Migration;
 using Once.VideoAnalyser.UI.ViewModels;
@@ -30,7 +31,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
         {
             var vm = new ExportOptionsDialogViewModel()
             {
-                ExportType = 2,
+                ExportType = (VideoExportType)2,
                 IsUploadToCloudOptionSelected = false
             };
 
@@ -48,7 +49,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
 
                    if (!string.IsNullOrEmpty(vem.generatedToken))
                    {
-                       ProgressDialogViewModel.ExportType = e;
+                       ProgressDialogViewModel.ExportType = (int)e;
                        ProgressDialogViewModel.URLGenerated = vem.generatedURL;
                        ProgressDialogViewModel.ShortLink = vem.shortLink;
                    }
