@@ -711,8 +711,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                             }
                             else
                             {
-                                menuItem.Menu.IsOpen = false;
-                                menuItem.Menu.Close();
+                                menuItem.Menu?.Close();
                             }
 
                             ApplyContextMenuHighlight(menuItem, true);
