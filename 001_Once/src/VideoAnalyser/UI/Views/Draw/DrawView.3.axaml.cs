@@ -500,7 +500,7 @@ public partial class DrawView : UserControl
 
         foreach (var (name, button) in categoryButtons)
         {
-            button[!ToggleButton.IsCheckedProperty] = binding(name);
+            button[!ToolbarToggleButtonControl.IsCheckedProperty] = binding(name);
             button.Click = armTool;
         }
 

@@ -216,7 +216,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                     vm.DCC.UnregisterPoseOverlay(cachedPoseOverlay);
                 }
                 cachedPoseOverlay?.Dispose();
-                KeyBindingManager.ClearBindingsByName(KeyBindingGroupKey);
+                DisableHotkeys();
                 cachedPoseOverlay = null;
             };
 
@@ -231,26 +231,24 @@ namespace Once.VideoAnalyser.UI.Views.Draw
 
             vm.DCC.IsPlayerSliderPointerPressedRegistered = () => VideoPlayerSliderControl.IsPointerPressed;
 
-            // TimeToBeDisplayed is in milliseconds and is divided by 1000 to give seconds, for
-            // example 12500 -> 12.5. A null time puts the marker at 0. Actions with no
-            // DBVideoAction are skipped.
+            // Each clip is marked at its start time. Actions with no DBVideoAction are skipped.
             VideoPlayerSliderControl.GetMarkers = () =>
                 vm.VideoActionsListCollection
                     .Where(a => a != null && a.DBVideoAction != null)
                     .Select(a => (
-                        Seconds: ((double)(a.DBVideoAction.TimeToBeDisplayed ?? 0)) / (double)1000,
-                        // 15-char ActionText, 15-char Title
-                        Text: string.IsNullOrWhiteSpace(a.ActionText) ? (a.Title ?? "?") : (a.ActionText.Length > 15 ? a.ActionText.Substring(0, 15) : a.ActionText),
-                        Title: string.IsNullOrWhiteSpace(a.Title) ? (string.IsNullOrWhiteSpace(a.ActionText) ? "?" : a.ActionText) : (a.Title.Length > 15 ? a.Title.Substring(0, 15) : a.Title)));
+                        Seconds: a.DBVideoAction.StartTime,
+                        // 15-char ActionName, 15-char Title
+                        Text: string.IsNullOrWhiteSpace(a.ActionName) ? (a.Title ?? "?") : (a.ActionName.Length > 15 ? a.ActionName.Substring(0, 15) : a.ActionName),
+                        Title: string.IsNullOrWhiteSpace(a.Title) ? (string.IsNullOrWhiteSpace(a.ActionName) ? "?" : a.ActionName) : (a.Title.Length > 15 ? a.Title.Substring(0, 15) : a.Title)));
 
             // Wire SAR's marker pool.
             SimpleActionRangeSlider.GetMarkers = () =>
                 vm.VideoActionsListCollection
                     .Where(a => a != null && a.DBVideoAction != null)
                     .Select(a => (
-                        Seconds: ((double)(a.DBVideoAction.TimeToBeDisplayed ?? 0)) / (double)1000,
-                        Text: string.IsNullOrWhiteSpace(a.ActionText) ? (a.Title ?? "?") : (a.ActionText.Length > 15 ? a.ActionText.Substring(0, 15) : a.ActionText),
-                        Title: string.IsNullOrWhiteSpace(a.Title) ? (string.IsNullOrWhiteSpace(a.ActionText) ? "?" : a.ActionText) : (a.Title.Length > 15 ? a.Title.Substring(0, 15) : a.Title)));
+                        Seconds: a.DBVideoAction.StartTime,
+                        Text: string.IsNullOrWhiteSpace(a.ActionName) ? (a.Title ?? "?") : (a.ActionName.Length > 15 ? a.ActionName.Substring(0, 15) : a.ActionName),
+                        Title: string.IsNullOrWhiteSpace(a.Title) ? (string.IsNullOrWhiteSpace(a.ActionName) ? "?" : a.ActionName) : (a.Title.Length > 15 ? a.Title.Substring(0, 15) : a.Title)));
 
             VideoPlayerSliderControl.SnapDistance = 10;
 
@@ -260,6 +258,8 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                 if (SimpleActionRangeSlider.MarkerMode) return null;
                 return SimpleActionRangeSlider.TickSet.TryGetTimeMsNear(t);
             };
+
+            SetupVideoPlayer(vm);
         }
 
         /// <summary>

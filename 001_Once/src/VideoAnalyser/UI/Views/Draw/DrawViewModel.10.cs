@@ -90,6 +90,15 @@ public partial class DrawViewModel : ViewModelBase
         }
     }
 
+    /// <summary>Leaving the view: its teardown runs and the video is closed.</summary>
+    public override void Dispose()
+    {
+        DisposableBeforeClosing?.Dispose();
+        DisposableBeforeClosing = null;
+        OtherCleanUp?.Invoke();
+        videoPlayer?.CloseVideo();
+    }
+
     public void SaveChanges()
     {
         VideoAnalyserApplication.AnalysisRepo?.SaveAll();

@@ -94,6 +94,9 @@ namespace Once.VideoAnalyser.UI.Views.Draw.Controls
             }
         }
         //Properties//////////////////////////////////////////////////////////
+        /// <summary>Runs on every press on the button, before its command.</summary>
+        public Action? Click { get; set; }
+
         public static readonly StyledProperty<bool> IsCheckedProperty;
         public bool IsChecked
         {
@@ -148,6 +151,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw.Controls
                 }
                 // Marking the press handled stops it bubbling to parent controls.
                 b.Handled = true;
+                Click?.Invoke();
                 if (Command != null)
                 {
                     // The command runs after a 100 ms delay posted to the UI thread, not inside
