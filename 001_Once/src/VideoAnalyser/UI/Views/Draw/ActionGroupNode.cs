@@ -19,6 +19,21 @@ public class ActionGroupNode : INotifyPropertyChanged {
     private IEnumerable<VideoActionViewModel> actions = [];
     private List<ActionGroupNode>? children;
 
+    public ActionGroupNode() { }
+
+    /// <summary>A node showing a group of the action tree, under its parent node.</summary>
+    public ActionGroupNode(ActionGroup source, ActionGroupNode? parent) {
+        Source = source;
+        Parent = parent;
+        Title = source.Name;
+    }
+
+    /// <summary>The group of the action tree this node shows, if it shows one.</summary>
+    public ActionGroup? Source { get; }
+
+    /// <summary>The node this one is listed under.</summary>
+    public ActionGroupNode? Parent { get; set; }
+
     public event PropertyChangedEventHandler? PropertyChanged;
     protected void OnPropertyChanged([CallerMemberName] string? name = null) {
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));

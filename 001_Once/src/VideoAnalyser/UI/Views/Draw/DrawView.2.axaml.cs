@@ -206,7 +206,7 @@ public partial class DrawView : UserControl
 
             // Opening the notes uses PointerPressed on the border instead of a Command, so the
             // notes cannot be opened by keyboard.
-            notesGrid.PointerPressed += OnNotesControl_PointerPressed;
+            notesGrid.PointerPressed += NotesButton_PointerPressed;
 
             // The popup is added to the grid only when it is first created, so it shares the grid
             // of the first bar that was built.
@@ -318,7 +318,7 @@ public partial class DrawView : UserControl
 
             // It reacts to PointerPressed and has no Command, so its enabled state is not tied to
             // any command.
-            PresentationWindowButton.PointerPressed += OnPresentationWindowButton_PointerPressed;
+            PresentationWindowButton.PointerPressed += PresentationWindowButton_PointerPressed;
             ToolTip.SetTip(PresentationWindowButton, Labels.GetLabel("Toolbar_ToolPresentationMode_Tooltip"));
 
             buttonGrid.Children.Add(PresentationWindowButton);

@@ -79,7 +79,7 @@ public partial class DrawView : UserControl
             RowDefinitions = new RowDefinitions("57,*"),
             Background = GreyDarkColor,
         };
-        Panel editorPanel = canvasControl!.EditorPanel;
+        Border editorPanel = canvasControl!.EditorPanel;
 
         // ---- Drawing page: sidebar header and controls ----
 

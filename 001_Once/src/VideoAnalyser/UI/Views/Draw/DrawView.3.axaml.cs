@@ -546,8 +546,8 @@ public partial class DrawView : UserControl
 
             actionsPage.IsVisible = !drawing;
 
-            ins(drawingSegment, drawing);
-            ins(actionsSegment, !drawing);
+            ApplyButtonStyle(drawingSegment, drawing);
+            ApplyButtonStyle(actionsSegment, !drawing);
         }
 
         drawingSegment.Click += (s, e) => { HideOrShowDrawingView(drawing: true); };

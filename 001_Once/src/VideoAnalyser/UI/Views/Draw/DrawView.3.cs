@@ -372,10 +372,9 @@ public partial class DrawView : UserControl
                     vm.FavMarksFromDate = fmDate;
                 }
 
-                // Both calendars are dereferenced without checks, so they must already exist,
-                // presumably built by CreateExtraOptionsPopUp, before the first tap.
-                _favMarksFromCal!.SelectedDate = fmDate;
-                _favMarksToCal!.SelectedDate = vm.FavMarksToDate;
+                // The calendars show the range only where they have been built.
+                _favMarksFromCal?.SelectedDate = fmDate;
+                _favMarksToCal?.SelectedDate = vm.FavMarksToDate;
             }
         };
         selectionGrid.Children.Add(ExtraOptionsToggleButton);

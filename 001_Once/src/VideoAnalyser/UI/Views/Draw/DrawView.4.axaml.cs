@@ -89,7 +89,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             // is replaced by a later hover.
             var cts = _hoverCts;
 
-            var hoverPlayer = new VideoPlayer();
+            var hoverPlayer = new Nornevia.VideoPlayer();
             _hoverPlayer = hoverPlayer;
             _hoverPlayerVideoPath = videoFilePath;
             // Until Open finishes, _hoverPlayer already marks a preview as running, so a second

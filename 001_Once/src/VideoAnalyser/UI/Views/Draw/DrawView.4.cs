@@ -378,10 +378,10 @@ public partial class DrawView : UserControl
             items: () => new[]
             {
                 new SubmenuItem(Labels.GetLabel("ExportAnalysisMenu_Statistics_Actions"),
-                    isEnabled: true, run: () => vm.ExportPlaylistActionsStatistics(false)),
+                    IsEnabled: true, Run: () => vm.ExportPlaylistActionsStatistics(false)),
                 new SubmenuItem(Labels.GetLabel("ExportAnalysisMenu_Statistics_Shots"),
-                    isEnabled: vm.HasPlaylistClips,
-                    run: () => vm.ExportPlaylistActionsStatistics(true))
+                    IsEnabled: vm.HasPlaylistClips,
+                    Run: () => vm.ExportPlaylistActionsStatistics(true))
             });
     }
 

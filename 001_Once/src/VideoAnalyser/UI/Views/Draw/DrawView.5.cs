@@ -160,7 +160,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             var fontSize = !isTopLevel ? 12 : 13;
             var fontWeight = !isTopLevel ? FontWeight.Medium : FontWeight.SemiBold;
 
-            var fontColor = !isTopLevel ? new SolidColorBrush(Color.Parse("#DDE0E1")) : Brushes.White;
+            var fontColor = !isTopLevel ? (IBrush)new SolidColorBrush(Color.Parse("#DDE0E1")) : Brushes.White;
 
             // Title Grid (left part of header)
             var titleGrid = new Grid
@@ -353,7 +353,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             // lit.
             border.AddHandler(DragDrop.DragOverEvent, (sender, e) =>
             {
-                var draggedNode = e.Data.Get("ActionGroupNode") as ActionGroupNode;
+                var draggedNode = e.DataTransfer.TryGetValue(ActionGroupNodeDragFormat);
                 // The IsChildOf check only runs when node.Source is set. A node without a Source
                 // is still shown as a valid target here, but the Drop handler requires Source, so
                 // that drop does nothing.
@@ -381,7 +381,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
 
             border.AddHandler(DragDrop.DropEvent, (sender, e) =>
             {
-                var draggedNode = e.Data.Get("ActionGroupNode") as ActionGroupNode;
+                var draggedNode = e.DataTransfer.TryGetValue(ActionGroupNodeDragFormat);
                 // Dropping on the node border reorders: the dragged group is taken out of its old
                 // parent and placed above this node, within this node's parent.
                 if (draggedNode != null && draggedNode != node && node.Source != null && !IsChildOf(node, draggedNode))
@@ -420,7 +420,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             // over the header.
             headerGrid.AddHandler(DragDrop.DragOverEvent, (sender, e) =>
             {
-                var draggedNode = e.Data.Get("ActionGroupNode") as ActionGroupNode;
+                var draggedNode = e.DataTransfer.TryGetValue(ActionGroupNodeDragFormat);
                 if (draggedNode != null)
                 {
                     e.DragEffects = DragDropEffects.Move;
@@ -434,7 +434,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             // this node.
             headerGrid.AddHandler(DragDrop.DropEvent, (sender, e) =>
             {
-                var draggedNode = e.Data.Get("ActionGroupNode") as ActionGroupNode;
+                var draggedNode = e.DataTransfer.TryGetValue(ActionGroupNodeDragFormat);
                 if (draggedNode != null && draggedNode != node)
                 {
                     // Remove from old place

@@ -203,6 +203,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
 					// Guards the slider PropertyChanged handler so values the code pushes back
 					// itself do not restart the commit timer in a loop.
 					bool puttingFontSize = false;
+					void writeSizeBack(double size) => fontSizeShown.Text = (int)Math.Round(size) + " %";
 					writeSizeBack(NoteStrip.SizeSetting());
 
 					DispatcherTimer fontSizeWrite = null;
@@ -227,7 +228,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
 						if (iv != cv)
 						{
 							NoteStrip.SizeSetting(iv);
-							this.DataContext.SetValue<int>("FontSize", iv);
+							canvasControl?.NoteSizeChanged(iv);
 						}
 						writeSizeBack(iv);
 						puttingFontSize = false;
@@ -245,12 +246,11 @@ namespace Once.VideoAnalyser.UI.Views.Draw
 						// is committed.
 						fontSizeWrite.Start();
 
-						// Only pointer-driven changes refresh the preview face; edits typed into
+						// Only pointer-driven changes preview the size on the video; edits typed into
 						// the readout skip this.
 						if ((bool)fontSizeSlider.GetValue(Slider.IsPointerOverProperty))
 						{
-							baseface = RenderTargetBitmapRenderTarget.Clone(mainface);
-							faceRefreshThrottle = 0;
+							NoteStrip.ShowSize((int)Math.Round(fontSizeSlider.Value));
 						}
 
 						writeSizeBack(((Slider)sender!).Value);
@@ -290,6 +290,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
 					speedBlock.Children.Add(new TextBlock { Text = Labels.GetLabel("DrawSidebar_TimeSegment"),
 						FontSize = 13, FontWeight = FontWeight.SemiBold, Foreground = Brushes.White,
 						Margin = new Thickness(0, 6, 0, 0) });
+					Grid SpeedSettingRow(string property, string labelKey) => new NoteSizeSettings { speedBlock = speedBlock }.AddCheckboxRow(property, labelKey, vm);
 					var row = SpeedSettingRow("ShowSpeed", "ExportTypeDialog_IncludeSpeed");
 					Grid showValueRow = SpeedSettingRow("ShowSpeedValue", "ExportTypeDialog_IncludeSpeedValue");
 					Grid showColorRow = SpeedSettingRow("ShowSpeedColor", "ExportTypeDialog_IncludeSpeedColor");

@@ -376,17 +376,17 @@ namespace Once.VideoAnalyser.UI.Views.Draw
 
             // The hover thumbnail needs a readable file on disk; an empty path or a missing file
             // does nothing.
-            if (videoPath is not { Length: > 0 } || !File.Exists(videoPath))
+            if (videoPath is not { Length: > 0 } || !System.IO.File.Exists(videoPath))
                 return;
 
             if (_hoverPlayer == null)
             {
-                InitializeHoverPlayerAsync(videoPath);
+                StartHoverVideo(videoPath);
             }
             else if (!string.Equals(_hoverPlayerVideoPath, videoPath, StringComparison.Ordinal))
             {
                 CleanupHoverPlayer();
-                InitializeHoverPlayerAsync(videoPath);
+                StartHoverVideo(videoPath);
             }
 
             using (_hoverLock.EnterScope())

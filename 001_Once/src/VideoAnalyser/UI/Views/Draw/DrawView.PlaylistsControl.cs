@@ -58,8 +58,8 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             // Set variables used for drag and drop of playlists
             bool isDragging = false;
             bool isPressed = false;
-            DataObject dragData = null;
-            // This holds the press that a drag is measured from and handed to DoDragDrop. It must
+            DataTransfer dragData = null;
+            // This holds the press that a drag is measured from and handed to DoDragDropAsync. It must
             // be set before any move handling reads its position.
             PointerPressedEventArgs dragStartEventArgs = null;
             int clickCnt = 0;
@@ -100,17 +100,19 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                         Math.Abs(currentPosition.Position.Y - dragStartEventArgs.GetCurrentPoint(grid).Position.Y) < 10)
                         return;
 
-                    dragData = new DataObject();
-                    // Drop targets must read the data under this same "avalonia/playlist" key. The
-                    // payload is the row's view model instance.
-                    dragData.Set("avalonia/playlist", actionPlaylist);
-                    // This flag is set before DoDragDrop so other handlers in the view can see
+                    var item = new DataTransferItem();
+                    // Drop targets must read the data in this same format. The payload is the
+                    // row's view model instance.
+                    item.Set(PlaylistDragFormat, actionPlaylist);
+                    dragData = new DataTransfer();
+                    dragData.Add(item);
+                    // This flag is set before DoDragDropAsync so other handlers in the view can see
                     // that a playlist drag is in progress. It is cleared again when the pointer is
                     // released.
                     runningDrag = true;
-                    // DoDragDrop is given the stored press event args, not the current move args,
-                    // so the drag is tied to the original press.
-                    DragDrop.DoDragDrop(dragStartEventArgs, dragData, DragDropEffects.Move);
+                    // DoDragDropAsync is given the stored press event args, not the current move
+                    // args, so the drag is tied to the original press.
+                    _ = DragDrop.DoDragDropAsync(dragStartEventArgs, dragData, DragDropEffects.Move);
                 }
             }
 
@@ -263,7 +265,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             
             // Style context menu items with a custom template
             cmenu.Styles.Add(new Avalonia.Styling.Style(
-                x => x.Is<MenuItem>())
+                x => x.OfType<MenuItem>())
             {
                 Setters = { new Avalonia.Styling.Setter(TemplateProperty, CreateMenuItemTemplate()) }
             });

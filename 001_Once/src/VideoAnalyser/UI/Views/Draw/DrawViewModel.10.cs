@@ -99,6 +99,72 @@ public partial class DrawViewModel : ViewModelBase
         videoPlayer?.CloseVideo();
     }
 
+    /// <summary>The clips of the current source: the playlists' while they play, else the action list's.</summary>
+    public List<VideoActionViewModel> SourceActions() => SourceActions(PlaysPlaylists);
+
+    /// <summary>The clip editor closed: the clip's new times are kept.</summary>
+    public void ScissorsClosed()
+    {
+        SaveChanges();
+        RefreshActions();
+        OnPropertyChanged(nameof(CurrentVideoStartTime));
+        OnPropertyChanged(nameof(CurrentVideoEndTime));
+    }
+
+    /// <summary>Once the editor has let go, the playhead lands inside the edited clip.</summary>
+    public void ScissorsSnapped(VideoActionViewModel clip)
+    {
+        if (clip != null)
+        {
+            DCC?.ScissorsLand(clip.StartTime, clip.EndTime);
+        }
+    }
+
+    /// <summary>The tool buttons take the colours of the selected tool again.</summary>
+    private void ApplyToolbarColors() => OnPropertyChanged(nameof(SelectedDrawingToolCategory));
+
+    /// <summary>An uploaded export's link joins the list of shared links the settings show.</summary>
+    internal void SaveGeneratedLink(string url)
+    {
+        if (string.IsNullOrEmpty(url))
+        {
+            return;
+        }
+
+        string path = Path.Join(Infrastructure.Resources.ResourceManager.GetDataDirectory(), "cloud_share_links.txt");
+        var lines = File.Exists(path) ? File.ReadAllLines(path).ToList() : new List<string>();
+        lines.Insert(0, url + "\t" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss", System.Globalization.CultureInfo.InvariantCulture));
+        File.WriteAllLines(path, lines);
+    }
+
+    private void RenameActionGroup(ActionGroupNode groupNode) => RenameActions(groupNode.GetAllActions().ToList(), groupNode.GetAllActions().FirstOrDefault()?.ActionName);
+
+    private void RenameVideoAction(VideoActionViewModel videoAction) => RenameActions(new List<VideoActionViewModel> { videoAction }, videoAction.ActionName);
+
+    /// <summary>Asks for a name and gives it to the actions.</summary>
+    private async void RenameActions(List<VideoActionViewModel> renamed, string currentName)
+    {
+        if (renamed.Count == 0)
+        {
+            return;
+        }
+
+        var dialog = new Dialogs.EditPlaylistName.EditPlaylistNameDialogViewModel { PlaylistName = currentName };
+        if (await DialogService.ShowEditPlaylistNameDialog(dialog) == null || string.IsNullOrWhiteSpace(dialog.PlaylistName))
+        {
+            return;
+        }
+
+        foreach (var action in renamed)
+        {
+            action.ActionName = dialog.PlaylistName.Trim();
+        }
+        SaveChanges();
+        ResetFilteredActions();
+        ResetActionGroupsForFilter();
+        RefreshActions();
+    }
+
     public void SaveChanges()
     {
         VideoAnalyserApplication.AnalysisRepo?.SaveAll();

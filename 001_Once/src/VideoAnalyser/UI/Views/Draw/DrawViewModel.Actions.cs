@@ -197,7 +197,7 @@ async (CancellationToken cancellationToken) =>
         return;
     }
 
-    await Export(vm.SortedActionList, vem, vm.ExportType, filepath,
+    await Export(vm.SortedActionList.ToList(), vem, vm.ExportType, filepath,
      bitrate, IsCloudUploadEnabled, framerateDouble,
      this, (title, message) =>
      {

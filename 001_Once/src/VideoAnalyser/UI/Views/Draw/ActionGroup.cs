@@ -1,0 +1,52 @@
+using System;
+using System.Collections.Generic;
+
+namespace Once.VideoAnalyser.UI.Views.Draw;
+
+/// <summary>
+/// A named group in the tree of actions the sidebar shows: it holds its sub-groups in order and
+/// knows the group it belongs to.
+/// </summary>
+public class ActionGroup
+{
+    private readonly List<ActionGroup> groups = new();
+
+    public string Name { get; set; }
+    public DateTime CreationDate { get; set; }
+    public DateTime LastUpdateDate { get; set; }
+    public ActionGroup Parent { get; private set; }
+    public IReadOnlyList<ActionGroup> Groups => groups;
+
+    /// <summary>Appends a group, taking it out of the group it was in.</summary>
+    public void AddAction(ActionGroup group)
+    {
+        group.Parent?.RemoveGroup(group);
+        group.Parent = this;
+        groups.Add(group);
+        LastUpdateDate = DateTime.Now;
+    }
+
+    public void RemoveGroup(ActionGroup group)
+    {
+        if (groups.Remove(group))
+        {
+            group.Parent = null;
+            LastUpdateDate = DateTime.Now;
+        }
+    }
+
+    /// <summary>Places a group just above one of this group's groups (at the end when that one is not here).</summary>
+    public void InsertGroupAbove(ActionGroup target, ActionGroup moved)
+    {
+        moved.Parent?.RemoveGroup(moved);
+        int index = groups.IndexOf(target);
+        groups.Insert(index < 0 ? groups.Count : index, moved);
+        moved.Parent = this;
+        LastUpdateDate = DateTime.Now;
+    }
+}
+
+/// <summary>An action of the tree: a group that starts without sub-groups.</summary>
+public class CoachBoardAction : ActionGroup
+{
+}
