@@ -3,6 +3,7 @@ using System.Collections;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Input;
+using Avalonia.Styling;
 using Once.VideoAnalyser.UI.Controls;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Common;
@@ -265,7 +266,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             
             // Style context menu items with a custom template
             cmenu.Styles.Add(new Avalonia.Styling.Style(
-                x => x.OfType<MenuItem>())
+                x => x.Is<MenuItem>())
             {
                 Setters = { new Avalonia.Styling.Setter(TemplateProperty, CreateMenuItemTemplate()) }
             });
