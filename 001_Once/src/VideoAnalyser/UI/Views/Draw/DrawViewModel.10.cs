@@ -124,18 +124,7 @@ public partial class DrawViewModel : ViewModelBase
     private void ApplyToolbarColors() => OnPropertyChanged(nameof(SelectedDrawingToolCategory));
 
     /// <summary>An uploaded export's link joins the list of shared links the settings show.</summary>
-    internal void SaveGeneratedLink(string url)
-    {
-        if (string.IsNullOrEmpty(url))
-        {
-            return;
-        }
-
-        string path = Path.Join(Infrastructure.Resources.ResourceManager.GetDataDirectory(), "cloud_share_links.txt");
-        var lines = File.Exists(path) ? File.ReadAllLines(path).ToList() : new List<string>();
-        lines.Insert(0, url + "\t" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss", System.Globalization.CultureInfo.InvariantCulture));
-        File.WriteAllLines(path, lines);
-    }
+    internal void SaveGeneratedLink(string url) => DAL.Repositories.AnalysisRepository.SaveGeneratedLink(url);
 
     private void RenameActionGroup(ActionGroupNode groupNode) => RenameActions(groupNode.GetAllActions().ToList(), groupNode.GetAllActions().FirstOrDefault()?.ActionName);
 

@@ -1,0 +1,142 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Once.Drawing.Symbols.Images;
+using Once.VideoAnalyser.DAL.Repositories;
+using Once.VideoAnalyser.Database.db;
+using Once.VideoAnalyser.Infrastructure.AppEditions;
+using Once.VideoAnalyser.Infrastructure.Enums;
+using Once.VideoAnalyser.UI.Controls;
+using Once.VideoAnalyser.UI.Core;
+using Once.VideoAnalyser.UI.Dialogs.EditPlaylistName;
+using Once.VideoAnalyser.UI.Dialogs.NewActionPlaylist;
+using Once.VideoAnalyser.UI.Dialogs.SearchAction;
+using Once.VideoAnalyser.UI.Views.Draw;
+using SkiaSharp;
+using StorageInterfaces;
+using Xunit;
+
+namespace AlraLia.Tests.DrawView;
+
+public class DrawViewTests
+{
+    private static DBVideoAnalysis Sample()
+    {
+        var va = DBVideoAnalysis.CreateNew();
+        va.Title = "Cup";
+        va.VideoFilePath = "/videos/cup.mp4";
+        va.VideoActions.Add(new DBVideoAction(DBActionTemplate.CreateNewAction(ActionType.Defending, "Tackle")) { StartTime = 8, EndTime = 9 });
+        va.VideoActions.Add(new DBVideoAction(DBActionTemplate.CreateNewAction(ActionType.Attacking, "Goal")) { StartTime = 1, EndTime = 3 });
+        return va;
+    }
+
+    // The view model as NavigationService.ShowView("Draw", [analysis]) hands it the analysis.
+    private static DrawViewModel Opened(DBVideoAnalysis analysis)
+    {
+        var vm = new DrawViewModel();
+        vm.OnNavigatedTo(new List<object> { analysis });
+        return vm;
+    }
+
+    private static void Wait(int ms)
+    {
+        var frame = new DispatcherFrame();
+        DispatcherTimer.RunOnce(() => frame.Continue = false, TimeSpan.FromMilliseconds(ms));
+        Dispatcher.UIThread.PushFrame(frame);
+    }
+
+    [AvaloniaFact]
+    public void OpeningTheViewWithAnAnalysisListsItsActions()
+    {
+        var vm = Opened(Sample());
+        Assert.Equal(["Goal", "Tackle"], vm.FilteredActions.Select(a => a.ActionName));
+        Assert.Equal("Goal", vm.CurrentVideoAction.ActionName);
+    }
+
+    [AvaloniaFact]
+    public async Task APlaylistIsCreatedRenamedFilledReorderedDeletedAndSavedWithTheAnalysis()
+    {
+        var overlay = new Grid();
+        var window = new Window { Content = overlay };
+        window.Show();
+        var dialogs = new DialogService();
+        dialogs.SetViewHolder(window);
+        dialogs.SetDialogContainer(overlay);
+        VideoAnalyserApplication.DialogService = dialogs;
+        var dir = Directory.CreateTempSubdirectory("alralia-draw").FullName;
+        Assert.True(Helpers.TryCreate($"Test<::sep::>local<::sep::>{dir}", out var storage, _ => { }));
+        var repo = new AnalysisRepository("Test", storage!, "xml");
+        var analysis = Sample();
+        repo.SaveFunction = () => repo.Save(analysis, new StoragePath([analysis.Id + ".xml"]));
+        VideoAnalyserApplication.AnalysisRepos.Add(repo);
+        VideoAnalyserApplication.AnalysisRepoIndex = VideoAnalyserApplication.AnalysisRepos.Count - 1;
+        var vm = Opened(analysis);
+
+        void Answer<T>(Action<T> fill)
+        {
+            Dispatcher.UIThread.RunJobs();
+            var dialog = (T)overlay.Children.Last().DataContext!;
+            fill(dialog);
+            dialogs.CloseDialog(dialog);
+            Wait(50);
+        }
+
+        vm.CreateNewPlaylistCommand.Execute(null);
+        Answer<NewActionPlaylistDialogViewModel>(d => d.PlaylistName = "Set pieces");
+        var playlist = Assert.Single(vm.ActionPlaylists);
+        vm.EditPlaylistNameCommand.Execute(playlist);
+        Answer<EditPlaylistNameDialogViewModel>(d => d.PlaylistName = "Corners");
+        Assert.Equal("Corners", analysis.ActionPlaylists.Single().PlaylistName);
+
+        foreach (var action in vm.Actions)
+            vm.AddVideoActionToPlaylistCommand.Execute((playlist, action));
+        vm.MovePlaylistItem(playlist.Actions[1], playlist.Actions[0]);
+        Assert.Equal(["Tackle", "Goal"], analysis.ActionPlaylists.Single().VideoActions.Select(a => a.ActionName));
+        Assert.True(await repo.SaveNow());
+        Assert.Contains("Corners", File.ReadAllText(Path.Combine(dir, analysis.Id + ".xml")));
+
+        vm.DeletePlaylistCommand.Execute(playlist);
+        Dispatcher.UIThread.RunJobs();
+        overlay.GetLogicalDescendants().OfType<Button>().First(b => b.Classes.Contains("Once-ButtonGreen"))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Wait(50);
+        Assert.Empty(vm.ActionPlaylists);
+        Assert.Empty(analysis.ActionPlaylists);
+        Assert.True(await repo.SaveNow());
+        Assert.DoesNotContain("Corners", File.ReadAllText(Path.Combine(dir, analysis.Id + ".xml")));
+    }
+
+    [AvaloniaFact]
+    public void SearchFindsAnActionByNameAndNothingForANameNoActionHas()
+    {
+        var vm = Opened(Sample());
+        var search = new SearchActionDialogViewModel(vm);
+        search.SearchText = "tack";
+        Wait(700);
+        Assert.Equal(["Tackle"], vm.FilteredActions.Select(a => a.ActionName));
+        search.SearchText = "corner";
+        Wait(700);
+        Assert.Empty(vm.FilteredActions);
+    }
+
+    [AvaloniaFact]
+    public void ImportingAnImageAddsAnImageSymbol()
+    {
+        var png = Path.Combine(Directory.CreateTempSubdirectory("alralia-draw").FullName, "badge.png");
+        using (var bitmap = new SKBitmap(8, 8))
+        {
+            bitmap.Erase(SKColors.Red);
+            File.WriteAllBytes(png, bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        }
+        var vm = Opened(Sample());
+        var canvas = new DrawingCanvasControl();
+        canvas.SetViewModel(vm);
+        vm.DCC = canvas;
+
+        vm.ImportImageCommand.Execute(png);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(canvas.DocumentNew().symbols, s => s is ImageSymbol image && image.ImagePath == png);
+    }
+}
