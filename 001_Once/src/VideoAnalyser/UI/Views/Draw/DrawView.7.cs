@@ -263,14 +263,12 @@ namespace Once.VideoAnalyser.UI.Views.Draw
 						fontSizeWrite.Stop();
 					};
 
-					// The readout commits typed values to the slider after the same 0.5 s delay,
-					// and the change then goes through the same debounce as a drag.
+					// The readout commits typed values to the slider, and the change then goes
+					// through the same debounce as a drag.
 					var fontSizeSliderValue = SidebarBuilder.TypedReadout(fontSizeShown, () =>
 						fontSizeSlider.Value.ToString(System.Globalization.CultureInfo.InvariantCulture),
 						v => fontSizeSlider.Value = v,
-						columnWidth: 52,
-						maxRounding: () => fontSizeSlider.SmallChange,
-						commitDelaySeconds: 0.5);
+						minWidth: 52);
 
 					fontSizeSliderValue.VerticalAlignment = VerticalAlignment.Center;
 

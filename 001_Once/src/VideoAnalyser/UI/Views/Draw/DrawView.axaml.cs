@@ -210,7 +210,7 @@ public partial class DrawView : UserControl
 				// slider then has no usable time range.
 				if (VideoPlayerSliderControl != null && !float.IsNaN(VideoPlayerSliderControl.TimeToPosition(VideoPlayerSliderControl.MinTime)))
 				{
-					canvasControl?.PlayerSliderSeek(isFromEvent: false);
+					canvasControl?.PlayerSliderSeek();
 					VideoPlayerSliderControl.HandlePointerWheel(e.Delta.X, e.Delta.Y);
 				}
 			};
@@ -300,14 +300,14 @@ public partial class DrawView : UserControl
 				timeSliderControlContainer.Content = VideoPlayerSliderControl;
 				VideoPlayerSliderControl.OnSeekStart = delegate
 				{
-					canvasControl!.PlayerSliderSeek(isFromEvent: true);
+					canvasControl!.PlayerSliderSeek();
 				};
 				VideoPlayerSliderControl.OnSeekEnd = delegate
 				{
-					// Reports where the slider's lower time bound sits once a drag ends, then
-					// resumes with isFromEvent false, which ends the seek begun in OnSeekStart.
+					// Reports where the slider's lower time bound sits once a drag ends; the
+					// playhead follows the video directly again for the landing.
 					OnVideoPlayerSliderEndDragged(VideoPlayerSliderControl.TimeToExactPosition(VideoPlayerSliderControl.MinTime));
-					canvasControl!.PlayerSliderSeek(isFromEvent: false);
+					canvasControl!.PlayerSliderSeek();
 				};
 				VideoPlayerSliderControl.OnHoverTime = delegate (double? time, PointerEventArgs _)
 				{
