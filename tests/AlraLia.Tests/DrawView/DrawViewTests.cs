@@ -22,11 +22,21 @@ namespace AlraLia.Tests.DrawView;
 
 public class DrawViewTests
 {
+    // A 10 s test video, so the view opens a real source.
+    private static string Clip()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("alralia-draw").FullName, "cup.mp4");
+        using var ffmpeg = System.Diagnostics.Process.Start("ffmpeg", ["-hide_banner", "-loglevel", "error", "-y", "-f", "lavfi",
+            "-i", "testsrc=size=160x120:rate=25:duration=10", "-pix_fmt", "yuv420p", path])!;
+        ffmpeg.WaitForExit();
+        return path;
+    }
+
     private static DBVideoAnalysis Sample()
     {
         var va = DBVideoAnalysis.CreateNew();
         va.Title = "Cup";
-        va.VideoFilePath = "/videos/cup.mp4";
+        va.VideoFilePath = Clip();
         va.VideoActions.Add(new DBVideoAction(DBActionTemplate.CreateNewAction(ActionType.Defending, "Tackle")) { StartTime = 8, EndTime = 9 });
         va.VideoActions.Add(new DBVideoAction(DBActionTemplate.CreateNewAction(ActionType.Attacking, "Goal")) { StartTime = 1, EndTime = 3 });
         return va;

@@ -81,13 +81,17 @@ public partial class DrawViewModel : ViewModelBase
         var clip = start == null ? Actions?.FirstOrDefault() : Actions?.FirstOrDefault(a => a.DBVideoAction == start.DBVideoAction) ?? start;
         if (clip != null)
         {
-            CurrentPlaylist = new List<VideoActionViewModel> { clip };
-            CurrentVideoAction = clip;
-            if (NavigationService != null)
-            {
-                PlayCurrentVideoAction(true);
-            }
+            ShowClip(clip);
         }
+    }
+
+    /// <summary>Makes the clip the current one and parks the video at its start.</summary>
+    private async void ShowClip(VideoActionViewModel clip)
+    {
+        CurrentPlaylist = new List<VideoActionViewModel> { clip };
+        CurrentVideoAction = clip;
+        await OpenVideo(clip.VideoFilepath);
+        VideoPlayerSetTime(clip.StartTime);
     }
 
     /// <summary>Leaving the view: its teardown runs and the video is closed.</summary>
@@ -195,6 +199,10 @@ public partial class DrawViewModel : ViewModelBase
         Interlocked.Exchange(ref zeroFrameEndedRetries, 0);
         CurrentVideoFilepath = source;
         await VideoPlayer.OpenVideo(source);
+        if (VideoPlayer.IsOpen())
+        {
+            OnVideoPlayerReady?.Invoke();
+        }
     }
 
     /// <summary>A clip of the open source starts: its retry count starts afresh.</summary>
