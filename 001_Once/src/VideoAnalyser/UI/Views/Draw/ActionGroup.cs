@@ -1,19 +1,15 @@
-using System;
 using System.Collections.Generic;
 
 namespace Once.VideoAnalyser.UI.Views.Draw;
 
 /// <summary>
-/// A named group in the tree of actions the sidebar shows: it holds its sub-groups in order and
-/// knows the group it belongs to.
+/// A group in the tree of actions the sidebar shows: it holds its sub-groups in order and knows
+/// the group it belongs to.
 /// </summary>
 public class ActionGroup
 {
     private readonly List<ActionGroup> groups = new();
 
-    public string Name { get; set; }
-    public DateTime CreationDate { get; set; }
-    public DateTime LastUpdateDate { get; set; }
     public ActionGroup Parent { get; private set; }
     public IReadOnlyList<ActionGroup> Groups => groups;
 
@@ -23,7 +19,6 @@ public class ActionGroup
         group.Parent?.RemoveGroup(group);
         group.Parent = this;
         groups.Add(group);
-        LastUpdateDate = DateTime.Now;
     }
 
     public void RemoveGroup(ActionGroup group)
@@ -31,7 +26,6 @@ public class ActionGroup
         if (groups.Remove(group))
         {
             group.Parent = null;
-            LastUpdateDate = DateTime.Now;
         }
     }
 
@@ -42,11 +36,5 @@ public class ActionGroup
         int index = groups.IndexOf(target);
         groups.Insert(index < 0 ? groups.Count : index, moved);
         moved.Parent = this;
-        LastUpdateDate = DateTime.Now;
     }
-}
-
-/// <summary>An action of the tree: a group that starts without sub-groups.</summary>
-public class CoachBoardAction : ActionGroup
-{
 }

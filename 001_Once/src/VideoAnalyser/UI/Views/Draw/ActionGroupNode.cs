@@ -19,17 +19,8 @@ public class ActionGroupNode : INotifyPropertyChanged {
     private IEnumerable<VideoActionViewModel> actions = [];
     private List<ActionGroupNode>? children;
 
-    public ActionGroupNode() { }
-
-    /// <summary>A node showing a group of the action tree, under its parent node.</summary>
-    public ActionGroupNode(ActionGroup source, ActionGroupNode? parent) {
-        Source = source;
-        Parent = parent;
-        Title = source.Name;
-    }
-
     /// <summary>The group of the action tree this node shows, if it shows one.</summary>
-    public ActionGroup? Source { get; }
+    public ActionGroup? Source { get; set; }
 
     /// <summary>The node this one is listed under.</summary>
     public ActionGroupNode? Parent { get; set; }

@@ -8,7 +8,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Threading;
 using Once.VideoAnalyser.UI.Controls;
 using Once.VideoAnalyser.UI.ViewModels;
 
@@ -158,13 +157,6 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                 sortedActions = vm.FilteredActions?.OrderBy(a => a.StartTime).ToList() ?? new List<VideoActionViewModel>();
             }
         }
-    }
-
-    /// <summary>Runs a handler once the current input has been handled.</summary>
-    internal static class EventsHelper
-    {
-        public static void CallDelayedFunction(object sender, Action<object> function) =>
-            Dispatcher.UIThread.Post(() => function(sender), DispatcherPriority.Background);
     }
 
     internal static class ActionGroupNodeListExtensions

@@ -262,29 +262,9 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                         VerticalAlignment = VerticalAlignment.Center
                     }
                 };
-                // The add handler runs deferred through CallDelayedFunction rather than inside the
-                // pointer event. It updates the model first (AddAction), then the tree node, then
-                // expands the group so the new item is visible, and finally marks the item as
-                // modified for saving.
-                addIcon.PointerPressed += (s, e) => EventsHelper.CallDelayedFunction(this, (_) =>
-                {
-                    // Add a new child to the action group
-                    var newActionGroup = new CoachBoardAction { Name = Labels.GetLabel("Actions_NewAction"), CreationDate = DateTime.Now, LastUpdateDate = DateTime.Now};
-                    // The model and the view tree are kept in step by hand. Adding to Source
-                    // without also adding to Children would leave the new action saved but not
-                    // shown.
-                    node.Source.AddAction(newActionGroup);
-
-                    // Create the node for the new child action group
-                    var newNode = new ActionGroupNode(newActionGroup, node);
-
-                    // Add it to the Children of the current ActionGroupNode
-                    node.Children.Add(newNode);
-                    node.ShowActions = true;
-
-                    // Mark as modified so it will be saved
-                    vm?.ModifiedItem(newActionGroup);
-                });
+                // The add icon adds media from disk as new actions of the group, as the group's
+                // context menu item does.
+                addIcon.PointerPressed += new ActionGroupNodeHandlers { vm = vm, node = node, owner = this }.OnAddMediaPressed;
                 titleGrid.Children.Add(addIcon);
             }
 

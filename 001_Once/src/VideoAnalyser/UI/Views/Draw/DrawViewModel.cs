@@ -267,6 +267,7 @@ public partial class DrawViewModel : ViewModelBase
         // The lambda is async, so it runs fire-and-forget from the command. A null or empty pick
         // returns without saving anything. Otherwise every created action is appended to the
         // playlist first and then saved once.
+        AddMediaFromDiskToActionGroupCommand = new RelayCommand<ActionGroupNode>(PickFromDisk, null);
         AddMediaFromDiskToPlaylistCommand = new RelayCommand<ActionPlaylistViewModel>(async playlist => {
             List<VideoActionViewModel> createdActions = await PickAndCreateVideoActionsFromDiskAsync();
             if (createdActions == null || createdActions.Count == 0) {
