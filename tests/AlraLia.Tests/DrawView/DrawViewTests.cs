@@ -45,6 +45,7 @@ public class DrawViewTests
     // The view model as NavigationService.ShowView("Draw", [analysis]) hands it the analysis.
     private static DrawViewModel Opened(DBVideoAnalysis analysis)
     {
+        VideoAnalyserApplication.DialogService ??= new DialogService();
         var vm = new DrawViewModel();
         vm.OnNavigatedTo(new List<object> { analysis });
         return vm;

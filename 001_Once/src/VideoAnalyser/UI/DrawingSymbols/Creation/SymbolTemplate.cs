@@ -25,6 +25,9 @@ namespace Once.VideoAnalyser.UI.DrawingSymbols.Creation
         public DrawingSymbol Prototype { get; }
         public bool Available { get; }
 
+        /// <summary>Whether the design is an imported picture.</summary>
+        public bool IsImported => Prototype is Once.Drawing.Symbols.Images.ImageSymbol;
+
         public SymbolTemplate(string category, DrawingSymbol prototype, bool available = true)
         {
             Category = category;

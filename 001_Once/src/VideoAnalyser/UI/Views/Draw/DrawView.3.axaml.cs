@@ -32,7 +32,7 @@ public partial class DrawView : UserControl
 {
     private void SetupVideoPlayer(DrawViewModel vm)
     {
-        vm.VideoPlayer.PictureReceived += (_, frame) =>
+        vm.VideoPlayer.OnPixelsRefreshed += (_, frame) =>
         {
             (SKBitmap bitmap, double time) = frame;
 
@@ -45,7 +45,7 @@ public partial class DrawView : UserControl
                 canvasControl?.UpdateVideoFrame(bitmap, time, isPlaying, vm.VideoPlayer.GetFramerate());
             }
 
-            // PictureReceived can be raised off the UI thread. The frame is drawn inline only when
+            // OnPixelsRefreshed can be raised off the UI thread. The frame is drawn inline only when
             // already on the UI thread; otherwise it is queued without waiting, so it may be drawn
             // after this handler has returned.
             if (Dispatcher.UIThread.CheckAccess())
@@ -70,7 +70,7 @@ public partial class DrawView : UserControl
             // of this frame.
             _ = Task.Run(action);
 
-            // This call is not marshalled, so it runs on whichever thread raised PictureReceived.
+            // This call is not marshalled, so it runs on whichever thread raised OnPixelsRefreshed.
             fieldMappingToTerrainControl.Refresh(time, vm.CurrentVideoAction.FieldMapper, closeDialog, () => { }, bitmap);
         };
 
