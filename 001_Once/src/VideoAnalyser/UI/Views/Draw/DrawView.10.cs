@@ -26,9 +26,6 @@ namespace Once.VideoAnalyser.UI.Views.Draw
         /// <summary>Whether the clip editor's messages are shown as information.</summary>
         private bool ShowTimelineDebug;
 
-        /// <summary>The pose overlay the canvas draws for the open clip, once one was made.</summary>
-        private IDisposable? cachedPoseOverlay;
-
         /// <summary>A developer build shows the clip editor's messages.</summary>
         private static class DevBuild
         {

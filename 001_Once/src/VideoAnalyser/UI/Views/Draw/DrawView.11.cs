@@ -49,30 +49,6 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             }
         }
 
-        private void OnVideoPlayerSliderEndDragged(double rangeStartX)
-        {
-            if (ShowTimelineDebug)
-            {
-                TaskManager.Manager.SendInformation($"[Seek] drag ended, range starts at x={rangeStartX:F1}");
-            }
-            InvalidateTimeSlidersVisual();
-        }
-
-        /// <summary>The wheel over the seek bar steps the video a frame forward (up) or back (down).</summary>
-        private void OnPlayerScroll(Vector delta, Visual source)
-        {
-            if (DataContext is not DrawViewModel vm || delta.Y == 0)
-            {
-                return;
-            }
-
-            ICommand step = delta.Y > 0 ? vm.VideoPlayerFrameStepForwardCommand : vm.VideoPlayerFrameStepBackwardCommand;
-            if (step?.CanExecute(null) == true)
-            {
-                step.Execute(null);
-            }
-        }
-
         /// <summary>A hover preview frame is copied into the preview bitmap and the canvas repainted.</summary>
         private void OnHoverFrame(Nornevia.VideoPlayer player, (nint, double) frame) =>
             new HoverPreview { owner = this, hp = player }.OnFrame(frame);

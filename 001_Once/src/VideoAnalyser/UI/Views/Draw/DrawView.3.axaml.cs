@@ -203,7 +203,7 @@ public partial class DrawView : UserControl
             vm.VideoPlayer.SetCurrentTime(marker.Item1);
         };
 
-        vm.DCC.PausePointerPressed = () => VideoPlayerSliderControl.IsPointerPressed;
+        vm.DCC.IsPlayerSliderPointerPressedRegistered = () => VideoPlayerSliderControl.IsPointerPressed;
 
         IEnumerable<(double Time, string Text, string Colour)> fieldMappingMarkers(bool fieldMappingDots)
         {
@@ -298,7 +298,7 @@ public partial class DrawView : UserControl
 
         vm.DCC.MarkersFuncNew = () => fieldMappingMarkers(false);
 
-        VideoPlayerSliderControl.DrawingMarkers = () => fieldMappingMarkers(false);
+        VideoPlayerSliderControl.GetMarkers = () => fieldMappingMarkers(false);
 
         // Returns null when no marker time is within snapping range. A snapped target is then
         // adjusted against the pause timeline when the document is available.

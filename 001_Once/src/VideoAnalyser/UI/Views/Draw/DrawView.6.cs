@@ -50,9 +50,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                     parentVM.VideoActionDeleteDrawingsCommand,
                     parentVM.ExportAnalysisVideoCommand,
                     forPlaylistsTab ? parentVM.PlaylistDuplicateVideoActionCommand : null,
-                    (forPlaylistsTab) ? default : new RelayCommand<object>(o => ReplaceVideoSource(parentVM, o as VideoActionViewModel), null),
-                    showOpenFolderContainingVideo: !forPlaylistsTab,
-                    showLinkToPlaylist: forPlaylistsTab)
+                    (forPlaylistsTab) ? default : new RelayCommand<object>(o => ReplaceVideoSource(parentVM, o as VideoActionViewModel), null))
                 {
                     TriggerSave = () => parentVM.SaveChanges(),
                     ActionPlaylists = parentVM.ActionPlaylists

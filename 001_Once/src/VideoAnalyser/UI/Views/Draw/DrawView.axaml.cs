@@ -298,31 +298,16 @@ public partial class DrawView : UserControl
 			{
 				VideoPlayerSliderControl = new VideoPlayerSliderControl();
 				timeSliderControlContainer.Content = VideoPlayerSliderControl;
-				VideoPlayerSliderControl.OnSeekStart = delegate
-				{
-					canvasControl!.PlayerSliderSeek();
-				};
-				VideoPlayerSliderControl.OnSeekEnd = delegate
-				{
-					// Reports where the slider's lower time bound sits once a drag ends; the
-					// playhead follows the video directly again for the landing.
-					OnVideoPlayerSliderEndDragged(VideoPlayerSliderControl.TimeToExactPosition(VideoPlayerSliderControl.MinTime));
-					canvasControl!.PlayerSliderSeek();
-				};
-				VideoPlayerSliderControl.OnHoverTime = delegate (double? time, PointerEventArgs _)
-				{
-					// Preloads the frame one second before the hovered time. Times up to one
-					// second, and null, are ignored.
-					if (time > 1.0)
-					{
-						canvasControl!.PreSeekImage((float)Math.Max(0.0, time.Value - 1.0));
-					}
-				};
-				VideoPlayerSliderControl.AddHandler(InputElement.PointerWheelChangedEvent, delegate (object? _, PointerWheelEventArgs e)
+				// Drags, hovers and wheel turns on the seek bar go to the view's seek-bar handlers: a
+				// drag that lands in a pause snaps the playhead to it, and hovering shows a preview.
+				VideoPlayerSliderControl.OnSeekStart = OnSeekBarSeekStarted;
+				VideoPlayerSliderControl.OnSeekEnd = OnSeekBarSeekCompleted;
+				VideoPlayerSliderControl.OnHoverTime = OnSeekBarHover;
+				VideoPlayerSliderControl.AddHandler(InputElement.PointerWheelChangedEvent, delegate (object? sender, PointerWheelEventArgs e)
 				{
 					if (canvasControl?.VideoPlayer != null)
 					{
-						OnPlayerScroll(e.Delta, (e.Source as Visual) ?? VideoPlayerSliderControl);
+						OnSeekBarPointerWheel(sender, e);
 					}
 				}, RoutingStrategies.Tunnel, handledEventsToo: false);
 			}

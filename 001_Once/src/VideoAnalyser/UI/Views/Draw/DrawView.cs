@@ -206,18 +206,10 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             {
             };
 
-            // The pose overlay is unregistered from the canvas before it is disposed, so the
-            // canvas never draws a disposed overlay. The field is cleared afterwards, so running
-            // this again only touches the key bindings.
+            // Leaving the view drops its key bindings.
             vm.OtherCleanUp = () =>
             {
-                if (cachedPoseOverlay != null && vm.DCC != null)
-                {
-                    vm.DCC.UnregisterPoseOverlay(cachedPoseOverlay);
-                }
-                cachedPoseOverlay?.Dispose();
                 DisableHotkeys();
-                cachedPoseOverlay = null;
             };
 
             vm.DCC.InvalidateVisualForTimeSliders = () =>
