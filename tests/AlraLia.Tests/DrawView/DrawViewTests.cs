@@ -1,7 +1,9 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Threading;
 using Once.Drawing.Symbols.Images;
 using Once.VideoAnalyser.DAL.Repositories;
@@ -69,6 +71,10 @@ public class DrawViewTests
     [AvaloniaFact]
     public async Task APlaylistIsCreatedRenamedFilledReorderedDeletedAndSavedWithTheAnalysis()
     {
+        // The program's colours, which the dialogs draw with.
+        if (!Application.Current!.TryFindResource("OnceColor-White", out _))
+            Application.Current.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia"))
+                { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
         var overlay = new Grid();
         var window = new Window { Content = overlay };
         window.Show();
@@ -84,6 +90,7 @@ public class DrawViewTests
         VideoAnalyserApplication.AnalysisRepos.Add(repo);
         VideoAnalyserApplication.AnalysisRepoIndex = VideoAnalyserApplication.AnalysisRepos.Count - 1;
         var vm = Opened(analysis);
+        window.DataContext = vm; // as the main window's, inherited by dialogs without their own
 
         void Answer<T>(Action<T> fill)
         {
@@ -142,8 +149,7 @@ public class DrawViewTests
             File.WriteAllBytes(png, bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
         }
         var vm = Opened(Sample());
-        var canvas = new DrawingCanvasControl();
-        canvas.SetViewModel(vm);
+        var canvas = new DrawingCanvasControl(vm);
         vm.DCC = canvas;
 
         vm.ImportImageCommand.Execute(png);

@@ -296,10 +296,11 @@ public class SearchActionDialogViewModel : DialogViewModelBase
       players?.Clear();
       OnPropertyChanged(nameof(Players));
     }
-    else
+    else if (e.PropertyName == null || e.PropertyName == nameof(DrawViewModel.FilterText) || e.PropertyName.EndsWith("FilterOn"))
     {
-      // Any other DrawViewModel change re-reads all flags and text; the setters' equality checks
-      // stop values that did not change from being written back.
+      // A change of the DrawViewModel's filters re-reads all flags and text; the setters' equality
+      // checks stop values that did not change from being written back. Other changes (the video
+      // time of every frame) leave the text being typed alone.
       refreshFilters();
     }
   }
