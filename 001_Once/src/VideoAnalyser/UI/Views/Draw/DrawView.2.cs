@@ -226,15 +226,12 @@ public partial class DrawView : UserControl
             IsHitTestVisible = false,
         };
 
-        // Subscribe to ViewModel changes (stored so we can re-subscribe on DataContext change)
+        // Subscribe to ViewModel changes (stored so we can re-subscribe on DataContext change):
+        // the tab titles count the lists, and the empty placeholder follows the playlists, which
+        // exist only once an analysis is open.
         subscribeToViewModel = (disposables) =>
         {
-            // Show/hide the empty placeholders to match the current lists
-            vm.ActionPlaylists.CollectionChanged += (_, _) =>
-            {
-                // Visibility only updates when the collection changes.
-                noPlaylists.IsVisible = vm.ActionPlaylists.Count == 0;
-            };
+            SetupSidebarTabTitles(vm, actionsLabel, playlistsLabel, noPlaylists);
         };
         viewModelSubscriptions = new CompositeDisposable();
         subscribeToViewModel(viewModelSubscriptions);
