@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Threading;
 using Once.Drawing.Symbols.Images;
@@ -15,7 +16,10 @@ using Once.VideoAnalyser.UI.Core;
 using Once.VideoAnalyser.UI.Dialogs.EditPlaylistName;
 using Once.VideoAnalyser.UI.Dialogs.NewActionPlaylist;
 using Once.VideoAnalyser.UI.Dialogs.SearchAction;
+using Once.VideoAnalyser.UI.ViewModels;
 using Once.VideoAnalyser.UI.Views.Draw;
+using Once.VideoAnalyser.UI.Views.LiveAnalysis.Controls;
+using ReactiveUI.Builder;
 using SkiaSharp;
 using StorageInterfaces;
 using Xunit;
@@ -53,6 +57,17 @@ public class DrawViewTests
         return vm;
     }
 
+    private static readonly Lazy<bool> Rx = new(() => // as Program.Main builds them
+        ((Splat.Builder.AppBuilder)RxAppBuilder.CreateReactiveUIBuilder()).WithCoreServices().BuildApp() != null);
+
+    // The program's colours, which the view and its dialogs draw with, as App loads them.
+    private static void Colours()
+    {
+        if (!Application.Current!.TryFindResource("OnceColor-White", out _))
+            Application.Current.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia"))
+                { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
+    }
+
     private static void Wait(int ms)
     {
         var frame = new DispatcherFrame();
@@ -63,18 +78,28 @@ public class DrawViewTests
     [AvaloniaFact]
     public void OpeningTheViewWithAnAnalysisListsItsActions()
     {
-        var vm = Opened(Sample());
-        Assert.Equal(["Goal", "Tackle"], vm.FilteredActions.Select(a => a.ActionName));
+        Colours();
+        Assert.True(Rx.Value);
+        VideoAnalyserApplication.DialogService ??= new DialogService();
+        var view = new Once.VideoAnalyser.UI.Views.Draw.DrawView();
+        var window = new Window { Content = view, Width = 1400, Height = 900 };
+        window.Show();
+        var vm = (DrawViewModel)view.DataContext!;
+        vm.OnNavigatedTo(new List<object> { Sample() }); // as NavigationService.ShowView("Draw", [analysis]) does
+        view.GetLogicalDescendants().OfType<Button>()
+            .First(b => b.Content is Grid g && g.Children.OfType<TextBlock>().Any(t => t.Text?.StartsWith("DrawView_Sidebar_ActionsTab_Title") == true))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
+        var rows = view.GetVisualDescendants().OfType<TaggedActionMiniPanelControl>();
+        Assert.Equal(["Goal", "Tackle"], rows.Select(r => ((VideoActionViewModel)r.DataContext!).ActionName));
         Assert.Equal("Goal", vm.CurrentVideoAction.ActionName);
     }
 
     [AvaloniaFact]
     public async Task APlaylistIsCreatedRenamedFilledReorderedDeletedAndSavedWithTheAnalysis()
     {
-        // The program's colours, which the dialogs draw with.
-        if (!Application.Current!.TryFindResource("OnceColor-White", out _))
-            Application.Current.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia"))
-                { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
+        Colours();
         var overlay = new Grid();
         var window = new Window { Content = overlay };
         window.Show();
@@ -94,7 +119,7 @@ public class DrawViewTests
 
         void Answer<T>(Action<T> fill)
         {
-            Dispatcher.UIThread.RunJobs();
+            Wait(50);
             var dialog = (T)overlay.Children.Last().DataContext!;
             fill(dialog);
             dialogs.CloseDialog(dialog);
@@ -116,7 +141,7 @@ public class DrawViewTests
         Assert.Contains("Corners", File.ReadAllText(Path.Combine(dir, analysis.Id + ".xml")));
 
         vm.DeletePlaylistCommand.Execute(playlist);
-        Dispatcher.UIThread.RunJobs();
+        Wait(50);
         overlay.GetLogicalDescendants().OfType<Button>().First(b => b.Classes.Contains("Once-ButtonGreen"))
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Wait(50);
