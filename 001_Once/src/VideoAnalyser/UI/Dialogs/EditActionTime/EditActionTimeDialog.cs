@@ -27,6 +27,18 @@ namespace Once.VideoAnalyser.UI.Dialogs.EditActionTime
         private SimpleRangeSliderControl SimpleRangeSliderControl;
         private readonly ContentControl SliderContainer;
 
+        public EditActionTimeDialog(string videopath, (Func<double> Get, Action<double> Set) startTimeWrapper,
+            (Func<double> Get, Action<double> Set) endTimeWrapper, Action onDone, Action<string> log)
+        {
+            Videopath = videopath;
+            this.startTimeWrapper = startTimeWrapper;
+            this.endTimeWrapper = endTimeWrapper;
+            OnDone = onDone;
+            Log = log;
+            SliderContainer = new ContentControl();
+            DoneButton = new Button { Content = Once.VideoAnalyser.Localization.Labels.GetLabel("Toolbar_Label_Confirm") };
+        }
+
         protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
         {
             base.OnPropertyChanged(change);

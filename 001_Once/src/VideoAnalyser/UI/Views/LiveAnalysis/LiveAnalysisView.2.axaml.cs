@@ -31,6 +31,11 @@ public partial class LiveAnalysisView : UserControl
         private readonly LiveAnalysisViewModel _vm;
         private NumericUpDown _offsetInput;
 
+        public ApplyTimeOffsetDialog(LiveAnalysisViewModel vm) : base(Labels.GetLabel("ApplyTimeOffset_Title"))
+        {
+            _vm = vm;
+        }
+
         protected override void SetDialogDimensions()
         {
             Width = 460;

@@ -18,6 +18,9 @@ using SkiaSharp;
 using System;
 using System.IO;
 using System.Linq;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using Once.VideoAnalyser.UI.Common;
 using StorageInterfaces;
 
@@ -176,7 +179,7 @@ public partial class LiveAnalysisView : UserControl
             };
             // The button reacts to PointerPressed instead of a Command, so it responds on press
             // rather than on release.
-            PresentationWindowButton.PointerPressed += HandlePresentationWindowClicked;
+            PresentationWindowButton.PointerPressed += TaggingRegion_Click;
             result.Children.Add(PresentationWindowButton);
         }
 
@@ -426,6 +429,55 @@ public partial class LiveAnalysisView : UserControl
     /// Adds the analysis view styles from the app's resources to this control's own style
     /// collection.
     /// </summary>
+    /// <summary>
+    /// Opens a second player on the analysis video for the slider's hover thumbnails. It runs a
+    /// paused loop so it always takes seeks; each decoded frame is copied into _hoverBitmap.
+    /// The token source marks a start in progress, so repeated hovers open only one player.
+    /// </summary>
+    private async void InitializeHoverPlayerAsync()
+    {
+        if (_hoverCts != null)
+            return;
+        var cts = _hoverCts = new CancellationTokenSource();
+        using (_hoverLock.EnterScope())
+            _hoverStopped = false;
+
+        var player = new Nornevia.VideoPlayer();
+        bool opened = await player.Open<(string, Dictionary<string, string>?)>(VM.VideoAnalysis.VideoFilePath, null, null,
+            (HoverPreviewMaxHeight, HoverPreviewMaxWidth), Once.VideoAnalyser.Infrastructure.AppEditions.VideoAnalyserApplication.Log);
+        if (!opened || cts.IsCancellationRequested)
+        {
+            player.Close();
+            if (_hoverCts == cts)
+                _hoverCts = null;
+            return;
+        }
+
+        player.OnNewFrame = frame =>
+        {
+            using (_hoverLock.EnterScope())
+            {
+                if (_hoverStopped)
+                    return;
+                var (height, width) = player.OutputResolution;
+                var bitmap = _hoverBitmap ?? new SKBitmap(width, height, SKColorType.Bgra8888, SKAlphaType.Premul);
+                long bytes = (long)width * height * 4;
+                unsafe
+                {
+                    Buffer.MemoryCopy(frame.Item1.ToPointer(), bitmap.GetPixels().ToPointer(), bytes, bytes);
+                }
+                _hoverBitmap = bitmap;
+            }
+            VM.RefreshVideoPlayerControl?.Invoke();
+        };
+        _hoverPlayer = player;
+        _ = Task.Run(() =>
+        {
+            while (!cts.IsCancellationRequested && player.IsOpen)
+                player.StartLoop(new VideoPlayerMessage_Pause());
+        });
+    }
+
     private void SetupStyles()
     {
         Styles.Add(

@@ -168,7 +168,7 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
                     }),
                 [ScrollViewer.VerticalScrollBarVisibilityProperty] = ScrollBarVisibility.Auto,
                 [ScrollViewer.AllowAutoHideProperty] = true,
-                ItemTemplate = new FuncDataTemplate<ActionTemplateViewModel>(DataTemplate_ActionTaggingButtonsList)
+                ItemTemplate = new FuncDataTemplate<ActionTemplateViewModel>(ConstructActionTemplateListControl)
             };
 
             // Clears the background of presenters nested inside GroupContainer presenters.
@@ -270,6 +270,8 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
         /// Differs from CreateIconBorderButton in having a visible border and a press blocked by
         /// _isAnonRecordingButtonDisabled, and in tracking recording state.
         /// </summary>
+        private bool _isAnonRecordingButtonDisabled;
+
         private Border CreateAnonRecordingButtonButton()
         {
             string image = "AnonRecordingButtonIcon";
@@ -375,6 +377,14 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
             UpdateButtonState();
 
             return border;
+
+            // While any action records, the button shows red; otherwise it is back to grey.
+            void UpdateButtonState()
+            {
+                string colorKey = VM.NowRecordingActions.Count >= 1 ? "OnceColor-Red" : "OnceColor-GreyLight";
+                iconImage.Source = image + "|" + colorKey;
+                border.BorderBrush = Avalonia.Application.Current?.FindResource(colorKey) as SolidColorBrush;
+            }
         }
 
         /// <summary>
@@ -499,25 +509,13 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
                 return null;
             return new TaggedActionMiniPanelControl(
                 videoAction: vamv,
-                effectSelectionCommand: VM.LaunchEditTaggedActionDialogCommand,
+                launchEditTaggedActionDialog: VM.LaunchEditTaggedActionDialogCommand,
                 playActionCommand: VM.VideoActionPlayCommand,
-                recallActionCommand: null,
                 editActionCommand: VM.EditActionCommand,
-                showDrawViewCommand: VM.ShowDrawViewCommand,
-                editTimeCommand: VM.VideoActionEditTimeCommand,
+                goToDrawViewCommand: VM.ShowDrawViewCommand,
+                editDurationCommand: VM.VideoActionEditTimeCommand,
                 renameActionCommand: VM.VideoActionRenameCommand,
-                deleteActionCommand: VM.VideoActionDeleteCommand,
-                renameClipCommand: null,
-                deleteClipCommand: null,
-                addTagCommand: null,
-                editTagCommand: null,
-                manageTagsCommand: null,
-                deleteTagCommand: null,
-                manageFilterableTagsCommand: null,
-                deleteTagFromFilterCommand: null,
-                showDeleteClipButton: false,
-                showActionTags: true,
-                true
+                deleteActionCommand: VM.VideoActionDeleteCommand
             )
             {
                 TriggerSave = VM.SaveChanges

@@ -172,6 +172,24 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
         }
 
         /// <summary>
+        /// Tags what the tagging panel's search accepted: a template is tagged like a click on its
+        /// button, and an empty search (null) starts an unnamed recording, as in the search dialog.
+        /// </summary>
+        private Task AddActionFromTaggingPanel(object selectedItem)
+        {
+            if (selectedItem is ActionTemplateViewModel template)
+            {
+                template.IsSelected = true;
+                VM.AddAction(template);
+            }
+            else if (selectedItem == null)
+            {
+                VM.StartAnonymousActionRecording();
+            }
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
         /// Builds the search bar shared by the dialog and the window. It outputs the search box, a
         /// getter for the typed text used as a new action name, and an opacity binding for the add
         /// button. onEscapeClose is null for the window, so Escape closes nothing there.
@@ -190,7 +208,7 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
                 VM,
                 Labels.GetLabel("TagActionDialog_MergedSearchActionsPlayersLabels"),
                 Brush.Parse("#2A2A2D"),
-                selectedItem => _ = AddActionFromTaggingPanel(),
+                selectedItem => _ = AddActionFromTaggingPanel(selectedItem),
                 () => onEscapeClose?.Invoke());
             searchBox[Grid.ColumnProperty] = 0;
             searchBoxOut = searchBox;

@@ -11,6 +11,7 @@ using Avalonia.Threading;
 using NLog;
 using Once.VideoAnalyser.Infrastructure;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
+using Once.VideoAnalyser.Infrastructure.Enums;
 using Once.VideoAnalyser.UI.Common;
 using Once.VideoAnalyser.UI.ViewModels;
 using Once.VideoAnalyser.UI.Views.Configurations;
@@ -105,7 +106,7 @@ public partial class LiveAnalysisView : UserControl
             if (vamv.AcceptRect.Item1 < x && x < vamv.AcceptRect.Item3 &&
                 vamv.AcceptRect.Item2 < y && y < vamv.AcceptRect.Item4)
             {
-                Dispatcher.UIThread.Post(() => { vm.StopActionRecording(vamv, saveVideoAction: true, launchEditDialog: false); });
+                Dispatcher.UIThread.Post(() => { vm.StopActionRecording(vamv, openEditTaggedActionDialog: false); });
                 return;
             }
 
@@ -113,7 +114,7 @@ public partial class LiveAnalysisView : UserControl
             if (vamv.CheckmarkRect.Item1 < x && x < vamv.CheckmarkRect.Item3 &&
                 vamv.CheckmarkRect.Item2 < y && y < vamv.CheckmarkRect.Item4)
             {
-                Dispatcher.UIThread.Post(() => { vm.StopActionRecording(vamv, saveVideoAction: true, launchEditDialog: false); });
+                Dispatcher.UIThread.Post(() => { vm.StopActionRecording(vamv, openEditTaggedActionDialog: false); });
                 return;
             }
 
@@ -466,10 +467,10 @@ public partial class LiveAnalysisView : UserControl
                  {
                      OnActionWithDialogClicked(avm, panel);
                  },
-                toggleCommand: vm.VideoActionToggleIsGoodCommand,
+                toggleIsGoodCommand: vm.VideoActionToggleIsGoodCommand,
                 toggleIsBadCommand: vm.VideoActionToggleIsBadCommand,
                 toggleIsFavoriteCommand: vm.VideoActionToggleIsFavoriteCommand,
-                editCallback: CreateEditTemplateCallback(vm, () =>
+                onEditTemplate: CreateEditTemplateCallback(vm, () =>
                 {
                     vm.Refresh();
                     vm.RefreshTaggingWindow?.Invoke();
@@ -503,6 +504,8 @@ public partial class LiveAnalysisView : UserControl
         {
             return;
         }
+        // Every hotkey command is wrapped so that it stays silent while a text box has the focus.
+        System.Windows.Input.ICommand CreateCommand(System.Windows.Input.ICommand command) => new SuppressWhenTypingCommand(command, target);
         List<KeyBinding> settingsKeyBindings = GetSettingsKeyBindings(viewModel);
         bool hasSettingsBindings = settingsKeyBindings.Count > 0;
         // Space is the default play toggle only when no bindings come from settings, so a

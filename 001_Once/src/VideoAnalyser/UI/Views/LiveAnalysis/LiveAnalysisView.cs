@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using SkiaSharp;
 using Avalonia.Media;
 using Avalonia;
@@ -145,7 +147,7 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
             VM.FocusEvent += (s, e) => this.Focus();
             VM.CloseTaggingWindow = () => TaggingWindow?.Close();
             VM.CloseMultitrackWindow = () => MultitrackWindow?.Close();
-            VM.RefreshTaggingWindow = RefreshTaggingWindow;
+            VM.RefreshTaggingWindow = RefreshTaggingWindowAction;
 
             // Cache the player list factory once so RefreshTaggingWindow only picks a different one
             // when the selected-tracker set actually changes (i.e. a tracker is selected or deselected).
@@ -204,7 +206,7 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
 
             // The action template list is built before the tab control, because CreateActionsTab
             // places it into ActionTaggingButtonsContainer.
-            CreateActionTemplateListControl(VM.ActionTemplates.ToList());
+            ConstructActionTemplateListControl();
 
             var actionsContainer = CreateTabControlForContent(0, 2, 3); // Actions tab in column 2, spanning all 3 rows
             actionsContainer.Margin = new(-gridSplitterMinWidth / 2, 0, 0, 0);
@@ -244,6 +246,26 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
             SetupStyles();
 
             this.Focus();
+        }
+
+        private Task OpenTaggingDialogAsync()
+        {
+            OpenTaggingPanelAsDialog();
+            return Task.CompletedTask;
+        }
+
+        /// <summary>Rebuilds the players and labels list.</summary>
+        private void RefreshPlayerListControl(List<TrackedVideoPlayer> trackedPlayers)
+        {
+            ConstructLabelsAndPlayersListContainer();
+        }
+
+        /// <summary>The template list the tagging window shows.</summary>
+        private Once.VideoAnalyser.UI.Views.Configurations.ConfigurationViewModel GetActionTemplateListViewModel() => VM.ConfigurationViewModel;
+
+        private void DisableHotkeys()
+        {
+            this.KeyBindings?.Clear();
         }
 
         private void UpdateSidebarSplitter()

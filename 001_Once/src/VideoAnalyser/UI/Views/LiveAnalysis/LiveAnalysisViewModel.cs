@@ -35,6 +35,7 @@ using Once.VideoAnalyser.Infrastructure.Enums;
 using Once.VideoAnalyser.Infrastructure.Logging;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.Localization;
+using Resources = Once.VideoAnalyser.Infrastructure.Resources;
 
 namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
 {
@@ -69,7 +70,7 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
         /// </summary>
         public event EventHandler FocusEvent;
 
-        public Once.VideoAnalyser.UI.VideoPlayer.VideoPlayerControl VideoPlayerControl;
+        public Nornevia.Controls.VideoPlayerControl VideoPlayerControl;
         public VideoPlayerSliderControl VideoPlayerSliderControl;
 
         // Frame / link recovery state
@@ -385,6 +386,24 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
 
         public Command OpenTaggingPanelAsDialogCommand { get; set; }
 
+        /// <summary>Quick tagging: starts an unnamed recording at the current time.</summary>
+        public Command RecordActionCommand { get; set; }
+
+        /// <summary>Players followed by the tracker, newest last.</summary>
+        public ObservableCollection<TrackedVideoPlayer> TrackedVideoPlayers { get; } = new();
+
+        /// <summary>Action templates set up for a person, by person name.</summary>
+        public Dictionary<string, List<ActionTemplateViewModel>> ActionTemplatesByPerson { get; } = new();
+
+        public StatisticsPlayerViewModel StatisticsPlayerViewModel { get; } = new();
+
+        /// <summary>Opens the tagging panel for the given template list through the view's command.</summary>
+        public Task ShowTaggingWindow(ConfigurationViewModel templates)
+        {
+            OpenTaggingPanelAsDialogCommand?.Execute(templates);
+            return Task.CompletedTask;
+        }
+
         /// <summary>
         /// Gets or sets the  show help popup command.
         /// This command is used to update the value showHelpPopupCommand
@@ -530,6 +549,7 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
             TogglePassthroughFromLiveCommand = new RelayCommand(ExecuteTogglePassthrough, () => !_togglePassthroughLock && Session?.SourcePlayer != null);
             EscapeKeyCommand = new RelayCommand<object>(ExecuteEscapeKey, null);
             OpenSimpleSearchOrTagNewDialog = new RelayCommand(ExecuteOpenSimpleSearchOrTagNewDialog, () => true);
+            RecordActionCommand = new RelayCommand(() => StartAnonymousActionRecording(), () => true);
         }
 
         /// <summary>
@@ -675,7 +695,7 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
                 }
             );
 
-            VideoAnalyserApplication.DialogService.ShowDialog(searchDialogView, showTopMenu: true);
+            VideoAnalyserApplication.DialogService.ShowDialog(searchDialogView);
         }
 
         /// <summary>
@@ -1200,7 +1220,7 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
             // open did not attach and no newer open has started since, so a later player is never
             // torn down.
             return linkRecovery.TryBegin(
-                reopenSource: async stillCurrent =>
+                reopen: async stillCurrent =>
                 {
                     VideoPlayer.CloseVideo();
                     var (result, ticket) = await OpenAnalysisVideoAsync(proceed: stillCurrent);
@@ -1209,7 +1229,7 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
                         VideoPlayer.CloseVideo();
                     }
                 },
-                setStatus: s => Dispatcher.UIThread.Post(() => PreVideoMessage = s),
+                reportStatus: s => Dispatcher.UIThread.Post(() => PreVideoMessage = s),
                 log: msg => Logger.LogInfo(msg));
         }
 
@@ -1954,7 +1974,7 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
                 vamv,
                 this.PlayersAndLabelsList.Select(pol => pol.Name),
                 () => editWindow?.Close(),
-                allConfiguredActionLabels: configuredActionLabels)
+                configuredActionLabels: configuredActionLabels)
             {
                 Log = s => Logger.LogInfo("[TaggedActionFullPanelControl] " + s),
                 RenderTransform = null
@@ -2008,7 +2028,7 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
                 },
                (s) => Logger.LogInfo(s),
                null,
-               "Save & Exit", "Close", canSaveTest: true
+               "Save & Exit", "Close"
            );
 
             DialogService.ShowDialog(renameDialog);

@@ -10,5 +10,6 @@ public enum LiveStartStatus
     Opened,
     OpenFailed,
     AttachFailed,
-    Cancelled
+    Cancelled,
+    SourceNotReady
 }

@@ -15,6 +15,7 @@ using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Rendering.SceneGraph;
 using Avalonia.Skia;
+using Avalonia.Styling;
 using Once.VideoAnalyser.UI.ViewModels;
 using SkiaSharp;
 using Enums = Once.VideoAnalyser.Infrastructure.Enums;
@@ -263,7 +264,7 @@ public class MultitrackWindow : Window
     private static Avalonia.Controls.Shapes.Path MakeIcon(string iconKey) => new()
     {
         Data = Geometry.Parse(UI.Controls.StringToIImageResolver.GetIconDrawingPath(iconKey)),
-        Fill = (Avalonia.Application.Current?.FindResource("BelroZo-White") as SolidColorBrush) ?? Brushes.White,
+        Fill = (Avalonia.Application.Current?.FindResource("BelroZo-White") as SolidColorBrush) ?? (IBrush)Brushes.White,
         Stretch = Stretch.Uniform,
         Width = 14,
         Height = 14,
@@ -768,11 +769,11 @@ public class MultitrackWindow : Window
 
         float iconX = boxLeft + 10;
         (double, double) mouseOverXy = (-1d, -1d);
-        LiveAnalysisView.DrawToggleIcon(clip.IsGood, "ThumbsUpFillIcon", "ThumbsUpOutlineIcon", 14f, new SKColor(76, 175, 80), new SKColor(166, 171, 174), new SKColor(136, 204, 139), SKColors.White, mouseOverXy, canvas, iconX, 22, y + 13, boxLeft, boxTop, trackPadding: 2, out _, false, 22 * 0.8125f);
+        LiveAnalysisView.DrawToggleIcon(clip.IsGood, "ThumbsUpFillIcon", "ThumbsUpOutlineIcon", 14f, new SKColor(76, 175, 80), new SKColor(166, 171, 174), new SKColor(136, 204, 139), SKColors.White, mouseOverXy, canvas, iconX, 22, y + 13, boxLeft, boxTop, padding: 2, out _, false, 22 * 0.8125f);
         iconX += 22;
-        LiveAnalysisView.DrawToggleIcon(clip.IsBad, "ThumbsDownFillIcon", "ThumbsDownOutlineIcon", 14f, new SKColor(236, 35, 16), new SKColor(166, 171, 174), new SKColor(241, 64, 47), SKColors.White, mouseOverXy, canvas, iconX, 22, y + 13, boxLeft, boxTop, trackPadding: 2, out _, false, 22 * 0.8125f);
+        LiveAnalysisView.DrawToggleIcon(clip.IsBad, "ThumbsDownFillIcon", "ThumbsDownOutlineIcon", 14f, new SKColor(236, 35, 16), new SKColor(166, 171, 174), new SKColor(241, 64, 47), SKColors.White, mouseOverXy, canvas, iconX, 22, y + 13, boxLeft, boxTop, padding: 2, out _, false, 22 * 0.8125f);
         iconX += 22;
-        LiveAnalysisView.DrawToggleIcon(clip.IsFavorite, "FavoritesFillIcon", "FavoritesOutlineIcon", 14f, new SKColor(255, 193, 36), new SKColor(166, 171, 174), new SKColor(255, 213, 105), SKColors.White, mouseOverXy, canvas, iconX, 22, y + 13, boxLeft, boxTop, trackPadding: 2, out _, false, 22 * 0.8125f);
+        LiveAnalysisView.DrawToggleIcon(clip.IsFavorite, "FavoritesFillIcon", "FavoritesOutlineIcon", 14f, new SKColor(255, 193, 36), new SKColor(166, 171, 174), new SKColor(255, 213, 105), SKColors.White, mouseOverXy, canvas, iconX, 22, y + 13, boxLeft, boxTop, padding: 2, out _, false, 22 * 0.8125f);
         y += rowH;
 
         if (playersStr.Length > 0)

@@ -29,6 +29,9 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
 
         public TextBox SearchTextBox => searchTextBox;
 
+        /// <summary>The typed search text.</summary>
+        public string? Text => searchTextBox?.Text;
+
         public SearchActionPlayerLabelBox(LiveAnalysisViewModel liveAnalysesViewModel, string placeholder, IBrush background, Action<object> onAccept, Action onClose)
         {
             this.onAccept = onAccept;

@@ -128,8 +128,8 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
                 Margin = new Thickness(0, 0, 10, 0),
                 Content = Labels.GetLabel("TagActionDialog_Button_StartRecording"),
                 Classes = { "Once-ButtonGreen" },
-                MinWidth = DialogBase.ButtonMinWidth,
-                Height = DialogBase.ButtonMinHeight
+                MinWidth = ButtonMinWidth,
+                Height = ButtonMinHeight
             };
             okButton.Click += ((_, _) =>
             {
@@ -145,8 +145,8 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
                 Content = Labels.GetLabel("TagActionDialog_Button_Cancel"),
                 Classes = { "Once-ButtonWhite" },
                 Foreground = Brushes.Black,
-                MinWidth = DialogBase.ButtonMinWidth,
-                Height = DialogBase.ButtonMinHeight
+                MinWidth = ButtonMinWidth,
+                Height = ButtonMinHeight
             };
 
             cancelButton.Click += ((_, _) =>

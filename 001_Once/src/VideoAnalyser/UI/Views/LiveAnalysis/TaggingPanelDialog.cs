@@ -29,9 +29,9 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
             Func<ActionTemplateViewModel, ActionTemplateMiniPanelControl> actionTemplateFactory,
             Grid? controlBarGrid = null,
             Action? onDetached = null,
-            Action? detachWindow = null,
-            Func<string>? pullNewName = null,
-            BindingBase? addButtonOpacityBinding = null)
+            Action? detachRequested = null,
+            Func<string>? getNewActionName = null,
+            BindingBase? addActionButtonOpacityBinding = null)
             : base(Once.VideoAnalyser.Localization.Labels.GetLabel("AnalyseWindow_Label_TaggingPanel"))
         {
             _config = config;
@@ -40,9 +40,9 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
             // through to TaggingPanel unchanged.
             _controlBarGrid = controlBarGrid;
             _onDetached = onDetached;
-            _detachWindow = detachWindow;
-            _pullNewName = pullNewName;
-            _addButtonOpacityBinding = addButtonOpacityBinding;
+            _detachWindow = detachRequested;
+            _pullNewName = getNewActionName;
+            _addButtonOpacityBinding = addActionButtonOpacityBinding;
         }
 
         protected override void PopulateHeaderContent(Grid headerContentGrid)

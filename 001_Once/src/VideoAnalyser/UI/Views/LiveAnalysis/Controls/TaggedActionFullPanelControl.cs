@@ -270,13 +270,11 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis.Controls
                 {
                     VideoActionViewModel.ActionName = name;
                 },
-                NotExposedContextMenu: false,
                 fontSize: 14,
-                containerWidth: 80,
-                unnamedText: Labels.GetLabel("AnalyseWindow_Unnamed"),
-                markCleanAfterCommit: null,
-                defaultColorKey: "FreehandIcon|OnceColor-GreyLight",
-                favoriteColorKey: "FreehandIcon|OnceColor-Green");
+                naturalMinWidth: 80,
+                emptyTextFallback: Labels.GetLabel("AnalyseWindow_Unnamed"),
+                iconSource: "FreehandIcon|OnceColor-GreyLight",
+                activeIconSource: "FreehandIcon|OnceColor-Green");
             editableTitleGrid.Margin = new Thickness(25, 0, 0, 0);
             editableTitleGrid.HorizontalAlignment = HorizontalAlignment.Left;
 
