@@ -1,0 +1,186 @@
+using System.Diagnostics;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Once.VideoAnalyser.DAL.Repositories;
+using Once.VideoAnalyser.Database.db;
+using Once.VideoAnalyser.Infrastructure.AppEditions;
+using Once.VideoAnalyser.Infrastructure.Enums;
+using Once.VideoAnalyser.Localization;
+using Once.VideoAnalyser.UI.Core;
+using Once.VideoAnalyser.UI.Dialogs.ReplaceAnalysisConfiguration;
+using Once.VideoAnalyser.UI.Views.LiveAnalysis;
+using StorageInterfaces;
+using Xunit;
+
+namespace AlraLia.Tests.Live;
+
+// The view opened on a 10 s test video as the navigation does it (the view makes its view model,
+// which is navigated to the analysis); dialogs show in an overlay panel.
+public class LiveAnalysisTests
+{
+    private sealed record Live(Window Window, Panel Dialogs, LiveAnalysisViewModel Vm, DBVideoAnalysis Va, AnalysisRepository Repo, string File);
+
+    private static readonly Lazy<string> Video = new(() =>
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory("alralia-live").FullName, "clip.mp4");
+        Process.Start("ffmpeg", $"-v error -f lavfi -i testsrc=duration=10:size=96x64:rate=10 -pix_fmt yuv420p \"{path}\"")!.WaitForExit();
+        return path;
+    });
+
+    private static DBActionTemplate Template(string name, ActionType type, string hotkey = "") =>
+        new() { Name = name, ActionType = type, RecordingType = ActionRecordingType.Continuous, RecordingHotkey = hotkey };
+
+    private static async Task<Live> Open(DBActionConfiguration config, params (string Name, double Start, double End)[] actions)
+    {
+        string root = Directory.CreateTempSubdirectory("alralia-live").FullName;
+        VideoAnalyserApplication.NavigationService ??= new NavigationService();
+        VideoAnalyserApplication.DialogService ??= new DialogService();
+        VideoAnalyserApplication.ActionConfigRepo = new ActionConfigurationRepository(Path.Combine(root, "cfg"));
+        VideoAnalyserApplication.ActionConfigRepo.AddOrUpdate(config);
+        Assert.True(Helpers.TryCreate($"Test<::sep::>local<::sep::>{root}", out var storage, _ => { }));
+        var repo = new AnalysisRepository("Test", storage!, "xml");
+        VideoAnalyserApplication.AnalysisRepos.Clear();
+        VideoAnalyserApplication.AnalysisRepos.Add(repo);
+        VideoAnalyserApplication.AnalysisRepoIndex = 0;
+
+        var va = DBVideoAnalysis.CreateNew();
+        va.VideoFilePath = Video.Value;
+        va.ActionConfigurationId = config.Id;
+        foreach (var (name, start, end) in actions)
+            va.VideoActions.Add(new DBVideoAction(config.Actions[0]) { Id = Guid.NewGuid().ToString(), ActionName = name, StartTime = start, EndTime = end });
+        repo.SaveFunction = () => repo.Save(va, new StoragePath([va.Id + ".xml"]));
+
+        var view = new LiveAnalysisView();
+        var vm = (LiveAnalysisViewModel)view.DataContext!;
+        var dialogs = new Grid();
+        var window = new Window { Width = 1280, Height = 800, DataContext = vm, Content = new Grid { Children = { view, dialogs } } };
+        VideoAnalyserApplication.DialogService.SetDialogContainer(dialogs);
+        window.Show();
+        vm.OnNavigatedTo(va);
+        await Until(() => vm.VideoPlayerControl?.Player?.IsOpen == true);
+        vm.VideoPlayer.Pause();
+        return new Live(window, dialogs, vm, va, repo, Path.Combine(root, va.Id + ".xml"));
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (int i = 0; i < 400 && !done(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(25);
+        }
+        Assert.True(done());
+    }
+
+    private static Task Seek(Live l, double t)
+    {
+        l.Vm.VideoPlayer.SetCurrentTime(t);
+        return Until(() => Math.Abs(l.Vm.CurrentVideoTime - t) < 0.01);
+    }
+
+    private static async Task<DBVideoAnalysis> Saved(Live l)
+    {
+        Assert.True(await l.Repo.SaveNow());
+        return AnalysisRepository.LoadAnalysisFromLocalFile(l.File)!;
+    }
+
+    private static void Click(Panel dialogs, string label) =>
+        dialogs.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, Labels.GetLabel(label))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static DBActionConfiguration Config(params DBActionTemplate[] templates)
+    {
+        var config = DBActionConfiguration.CreateNewActionConfiguration("Test " + Guid.NewGuid());
+        foreach (var t in templates)
+            config.Actions.Add(t);
+        return config;
+    }
+
+    [AvaloniaFact]
+    public async Task RecordingWithATemplateTagsTheSpanBetweenStartAndStop()
+    {
+        var l = await Open(Config(Template("Goal", ActionType.Attacking)));
+        await Seek(l, 2);
+        l.Vm.StartActionRecording(l.Vm.ActionList.Single());
+        await Seek(l, 5);
+        l.Vm.StopActionRecording(l.Vm.NowRecordingActions.Single());
+
+        var a = Assert.Single((await Saved(l)).VideoActions);
+        Assert.Equal(("Goal", ActionType.Attacking, 2.0, 5.0), (a.ActionName, a.ActionType, Math.Round(a.StartTime, 2), Math.Round(a.EndTime, 2)));
+    }
+
+    [AvaloniaFact]
+    public async Task TemplateHotkeyRecordsAndAnUnknownKeyDoesNothing()
+    {
+        var l = await Open(Config(Template("Tackle", ActionType.Defending, "G")));
+        await Seek(l, 3);
+        l.Window.KeyPress(Key.G, RawInputModifiers.None, PhysicalKey.G, "g");
+        await Seek(l, 6);
+        l.Window.KeyPress(Key.G, RawInputModifiers.None, PhysicalKey.G, "g");
+        l.Window.KeyPress(Key.Q, RawInputModifiers.None, PhysicalKey.Q, "q");
+
+        Assert.Empty(l.Vm.NowRecordingActions);
+        var a = Assert.Single(l.Va.VideoActions);
+        Assert.Equal((ActionType.Defending, 3.0, 6.0), (a.ActionType, Math.Round(a.StartTime, 2), Math.Round(a.EndTime, 2)));
+    }
+
+    [AvaloniaFact]
+    public async Task EditingAnActionsNameAndTimesIsSavedWhenTheEditorCloses()
+    {
+        var l = await Open(Config(Template("Goal", ActionType.Attacking)), ("Goal", 1, 3));
+        var action = l.Vm.TaggedVideoActions.Single();
+        l.Vm.LaunchEditTaggedActionDialog(action);
+        action.ActionName = "Counter";
+        action.StartTime = 1.5;
+        action.EndTime = 4;
+        VideoAnalyserApplication.DialogService.CloseDialog();
+
+        var a = Assert.Single((await Saved(l)).VideoActions);
+        Assert.Equal(("Counter", 1.5, 4.0), (a.ActionName, a.StartTime, a.EndTime));
+    }
+
+    [AvaloniaFact]
+    public async Task DeletingTheLastActionRemovesOnlyThatOne()
+    {
+        var l = await Open(Config(Template("Goal", ActionType.Attacking)), ("First", 1, 2), ("Last", 4, 5));
+        l.Vm.DeleteLastTaggedVideoActionCommand.Execute(null);
+        await Until(() => l.Dialogs.GetVisualDescendants().OfType<Button>().Any());
+        Click(l.Dialogs, "MessageBoxDialog_ResultYes");
+        await Until(() => l.Va.VideoActions.Count == 1);
+
+        Assert.Equal("First", Assert.Single((await Saved(l)).VideoActions).ActionName);
+    }
+
+    [AvaloniaFact]
+    public async Task ReplacingTheConfigurationKeepsTheTaggedActions()
+    {
+        var l = await Open(Config(Template("Goal", ActionType.Attacking)), ("Goal", 1, 2));
+        var other = Config(Template("Shot", ActionType.Attacking), Template("Block", ActionType.Defending));
+        VideoAnalyserApplication.ActionConfigRepo.AddOrUpdate(other);
+        var dialog = new ReplaceAnalysisConfigurationDialogViewModel(l.Vm) { SelectedActionConfiguration = other };
+        dialog.ReplaceActionConfigurationCommand.Execute(null);
+
+        Assert.Equal(other.Id, l.Va.ActionConfigurationId);
+        Assert.Equal(["Shot", "Block"], l.Vm.ActionList.Select(t => t.Name));
+        Assert.Equal("Goal", Assert.Single(l.Vm.TaggedVideoActions).ActionName);
+    }
+
+    [AvaloniaFact]
+    public async Task ApplyingATimeOffsetShiftsEveryAction()
+    {
+        var l = await Open(Config(Template("Goal", ActionType.Attacking)), ("A", 1, 2), ("B", 4, 6));
+        var open = l.Window.GetLogicalDescendants().OfType<Button>()
+            .First(b => b.Content is StackPanel p && p.Children.OfType<TextBlock>().Any(t => t.Text == Labels.GetLabel("ApplyTimeOffset_Title")));
+        open.Command!.Execute(null);
+        await Until(() => l.Dialogs.GetVisualDescendants().OfType<NumericUpDown>().Any());
+        l.Dialogs.GetVisualDescendants().OfType<NumericUpDown>().Single().Value = 2.5m;
+        Click(l.Dialogs, "Toolbar_Label_Confirm");
+
+        Assert.Equal([(3.5, 4.5), (6.5, 8.5)], (await Saved(l)).VideoActions.Select(a => (a.StartTime, a.EndTime)));
+    }
+}
