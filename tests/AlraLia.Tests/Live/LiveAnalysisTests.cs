@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using Avalonia;
+using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -15,6 +17,7 @@ using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Core;
 using Once.VideoAnalyser.UI.Dialogs.ReplaceAnalysisConfiguration;
 using Once.VideoAnalyser.UI.Views.LiveAnalysis;
+using ReactiveUI.Builder;
 using StorageInterfaces;
 using Xunit;
 
@@ -33,12 +36,22 @@ public class LiveAnalysisTests
         return path;
     });
 
+    // ReactiveUI's services, built as Program.Main builds them.
+    private static readonly Lazy<bool> Rx = new(() =>
+    {
+        ((Splat.Builder.AppBuilder)RxAppBuilder.CreateReactiveUIBuilder()).WithCoreServices().BuildApp();
+        return true;
+    });
+
     private static DBActionTemplate Template(string name, ActionType type, string hotkey = "") =>
         new() { Name = name, ActionType = type, RecordingType = ActionRecordingType.Continuous, RecordingHotkey = hotkey };
 
     private static async Task<Live> Open(DBActionConfiguration config, params (string Name, double Start, double End)[] actions)
     {
         string root = Directory.CreateTempSubdirectory("alralia-live").FullName;
+        Assert.True(Rx.Value);
+        if (!Application.Current!.TryFindResource("OnceColor-Grey", out _)) // as App loads them
+            Application.Current.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia")) { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
         VideoAnalyserApplication.NavigationService ??= new NavigationService();
         VideoAnalyserApplication.DialogService ??= new DialogService();
         VideoAnalyserApplication.ActionConfigRepo = new ActionConfigurationRepository(Path.Combine(root, "cfg"));
