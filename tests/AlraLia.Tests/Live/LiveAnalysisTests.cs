@@ -36,15 +36,19 @@ public class LiveAnalysisTests
         return path;
     });
 
-    // ReactiveUI's services, built as Program.Main builds them.
-    private static readonly Lazy<bool> Rx = new(() =>
-    {
-        ((Splat.Builder.AppBuilder)RxAppBuilder.CreateReactiveUIBuilder()).WithCoreServices().BuildApp();
-        return true;
-    });
+    private static readonly Lazy<bool> Rx = new(() => // as Program.Main builds them
+        ((Splat.Builder.AppBuilder)RxAppBuilder.CreateReactiveUIBuilder()).WithCoreServices().BuildApp() != null);
 
-    private static DBActionTemplate Template(string name, ActionType type, string hotkey = "") =>
-        new() { Name = name, ActionType = type, RecordingType = ActionRecordingType.Continuous, RecordingHotkey = hotkey };
+    // A configuration of Continuous templates (name, category, hotkey).
+    private static DBActionConfiguration Config(params (string Name, ActionType Type, string Key)[] templates)
+    {
+        var config = DBActionConfiguration.CreateNewActionConfiguration("Test " + Guid.NewGuid());
+        foreach (var t in templates)
+            config.Actions.Add(new() { Name = t.Name, ActionType = t.Type, RecordingType = ActionRecordingType.Continuous, RecordingHotkey = t.Key });
+        return config;
+    }
+
+    private static DBActionConfiguration Goal => Config(("Goal", ActionType.Attacking, ""));
 
     private static async Task<Live> Open(DBActionConfiguration config, params (string Name, double Start, double End)[] actions)
     {
@@ -63,8 +67,7 @@ public class LiveAnalysisTests
         VideoAnalyserApplication.AnalysisRepoIndex = 0;
 
         var va = DBVideoAnalysis.CreateNew();
-        va.VideoFilePath = Video.Value;
-        va.ActionConfigurationId = config.Id;
+        (va.VideoFilePath, va.ActionConfigurationId) = (Video.Value, config.Id);
         foreach (var (name, start, end) in actions)
             va.VideoActions.Add(new DBVideoAction(config.Actions[0]) { Id = Guid.NewGuid().ToString(), ActionName = name, StartTime = start, EndTime = end });
         repo.SaveFunction = () => repo.Save(va, new StoragePath([va.Id + ".xml"]));
@@ -83,11 +86,8 @@ public class LiveAnalysisTests
 
     private static async Task Until(Func<bool> done)
     {
-        for (int i = 0; i < 400 && !done(); i++)
-        {
+        for (int i = 0; i < 400 && !done(); i++, await Task.Delay(25))
             Dispatcher.UIThread.RunJobs();
-            await Task.Delay(25);
-        }
         Assert.True(done());
     }
 
@@ -106,18 +106,10 @@ public class LiveAnalysisTests
     private static void Click(Panel dialogs, string label) =>
         dialogs.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, Labels.GetLabel(label))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
-    private static DBActionConfiguration Config(params DBActionTemplate[] templates)
-    {
-        var config = DBActionConfiguration.CreateNewActionConfiguration("Test " + Guid.NewGuid());
-        foreach (var t in templates)
-            config.Actions.Add(t);
-        return config;
-    }
-
     [AvaloniaFact]
     public async Task RecordingWithATemplateTagsTheSpanBetweenStartAndStop()
     {
-        var l = await Open(Config(Template("Goal", ActionType.Attacking)));
+        var l = await Open(Goal);
         await Seek(l, 2);
         l.Vm.StartActionRecording(l.Vm.ActionList.Single());
         await Seek(l, 5);
@@ -130,7 +122,7 @@ public class LiveAnalysisTests
     [AvaloniaFact]
     public async Task TemplateHotkeyRecordsAndAnUnknownKeyDoesNothing()
     {
-        var l = await Open(Config(Template("Tackle", ActionType.Defending, "G")));
+        var l = await Open(Config(("Tackle", ActionType.Defending, "G")));
         await Seek(l, 3);
         l.Window.KeyPress(Key.G, RawInputModifiers.None, PhysicalKey.G, "g");
         await Seek(l, 6);
@@ -145,7 +137,7 @@ public class LiveAnalysisTests
     [AvaloniaFact]
     public async Task EditingAnActionsNameAndTimesIsSavedWhenTheEditorCloses()
     {
-        var l = await Open(Config(Template("Goal", ActionType.Attacking)), ("Goal", 1, 3));
+        var l = await Open(Goal, ("Goal", 1, 3));
         var action = l.Vm.TaggedVideoActions.Single();
         l.Vm.LaunchEditTaggedActionDialog(action);
         action.ActionName = "Counter";
@@ -160,7 +152,7 @@ public class LiveAnalysisTests
     [AvaloniaFact]
     public async Task DeletingTheLastActionRemovesOnlyThatOne()
     {
-        var l = await Open(Config(Template("Goal", ActionType.Attacking)), ("First", 1, 2), ("Last", 4, 5));
+        var l = await Open(Goal, ("First", 1, 2), ("Last", 4, 5));
         l.Vm.DeleteLastTaggedVideoActionCommand.Execute(null);
         await Until(() => l.Dialogs.GetVisualDescendants().OfType<Button>().Any());
         Click(l.Dialogs, "MessageBoxDialog_ResultYes");
@@ -172,11 +164,10 @@ public class LiveAnalysisTests
     [AvaloniaFact]
     public async Task ReplacingTheConfigurationKeepsTheTaggedActions()
     {
-        var l = await Open(Config(Template("Goal", ActionType.Attacking)), ("Goal", 1, 2));
-        var other = Config(Template("Shot", ActionType.Attacking), Template("Block", ActionType.Defending));
+        var l = await Open(Goal, ("Goal", 1, 2));
+        var other = Config(("Shot", ActionType.Attacking, ""), ("Block", ActionType.Defending, ""));
         VideoAnalyserApplication.ActionConfigRepo.AddOrUpdate(other);
-        var dialog = new ReplaceAnalysisConfigurationDialogViewModel(l.Vm) { SelectedActionConfiguration = other };
-        dialog.ReplaceActionConfigurationCommand.Execute(null);
+        new ReplaceAnalysisConfigurationDialogViewModel(l.Vm) { SelectedActionConfiguration = other }.ReplaceActionConfigurationCommand.Execute(null);
 
         Assert.Equal(other.Id, l.Va.ActionConfigurationId);
         Assert.Equal(["Shot", "Block"], l.Vm.ActionList.Select(t => t.Name));
@@ -186,10 +177,9 @@ public class LiveAnalysisTests
     [AvaloniaFact]
     public async Task ApplyingATimeOffsetShiftsEveryAction()
     {
-        var l = await Open(Config(Template("Goal", ActionType.Attacking)), ("A", 1, 2), ("B", 4, 6));
-        var open = l.Window.GetLogicalDescendants().OfType<Button>()
-            .First(b => b.Content is StackPanel p && p.Children.OfType<TextBlock>().Any(t => t.Text == Labels.GetLabel("ApplyTimeOffset_Title")));
-        open.Command!.Execute(null);
+        var l = await Open(Goal, ("A", 1, 2), ("B", 4, 6));
+        l.Window.GetLogicalDescendants().OfType<Button>().First(b => b.Content is StackPanel p
+            && p.Children.OfType<TextBlock>().Any(t => t.Text == Labels.GetLabel("ApplyTimeOffset_Title"))).Command!.Execute(null);
         await Until(() => l.Dialogs.GetVisualDescendants().OfType<NumericUpDown>().Any());
         l.Dialogs.GetVisualDescendants().OfType<NumericUpDown>().Single().Value = 2.5m;
         Click(l.Dialogs, "Toolbar_Label_Confirm");
