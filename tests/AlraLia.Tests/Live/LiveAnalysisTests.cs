@@ -27,7 +27,14 @@ namespace AlraLia.Tests.Live;
 // which is navigated to the analysis); dialogs show in an overlay panel.
 public class LiveAnalysisTests
 {
-    private sealed record Live(Window Window, Panel Dialogs, LiveAnalysisViewModel Vm, DBVideoAnalysis Va, AnalysisRepository Repo, string File);
+    private sealed record Live(Window Window, Panel Dialogs, LiveAnalysisViewModel Vm, DBVideoAnalysis Va, AnalysisRepository Repo, string File) : IDisposable
+    {
+        public void Dispose() // closes the video as leaving the view does
+        {
+            Vm.Dispose();
+            Window.Close();
+        }
+    }
 
     private static readonly Lazy<string> Video = new(() =>
     {
@@ -109,7 +116,7 @@ public class LiveAnalysisTests
     [AvaloniaFact]
     public async Task RecordingWithATemplateTagsTheSpanBetweenStartAndStop()
     {
-        var l = await Open(Goal);
+        using var l = await Open(Goal);
         await Seek(l, 2);
         l.Vm.StartActionRecording(l.Vm.ActionList.Single());
         await Seek(l, 5);
@@ -122,7 +129,7 @@ public class LiveAnalysisTests
     [AvaloniaFact]
     public async Task TemplateHotkeyRecordsAndAnUnknownKeyDoesNothing()
     {
-        var l = await Open(Config(("Tackle", ActionType.Defending, "G")));
+        using var l = await Open(Config(("Tackle", ActionType.Defending, "G")));
         await Seek(l, 3);
         l.Window.KeyPress(Key.G, RawInputModifiers.None, PhysicalKey.G, "g");
         await Seek(l, 6);
@@ -137,7 +144,7 @@ public class LiveAnalysisTests
     [AvaloniaFact]
     public async Task EditingAnActionsNameAndTimesIsSavedWhenTheEditorCloses()
     {
-        var l = await Open(Goal, ("Goal", 1, 3));
+        using var l = await Open(Goal, ("Goal", 1, 3));
         var action = l.Vm.TaggedVideoActions.Single();
         l.Vm.LaunchEditTaggedActionDialog(action);
         action.ActionName = "Counter";
@@ -152,7 +159,7 @@ public class LiveAnalysisTests
     [AvaloniaFact]
     public async Task DeletingTheLastActionRemovesOnlyThatOne()
     {
-        var l = await Open(Goal, ("First", 1, 2), ("Last", 4, 5));
+        using var l = await Open(Goal, ("First", 1, 2), ("Last", 4, 5));
         l.Vm.DeleteLastTaggedVideoActionCommand.Execute(null);
         await Until(() => l.Dialogs.GetVisualDescendants().OfType<Button>().Any());
         Click(l.Dialogs, "MessageBoxDialog_ResultYes");
@@ -164,7 +171,7 @@ public class LiveAnalysisTests
     [AvaloniaFact]
     public async Task ReplacingTheConfigurationKeepsTheTaggedActions()
     {
-        var l = await Open(Goal, ("Goal", 1, 2));
+        using var l = await Open(Goal, ("Goal", 1, 2));
         var other = Config(("Shot", ActionType.Attacking, ""), ("Block", ActionType.Defending, ""));
         VideoAnalyserApplication.ActionConfigRepo.AddOrUpdate(other);
         new ReplaceAnalysisConfigurationDialogViewModel(l.Vm) { SelectedActionConfiguration = other }.ReplaceActionConfigurationCommand.Execute(null);
@@ -177,7 +184,7 @@ public class LiveAnalysisTests
     [AvaloniaFact]
     public async Task ApplyingATimeOffsetShiftsEveryAction()
     {
-        var l = await Open(Goal, ("A", 1, 2), ("B", 4, 6));
+        using var l = await Open(Goal, ("A", 1, 2), ("B", 4, 6));
         l.Window.GetLogicalDescendants().OfType<Button>().First(b => b.Content is StackPanel p
             && p.Children.OfType<TextBlock>().Any(t => t.Text == Labels.GetLabel("ApplyTimeOffset_Title"))).Command!.Execute(null);
         await Until(() => l.Dialogs.GetVisualDescendants().OfType<NumericUpDown>().Any());
