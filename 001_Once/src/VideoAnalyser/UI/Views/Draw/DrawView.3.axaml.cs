@@ -32,7 +32,7 @@ public partial class DrawView : UserControl
 {
     private void SetupVideoPlayer(DrawViewModel vm)
     {
-        vm.VideoPlayer.PictureReceived += (_, frame) =>
+        vm.VideoPlayer.OnPixelsRefreshed += (_, frame) =>
         {
             (SKBitmap bitmap, double time) = frame;
 
@@ -45,7 +45,7 @@ public partial class DrawView : UserControl
                 canvasControl?.UpdateVideoFrame(bitmap, time, isPlaying, vm.VideoPlayer.GetFramerate());
             }
 
-            // PictureReceived can be raised off the UI thread. The frame is drawn inline only when
+            // OnPixelsRefreshed can be raised off the UI thread. The frame is drawn inline only when
             // already on the UI thread; otherwise it is queued without waiting, so it may be drawn
             // after this handler has returned.
             if (Dispatcher.UIThread.CheckAccess())
@@ -70,7 +70,7 @@ public partial class DrawView : UserControl
             // of this frame.
             _ = Task.Run(action);
 
-            // This call is not marshalled, so it runs on whichever thread raised PictureReceived.
+            // This call is not marshalled, so it runs on whichever thread raised OnPixelsRefreshed.
             fieldMappingToTerrainControl.Refresh(time, vm.CurrentVideoAction.FieldMapper, closeDialog, () => { }, bitmap);
         };
 
@@ -102,7 +102,7 @@ public partial class DrawView : UserControl
             });
         };
 
-        vm.ScissorsSelected += (_, _) =>
+        vm.IsEditVideoActionVisibleChanged += (_, _) =>
         {
             if (!vm.IsEditVideoActionVisible)
             {
@@ -144,8 +144,8 @@ public partial class DrawView : UserControl
             }
         };
 
-        vm.HotkeysEnabled += (sender, ee) => EnableHotkeys();
-        vm.HotkeysDisabled += (sender, ee) => DisableHotkeys();
+        vm.EnableHotkeysEvent += (sender, ee) => EnableHotkeys();
+        vm.DisableHotkeysEvent += (sender, ee) => DisableHotkeys();
 
         // Teardown unhooks the sliders, timeline and canvas callbacks first, and clears vm.DCC
         // last, because the handlers removed above still reach vm.DCC.
@@ -203,7 +203,7 @@ public partial class DrawView : UserControl
             vm.VideoPlayer.SetCurrentTime(marker.Item1);
         };
 
-        vm.DCC.PausePointerPressed = () => VideoPlayerSliderControl.IsPointerPressed;
+        vm.DCC.IsPlayerSliderPointerPressedRegistered = () => VideoPlayerSliderControl.IsPointerPressed;
 
         IEnumerable<(double Time, string Text, string Colour)> fieldMappingMarkers(bool fieldMappingDots)
         {
@@ -298,7 +298,7 @@ public partial class DrawView : UserControl
 
         vm.DCC.MarkersFuncNew = () => fieldMappingMarkers(false);
 
-        VideoPlayerSliderControl.DrawingMarkers = () => fieldMappingMarkers(false);
+        VideoPlayerSliderControl.GetMarkers = () => fieldMappingMarkers(false);
 
         // Returns null when no marker time is within snapping range. A snapped target is then
         // adjusted against the pause timeline when the document is available.
@@ -500,7 +500,7 @@ public partial class DrawView : UserControl
 
         foreach (var (name, button) in categoryButtons)
         {
-            button[!ToggleButton.IsCheckedProperty] = binding(name);
+            button[!ToolbarToggleButtonControl.IsCheckedProperty] = binding(name);
             button.Click = armTool;
         }
 
@@ -546,8 +546,8 @@ public partial class DrawView : UserControl
 
             actionsPage.IsVisible = !drawing;
 
-            ins(drawingSegment, drawing);
-            ins(actionsSegment, !drawing);
+            ApplyButtonStyle(drawingSegment, drawing);
+            ApplyButtonStyle(actionsSegment, !drawing);
         }
 
         drawingSegment.Click += (s, e) => { HideOrShowDrawingView(drawing: true); };

@@ -3,6 +3,7 @@ using System.Collections;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Input;
+using Avalonia.Styling;
 using Once.VideoAnalyser.UI.Controls;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Common;
@@ -58,8 +59,8 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             // Set variables used for drag and drop of playlists
             bool isDragging = false;
             bool isPressed = false;
-            DataObject dragData = null;
-            // This holds the press that a drag is measured from and handed to DoDragDrop. It must
+            DataTransfer dragData = null;
+            // This holds the press that a drag is measured from and handed to DoDragDropAsync. It must
             // be set before any move handling reads its position.
             PointerPressedEventArgs dragStartEventArgs = null;
             int clickCnt = 0;
@@ -100,17 +101,19 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                         Math.Abs(currentPosition.Position.Y - dragStartEventArgs.GetCurrentPoint(grid).Position.Y) < 10)
                         return;
 
-                    dragData = new DataObject();
-                    // Drop targets must read the data under this same "avalonia/playlist" key. The
-                    // payload is the row's view model instance.
-                    dragData.Set("avalonia/playlist", actionPlaylist);
-                    // This flag is set before DoDragDrop so other handlers in the view can see
+                    var item = new DataTransferItem();
+                    // Drop targets must read the data in this same format. The payload is the
+                    // row's view model instance.
+                    item.Set(PlaylistDragFormat, actionPlaylist);
+                    dragData = new DataTransfer();
+                    dragData.Add(item);
+                    // This flag is set before DoDragDropAsync so other handlers in the view can see
                     // that a playlist drag is in progress. It is cleared again when the pointer is
                     // released.
                     runningDrag = true;
-                    // DoDragDrop is given the stored press event args, not the current move args,
-                    // so the drag is tied to the original press.
-                    DragDrop.DoDragDrop(dragStartEventArgs, dragData, DragDropEffects.Move);
+                    // DoDragDropAsync is given the stored press event args, not the current move
+                    // args, so the drag is tied to the original press.
+                    _ = DragDrop.DoDragDropAsync(dragStartEventArgs, dragData, DragDropEffects.Move);
                 }
             }
 
@@ -217,8 +220,8 @@ namespace Once.VideoAnalyser.UI.Views.Draw
 
             grid.Children.Add(border);
 
-            // The play button is hidden when the playlist has no actions. It calls PlayOnePlaylist
-            // directly, whereas the menu's play item goes through PlayActionPlaylistCommand.
+            // The play button is hidden when the playlist has no actions; like the menu's play
+            // item it goes through PlayActionPlaylistCommand.
             var playButton = new ImageButtonControl
             {
                 [Grid.ColumnProperty] = 5,
@@ -232,7 +235,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                 UseLayoutRounding = true,
                 [!ImageButtonControl.IsVisibleProperty] = new Binding("HasActions") { Source = actionPlaylist },
                 Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType .Hand),
-                Command = new RelayCommand<ActionPlaylistViewModel>(_ => parentVm.PlayOnePlaylist(actionPlaylist), null),
+                Command = new RelayCommand<ActionPlaylistViewModel>(_ => parentVm.PlayActionPlaylistCommand.Execute(actionPlaylist), null),
                 CommandParameter = actionPlaylist
             };
             ToolTip.SetTip(playButton, Labels.GetLabel("ActionPlaylist_Play"));

@@ -11,14 +11,10 @@ using Avalonia.Threading;
 using NLog;
 using Once.VideoAnalyser.Infrastructure;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
-using Once.VideoAnalyser.Infrastructure.DataDownload;
-using Once.VideoAnalyser.Infrastructure.DataUpload;
+using Once.VideoAnalyser.Infrastructure.Enums;
 using Once.VideoAnalyser.UI.Common;
 using Once.VideoAnalyser.UI.ViewModels;
 using Once.VideoAnalyser.UI.Views.Configurations;
-using Once.VideoAnalyser.UI.Views.Configurations.SettingsTemplates;
-using Once.VideoAnalyser.UI.Views.Exporter;
-using Once.VideoAnalyser.UI.Views.Reports;
 using Once.VideoAnalyser.UI.Views.Settings;
 using Avalonia.Controls.Primitives;
 using MediaColor = Avalonia.Media.Color;
@@ -39,11 +35,8 @@ using StackPanel = Avalonia.Controls.StackPanel;
 using Avalonia.Controls.Shapes;
 using System.ComponentModel.Design;
 using System.Linq.Expressions;
-using VideoPlayerView = Once.VideoAnalyser.UI.Views.VideoPlayer.VideoPlayerView;
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
-using Once.VideoAnalyser.ActionRecognitionShared;
-using Once.VideoAnalyser.UI.Views.Tagging;
 using System.Runtime.CompilerServices;
 
 namespace Once.VideoAnalyser.UI.Views.LiveAnalysis;
@@ -113,7 +106,7 @@ public partial class LiveAnalysisView : UserControl
             if (vamv.AcceptRect.Item1 < x && x < vamv.AcceptRect.Item3 &&
                 vamv.AcceptRect.Item2 < y && y < vamv.AcceptRect.Item4)
             {
-                Dispatcher.UIThread.Post(() => { vm.StopActionRecording(vamv, saveVideoAction: true, launchEditDialog: false); });
+                Dispatcher.UIThread.Post(() => { vm.StopActionRecording(vamv, openEditTaggedActionDialog: false); });
                 return;
             }
 
@@ -121,7 +114,7 @@ public partial class LiveAnalysisView : UserControl
             if (vamv.CheckmarkRect.Item1 < x && x < vamv.CheckmarkRect.Item3 &&
                 vamv.CheckmarkRect.Item2 < y && y < vamv.CheckmarkRect.Item4)
             {
-                Dispatcher.UIThread.Post(() => { vm.StopActionRecording(vamv, saveVideoAction: true, launchEditDialog: false); });
+                Dispatcher.UIThread.Post(() => { vm.StopActionRecording(vamv, openEditTaggedActionDialog: false); });
                 return;
             }
 
@@ -474,10 +467,10 @@ public partial class LiveAnalysisView : UserControl
                  {
                      OnActionWithDialogClicked(avm, panel);
                  },
-                toggleCommand: vm.VideoActionToggleIsGoodCommand,
+                toggleIsGoodCommand: vm.VideoActionToggleIsGoodCommand,
                 toggleIsBadCommand: vm.VideoActionToggleIsBadCommand,
                 toggleIsFavoriteCommand: vm.VideoActionToggleIsFavoriteCommand,
-                editCallback: CreateEditTemplateCallback(vm, () =>
+                onEditTemplate: CreateEditTemplateCallback(vm, () =>
                 {
                     vm.Refresh();
                     vm.RefreshTaggingWindow?.Invoke();
@@ -511,6 +504,8 @@ public partial class LiveAnalysisView : UserControl
         {
             return;
         }
+        // Every hotkey command is wrapped so that it stays silent while a text box has the focus.
+        System.Windows.Input.ICommand CreateCommand(System.Windows.Input.ICommand command) => new SuppressWhenTypingCommand(command, target);
         List<KeyBinding> settingsKeyBindings = GetSettingsKeyBindings(viewModel);
         bool hasSettingsBindings = settingsKeyBindings.Count > 0;
         // Space is the default play toggle only when no bindings come from settings, so a
