@@ -207,7 +207,7 @@ public class AnalysisRepository
 
             // An alternative name is picked inside the backup directory so the copy is given a
             // different name from entries already there.
-            var newname = await FileExplorer_.AlternativeName(Storage, path.Name, directory: false, parentPath: backupPath, parentPathAddName: false);
+            var newname = await FileExplorer_.AlternativeName(Storage, path.Name, isDirectory: false, destination: backupPath, addTimeStamp: false);
             var copy = backupPath.Append(newname);
             await Storage.FileCopy(path, copy, ct);
 

@@ -12,6 +12,7 @@ using Once.VideoAnalyser.Infrastructure.Enums;
 using Once.VideoAnalyser.Infrastructure.Events;
 using Once.VideoAnalyser.Infrastructure.Logging;
 using Once.VideoAnalyser.UI.Common;
+using Once.VideoAnalyser.UI.ViewModels;
 using Once.VideoAnalyser.UI.Views.Draw;
 using Once.VideoAnalyser.UI.Views.LiveAnalysis;
 using Once.VideoAnalyser.UI.Views.Main;

@@ -34,6 +34,7 @@ using Once.VideoAnalyser.UI.ViewModels;
 using Once.VideoAnalyser.UI.Views.Settings;
 using StorageInterfaces;
 using System.Diagnostics;
+using System.IO;
 using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Windows.Input;
@@ -387,7 +388,7 @@ namespace Once.VideoAnalyser.UI.Views.Projects
 		private void AddFileHandlingConnections()
 		{
 			// Confirm delete dialog
-			projectExplorer.ConfirmDeleteDialog = async (list =>
+			projectExplorer.ConfirmDeleteDialog = (async list =>
 			{
 				// A single entry and several entries get different wording.
 				if (list.Count == 1)
@@ -397,7 +398,7 @@ namespace Once.VideoAnalyser.UI.Views.Projects
 			});
 
 			// Confirm move: Delete dialog
-			projectExplorer.ConfirmMoveToTrashDialog = async (list =>
+			projectExplorer.ConfirmMoveToTrashDialog = (async list =>
 			{
 				if (list.Count == 1)
 					return await viewModel.DialogService.ShowYesNoDialog(Labels.GetLabel("ProjectExplorer_MessageBox_TrashSingleItem"));
@@ -643,7 +644,7 @@ namespace Once.VideoAnalyser.UI.Views.Projects
 
 			menu.Items.Add(AddToContextMenu(Labels.GetLabel("ProjectExplorer_ContextMenu_Copy"), "copyIcon", () =>
 			{
-				projectExplorer.Copy(fileEntry);
+				projectExplorer.Copy(fileEntry, true);
 			}));
 
 
@@ -883,7 +884,7 @@ namespace Once.VideoAnalyser.UI.Views.Projects
 		{
 			menu.Items.Add(AddToContextMenu(Labels.GetLabel("ProjectExplorer_ContextMenu_Copy"), "copyIcon", () =>
 			{
-				projectExplorer.Copy(fileEntry);
+				projectExplorer.Copy(fileEntry, true);
 			}));
 
 

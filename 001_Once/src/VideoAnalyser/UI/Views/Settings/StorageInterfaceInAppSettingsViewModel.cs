@@ -102,6 +102,21 @@ namespace Once.VideoAnalyser.UI.Views.Settings
             get => !string.IsNullOrEmpty(AppSettings.GetEncrypted(SettingsKey));
         }
 
+        /// <summary>
+        /// The name shown in the settings list: the stored storage's name.
+        /// </summary>
+        public string Name => CloudRepositoryName;
+
+        /// <summary>
+        /// A filled slot can be deleted from the settings (as DeleteStorageInterfaceCommand allows).
+        /// </summary>
+        public bool AllowsInAppDeletion => HasValue;
+
+        /// <summary>
+        /// A filled slot with readable storage info, other than the built-in "Local", can be renamed.
+        /// </summary>
+        public bool AllowsInAppSettingsChangesInPreferences => HasValue && !string.IsNullOrEmpty(CloudStorageInfo) && !string.Equals("Local", CloudRepositoryName);
+
         public StorageInterfaceInAppSettingsViewModel(int order)
         {
             this.order = order;

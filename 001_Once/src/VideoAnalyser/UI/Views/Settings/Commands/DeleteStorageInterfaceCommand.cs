@@ -2,6 +2,7 @@ using Avalonia.Threading;
 using Once.VideoAnalyser.DAL.Repositories;
 using Once.VideoAnalyser.Infrastructure;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
+using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Common;
 using Once.VideoAnalyser.UI.Views.Settings;
 
