@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.Diagnostics;
 using Avalonia.Threading;
 using Once.UserBase;
@@ -41,7 +42,7 @@ public static class VideoAnalyserApplication
     /// <summary>
     /// The project stores: the local one first, then the user's cloud stores.
     /// </summary>
-    public static List<AnalysisRepository> AnalysisRepos { get; } = new();
+    public static ObservableCollection<AnalysisRepository> AnalysisRepos { get; } = new();
 
     /// <summary>
     /// Index in <see cref="AnalysisRepos"/> of the store in use.

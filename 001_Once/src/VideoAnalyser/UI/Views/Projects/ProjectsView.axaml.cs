@@ -2221,8 +2221,8 @@ namespace Once.VideoAnalyser.UI.Views.Projects
 			{
 				VideoAnalyserApplication.LogToRemote?.Invoke("ProjectsView.AddNewLocalStorageInterface", string.Empty);
 
-				// Check next free storage interface
-				for (int i = 0; i < 8; ++i)
+				// Check next free storage interface (slots 1 to 8, the ones read at start)
+				for (int i = 1; i <= 8; ++i)
 				{
 					var si = new StorageInterfaceInAppSettingsViewModel(i);
 					if (!si.HasValue)
