@@ -1,0 +1,180 @@
+using System.IO;
+using System.IO.Compression;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using FileExplorer;
+using Once.VideoAnalyser.DAL;
+using Once.VideoAnalyser.DAL.Repositories;
+using Once.VideoAnalyser.Database.db;
+using Once.VideoAnalyser.Infrastructure.AppEditions;
+using Once.VideoAnalyser.Infrastructure.Enums;
+using Once.VideoAnalyser.UI.Core;
+using Once.VideoAnalyser.UI.Dialogs.NewAnalysisProject;
+using Once.VideoAnalyser.UI.ViewModels;
+using Once.VideoAnalyser.UI.Views.Projects;
+using Once.VideoAnalyser.UI.Windows.Main;
+using StorageInterfaces;
+using Xunit;
+
+namespace AlraLia.Tests.Projects;
+
+// Behind the licence: the services, stores and windows are made as App and StartApplication make them.
+public class ProjectsTests
+{
+    private readonly List<string> shown = new();
+
+    private AnalysisRepository UseFolder(string dir)
+    {
+        DatabaseContext.Log = _ => { };
+        VideoAnalyserApplication.LogToRemote = (key, value) => { if (key == "NavigationService.ShowView") shown.Add(value); };
+        VideoAnalyserApplication.NavigationService = new NavigationService();
+        VideoAnalyserApplication.DialogService = new DialogService();
+        VideoAnalyserApplication.AnalysisRepos.Clear();
+        VideoAnalyserApplication.AnalysisRepos.Add(EncryptedStorageLoader.LoadFromString($"Local<::sep::>local<::sep::>{dir}")!);
+        VideoAnalyserApplication.AnalysisRepoIndex = 0;
+        return VideoAnalyserApplication.AnalysisRepo;
+    }
+
+    private static DBVideoAnalysis Project(string title, params string[] actions)
+    {
+        var va = DBVideoAnalysis.CreateNew();
+        va.Title = title;
+        va.Type = DBVideoAnalysis.TYPE_DRAW;
+        foreach (string a in actions)
+            va.VideoActions.Add(new DBVideoAction(DBActionTemplate.CreateNewAction(ActionType.Attacking, a)) { StartTime = 1, EndTime = 3 });
+        return va;
+    }
+
+    private static (ProjectsView, Window) Show()
+    {
+        var view = new ProjectsView();
+        var overlay = new Grid { Name = "OverlayGrid" };
+        var w = new Window { Width = 1200, Height = 800, Content = new Grid { Children = { view, overlay } } };
+        NameScope.SetNameScope(w, new NameScope());
+        NameScope.GetNameScope(w)!.Register("OverlayGrid", overlay);
+        VideoAnalyserApplication.DialogService.Init(w);
+        w.Show();
+        return (view, w);
+    }
+
+    private static async Task Until(Func<bool> ok)
+    {
+        for (int i = 0; i < 300 && !ok(); i++) { await Task.Delay(20); Dispatcher.UIThread.RunJobs(); }
+        Assert.True(ok());
+    }
+
+    private static async Task<FileEntry> Row(Window w, string title)
+    {
+        FileEntry row = null;
+        await Until(() =>
+        {
+            w.UpdateLayout();
+            row = w.GetVisualDescendants().OfType<Control>().Select(c => c.DataContext).OfType<FileEntry>().FirstOrDefault(e => e.DisplayName == title);
+            return row != null;
+        });
+        return row!;
+    }
+
+    [Fact]
+    public void StoredDescriptorsBecomeTheirRepositories()
+    {
+        DatabaseContext.Log = _ => { };
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        var local = EncryptedStorageLoader.LoadFromString($"Local<::sep::>local<::sep::>{dir}")!;
+        var s3 = EncryptedStorageLoader.LoadFromString("Club<::sep::>s3<::sep::>http://127.0.0.1:9<::sep::>games<::sep::>a<::sep::>k<::sep::>s")!;
+        var dav = EncryptedStorageLoader.LoadFromString("Cloud<::sep::>webdav<::sep::>http://127.0.0.1:9<::sep::>/dav<::sep::>u<::sep::>p")!;
+
+        // Local folders keep plain XML, remote stores gzipped XML.
+        Assert.Equal(("Local", "xml", $"Local / {dir}"), (local.GetName(), local.Extension, local.GetStorageInfo()));
+        Assert.Equal(("Club", "xml.gz", typeof(S3Interface)), (s3.GetName(), s3.Extension, s3.GetStorageInterface().GetType()));
+        Assert.Equal(("Cloud", "xml.gz", typeof(WebDAVInterface)), (dav.GetName(), dav.Extension, dav.GetStorageInterface().GetType()));
+        Assert.Null(EncryptedStorageLoader.LoadFromString("Old<::sep::>ftp<::sep::>x"));
+        Assert.Null(EncryptedStorageLoader.LoadFromString(""));
+    }
+
+    [AvaloniaFact]
+    public async Task ProjectsViewListsASavedProjectAndOpensIt()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        var repo = UseFolder(dir);
+        Assert.True(await repo.Save(Project("Cup final", "Goal", "Corner"), new StoragePath(["final.xml"])));
+        var (view, w) = Show();
+
+        (await Row(w, "Cup final")).IsSelected = true;
+        view.OpenButtonCommand();
+        await Until(() => shown.Contains("Draw"));
+
+        // From now on the store saves the project the view opened back to its file.
+        File.Delete(Path.Combine(dir, "final.xml"));
+        repo.SaveAll();
+        Assert.True(await repo.SaveNow());
+        var back = AnalysisRepository.LoadAnalysisFromLocalFile(Path.Combine(dir, "final.xml"))!;
+        Assert.Equal(("Cup final", 2), (back.Title, back.VideoActions.Count));
+    }
+
+    [AvaloniaFact]
+    public async Task CombiningTwoProjectsGivesOneWithTheActionsOfBoth()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        var repo = UseFolder(dir);
+        await repo.Save(Project("Home", "Goal"), new StoragePath(["home.xml"]));
+        await repo.Save(Project("Away", "Save", "Foul"), new StoragePath(["away.xml"]));
+        var (view, w) = Show();
+
+        (await Row(w, "Home")).IsSelected = true;
+        (await Row(w, "Away")).IsSelected = true;
+        view.OpenButtonCommand();
+        NewAnalysisProjectDialog dialog = null;
+        await Until(() => (dialog = w.GetVisualDescendants().OfType<NewAnalysisProjectDialog>().FirstOrDefault()) != null);
+        var vm = (NewAnalysisProjectDialogViewModel)dialog!.DataContext!;
+        vm.AnalysisName = "Both";
+        vm.CreateAnalysisCommand.Execute(null);
+        await Until(() => shown.Contains("Draw"));
+
+        Assert.True(await repo.SaveNow());
+        var both = Directory.GetFiles(dir, "*.xml").Select(f => AnalysisRepository.LoadAnalysisFromLocalFile(f)!).Single(a => a.Title == "Both");
+        Assert.Equal(DBVideoAnalysis.TYPE_COMBINED, both.Type);
+        Assert.Equal(["Foul", "Goal", "Save"], both.VideoActions.Select(a => a.ActionName).Order());
+    }
+
+    [AvaloniaFact]
+    public async Task ZipExportHoldsTheProjectFile()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        var repo = UseFolder(dir);
+        await repo.Save(Project("Derby", "Goal"), new StoragePath(["derby.xml"]));
+        var (_, w) = Show();
+        (await Row(w, "Derby")).IsSelected = true;
+        var explorer = w.GetVisualDescendants().OfType<FileExplorer_>().Single();
+        string zip = Path.Combine(dir, "..", Guid.NewGuid() + ".zip");
+
+        // The call SaveToZip makes once the save picker has named the file.
+        Assert.Equal(0, await explorer.ZipFileList(explorer.SelectedItems, repo.GetStorageInterface(), explorer.CurrentLocation, zip,
+            a => a.IsDirectory, f => AnalysisRepository.LoadAnalysisFromLocalFile(f, false) != null));
+        using var archive = ZipFile.OpenRead(zip);
+        Assert.Contains(archive.Entries, e => e.Name == "derby.xml");
+    }
+
+    [AvaloniaFact]
+    public async Task MainWindowListsTheModulesAndShowViewSwitchesViews()
+    {
+        UseFolder(Directory.CreateTempSubdirectory().FullName);
+        var wnd = new WndMain();
+        VideoAnalyserApplication.NavigationService.Init(wnd);
+        VideoAnalyserApplication.DialogService.Init(wnd);
+        wnd.Show();
+
+        ListBox modules = null;
+        await Until(() => (modules = wnd.GetVisualDescendants().OfType<ListBox>().FirstOrDefault(l => l.Name == "lbListDetailPages")) != null);
+        var list = modules!.ItemsSource!.Cast<ModuleViewModel>().ToList();
+        Assert.Equal(7, list.Count);
+        // No licence features: only the modules without a gate are available.
+        Assert.Equal([ViewType.COACHBOARD_PROJECTS, ViewType.AUTOCAM, ViewType.SETTINGS], list.Where(m => m.IsAvailableInProduct).Select(m => m.Type));
+
+        VideoAnalyserApplication.NavigationService.ShowView("Projects");
+        await Until(() => wnd.GetVisualDescendants().OfType<ProjectsView>().Any());
+        Assert.Equal("Projects", VideoAnalyserApplication.NavigationService.GetCurrentView());
+    }
+}
