@@ -1,7 +1,11 @@
 using System.IO;
 using System.IO.Compression;
+using System.Reflection;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using FileExplorer;
@@ -28,6 +32,8 @@ public class ProjectsTests
     private AnalysisRepository UseFolder(string dir)
     {
         DatabaseContext.Log = _ => { };
+        if (!Application.Current!.TryFindResource("OnceColor-Green", out _)) // as App loads them
+            Application.Current.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia")) { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
         VideoAnalyserApplication.LogToRemote = (key, value) => { if (key == "NavigationService.ShowView") shown.Add(value); };
         VideoAnalyserApplication.NavigationService = new NavigationService();
         VideoAnalyserApplication.DialogService = new DialogService();
@@ -139,22 +145,35 @@ public class ProjectsTests
         Assert.Equal(["Foul", "Goal", "Save"], both.VideoActions.Select(a => a.ActionName).Order());
     }
 
+    // The test window's save picker: it names the zip file.
+    public class SavePicker : DispatchProxy
+    {
+        public static Uri Zip;
+        protected override object Invoke(MethodInfo m, object[] args) => m.Name switch
+        {
+            "SaveFilePickerAsync" => Task.FromResult(Create<IStorageFile, SavePicker>()),
+            "get_Path" => Zip,
+            _ => null,
+        };
+    }
+
     [AvaloniaFact]
-    public async Task ZipExportHoldsTheProjectFile()
+    public async Task ZipExportOfALocationHoldsItsProjectFiles()
     {
         string dir = Directory.CreateTempSubdirectory().FullName;
         var repo = UseFolder(dir);
         await repo.Save(Project("Derby", "Goal"), new StoragePath(["derby.xml"]));
+        File.WriteAllText(Path.Combine(dir, "notes.txt"), "not a project");
+        SavePicker.Zip = new Uri(Path.Combine(Directory.CreateTempSubdirectory().FullName, "derby.zip"));
         var (_, w) = Show();
-        (await Row(w, "Derby")).IsSelected = true;
-        var explorer = w.GetVisualDescendants().OfType<FileExplorer_>().Single();
-        string zip = Path.Combine(dir, "..", Guid.NewGuid() + ".zip");
-
-        // The call SaveToZip makes once the save picker has named the file.
-        Assert.Equal(0, await explorer.ZipFileList(explorer.SelectedItems, repo.GetStorageInterface(), explorer.CurrentLocation, zip,
-            a => a.IsDirectory, f => AnalysisRepository.LoadAnalysisFromLocalFile(f, false) != null));
-        using var archive = ZipFile.OpenRead(zip);
-        Assert.Contains(archive.Entries, e => e.Name == "derby.xml");
+        typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(w, DispatchProxy.Create<IStorageProvider, SavePicker>());
+        await Row(w, "Derby");
+        // The storage tab's menu: "export to zip".
+        var tab = w.GetVisualDescendants().OfType<Grid>().First(g => g.Tag == repo);
+        tab.ContextMenu!.Items.OfType<MenuItem>().Last().Command!.Execute(null);
+        await Until(() => VideoAnalyserApplication.DialogService.IsDialogOpen); // the result message
+        using var archive = ZipFile.OpenRead(SavePicker.Zip.LocalPath);
+        Assert.Equal(["derby.xml"], archive.Entries.Select(e => e.Name));
     }
 
     [AvaloniaFact]

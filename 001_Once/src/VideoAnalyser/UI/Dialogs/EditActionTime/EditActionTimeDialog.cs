@@ -27,6 +27,22 @@ namespace Once.VideoAnalyser.UI.Dialogs.EditActionTime
         private SimpleRangeSliderControl SimpleRangeSliderControl;
         private readonly ContentControl SliderContainer;
 
+        /// <summary>
+        /// The slider is built when the dialog's content is; the times pass only through the
+        /// getter and setter pairs. Done runs <paramref name="onDone"/>.
+        /// </summary>
+        public EditActionTimeDialog(string videopath, (Func<double> Get, Action<double> Set) startTimeWrapper,
+                                    (Func<double> Get, Action<double> Set) endTimeWrapper, Action onDone, Action<string> log)
+        {
+            Videopath = videopath;
+            this.startTimeWrapper = startTimeWrapper;
+            this.endTimeWrapper = endTimeWrapper;
+            OnDone = onDone;
+            Log = log;
+            DoneButton = new Button { Content = "Done" };
+            SliderContainer = new ContentControl();
+        }
+
         protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
         {
             base.OnPropertyChanged(change);

@@ -2674,7 +2674,7 @@ namespace Once.VideoAnalyser.UI.Views.Projects
 																  repo,
 																  copiedFrom,
 																  path,
-																  a => a.IsDirectory,
+																  a => a.IsDirectory || AnalysisRepository.IsProjectFileName(a.Path.Name),
 																  item => AnalysisRepository.LoadAnalysisFromLocalFile(item, false) != null);
 
 				string title = "";
