@@ -43,6 +43,8 @@ public class ProjectsTests
         return VideoAnalyserApplication.AnalysisRepo;
     }
 
+    private static string Dir() => Directory.CreateTempSubdirectory().FullName;
+
     private static DBVideoAnalysis Project(string title, params string[] actions)
     {
         var va = DBVideoAnalysis.CreateNew();
@@ -87,7 +89,7 @@ public class ProjectsTests
     public void StoredDescriptorsBecomeTheirRepositories()
     {
         DatabaseContext.Log = _ => { };
-        string dir = Directory.CreateTempSubdirectory().FullName;
+        string dir = Dir();
         var local = EncryptedStorageLoader.LoadFromString($"Local<::sep::>local<::sep::>{dir}")!;
         var s3 = EncryptedStorageLoader.LoadFromString("Club<::sep::>s3<::sep::>http://127.0.0.1:9<::sep::>games<::sep::>a<::sep::>k<::sep::>s")!;
         var dav = EncryptedStorageLoader.LoadFromString("Cloud<::sep::>webdav<::sep::>http://127.0.0.1:9<::sep::>/dav<::sep::>u<::sep::>p")!;
@@ -103,7 +105,7 @@ public class ProjectsTests
     [AvaloniaFact]
     public async Task ProjectsViewListsASavedProjectAndOpensIt()
     {
-        string dir = Directory.CreateTempSubdirectory().FullName;
+        string dir = Dir();
         var repo = UseFolder(dir);
         Assert.True(await repo.Save(Project("Cup final", "Goal", "Corner"), new StoragePath(["final.xml"])));
         var (view, w) = Show();
@@ -123,7 +125,7 @@ public class ProjectsTests
     [AvaloniaFact]
     public async Task CombiningTwoProjectsGivesOneWithTheActionsOfBoth()
     {
-        string dir = Directory.CreateTempSubdirectory().FullName;
+        string dir = Dir();
         var repo = UseFolder(dir);
         await repo.Save(Project("Home", "Goal"), new StoragePath(["home.xml"]));
         await repo.Save(Project("Away", "Save", "Foul"), new StoragePath(["away.xml"]));
@@ -160,11 +162,11 @@ public class ProjectsTests
     [AvaloniaFact]
     public async Task ZipExportOfALocationHoldsItsProjectFiles()
     {
-        string dir = Directory.CreateTempSubdirectory().FullName;
+        string dir = Dir();
         var repo = UseFolder(dir);
         await repo.Save(Project("Derby", "Goal"), new StoragePath(["derby.xml"]));
         File.WriteAllText(Path.Combine(dir, "notes.txt"), "not a project");
-        SavePicker.Zip = new Uri(Path.Combine(Directory.CreateTempSubdirectory().FullName, "derby.zip"));
+        SavePicker.Zip = new Uri(Path.Combine(Dir(), "derby.zip"));
         var (_, w) = Show();
         typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(w, DispatchProxy.Create<IStorageProvider, SavePicker>());
         await Row(w, "Derby");
@@ -179,7 +181,7 @@ public class ProjectsTests
     [AvaloniaFact]
     public async Task MainWindowListsTheModulesAndShowViewSwitchesViews()
     {
-        UseFolder(Directory.CreateTempSubdirectory().FullName);
+        UseFolder(Dir());
         var wnd = new WndMain();
         VideoAnalyserApplication.NavigationService.Init(wnd);
         VideoAnalyserApplication.DialogService.Init(wnd);
