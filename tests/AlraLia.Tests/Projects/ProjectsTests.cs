@@ -16,6 +16,7 @@ using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.Infrastructure.Enums;
 using Once.VideoAnalyser.UI.Core;
 using Once.VideoAnalyser.UI.Dialogs.NewAnalysisProject;
+using Once.VideoAnalyser.UI.Dialogs.ReplaceVideoSource;
 using Once.VideoAnalyser.UI.ViewModels;
 using Once.VideoAnalyser.UI.Views.Projects;
 using Once.VideoAnalyser.UI.Windows.Main;
@@ -145,6 +146,29 @@ public class ProjectsTests
         var both = Directory.GetFiles(dir, "*.xml").Select(f => AnalysisRepository.LoadAnalysisFromLocalFile(f)!).Single(a => a.Title == "Both");
         Assert.Equal(DBVideoAnalysis.TYPE_COMBINED, both.Type);
         Assert.Equal(["Foul", "Goal", "Save"], both.VideoActions.Select(a => a.ActionName).Order());
+    }
+
+    private static MenuItem Item(IEnumerable<object> items, string label) => items.OfType<MenuItem>().Single(m => (string)m.Header! == label);
+
+    [AvaloniaFact]
+    public async Task ReplacingTheSourceVideoWritesTheNewLinkIntoTheProject()
+    {
+        string dir = Dir();
+        var repo = UseFolder(dir);
+        var project = Project("Derby", "Goal");
+        project.VideoFilePath = "https://127.0.0.1/old.mp4";
+        await repo.Save(project, new StoragePath(["derby.xml"]));
+        var (_, w) = Show();
+        w.DataContext = new object(); // overlay dialogs build in the main window's data context
+        var row = await Row(w, "Derby");
+        var menu = w.GetVisualDescendants().OfType<FileExplorer_>().Single().ContextMenuInstructions.First(m => m.Condition([row])).Execution([row]);
+        Item(Item(menu.Items, "ProjectsView_MenuItem_SourceVideo").Items, "ReplaceVideoSource_Title").Command!.Execute(null);
+
+        ReplaceVideoSourceDialog dialog = null;
+        await Until(() => { w.UpdateLayout(); return (dialog = w.GetVisualDescendants().OfType<ReplaceVideoSourceDialog>().FirstOrDefault())?.GetVisualDescendants().OfType<TextBox>().Any() == true; });
+        dialog!.GetVisualDescendants().OfType<TextBox>().Single().Text = "https://127.0.0.1/new.mp4";
+        dialog.GetVisualDescendants().OfType<Button>().Single(b => (string)b.Content! == "RenameActionDialog_Button_Ok").Command!.Execute(null);
+        await Until(() => AnalysisRepository.LoadAnalysisFromLocalFile(Path.Combine(dir, "derby.xml"))?.VideoFilePath == "https://127.0.0.1/new.mp4");
     }
 
     // The test window's save picker: it names the zip file.
