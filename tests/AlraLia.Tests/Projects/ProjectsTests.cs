@@ -215,8 +215,9 @@ public class ProjectsTests
         await Until(() => (modules = wnd.GetVisualDescendants().OfType<ListBox>().FirstOrDefault(l => l.Name == "lbListDetailPages")) != null);
         var list = modules!.ItemsSource!.Cast<ModuleViewModel>().ToList();
         Assert.Equal(7, list.Count);
-        // No licence features: only the modules without a gate are available.
+        // No licence features: only the modules without a gate are available, and the trainings open first.
         Assert.Equal([ViewType.COACHBOARD_PROJECTS, ViewType.AUTOCAM, ViewType.SETTINGS], list.Where(m => m.IsAvailableInProduct).Select(m => m.Type));
+        Assert.Equal(ViewType.COACHBOARD_PROJECTS, ((ModuleViewModel)modules.SelectedItem!).Type);
 
         VideoAnalyserApplication.NavigationService.ShowView("Projects");
         await Until(() => wnd.GetVisualDescendants().OfType<ProjectsView>().Any());

@@ -126,13 +126,12 @@ namespace Once.VideoAnalyser.UI.Views.Main
                 if (VideoAnalyserApplication.UserBaseManager.LicenceProductIsFeatureAvailable("projects"))
                 {
                     // Changing the selection first means the main window shows Projects or the
-                    // entry named "Trainings" when it comes back, instead of the Vikon entry. If
-                    // no entry has that ViewName, the selection becomes null.
+                    // trainings entry when it comes back, instead of the Vikon entry.
                     this.SelectedModule = lista2.FirstOrDefault(a => a.ViewName == "Projects");
                 }
                 else
                 {
-                    this.SelectedModule = lista2.FirstOrDefault(a => a.ViewName == "Trainings");
+                    this.SelectedModule = lista2.FirstOrDefault(a => a.ViewName == "CoachBoardProjects");
                 }
 
                 NavigationService.HideWindow(typeof(WndMainViewModel));
@@ -170,7 +169,7 @@ namespace Once.VideoAnalyser.UI.Views.Main
                 }
                 else
                 {
-                    this.SelectedModule = Lista2.Where(a => a.ViewName == "Trainings").FirstOrDefault();
+                    this.SelectedModule = Lista2.Where(a => a.ViewName == "CoachBoardProjects").FirstOrDefault();
                 }
             }
 
@@ -305,7 +304,7 @@ namespace Once.VideoAnalyser.UI.Views.Main
             if (SelectedModule?.Type != ViewType.COACHBOARD_PROJECTS)
             {
                 var targetViewName = VideoAnalyserApplication.UserBaseManager.LicenceProductIsFeatureAvailable("projects")
-                    ? "Projects" : "Trainings";
+                    ? "Projects" : "CoachBoardProjects";
 
                 // The comparison avoids re-assigning the same module and re-running the setter's
                 // licence check.
