@@ -74,17 +74,15 @@ public class ProjectsTests
         Assert.True(ok());
     }
 
-    private static async Task<FileEntry> Row(Window w, string title)
+    private static async Task<T> Find<T>(Window w, Func<T, bool> ok = null) where T : class
     {
-        FileEntry row = null;
-        await Until(() =>
-        {
-            w.UpdateLayout();
-            row = w.GetVisualDescendants().OfType<Control>().Select(c => c.DataContext).OfType<FileEntry>().FirstOrDefault(e => e.DisplayName == title);
-            return row != null;
-        });
-        return row!;
+        T found = null;
+        await Until(() => { w.UpdateLayout(); return (found = w.GetVisualDescendants().OfType<T>().FirstOrDefault(ok ?? (_ => true))) != null; });
+        return found!;
     }
+
+    private static async Task<FileEntry> Row(Window w, string title) =>
+        (FileEntry)(await Find<Control>(w, c => (c.DataContext as FileEntry)?.DisplayName == title)).DataContext!;
 
     [Fact]
     public void StoredDescriptorsBecomeTheirRepositories()
@@ -135,9 +133,7 @@ public class ProjectsTests
         (await Row(w, "Home")).IsSelected = true;
         (await Row(w, "Away")).IsSelected = true;
         view.OpenButtonCommand();
-        NewAnalysisProjectDialog dialog = null;
-        await Until(() => (dialog = w.GetVisualDescendants().OfType<NewAnalysisProjectDialog>().FirstOrDefault()) != null);
-        var vm = (NewAnalysisProjectDialogViewModel)dialog!.DataContext!;
+        var vm = (NewAnalysisProjectDialogViewModel)(await Find<NewAnalysisProjectDialog>(w)).DataContext!;
         vm.AnalysisName = "Both";
         vm.CreateAnalysisCommand.Execute(null);
         await Until(() => shown.Contains("Draw"));
@@ -164,10 +160,8 @@ public class ProjectsTests
         var menu = w.GetVisualDescendants().OfType<FileExplorer_>().Single().ContextMenuInstructions.First(m => m.Condition([row])).Execution([row]);
         Item(Item(menu.Items, "ProjectsView_MenuItem_SourceVideo").Items, "ReplaceVideoSource_Title").Command!.Execute(null);
 
-        ReplaceVideoSourceDialog dialog = null;
-        await Until(() => { w.UpdateLayout(); return (dialog = w.GetVisualDescendants().OfType<ReplaceVideoSourceDialog>().FirstOrDefault())?.GetVisualDescendants().OfType<TextBox>().Any() == true; });
-        dialog!.GetVisualDescendants().OfType<TextBox>().Single().Text = "https://127.0.0.1/new.mp4";
-        dialog.GetVisualDescendants().OfType<Button>().Single(b => (string)b.Content! == "RenameActionDialog_Button_Ok").Command!.Execute(null);
+        (await Find<TextBox>(w, b => b.FindAncestorOfType<ReplaceVideoSourceDialog>() != null)).Text = "https://127.0.0.1/new.mp4";
+        (await Find<Button>(w, b => b.Content as string == "RenameActionDialog_Button_Ok")).Command!.Execute(null);
         await Until(() => AnalysisRepository.LoadAnalysisFromLocalFile(Path.Combine(dir, "derby.xml"))?.VideoFilePath == "https://127.0.0.1/new.mp4");
     }
 
@@ -211,16 +205,15 @@ public class ProjectsTests
         VideoAnalyserApplication.DialogService.Init(wnd);
         wnd.Show();
 
-        ListBox modules = null;
-        await Until(() => (modules = wnd.GetVisualDescendants().OfType<ListBox>().FirstOrDefault(l => l.Name == "lbListDetailPages")) != null);
-        var list = modules!.ItemsSource!.Cast<ModuleViewModel>().ToList();
+        var modules = await Find<ListBox>(wnd, l => l.Name == "lbListDetailPages");
+        var list = modules.ItemsSource!.Cast<ModuleViewModel>().ToList();
         Assert.Equal(7, list.Count);
         // No licence features: only the modules without a gate are available, and the trainings open first.
         Assert.Equal([ViewType.COACHBOARD_PROJECTS, ViewType.AUTOCAM, ViewType.SETTINGS], list.Where(m => m.IsAvailableInProduct).Select(m => m.Type));
         Assert.Equal(ViewType.COACHBOARD_PROJECTS, ((ModuleViewModel)modules.SelectedItem!).Type);
 
         VideoAnalyserApplication.NavigationService.ShowView("Projects");
-        await Until(() => wnd.GetVisualDescendants().OfType<ProjectsView>().Any());
+        await Find<ProjectsView>(wnd);
         Assert.Equal("Projects", VideoAnalyserApplication.NavigationService.GetCurrentView());
     }
 }
