@@ -3,7 +3,9 @@ using System.IO.Compression;
 using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
@@ -18,6 +20,7 @@ using Once.VideoAnalyser.UI.Core;
 using Once.VideoAnalyser.UI.Dialogs.NewAnalysisProject;
 using Once.VideoAnalyser.UI.Dialogs.ReplaceVideoSource;
 using Once.VideoAnalyser.UI.ViewModels;
+using Once.VideoAnalyser.UI.Views.Settings;
 using Once.VideoAnalyser.UI.Views.Projects;
 using Once.VideoAnalyser.UI.Windows.Main;
 using StorageInterfaces;
@@ -36,6 +39,7 @@ public class ProjectsTests
         if (!Application.Current!.TryFindResource("OnceColor-Green", out _)) // as App loads them
             Application.Current.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia")) { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
         VideoAnalyserApplication.LogToRemote = (key, value) => { if (key == "NavigationService.ShowView") shown.Add(value); };
+        VideoAnalyserApplication.LoadRemoteRepoFromString = EncryptedStorageLoader.LoadFromString;
         VideoAnalyserApplication.NavigationService = new NavigationService();
         VideoAnalyserApplication.DialogService = new DialogService();
         VideoAnalyserApplication.AnalysisRepos.Clear();
@@ -165,16 +169,23 @@ public class ProjectsTests
         await Until(() => AnalysisRepository.LoadAnalysisFromLocalFile(Path.Combine(dir, "derby.xml"))?.VideoFilePath == "https://127.0.0.1/new.mp4");
     }
 
-    // The test window's save picker: it names the zip file.
-    public class SavePicker : DispatchProxy
+    // The test window's file and folder pickers: they pick Target.
+    public class Picker : DispatchProxy
     {
-        public static Uri Zip;
+        public static Uri Target;
         protected override object Invoke(MethodInfo m, object[] args) => m.Name switch
         {
-            "SaveFilePickerAsync" => Task.FromResult(Create<IStorageFile, SavePicker>()),
-            "get_Path" => Zip,
+            "SaveFilePickerAsync" => Task.FromResult(Create<IStorageFile, Picker>()),
+            "OpenFolderPickerAsync" => Task.FromResult<IReadOnlyList<IStorageFolder>>([Create<IStorageFolder, Picker>()]),
+            "get_Path" => Target,
             _ => null,
         };
+    }
+
+    private static void UsePicker(Window w, string path)
+    {
+        Picker.Target = new Uri(path);
+        typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(w, DispatchProxy.Create<IStorageProvider, Picker>());
     }
 
     [AvaloniaFact]
@@ -184,16 +195,33 @@ public class ProjectsTests
         var repo = UseFolder(dir);
         await repo.Save(Project("Derby", "Goal"), new StoragePath(["derby.xml"]));
         File.WriteAllText(Path.Combine(dir, "notes.txt"), "not a project");
-        SavePicker.Zip = new Uri(Path.Combine(Dir(), "derby.zip"));
+        string zip = Path.Combine(Dir(), "derby.zip");
         var (_, w) = Show();
-        typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(w, DispatchProxy.Create<IStorageProvider, SavePicker>());
+        UsePicker(w, zip);
         await Row(w, "Derby");
         // The storage tab's menu: "export to zip".
         var tab = w.GetVisualDescendants().OfType<Grid>().First(g => g.Tag == repo);
         tab.ContextMenu!.Items.OfType<MenuItem>().Last().Command!.Execute(null);
         await Until(() => VideoAnalyserApplication.DialogService.IsDialogOpen); // the result message
-        using var archive = ZipFile.OpenRead(SavePicker.Zip.LocalPath);
+        using var archive = ZipFile.OpenRead(zip);
         Assert.Equal(["derby.xml"], archive.Entries.Select(e => e.Name));
+    }
+
+    [AvaloniaFact]
+    public async Task AFolderAddedWithThePlusTabGetsATabAndASlotTheStartReads()
+    {
+        UseFolder(Dir());
+        string name = "Club " + Guid.NewGuid().ToString("N")[..6], folder = Directory.CreateDirectory(Path.Combine(Dir(), name)).FullName;
+        var (_, w) = Show();
+        UsePicker(w, folder);
+        var plus = await Find<Border>(w, b => ToolTip.GetTip(b) as string == "ProjectsView_AddNewStorageInterface_Tooltip");
+        try
+        {
+            w.MouseDown(plus.TranslatePoint(new Point(5, 5), w)!.Value, MouseButton.Left);
+            await Find<TextBlock>(w, t => t.Text == name);
+            Assert.InRange(StorageInterfaceInAppSettingsViewModel.GetFirstByName(name)!.Order, 1, 8);
+        }
+        finally { StorageInterfaceInAppSettingsViewModel.GetFirstByName(name)?.Set(""); }
     }
 
     [AvaloniaFact]
