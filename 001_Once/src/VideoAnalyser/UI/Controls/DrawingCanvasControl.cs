@@ -19,19 +19,13 @@ using Once.CoachBoard;
 using Once.VideoAnalyser.AI;
 using ClosedXML.Excel;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
-using Once.VideoAnalyser.UI.Model.Drawing.Symbols;
 using Once.VideoAnalyser.UI.DrawingSymbols;
 using Once.VideoAnalyser.UI.Hud;
-using Once.VideoAnalyser.UI.Model.Drawing.Timeline;
-using Once.VideoAnalyser.UI.Model.SymbolBehavior.Behaviors;
-using Once.VideoAnalyser.UI.Model.SymbolBehavior.Bindings;
-using Once.VideoAnalyser.UI.Model.SymbolBehavior.Rules;
 using Once.VideoAnalyser.Infrastructure.Resources;
 using Once.VideoAnalyser.Database.db;
 using Once.VideoAnalyser.Infrastructure;
 using Once.VideoAnalyser.UI.Views.Draw;
 using Once.VideoAnalyser.Localization;
-using Once.VideoAnalyser.UI.Views.Draw.Symbols;
 using Once.VideoAnalyser.UI.Views.Draw.Toolbar;
 using System;
 using System.Buffers.Binary;
@@ -184,12 +178,12 @@ namespace Once.VideoAnalyser.UI.Controls
 
         private object? _cameraBefore;
         private CameraPerspective _cameraPressed;
-        private (Once.Drawing.DrawingSymbol, CameraPerspective)[]? _cameraValues;
+        private (Once.Drawing.DrawingSymbol Symbol, CameraPerspective Camera)[]? _cameraValues;
         private TimelineTime? _cameraAllMoment;
 
         private List<AllSize>? _allSizes;
         private object? _allSizeBefore;
-        private (float, float) _allSizeRange;
+        private (float Lo, float Hi) _allSizeRange;
         private float? _allSizeApplied;
         private int[]? _allSizeShown;
         private TimelineTime _allSizeAt;
@@ -376,7 +370,7 @@ namespace Once.VideoAnalyser.UI.Controls
 
         private double _seekTarget;
 
-        private (double sec, bool frameStep, bool edited)? _seekWanted;
+        private (double Video, bool Nearest, bool Quiet)? _seekWanted;
 
         /// <summary>The transport forwards this: true while any
         /// hold-the-playhead axis is active.</summary>

@@ -10,6 +10,7 @@ using Once.Drawing;
 using Once.Drawing.Timeline;
 using Avalonia.Skia;
 using Once.CoachBoard;
+using Once.CoachBoard.UI.Helper;
 using Once.VideoAnalyser.UI.Dialogs;
 using SkiaSharp;
 using StorageInterfaces;
@@ -29,7 +30,7 @@ internal sealed partial class SymbolsTimelineView : UserControl
         if (part == FootPart.Resize)
             return (PauseBandPress.Resize, Guid.Empty);
         (Guid Id, bool Solo, double X0) band;
-        if (part == FootPart.Seek && BandAt(xPx, bands) is { Solo: true } at)
+        if (part == FootPart.Seek && BandAt(xPx, bands) is { Item2: true } at)
             band = at;
         else
             return (PauseBandPress.Outside, Guid.Empty);
@@ -395,7 +396,7 @@ internal sealed partial class SymbolsTimelineView : UserControl
 
     private void KeepInAxis()
     {
-        if (_drag is not Drag.None)
+        if (_drag is not DragMode.None)
             return;
         var fit = FitPixelsPerSecond;
         // Adopts a new zoom only when the fit changed, or when zoom is off and the view drifted
@@ -591,7 +592,7 @@ internal sealed partial class SymbolsTimelineView : UserControl
     private void OnCapDragged(object? sender, OverviewSlider.CapTravel travel)
     {
         (_pixelsPerSecond, _scrollX) = TimelineUi.CapTravel(_pixelsPerSecond, ViewLength,
-            AxisPadPx + EndPadPx, ViewWidthPx, _scrollX, _slider.UsablePx, travel.EndCap, travel.TravelPx, MinZoom, MaxPixelsPerSecond);
+            AxisPadPx + EndPadPx, ViewWidthPx, _scrollX, _slider.UsablePx, travel.EndCap, travel.TravelPx, MinZoom, MaxPixelsPerSecond, Overextend.Start | Overextend.End);
         StopFollowing();
         ClampScroll();
         UpdateSlider();
