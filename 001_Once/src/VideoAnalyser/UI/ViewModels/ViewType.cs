@@ -1,9 +1,7 @@
 namespace Once.VideoAnalyser.UI.ViewModels
 {
     /// <summary>
-    /// The modules of the main window's list, in list order, and the drawing view (the parameter
-    /// live analysis gets when coming back from it). A module's licence feature key is its name in
-    /// lower case.
+    /// The views a module of the main window opens; DrawView is also passed to live analysis when it is left for the draw view.
     /// </summary>
     public enum ViewType
     {
@@ -14,6 +12,6 @@ namespace Once.VideoAnalyser.UI.ViewModels
         VIKON,
         AUTOCAM,
         SETTINGS,
-        DrawView,
+        DrawView
     }
 }
