@@ -19,6 +19,12 @@ public class ActionGroupNode : INotifyPropertyChanged {
     private IEnumerable<VideoActionViewModel> actions = [];
     private List<ActionGroupNode>? children;
 
+    /// <summary>The group of the action tree this node shows, if it shows one.</summary>
+    public ActionGroup? Source { get; set; }
+
+    /// <summary>The node this one is listed under.</summary>
+    public ActionGroupNode? Parent { get; set; }
+
     public event PropertyChangedEventHandler? PropertyChanged;
     protected void OnPropertyChanged([CallerMemberName] string? name = null) {
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));

@@ -22,16 +22,12 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.Interactivity;
 using Avalonia.Styling;
-using Once.VideoAnalyser.UI.Views.Draw.PlayerListMenu;
-using static Once.VideoAnalyser.UI.Views.Draw.YouTubeImportView;
 using Avalonia.Platform.Storage;
 using Path = System.IO.Path;
 using Avalonia.Utilities;
 using SkiaSharp;
 using Once.VideoAnalyser.Localization;
 using NLog;
-using Once.VideoAnalyser.UI.Views.AI.Pop;
-using Once.VideoAnalyser.UI.Services.Media;
 
 
 namespace Once.VideoAnalyser.UI.Views.Draw
@@ -164,7 +160,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             var fontSize = !isTopLevel ? 12 : 13;
             var fontWeight = !isTopLevel ? FontWeight.Medium : FontWeight.SemiBold;
 
-            var fontColor = !isTopLevel ? new SolidColorBrush(Color.Parse("#DDE0E1")) : Brushes.White;
+            var fontColor = !isTopLevel ? (IBrush)new SolidColorBrush(Color.Parse("#DDE0E1")) : Brushes.White;
 
             // Title Grid (left part of header)
             var titleGrid = new Grid
@@ -266,29 +262,9 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                         VerticalAlignment = VerticalAlignment.Center
                     }
                 };
-                // The add handler runs deferred through CallDelayedFunction rather than inside the
-                // pointer event. It updates the model first (AddAction), then the tree node, then
-                // expands the group so the new item is visible, and finally marks the item as
-                // modified for saving.
-                addIcon.PointerPressed += (s, e) => EventsHelper.CallDelayedFunction(this, (_) =>
-                {
-                    // Add a new child to the action group
-                    var newActionGroup = new CoachBoardAction { Name = Labels.GetLabel("Actions_NewAction"), CreationDate = DateTime.Now, LastUpdateDate = DateTime.Now};
-                    // The model and the view tree are kept in step by hand. Adding to Source
-                    // without also adding to Children would leave the new action saved but not
-                    // shown.
-                    node.Source.AddAction(newActionGroup);
-
-                    // Create the node for the new child action group
-                    var newNode = new ActionGroupNode(newActionGroup, node);
-
-                    // Add it to the Children of the current ActionGroupNode
-                    node.Children.Add(newNode);
-                    node.ShowActions = true;
-
-                    // Mark as modified so it will be saved
-                    vm?.ModifiedItem(newActionGroup);
-                });
+                // The add icon adds media from disk as new actions of the group, as the group's
+                // context menu item does.
+                addIcon.PointerPressed += new ActionGroupNodeHandlers { vm = vm, node = node, owner = this }.OnAddMediaPressed;
                 titleGrid.Children.Add(addIcon);
             }
 
@@ -357,7 +333,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             // lit.
             border.AddHandler(DragDrop.DragOverEvent, (sender, e) =>
             {
-                var draggedNode = e.Data.Get("ActionGroupNode") as ActionGroupNode;
+                var draggedNode = e.DataTransfer.TryGetValue(ActionGroupNodeDragFormat);
                 // The IsChildOf check only runs when node.Source is set. A node without a Source
                 // is still shown as a valid target here, but the Drop handler requires Source, so
                 // that drop does nothing.
@@ -385,7 +361,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
 
             border.AddHandler(DragDrop.DropEvent, (sender, e) =>
             {
-                var draggedNode = e.Data.Get("ActionGroupNode") as ActionGroupNode;
+                var draggedNode = e.DataTransfer.TryGetValue(ActionGroupNodeDragFormat);
                 // Dropping on the node border reorders: the dragged group is taken out of its old
                 // parent and placed above this node, within this node's parent.
                 if (draggedNode != null && draggedNode != node && node.Source != null && !IsChildOf(node, draggedNode))
@@ -424,7 +400,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             // over the header.
             headerGrid.AddHandler(DragDrop.DragOverEvent, (sender, e) =>
             {
-                var draggedNode = e.Data.Get("ActionGroupNode") as ActionGroupNode;
+                var draggedNode = e.DataTransfer.TryGetValue(ActionGroupNodeDragFormat);
                 if (draggedNode != null)
                 {
                     e.DragEffects = DragDropEffects.Move;
@@ -438,7 +414,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             // this node.
             headerGrid.AddHandler(DragDrop.DropEvent, (sender, e) =>
             {
-                var draggedNode = e.Data.Get("ActionGroupNode") as ActionGroupNode;
+                var draggedNode = e.DataTransfer.TryGetValue(ActionGroupNodeDragFormat);
                 if (draggedNode != null && draggedNode != node)
                 {
                     // Remove from old place
