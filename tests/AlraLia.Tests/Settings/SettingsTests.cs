@@ -1,5 +1,9 @@
 using System.IO;
+using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Markup.Xaml.Styling;
+using Avalonia.VisualTree;
 using Avalonia.Input;
 using Once.VideoAnalyser.DAL.Repositories;
 using Once.VideoAnalyser.Infrastructure;
@@ -63,11 +67,16 @@ public class SettingsTests
         File.WriteAllText(log, "line");
         try
         {
-            var vm = NewSettings();
-            Assert.True(vm.HasLogFiles);
-            var entry = Assert.Single(vm.LogFiles, f => f.FilePath == log);
-            Assert.Equal("02.01.2001 09:00:00", entry.DisplayName);
-            Assert.False(entry.IsCurrentSession);
+            // The program's App loads the common resources before any view is built.
+            Application.Current!.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia"))
+                { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
+            VideoAnalyserApplication.ActionConfigRepo ??= new ActionConfigurationRepository();
+            var view = new SettingsView();
+            new Window { Content = view }.Show();
+
+            var vm = (SettingsViewModel)view.DataContext!;
+            Assert.Contains(vm.LogFiles, f => f.FilePath == log && !f.IsCurrentSession);
+            Assert.Contains(view.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "02.01.2001 09:00:00");
         }
         finally
         {
