@@ -24,6 +24,18 @@ public class SettingsTests
         return new SettingsViewModel();
     }
 
+    private static SettingsView OpenSettingsView()
+    {
+        // The program's App loads the common resources before any view is built.
+        if (!Application.Current!.TryFindResource("OnceColor-Green", out _))
+            Application.Current.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia"))
+                { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
+        VideoAnalyserApplication.ActionConfigRepo ??= new ActionConfigurationRepository();
+        var view = new SettingsView();
+        new Window { Content = view }.Show();
+        return view;
+    }
+
     [AvaloniaFact]
     public void SwappingThePauseAndTagPresetStoresBothKeysAndTheLiveViewReadsThem()
     {
@@ -67,12 +79,7 @@ public class SettingsTests
         File.WriteAllText(log, "line");
         try
         {
-            // The program's App loads the common resources before any view is built.
-            Application.Current!.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia"))
-                { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
-            VideoAnalyserApplication.ActionConfigRepo ??= new ActionConfigurationRepository();
-            var view = new SettingsView();
-            new Window { Content = view }.Show();
+            var view = OpenSettingsView();
 
             var vm = (SettingsViewModel)view.DataContext!;
             Assert.Contains(vm.LogFiles, f => f.FilePath == log && !f.IsCurrentSession);
@@ -94,5 +101,25 @@ public class SettingsTests
         Assert.Equal(long.MaxValue, limits.MaxFileBytes);
         Assert.False(limits.IsStorageFull);
         Assert.Equal(4, new CloudLimitsView(limits).Children.Count);
+    }
+
+    [AvaloniaFact]
+    public void OnlyShareLinksYoungerThanTheRetentionAreListed()
+    {
+        string file = Path.Combine(ResourceManager.GetDataDirectory(), "cloud_share_links.txt");
+        string? saved = File.Exists(file) ? File.ReadAllText(file) : null;
+        string Link(int daysAgo) => $"https://share.example/c_{DateTime.Today.AddDays(-daysAgo):yyyy-MM-dd}_10-00-00\tclip";
+        File.WriteAllLines(file, new[] { Link(2), Link(40) });
+        try
+        {
+            // The cloud cannot be reached, so the default retention of 14 days applies.
+            var rows = OpenSettingsView().GetVisualDescendants().OfType<CloudLinkRow>().ToList();
+            var row = Assert.Single(rows);
+            Assert.Contains(row.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "https://share.example ...");
+        }
+        finally
+        {
+            if (saved == null) File.Delete(file); else File.WriteAllText(file, saved);
+        }
     }
 }
