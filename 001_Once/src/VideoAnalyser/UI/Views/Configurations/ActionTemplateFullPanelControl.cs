@@ -16,6 +16,7 @@ using Avalonia.VisualTree;
 using System;
 using System.Windows.Input;
 
+using Once.VideoAnalyser.Database.db;
 using Once.VideoAnalyser.UI.Common;
 using Once.VideoAnalyser.UI.Controls;
 using Once.VideoAnalyser.UI.ViewModels;
@@ -263,17 +264,17 @@ namespace Once.VideoAnalyser.UI.Views.Configurations
             MainBorder.Child = grid;
 
             var titleGrid = Once.VideoAnalyser.UI.Controls.EditableTitleBar.Create(
-                host: this,
-                labelKey: "Name",
-                getValue: () => ActionTemplateViewModel.Name,
-                setValue: name => ActionTemplateViewModel.Name = name,
-                centreFontSize: 16,
-                readFontSize: null,
-                pencilResource: "FreehandIcon|OnceColor-GreyLight",
-                saveResource: "FreehandIcon|OnceColor-Green",
-                showLabel: true,
-                saveIconSize: 80,
-                anchorToDiv: null,
+                owner: this,
+                textBindingPath: "Name",
+                getName: () => ActionTemplateViewModel.Name,
+                setName: name => ActionTemplateViewModel.Name = name,
+                fontSize: 16,
+                textForeground: null,
+                iconSource: "FreehandIcon|OnceColor-GreyLight",
+                activeIconSource: "FreehandIcon|OnceColor-Green",
+                balanceIcon: true,
+                naturalMinWidth: 80,
+                emptyTextFallback: null,
                 handle: TitleHandle);
 
             titleGrid.HorizontalAlignment = HorizontalAlignment.Center;

@@ -353,7 +353,7 @@ public class ConfigurationViewModel : ViewModelBase
         NewAttackAction = new ActionTemplateViewModel(DBActionTemplate.CreateNewAction(ActionType.Attacking, ""));
         NewDefendAction = new ActionTemplateViewModel(DBActionTemplate.CreateNewAction(ActionType.Defending, ""));
         NewOtherAction  = new ActionTemplateViewModel(DBActionTemplate.CreateNewAction(ActionType.Other, ""));
-        NewPlayer = new PlayerOrLabelViewModel(new());
+        NewPlayer = new PlayerOrLabelViewModel(new DBPlayerOrLabel());
 
         // Must run before the streams are connected so the first Bind already holds the existing
         // entries.

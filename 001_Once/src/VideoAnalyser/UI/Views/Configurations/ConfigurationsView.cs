@@ -200,10 +200,10 @@ namespace Once.VideoAnalyser.UI.Views.Configurations
                         var taggingPanelConfig = new TaggingPanel(
                             configuration,
                             CreateActionTemplateFactory(configuration),
-                            editMode: true,
-                            displayType: true,
-                            newActionButtonClick: actionType => OpenNewActionDialog(configuration, actionType),
-                            refreshing: true);
+                            showAllActions: true,
+                            showHeaderSeparator: true,
+                            onAddActionRequested: actionType => OpenNewActionDialog(configuration, actionType),
+                            showSettingsExtras: true);
 
                         return taggingPanelConfig;
                     });

@@ -22,6 +22,10 @@ namespace Once.VideoAnalyser.UI.Views.NewAnalysis
     {
         private readonly double duration;
 
+        // Text colours of this dialog's dark card.
+        private static IBrush HeaderTextBlackBrush => HeaderTextBlockForeground;
+        private static IBrush LabelTextBlackBrush => LabelTextBlockForeground;
+
         public Task<bool> ShowResultAsync() => tcs.Task;
         /// <summary>
         /// Each button calls TrySetResult, so only the first click counts. If the dialog is closed
