@@ -127,9 +127,13 @@ public class NewProjectTests
     [AvaloniaFact]
     public void AMissingNameOrVideoIsRefusedOnTheForm()
     {
-        var vm = Form(Start(), "", "/videos/match.mp4");
+        var view = new NewAnalysisView();
+        Start().Root.Children.Insert(0, view);
+        var vm = (NewAnalysisViewModel)view.DataContext!;
+        (vm.AnalysisName, vm.VideoFilepath) = ("", "/videos/match.mp4");
         vm.CreateAnalysisCommand.Execute(null);
         Assert.Equal((false, true, false), (vm.IsValidAnalysisName, vm.IsValidVideoFilepath, vm.IsLoadingAnalysis));
+        Assert.Contains(view.GetLogicalDescendants().OfType<TextBox>(), t => t.Classes.Contains("Error"));
 
         (vm.AnalysisName, vm.VideoFilepath) = ("Match", "");
         vm.CreateAnalysisCommand.Execute(null);
@@ -200,9 +204,9 @@ public class NewProjectTests
         TextBox? hotkey = null;
         await Until(() => (hotkey = env.Overlay.Children.OfType<ActionTemplateFullPanelControl>().SelectMany(p => p.GetLogicalDescendants())
             .OfType<TextBox>().FirstOrDefault(t => t.MaxLength == 1)) != null);
-        hotkey!.Text = "S";
+        hotkey!.Text = "S"; // the editor reads it when TextChanged, posted after the change, runs
 
-        Assert.Single(env.Overlay.Children.OfType<MessageBoxDialog>());
+        await Until(() => env.Overlay.Children.OfType<MessageBoxDialog>().Any());
         Assert.Equal("", vm.SelectedConfiguration.AllActions.Single(a => a.Name == "Tackle").RecordingHotkey);
         Assert.Equal("", new ActionConfigurationRepository(env.Configs).GetById(env.TemplateId)!.Actions[1].RecordingHotkey);
     }
