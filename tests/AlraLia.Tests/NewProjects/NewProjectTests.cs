@@ -127,8 +127,9 @@ public class NewProjectTests
     [AvaloniaFact]
     public void AMissingNameOrVideoIsRefusedOnTheForm()
     {
+        var env = Start();
         var view = new NewAnalysisView();
-        Start().Root.Children.Insert(0, view);
+        env.Root.Children.Insert(0, view);
         var vm = (NewAnalysisViewModel)view.DataContext!;
         (vm.AnalysisName, vm.VideoFilepath) = ("", "/videos/match.mp4");
         vm.CreateAnalysisCommand.Execute(null);
