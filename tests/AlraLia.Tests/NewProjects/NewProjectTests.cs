@@ -173,7 +173,8 @@ public class NewProjectTests
         var original = vm.Configurations.Single(c => c.ConfigurationId == env.TemplateId);
         vm.DuplicateConfigurationCommand.Execute(original);
         var copy = vm.Configurations.Last();
-        Assert.NotEqual(("Base", env.TemplateId), (copy.ConfigurationName, copy.ConfigurationId));
+        Assert.NotEqual("Base", copy.ConfigurationName);
+        Assert.NotEqual(env.TemplateId, copy.ConfigurationId);
 
         vm.DeleteConfigurationCommand.Execute(created);
         Assert.Null(Stored(created));
