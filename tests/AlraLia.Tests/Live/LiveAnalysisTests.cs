@@ -1,0 +1,196 @@
+using System.Diagnostics;
+using Avalonia;
+using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Once.VideoAnalyser.DAL.Repositories;
+using Once.VideoAnalyser.Database.db;
+using Once.VideoAnalyser.Infrastructure.AppEditions;
+using Once.VideoAnalyser.Infrastructure.Enums;
+using Once.VideoAnalyser.Localization;
+using Once.VideoAnalyser.UI.Core;
+using Once.VideoAnalyser.UI.Dialogs.ReplaceAnalysisConfiguration;
+using Once.VideoAnalyser.UI.Views.LiveAnalysis;
+using ReactiveUI.Builder;
+using StorageInterfaces;
+using Xunit;
+
+namespace AlraLia.Tests.Live;
+
+// The view opened on a 10 s test video as the navigation does it (the view makes its view model,
+// which is navigated to the analysis); dialogs show in an overlay panel.
+public class LiveAnalysisTests
+{
+    private sealed record Live(Window Window, Panel Dialogs, LiveAnalysisViewModel Vm, DBVideoAnalysis Va, AnalysisRepository Repo, string File) : IDisposable
+    {
+        public void Dispose() // closes the video as leaving the view does
+        {
+            Vm.Dispose();
+            Window.Close();
+        }
+    }
+
+    private static readonly Lazy<string> Video = new(() =>
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory("alralia-live").FullName, "clip.mp4");
+        Process.Start("ffmpeg", $"-v error -f lavfi -i testsrc=duration=10:size=96x64:rate=10 -pix_fmt yuv420p \"{path}\"")!.WaitForExit();
+        return path;
+    });
+
+    private static readonly Lazy<bool> Rx = new(() => // as Program.Main builds them
+        ((Splat.Builder.AppBuilder)RxAppBuilder.CreateReactiveUIBuilder()).WithCoreServices().BuildApp() != null);
+
+    // A configuration of Continuous templates (name, category, hotkey).
+    private static DBActionConfiguration Config(params (string Name, ActionType Type, string Key)[] templates)
+    {
+        var config = DBActionConfiguration.CreateNewActionConfiguration("Test " + Guid.NewGuid());
+        foreach (var t in templates)
+            config.Actions.Add(new() { Name = t.Name, ActionType = t.Type, RecordingType = ActionRecordingType.Continuous, RecordingHotkey = t.Key });
+        return config;
+    }
+
+    private static DBActionConfiguration Goal => Config(("Goal", ActionType.Attacking, ""));
+
+    private static async Task<Live> Open(DBActionConfiguration config, params (string Name, double Start, double End)[] actions)
+    {
+        string root = Directory.CreateTempSubdirectory("alralia-live").FullName;
+        Assert.True(Rx.Value);
+        if (!Application.Current!.TryFindResource("OnceColor-Grey", out _)) // as App loads them
+            Application.Current.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia")) { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
+        VideoAnalyserApplication.NavigationService ??= new NavigationService();
+        VideoAnalyserApplication.DialogService ??= new DialogService();
+        VideoAnalyserApplication.ActionConfigRepo = new ActionConfigurationRepository(Path.Combine(root, "cfg"));
+        VideoAnalyserApplication.ActionConfigRepo.AddOrUpdate(config);
+        Assert.True(Helpers.TryCreate($"Test<::sep::>local<::sep::>{root}", out var storage, _ => { }));
+        var repo = new AnalysisRepository("Test", storage!, "xml");
+        VideoAnalyserApplication.AnalysisRepos.Clear();
+        VideoAnalyserApplication.AnalysisRepos.Add(repo);
+        VideoAnalyserApplication.AnalysisRepoIndex = 0;
+
+        var va = DBVideoAnalysis.CreateNew();
+        (va.VideoFilePath, va.ActionConfigurationId) = (Video.Value, config.Id);
+        foreach (var (name, start, end) in actions)
+            va.VideoActions.Add(new DBVideoAction(config.Actions[0]) { Id = Guid.NewGuid().ToString(), ActionName = name, StartTime = start, EndTime = end });
+        repo.SaveFunction = () => repo.Save(va, new StoragePath([va.Id + ".xml"]));
+
+        var view = new LiveAnalysisView();
+        var vm = (LiveAnalysisViewModel)view.DataContext!;
+        var dialogs = new Grid();
+        var window = new Window { Width = 1280, Height = 800, DataContext = vm, Content = new Grid { Children = { view, dialogs } } };
+        VideoAnalyserApplication.DialogService.SetDialogContainer(dialogs);
+        window.Show();
+        vm.OnNavigatedTo(va);
+        await Until(() => vm.VideoPlayerControl?.Player?.IsOpen == true);
+        vm.VideoPlayer.Pause();
+        return new Live(window, dialogs, vm, va, repo, Path.Combine(root, va.Id + ".xml"));
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (int i = 0; i < 400 && !done(); i++, await Task.Delay(25))
+            Dispatcher.UIThread.RunJobs();
+        Assert.True(done());
+    }
+
+    private static Task Seek(Live l, double t)
+    {
+        l.Vm.VideoPlayer.SetCurrentTime(t);
+        return Until(() => Math.Abs(l.Vm.CurrentVideoTime - t) < 0.01);
+    }
+
+    private static async Task<DBVideoAnalysis> Saved(Live l)
+    {
+        Assert.True(await l.Repo.SaveNow());
+        return AnalysisRepository.LoadAnalysisFromLocalFile(l.File)!;
+    }
+
+    private static void Click(Panel dialogs, string label) =>
+        dialogs.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, Labels.GetLabel(label))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    [AvaloniaFact]
+    public async Task RecordingWithATemplateTagsTheSpanBetweenStartAndStop()
+    {
+        using var l = await Open(Goal);
+        await Seek(l, 2);
+        l.Vm.StartActionRecording(l.Vm.ActionList.Single());
+        await Seek(l, 5);
+        l.Vm.StopActionRecording(l.Vm.NowRecordingActions.Single());
+
+        var a = Assert.Single((await Saved(l)).VideoActions);
+        Assert.Equal(("Goal", ActionType.Attacking, 2.0, 5.0), (a.ActionName, a.ActionType, Math.Round(a.StartTime, 2), Math.Round(a.EndTime, 2)));
+    }
+
+    [AvaloniaFact]
+    public async Task TemplateHotkeyRecordsAndAnUnknownKeyDoesNothing()
+    {
+        using var l = await Open(Config(("Tackle", ActionType.Defending, "G")));
+        await Seek(l, 3);
+        l.Window.KeyPress(Key.G, RawInputModifiers.None, PhysicalKey.G, "g");
+        await Seek(l, 6);
+        l.Window.KeyPress(Key.G, RawInputModifiers.None, PhysicalKey.G, "g");
+        l.Window.KeyPress(Key.Q, RawInputModifiers.None, PhysicalKey.Q, "q");
+
+        Assert.Empty(l.Vm.NowRecordingActions);
+        var a = Assert.Single(l.Va.VideoActions);
+        Assert.Equal((ActionType.Defending, 3.0, 6.0), (a.ActionType, Math.Round(a.StartTime, 2), Math.Round(a.EndTime, 2)));
+    }
+
+    [AvaloniaFact]
+    public async Task EditingAnActionsNameAndTimesIsSavedWhenTheEditorCloses()
+    {
+        using var l = await Open(Goal, ("Goal", 1, 3));
+        var action = l.Vm.TaggedVideoActions.Single();
+        l.Vm.LaunchEditTaggedActionDialog(action);
+        action.ActionName = "Counter";
+        action.StartTime = 1.5;
+        action.EndTime = 4;
+        VideoAnalyserApplication.DialogService.CloseDialog();
+
+        var a = Assert.Single((await Saved(l)).VideoActions);
+        Assert.Equal(("Counter", 1.5, 4.0), (a.ActionName, a.StartTime, a.EndTime));
+    }
+
+    [AvaloniaFact]
+    public async Task DeletingTheLastActionRemovesOnlyThatOne()
+    {
+        using var l = await Open(Goal, ("First", 1, 2), ("Last", 4, 5));
+        l.Vm.DeleteLastTaggedVideoActionCommand.Execute(null);
+        await Until(() => l.Dialogs.GetVisualDescendants().OfType<Button>().Any());
+        Click(l.Dialogs, "MessageBoxDialog_ResultYes");
+        await Until(() => l.Va.VideoActions.Count == 1);
+
+        Assert.Equal("First", Assert.Single((await Saved(l)).VideoActions).ActionName);
+    }
+
+    [AvaloniaFact]
+    public async Task ReplacingTheConfigurationKeepsTheTaggedActions()
+    {
+        using var l = await Open(Goal, ("Goal", 1, 2));
+        var other = Config(("Shot", ActionType.Attacking, ""), ("Block", ActionType.Defending, ""));
+        VideoAnalyserApplication.ActionConfigRepo.AddOrUpdate(other);
+        new ReplaceAnalysisConfigurationDialogViewModel(l.Vm) { SelectedActionConfiguration = other }.ReplaceActionConfigurationCommand.Execute(null);
+
+        Assert.Equal(other.Id, l.Va.ActionConfigurationId);
+        Assert.Equal(["Shot", "Block"], l.Vm.ActionList.Select(t => t.Name));
+        Assert.Equal("Goal", Assert.Single(l.Vm.TaggedVideoActions).ActionName);
+    }
+
+    [AvaloniaFact]
+    public async Task ApplyingATimeOffsetShiftsEveryAction()
+    {
+        using var l = await Open(Goal, ("A", 1, 2), ("B", 4, 6));
+        l.Window.GetLogicalDescendants().OfType<Button>().First(b => b.Content is StackPanel p
+            && p.Children.OfType<TextBlock>().Any(t => t.Text == Labels.GetLabel("ApplyTimeOffset_Title"))).Command!.Execute(null);
+        await Until(() => l.Dialogs.GetVisualDescendants().OfType<NumericUpDown>().Any());
+        l.Dialogs.GetVisualDescendants().OfType<NumericUpDown>().Single().Value = 2.5m;
+        Click(l.Dialogs, "Toolbar_Label_Confirm");
+
+        Assert.Equal([(3.5, 4.5), (6.5, 8.5)], (await Saved(l)).VideoActions.Select(a => (a.StartTime, a.EndTime)));
+    }
+}
