@@ -27,7 +27,6 @@ using Once.VideoAnalyser.UI.Controls;
 using Once.VideoAnalyser.UI.Hud;
 using Once.VideoAnalyser.UI.ViewModels;
 using Once.VideoAnalyser.UI.Views;
-using VideoFile = Once.VideoAnalyser.UI.ViewModels.VideoFile;
 using Dispatcher = Avalonia.Threading.Dispatcher;
 
 namespace Once.VideoAnalyser.UI.Views.Draw
@@ -442,7 +441,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                         .Select(f => f.TryGetLocalPath())
                         .Where(path => !string.IsNullOrEmpty(path))
                         .ToArray();
-                    await vm.AddMediaToActionsFromPathsAsync(paths, node, null, null);
+                    await vm.CreateActionsFromPaths(paths, null, node, null);
                     return;
                 }
 

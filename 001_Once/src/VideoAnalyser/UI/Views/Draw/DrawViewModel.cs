@@ -250,7 +250,7 @@ public partial class DrawViewModel : ViewModelBase
         CutSymbolCommand = new RelayCommand<object>(_ => DCC?.CutSelectionNew(), _ => IsInEditMode);
         SelectAllSymbolsCommand = new RelayCommand<object>(_ => DCC?.SelectVisibleNew(), _ => IsInEditMode);
         MakeScreenshotCommand = new RelayCommand(ExecuteMakeScreenshot, () => IsInEditMode);
-        ImportImageCommand = new RelayCommand<object>(ExecuteImportImage, _ => IsInEditMode);
+        ImportImageCommand = new RelayCommand<object>(ImportImage, _ => IsInEditMode);
         ShowPreviousVideoDrawingCommand = new RelayCommand<object>(ExecuteShowPreviousVideoDrawing, CanExecuteShowPreviousVideoDrawing);
         ShowNextVideoDrawingCommand = new RelayCommand<object>(ExecuteShowNextVideoDrawing, CanExecuteShowNextVideoDrawing);
         UndoSymbolOperationCommand = new RelayCommand<object>(ExecuteUndoSymbolOperation, _ => IsUndoEnabled);
@@ -267,6 +267,7 @@ public partial class DrawViewModel : ViewModelBase
         // The lambda is async, so it runs fire-and-forget from the command. A null or empty pick
         // returns without saving anything. Otherwise every created action is appended to the
         // playlist first and then saved once.
+        AddMediaFromDiskToActionGroupCommand = new RelayCommand<ActionGroupNode>(PickFromDisk, null);
         AddMediaFromDiskToPlaylistCommand = new RelayCommand<ActionPlaylistViewModel>(async playlist => {
             List<VideoActionViewModel> createdActions = await PickAndCreateVideoActionsFromDiskAsync();
             if (createdActions == null || createdActions.Count == 0) {
