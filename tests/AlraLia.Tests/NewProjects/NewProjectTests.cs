@@ -6,6 +6,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Markup.Xaml.Styling;
 using Avalonia.VisualTree;
 using Once.VideoAnalyser.DAL;
 using Once.VideoAnalyser.DAL.Repositories;
@@ -19,6 +20,7 @@ using Once.VideoAnalyser.UI.Views.Configurations;
 using Once.VideoAnalyser.UI.Views.LiveAnalysis;
 using Once.VideoAnalyser.UI.Views.NewAnalysis;
 using Once.VideoAnalyser.UI.Views.Settings;
+using ReactiveUI.Builder;
 using StorageInterfaces;
 using Xunit;
 
@@ -28,10 +30,16 @@ public class NewProjectTests
 {
     private record Env(string Dir, Grid Root, Grid Overlay, string Configs, string TemplateId, string Projects);
 
+    private static readonly Lazy<bool> Rx = new(() => // as Program.Main builds them
+        ((Splat.Builder.AppBuilder)RxAppBuilder.CreateReactiveUIBuilder()).WithCoreServices().BuildApp() != null);
+
     // As the program's start: dialog overlay, template Base (Shot S, Tackle T, Anna), local projects.
     private static Env Start()
     {
         DatabaseContext.Log = Console.WriteLine;
+        Assert.True(Rx.Value);
+        if (!Application.Current!.TryFindResource("OnceColor-Grey", out _)) // as App loads them
+            Application.Current.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia")) { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
         AppSettings.Set("DontShowSwitchToTelestratorDialog", bool.FalseString);
         string dir = Directory.CreateTempSubdirectory("alralia-new").FullName;
         var overlay = new Grid();

@@ -185,7 +185,7 @@ namespace Once.VideoAnalyser.UI.Dialogs.NewAnalysisProject
                                                     Margin = new Thickness(5, 16, 5, 24),
                                                     VerticalAlignment = VerticalAlignment.Center,
                                                     [!Button.CommandProperty] = new Binding("CreateAnalysisCommand"),
-                                                    [Button.CommandParameterProperty] = new Binding(),
+                                                    [!Button.CommandParameterProperty] = new Binding(),
                                                     FontSize = 13,
                                                     BorderThickness = new Thickness(0),
                                                     Padding = new Thickness(16, 8),

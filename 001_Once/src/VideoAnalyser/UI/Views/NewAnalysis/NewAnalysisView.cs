@@ -139,7 +139,7 @@ public class NewAnalysisView : UserControl
         var analysisContentGrid = new Grid
         {
             Margin = new Thickness(0, 56, 0, 0),
-            [Visual.IsVisibleProperty] = new Binding("IsAnalysis")
+            [!Visual.IsVisibleProperty] = new Binding("IsAnalysis")
         };
         _analysisContentGrid = analysisContentGrid;
         analysisContentGrid.RowDefinitions = new RowDefinitions("44,Auto");
@@ -243,7 +243,7 @@ public class NewAnalysisView : UserControl
         // Regular analysis grid (filepath + name + action config + cloud repos + start button + import row)
         var regularAnalysisGrid = new Grid
         {
-            [Visual.IsVisibleProperty] = new Binding("!IsLiveAnalysis")
+            [!Visual.IsVisibleProperty] = new Binding("!IsLiveAnalysis")
         };
         _regularAnalysisGrid = regularAnalysisGrid;
         Grid.SetRow(regularAnalysisGrid, 1);
@@ -329,7 +329,7 @@ public class NewAnalysisView : UserControl
             VerticalAlignment = VerticalAlignment.Stretch,
             CornerRadius = new CornerRadius(0, 12, 12, 0),
             Background = Application.Current?.FindResource("OnceColor-GreenSelected") as IBrush,
-            [Visual.IsVisibleProperty] = new Binding("!IsFilepathTextboxEnabled"),
+            [!Visual.IsVisibleProperty] = new Binding("!IsFilepathTextboxEnabled"),
             Transitions =
             [
                 new BrushTransition
@@ -418,7 +418,7 @@ public class NewAnalysisView : UserControl
             Cursor = new Cursor(StandardCursorType.Hand),
             Height = 44,
             Margin = new Thickness(0, 18, 0, 0),
-            [Visual.IsVisibleProperty] = new Binding("IsActionConfigurationSelectionAvailable") { Source = this }
+            [!Visual.IsVisibleProperty] = new Binding("IsActionConfigurationSelectionAvailable") { Source = this }
         };
         _actionConfigurationGrid = actionConfigurationGrid;
         Grid.SetRow(actionConfigurationGrid, 2);
@@ -472,7 +472,7 @@ public class NewAnalysisView : UserControl
             Cursor = new Cursor(StandardCursorType.Hand),
             Height = 44,
             Margin = new Thickness(0, 18, 0, 0),
-            [Visual.IsVisibleProperty] = new Binding("IsCloudReposAvailable")
+            [!Visual.IsVisibleProperty] = new Binding("IsCloudReposAvailable")
         };
         Grid.SetRow(cloudReposGrid, 3);
         Grid.SetColumnSpan(cloudReposGrid, 5);
@@ -640,7 +640,7 @@ public class NewAnalysisView : UserControl
         var liveAnalysisGrid = new Grid
         {
             Margin = new Thickness(0),
-            [Visual.IsVisibleProperty] = new Binding("IsLiveAnalysis")
+            [!Visual.IsVisibleProperty] = new Binding("IsLiveAnalysis")
         };
         _liveAnalysisGrid = liveAnalysisGrid;
         Grid.SetRow(liveAnalysisGrid, 1);
@@ -654,7 +654,7 @@ public class NewAnalysisView : UserControl
         var telestratorContentGrid = new Grid
         {
             Margin = new Thickness(0, 56, 0, 0),
-            [Visual.IsVisibleProperty] = new Binding("!IsAnalysis")
+            [!Visual.IsVisibleProperty] = new Binding("!IsAnalysis")
         };
         _telestratorContentGrid = telestratorContentGrid;
         Grid.SetRow(telestratorContentGrid, 0);
