@@ -3,6 +3,8 @@ using Avalonia.Headless;
 using Avalonia.Themes.Fluent;
 
 [assembly: AvaloniaTestApplication(typeof(AlraLia.Tests.TestApp))]
+// The tests share the program's static services and its ffmpeg processes: one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AlraLia.Tests;
 
