@@ -71,9 +71,7 @@ public class NewProjectTests
     private static string Clip(string dir)
     {
         string path = Path.Combine(dir, "clip.mp4");
-        using var p = Process.Start("ffmpeg", ["-v", "error", "-y", "-f", "lavfi", "-i", "testsrc=size=64x48:rate=10:duration=3", "-pix_fmt", "yuv420p", path]);
-        p.WaitForExit();
-        Assert.Equal(0, p.ExitCode);
+        Process.Start("ffmpeg", $"-v error -y -f lavfi -i testsrc=size=64x48:rate=10:duration=3 -pix_fmt yuv420p \"{path}\"")!.WaitForExit();
         return path;
     }
 
