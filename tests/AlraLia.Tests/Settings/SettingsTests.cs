@@ -1,0 +1,125 @@
+using System.IO;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Markup.Xaml.Styling;
+using Avalonia.VisualTree;
+using Avalonia.Input;
+using Once.VideoAnalyser.DAL.Repositories;
+using Once.VideoAnalyser.Infrastructure;
+using Once.VideoAnalyser.Infrastructure.AppEditions;
+using Once.VideoAnalyser.Infrastructure.Resources;
+using Once.VideoAnalyser.UI.Controls;
+using Once.VideoAnalyser.UI.Views.Settings;
+using Xunit;
+
+namespace AlraLia.Tests.Settings;
+
+public class SettingsTests
+{
+    // As StartApplication does before any view is shown.
+    private static SettingsViewModel NewSettings()
+    {
+        VideoAnalyserApplication.ActionConfigRepo ??= new ActionConfigurationRepository();
+        return new SettingsViewModel();
+    }
+
+    private static SettingsView OpenSettingsView()
+    {
+        // The program's App loads the common resources before any view is built.
+        if (!Application.Current!.TryFindResource("OnceColor-Green", out _))
+            Application.Current.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia"))
+                { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
+        VideoAnalyserApplication.ActionConfigRepo ??= new ActionConfigurationRepository();
+        var view = new SettingsView();
+        new Window { Content = view }.Show();
+        return view;
+    }
+
+    [AvaloniaFact]
+    public void SwappingThePauseAndTagPresetStoresBothKeysAndTheLiveViewReadsThem()
+    {
+        var vm = NewSettings();
+        vm.SelectedPauseAndRecordKey = vm.PauseAndRecordKeyOptions[1];
+
+        // The live analysis view reads the two bindings back this way.
+        var tag = KeyBindingConfiguration.CreateKeyBindingFromText("ShowTagActionPopupCommand_Tag", AppSettings.Get("ShowTagActionPopupCommand_Tag"));
+        var play = KeyBindingConfiguration.CreateKeyBindingFromText("VideoPlayerTogglePlayCommand_Tag", AppSettings.Get("VideoPlayerTogglePlayCommand_Tag"));
+        Assert.Equal(Key.Space, tag.KeyGesture.Key);
+        Assert.Equal(Key.LeftShift, play.KeyGesture.Key);
+
+        // A new settings screen finds the stored preset again.
+        var reopened = NewSettings();
+        Assert.Same(reopened.PauseAndRecordKeyOptions[1], reopened.SelectedPauseAndRecordKey);
+        vm.SelectedPauseAndRecordKey = vm.PauseAndRecordKeyOptions[0];
+        Assert.Equal(Key.LeftShift, KeyBindingConfiguration.CreateKeyBindingFromText("ShowTagActionPopupCommand_Tag", AppSettings.Get("ShowTagActionPopupCommand_Tag")).KeyGesture.Key);
+    }
+
+    [AvaloniaFact]
+    public void ADefaultPlaylistAddedInSettingsIsStored()
+    {
+        string name = "Corners " + Guid.NewGuid().ToString("N")[..6];
+        SettingsViewModel.DefaultPlaylists.Add(name);
+        try
+        {
+            AppSettings.Load();
+            Assert.Contains(name, AppSettings.Get("DefaultPlaylists").Split("<:::>"));
+        }
+        finally
+        {
+            SettingsViewModel.DefaultPlaylists.Remove(name);
+        }
+        Assert.DoesNotContain(name, AppSettings.Get("DefaultPlaylists"));
+    }
+
+    [AvaloniaFact]
+    public void TheLogSectionListsTheLogFiles()
+    {
+        string log = Path.Combine(Path.GetDirectoryName(ResourceManager.GetLogPath())!, "log_2001-01-02_09-00-00.txt");
+        File.WriteAllText(log, "line");
+        try
+        {
+            var view = OpenSettingsView();
+
+            var vm = (SettingsViewModel)view.DataContext!;
+            Assert.Contains(vm.LogFiles, f => f.FilePath == log && !f.IsCurrentSession);
+            Assert.Contains(view.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "02.01.2001 09:00:00");
+        }
+        finally
+        {
+            File.Delete(log);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task CloudLimitsStayUnknownWhenTheCloudCannotBeReached()
+    {
+        var limits = new CloudLimitsViewModel();
+        await limits.Load();
+
+        Assert.Equal("-", limits.MaximumFileSize);
+        Assert.Equal(long.MaxValue, limits.MaxFileBytes);
+        Assert.False(limits.IsStorageFull);
+        Assert.Equal(4, new CloudLimitsView(limits).Children.Count);
+    }
+
+    [AvaloniaFact]
+    public void OnlyShareLinksYoungerThanTheRetentionAreListed()
+    {
+        string file = Path.Combine(ResourceManager.GetDataDirectory(), "cloud_share_links.txt");
+        string? saved = File.Exists(file) ? File.ReadAllText(file) : null;
+        string Link(int daysAgo) => $"https://share.example/c_{DateTime.Today.AddDays(-daysAgo):yyyy-MM-dd}_10-00-00\tclip";
+        File.WriteAllLines(file, new[] { Link(2), Link(40) });
+        try
+        {
+            // The cloud cannot be reached, so the default retention of 14 days applies.
+            var rows = OpenSettingsView().GetVisualDescendants().OfType<CloudLinkRow>().ToList();
+            var row = Assert.Single(rows);
+            Assert.Contains(row.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "https://share.example ...");
+        }
+        finally
+        {
+            if (saved == null) File.Delete(file); else File.WriteAllText(file, saved);
+        }
+    }
+}
