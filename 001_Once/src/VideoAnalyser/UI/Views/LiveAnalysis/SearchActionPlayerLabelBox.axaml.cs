@@ -61,7 +61,7 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
 
             // Two-way binding: every keystroke sets SearchText, which refilters the list and opens
             // or closes the popup.
-            searchTextBox[TextBox.TextProperty] = new Avalonia.Data.Binding("SearchText") { Source = vm, Mode = Avalonia.Data.BindingMode.TwoWay };
+            searchTextBox[!TextBox.TextProperty] = new Avalonia.Data.Binding("SearchText") { Source = vm, Mode = Avalonia.Data.BindingMode.TwoWay };
 
             // Closing the popup on focus loss keeps it from staying open over the dialog after the
             // user tabs or clicks away.
@@ -87,7 +87,7 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
             });
 
             // One-way only: the view model alone decides when the popup is open.
-            popup[Popup.IsOpenProperty] = new Avalonia.Data.Binding("IsPopupOpen") { Source = vm, Mode = Avalonia.Data.BindingMode.OneWay };
+            popup[!Popup.IsOpenProperty] = new Avalonia.Data.Binding("IsPopupOpen") { Source = vm, Mode = Avalonia.Data.BindingMode.OneWay };
 
             Grid popupContent = new Grid { Background = background };
 
@@ -160,8 +160,8 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
 
             // Selection is bound two-way so arrow keys in the view model and clicks in the list
             // stay on the same index.
-            listBox[ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("FilteredItems") { Source = vm };
-            listBox[SelectingItemsControl.SelectedIndexProperty] = new Avalonia.Data.Binding("SelectedIndex") { Source = vm, Mode = Avalonia.Data.BindingMode.TwoWay };
+            listBox[!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("FilteredItems") { Source = vm };
+            listBox[!SelectingItemsControl.SelectedIndexProperty] = new Avalonia.Data.Binding("SelectedIndex") { Source = vm, Mode = Avalonia.Data.BindingMode.TwoWay };
 
             // Tunnel route with handled events included, so the click is seen even when the list
             // item handles the press itself. The item comes from the DataContext of whatever
