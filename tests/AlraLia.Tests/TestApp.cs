@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Themes.Fluent;
+using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(AlraLia.Tests.TestApp))]
 // The tests share the program's static services and its ffmpeg processes: one at a time.

@@ -1,4 +1,5 @@
 using System.IO;
+using Avalonia.Headless.XUnit;
 using Once.VideoAnalyser.Infrastructure;
 using Once.VideoAnalyser.Infrastructure.Resources;
 using Xunit;
@@ -7,7 +8,8 @@ namespace AlraLia.Tests.Core;
 
 public class CoreInfraTests
 {
-    [Fact]
+    // Settings change on the UI thread in the program, and open views listen to them.
+    [AvaloniaFact]
     public void EncryptedSettingSurvivesReloadAndIsNotStoredInPlainText()
     {
         string key = "Test_Encrypted_" + Guid.NewGuid().ToString("N");
