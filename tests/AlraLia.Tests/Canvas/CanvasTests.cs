@@ -9,7 +9,9 @@ using Once.Drawing.Symbols.Lines;
 using Once.Drawing.Symbols.Players;
 using Once.Drawing.Timeline;
 using Once.VideoAnalyser.Database.db;
+using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.UI.Controls;
+using Once.VideoAnalyser.UI.Core;
 using Once.VideoAnalyser.UI.DrawingSymbols.Migration;
 using Once.VideoAnalyser.UI.Views.Draw;
 using SkiaSharp;
@@ -19,25 +21,36 @@ namespace AlraLia.Tests.Canvas;
 
 public class CanvasTests
 {
-    // The canvas as the draw view creates it, on its view model, in a shown window.
+    // The canvas as the draw view creates it, on its view model, in a shown window, showing a video frame as
+    // the view hands it over (OnNewBitmap), so the canvas has drawn a frame to tell what is shown.
     private static (Window Window, DrawingCanvasControl Canvas, DrawViewModel Vm) Open()
     {
+        VideoAnalyserApplication.DialogService ??= new DialogService();
         var vm = new DrawViewModel();
         var canvas = new DrawingCanvasControl(vm) { Name = "DrawingCanvasControl", Width = 640, Height = 360 };
         vm.DCC = canvas;
         var window = new Window { Width = 640, Height = 360, Content = canvas };
         window.Show();
-        Dispatcher.UIThread.RunJobs();
+        canvas.UpdateVideoFrame(new SKBitmap(640, 360), 0, false, 25);
+        Frame(window);
         return (window, canvas, vm);
+    }
+
+    private static void Frame(Window window)
+    {
+        Dispatcher.UIThread.RunJobs();
+        window.CaptureRenderedFrame()?.Dispose();
+        Dispatcher.UIThread.RunJobs();
     }
 
     private static List<DrawingSymbol> Symbols(DrawingCanvasControl canvas) => canvas.DocumentNew().symbols;
 
+    // Picked as the toolbar does after its licence check passed; the canvas's own gate stays in force.
     private static void Tool(DrawViewModel vm, string name) =>
         vm.SelectedDrawingToolCategory = vm.DrawingToolCategories.First(category => category.Name == name);
 
     [AvaloniaFact]
-    public void ClickAndDragCreateAPlayerMarkAndALineThatDeleteUndoAndRedoTakeAwayAndBringBack()
+    public void ClickAndDragCreateAPlayerMarkAndALineThatUndoAndRedoTakeAwayAndBringBack()
     {
         var (window, canvas, vm) = Open();
         Tool(vm, "PlayerHighlight");
@@ -48,38 +61,48 @@ public class CanvasTests
         window.MouseMove(new Point(400, 150));
         window.MouseMove(new Point(500, 200));
         window.MouseUp(new Point(500, 200), MouseButton.Left);
-        Dispatcher.UIThread.RunJobs();
+        Frame(window);
 
         Assert.Contains(Symbols(canvas), symbol => symbol is PlayerCircle2Symbol or PlayerCircleSymbol);
         var line = Assert.IsType<LineSymbol>(Symbols(canvas).Last());
         Assert.True(line.End.X > line.Start.X);
+        // Without a licence these tools' drawings can't be selected (nor so deleted or copied).
+        vm.SelectAllSymbolsCommand.Execute(null);
+        Assert.False(canvas.HasSelectionNew);
+
+        vm.UndoSymbolOperationCommand.Execute(null);
+        Assert.IsNotType<LineSymbol>(Assert.Single(Symbols(canvas)));
+        canvas.RedoNew();
+        Assert.Equal(2, Symbols(canvas).Count);
+        Assert.Equal(line.End, Assert.IsType<LineSymbol>(Symbols(canvas).Last()).End);
+    }
+
+    [AvaloniaFact]
+    public void APictureIsSelectedCopiedPastedNudgedDeletedAndUndoAndRedoBringBackAndTakeAway()
+    {
+        var (window, canvas, vm) = Open();
+        var picture = Path.Combine(Directory.CreateTempSubdirectory("alralia-canvas").FullName, "p.png");
+        using (var bitmap = new SKBitmap(40, 30))
+            File.WriteAllBytes(picture, bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        vm.ImportImageCommand.Execute(picture); // a dropped file, which needs no licence
+        Frame(window);
 
         vm.SelectAllSymbolsCommand.Execute(null);
-        canvas.DeleteSelectedNew();
+        vm.CopySymbolCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+        vm.ImportImageCommand.Execute(canvas); // Ctrl+V
+        Frame(window);
+        var symbols = Symbols(canvas);
+        Assert.Equal(2, symbols.Count);
+        Assert.NotEqual(symbols[0].Position, symbols[1].Position);
+
+        vm.SelectAllSymbolsCommand.Execute(null);
+        vm.DeleteSymbolCommand.Execute(null);
         Assert.Empty(Symbols(canvas));
         canvas.UndoNew();
         Assert.Equal(2, Symbols(canvas).Count);
         canvas.RedoNew();
         Assert.Empty(Symbols(canvas));
-    }
-
-    [AvaloniaFact]
-    public void CopyThenPasteAddsASecondNudgedDrawing()
-    {
-        var (window, canvas, vm) = Open();
-        Tool(vm, "PlayerHighlight");
-        window.MouseDown(new Point(200, 180), MouseButton.Left);
-        window.MouseUp(new Point(200, 180), MouseButton.Left);
-        Dispatcher.UIThread.RunJobs();
-
-        vm.CopySymbolCommand.Execute(null);
-        Dispatcher.UIThread.RunJobs();
-        vm.ImportImageCommand.Execute(canvas);
-        Dispatcher.UIThread.RunJobs();
-
-        var symbols = Symbols(canvas);
-        Assert.Equal(2, symbols.Count);
-        Assert.NotEqual(symbols[0].Position, symbols[1].Position);
     }
 
     [AvaloniaFact]

@@ -58,7 +58,7 @@ public partial class DrawingCanvasControl
     }
 
     /// <summary>Selects every drawing shown at the playhead.</summary>
-    internal void SelectVisibleNew() => SetSelection(SymbolsSnapshot().Where(symbol => ShownContext(symbol) != null).ToArray());
+    internal void SelectVisibleNew() => SetSelection(VisibleNew().ToArray());
 
     /// <summary>
     /// Pastes the drawings the clipboard holds in the drawing format; each paste at the same moment
