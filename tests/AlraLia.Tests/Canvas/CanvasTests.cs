@@ -86,6 +86,11 @@ public class CanvasTests
             File.WriteAllBytes(picture, bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
         vm.ImportImageCommand.Execute(picture); // a dropped file, which needs no licence
         Frame(window);
+        // Select all takes only what is shown at the playhead (0 s).
+        Symbols(canvas)[0].Window = new TimelineWindow(new TimelineTime(5, 0), new TimelineTime(6, 0));
+        vm.SelectAllSymbolsCommand.Execute(null);
+        Assert.False(canvas.HasSelectionNew);
+        Symbols(canvas)[0].Window = TimelineWindow.Whole;
 
         vm.SelectAllSymbolsCommand.Execute(null);
         vm.CopySymbolCommand.Execute(null);
