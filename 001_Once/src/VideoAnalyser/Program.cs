@@ -144,7 +144,11 @@ internal class Program
             try
             {
                 // Exports at 25 frames per second with an 8M bitrate setting.
-                await vem.ExportToSingleFile(va.VideoActions.ToList(), 25, "8M", false, args[2], true, true);
+                if (!await vem.ExportToSingleFile(va.VideoActions.ToList(), 25, "8M", false, args[2], true, true))
+                {
+                    Console.Error.WriteLine("Export failed: " + vem.ErrorMessage);
+                    Environment.Exit(1);
+                }
                 if (vem.ChromaKeyingSkipped)
                 {
                     Console.Error.WriteLine(
