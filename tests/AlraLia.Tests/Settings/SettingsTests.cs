@@ -3,7 +3,14 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Once.CoachBoard.DAL.Repositories;
+using Once.CoachBoard.Infrastructure.DatabaseModels;
+using Once.VideoAnalyser.Database.db;
+using Once.VideoAnalyser.UI.Core;
+using Once.VideoAnalyser.UI.Dialogs.CoachBoardOptionsDialog;
+using Once.VideoAnalyser.UI.Views.Draw;
 using Avalonia.Input;
 using Once.VideoAnalyser.DAL.Repositories;
 using Once.VideoAnalyser.Infrastructure;
@@ -121,5 +128,37 @@ public class SettingsTests
         {
             if (saved == null) File.Delete(file); else File.WriteAllText(file, saved);
         }
+    }
+
+    [AvaloniaFact]
+    public async Task CoachBoardOnAFrameCreatesATrainingNamedAfterTheAnalysis()
+    {
+        OpenSettingsView(); // the program's colours
+        var overlay = new Grid();
+        var window = new Window { Content = overlay };
+        window.Show();
+        var dialogs = new DialogService();
+        dialogs.SetViewHolder(window);
+        dialogs.SetDialogContainer(overlay);
+        VideoAnalyserApplication.DialogService = dialogs;
+        var draw = new DrawViewModel { Analysis = DBVideoAnalysis.CreateNew() };
+        draw.Analysis.Title = "Derby " + Guid.NewGuid().ToString("N")[..6];
+        var options = new CoachBoardOptionsDialogViewModel(draw);
+
+        options.NewCoachBoardProject();
+        for (int i = 0; i < 100 && options.WndCoachBoard == null; i++)
+        {
+            await Task.Delay(50);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        var repository = new TrainingRepository(_ => { });
+        DBTraining? training = null;
+        await foreach (var t in repository.GetAll())
+            if (t.Title == draw.Analysis.Title + " - Coach Board") training = t;
+        Assert.NotNull(training);
+        options.WndCoachBoard!.Close();
+        repository.Delete(training!);
+        await repository.Save(false);
     }
 }
