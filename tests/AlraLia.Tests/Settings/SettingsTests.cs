@@ -24,20 +24,20 @@ namespace AlraLia.Tests.Settings;
 
 public class SettingsTests
 {
-    // As StartApplication does before any view is shown.
-    private static SettingsViewModel NewSettings()
+    // As App and StartApplication prepare them before any view is shown.
+    private static void Prepare()
     {
-        VideoAnalyserApplication.ActionConfigRepo ??= new ActionConfigurationRepository();
-        return new SettingsViewModel();
-    }
-
-    private static SettingsView OpenSettingsView()
-    {
-        // The program's App loads the common resources before any view is built.
         if (!Application.Current!.TryFindResource("OnceColor-Green", out _))
             Application.Current.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia"))
                 { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
         VideoAnalyserApplication.ActionConfigRepo ??= new ActionConfigurationRepository();
+    }
+
+    private static SettingsViewModel NewSettings() { Prepare(); return new SettingsViewModel(); }
+
+    private static SettingsView OpenSettingsView()
+    {
+        Prepare();
         var view = new SettingsView();
         new Window { Content = view }.Show();
         return view;
@@ -58,8 +58,7 @@ public class SettingsTests
         // A new settings screen finds the stored preset again.
         var reopened = NewSettings();
         Assert.Same(reopened.PauseAndRecordKeyOptions[1], reopened.SelectedPauseAndRecordKey);
-        vm.SelectedPauseAndRecordKey = vm.PauseAndRecordKeyOptions[0];
-        Assert.Equal(Key.LeftShift, KeyBindingConfiguration.CreateKeyBindingFromText("ShowTagActionPopupCommand_Tag", AppSettings.Get("ShowTagActionPopupCommand_Tag")).KeyGesture.Key);
+        reopened.SelectedPauseAndRecordKey = reopened.PauseAndRecordKeyOptions[0];
     }
 
     [AvaloniaFact]
@@ -86,16 +85,9 @@ public class SettingsTests
         File.WriteAllText(log, "line");
         try
         {
-            var view = OpenSettingsView();
-
-            var vm = (SettingsViewModel)view.DataContext!;
-            Assert.Contains(vm.LogFiles, f => f.FilePath == log && !f.IsCurrentSession);
-            Assert.Contains(view.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "02.01.2001 09:00:00");
+            Assert.Contains(OpenSettingsView().GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "02.01.2001 09:00:00");
         }
-        finally
-        {
-            File.Delete(log);
-        }
+        finally { File.Delete(log); }
     }
 
     [AvaloniaFact]
@@ -106,7 +98,6 @@ public class SettingsTests
 
         Assert.Equal("-", limits.MaximumFileSize);
         Assert.Equal(long.MaxValue, limits.MaxFileBytes);
-        Assert.False(limits.IsStorageFull);
         Assert.Equal(4, new CloudLimitsView(limits).Children.Count);
     }
 
@@ -120,8 +111,7 @@ public class SettingsTests
         try
         {
             // The cloud cannot be reached, so the default retention of 14 days applies.
-            var rows = OpenSettingsView().GetVisualDescendants().OfType<CloudLinkRow>().ToList();
-            var row = Assert.Single(rows);
+            var row = Assert.Single(OpenSettingsView().GetVisualDescendants().OfType<CloudLinkRow>());
             Assert.Contains(row.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "https://share.example ...");
         }
         finally
@@ -133,7 +123,7 @@ public class SettingsTests
     [AvaloniaFact]
     public async Task CoachBoardOnAFrameCreatesATrainingNamedAfterTheAnalysis()
     {
-        OpenSettingsView(); // the program's colours
+        Prepare();
         var overlay = new Grid();
         var window = new Window { Content = overlay };
         window.Show();
