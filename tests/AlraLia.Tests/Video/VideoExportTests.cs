@@ -1,4 +1,7 @@
 using System.Diagnostics;
+using Once.Drawing.Serialization;
+using Once.Drawing.Symbols.Lines;
+using Once.Drawing.Timeline;
 using Once.VideoAnalyser.Database.db;
 using Once.VideoAnalyser.VideoManager;
 using Xunit;
@@ -60,5 +63,39 @@ public class VideoExportTests
 
         Assert.Contains("/nonexistent/clip.mp4", vem.ErrorMessage);
         Assert.False(File.Exists(output));
+    }
+
+    // Every frame of a file as 160x120 rgb24.
+    private static byte[] Rgb(string file)
+    {
+        using var p = Process.Start(new ProcessStartInfo("ffmpeg", ["-v", "error", "-i", file, "-f", "rawvideo", "-pix_fmt", "rgb24", "-"])
+            { RedirectStandardOutput = true })!;
+        using var m = new MemoryStream();
+        p.StandardOutput.BaseStream.CopyTo(m);
+        return m.ToArray();
+    }
+
+    [Fact]
+    public async Task Export_with_drawings_draws_the_action_document_over_its_frames_only()
+    {
+        string clip = VideoPlayerTests.MakeClip();
+        string output = Path.Combine(Path.GetTempPath(), $"alralia-export-{Guid.NewGuid():N}.mp4");
+        var drawn = Action(clip, 1.0, 1.8, "b");
+        drawn.DrawingDocument = SymbolJson.SerializeDocument([new LineSymbol { Start = new(0.1f, 0.5f), End = new(0.9f, 0.5f) }], new PauseTimeline());
+        using var vem = new VideoExportManager();
+
+        Assert.True(await vem.ExportToSingleFile([Action(clip, 0.2, 0.6, "a"), drawn], 25, "2M", false, output, true, true), vem.ErrorMessage);
+
+        Assert.Equal(1.2, (await vem.GetVideoDuration(output)).Item2, 2);
+        byte[] source = Rgb(clip), export = Rgb(output);
+        int Grey(byte[] rgb, int frame, int x, int y) => rgb[(frame * 120 * 160 + y * 160 + x) * 3];
+        int Diff(int x, int y) => Math.Abs(Grey(export, 29, x, y) - Grey(source, 44, x, y));
+        // Output frame 29 is source frame 44 (1.0 s + 19 frames): the line across the middle changes it, the top
+        // stays within the encoder's noise, under the 4 grey levels between neighbouring frames; action a is undrawn.
+        Assert.InRange(Diff(30, 60), 30, 255);
+        Assert.InRange(Diff(80, 10), 0, 2);
+        Assert.InRange(Math.Abs(Grey(export, 5, 30, 60) - Grey(source, 10, 30, 60)), 0, 2);
+        File.Delete(output);
+        File.Delete(clip);
     }
 }
