@@ -1,7 +1,10 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
+using System.Reflection;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using Avalonia.Markup.Xaml.Styling;
@@ -180,5 +183,40 @@ public class DrawViewTests
         vm.ImportImageCommand.Execute(png);
         Dispatcher.UIThread.RunJobs();
         Assert.Contains(canvas.DocumentNew().symbols, s => s is ImageSymbol image && image.ImagePath == png);
+    }
+
+    [AvaloniaFact]
+    public void TheScreenshotCommandWritesAPngOfTheFrameWithTheDrawings()
+    {
+        var vm = Opened(Sample());
+        var canvas = new DrawingCanvasControl(vm) { Width = 320, Height = 240 };
+        vm.DCC = canvas;
+        var window = new Window { Width = 320, Height = 240, Content = canvas };
+        window.Show();
+        VideoAnalyserApplication.DialogService.SetViewHolder(window);
+        var png = Path.Combine(Directory.CreateTempSubdirectory("alralia-draw").FullName, "shot.png");
+        Projects.ProjectsTests.Picker.Target = new Uri(png); // the save picker answers with this file
+        typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(window, DispatchProxy.Create<IStorageProvider, Projects.ProjectsTests.Picker>());
+        var frame = new SKBitmap(160, 120);
+        frame.Erase(SKColors.Gray);
+        canvas.UpdateVideoFrame(frame, 0, false, 25); // as the view hands over a decoded frame
+        window.CaptureRenderedFrame()?.Dispose();
+        var badge = Path.ChangeExtension(png, ".badge.png");
+        using (var red = new SKBitmap(8, 8))
+        {
+            red.Erase(SKColors.Red);
+            File.WriteAllBytes(badge, red.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        }
+        vm.ImportImageCommand.Execute(badge); // the drawing: an imported picture
+        Dispatcher.UIThread.RunJobs();
+
+        vm.MakeScreenshotCommand.Execute(null);
+        Wait(200);
+        using var shot = SKBitmap.Decode(png);
+        Assert.Equal((160, 120), (shot.Width, shot.Height));
+        var pixels = shot.Pixels;
+        Assert.Contains(pixels, p => p == SKColors.Red); // the drawing
+        Assert.Contains(pixels, p => p == SKColors.Gray); // the frame around it
     }
 }
