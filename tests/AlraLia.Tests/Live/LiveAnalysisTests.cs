@@ -16,6 +16,7 @@ using Once.VideoAnalyser.Infrastructure.Enums;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Core;
 using Once.VideoAnalyser.UI.Dialogs.ReplaceAnalysisConfiguration;
+using Once.VideoAnalyser.UI.ViewModels;
 using Once.VideoAnalyser.UI.Views.LiveAnalysis;
 using ReactiveUI.Builder;
 using StorageInterfaces;
@@ -192,5 +193,30 @@ public class LiveAnalysisTests
         Click(l.Dialogs, "Toolbar_Label_Confirm");
 
         Assert.Equal([(3.5, 4.5), (6.5, 8.5)], (await Saved(l)).VideoActions.Select(a => (a.StartTime, a.EndTime)));
+    }
+
+    [AvaloniaFact]
+    public async Task TheSearchOrTagDialogFindsATemplateAndTagsItWithTheChosenPlayer()
+    {
+        var config = Config(("Goal", ActionType.Attacking, ""), ("Tackle", ActionType.Defending, ""));
+        config.PlayersAndLabels.Add(new DBPlayerOrLabel { Id = Guid.NewGuid().ToString(), Name = "Ronaldo" });
+        using var l = await Open(config);
+        await Seek(l, 2);
+        l.Vm.OpenTaggingPanelAsDialogCommand.Execute(null); // the toolbar's tagging button
+        await Until(() => l.Dialogs.GetVisualDescendants().OfType<SearchActionPlayerLabelBox>().Any());
+        var chip = l.Dialogs.GetVisualDescendants().OfType<Border>().First(b => b.DataContext is PlayerOrLabelViewModel { Name: "Ronaldo" });
+        var at = chip.TranslatePoint(new Point(chip.Bounds.Width / 2, chip.Bounds.Height / 2), l.Window)!.Value;
+        l.Window.MouseDown(at, MouseButton.Left);
+        l.Window.MouseUp(at, MouseButton.Left);
+        var box = l.Dialogs.GetVisualDescendants().OfType<SearchActionPlayerLabelBox>().Single();
+        await Until(() => box.SearchTextBox.IsFocused);
+        l.Window.KeyTextInput("oa");
+        l.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        await Until(() => l.Vm.NowRecordingActions.Any());
+        await Seek(l, 4);
+        l.Vm.StopActionRecording(l.Vm.NowRecordingActions.Single());
+
+        var a = Assert.Single((await Saved(l)).VideoActions);
+        Assert.Equal(("Goal", "Ronaldo"), (a.ActionName, Assert.Single(a.PlayersAndLabels)));
     }
 }
