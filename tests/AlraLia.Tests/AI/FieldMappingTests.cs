@@ -1,4 +1,5 @@
 using Once.VideoAnalyser.AI;
+using Once.VideoAnalyser.UI.Controls;
 using SkiaSharp;
 using Xunit;
 
@@ -70,5 +71,36 @@ public class FieldMappingTests
 
         Assert.InRange(box.Left, 114, 118);
         Assert.InRange(box.Top, 94, 98);
+    }
+
+    [Fact]
+    public void EachTerrainImplementationMapsItsOwnReferencePoints()
+    {
+        foreach (var (type, make) in FieldMappingTerrainRegistry.AvailableTerrainImplementation)
+        {
+            var terrain = make();
+            double w = terrain.FieldDefaultWidth, h = terrain.FieldDefaultHeight, scale = terrain.MetersToPreviewPixels;
+            // Drawing fills the snap points the user clicks, in preview pixels with the margin.
+            terrain.DrawTerrain(new SKCanvas(new SKBitmap(512, 512)), (float)w, (float)h);
+            var meters = terrain.SnapPoints.TakeWhile(p => p != (0, 0)).Select(p => (p.x / scale, p.y / scale)).ToArray();
+            // The camera sees the terrain and its margins where it sees the 105 x 68 m pitch.
+            double sx = 105 / (w + 2 * terrain.Offset), sy = 68 / (h + 2 * terrain.OffsetY);
+            var video = meters.Select(p => ToVideo(p.Item1 * sx, p.Item2 * sy)).ToArray();
+
+            var mapper = new SimpleHomographyPointMapper();
+            Assert.Null(mapper.LearnMapping(video, meters));
+            Assert.Null(HomographyValidation.Validate(mapper, video, meters, w, h));
+            for (int i = 0; i < meters.Length; i++)
+            {
+                var (x, y) = mapper.TransformPoint(video[i]);
+                var name = $"{type} {terrain.GetSnapPointName(i)}";
+                Assert.True(Math.Abs(x - meters[i].Item1) < 1e-3 && Math.Abs(y - meters[i].Item2) < 1e-3, name);
+                // Read as the drawings read a mapped point: on the field, on the side the name says.
+                double u = (x - terrain.Offset) / w, v = (y - terrain.OffsetY) / h;
+                Assert.True(u is > -1e-3 and < 1.001 && v is > -1e-3 and < 1.001, name);
+                Assert.False(name.Contains("left") && u >= .5 || name.Contains("right") && u <= .5
+                    || name.Contains("farther") && v >= .5 || name.Contains("closer") && v <= .5, name);
+            }
+        }
     }
 }
