@@ -11,7 +11,6 @@ public class ActionGroup
     private readonly List<ActionGroup> groups = new();
 
     public ActionGroup Parent { get; private set; }
-    public IReadOnlyList<ActionGroup> Groups => groups;
 
     /// <summary>Appends a group, taking it out of the group it was in.</summary>
     public void AddAction(ActionGroup group)

@@ -19,8 +19,6 @@ namespace Once.VideoAnalyser.UI.Views.Settings;
 public class CloudLinkRow : Grid
 {
     private readonly GeneratedCloudLinksViewModel cloudLink;
-    private readonly TextBlock link;
-    private readonly ImageControl copyBtn;
 
     public CloudLinkRow(GeneratedCloudLinksViewModel cloudLink)
     {
@@ -37,7 +35,7 @@ public class CloudLinkRow : Grid
             VerticalAlignment = VerticalAlignment.Center
         });
 
-        link = new TextBlock
+        TextBlock link = new TextBlock
         {
             [Grid.ColumnProperty] = 1,
             Text = cloudLink.GeneratedLinkShort,
@@ -52,7 +50,7 @@ public class CloudLinkRow : Grid
         link.Tapped += OpenLink;
         Children.Add(link);
 
-        copyBtn = new ImageControl { Source = "copyIcon|OnceColor-GreyLight", Width = 12, Height = 12 };
+        ImageControl copyBtn = new ImageControl { Source = "copyIcon|OnceColor-GreyLight", Width = 12, Height = 12 };
         Border copyBorder = new Border
         {
             [Grid.ColumnProperty] = 2,

@@ -8,7 +8,6 @@ namespace Once.VideoAnalyser.UI.Views.Settings;
 public class LogFileViewModel : ViewModelBase
 {
 	public string FilePath { get; }
-	public string LogFileFullName => FilePath;
 	public string FileName { get; }
 	public DateTime Timestamp { get; }
 	public bool IsCurrentSession { get; }

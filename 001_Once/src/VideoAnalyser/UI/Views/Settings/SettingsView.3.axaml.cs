@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
@@ -11,7 +10,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Nornevia.Controls;
 using Once.VideoAnalyser.Localization;
@@ -367,162 +365,6 @@ namespace Once.VideoAnalyser.UI.Views.Settings
             }
 
             return true;
-        }
-
-        /// <summary>
-        /// Builds one log row: icon, name, optional current marker, then copy and save buttons in
-        /// columns 3 and 4.
-        /// </summary>
-        private Control CreateLogFileItem(LogFileViewModel logFile, INameScope? nameScope)
-        {
-            var logActionGrid = new Grid
-            {
-                ColumnDefinitions = new ColumnDefinitions("Auto, Auto, *, Auto, Auto")
-            };
-
-            
-            var logItemBorder = new Border
-            {
-                Background = Application.Current?.FindResource("OnceColor-GreyDark") as SolidColorBrush,
-                CornerRadius = new CornerRadius(8),
-                Margin = new Thickness(0, 0, 0, 5),
-                Padding = new Thickness(10, 10, 10, 10),
-                Child = logActionGrid
-            };
-
-            logActionGrid.Children.Add(new Once.VideoAnalyser.UI.Controls.ImageControl
-            {
-                Source = "NoteIcon|OnceColor-GreyLight",
-                Width = 12,
-                Height = 12,
-                VerticalAlignment = VerticalAlignment.Center,
-                HorizontalAlignment = HorizontalAlignment.Center,
-                [Grid.ColumnProperty] = 0
-            });
-
-            logActionGrid.Children.Add(new TextBlock
-            {
-                [Grid.ColumnProperty] = 1,
-                Text = logFile.DisplayName,
-                Foreground = Application.Current?.FindResource("OnceColor-GreyLight") as IBrush,
-                FontSize = 12,
-                FontWeight = FontWeight.SemiBold,
-                Margin = new Thickness(10, 0, 0, 0),
-                VerticalAlignment = VerticalAlignment.Center,
-            });
-
-            // Only the log of the running session gets the "(current)" marker in column 2; other
-            // rows leave that star column empty.
-            if (logFile.IsCurrentSession == true)
-            {
-                var iBrushGreyMediumLight = Application.Current?.FindResource("OnceColor-GreyMediumLight") as IBrush;
-                var iBrushGreen = Application.Current?.FindResource("OnceColor-Green") as IBrush;
-
-                logActionGrid.Children.Add(new TextBlock
-                {
-                    [Grid.ColumnProperty] = 2,
-                    FontSize = 10,
-                    FontWeight = FontWeight.SemiBold,
-                    Margin = new Thickness(8, 0, 10, 0),
-                    HorizontalAlignment = HorizontalAlignment.Left,
-                    VerticalAlignment = VerticalAlignment.Center,
-                    Inlines =  new Avalonia.Controls.Documents.InlineCollection
-                    {
-                        new Avalonia.Controls.Documents.Run
-                        {
-                            Text = "(",
-                            Foreground = iBrushGreyMediumLight
-                        },
-                        new Avalonia.Controls.Documents.Run
-                        {
-                            Text = Labels.GetLabel("SettingsView_Logs_Current"),
-                            Foreground = iBrushGreen
-                        },
-                        new Avalonia.Controls.Documents.Run
-                        {
-                            Text = ")",
-                            Foreground = iBrushGreyMediumLight
-                        }
-                    }
-                });
-            }
-
-            logActionGrid.Children.Add(CreateLogActionButton("copyIcon", 3, Labels.GetLabel("SettingsView_Logs_Copy_Tooltip"), async b =>
-            {
-                var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
-                if (clipboard is not null)
-                {
-                    // The whole log is read into memory as text before copying.
-                    var content = System.IO.File.ReadAllText(logFile.LogFileFullName);
-                    await clipboard.SetTextAsync(content);
-                    ToolTip.SetTip(b, Labels.GetLabel("SettingsView_Logs_Copied_Tooltip"));
-                    ToolTip.SetIsOpen(b, true);
-                    await Task.Delay(2000);
-                    ToolTip.SetTip(b, null);
-                }
-            }));
-
-            logActionGrid.Children.Add(CreateLogActionButton("ImportFileIcon", 4, Labels.GetLabel("SettingsView_Logs_Save_Tooltip"), async b =>
-            {
-                var topLevel = TopLevel.GetTopLevel(this);
-                if (topLevel is null)
-                {
-                    return;
-                }
-
-                var storage = topLevel.StorageProvider;
-                // The single-element array keeps the save path in the shape of a list of logs;
-                // with one entry the picker suggests that log's display name.
-                var logFiles = new[] { logFile };
-
-                if (logFiles.Length == 1)
-                {
-                    var targetFile = await storage.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
-                    {
-                        Title = Labels.GetLabel("SettingsView_Logs_Save_Tooltip"),
-                        FileTypeChoices = new[] { new Avalonia.Platform.Storage.FilePickerFileType("zip") { Patterns = new[] { "*.zip" } } },
-                        SuggestedFileName = logFile.DisplayName,
-                        DefaultExtension = ".zip",
-                        ShowOverwritePrompt = true
-                    });
-
-                    if (targetFile is null)
-                    {
-                        return;
-                    }
-
-                    var sourcePath = logFile.LogFileFullName;
-                    var targetPath = targetFile.TryGetLocalPath();
-                    // TryGetLocalPath returns null for storage items with no local file path;
-                    // nothing is written then, but the saved tooltip is still shown.
-                    if (!string.IsNullOrWhiteSpace(sourcePath) && !string.IsNullOrWhiteSpace(targetPath))
-                    {
-                        // For a chosen "logs.zip" the side file is "logs.zip.tmp", in the same
-                        // folder as the target.
-                        var tempPath = targetPath + ".tmp";
-                        System.IO.File.Copy(sourcePath, tempPath, true);
-                        // The zip is written to a side file beside the target and only moved over
-                        // the chosen path once both the archive and its stream are closed, so the
-                        // archive is complete before it replaces anything at that path.
-                        using var fileStream = System.IO.File.Open(tempPath, FileMode.Create);
-                        using var zipArchive = new System.IO.Compression.ZipArchive(fileStream, System.IO.Compression.ZipArchiveMode.Create);
-                        zipArchive.CreateEntryFromFile(sourcePath, System.IO.Path.GetFileName(sourcePath));
-                        zipArchive.Dispose();
-                        fileStream.Dispose();
-                        // File.Move does not overwrite, so any existing target is deleted first;
-                        // the picker has already asked the user to confirm overwriting.
-                        System.IO.File.Delete(targetPath);
-                        System.IO.File.Move(tempPath, targetPath);
-                    }
-
-                    ToolTip.SetTip(b, Labels.GetLabel("SettingsView_Logs_Saved_Tooltip"));
-                    ToolTip.SetIsOpen(b, true);
-                    await Task.Delay(2000);
-                    ToolTip.SetTip(b, null);
-                }
-            }));
-
-            return logItemBorder;
         }
     }
 }

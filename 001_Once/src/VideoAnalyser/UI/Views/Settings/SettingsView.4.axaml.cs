@@ -151,7 +151,7 @@ public partial class SettingsView : UserControl
     {
         // Only filled, non-"Local" entries with storage info can be renamed; empty slots and
         // the built-in local entry ignore the click.
-        if (storageInterface != null && storageInterface.HasValue && !string.IsNullOrEmpty(storageInterface.CloudStorageInfo) && !string.Equals("Local", storageInterface.CloudRepositoryName))
+        if (storageInterface.AllowsInAppSettingsChangesInPreferences)
         {
             EditStringControl view = new EditStringControl(Labels.GetLabel("ProjectsView_SetStorageInterfaceName"), storageInterface.CloudRepositoryName, newName => RenameStorage(storageInterface, newName), VideoAnalyserApplication.Log, () => VideoAnalyserApplication.DialogService.CloseDialog(null), "Done", "Close", false);
             VideoAnalyserApplication.DialogService.ShowDialog(view, false, null);
