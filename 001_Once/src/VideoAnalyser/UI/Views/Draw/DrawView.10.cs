@@ -5,8 +5,8 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Layout;
-using NLog;
 using Once.VideoAnalyser.Infrastructure;
+using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Controls;
 using Once.VideoAnalyser.UI.Views.Draw.Controls;
@@ -39,11 +39,9 @@ namespace Once.VideoAnalyser.UI.Views.Draw
         /// <summary>Information for the user's log of what the view does.</summary>
         private sealed class TaskManager
         {
-            private static readonly Logger Log = LogManager.GetLogger(nameof(DrawView));
-
             public static TaskManager Manager { get; } = new();
 
-            public void SendInformation(string message) => Log.Info(message);
+            public void SendInformation(string message) => VideoAnalyserApplication.Log(message);
         }
 
         private void UpdateShowTimelineDebug()
