@@ -60,7 +60,7 @@ public partial class SettingsView : UserControl
     private void AddLocalStoragePointerEntered(ImageControl addLocalRepoIcon, TextBlock addLocalRepoLabel)
     {
         addLocalRepoIcon.SetSourceBrushFromResourcesIfGeometryDrawingIconColor("OnceColor-White");
-        addLocalRepoLabel.Foreground = (IBrush)(object)Brushes.White;
+        addLocalRepoLabel.Foreground = Brushes.White;
     }
 
     private void AddLocalStoragePointerExited(ImageControl addLocalRepoIcon, TextBlock addLocalRepoLabel)
@@ -190,7 +190,6 @@ public partial class SettingsView : UserControl
 
     private void DeleteCloudStorageRepoPointerPressed(StorageInterfaceInAppSettingsViewModel storageInterface, PointerPressedEventArgs e)
     {
-        // The delete uses the root view model of this view.
         if (DataContext is SettingsViewModel vm && vm.DeleteStorageInterfaceCommand.CanExecute((object)storageInterface))
         {
             vm.DeleteStorageInterfaceCommand.Execute((object)storageInterface);
