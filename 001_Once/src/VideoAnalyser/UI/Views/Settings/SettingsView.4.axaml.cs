@@ -57,17 +57,9 @@ public partial class SettingsView : UserControl
         }
     }
 
-    private void AddLocalStoragePointerEntered(ImageControl addLocalRepoIcon, TextBlock addLocalRepoLabel)
-    {
-        addLocalRepoIcon.SetSourceBrushFromResourcesIfGeometryDrawingIconColor("OnceColor-White");
-        addLocalRepoLabel.Foreground = Brushes.White;
-    }
+    private void AddLocalStoragePointerEntered(ImageControl addLocalRepoIcon, TextBlock addLocalRepoLabel) => AddCloudPointerEntered(addLocalRepoIcon, addLocalRepoLabel);
 
-    private void AddLocalStoragePointerExited(ImageControl addLocalRepoIcon, TextBlock addLocalRepoLabel)
-    {
-        addLocalRepoIcon.SetSourceBrushFromResourcesIfGeometryDrawingIconColor("OnceColor-GreyLight");
-        addLocalRepoLabel.Foreground = Application.Current?.FindResource("OnceColor-GreyLight") as IBrush;
-    }
+    private void AddLocalStoragePointerExited(ImageControl addLocalRepoIcon, TextBlock addLocalRepoLabel) => AddCloudPointerExited(addLocalRepoIcon, addLocalRepoLabel);
 
     private async void AddLocalStoragePointerPressed()
     {
