@@ -57,17 +57,9 @@ public partial class SettingsView : UserControl
         }
     }
 
-    private void AddLocalStoragePointerEntered(ImageControl addLocalRepoIcon, TextBlock addLocalRepoLabel)
-    {
-        addLocalRepoIcon.SetSourceBrushFromResourcesIfGeometryDrawingIconColor("OnceColor-White");
-        addLocalRepoLabel.Foreground = (IBrush)(object)Brushes.White;
-    }
+    private void AddLocalStoragePointerEntered(ImageControl addLocalRepoIcon, TextBlock addLocalRepoLabel) => AddCloudPointerEntered(addLocalRepoIcon, addLocalRepoLabel);
 
-    private void AddLocalStoragePointerExited(ImageControl addLocalRepoIcon, TextBlock addLocalRepoLabel)
-    {
-        addLocalRepoIcon.SetSourceBrushFromResourcesIfGeometryDrawingIconColor("OnceColor-GreyLight");
-        addLocalRepoLabel.Foreground = Application.Current?.FindResource("OnceColor-GreyLight") as IBrush;
-    }
+    private void AddLocalStoragePointerExited(ImageControl addLocalRepoIcon, TextBlock addLocalRepoLabel) => AddCloudPointerExited(addLocalRepoIcon, addLocalRepoLabel);
 
     private async void AddLocalStoragePointerPressed()
     {
@@ -151,7 +143,7 @@ public partial class SettingsView : UserControl
     {
         // Only filled, non-"Local" entries with storage info can be renamed; empty slots and
         // the built-in local entry ignore the click.
-        if (storageInterface != null && storageInterface.HasValue && !string.IsNullOrEmpty(storageInterface.CloudStorageInfo) && !string.Equals("Local", storageInterface.CloudRepositoryName))
+        if (storageInterface.AllowsInAppSettingsChangesInPreferences)
         {
             EditStringControl view = new EditStringControl(Labels.GetLabel("ProjectsView_SetStorageInterfaceName"), storageInterface.CloudRepositoryName, newName => RenameStorage(storageInterface, newName), VideoAnalyserApplication.Log, () => VideoAnalyserApplication.DialogService.CloseDialog(null), "Done", "Close", false);
             VideoAnalyserApplication.DialogService.ShowDialog(view, false, null);
@@ -190,7 +182,6 @@ public partial class SettingsView : UserControl
 
     private void DeleteCloudStorageRepoPointerPressed(StorageInterfaceInAppSettingsViewModel storageInterface, PointerPressedEventArgs e)
     {
-        // The delete uses the root view model of this view.
         if (DataContext is SettingsViewModel vm && vm.DeleteStorageInterfaceCommand.CanExecute((object)storageInterface))
         {
             vm.DeleteStorageInterfaceCommand.Execute((object)storageInterface);
