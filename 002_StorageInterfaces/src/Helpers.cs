@@ -78,20 +78,17 @@ public static class Helpers
     return storage != null;
   }
 
-  public enum EntryNameResult { OK, Empty, Reserved, InvalidCharacters }
+  public enum EntryNameResult { OK, Empty, InvalidCharacters }
 
   /// <summary>
-  /// A file or folder name must be usable as a StoragePath segment on every backend: not blank,
-  /// not "." or "..", and without path separators, control characters or characters Windows
-  /// refuses.
+  /// A name must be a StoragePath segment every backend takes: not "." or "..", and without
+  /// separators, control characters or characters Windows refuses.
   /// </summary>
   public static EntryNameResult ValidateFilename(string name)
   {
     if (string.IsNullOrWhiteSpace(name))
       return EntryNameResult.Empty;
-    if (name is "." or "..")
-      return EntryNameResult.Reserved;
-    if (name.Any(ch => ch <= '\x1F' || ch == '\x7F' || "/\\:*?\"<>|".Contains(ch)))
+    if (name is "." or ".." || name.Any(ch => ch <= '\x1F' || ch == '\x7F' || "/\\:*?\"<>|".Contains(ch)))
       return EntryNameResult.InvalidCharacters;
     return EntryNameResult.OK;
   }

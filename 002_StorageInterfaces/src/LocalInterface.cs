@@ -2,7 +2,6 @@ namespace StorageInterfaces
 {
     using System;
     using System.IO;
-    using System.Linq;
     using System.Collections.Generic;
     using System.Runtime.CompilerServices;
     using System.Threading;
@@ -44,10 +43,7 @@ namespace StorageInterfaces
             return Task.FromResult(metadata);
         }
 
-        /// <summary>
-        /// The file system keeps only its own times, so CreatedAt and ModifiedAt are the keys it can
-        /// take.
-        /// </summary>
+        // The file system keeps only its own times
         public Task SetMetadata(StoragePath path, IReadOnlyDictionary<string, string> metadata, CancellationToken ct = default)
         {
             var full = MapPath(path);
@@ -148,14 +144,18 @@ namespace StorageInterfaces
 
         public async Task Upload(Stream localSrc, StoragePath dst, IProgress<double>? onProgress = null, CancellationToken ct = default)
         {
-            await using var file = new FileStream(MapPath(dst), FileMode.Create, FileAccess.Write);
-            await CopyWithProgress(localSrc, file, localSrc.CanSeek ? localSrc.Length - localSrc.Position : -1, onProgress, ct);
+            onProgress?.Report(0);
+            await using (var file = new FileStream(MapPath(dst), FileMode.Create, FileAccess.Write))
+                await localSrc.CopyToAsync(file, ct);
+            onProgress?.Report(1);
         }
 
         public async Task Download(StoragePath src, Stream localDst, IProgress<double>? onProgress = null, CancellationToken ct = default)
         {
-            await using var file = new FileStream(MapPath(src), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            await CopyWithProgress(file, localDst, file.Length, onProgress, ct);
+            onProgress?.Report(0);
+            await using (var file = new FileStream(MapPath(src), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                await file.CopyToAsync(localDst, ct);
+            onProgress?.Report(1);
         }
 
         public IAsyncEnumerable<(StoragePath, Exception?)> UploadBatch(IAsyncEnumerable<(Stream, StoragePath, IProgress<double>?)> items, CancellationToken ct = default)
@@ -183,23 +183,7 @@ namespace StorageInterfaces
             }
         }
 
-        private static async Task CopyWithProgress(Stream from, Stream to, long total, IProgress<double>? onProgress, CancellationToken ct)
-        {
-            onProgress?.Report(0);
-            var buffer = new byte[81920];
-            long done = 0;
-            int n;
-            while ((n = await from.ReadAsync(buffer, ct)) > 0)
-            {
-                await to.WriteAsync(buffer.AsMemory(0, n), ct);
-                done += n;
-                if (total > 0)
-                    onProgress?.Report((double)done / total);
-            }
-            onProgress?.Report(1);
-        }
-
         private string MapPath(StoragePath path)
-            => path.IsRoot ? this.RootPath : Path.Combine(new[] { this.RootPath }.Concat(path.Segments).ToArray());
+            => Path.Combine([this.RootPath, .. path.Segments]);
     }
 }

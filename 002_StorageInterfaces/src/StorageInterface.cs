@@ -52,7 +52,7 @@ public interface StorageInterface {
   Task DirectoryMove(StoragePath path, StoragePath dst, CancellationToken ct = default);
   Task DirectoryCopy(StoragePath path, StoragePath dst, CancellationToken ct = default);
 
-  Task Upload(Stream localSrc, StoragePath dst, IProgress<double>? progress = null, CancellationToken ct = default);
+  Task Upload(Stream localSrc, StoragePath dst, IProgress<double>? onProgress = null, CancellationToken ct = default);
   Task Download(StoragePath src, Stream localDst, IProgress<double>? onProgress = null, CancellationToken ct = default);
 
   IAsyncEnumerable<(StoragePath,Exception?)> UploadBatch(IAsyncEnumerable<(Stream,StoragePath,IProgress<double>?)> items, CancellationToken ct = default);

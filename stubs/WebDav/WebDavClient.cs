@@ -8,7 +8,7 @@ using System.Xml.Linq;
 
 namespace WebDav;
 
-public class WebDavClient : IDisposable
+public class WebDavClient
 {
     private static readonly XNamespace Dav = "DAV:";
     private readonly HttpClient http;
@@ -80,8 +80,6 @@ public class WebDavClient : IDisposable
         var stream = response.IsSuccessStatusCode ? await response.Content.ReadAsStreamAsync(parameters.CancellationToken) : null;
         return new WebDavStreamResponse(response, stream);
     }
-
-    public void Dispose() => http.Dispose();
 
     private async Task<WebDavResponse> Transfer(string method, string sourceUri, string destUri, bool overwrite, CancellationToken ct)
     {

@@ -27,17 +27,14 @@ public partial class FileExplorer_ : UserControl
     }
 
     /// <summary>
-    /// Walks one folder level: it yields the items of storagePath first, then the contents of each
-    /// child folder, so a folder always comes before its contents. With the search box shown, items
-    /// that fail SearchFilter are skipped, and a skipped folder is not opened. Loading stops as soon
-    /// as activelyLoadingFileList turns false, which the cancellation registration in
-    /// GetAllItemsRecursively or NavigationHistory_Reset can cause between two yields.
+    /// Yields the items of storagePath, then the contents of each child folder, so a folder comes
+    /// before its contents. With the search box shown, items failing SearchFilter are skipped and
+    /// not opened. Loading stops once activelyLoadingFileList turns false.
     /// </summary>
     private async IAsyncEnumerable<StorageInterface.DirectoryListItem> GetAllItemsRecursivelyInternal(
         StoragePath storagePath, 
         [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        // Set again on every level, so a nested level marks loading as active while it starts.
         activelyLoadingFileList = true;
         List<StorageInterface.DirectoryListItem> listDirs = new();
 
@@ -49,9 +46,8 @@ public partial class FileExplorer_ : UserControl
             if (item.IsDirectory) listDirs.Add(item);
         }
 
-        // A child folder whose listing fails ends there, keeping what it yielded, and uses up one
-        // of the failures allowed: as many as there are child folders, or a single one without
-        // internet access, so the walk does not keep trying an unreachable online storage.
+        // A child folder whose listing fails ends there and uses up one of the failures allowed:
+        // one per child folder, or a single one without internet access.
         int remainingRetries = InternetAccessChecker.HasInternetAccess() ? listDirs.Count : 1;
         foreach (var dir in listDirs)
         {

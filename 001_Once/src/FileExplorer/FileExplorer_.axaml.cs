@@ -339,20 +339,17 @@ public partial class FileExplorer_ : UserControl
         internalAdditionalFileOperations.Add((infoCondition, infoExecution));
     }
 
-    // Containers the bundled ffmpeg plays, and the logs ffmpeg leaves beside its output
-    // (two-pass "ffmpeg2pass-0.log[.mbtree]", -report "ffmpeg-20250101-120000.log")
-    private static readonly HashSet<string> ffmpegVideoExtensions = new(StringComparer.OrdinalIgnoreCase)
-        { ".mp4", ".m4v", ".mov", ".mkv", ".avi", ".mts", ".m2ts", ".ts", ".webm", ".mpg", ".mpeg", ".wmv", ".flv", ".3gp" };
     private const string videoFileSVG = "M2,2 L14,2 L14,18 L2,18 Z M16,6 L22,3 L22,17 L16,14 Z";
     private const string ffmpegLogSVG = "M10,0 A10,10 0 1 1 9.99,0 Z M9,4 L11,4 L11,6 L9,6 Z M9,8 L11,8 L11,16 L9,16 Z";
 
+    // Videos ffmpeg reads, and the .log files ffmpeg writes
     private bool checkFfmpegCondition(FileEntry entry)
-        => !entry.Item.IsDirectory && ffmpegVideoExtensions.Contains(Path.GetExtension(entry.Item.Path.Name));
+        => !entry.Item.IsDirectory && Once.VideoAnalyser.UI.Core.DialogService.VideoInputSupportedFormatList.Contains(Path.GetExtension(entry.Item.Path.Name).TrimStart('.').ToLowerInvariant());
 
     private void checkFfmpegExecution(FileEntry entry) => entry.IconImageData = videoFileSVG;
 
     private bool infoFfmpegCondition(FileEntry entry)
-        => !entry.Item.IsDirectory && System.Text.RegularExpressions.Regex.IsMatch(entry.Item.Path.Name, @"^ffmpeg(2pass-\d+\.log(\.mbtree)?|-\d{8}-\d{6}\.log)$");
+        => !entry.Item.IsDirectory && entry.Item.Path.Name.StartsWith("ffmpeg") && entry.Item.Path.Name.EndsWith(".log");
 
     private void infoFfmpegExecution(FileEntry entry) => entry.IconImageData = ffmpegLogSVG;
     #endregion

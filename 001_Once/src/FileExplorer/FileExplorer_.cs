@@ -184,8 +184,6 @@ namespace FileExplorer
             
             try
             {
-                // The move goes through the storage, as the item's path names a place in it and not
-                // in the machine's file system.
                 if (!await storageInterface.DirectoryExists(TrashPath))
                     await storageInterface.DirectoryCreate(TrashPath);
                 StoragePath trashItem = TrashPath.Append(await AlternativeName(storageInterface, item.Path.Name, isDirectory, TrashPath, false));

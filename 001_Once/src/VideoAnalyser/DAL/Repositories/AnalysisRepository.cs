@@ -101,7 +101,7 @@ public class AnalysisRepository
             // end.
             stream.Seek(0, SeekOrigin.Begin);
 
-            await Storage.Upload(stream, path, progress: null, ct);
+            await Storage.Upload(stream, path, onProgress: null, ct);
             DatabaseContext.Log?.Invoke($"{nameof(AnalysisRepository)}.{nameof(Save)} '{path}' - SUCCESS");
             return true;
         }
