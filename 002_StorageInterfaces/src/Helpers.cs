@@ -13,27 +13,11 @@ public static class Helpers
   public static async IAsyncEnumerable<(StoragePath, Exception?)> RunBatch<T>(IAsyncEnumerable<T> items, Func<T, StoragePath> key, Func<T, CancellationToken, Task> action, int parallel, [EnumeratorCancellation] CancellationToken ct = default)
   {
     var results = Channel.CreateUnbounded<(StoragePath, Exception?)>();
-    var producer = Task.Run(async () =>
+    var producer = Parallel.ForEachAsync(items, new ParallelOptions { MaxDegreeOfParallelism = parallel, CancellationToken = ct }, async (item, token) =>
     {
-      using var gate = new SemaphoreSlim(parallel);
-      var running = new List<Task>();
-      try
-      {
-        await foreach (var item in items.WithCancellation(ct))
-        {
-          await gate.WaitAsync(ct);
-          running.Add(Task.Run(async () =>
-          {
-            try { await action(item, ct); results.Writer.TryWrite((key(item), null)); }
-            catch (Exception e) { results.Writer.TryWrite((key(item), e)); }
-            finally { gate.Release(); }
-          }));
-        }
-        await Task.WhenAll(running);
-        results.Writer.TryComplete();
-      }
-      catch (Exception e) { await Task.WhenAll(running); results.Writer.TryComplete(e); }
-    });
+      try { await action(item, token); results.Writer.TryWrite((key(item), null)); }
+      catch (Exception e) { results.Writer.TryWrite((key(item), e)); }
+    }).ContinueWith(t => results.Writer.TryComplete(t.Exception?.InnerException));
     await foreach (var result in results.Reader.ReadAllAsync(ct))
       yield return result;
     await producer;
