@@ -13,10 +13,8 @@ using System.Collections.Generic;
 namespace FileExplorer
 {
     /// <summary>
-    /// The row control of the file list. One view is recycled across rows: Bind attaches it to a
-    /// FileEntry and the shared theme, Unbind detaches it. The row shows the selection check, the
-    /// icon, the name (or a rename box), the two dates, the optional extra content and the more
-    /// options button in the theme's columns, and forwards its pointer gestures to the entry.
+    /// The row control of the file list, recycled across rows: Bind attaches it to a FileEntry and
+    /// the theme, Unbind detaches it.
     /// </summary>
     internal class FileEntryView : UserControl
     {
