@@ -13,27 +13,11 @@ public static class Helpers
   public static async IAsyncEnumerable<(StoragePath, Exception?)> RunBatch<T>(IAsyncEnumerable<T> items, Func<T, StoragePath> key, Func<T, CancellationToken, Task> action, int parallel, [EnumeratorCancellation] CancellationToken ct = default)
   {
     var results = Channel.CreateUnbounded<(StoragePath, Exception?)>();
-    var producer = Task.Run(async () =>
+    var producer = Parallel.ForEachAsync(items, new ParallelOptions { MaxDegreeOfParallelism = parallel, CancellationToken = ct }, async (item, token) =>
     {
-      using var gate = new SemaphoreSlim(parallel);
-      var running = new List<Task>();
-      try
-      {
-        await foreach (var item in items.WithCancellation(ct))
-        {
-          await gate.WaitAsync(ct);
-          running.Add(Task.Run(async () =>
-          {
-            try { await action(item, ct); results.Writer.TryWrite((key(item), null)); }
-            catch (Exception e) { results.Writer.TryWrite((key(item), e)); }
-            finally { gate.Release(); }
-          }));
-        }
-        await Task.WhenAll(running);
-        results.Writer.TryComplete();
-      }
-      catch (Exception e) { await Task.WhenAll(running); results.Writer.TryComplete(e); }
-    });
+      try { await action(item, token); results.Writer.TryWrite((key(item), null)); }
+      catch (Exception e) { results.Writer.TryWrite((key(item), e)); }
+    }).ContinueWith(t => results.Writer.TryComplete(t.Exception?.InnerException));
     await foreach (var result in results.Reader.ReadAllAsync(ct))
       yield return result;
     await producer;
@@ -78,20 +62,17 @@ public static class Helpers
     return storage != null;
   }
 
-  public enum EntryNameResult { OK, Empty, Reserved, InvalidCharacters }
+  public enum EntryNameResult { OK, Empty, InvalidCharacters }
 
   /// <summary>
-  /// A file or folder name must be usable as a StoragePath segment on every backend: not blank,
-  /// not "." or "..", and without path separators, control characters or characters Windows
-  /// refuses.
+  /// A name must be a StoragePath segment every backend takes: not "." or "..", and without
+  /// separators, control characters or characters Windows refuses.
   /// </summary>
   public static EntryNameResult ValidateFilename(string name)
   {
     if (string.IsNullOrWhiteSpace(name))
       return EntryNameResult.Empty;
-    if (name is "." or "..")
-      return EntryNameResult.Reserved;
-    if (name.Any(ch => ch <= '\x1F' || ch == '\x7F' || "/\\:*?\"<>|".Contains(ch)))
+    if (name is "." or ".." || name.Any(ch => ch <= '\x1F' || ch == '\x7F' || "/\\:*?\"<>|".Contains(ch)))
       return EntryNameResult.InvalidCharacters;
     return EntryNameResult.OK;
   }
