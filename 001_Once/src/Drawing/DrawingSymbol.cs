@@ -571,9 +571,8 @@ public abstract class DrawingSymbol : INotifyPropertyChanged
         pending.Clear();
         foreach (string key in dropped)
         {
-            if (Timeline?.FindTrack(key) is { Frames.Count: > 0 } track && FindEditProperty(key) is { } property
-                && track.Resolve(to, null).ToBoxed() is { } value)
-                property.SetBoxed(value);
+            if (Timeline?.TryResolve(key, to, out var value) == true && FindEditProperty(key) is { } property)
+                property.SetBoxed(value.ToBoxed());
         }
         Invalidate();
     }
@@ -1598,7 +1597,6 @@ public abstract class DrawingSymbol : INotifyPropertyChanged
             return (selectable, variant);
         }
     }
-
 
     public virtual IEnumerable<EditProperty> GetGeometryProperties() => Array.Empty<EditProperty>();
 

@@ -165,12 +165,8 @@ public static class IntroOutroStyles
     /// <summary>The outro counterpart to <see cref="IntroSeconds"/>.</summary>
     public static double OutroSeconds(OutroSetting setting) => Chosen(CanonicalOutro(setting.Style), setting.Seconds);
 
-    private static double Chosen(string canonicalKey, double? stored) => canonicalKey switch
-    {
-        None => 0,
-        Natural => stored ?? 0,
-        _ => Effective(Range(canonicalKey, 0), stored),
-    };
+    private static double Chosen(string canonicalKey, double? stored) =>
+        canonicalKey == Natural ? stored ?? 0 : Effective(Range(canonicalKey, 0), stored);
 
     /// <summary>
     /// The intro length actually run, the chosen one clamped into its allowed range, the range's default

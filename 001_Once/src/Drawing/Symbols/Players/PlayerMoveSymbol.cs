@@ -558,6 +558,7 @@ public sealed partial class PlayerMoveSymbol : TrackedBoxSymbol , IAlphaAware, I
         }
         return (start, drawn.Bend == 0 ? null : ControlPoint(start, end, drawn.Bend), end);
     }
+
     // Whether the box touches the connector's stroke, tested in the connector's isotropic space
     // along its line or, when bent, along its quadratic curve.
     private bool ConnectorMeets(SKRect box)
@@ -578,7 +579,6 @@ public sealed partial class PlayerMoveSymbol : TrackedBoxSymbol , IAlphaAware, I
         else chain = [start, end];
         return GizmoMath.ChainMeetsRect(chain, false, _thickness * _lastAspect / 2, isoBox);
     }
-
 	/// <summary>
 	/// A box selection picks the symbol up if it touches the root, the destination or the
 	/// connector.
