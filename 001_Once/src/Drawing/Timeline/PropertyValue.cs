@@ -46,7 +46,7 @@ public readonly record struct PropertyValue(PropertyValueKind Kind, float Float,
     {
         if (left.Kind != right.Kind) return left;
         static float L(float a, float b, float t) => a + (b - a) * t;
-        static byte B(byte a, byte b, float t) => (byte)System.Math.Clamp(System.MathF.Round(L(a, b, t)), 0, 255);
+        static byte B(byte a, byte b, float t) => (byte)Math.Clamp(MathF.Round(L(a, b, t)), 0, 255);
         return left.Kind switch
         {
             PropertyValueKind.Float => Of(L(left.Float, right.Float, t)),
