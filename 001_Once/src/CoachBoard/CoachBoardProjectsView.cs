@@ -15,6 +15,7 @@ using Avalonia.Threading;
 using Once.CoachBoard.UI.Common;
 using Once.VideoAnalyser;
 using Once.VideoAnalyser.Localization;
+using Once.VideoAnalyser.UI.Common;
 using Once.VideoAnalyser.UI.Controls;
 using System;
 using System.Collections.Generic;

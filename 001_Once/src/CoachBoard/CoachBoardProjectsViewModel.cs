@@ -18,8 +18,10 @@ using Once.CoachBoard.UI.Views.CoachBoard;
 using Once.VideoAnalyser.Infrastructure;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.Localization;
+using Once.VideoAnalyser.UI.Common;
 using Once.VideoAnalyser.UI.Core;
 using Once.VideoAnalyser.UI.ViewModels;
+using ViewModelBase = Once.CoachBoard.UI.Common.ViewModelBase;
 
 namespace Once.CoachBoard;
 

@@ -1,9 +1,9 @@
 using System;
 using System.Linq;
-using Once.CoachBoard.Infrastructure;
 using Once.CoachBoard.Infrastructure.DatabaseModels;
-using Once.CoachBoard.UI.Common;
+using Once.VideoAnalyser.UI.Common;
 using Once.VideoAnalyser.UI.Core;
+using ViewModelBase = Once.CoachBoard.UI.Common.ViewModelBase;
 
 namespace Once.CoachBoard;
 

@@ -27,7 +27,7 @@ public class TrainingRepository
 
     public TrainingRepository(Action<string> log, string? folder = null)
     {
-        this.log = log ?? (_ => { });
+        this.log = log;
         this.folder = folder ?? Path.Combine(DatabaseContext.GetDefaultDatabaseDirectoryPath(), "trainings");
     }
 
@@ -167,9 +167,7 @@ public class TrainingRepository
             }
             root.Add(b);
         }
-        var temp = path + ".tmp";
-        new XDocument(root).Save(temp);
-        File.Move(temp, path, true);
+        new XDocument(root).Save(path);
     }
 
     // The plain properties (text, numbers, flags, dates) are the attributes of a training or board.

@@ -18,15 +18,9 @@ public class DBDrawingElement : Once.VideoAnalyser.Database.db.DBDrawingElement
     /// </summary>
     public static DBDrawingElement CreateDeepCopy(DBDrawingElement original, bool copyId = false)
     {
-        var copy = CreateNew();
+        var copy = (DBDrawingElement)original.Clone();
         if (copyId)
             copy.Id = original.Id;
-        copy.Type = original.Type;
-        copy.DrawingTimeStart = original.DrawingTimeStart;
-        copy.DrawingTimeEnd = original.DrawingTimeEnd;
-        copy.IsChromaKeyOn = original.IsChromaKeyOn;
-        copy.IsSymbolDynamic = original.IsSymbolDynamic;
-        copy.CameraInfo = original.CameraInfo;
         foreach (var (key, value) in original.Properties)
         {
             copy.Properties[key] = value switch

@@ -62,5 +62,5 @@ public class DBTraining
             TacticalBoards.Add(CreateTacticalBoard(this));
     }
 
-    public bool HasValidBackgroundGroup() => BackgroundKind == "design" && Designs.Contains(BackgroundValue ?? "");
+    public bool HasValidBackgroundGroup() => BackgroundKind == "design" && Designs.Contains(BackgroundValue);
 }

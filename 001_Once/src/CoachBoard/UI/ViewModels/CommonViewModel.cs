@@ -29,7 +29,7 @@ public class CommonViewModel(DBTraining training, bool isReadOnly, TrainingRepos
 
     public async Task SaveAsync()
     {
-        if (IsReadOnly || Repository == null)
+        if (IsReadOnly)
             return;
         await Repository.AddOrUpdate(Training);
         await Repository.Save(EnabledFeatures.Contains("CoachBoardPRO_SaveAllAnimatedFrames"));

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
@@ -22,7 +23,7 @@ public class BoardCanvasControl(CoachBoardViewModel viewModel) : Control
     private SKRect Target()
     {
         var size = CoachBoardViewModel.BoardSize;
-        double scale = System.Math.Min(Bounds.Width / size.Width, Bounds.Height / size.Height);
+        double scale = Math.Min(Bounds.Width / size.Width, Bounds.Height / size.Height);
         float x = (float)((Bounds.Width - size.Width * scale) / 2), y = (float)((Bounds.Height - size.Height * scale) / 2);
         return new SKRect(x, y, x + (float)(size.Width * scale), y + (float)(size.Height * scale));
     }
@@ -78,7 +79,7 @@ public class BoardCanvasControl(CoachBoardViewModel viewModel) : Control
         if (dragged == null)
             return;
         dragged = null;
-        viewModel.CurrentBoard!.ModifiedDate = System.DateTime.Now;
+        viewModel.CurrentBoard!.ModifiedDate = DateTime.Now;
         await viewModel.Common.SaveAsync();
     }
 }

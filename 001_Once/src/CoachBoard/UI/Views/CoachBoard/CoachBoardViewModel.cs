@@ -8,13 +8,14 @@ using Avalonia.Platform.Storage;
 using Once.CoachBoard.Drawings.Paths;
 using Once.CoachBoard.Infrastructure;
 using Once.CoachBoard.Infrastructure.DatabaseModels;
-using Once.CoachBoard.UI.Common;
 using Once.CoachBoard.UI.ViewModels;
 using Once.Drawing;
 using Once.Drawing.Rendering;
 using Once.Drawing.Serialization;
 using Once.Drawing.Symbols.Players;
+using Once.VideoAnalyser.UI.Common;
 using SkiaSharp;
+using ViewModelBase = Once.CoachBoard.UI.Common.ViewModelBase;
 
 namespace Once.CoachBoard.UI.Views.CoachBoard;
 
@@ -146,7 +147,7 @@ public class CoachBoardViewModel : ViewModelBase
     /// <summary>Asks where to save, then writes the PDF.</summary>
     public async Task ExportToPdfAsync()
     {
-        var topLevel = TopLevel.GetTopLevel(CanvasViewControl) ?? Common.DialogService?.ViewHolder;
+        var topLevel = TopLevel.GetTopLevel(CanvasViewControl) ?? Common.DialogService?.GetViewHolder();
         if (topLevel == null)
             return;
         var file = await topLevel.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
