@@ -1,24 +1,18 @@
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
-using Avalonia.Media;
 using Once.VideoAnalyser.Localization;
+using Once.VideoAnalyser.UI.Dialogs;
 
 namespace Once.CoachBoard;
 
 /// <summary>The form of <see cref="NewProjectDialogViewModel"/>: a new training, or (isEdit) the details of one.</summary>
-public class NewCoachBoardProjectDialog : UserControl
+public class NewCoachBoardProjectDialog(bool isEdit)
+    : DialogBase(Labels.GetLabel(isEdit ? "Training_TrainingsView_EditTrainingTitle" : "Training_TrainingsView_NewTrainingTitle"))
 {
-    public NewCoachBoardProjectDialog(bool isEdit)
+    protected override void PopulateDialogContent(Grid contentGrid)
     {
-        var form = new StackPanel { Spacing = 8, Width = 420 };
-        form.Children.Add(new TextBlock
-        {
-            Text = Labels.GetLabel(isEdit ? "Training_TrainingsView_EditTrainingTitle" : "Training_TrainingsView_NewTrainingTitle"),
-            FontSize = 18,
-            Foreground = Brushes.White
-        });
+        var form = new StackPanel { Spacing = 8 };
         foreach (var (label, field, lines) in new[]
         {
             ("Training_NewTraining_Title", nameof(NewProjectDialogViewModel.Title), false),
@@ -28,7 +22,7 @@ public class NewCoachBoardProjectDialog : UserControl
             ("Training_NewTraining_Duration", nameof(NewProjectDialogViewModel.Duration), false),
         })
         {
-            form.Children.Add(new TextBlock { Text = Labels.GetLabel(label), Foreground = Brushes.LightGray });
+            form.Children.Add(new TextBlock { Text = Labels.GetLabel(label), Foreground = LabelTextBlockForeground });
             form.Children.Add(new TextBox
             {
                 AcceptsReturn = lines,
@@ -38,17 +32,16 @@ public class NewCoachBoardProjectDialog : UserControl
         }
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Right };
         buttons.Children.Add(new Button { Content = Labels.GetLabel("RenameActionDialog_Button_Cancel"), [!Button.CommandProperty] = new Binding(nameof(NewProjectDialogViewModel.CancelCommand)) });
-        buttons.Children.Add(new Button { Content = Labels.GetLabel("RenameActionDialog_Button_Ok"), [!Button.CommandProperty] = new Binding(nameof(NewProjectDialogViewModel.SaveCommand)) });
+        buttons.Children.Add(new Button { Content = Labels.GetLabel("RenameActionDialog_Button_Ok"), Classes = { "Once-ButtonGreen" }, [!Button.CommandProperty] = new Binding(nameof(NewProjectDialogViewModel.SaveCommand)) });
         form.Children.Add(buttons);
 
-        Content = new Border
-        {
-            Background = new SolidColorBrush(Color.Parse("#2B2C2E")),
-            CornerRadius = new CornerRadius(12),
-            Padding = new Thickness(20),
-            HorizontalAlignment = HorizontalAlignment.Center,
-            VerticalAlignment = VerticalAlignment.Center,
-            Child = form
-        };
+        var card = CreateCard();
+        card.Child = form;
+        contentGrid.Children.Add(card);
+    }
+
+    protected override void SetDialogDimensions()
+    {
+        Width = 460;
     }
 }

@@ -5,6 +5,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Once.CoachBoard.UI.ViewModels;
 using Once.VideoAnalyser.Localization;
+using Once.VideoAnalyser.UI.Dialogs.CustomUserControl;
 
 namespace Once.CoachBoard.UI.Views.CoachBoard;
 
@@ -31,7 +32,7 @@ public class CoachBoardView : UserControl
 
         root.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
         root.RowDefinitions.Add(new RowDefinition(1, GridUnitType.Star));
-        root.Background = new SolidColorBrush(Color.Parse("#1E1F20"));
+        root.Background = Application.Current?.FindResource("OnceColor-GreyDark") as IBrush;
         root.Children.Add(bar);
         Grid.SetRow(vm.CanvasViewControl, 1);
         root.Children.Add(vm.CanvasViewControl);
@@ -50,17 +51,10 @@ public class CoachBoardView : UserControl
     {
         if (DataContext is not CoachBoardViewModel vm)
             return;
-        var notes = new TextBox { Text = vm.Training.Description, AcceptsReturn = true, MinHeight = 120, Width = 420 };
-        var ok = new Button { Content = Labels.GetLabel("StdButtonOkLabel"), HorizontalAlignment = HorizontalAlignment.Right };
-        var dialog = new Border
-        {
-            Background = new SolidColorBrush(Color.Parse("#2B2C2E")),
-            CornerRadius = new CornerRadius(12),
-            Padding = new Thickness(20),
-            HorizontalAlignment = HorizontalAlignment.Center,
-            VerticalAlignment = VerticalAlignment.Center,
-            Child = new StackPanel { Spacing = 8, Children = { new TextBlock { Text = vm.Training.Title, Foreground = Brushes.White }, notes, ok } }
-        };
+        var notes = new TextBox { Text = vm.Training.Description, AcceptsReturn = true, MinHeight = 120 };
+        var ok = new Button { Content = Labels.GetLabel("StdButtonOkLabel"), HorizontalAlignment = HorizontalAlignment.Right, Classes = { "Once-ButtonGreen" } };
+        CustomUserControlDialog? dialog = null;
+        dialog = new CustomUserControlDialog(new StackPanel { Spacing = 8, Children = { notes, ok } }, vm.Training.Title, () => root.Children.Remove(dialog!)) { DataContext = vm };
         Grid.SetRowSpan(dialog, 2);
         ok.Click += async (_, _) =>
         {
