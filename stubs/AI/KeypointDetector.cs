@@ -1,6 +1,5 @@
 // Stand-in for the maker's model-based field keypoint detector (an ONNX model run by the AI
-// runtime). No model or runtime ships: construction fails with the runtime's error, which the
-// caller reports as "component unavailable"; Detect finds nothing.
+// runtime). No model or runtime ships: Detect finds nothing.
 using System;
 
 namespace Once.VideoAnalyser.AI;
@@ -10,8 +9,6 @@ public sealed class KeypointDetector : IDisposable
     public KeypointDetector(string modelPath, int inputSize, int inputHeight, bool half, bool letterbox, string device)
     {
         ModelPath = modelPath;
-        if (!AiRuntime.EnsureAvailable())
-            throw new InvalidOperationException(AiRuntime.LastError);
     }
 
     public string ModelPath { get; }

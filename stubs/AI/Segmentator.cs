@@ -1,6 +1,6 @@
 // Stand-in for the maker's model-based player segmentation (chroma keying; an ONNX model run by
-// the AI runtime). No model or runtime ships, so every instance reports its initialisation error
-// through InitError and the caller turns chroma keying off; ReplaceImageChannel leaves the image.
+// the AI runtime). No model or runtime ships, so every instance reports the runtime's error
+// through InitError; ReplaceImageChannel leaves the image.
 using System;
 using Once.VideoAnalyser;
 
@@ -10,11 +10,9 @@ public sealed class Segmentator : IDisposable
 {
     public Segmentator(string modelPath)
     {
-        AiRuntime.EnsureAvailable();
-        InitError = $"the segmentation model '{modelPath}' cannot run: {AiRuntime.LastError}";
     }
 
-    public string InitError { get; }
+    public string InitError => AiRuntime.LastError;
 
     public unsafe void ReplaceImageChannel(byte* pixels, int height, int width, int rowBytes, int targetChannel, int sourceChannel)
     {

@@ -89,7 +89,7 @@ public class FieldMappingTests
 
             var mapper = new SimpleHomographyPointMapper();
             Assert.Null(mapper.LearnMapping(video, meters));
-            Assert.Null(HomographyValidation.Validate(mapper, video, meters, w, h));
+            Assert.Null(HomographyValidation.Validate(mapper, video, meters, w, h, terrain.Offset, terrain.OffsetY));
             for (int i = 0; i < meters.Length; i++)
             {
                 var (x, y) = mapper.TransformPoint(video[i]);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Once.VideoAnalyser.AI;
 
@@ -69,7 +70,7 @@ public static class HomographyRansac
         // The winner is refitted on all its inliers, and the inliers are taken again from the refit.
         var inliers = new bool[src.Count];
         Score(best, src, dst, threshold, inliers);
-        var refit = Homography.Fit(Select(src, inliers), Select(dst, inliers));
+        var refit = Homography.Fit(src.Where((_, i) => inliers[i]).ToArray(), dst.Where((_, i) => inliers[i]).ToArray());
         if (refit is not null && Score(refit, src, dst, threshold, null).count >= bestCount)
             best = refit;
         Score(best, src, dst, threshold, inliers);
@@ -94,13 +95,5 @@ public static class HomographyRansac
             error += distance;
         }
         return (count, error);
-    }
-
-    private static (double x, double y)[] Select(List<(double x, double y)> points, bool[] keep)
-    {
-        var result = new List<(double x, double y)>();
-        for (int i = 0; i < points.Count; i++)
-            if (keep[i]) result.Add(points[i]);
-        return result.ToArray();
     }
 }

@@ -3,17 +3,18 @@ using System;
 namespace Once.VideoAnalyser.AI;
 
 /// <summary>
-/// Whether a learned mapping can stand for the field: the whole field rectangle must lie on one side
-/// of the camera's horizon (else it would wrap through infinity), and the points it was learned from
-/// must agree with it.
+/// Whether a learned mapping can stand for the field: the whole field rectangle (in terrain meters,
+/// past the terrain's margin offsetX, offsetY) must lie on one side of the camera's horizon (else it
+/// would wrap through infinity), and the points it was learned from must agree with it.
 /// </summary>
 public static class HomographyValidation
 {
     /// <summary>Null when the mapping is usable, else a label key saying why not.</summary>
     public static string? Validate(SimpleHomographyPointMapper mapper, (double x, double y)[] videoPoints,
-        (double x, double y)[] terrainPoints, double fieldWidth, double fieldHeight)
+        (double x, double y)[] terrainPoints, double fieldWidth, double fieldHeight, double offsetX, double offsetY)
     {
-        var corners = new (double, double)[] { (0, 0), (fieldWidth, 0), (fieldWidth, fieldHeight), (0, fieldHeight) };
+        double right = offsetX + fieldWidth, bottom = offsetY + fieldHeight;
+        var corners = new (double, double)[] { (offsetX, offsetY), (right, offsetY), (right, bottom), (offsetX, bottom) };
         double side = Math.Sign(mapper.InverseDepth(corners[0]));
         foreach (var corner in corners)
         {

@@ -46,8 +46,6 @@ public class SimpleHomographyPointMapper
     public (double, double) InverseTransformPoint((double x, double y) terrainPoint)
         => _toVideo is null ? (double.NaN, double.NaN) : Homography.Apply(_toVideo, terrainPoint);
 
-    /// <summary>Which side of the horizon a video point lies on (see Homography.Depth).</summary>
-    internal double Depth((double x, double y) videoPoint) => _toTerrain is null ? double.NaN : Homography.Depth(_toTerrain, videoPoint);
-
+    /// <summary>Which side of the horizon a terrain point lies on (see Homography.Depth).</summary>
     internal double InverseDepth((double x, double y) terrainPoint) => _toVideo is null ? double.NaN : Homography.Depth(_toVideo, terrainPoint);
 }

@@ -12,7 +12,7 @@ namespace Once.VideoAnalyser.AI;
 public class TemporalPointMapper
 {
     /// <summary>How long, in seconds, a mapped moment still answers before and after it.</summary>
-    public const double HoldSeconds = 1.5;
+    private const double HoldSeconds = 1.5;
 
     /// <summary>Times closer than this are the same moment.</summary>
     private const double SameTime = 0.000001;

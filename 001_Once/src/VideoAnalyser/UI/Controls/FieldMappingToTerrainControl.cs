@@ -897,7 +897,8 @@ public class FieldMappingToTerrainControl : UserControl
         SimpleHomographyPointMapper mapper = new SimpleHomographyPointMapper();
         string? failureReason = mapper.LearnMapping(videoPoints, meterPoints);
         if (string.IsNullOrEmpty(failureReason))
-            failureReason = HomographyValidation.Validate(mapper, videoPoints, meterPoints, FieldMapper.Width, FieldMapper.Height);
+            failureReason = HomographyValidation.Validate(mapper, videoPoints, meterPoints, FieldMapper.Width, FieldMapper.Height,
+                TerrainPreviewControl.Offset, TerrainPreviewControl.TerrainImplementation.OffsetY);
 
         if (!string.IsNullOrEmpty(failureReason))
         {
@@ -1249,7 +1250,7 @@ public class FieldMappingToTerrainControl : UserControl
                 var m = new SimpleHomographyPointMapper();
                 string? failureReason = m.LearnMapping(inlierVideoPoints.ToArray(), inlierTerrainImplPoints.ToArray());
                 if (string.IsNullOrEmpty(failureReason))
-                    failureReason = HomographyValidation.Validate(m, inlierVideoPoints.ToArray(), inlierTerrainImplPoints.ToArray(), fieldMapper.Width, fieldMapper.Height);
+                    failureReason = HomographyValidation.Validate(m, inlierVideoPoints.ToArray(), inlierTerrainImplPoints.ToArray(), fieldMapper.Width, fieldMapper.Height, terrainImpl.Offset, terrainImpl.OffsetY);
                 if (!string.IsNullOrEmpty(failureReason))
                     return Reject(failureReason);
 
