@@ -46,7 +46,7 @@ public class TemporalPointMapper
 
     /// <summary>Whether a moment is stored at time; with orAnswering, whether any moment answers at time.</summary>
     public bool ExistsAtTime(double time, bool orAnswering = false)
-        => orAnswering ? Around(time).Any(m => m.mapper is not null) : IndexAt(time) >= 0;
+        => orAnswering ? Around(time).Any() : IndexAt(time) >= 0;
 
     /// <summary>The mapper stored at exactly time, or null.</summary>
     public SimpleHomographyPointMapper? MapperAt(double time)
@@ -96,7 +96,7 @@ public class TemporalPointMapper
 
     /// <summary>The answering moments around time with their blend weights: an exact moment alone;
     /// two neighbours whose hold windows touch, weighted by closeness; else the one within its hold.</summary>
-    private IEnumerable<(SimpleHomographyPointMapper? mapper, double weight)> Around(double time)
+    private IEnumerable<(SimpleHomographyPointMapper mapper, double weight)> Around(double time)
     {
         int exact = IndexAt(time);
         if (exact >= 0)
@@ -125,7 +125,7 @@ public class TemporalPointMapper
         bool any = false;
         foreach (var (mapper, weight) in Around(time))
         {
-            var (px, py) = map(mapper!);
+            var (px, py) = map(mapper);
             x += weight * px;
             y += weight * py;
             any = true;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Threading;
 using Nornevia;
 using Once.VideoAnalyser.AI;
 using SkiaSharp;
@@ -23,7 +22,6 @@ namespace Once.VideoAnalyser.UI.DrawingSymbols.Migration
         private T? _tracker;
         private SKRect? _region;
         private bool _running, _finished;
-        private int _seeking;
 
         /// <param name="videoPath">the video of the set; its frames come from the producer joined with Bind</param>
         public TrackProducer(string videoPath)
@@ -37,8 +35,8 @@ namespace Once.VideoAnalyser.UI.DrawingSymbols.Migration
         /// producer seeks at once, so no seek waits.</summary>
         public double? SeekTimeout { get; set; }
 
-        /// <summary>True while a seek is being passed to the set's producer.</summary>
-        public bool IsBindingSeekInProgress => Volatile.Read(ref _seeking) > 0;
+        /// <summary>True while a seek is being passed to the set's producer; it seeks at once, so never.</summary>
+        public bool IsBindingSeekInProgress => false;
 
         /// <summary>Joins the producer whose frames this member tracks, up to <paramref name="until"/> seconds.</summary>
         public void Bind(NorneviaFrameProducer producer, double until)
@@ -49,18 +47,7 @@ namespace Once.VideoAnalyser.UI.DrawingSymbols.Migration
         }
 
         /// <summary>Seeks the set; tracking starts at the first frame read after it.</summary>
-        public void SeekTo(TimeSpan time)
-        {
-            Interlocked.Increment(ref _seeking);
-            try
-            {
-                _producer?.SeekTo(time);
-            }
-            finally
-            {
-                Interlocked.Decrement(ref _seeking);
-            }
-        }
+        public void SeekTo(TimeSpan time) => _producer?.SeekTo(time);
 
         /// <summary>The region (in [0;1] of the frame) the tracker starts on at the next frame.</summary>
         public void Reset(SKRect region)
