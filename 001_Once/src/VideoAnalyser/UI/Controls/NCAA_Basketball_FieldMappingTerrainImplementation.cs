@@ -2,7 +2,6 @@ using System.Linq;
 using SkiaSharp;
 using Avalonia;
 using Once.CoachBoard;
-using StorageInterfaces;
 
 
 

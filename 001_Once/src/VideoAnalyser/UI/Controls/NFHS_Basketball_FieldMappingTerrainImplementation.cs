@@ -1,7 +1,6 @@
 using SkiaSharp;
 using Avalonia;
 using Once.CoachBoard;
-using StorageInterfaces;
 
 
 namespace Once.VideoAnalyser.UI.Controls
