@@ -14,6 +14,7 @@ using Once.Drawing.Rendering;
 using Once.Drawing.Timeline;
 using Once.VideoAnalyser.Communication.Mobile.Uploaders;
 using Once.VideoAnalyser.Database.db;
+using Once.VideoAnalyser.Infrastructure;
 using Once.VideoAnalyser.Infrastructure.Logging;
 using Once.VideoAnalyser.Infrastructure.Resources;
 using Once.VideoAnalyser.UI.DrawingSymbols.Migration;
@@ -57,7 +58,6 @@ public class VideoExportManager : IDisposable
 
     private readonly IExportAPI? ExportApi;
     private readonly CloudNotesUploader? NotesUploader;
-    private Process? Running;
 
     public VideoExportManager() { }
 
@@ -106,8 +106,8 @@ public class VideoExportManager : IDisposable
         if (File.Exists(output))
             return output;
         string partial = output + ".part.mp4";
-        var (ok, err) = await RunAsync(FFmpeg, ["-hide_banner", "-loglevel", "error", "-y", "-nostdin", "-loop", "1", "-framerate", "25", "-t", "4",
-            "-i", imagePath, "-vf", "scale=trunc(iw/2)*2:trunc(ih/2)*2,format=yuv420p", "-c:v", "libx264", "-preset", "veryfast", partial], null, default);
+        var (ok, err) = await ManagedProcess.RunAsync(FFmpeg, ["-hide_banner", "-loglevel", "error", "-y", "-nostdin", "-loop", "1", "-framerate", "25", "-t", "4",
+            "-i", imagePath, "-vf", "scale=trunc(iw/2)*2:trunc(ih/2)*2,format=yuv420p", "-c:v", "libx264", "-preset", "veryfast", partial], Timeout.InfiniteTimeSpan);
         if (!ok)
         {
             log?.Invoke("CreateVideoFromImage: " + err);
@@ -128,14 +128,16 @@ public class VideoExportManager : IDisposable
     /// <summary>Reads the first video stream's size, frame rate, duration and whether there is sound.</summary>
     private async Task<VideoInfo?> ProbeAsync(string path)
     {
-        var (ok, output) = await RunAsync(FFprobe, ["-v", "error", "-show_entries",
-            "stream=codec_type,codec_name,width,height,avg_frame_rate,bit_rate,pix_fmt,channel_layout:format=duration", "-of", "json", path], null, default);
+        var output = new StringBuilder();
+        var (ok, err) = await ManagedProcess.RunAsync(FFprobe, ["-v", "error", "-show_entries",
+            "stream=codec_type,codec_name,width,height,avg_frame_rate,bit_rate,pix_fmt,channel_layout:format=duration", "-of", "json", path],
+            Timeout.InfiniteTimeSpan, onStdoutLine: line => output.AppendLine(line));
         if (!ok)
         {
-            Logger.LogInfo($"ffprobe '{path}': {output}");
+            Logger.LogInfo($"ffprobe '{path}': {err}");
             return null;
         }
-        using var json = JsonDocument.Parse(output);
+        using var json = JsonDocument.Parse(output.ToString());
         var streams = json.RootElement.GetProperty("streams").EnumerateArray().ToList();
         var video = streams.FirstOrDefault(s => s.GetProperty("codec_type").GetString() == "video");
         if (video.ValueKind != JsonValueKind.Object)
@@ -242,17 +244,17 @@ public class VideoExportManager : IDisposable
                 args.Add(piece);
                 var (ok, err) = drawn
                     ? await ExportDrawn(v, sources[i].path, args, width, height, framerate, Report, ct)
-                    : await RunAsync(FFmpeg, args, line =>
+                    : await ManagedProcess.RunAsync(FFmpeg, args, Timeout.InfiniteTimeSpan, ct: ct, onStdoutLine: line =>
                     {
                         if (line.StartsWith("out_time_us=") && long.TryParse(line[12..], out var us))
                             Report(us / 1e6);
-                    }, ct, p => Running = p);
+                    });
                 if (ct.IsCancellationRequested)
                     return false;
                 if (!ok)
                 {
-                    ErrorMessage = err;
-                    Logger.LogInfo($"VideoExport: action {i + 1} failed: {err}");
+                    ErrorMessage = err.Trim();
+                    Logger.LogInfo($"VideoExport: action {i + 1} failed: {ErrorMessage}");
                     return false;
                 }
                 done += seconds;
@@ -349,7 +351,6 @@ public class VideoExportManager : IDisposable
         foreach (var a in args)
             psi.ArgumentList.Add(a);
         using var encoder = Process.Start(psi)!;
-        Running = encoder;
         var errors = encoder.StandardError.ReadToEndAsync(CancellationToken.None);
         _ = encoder.StandardOutput.ReadToEndAsync(CancellationToken.None);
         try
@@ -399,7 +400,6 @@ public class VideoExportManager : IDisposable
                 try { encoder.Kill(true); } catch { }
         }
         await encoder.WaitForExitAsync(CancellationToken.None);
-        Running = null;
         if (ct.IsCancellationRequested)
             return (false, "cancelled");
         return encoder.ExitCode == 0 ? (true, "") : (false, (await errors).Trim());
@@ -430,10 +430,10 @@ public class VideoExportManager : IDisposable
         string? dir = Path.GetDirectoryName(Path.GetFullPath(outputPath));
         if (dir is not null)
             Directory.CreateDirectory(dir);
-        var (ok, err) = await RunAsync(FFmpeg, ["-hide_banner", "-loglevel", "error", "-y", "-nostdin", "-f", "concat", "-safe", "0", "-i", list,
-            "-c", "copy", "-movflags", "+faststart", outputPath], null, ct, p => Running = p);
+        var (ok, err) = await ManagedProcess.RunAsync(FFmpeg, ["-hide_banner", "-loglevel", "error", "-y", "-nostdin", "-f", "concat", "-safe", "0", "-i", list,
+            "-c", "copy", "-movflags", "+faststart", outputPath], Timeout.InfiniteTimeSpan, ct: ct);
         if (!ok && !ct.IsCancellationRequested)
-            ErrorMessage = err;
+            ErrorMessage = err.Trim();
         return ok && !ct.IsCancellationRequested;
     }
 
@@ -466,57 +466,6 @@ public class VideoExportManager : IDisposable
         return safe.Length == 0 ? "_" : safe;
     }
 
-    /// <summary>Runs a program to its end, passing each output line on.</summary>
-    /// <returns>whether it ended well, and the last lines of its error output</returns>
-    private static async Task<(bool, string)> RunAsync(string program, IEnumerable<string> args, Action<string>? onLine, CancellationToken ct,
-        Action<Process?>? running = null)
-    {
-        var psi = new ProcessStartInfo(program)
-        {
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            CreateNoWindow = true,
-        };
-        foreach (var a in args)
-            psi.ArgumentList.Add(a);
-        using var p = new Process { StartInfo = psi };
-        var stdout = new StringBuilder();
-        var stderr = new StringBuilder();
-        p.OutputDataReceived += (_, e) =>
-        {
-            if (e.Data is null) return;
-            stdout.AppendLine(e.Data);
-            onLine?.Invoke(e.Data);
-        };
-        p.ErrorDataReceived += (_, e) => { if (e.Data is not null) lock (stderr) stderr.AppendLine(e.Data); };
-        try
-        {
-            p.Start();
-        }
-        catch (Exception e)
-        {
-            return (false, $"{program}: {e.Message}");
-        }
-        running?.Invoke(p);
-        p.BeginOutputReadLine();
-        p.BeginErrorReadLine();
-        try
-        {
-            await p.WaitForExitAsync(ct);
-        }
-        catch (OperationCanceledException)
-        {
-            try { p.Kill(true); } catch { }
-            return (false, "cancelled");
-        }
-        finally
-        {
-            running?.Invoke(null);
-        }
-        return p.ExitCode == 0 ? (true, stdout.ToString()) : (false, stderr.ToString().Trim());
-    }
-
     public async Task<List<string>> GetVideoCaptureDevices() => (await ListDevices()).Where(d => !d.audio).Select(d => d.name).ToList();
 
     public async Task<List<string>> GetAudioCaptureDevices() => (await ListDevices()).Where(d => d.audio).Select(d => d.name).ToList();
@@ -530,15 +479,15 @@ public class VideoExportManager : IDisposable
         var devices = new List<(string, bool)>();
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
         {
-            var (_, text) = await RunAsync(FFmpeg, ["-hide_banner", "-sources", "v4l2"], null, default);
+            var (_, text) = await ManagedProcess.RunAsync(FFmpeg, ["-hide_banner", "-sources", "v4l2"], Timeout.InfiniteTimeSpan);
             foreach (Match m in Regex.Matches(text, @"^\s*\*?\s*(/dev/\S+)", RegexOptions.Multiline))
                 devices.Add((m.Groups[1].Value, false));
             return devices;
         }
         bool mac = RuntimeInformation.IsOSPlatform(OSPlatform.OSX);
-        var (_, report) = await RunAsync(FFmpeg, mac
+        var (_, report) = await ManagedProcess.RunAsync(FFmpeg, mac
             ? ["-hide_banner", "-f", "avfoundation", "-list_devices", "true", "-i", ""]
-            : ["-hide_banner", "-list_devices", "true", "-f", "dshow", "-i", "dummy"], null, default);
+            : ["-hide_banner", "-list_devices", "true", "-f", "dshow", "-i", "dummy"], Timeout.InfiniteTimeSpan);
         bool audio = false;
         foreach (var line in report.Split('\n'))
         {
@@ -560,9 +509,9 @@ public class VideoExportManager : IDisposable
         {
             // video4linux2 lists the sizes of each pixel format; the rate is the one the device
             // reports when it is opened.
-            var (_, formats) = await RunAsync(FFmpeg, ["-hide_banner", "-f", "v4l2", "-list_formats", "all", "-i", deviceName], null, default);
+            var (_, formats) = await ManagedProcess.RunAsync(FFmpeg, ["-hide_banner", "-f", "v4l2", "-list_formats", "all", "-i", deviceName], Timeout.InfiniteTimeSpan);
             // Without an output ffmpeg only reports the opened input (and ends with an error).
-            var (_, opened) = await RunAsync(FFmpeg, ["-hide_banner", "-f", "v4l2", "-i", deviceName], null, default);
+            var (_, opened) = await ManagedProcess.RunAsync(FFmpeg, ["-hide_banner", "-f", "v4l2", "-i", deviceName], Timeout.InfiniteTimeSpan);
             double fps = Regex.Match(opened, @"([\d.]+) fps") is { Success: true } f ? double.Parse(f.Groups[1].Value, CultureInfo.InvariantCulture) : 0;
             foreach (Match m in Regex.Matches(formats, @"\b(\d{2,5})x(\d{2,5})\b"))
                 modes.Add(new CaptureMode(int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value), fps));
@@ -570,9 +519,9 @@ public class VideoExportManager : IDisposable
         else
         {
             bool mac = RuntimeInformation.IsOSPlatform(OSPlatform.OSX);
-            var (_, text) = await RunAsync(FFmpeg, mac
+            var (_, text) = await ManagedProcess.RunAsync(FFmpeg, mac
                 ? ["-hide_banner", "-f", "avfoundation", "-video_size", "1x1", "-i", ResolveMacDeviceId(deviceName, false)]
-                : ["-hide_banner", "-f", "dshow", "-list_options", "true", "-i", "video=" + deviceName], null, default);
+                : ["-hide_banner", "-f", "dshow", "-list_options", "true", "-i", "video=" + deviceName], Timeout.InfiniteTimeSpan);
             foreach (Match m in Regex.Matches(text, @"(\d{2,5})x(\d{2,5})\D+?([\d.]+)(?:\]| *fps)"))
                 modes.Add(new CaptureMode(int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value), double.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture)));
         }
@@ -589,7 +538,5 @@ public class VideoExportManager : IDisposable
 
     public void Dispose()
     {
-        try { if (Running is { HasExited: false } p) p.Kill(true); } catch { }
-        Running = null;
     }
 }

@@ -21,6 +21,4 @@ public class ArrayFacade<T> : IReadOnlyList<T>
     public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
 
     IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
-
-    public override string ToString() => string.Join(", ", items);
 }
