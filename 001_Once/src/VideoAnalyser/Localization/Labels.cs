@@ -6,7 +6,7 @@ namespace Once.VideoAnalyser.Localization;
 /// </summary>
 public static class Labels
 {
-    public const string DefaultLanguageCode = "en-GB";
+    private const string DefaultLanguageCode = "en-GB";
 
     private static volatile string languageCode = DefaultLanguageCode;
 

@@ -72,19 +72,14 @@ public static class VideoAnalyserApplication
     /// <summary>
     /// The licence server the manager uses.
     /// </summary>
-    public static string RemoteAddress => UserBaseManager?.RemoteAddress;
+    public static string RemoteAddress => UserBaseManager.RemoteAddress;
 
     /// <summary>
     /// Replaces the licence manager with a new one, e.g. after the licence was deactivated.
     /// </summary>
     public static void ResetUserBaseManager()
     {
-        Action<string> log = UserBaseManager?.Log;
-        UserBaseManager = new Manager();
-        if (log != null)
-        {
-            UserBaseManager.Log = log;
-        }
+        UserBaseManager = new Manager { Log = UserBaseManager.Log };
     }
 
     /// <summary>
