@@ -8,8 +8,8 @@ namespace Nornevia;
 
 public static class FFmpegUtils
 {
-    public static string FFmpegPath { get; private set; } = "ffmpeg";
-    public static string FFprobePath { get; private set; } = "ffprobe";
+    internal static string FFmpegPath { get; private set; } = "ffmpeg";
+    internal static string FFprobePath { get; private set; } = "ffprobe";
 
     public static void Configure(string ffmpegPath)
     {
@@ -37,12 +37,12 @@ public static class FFmpegUtils
     }
 
     /// <summary>Runs a program to its end and returns its exit code and standard output.</summary>
-    internal static (int code, string output) Run(string program, IEnumerable<string> args, Action<string>? log = null, int timeoutMs = 60000)
+    internal static (int code, string output) Run(string program, IEnumerable<string> args, Action<string>? log = null)
     {
         using var p = Start(program, args);
         var err = p.StandardError.ReadToEndAsync();
         var outp = p.StandardOutput.ReadToEndAsync();
-        if (!p.WaitForExit(timeoutMs))
+        if (!p.WaitForExit(60000))
         {
             try { p.Kill(true); } catch { }
             log?.Invoke($"{program}: timed out");

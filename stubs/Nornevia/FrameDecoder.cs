@@ -35,7 +35,7 @@ internal sealed partial class FrameDecoder : IDisposable
     /// <param name="box">the largest output (height, width); the picture keeps its aspect and is never enlarged</param>
     /// <param name="firstIndex">index of the first frame to decode, counted from the source start at <paramref name="fps"/></param>
     public static FrameDecoder? Open(string path, Dictionary<string, string>? options, string? format, (int h, int w)? box,
-        long firstIndex, double fps, Action<string>? log, int timeoutMs = 20000, string pixelFormat = "bgra", (int h, int w)? size = null)
+        long firstIndex, double fps, Action<string>? log, string pixelFormat = "bgra", (int h, int w)? size = null)
     {
         var args = new List<string> { "-nostdin", "-hide_banner", "-nostats", "-loglevel", "info" };
         args.AddRange(FFmpegUtils.InputArgs(options, format));
@@ -55,7 +55,7 @@ internal sealed partial class FrameDecoder : IDisposable
         FrameDecoder d;
         try { d = new FrameDecoder(args, firstIndex); }
         catch (Exception e) { log?.Invoke("ffmpeg could not start: " + e.Message); return null; }
-        if (d.Ready.Task.Wait(timeoutMs) && d.Ready.Task.Result && d.Width > 0 && d.Height > 0)
+        if (d.Ready.Task.Wait(20000) && d.Ready.Task.Result && d.Width > 0 && d.Height > 0)
         {
             if (d.Fps <= 0) d.Fps = fps > 0 ? fps : 25;
             return d;

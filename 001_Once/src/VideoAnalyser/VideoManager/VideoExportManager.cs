@@ -56,16 +56,10 @@ public class VideoExportManager : IDisposable
     public string generatedURL = string.Empty;
     public string shortLink = string.Empty;
 
-    private readonly IExportAPI? ExportApi;
-    private readonly CloudNotesUploader? NotesUploader;
-
     public VideoExportManager() { }
 
-    public VideoExportManager(IExportAPI exportApi, CloudNotesUploader notesUploader)
-    {
-        ExportApi = exportApi;
-        NotesUploader = notesUploader;
-    }
+    /// <summary>No cloud export service can be reached from here, so neither client is kept.</summary>
+    public VideoExportManager(IExportAPI exportApi, CloudNotesUploader notesUploader) { }
 
     private static string FFmpeg => FFmpegPathProvider?.Invoke() is { Length: > 0 } p ? p : "ffmpeg";
 
