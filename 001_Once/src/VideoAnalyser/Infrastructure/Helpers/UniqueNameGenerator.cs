@@ -9,7 +9,7 @@ public class UniqueNameGenerator
 
     public UniqueNameGenerator(IEnumerable<string> existingNames)
     {
-        takenNames = new HashSet<string>((existingNames ?? Enumerable.Empty<string>()).Where(n => n != null), StringComparer.Ordinal);
+        takenNames = new HashSet<string>(existingNames, StringComparer.Ordinal);
     }
 
     /// <summary>
