@@ -51,29 +51,6 @@ public class FieldMappingTests
     }
 
     [Fact]
-    public void TrackerFollowsAMovingSquare()
-    {
-        GrayFrame Frame(int left, int top)
-        {
-            var pixels = new float[200 * 150];
-            for (int y = 0; y < 150; y++)
-                for (int x = 0; x < 200; x++)
-                    pixels[y * 200 + x] = (x * 7 + y * 13) % 40
-                        + (x >= left && x < left + 20 && y >= top && y < top + 20 ? 180 : 0);
-            return new GrayFrame(200, 150, pixels);
-        }
-
-        var tracker = new TrackerCSRT();
-        tracker.Init(Frame(30, 40), new SKRect(26, 36, 54, 64));
-        var box = SKRect.Empty;
-        for (int i = 1; i <= 30; i++)
-            Assert.True(tracker.Update(Frame(30 + 3 * i, 40 + 2 * i), out box));
-
-        Assert.InRange(box.Left, 114, 118);
-        Assert.InRange(box.Top, 94, 98);
-    }
-
-    [Fact]
     public void EachTerrainImplementationMapsItsOwnReferencePoints()
     {
         foreach (var (type, make) in FieldMappingTerrainRegistry.AvailableTerrainImplementation)

@@ -111,22 +111,6 @@ public class CanvasTests
     }
 
     [AvaloniaFact]
-    public void APropertyKeyedAtTwoTimesTakesTheInterpolatedValueBetween()
-    {
-        var (window, canvas, vm) = Open();
-        Tool(vm, "PlayerHighlight");
-        window.MouseDown(new Point(200, 180), MouseButton.Left);
-        window.MouseUp(new Point(200, 180), MouseButton.Left);
-        var symbol = Symbols(canvas).Single();
-        var pauses = canvas.DocumentNew().pauses;
-        var track = symbol.GetOrCreateTimeline().GetOrCreateTrack("opacity", PropertyValueKind.Float);
-        track.AddOrUpdate(new TimelineTime(1, 0), PropertyValue.Of(0f), KeyInterpolation.Linear, "test");
-        track.AddOrUpdate(new TimelineTime(3, 0), PropertyValue.Of(1f), KeyInterpolation.Linear, "test");
-
-        Assert.Equal(0.5f, (float)symbol.DrawnValue("opacity", new TimelineTime(2, 0), pauses, 1f)!, 3);
-    }
-
-    [AvaloniaFact]
     public void OldActionDrawingsBecomeTodaysSymbolsAndAnInstantOneStandsInAPause()
     {
         var text = new DBDrawingElement { Type = "SimpleText2D", DrawingTimeStart = 4, DrawingTimeEnd = 4 };

@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using Once.VideoAnalyser.UI.Common;
 using Once.VideoAnalyser.UI.Controls;
@@ -11,18 +10,11 @@ namespace AlraLia.Tests.CoreUi;
 
 public class SharedControlsTests
 {
-    private static Color LoadCommonResources(string key)
-    {
-        if (!Application.Current!.TryFindResource(key, out _))
-            Application.Current.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia"))
-                { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
-        return ((ISolidColorBrush)Application.Current.FindResource(key)!).Color;
-    }
-
     [AvaloniaFact]
     public void EveryIconKeyDrawsInTheNamedColourAndAMissingPictureShowsTheRedQuestionMark()
     {
-        var green = LoadCommonResources("OnceColor-Green");
+        TestSetup.Start();
+        var green = ((ISolidColorBrush)Application.Current!.FindResource("OnceColor-Green")!).Color;
         foreach (var key in StringToIImageResolver.GetAllAvailableIcons())
         {
             var image = Assert.IsType<DrawingImage>(StringToIImageResolver.Resolve(key + "|OnceColor-Green"));
@@ -36,7 +28,7 @@ public class SharedControlsTests
     [AvaloniaFact]
     public void ImageButtonIsEnabledOnlyWhileItsCommandCanRun()
     {
-        LoadCommonResources("OnceColor-Disabled");
+        TestSetup.Start();
         var canRun = false;
         var command = new RelayCommand(() => { }, () => canRun);
         var button = new ImageButtonControl { Image = "PlayIcon|OnceColor-Green", DisabledImage = "PlayIcon|OnceColor-Disabled", Command = command };

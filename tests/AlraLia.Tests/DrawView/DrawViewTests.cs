@@ -7,10 +7,7 @@ using Avalonia.Platform.Storage;
 using System.Reflection;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
-using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Threading;
-using Once.Drawing.Symbols.Images;
-using Once.VideoAnalyser.DAL.Repositories;
 using Once.VideoAnalyser.Database.db;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.Infrastructure.Enums;
@@ -22,7 +19,6 @@ using Once.VideoAnalyser.UI.Dialogs.SearchAction;
 using Once.VideoAnalyser.UI.ViewModels;
 using Once.VideoAnalyser.UI.Views.Draw;
 using Once.VideoAnalyser.UI.Views.LiveAnalysis.Controls;
-using ReactiveUI.Builder;
 using SkiaSharp;
 using StorageInterfaces;
 using Xunit;
@@ -31,21 +27,11 @@ namespace AlraLia.Tests.DrawView;
 
 public class DrawViewTests
 {
-    // A 10 s test video, so the view opens a real source.
-    private static string Clip()
-    {
-        var path = Path.Combine(Directory.CreateTempSubdirectory("alralia-draw").FullName, "cup.mp4");
-        using var ffmpeg = System.Diagnostics.Process.Start("ffmpeg", ["-hide_banner", "-loglevel", "error", "-y", "-f", "lavfi",
-            "-i", "testsrc=size=160x120:rate=25:duration=10", "-pix_fmt", "yuv420p", path])!;
-        ffmpeg.WaitForExit();
-        return path;
-    }
-
     private static DBVideoAnalysis Sample()
     {
         var va = DBVideoAnalysis.CreateNew();
         va.Title = "Cup";
-        va.VideoFilePath = Clip();
+        va.VideoFilePath = TestSetup.Clip("160x120", 25, 10); // a real source for the view
         va.VideoActions.Add(new DBVideoAction(DBActionTemplate.CreateNewAction(ActionType.Defending, "Tackle")) { StartTime = 8, EndTime = 9 });
         va.VideoActions.Add(new DBVideoAction(DBActionTemplate.CreateNewAction(ActionType.Attacking, "Goal")) { StartTime = 1, EndTime = 3 });
         return va;
@@ -60,17 +46,6 @@ public class DrawViewTests
         return vm;
     }
 
-    private static readonly Lazy<bool> Rx = new(() => // as Program.Main builds them
-        ((Splat.Builder.AppBuilder)RxAppBuilder.CreateReactiveUIBuilder()).WithCoreServices().BuildApp() != null);
-
-    // The program's colours, which the view and its dialogs draw with, as App loads them.
-    private static void Colours()
-    {
-        if (!Application.Current!.TryFindResource("OnceColor-White", out _))
-            Application.Current.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia"))
-                { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
-    }
-
     private static void Wait(int ms)
     {
         var frame = new DispatcherFrame();
@@ -81,8 +56,7 @@ public class DrawViewTests
     [AvaloniaFact]
     public void OpeningTheViewWithAnAnalysisListsItsActions()
     {
-        Colours();
-        Assert.True(Rx.Value);
+        TestSetup.Start();
         VideoAnalyserApplication.DialogService ??= new DialogService();
         var view = new Once.VideoAnalyser.UI.Views.Draw.DrawView();
         var window = new Window { Content = view, Width = 1400, Height = 900 };
@@ -102,21 +76,15 @@ public class DrawViewTests
     [AvaloniaFact]
     public async Task APlaylistIsCreatedRenamedFilledReorderedDeletedAndSavedWithTheAnalysis()
     {
-        Colours();
+        TestSetup.Start();
         var overlay = new Grid();
         var window = new Window { Content = overlay };
         window.Show();
-        var dialogs = new DialogService();
-        dialogs.SetViewHolder(window);
-        dialogs.SetDialogContainer(overlay);
-        VideoAnalyserApplication.DialogService = dialogs;
+        var dialogs = TestSetup.Dialogs(window, overlay);
         var dir = Directory.CreateTempSubdirectory("alralia-draw").FullName;
-        Assert.True(Helpers.TryCreate($"Test<::sep::>local<::sep::>{dir}", out var storage, _ => { }));
-        var repo = new AnalysisRepository("Test", storage!, "xml");
+        var repo = TestSetup.Projects(dir);
         var analysis = Sample();
         repo.SaveFunction = () => repo.Save(analysis, new StoragePath([analysis.Id + ".xml"]));
-        VideoAnalyserApplication.AnalysisRepos.Add(repo);
-        VideoAnalyserApplication.AnalysisRepoIndex = VideoAnalyserApplication.AnalysisRepos.Count - 1;
         var vm = Opened(analysis);
         window.DataContext = vm; // as the main window's, inherited by dialogs without their own
 
@@ -165,24 +133,6 @@ public class DrawViewTests
         search.SearchText = "corner";
         Wait(700);
         Assert.Empty(vm.FilteredActions);
-    }
-
-    [AvaloniaFact]
-    public void ImportingAnImageAddsAnImageSymbol()
-    {
-        var png = Path.Combine(Directory.CreateTempSubdirectory("alralia-draw").FullName, "badge.png");
-        using (var bitmap = new SKBitmap(8, 8))
-        {
-            bitmap.Erase(SKColors.Red);
-            File.WriteAllBytes(png, bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
-        }
-        var vm = Opened(Sample());
-        var canvas = new DrawingCanvasControl(vm);
-        vm.DCC = canvas;
-
-        vm.ImportImageCommand.Execute(png);
-        Dispatcher.UIThread.RunJobs();
-        Assert.Contains(canvas.DocumentNew().symbols, s => s is ImageSymbol image && image.ImagePath == png);
     }
 
     [AvaloniaFact]

@@ -1,6 +1,4 @@
-using System.Diagnostics;
 using Avalonia;
-using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -18,7 +16,6 @@ using Once.VideoAnalyser.UI.Core;
 using Once.VideoAnalyser.UI.Dialogs.ReplaceAnalysisConfiguration;
 using Once.VideoAnalyser.UI.ViewModels;
 using Once.VideoAnalyser.UI.Views.LiveAnalysis;
-using ReactiveUI.Builder;
 using StorageInterfaces;
 using Xunit;
 
@@ -37,15 +34,7 @@ public class LiveAnalysisTests
         }
     }
 
-    private static readonly Lazy<string> Video = new(() =>
-    {
-        string path = Path.Combine(Directory.CreateTempSubdirectory("alralia-live").FullName, "clip.mp4");
-        Process.Start("ffmpeg", $"-v error -f lavfi -i testsrc=duration=10:size=96x64:rate=10 -pix_fmt yuv420p \"{path}\"")!.WaitForExit();
-        return path;
-    });
-
-    private static readonly Lazy<bool> Rx = new(() => // as Program.Main builds them
-        ((Splat.Builder.AppBuilder)RxAppBuilder.CreateReactiveUIBuilder()).WithCoreServices().BuildApp() != null);
+    private static readonly Lazy<string> Video = new(() => TestSetup.Clip("96x64", 10, 10));
 
     // A configuration of Continuous templates (name, category, hotkey).
     private static DBActionConfiguration Config(params (string Name, ActionType Type, string Key)[] templates)
@@ -61,18 +50,12 @@ public class LiveAnalysisTests
     private static async Task<Live> Open(DBActionConfiguration config, params (string Name, double Start, double End)[] actions)
     {
         string root = Directory.CreateTempSubdirectory("alralia-live").FullName;
-        Assert.True(Rx.Value);
-        if (!Application.Current!.TryFindResource("OnceColor-Grey", out _)) // as App loads them
-            Application.Current.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia")) { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
+        TestSetup.Start();
         VideoAnalyserApplication.NavigationService ??= new NavigationService();
         VideoAnalyserApplication.DialogService ??= new DialogService();
         VideoAnalyserApplication.ActionConfigRepo = new ActionConfigurationRepository(Path.Combine(root, "cfg"));
         VideoAnalyserApplication.ActionConfigRepo.AddOrUpdate(config);
-        Assert.True(Helpers.TryCreate($"Test<::sep::>local<::sep::>{root}", out var storage, _ => { }));
-        var repo = new AnalysisRepository("Test", storage!, "xml");
-        VideoAnalyserApplication.AnalysisRepos.Clear();
-        VideoAnalyserApplication.AnalysisRepos.Add(repo);
-        VideoAnalyserApplication.AnalysisRepoIndex = 0;
+        var repo = TestSetup.Projects(root);
 
         var va = DBVideoAnalysis.CreateNew();
         (va.VideoFilePath, va.ActionConfigurationId) = (Video.Value, config.Id);

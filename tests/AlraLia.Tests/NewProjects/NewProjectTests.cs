@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -6,7 +5,6 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
-using Avalonia.Markup.Xaml.Styling;
 using Avalonia.VisualTree;
 using Once.VideoAnalyser.DAL;
 using Once.VideoAnalyser.DAL.Repositories;
@@ -20,8 +18,6 @@ using Once.VideoAnalyser.UI.Views.Configurations;
 using Once.VideoAnalyser.UI.Views.LiveAnalysis;
 using Once.VideoAnalyser.UI.Views.NewAnalysis;
 using Once.VideoAnalyser.UI.Views.Settings;
-using ReactiveUI.Builder;
-using StorageInterfaces;
 using Xunit;
 
 namespace AlraLia.Tests.NewProjects;
@@ -30,25 +26,18 @@ public class NewProjectTests
 {
     private record Env(string Dir, Grid Root, Grid Overlay, string Configs, string TemplateId, string Projects);
 
-    private static readonly Lazy<bool> Rx = new(() => // as Program.Main builds them
-        ((Splat.Builder.AppBuilder)RxAppBuilder.CreateReactiveUIBuilder()).WithCoreServices().BuildApp() != null);
-
     // As the program's start: dialog overlay, template Base (Shot S, Tackle T, Anna), local projects.
     private static Env Start()
     {
         DatabaseContext.Log = Console.WriteLine;
-        Assert.True(Rx.Value);
-        if (!Application.Current!.TryFindResource("OnceColor-Grey", out _)) // as App loads them
-            Application.Current.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia")) { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
+        TestSetup.Start();
         AppSettings.Set("DontShowSwitchToTelestratorDialog", bool.FalseString);
         string dir = Directory.CreateTempSubdirectory("alralia-new").FullName;
         var overlay = new Grid();
         var root = new Grid { Children = { overlay } };
         var window = new Window { Width = 1200, Height = 800, DataContext = new object(), Content = root };
         window.Show();
-        VideoAnalyserApplication.DialogService = new DialogService();
-        VideoAnalyserApplication.DialogService.SetViewHolder(window);
-        VideoAnalyserApplication.DialogService.SetDialogContainer(overlay);
+        TestSetup.Dialogs(window, overlay);
         VideoAnalyserApplication.NavigationService = new NavigationService();
 
         string configs = Directory.CreateDirectory(Path.Combine(dir, "configurations")).FullName;
@@ -61,18 +50,8 @@ public class NewProjectTests
         VideoAnalyserApplication.ActionConfigRepo = new ActionConfigurationRepository(configs);
 
         string projects = Directory.CreateDirectory(Path.Combine(dir, "projects")).FullName;
-        Assert.True(Helpers.TryCreate($"Test<::sep::>local<::sep::>{projects}", out var storage, _ => { }));
-        VideoAnalyserApplication.AnalysisRepos.Clear();
-        VideoAnalyserApplication.AnalysisRepos.Add(new AnalysisRepository("Test", storage!, "xml", 0.2));
-        VideoAnalyserApplication.AnalysisRepoIndex = 0;
+        TestSetup.Projects(projects, 0.2);
         return new Env(dir, root, overlay, configs, template.Id, projects);
-    }
-
-    private static string Clip(string dir)
-    {
-        string path = Path.Combine(dir, "clip.mp4");
-        Process.Start("ffmpeg", $"-v error -y -f lavfi -i testsrc=size=64x48:rate=10:duration=3 -pix_fmt yuv420p \"{path}\"")!.WaitForExit();
-        return path;
     }
 
     private static async Task Until(Func<bool> done)
@@ -108,7 +87,7 @@ public class NewProjectTests
     public async Task AClipBecomesAnAnalyserProjectWithTemplateAndDefaultPlaylists()
     {
         var env = Start();
-        Form(env, "Match", Clip(env.Dir)).CreateAnalysisCommand.Execute(null);
+        Form(env, "Match", TestSetup.Clip("64x48", 10, 3)).CreateAnalysisCommand.Execute(null);
         await Answer(env, "ConvertAnalysisToTelestrator_AnalyseAndTag");
 
         var va = await Saved(env);
@@ -120,7 +99,7 @@ public class NewProjectTests
     public async Task ChoosingDrawingMakesADrawOnlyProjectSpanningTheClip()
     {
         var env = Start();
-        Form(env, "Drill", Clip(env.Dir)).CreateAnalysisCommand.Execute(null);
+        Form(env, "Drill", TestSetup.Clip("64x48", 10, 3)).CreateAnalysisCommand.Execute(null);
         await Answer(env, "ConvertAnalysisToTelestrator_DrawInTelestrator");
 
         var va = await Saved(env);

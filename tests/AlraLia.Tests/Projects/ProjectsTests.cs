@@ -6,7 +6,6 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -36,8 +35,7 @@ public class ProjectsTests
     private AnalysisRepository UseFolder(string dir)
     {
         DatabaseContext.Log = _ => { };
-        if (!Application.Current!.TryFindResource("OnceColor-Green", out _)) // as App loads them
-            Application.Current.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia")) { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
+        TestSetup.Start();
         VideoAnalyserApplication.LogToRemote = (key, value) => { if (key == "NavigationService.ShowView") shown.Add(value); };
         VideoAnalyserApplication.LoadRemoteRepoFromString = EncryptedStorageLoader.LoadFromString;
         VideoAnalyserApplication.NavigationService = new NavigationService();

@@ -2,13 +2,11 @@ using System.IO;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Once.CoachBoard.DAL.Repositories;
 using Once.CoachBoard.Infrastructure.DatabaseModels;
 using Once.VideoAnalyser.Database.db;
-using Once.VideoAnalyser.UI.Core;
 using Once.VideoAnalyser.UI.Dialogs.CoachBoardOptionsDialog;
 using Once.VideoAnalyser.UI.Views.Draw;
 using Avalonia.Input;
@@ -27,9 +25,7 @@ public class SettingsTests
     // As App and StartApplication prepare them before any view is shown.
     private static void Prepare()
     {
-        if (!Application.Current!.TryFindResource("OnceColor-Green", out _))
-            Application.Current.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia"))
-                { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
+        TestSetup.Start();
         VideoAnalyserApplication.ActionConfigRepo ??= new ActionConfigurationRepository();
     }
 
@@ -127,10 +123,7 @@ public class SettingsTests
         var overlay = new Grid();
         var window = new Window { Content = overlay };
         window.Show();
-        var dialogs = new DialogService();
-        dialogs.SetViewHolder(window);
-        dialogs.SetDialogContainer(overlay);
-        VideoAnalyserApplication.DialogService = dialogs;
+        TestSetup.Dialogs(window, overlay);
         var draw = new DrawViewModel { Analysis = DBVideoAnalysis.CreateNew() };
         draw.Analysis.Title = "Derby " + Guid.NewGuid().ToString("N")[..6];
         var options = new CoachBoardOptionsDialogViewModel(draw);

@@ -3,7 +3,6 @@ using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Markup.Xaml.Styling;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.Core;
@@ -23,8 +22,7 @@ public class StartTests
     [AvaloniaFact]
     public async Task WithoutALicenceTheStartShowsTheActivationWindow()
     {
-        if (!Application.Current!.TryFindResource("OnceColor-Grey", out _)) // as App loads them
-            Application.Current.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia")) { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
+        TestSetup.Start();
         Assert.False(VideoAnalyserApplication.UserBaseManager.CheckIfPayloadFileExists());
         DialogService before = VideoAnalyserApplication.DialogService, dialogs = new();
         VideoAnalyserApplication.DialogService = dialogs;

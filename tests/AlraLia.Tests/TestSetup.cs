@@ -1,0 +1,59 @@
+using System.Diagnostics;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml.Styling;
+using Once.VideoAnalyser.DAL.Repositories;
+using Once.VideoAnalyser.Infrastructure.AppEditions;
+using Once.VideoAnalyser.UI.Core;
+using ReactiveUI.Builder;
+using StorageInterfaces;
+using Xunit;
+
+namespace AlraLia.Tests;
+
+// What App and Program.Main prepare before a view is shown, and what the views open.
+internal static class TestSetup
+{
+    private static readonly Lazy<bool> Rx = new(() =>
+        ((Splat.Builder.AppBuilder)RxAppBuilder.CreateReactiveUIBuilder()).WithCoreServices().BuildApp() != null);
+
+    // The program's colours and ReactiveUI.
+    public static void Start()
+    {
+        if (!Application.Current!.TryFindResource("OnceColor-Green", out _))
+            Application.Current.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia"))
+                { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
+        Assert.True(Rx.Value);
+    }
+
+    // Dialogs show in the overlay panel of the window.
+    public static DialogService Dialogs(Window window, Panel overlay)
+    {
+        var dialogs = new DialogService();
+        dialogs.SetViewHolder(window);
+        dialogs.SetDialogContainer(overlay);
+        VideoAnalyserApplication.DialogService = dialogs;
+        return dialogs;
+    }
+
+    // The only analysis store, a local folder.
+    public static AnalysisRepository Projects(string dir, double saveFreqSeconds = 4)
+    {
+        Assert.True(Helpers.TryCreate($"Test<::sep::>local<::sep::>{dir}", out var storage, _ => { }));
+        var repo = new AnalysisRepository("Test", storage!, "xml", saveFreqSeconds);
+        VideoAnalyserApplication.AnalysisRepos.Clear();
+        VideoAnalyserApplication.AnalysisRepos.Add(repo);
+        VideoAnalyserApplication.AnalysisRepoIndex = 0;
+        return repo;
+    }
+
+    // An ffmpeg test picture video.
+    public static string Clip(string size, int rate, int seconds)
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory("alralia-clip").FullName, "clip.mp4");
+        using var ffmpeg = Process.Start("ffmpeg", ["-hide_banner", "-loglevel", "error", "-y", "-f", "lavfi",
+            "-i", $"testsrc=size={size}:rate={rate}:duration={seconds}", "-pix_fmt", "yuv420p", path])!;
+        ffmpeg.WaitForExit();
+        return path;
+    }
+}
