@@ -2,6 +2,7 @@ using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Threading;
 using Once.VideoAnalyser.DAL.Repositories;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.UI.Core;
@@ -45,6 +46,17 @@ internal static class TestSetup
         VideoAnalyserApplication.AnalysisRepos.Add(repo);
         VideoAnalyserApplication.AnalysisRepoIndex = 0;
         return repo;
+    }
+
+    // Lets the UI thread run until done holds, at most 15 s.
+    public static async Task Until(Func<bool> done)
+    {
+        for (int i = 0; i < 600 && !done(); i++)
+        {
+            await Task.Delay(25);
+            Dispatcher.UIThread.RunJobs();
+        }
+        Assert.True(done());
     }
 
     // An ffmpeg test picture video.

@@ -5,7 +5,6 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Once.VideoAnalyser.DAL.Repositories;
 using Once.VideoAnalyser.Database.db;
@@ -70,22 +69,15 @@ public class LiveAnalysisTests
         VideoAnalyserApplication.DialogService.SetDialogContainer(dialogs);
         window.Show();
         vm.OnNavigatedTo(va);
-        await Until(() => vm.VideoPlayerControl?.Player?.IsOpen == true);
+        await TestSetup.Until(() => vm.VideoPlayerControl?.Player?.IsOpen == true);
         vm.VideoPlayer.Pause();
         return new Live(window, dialogs, vm, va, repo, Path.Combine(root, va.Id + ".xml"));
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 400 && !done(); i++, await Task.Delay(25))
-            Dispatcher.UIThread.RunJobs();
-        Assert.True(done());
     }
 
     private static Task Seek(Live l, double t)
     {
         l.Vm.VideoPlayer.SetCurrentTime(t);
-        return Until(() => Math.Abs(l.Vm.CurrentVideoTime - t) < 0.01);
+        return TestSetup.Until(() => Math.Abs(l.Vm.CurrentVideoTime - t) < 0.01);
     }
 
     private static async Task<DBVideoAnalysis> Saved(Live l)
@@ -145,9 +137,9 @@ public class LiveAnalysisTests
     {
         using var l = await Open(Goal, ("First", 1, 2), ("Last", 4, 5));
         l.Vm.DeleteLastTaggedVideoActionCommand.Execute(null);
-        await Until(() => l.Dialogs.GetVisualDescendants().OfType<Button>().Any());
+        await TestSetup.Until(() => l.Dialogs.GetVisualDescendants().OfType<Button>().Any());
         Click(l.Dialogs, "MessageBoxDialog_ResultYes");
-        await Until(() => l.Va.VideoActions.Count == 1);
+        await TestSetup.Until(() => l.Va.VideoActions.Count == 1);
 
         Assert.Equal("First", Assert.Single((await Saved(l)).VideoActions).ActionName);
     }
@@ -171,7 +163,7 @@ public class LiveAnalysisTests
         using var l = await Open(Goal, ("A", 1, 2), ("B", 4, 6));
         l.Window.GetLogicalDescendants().OfType<Button>().First(b => b.Content is StackPanel p
             && p.Children.OfType<TextBlock>().Any(t => t.Text == Labels.GetLabel("ApplyTimeOffset_Title"))).Command!.Execute(null);
-        await Until(() => l.Dialogs.GetVisualDescendants().OfType<NumericUpDown>().Any());
+        await TestSetup.Until(() => l.Dialogs.GetVisualDescendants().OfType<NumericUpDown>().Any());
         l.Dialogs.GetVisualDescendants().OfType<NumericUpDown>().Single().Value = 2.5m;
         Click(l.Dialogs, "Toolbar_Label_Confirm");
 
@@ -186,16 +178,16 @@ public class LiveAnalysisTests
         using var l = await Open(config);
         await Seek(l, 2);
         l.Vm.OpenTaggingPanelAsDialogCommand.Execute(null); // the toolbar's tagging button
-        await Until(() => l.Dialogs.GetVisualDescendants().OfType<SearchActionPlayerLabelBox>().Any());
+        await TestSetup.Until(() => l.Dialogs.GetVisualDescendants().OfType<SearchActionPlayerLabelBox>().Any());
         var chip = l.Dialogs.GetVisualDescendants().OfType<Border>().First(b => b.DataContext is PlayerOrLabelViewModel { Name: "Ronaldo" });
         var at = chip.TranslatePoint(new Point(chip.Bounds.Width / 2, chip.Bounds.Height / 2), l.Window)!.Value;
         l.Window.MouseDown(at, MouseButton.Left);
         l.Window.MouseUp(at, MouseButton.Left);
         var box = l.Dialogs.GetVisualDescendants().OfType<SearchActionPlayerLabelBox>().Single();
-        await Until(() => box.SearchTextBox.IsFocused);
+        await TestSetup.Until(() => box.SearchTextBox.IsFocused);
         l.Window.KeyTextInput("oa");
         l.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
-        await Until(() => l.Vm.NowRecordingActions.Any());
+        await TestSetup.Until(() => l.Vm.NowRecordingActions.Any());
         await Seek(l, 4);
         l.Vm.StopActionRecording(l.Vm.NowRecordingActions.Single());
 

@@ -54,16 +54,10 @@ public class NewProjectTests
         return new Env(dir, root, overlay, configs, template.Id, projects);
     }
 
-    private static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 150 && !done(); i++) await Task.Delay(100);
-        Assert.True(done());
-    }
-
     private static async Task<DBVideoAnalysis> Saved(Env env)
     {
         DBVideoAnalysis? va = null;
-        await Until(() => Directory.GetFiles(env.Projects, "*.xml") is [var f] && (va = AnalysisRepository.LoadAnalysisFromLocalFile(f)) != null);
+        await TestSetup.Until(() => Directory.GetFiles(env.Projects, "*.xml") is [var f] && (va = AnalysisRepository.LoadAnalysisFromLocalFile(f)) != null);
         return va!;
     }
 
@@ -78,7 +72,7 @@ public class NewProjectTests
     private static async Task Answer(Env env, string label)
     {
         Button? button = null;
-        await Until(() => (button = env.Overlay.Children.OfType<CovertToTelestratorDialog>().SelectMany(d => d.GetLogicalDescendants())
+        await TestSetup.Until(() => (button = env.Overlay.Children.OfType<CovertToTelestratorDialog>().SelectMany(d => d.GetLogicalDescendants())
             .OfType<Button>().FirstOrDefault(b => b.Content as string == label)) != null);
         button!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
     }
@@ -181,7 +175,7 @@ public class NewProjectTests
         env.Root.Children.Insert(0, view);
 
         ActionTemplateMiniPanelControl? row = null;
-        await Until(() => (row = view.GetVisualDescendants().OfType<ActionTemplateMiniPanelControl>()
+        await TestSetup.Until(() => (row = view.GetVisualDescendants().OfType<ActionTemplateMiniPanelControl>()
             .FirstOrDefault(r => r.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "Tackle"))) != null);
         var window = (Window)TopLevel.GetTopLevel(view)!;
         Point centre = row!.TranslatePoint(new Point(row.Bounds.Width / 2, row.Bounds.Height / 2), window)!.Value;
@@ -189,11 +183,11 @@ public class NewProjectTests
         window.MouseUp(centre, MouseButton.Left);
 
         TextBox? hotkey = null;
-        await Until(() => (hotkey = env.Overlay.Children.OfType<ActionTemplateFullPanelControl>().SelectMany(p => p.GetLogicalDescendants())
+        await TestSetup.Until(() => (hotkey = env.Overlay.Children.OfType<ActionTemplateFullPanelControl>().SelectMany(p => p.GetLogicalDescendants())
             .OfType<TextBox>().FirstOrDefault(t => t.MaxLength == 1)) != null);
         hotkey!.Text = "S"; // the editor reads it when TextChanged, posted after the change, runs
 
-        await Until(() => env.Overlay.Children.OfType<MessageBoxDialog>().Any());
+        await TestSetup.Until(() => env.Overlay.Children.OfType<MessageBoxDialog>().Any());
         Assert.Equal("", vm.SelectedConfiguration.AllActions.Single(a => a.Name == "Tackle").RecordingHotkey);
         Assert.Equal("", new ActionConfigurationRepository(env.Configs).GetById(env.TemplateId)!.Actions[1].RecordingHotkey);
     }

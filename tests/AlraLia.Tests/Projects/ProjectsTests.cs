@@ -7,7 +7,6 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Platform.Storage;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using FileExplorer;
 using Once.VideoAnalyser.DAL;
@@ -70,16 +69,10 @@ public class ProjectsTests
         return (view, w);
     }
 
-    private static async Task Until(Func<bool> ok)
-    {
-        for (int i = 0; i < 300 && !ok(); i++) { await Task.Delay(20); Dispatcher.UIThread.RunJobs(); }
-        Assert.True(ok());
-    }
-
     private static async Task<T> Find<T>(Window w, Func<T, bool> ok = null) where T : class
     {
         T found = null;
-        await Until(() => { w.UpdateLayout(); return (found = w.GetVisualDescendants().OfType<T>().FirstOrDefault(ok ?? (_ => true))) != null; });
+        await TestSetup.Until(() => { w.UpdateLayout(); return (found = w.GetVisualDescendants().OfType<T>().FirstOrDefault(ok ?? (_ => true))) != null; });
         return found!;
     }
 
@@ -113,7 +106,7 @@ public class ProjectsTests
 
         (await Row(w, "Cup final")).IsSelected = true;
         view.OpenButtonCommand();
-        await Until(() => shown.Contains("Draw"));
+        await TestSetup.Until(() => shown.Contains("Draw"));
 
         // From now on the store saves the project the view opened back to its file.
         File.Delete(Path.Combine(dir, "final.xml"));
@@ -138,7 +131,7 @@ public class ProjectsTests
         var vm = (NewAnalysisProjectDialogViewModel)(await Find<NewAnalysisProjectDialog>(w)).DataContext!;
         vm.AnalysisName = "Both";
         vm.CreateAnalysisCommand.Execute(null);
-        await Until(() => shown.Contains("Draw"));
+        await TestSetup.Until(() => shown.Contains("Draw"));
 
         Assert.True(await repo.SaveNow());
         var both = Directory.GetFiles(dir, "*.xml").Select(f => AnalysisRepository.LoadAnalysisFromLocalFile(f)!).Single(a => a.Title == "Both");
@@ -164,7 +157,7 @@ public class ProjectsTests
 
         (await Find<TextBox>(w, b => b.FindAncestorOfType<ReplaceVideoSourceDialog>() != null)).Text = "https://127.0.0.1/new.mp4";
         (await Find<Button>(w, b => b.Content as string == "RenameActionDialog_Button_Ok")).Command!.Execute(null);
-        await Until(() => AnalysisRepository.LoadAnalysisFromLocalFile(Path.Combine(dir, "derby.xml"))?.VideoFilePath == "https://127.0.0.1/new.mp4");
+        await TestSetup.Until(() => AnalysisRepository.LoadAnalysisFromLocalFile(Path.Combine(dir, "derby.xml"))?.VideoFilePath == "https://127.0.0.1/new.mp4");
     }
 
     // The test window's file and folder pickers: they pick Target.
@@ -200,7 +193,7 @@ public class ProjectsTests
         // The storage tab's menu: "export to zip".
         var tab = w.GetVisualDescendants().OfType<Grid>().First(g => g.Tag == repo);
         tab.ContextMenu!.Items.OfType<MenuItem>().Last().Command!.Execute(null);
-        await Until(() => VideoAnalyserApplication.DialogService.IsDialogOpen); // the result message
+        await TestSetup.Until(() => VideoAnalyserApplication.DialogService.IsDialogOpen); // the result message
         using var archive = ZipFile.OpenRead(zip);
         Assert.Equal(["derby.xml"], archive.Entries.Select(e => e.Name));
     }

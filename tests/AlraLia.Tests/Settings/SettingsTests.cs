@@ -2,7 +2,6 @@ using System.IO;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Once.CoachBoard.DAL.Repositories;
 using Once.CoachBoard.Infrastructure.DatabaseModels;
@@ -129,11 +128,7 @@ public class SettingsTests
         var options = new CoachBoardOptionsDialogViewModel(draw);
 
         options.NewCoachBoardProject();
-        for (int i = 0; i < 100 && options.WndCoachBoard == null; i++)
-        {
-            await Task.Delay(50);
-            Dispatcher.UIThread.RunJobs();
-        }
+        await TestSetup.Until(() => options.WndCoachBoard != null);
 
         var repository = new TrainingRepository(_ => { });
         DBTraining? training = null;

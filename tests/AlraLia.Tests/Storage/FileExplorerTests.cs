@@ -45,8 +45,7 @@ public class FileExplorerTests
         Type(box, "a/b");
         Assert.True(box.IsVisible);
         Type(box, "Games");
-        for (int i = 0; i < 100 && !Directory.Exists(Path.Combine(root, "Games")); i++) { await Task.Delay(20); Dispatcher.UIThread.RunJobs(); }
-        Assert.True(Directory.Exists(Path.Combine(root, "Games")));
+        await TestSetup.Until(() => Directory.Exists(Path.Combine(root, "Games")));
 
         Row(w, "a.mp4").IsSelected = true;
         Assert.True(await explorer.TransferSelectedFilesBetweenInterfaces(new LocalInterface("Other", other)));
