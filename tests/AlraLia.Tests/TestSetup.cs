@@ -6,6 +6,7 @@ using Avalonia.Threading;
 using Once.VideoAnalyser.DAL.Repositories;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.UI.Core;
+using Once.VideoAnalyser.UI.Windows.Main;
 using ReactiveUI.Builder;
 using StorageInterfaces;
 using Xunit;
@@ -27,14 +28,13 @@ internal static class TestSetup
         Assert.True(Rx.Value);
     }
 
-    // Dialogs show in the overlay panel of the window.
-    public static DialogService Dialogs(Window window, Panel overlay)
+    // The dialog service shows dialogs in the window's overlay grid, found by its name as in the main window.
+    public static DialogService Dialogs(Window window, Grid overlay)
     {
-        var dialogs = new DialogService();
-        dialogs.SetViewHolder(window);
-        dialogs.SetDialogContainer(overlay);
-        VideoAnalyserApplication.DialogService = dialogs;
-        return dialogs;
+        NameScope.SetNameScope(window, new NameScope());
+        NameScope.GetNameScope(window)!.Register(WndMain.OverlayGridName, overlay);
+        VideoAnalyserApplication.DialogService.Init(window);
+        return VideoAnalyserApplication.DialogService;
     }
 
     // The only analysis store, a local folder.

@@ -80,6 +80,7 @@ public class DrawViewTests
         var overlay = new Grid();
         var window = new Window { Content = overlay };
         window.Show();
+        VideoAnalyserApplication.DialogService = new DialogService();
         var dialogs = TestSetup.Dialogs(window, overlay);
         var dir = Directory.CreateTempSubdirectory("alralia-draw").FullName;
         var repo = TestSetup.Projects(dir);
@@ -141,9 +142,10 @@ public class DrawViewTests
         var vm = Opened(Sample());
         var canvas = new DrawingCanvasControl(vm) { Width = 320, Height = 240 };
         vm.DCC = canvas;
-        var window = new Window { Width = 320, Height = 240, Content = canvas };
+        var overlay = new Grid();
+        var window = new Window { Width = 320, Height = 240, Content = new Grid { Children = { canvas, overlay } } };
         window.Show();
-        VideoAnalyserApplication.DialogService.SetViewHolder(window);
+        TestSetup.Dialogs(window, overlay);
         var png = Path.Combine(Directory.CreateTempSubdirectory("alralia-draw").FullName, "shot.png");
         Projects.ProjectsTests.Picker.Target = new Uri(png); // the save picker answers with this file
         typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!

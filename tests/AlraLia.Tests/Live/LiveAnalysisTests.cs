@@ -66,7 +66,7 @@ public class LiveAnalysisTests
         var vm = (LiveAnalysisViewModel)view.DataContext!;
         var dialogs = new Grid();
         var window = new Window { Width = 1280, Height = 800, DataContext = vm, Content = new Grid { Children = { view, dialogs } } };
-        VideoAnalyserApplication.DialogService.SetDialogContainer(dialogs);
+        TestSetup.Dialogs(window, dialogs);
         window.Show();
         vm.OnNavigatedTo(va);
         await TestSetup.Until(() => vm.VideoPlayerControl?.Player?.IsOpen == true);

@@ -37,6 +37,7 @@ public class NewProjectTests
         var root = new Grid { Children = { overlay } };
         var window = new Window { Width = 1200, Height = 800, DataContext = new object(), Content = root };
         window.Show();
+        VideoAnalyserApplication.DialogService = new DialogService();
         TestSetup.Dialogs(window, overlay);
         VideoAnalyserApplication.NavigationService = new NavigationService();
 

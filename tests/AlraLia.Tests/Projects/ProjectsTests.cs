@@ -62,9 +62,7 @@ public class ProjectsTests
         var view = new ProjectsView();
         var overlay = new Grid { Name = "OverlayGrid" };
         var w = new Window { Width = 1200, Height = 800, Content = new Grid { Children = { view, overlay } } };
-        NameScope.SetNameScope(w, new NameScope());
-        NameScope.GetNameScope(w)!.Register("OverlayGrid", overlay);
-        VideoAnalyserApplication.DialogService.Init(w);
+        TestSetup.Dialogs(w, overlay);
         w.Show();
         return (view, w);
     }

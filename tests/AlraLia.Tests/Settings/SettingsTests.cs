@@ -6,6 +6,7 @@ using Avalonia.VisualTree;
 using Once.CoachBoard.DAL.Repositories;
 using Once.CoachBoard.Infrastructure.DatabaseModels;
 using Once.VideoAnalyser.Database.db;
+using Once.VideoAnalyser.UI.Core;
 using Once.VideoAnalyser.UI.Dialogs.CoachBoardOptionsDialog;
 using Once.VideoAnalyser.UI.Views.Draw;
 using Avalonia.Input;
@@ -122,6 +123,7 @@ public class SettingsTests
         var overlay = new Grid();
         var window = new Window { Content = overlay };
         window.Show();
+        VideoAnalyserApplication.DialogService = new DialogService();
         TestSetup.Dialogs(window, overlay);
         var draw = new DrawViewModel { Analysis = DBVideoAnalysis.CreateNew() };
         draw.Analysis.Title = "Derby " + Guid.NewGuid().ToString("N")[..6];

@@ -100,16 +100,6 @@ namespace Once.VideoAnalyser.UI.Core
             return _viewHolder;
         }
 
-        public void SetViewHolder(Window viewHolder)
-        {
-            _viewHolder = viewHolder;
-        }
-
-        public void SetDialogContainer(Panel dialogContainer)
-        {
-            _dialogContainer = dialogContainer;
-        }
-
         public Window GetExtendedMessageBoxWindow()
         {
             return _extendedMessageBoxWindow;
