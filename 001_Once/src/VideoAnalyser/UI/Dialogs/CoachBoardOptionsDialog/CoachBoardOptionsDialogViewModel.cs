@@ -1,7 +1,6 @@
 using Once.VideoAnalyser.Infrastructure;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.UI.Common;
-using Once.VideoAnalyser.UI.Core;
 using System.Collections.Generic;
 using System.Linq;
 using Once.VideoAnalyser.UI.Views.Draw;
@@ -443,7 +442,7 @@ namespace Once.VideoAnalyser.UI.Dialogs.CoachBoardOptionsDialog
                 await repository.AddOrUpdate(training);
                 await repository.Save(VideoAnalyserApplication.UserBaseManager.LicenceProductIsFeatureAvailable("CoachBoardPRO_SaveAllAnimatedFrames"));
 
-                var dialogService = new Once.CoachBoard.UI.Core.DialogService();
+                var dialogService = new DialogService();
                 dialogService.SetViewHolder(viewModel.DialogService.GetViewHolder());
                 dialogService.SetDialogContainer(viewModel.DialogService.GetDialogContainer());
                 // An expired licence gets an empty feature list.
