@@ -1,13 +1,10 @@
-using System.Diagnostics;
 using Avalonia;
-using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Once.VideoAnalyser.DAL.Repositories;
 using Once.VideoAnalyser.Database.db;
@@ -18,7 +15,6 @@ using Once.VideoAnalyser.UI.Core;
 using Once.VideoAnalyser.UI.Dialogs.ReplaceAnalysisConfiguration;
 using Once.VideoAnalyser.UI.ViewModels;
 using Once.VideoAnalyser.UI.Views.LiveAnalysis;
-using ReactiveUI.Builder;
 using StorageInterfaces;
 using Xunit;
 
@@ -37,15 +33,7 @@ public class LiveAnalysisTests
         }
     }
 
-    private static readonly Lazy<string> Video = new(() =>
-    {
-        string path = Path.Combine(Directory.CreateTempSubdirectory("alralia-live").FullName, "clip.mp4");
-        Process.Start("ffmpeg", $"-v error -f lavfi -i testsrc=duration=10:size=96x64:rate=10 -pix_fmt yuv420p \"{path}\"")!.WaitForExit();
-        return path;
-    });
-
-    private static readonly Lazy<bool> Rx = new(() => // as Program.Main builds them
-        ((Splat.Builder.AppBuilder)RxAppBuilder.CreateReactiveUIBuilder()).WithCoreServices().BuildApp() != null);
+    private static readonly Lazy<string> Video = new(() => TestSetup.Clip("96x64", 10, 10));
 
     // A configuration of Continuous templates (name, category, hotkey).
     private static DBActionConfiguration Config(params (string Name, ActionType Type, string Key)[] templates)
@@ -61,18 +49,12 @@ public class LiveAnalysisTests
     private static async Task<Live> Open(DBActionConfiguration config, params (string Name, double Start, double End)[] actions)
     {
         string root = Directory.CreateTempSubdirectory("alralia-live").FullName;
-        Assert.True(Rx.Value);
-        if (!Application.Current!.TryFindResource("OnceColor-Grey", out _)) // as App loads them
-            Application.Current.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia")) { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
+        TestSetup.Start();
         VideoAnalyserApplication.NavigationService ??= new NavigationService();
         VideoAnalyserApplication.DialogService ??= new DialogService();
         VideoAnalyserApplication.ActionConfigRepo = new ActionConfigurationRepository(Path.Combine(root, "cfg"));
         VideoAnalyserApplication.ActionConfigRepo.AddOrUpdate(config);
-        Assert.True(Helpers.TryCreate($"Test<::sep::>local<::sep::>{root}", out var storage, _ => { }));
-        var repo = new AnalysisRepository("Test", storage!, "xml");
-        VideoAnalyserApplication.AnalysisRepos.Clear();
-        VideoAnalyserApplication.AnalysisRepos.Add(repo);
-        VideoAnalyserApplication.AnalysisRepoIndex = 0;
+        var repo = TestSetup.Projects(root);
 
         var va = DBVideoAnalysis.CreateNew();
         (va.VideoFilePath, va.ActionConfigurationId) = (Video.Value, config.Id);
@@ -84,25 +66,18 @@ public class LiveAnalysisTests
         var vm = (LiveAnalysisViewModel)view.DataContext!;
         var dialogs = new Grid();
         var window = new Window { Width = 1280, Height = 800, DataContext = vm, Content = new Grid { Children = { view, dialogs } } };
-        VideoAnalyserApplication.DialogService.SetDialogContainer(dialogs);
+        TestSetup.Dialogs(window, dialogs);
         window.Show();
         vm.OnNavigatedTo(va);
-        await Until(() => vm.VideoPlayerControl?.Player?.IsOpen == true);
+        await TestSetup.Until(() => vm.VideoPlayerControl?.Player?.IsOpen == true);
         vm.VideoPlayer.Pause();
         return new Live(window, dialogs, vm, va, repo, Path.Combine(root, va.Id + ".xml"));
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 400 && !done(); i++, await Task.Delay(25))
-            Dispatcher.UIThread.RunJobs();
-        Assert.True(done());
     }
 
     private static Task Seek(Live l, double t)
     {
         l.Vm.VideoPlayer.SetCurrentTime(t);
-        return Until(() => Math.Abs(l.Vm.CurrentVideoTime - t) < 0.01);
+        return TestSetup.Until(() => Math.Abs(l.Vm.CurrentVideoTime - t) < 0.01);
     }
 
     private static async Task<DBVideoAnalysis> Saved(Live l)
@@ -162,9 +137,9 @@ public class LiveAnalysisTests
     {
         using var l = await Open(Goal, ("First", 1, 2), ("Last", 4, 5));
         l.Vm.DeleteLastTaggedVideoActionCommand.Execute(null);
-        await Until(() => l.Dialogs.GetVisualDescendants().OfType<Button>().Any());
+        await TestSetup.Until(() => l.Dialogs.GetVisualDescendants().OfType<Button>().Any());
         Click(l.Dialogs, "MessageBoxDialog_ResultYes");
-        await Until(() => l.Va.VideoActions.Count == 1);
+        await TestSetup.Until(() => l.Va.VideoActions.Count == 1);
 
         Assert.Equal("First", Assert.Single((await Saved(l)).VideoActions).ActionName);
     }
@@ -188,7 +163,7 @@ public class LiveAnalysisTests
         using var l = await Open(Goal, ("A", 1, 2), ("B", 4, 6));
         l.Window.GetLogicalDescendants().OfType<Button>().First(b => b.Content is StackPanel p
             && p.Children.OfType<TextBlock>().Any(t => t.Text == Labels.GetLabel("ApplyTimeOffset_Title"))).Command!.Execute(null);
-        await Until(() => l.Dialogs.GetVisualDescendants().OfType<NumericUpDown>().Any());
+        await TestSetup.Until(() => l.Dialogs.GetVisualDescendants().OfType<NumericUpDown>().Any());
         l.Dialogs.GetVisualDescendants().OfType<NumericUpDown>().Single().Value = 2.5m;
         Click(l.Dialogs, "Toolbar_Label_Confirm");
 
@@ -203,16 +178,16 @@ public class LiveAnalysisTests
         using var l = await Open(config);
         await Seek(l, 2);
         l.Vm.OpenTaggingPanelAsDialogCommand.Execute(null); // the toolbar's tagging button
-        await Until(() => l.Dialogs.GetVisualDescendants().OfType<SearchActionPlayerLabelBox>().Any());
+        await TestSetup.Until(() => l.Dialogs.GetVisualDescendants().OfType<SearchActionPlayerLabelBox>().Any());
         var chip = l.Dialogs.GetVisualDescendants().OfType<Border>().First(b => b.DataContext is PlayerOrLabelViewModel { Name: "Ronaldo" });
         var at = chip.TranslatePoint(new Point(chip.Bounds.Width / 2, chip.Bounds.Height / 2), l.Window)!.Value;
         l.Window.MouseDown(at, MouseButton.Left);
         l.Window.MouseUp(at, MouseButton.Left);
         var box = l.Dialogs.GetVisualDescendants().OfType<SearchActionPlayerLabelBox>().Single();
-        await Until(() => box.SearchTextBox.IsFocused);
+        await TestSetup.Until(() => box.SearchTextBox.IsFocused);
         l.Window.KeyTextInput("oa");
         l.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
-        await Until(() => l.Vm.NowRecordingActions.Any());
+        await TestSetup.Until(() => l.Vm.NowRecordingActions.Any());
         await Seek(l, 4);
         l.Vm.StopActionRecording(l.Vm.NowRecordingActions.Single());
 

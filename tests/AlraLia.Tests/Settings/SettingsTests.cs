@@ -2,8 +2,6 @@ using System.IO;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Markup.Xaml.Styling;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Once.CoachBoard.DAL.Repositories;
 using Once.CoachBoard.Infrastructure.DatabaseModels;
@@ -27,9 +25,7 @@ public class SettingsTests
     // As App and StartApplication prepare them before any view is shown.
     private static void Prepare()
     {
-        if (!Application.Current!.TryFindResource("OnceColor-Green", out _))
-            Application.Current.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://AlraLia"))
-                { Source = new Uri("avares://AlraLia/Resources/Common/CommonResources.axaml") });
+        TestSetup.Start();
         VideoAnalyserApplication.ActionConfigRepo ??= new ActionConfigurationRepository();
     }
 
@@ -127,20 +123,14 @@ public class SettingsTests
         var overlay = new Grid();
         var window = new Window { Content = overlay };
         window.Show();
-        var dialogs = new DialogService();
-        dialogs.SetViewHolder(window);
-        dialogs.SetDialogContainer(overlay);
-        VideoAnalyserApplication.DialogService = dialogs;
+        VideoAnalyserApplication.DialogService = new DialogService();
+        TestSetup.Dialogs(window, overlay);
         var draw = new DrawViewModel { Analysis = DBVideoAnalysis.CreateNew() };
         draw.Analysis.Title = "Derby " + Guid.NewGuid().ToString("N")[..6];
         var options = new CoachBoardOptionsDialogViewModel(draw);
 
         options.NewCoachBoardProject();
-        for (int i = 0; i < 100 && options.WndCoachBoard == null; i++)
-        {
-            await Task.Delay(50);
-            Dispatcher.UIThread.RunJobs();
-        }
+        await TestSetup.Until(() => options.WndCoachBoard != null);
 
         var repository = new TrainingRepository(_ => { });
         DBTraining? training = null;
