@@ -100,6 +100,16 @@ namespace Once.VideoAnalyser.UI.Core
             return _viewHolder;
         }
 
+        public void SetViewHolder(Window viewHolder)
+        {
+            _viewHolder = viewHolder;
+        }
+
+        public void SetDialogContainer(Panel dialogContainer)
+        {
+            _dialogContainer = dialogContainer;
+        }
+
         public Window GetExtendedMessageBoxWindow()
         {
             return _extendedMessageBoxWindow;
