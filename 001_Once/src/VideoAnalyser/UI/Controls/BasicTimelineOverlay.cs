@@ -5,6 +5,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Once.Drawing.Timeline;
+using Once.VideoAnalyser.UI.Views.Draw;
 
 namespace Once.VideoAnalyser.UI.Controls;
 
@@ -19,9 +20,6 @@ public sealed class BasicTimelineOverlay : Control, IDisposable
     public const double SnapShare = 0.01;
     /// <summary>How near (in seconds) a click must fall to a pause to set the playhead on it.</summary>
     public const double PauseNearSeconds = 0.25;
-    /// <summary>The least height of the timeline dock, and the share of the view it may take at most.</summary>
-    public const double MinDockHeight = 120;
-    public const double MaxDockShare = 0.6;
     private const double DotRadius = 3.5;
 
     public const string StaticColour = "#FFA726";
@@ -93,7 +91,7 @@ public sealed class BasicTimelineOverlay : Control, IDisposable
     }
 
     /// <summary>The pause a seek to <paramref name="clip"/> lands on, or null.</summary>
-    public static PauseInterval? SeekLandingPause(PauseTimeline pauses, double clip) => pauses?.At(clip);
+    public static PauseInterval? SeekLandingPause(PauseTimeline pauses, double clip) => pauses.At(clip);
 
     /// <summary>The marker time a raw seek snaps to: the nearest one inside the bar's range and within the snap distance.</summary>
     public static double? SeekSnapTarget(IEnumerable<double> snapTimes, double raw, double minTime, double maxTime)
@@ -110,12 +108,12 @@ public sealed class BasicTimelineOverlay : Control, IDisposable
     }
 
     /// <summary>A snapped seek time, moved onto the start of the pause it falls in.</summary>
-    public static double SeekSnapTime(PauseTimeline pauses, double target) => pauses?.At(target)?.Video ?? target;
+    public static double SeekSnapTime(PauseTimeline pauses, double target) => pauses.At(target)?.Video ?? target;
 
     /// <summary>The stored dock height, held between the least height and the share of the view it may take.</summary>
     public static double ClampTimelineDockHeight(double stored, double viewHeight)
     {
-        double max = Math.Max(MinDockHeight, viewHeight * MaxDockShare);
-        return Math.Clamp(double.IsFinite(stored) ? stored : MinDockHeight, MinDockHeight, max);
+        double max = Math.Max(DrawView.TimelineDockMinPx, viewHeight * DrawView.TimelineDockMaxShare);
+        return Math.Clamp(double.IsFinite(stored) ? stored : DrawView.TimelineDockDefaultPx, DrawView.TimelineDockMinPx, max);
     }
 }

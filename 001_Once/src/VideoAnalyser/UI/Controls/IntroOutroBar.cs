@@ -28,7 +28,6 @@ public sealed class IntroOutroBar : Control
 
     private static readonly Stopwatch SharedClock = Stopwatch.StartNew();
     private static readonly IBrush Track = new SolidColorBrush(Color.FromRgb(0x3A, 0x3A, 0x3A));
-    private static readonly IBrush Span = new SolidColorBrush(Color.FromRgb(0x4C, 0xAF, 0x50));
     private static readonly IBrush Focus = new SolidColorBrush(Color.FromRgb(0x8B, 0xC3, 0x4A));
     private static readonly IBrush Marker = Brushes.White;
 
@@ -297,8 +296,8 @@ public sealed class IntroOutroBar : Control
         {
             var intro = new Rect(track.Left, track.Top, Math.Max(0, IntroHandleX() - track.Left), track.Height);
             var outro = new Rect(OutroHandleX(), track.Top, Math.Max(0, track.Right - OutroHandleX()), track.Height);
-            context.FillRectangle(FocusedEnd == true ? Focus : Span, intro, 3);
-            context.FillRectangle(FocusedEnd == false ? Focus : Span, outro, 3);
+            context.FillRectangle(FocusedEnd == true ? Focus : SidebarBuilder.Rim, intro, 3);
+            context.FillRectangle(FocusedEnd == false ? Focus : SidebarBuilder.Rim, outro, 3);
             if (ShownRange(IntroRange) is not null) context.FillRectangle(Marker, new Rect(IntroHandleX() - 1, track.Top - 4, 2, track.Height + 8));
             if (ShownRange(OutroRange) is not null) context.FillRectangle(Marker, new Rect(OutroHandleX() - 1, track.Top - 4, 2, track.Height + 8));
         }
@@ -369,7 +368,7 @@ public sealed class IntroOutroBar : Control
         {
             var size = Bounds.Size;
             context.FillRectangle(Track, new Rect(size), 3);
-            if (Selected) context.DrawRectangle(new Pen(Span, 1), new Rect(size).Deflate(0.5), 3);
+            if (Selected) context.DrawRectangle(new Pen(SidebarBuilder.Rim, 1), new Rect(size).Deflate(0.5), 3);
             // Progress 1 is the shown look; an intro plays from 0 up, an outro from 1 down.
             double t = _playFrom is { } from ? Math.Clamp((SharedClock.Elapsed - from).TotalSeconds / PlaySeconds, 0, 1) : 1;
             double shown = _intro ? t : 1 - t;

@@ -43,10 +43,10 @@ internal sealed partial class SidebarBuilder
     private static readonly IBrush EdgeMuted = Solid(0x8A, 0x8C, 0x8E);
     private static readonly IBrush EdgePopup = PopupFace;
     private static readonly IBrush EdgePopupRim = FaceBorder;
-    private static readonly IBrush EdgeKeyRim = RimFallback;
+    private static IBrush EdgeKeyRim => Rim;
 
     // Marks and accents.
-    private static readonly IBrush Accent = RimFallback;
+    private static IBrush Accent => Rim;
     private static readonly IBrush Dim = Solid(0x5A, 0x5C, 0x5E);
     private static readonly IBrush Hint = Solid(0xA6, 0xAB, 0xAE);
     private static readonly IBrush MarkBrush = Brushes.Gainsboro;

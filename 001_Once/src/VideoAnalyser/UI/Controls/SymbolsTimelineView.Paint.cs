@@ -7,8 +7,6 @@ namespace Once.VideoAnalyser.UI.Controls;
 
 partial class SymbolsTimelineView
 {
-    private static readonly SKFont PaintFont = new(TimelineUi.Typeface, 11f);
-
     /// <summary>
     /// Paints one snapshot: the ruler with its ticks and bands, then row by row the rail, the clip
     /// bar with its keys and the effect clips, then the snap line, the rubber band and the playhead.
@@ -21,7 +19,7 @@ partial class SymbolsTimelineView
             obt = this,
             canvas = canvas,
             paint = paint,
-            font = PaintFont,
+            font = LabelFont,
             widthPx = (float)snap.Width,
             openBoxes = OpenPauseEdges(Options.PauseInRuler, snap.Bands, RailWidthPx).Select(band => (band.X0, band.X1)).ToList(),
         };
@@ -36,7 +34,7 @@ partial class SymbolsTimelineView
             paint.Color = TimelineColors.Tick;
             canvas.DrawRect(new SKRect((float)x, ruler - 6, (float)x + 1, ruler), paint);
             paint.Color = TimelineColors.Text;
-            canvas.DrawText(text, (float)x + 2, ruler - 8, SKTextAlign.Left, PaintFont, paint);
+            canvas.DrawText(text, (float)x + 2, ruler - 8, SKTextAlign.Left, LabelFont, paint);
         }
         foreach (var band in snap.Bands.Where(band => !band.Collapsed))
         {
@@ -66,7 +64,7 @@ partial class SymbolsTimelineView
                 var bar = new SKRect((float)clip.X0, top + 4, (float)clip.X1, top + rowHeight - 4);
                 if (bar.Width > 0) painter.DrawClipBar(clip, bar);
                 paint.Color = TimelineColors.Text;
-                canvas.DrawText(clip.Detail.Length > 0 ? clip.Detail : clip.Label, 6, top + rowHeight / 2 + 4, SKTextAlign.Left, PaintFont, paint);
+                canvas.DrawText(clip.Detail.Length > 0 ? clip.Detail : clip.Label, 6, top + rowHeight / 2 + 4, SKTextAlign.Left, LabelFont, paint);
             }
             foreach (var effect in row.EffectClips)
             {
@@ -124,13 +122,13 @@ partial class SymbolsTimelineView
         }
         if (snap.Hover is { } hover)
         {
-            float pillWidth = PaintFont.MeasureText(hover.Text) + 10;
+            float pillWidth = LabelFont.MeasureText(hover.Text) + 10;
             painter.DrawHoverPill(new SKRect((float)hover.X, (float)hover.Y - 18, (float)hover.X + pillWidth, (float)hover.Y), hover.Text);
         }
         paint.Color = TimelineColors.Playhead;
         canvas.DrawRect(new SKRect((float)snap.PlayheadX - 1, 0, (float)snap.PlayheadX + 1, height), paint);
         if (snap.PlayheadLabel.Length > 0)
-            canvas.DrawText(snap.PlayheadLabel, (float)snap.PlayheadX + 4, 12, SKTextAlign.Left, PaintFont, paint);
+            canvas.DrawText(snap.PlayheadLabel, (float)snap.PlayheadX + 4, 12, SKTextAlign.Left, LabelFont, paint);
     }
 
     /// <summary>The painter's state for one repaint, and the bar details it draws.</summary>

@@ -1,5 +1,5 @@
-using System.Globalization;
 using Once.Drawing.Timeline;
+using Once.VideoAnalyser.UI.Controls;
 using SkiaSharp;
 
 namespace Once.VideoAnalyser.UI.Hud;
@@ -10,8 +10,6 @@ namespace Once.VideoAnalyser.UI.Hud;
 /// </summary>
 internal static class SpeedBadge
 {
-    private static readonly SKColor Slow = new(0x29, 0xB6, 0xF6);
-    private static readonly SKColor Fast = new(0xFF, 0xA7, 0x26);
     private const float TextRel = 0.03f;
 
     /// <summary>The speed segment under the video time, or null where the video plays at its own speed.</summary>
@@ -24,10 +22,11 @@ internal static class SpeedBadge
     public static void Draw(SKCanvas canvas, SKSize hud, SpeedSegment segment, bool withValue, bool withColor)
     {
         float size = hud.Height * TextRel;
-        string text = withValue ? segment.Rate.ToString("0.##", CultureInfo.CurrentCulture) + "×" : segment.Rate < 1 ? "◀◀" : "▶▶";
+        var kind = Bands.KindOf(segment);
+        string text = withValue ? Bands.Label(segment) : kind == BandKind.Slow ? "◀◀" : "▶▶";
         using var font = new SKFont { Size = size };
-        using var paint = new SKPaint { Color = SKColors.White, IsAntialias = true };
-        using var back = new SKPaint { Color = withColor ? (segment.Rate < 1 ? Slow : Fast) : new SKColor(0, 0, 0, 170), IsAntialias = true };
+        using var paint = new SKPaint { Color = withColor ? TimelineColors.Band(kind).Key : SKColors.White, IsAntialias = true };
+        using var back = new SKPaint { Color = withColor ? TimelineColors.StripSpeed(kind) : new SKColor(0, 0, 0, 170), IsAntialias = true };
         float width = font.MeasureText(text) + size;
         float margin = size * 0.6f;
         var rect = new SKRect(hud.Width - margin - width, margin, hud.Width - margin, margin + size * 1.6f);
