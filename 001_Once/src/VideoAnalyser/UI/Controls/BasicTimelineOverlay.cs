@@ -17,16 +17,16 @@ namespace Once.VideoAnalyser.UI.Controls;
 public sealed class BasicTimelineOverlay : Control, IDisposable
 {
     /// <summary>How near (in share of the seek bar's range) a seek must come to a marker to snap to it.</summary>
-    public const double SnapShare = 0.01;
+    private const double SnapShare = 0.01;
     /// <summary>How near (in seconds) a click must fall to a pause to set the playhead on it.</summary>
-    public const double PauseNearSeconds = 0.25;
+    private const double PauseNearSeconds = 0.25;
     private const double DotRadius = 3.5;
 
-    public const string StaticColour = "#FFA726";
-    public const string DynamicColour = "#29B6F6";
-    public const string PauseColour = "#FFFFFF";
-    public const string EmptyPauseColour = "#9E9E9E";
-    public const string OpenPauseColour = "#23D186";
+    private const string StaticColour = "#FFA726";
+    private const string DynamicColour = "#29B6F6";
+    private const string PauseColour = "#FFFFFF";
+    private const string EmptyPauseColour = "#9E9E9E";
+    private const string OpenPauseColour = "#23D186";
 
     /// <summary>The seek bar's track in this overlay's coordinates: the times at its two ends and their x.</summary>
     public readonly record struct SeekBarAxis(double MinTime, double MaxTime, double MinX, double MaxX)

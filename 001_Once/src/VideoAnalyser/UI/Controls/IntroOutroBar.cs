@@ -18,11 +18,11 @@ namespace Once.VideoAnalyser.UI.Controls;
 public sealed class IntroOutroBar : Control
 {
     /// <summary>The width of the icon slot at each end, where the style button sits.</summary>
-    public const double IconSlotPx = 24;
+    private const double IconSlotPx = 24;
     /// <summary>The hold after a preview's last frame, so the end look is seen.</summary>
-    public const double PreviewHold = 0.5;
+    private const double PreviewHold = 0.5;
     /// <summary>One arrow-key step of the seconds.</summary>
-    public const double StepSeconds = 0.1;
+    private const double StepSeconds = 0.1;
     private const double HandleHitPx = 6;
     private const double DragStartPx = 3;
 

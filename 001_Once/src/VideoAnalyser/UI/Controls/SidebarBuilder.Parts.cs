@@ -87,9 +87,9 @@ internal sealed partial class SidebarBuilder
     /// <summary>The keys of the component sections: those a symbol page builds per edit group, each titled with the part it changes.</summary>
     private static readonly string[] ComponentKeys = new[]
     {
-        Once.Drawing.Editing.EditGroup.Node, Once.Drawing.Editing.EditGroup.Appearance, Once.Drawing.Editing.EditGroup.Text,
-        Once.Drawing.Editing.EditGroup.Number, Once.Drawing.Editing.EditGroup.Image, Once.Drawing.Editing.EditGroup.Line,
-        Once.Drawing.Editing.EditGroup.Fill, Once.Drawing.Editing.EditGroup.Other,
+        EditGroup.Node, EditGroup.Appearance, EditGroup.Text,
+        EditGroup.Number, EditGroup.Image, EditGroup.Line,
+        EditGroup.Fill, EditGroup.Other,
     }.Select(group => group.ToString()).ToArray();
 
     /// <summary>
@@ -217,13 +217,13 @@ internal sealed partial class SidebarBuilder
             double shortest = double.MaxValue, longest = 0;
             foreach (var pauses in actions)
             {
-                if (pauses is null || pauses.Count == 0) continue;
+                if (pauses.Count == 0) continue;
                 withPauses++;
                 foreach (var pause in pauses)
                 {
                     count++;
-                    shortest = System.Math.Min(shortest, pause.Duration);
-                    longest = System.Math.Max(longest, pause.Duration);
+                    shortest = Math.Min(shortest, pause.Duration);
+                    longest = Math.Max(longest, pause.Duration);
                 }
             }
             return count == 0 ? new PausesNow() : new PausesNow { Count = count, Actions = withPauses, Shortest = shortest, Longest = longest };
@@ -232,14 +232,14 @@ internal sealed partial class SidebarBuilder
         /// <summary>These pauses together with another set's.</summary>
         public PausesNow With(PausesNow other)
         {
-            if (other is null || other.Count == 0) return this;
+            if (other.Count == 0) return this;
             if (Count == 0) return other;
             return new PausesNow
             {
                 Count = Count + other.Count,
                 Actions = Actions + other.Actions,
-                Shortest = System.Math.Min(Shortest, other.Shortest),
-                Longest = System.Math.Max(Longest, other.Longest),
+                Shortest = Math.Min(Shortest, other.Shortest),
+                Longest = Math.Max(Longest, other.Longest),
             };
         }
     }

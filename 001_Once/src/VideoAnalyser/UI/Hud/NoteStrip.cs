@@ -14,12 +14,12 @@ namespace Once.VideoAnalyser.UI.Hud;
 public sealed class NoteStrip : IDisposable
 {
     /// <summary>The setting that holds the strip's font size, in percent of the base size.</summary>
-    public const string SizeKey = "NoteStripFontSize";
-    public const int DefaultSize = 100;
-    public const int MinSize = 50;
-    public const int MaxSize = 300;
+    private const string SizeKey = "NoteStripFontSize";
+    private const int DefaultSize = 100;
+    private const int MinSize = 50;
+    private const int MaxSize = 300;
     /// <summary>How long the strip takes to fade in, in seconds.</summary>
-    public const double FadeSeconds = 0.3;
+    private const double FadeSeconds = 0.3;
     private const float BaseTextRel = 0.028f;
     private const float PadRel = 0.6f;
     private const int MaxLines = 2;
