@@ -7,7 +7,6 @@ using Once.Drawing;
 using Once.Drawing.Editing;
 using Once.Drawing.Effects;
 using Once.Drawing.Symbols.Compounds;
-using Once.VideoAnalyser.Localization;
 using Once.VideoAnalyser.UI.DrawingSymbols;
 using Once.VideoAnalyser.UI.DrawingSymbols.Creation;
 using Once.VideoAnalyser.UI.Views.Draw.Toolbar;
@@ -59,7 +58,7 @@ internal static class SymbolMenu
         foreach (var entry in entries)
         {
             var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-            header.Children.Add(new TextBlock { Text = Text(entry.Action), VerticalAlignment = VerticalAlignment.Center });
+            header.Children.Add(new TextBlock { Text = SidebarBuilder.LabelOf(entry.Action), VerticalAlignment = VerticalAlignment.Center });
             if (entry.IsSwitch)
                 header.Children.Add(new TextBlock { Text = entry.SwitchOn ? "●" : "○", VerticalAlignment = VerticalAlignment.Center });
             var item = new MenuItem { Header = header, IsEnabled = entry.Enabled, Tag = entry.Action.Key };
@@ -77,13 +76,6 @@ internal static class SymbolMenu
         return menu;
     }
 
-    private static string Text(EditProperty property)
-    {
-        if (property.LabelKey is null) return property.Name;
-        string label = Labels.GetLabel(property.LabelKey);
-        return string.IsNullOrEmpty(label) ? property.Name : label;
-    }
-
     private static SymbolMenuEntry DocumentEntry(string key, string name, string labelKey, string icon, Action run, bool enabled) =>
         new(new ActionEditProperty(key, name, run) { LabelKey = labelKey }, icon, fromDocument: true, enabled: enabled);
 
@@ -94,8 +86,8 @@ internal static class SymbolMenu
         // An effect's actions are offered only where the licence allows that effect.
         for (int i = 0; i < symbol.Effects.Count; i++)
             if (canEffect(symbol.Effects[i]))
-            foreach (var property in symbol.Effects[i].GetEditProperties())
-                if (property is ActionEditProperty action)
-                    yield return new ActionEditProperty($"fx:{i}:{action.Key}", action.Name, action.Run) { LabelKey = action.LabelKey };
+                foreach (var property in symbol.Effects[i].GetEditProperties())
+                    if (property is ActionEditProperty action)
+                        yield return new ActionEditProperty($"fx:{i}:{action.Key}", action.Name, action.Run) { LabelKey = action.LabelKey };
     }
 }

@@ -27,7 +27,7 @@ public sealed class NoteStrip : IDisposable
     private static int? _shown;
     private readonly SKPaint _text = new() { Color = SKColors.White, IsAntialias = true };
     private readonly SKPaint _band = new() { Color = new SKColor(0, 0, 0, 170) };
-    private readonly SKFont _font = new() { Embolden = false };
+    private readonly SKFont _font = new();
 
     /// <summary>The font size in percent: the one being shown while the slider moves, else the stored one.</summary>
     public static int SizeSetting()
