@@ -135,10 +135,7 @@ internal sealed partial class SidebarBuilder
         ApplyEdit(property, () => property.SetBoxed(!(property.GetBoxed() is true)), property.Key, false);
 
     /// <summary>The value a binding shows when the selected drawings disagree, so no one value can be shown.</summary>
-    private sealed class BindingUnset
-    {
-        public static readonly BindingUnset Value = new();
-    }
+    private sealed class BindingUnset;
 
     /// <summary>The tooltip of a text alignment button.</summary>
     private static string SwitchAlignment(string key) => Localized("TextAlignment_" + key);
@@ -375,7 +372,7 @@ internal sealed partial class SidebarBuilder
         public bool KeyFocus;
 
         /// <summary>Commits a value to the bound property, as one edit.</summary>
-        public void Write(object value) => Builder?.Commit(this, value);
+        public void Write(object value) => Builder.Commit(this, value);
 
         /// <summary>Stops the binding: refreshes no longer reach its control.</summary>
         public void Unwatch() => Put = null;
