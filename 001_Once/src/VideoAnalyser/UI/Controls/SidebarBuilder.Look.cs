@@ -37,7 +37,7 @@ internal sealed partial class SidebarBuilder
     private static readonly IBrush PopupFieldHover = Solid(0x40, 0x42, 0x44);
 
     // The intro/outro strip.
-    private static readonly IBrush EdgePill = Solid(0x33, 0x35, 0x37);
+    private static readonly IBrush EdgePill = PopupField;
     private static readonly IBrush EdgeHover = FaceHover;
     private static readonly IBrush EdgeLabel = Brushes.Gainsboro;
     private static readonly IBrush EdgeMuted = Solid(0x8A, 0x8C, 0x8E);

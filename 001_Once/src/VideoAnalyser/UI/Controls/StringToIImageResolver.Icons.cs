@@ -3,8 +3,8 @@ using System.Collections.Generic;
 namespace Once.VideoAnalyser.UI.Controls
 {
     /// <summary>
-    /// The vector icons: each key maps to plain path data on a 24x24 grid (simple shapes, not the
-    /// product art). Keys are used as "Key" or "Key|ColorResource".
+    /// The vector icons: each key maps to path data on a 24x24 grid. Keys are used as "Key" or
+    /// "Key|ColorResource".
     /// </summary>
     public static partial class StringToIImageResolver
     {
