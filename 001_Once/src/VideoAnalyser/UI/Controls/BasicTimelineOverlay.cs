@@ -5,6 +5,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Once.Drawing.Timeline;
+using Once.VideoAnalyser.UI.Views.Draw;
 
 namespace Once.VideoAnalyser.UI.Controls;
 
@@ -16,19 +17,16 @@ namespace Once.VideoAnalyser.UI.Controls;
 public sealed class BasicTimelineOverlay : Control, IDisposable
 {
     /// <summary>How near (in share of the seek bar's range) a seek must come to a marker to snap to it.</summary>
-    public const double SnapShare = 0.01;
+    private const double SnapShare = 0.01;
     /// <summary>How near (in seconds) a click must fall to a pause to set the playhead on it.</summary>
-    public const double PauseNearSeconds = 0.25;
-    /// <summary>The least height of the timeline dock, and the share of the view it may take at most.</summary>
-    public const double MinDockHeight = 120;
-    public const double MaxDockShare = 0.6;
+    private const double PauseNearSeconds = 0.25;
     private const double DotRadius = 3.5;
 
-    public const string StaticColour = "#FFA726";
-    public const string DynamicColour = "#29B6F6";
-    public const string PauseColour = "#FFFFFF";
-    public const string EmptyPauseColour = "#9E9E9E";
-    public const string OpenPauseColour = "#23D186";
+    private const string StaticColour = "#FFA726";
+    private const string DynamicColour = "#29B6F6";
+    private const string PauseColour = "#FFFFFF";
+    private const string EmptyPauseColour = "#9E9E9E";
+    private const string OpenPauseColour = "#23D186";
 
     /// <summary>The seek bar's track in this overlay's coordinates: the times at its two ends and their x.</summary>
     public readonly record struct SeekBarAxis(double MinTime, double MaxTime, double MinX, double MaxX)
@@ -93,7 +91,7 @@ public sealed class BasicTimelineOverlay : Control, IDisposable
     }
 
     /// <summary>The pause a seek to <paramref name="clip"/> lands on, or null.</summary>
-    public static PauseInterval? SeekLandingPause(PauseTimeline pauses, double clip) => pauses?.At(clip);
+    public static PauseInterval? SeekLandingPause(PauseTimeline pauses, double clip) => pauses.At(clip);
 
     /// <summary>The marker time a raw seek snaps to: the nearest one inside the bar's range and within the snap distance.</summary>
     public static double? SeekSnapTarget(IEnumerable<double> snapTimes, double raw, double minTime, double maxTime)
@@ -110,12 +108,12 @@ public sealed class BasicTimelineOverlay : Control, IDisposable
     }
 
     /// <summary>A snapped seek time, moved onto the start of the pause it falls in.</summary>
-    public static double SeekSnapTime(PauseTimeline pauses, double target) => pauses?.At(target)?.Video ?? target;
+    public static double SeekSnapTime(PauseTimeline pauses, double target) => pauses.At(target)?.Video ?? target;
 
     /// <summary>The stored dock height, held between the least height and the share of the view it may take.</summary>
     public static double ClampTimelineDockHeight(double stored, double viewHeight)
     {
-        double max = Math.Max(MinDockHeight, viewHeight * MaxDockShare);
-        return Math.Clamp(double.IsFinite(stored) ? stored : MinDockHeight, MinDockHeight, max);
+        double max = Math.Max(DrawView.TimelineDockMinPx, viewHeight * DrawView.TimelineDockMaxShare);
+        return Math.Clamp(double.IsFinite(stored) ? stored : DrawView.TimelineDockDefaultPx, DrawView.TimelineDockMinPx, max);
     }
 }

@@ -37,16 +37,16 @@ internal sealed partial class SidebarBuilder
     private static readonly IBrush PopupFieldHover = Solid(0x40, 0x42, 0x44);
 
     // The intro/outro strip.
-    private static readonly IBrush EdgePill = Solid(0x33, 0x35, 0x37);
+    private static readonly IBrush EdgePill = PopupField;
     private static readonly IBrush EdgeHover = FaceHover;
     private static readonly IBrush EdgeLabel = Brushes.Gainsboro;
     private static readonly IBrush EdgeMuted = Solid(0x8A, 0x8C, 0x8E);
     private static readonly IBrush EdgePopup = PopupFace;
     private static readonly IBrush EdgePopupRim = FaceBorder;
-    private static readonly IBrush EdgeKeyRim = RimFallback;
+    private static IBrush EdgeKeyRim => Rim;
 
     // Marks and accents.
-    private static readonly IBrush Accent = RimFallback;
+    private static IBrush Accent => Rim;
     private static readonly IBrush Dim = Solid(0x5A, 0x5C, 0x5E);
     private static readonly IBrush Hint = Solid(0xA6, 0xAB, 0xAE);
     private static readonly IBrush MarkBrush = Brushes.Gainsboro;
