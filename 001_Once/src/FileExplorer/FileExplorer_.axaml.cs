@@ -337,6 +337,8 @@ public partial class FileExplorer_ : UserControl
         Func<FileEntry, bool> infoCondition = infoFfmpegCondition;
         Action<FileEntry> infoExecution = infoFfmpegExecution;
         internalAdditionalFileOperations.Add((infoCondition, infoExecution));
+
+        internalAdditionalFileOperations.Add((entry => true, ConfigureRenameEvents));
     }
 
     private const string videoFileSVG = "M2,2 L14,2 L14,18 L2,18 Z M16,6 L22,3 L22,17 L16,14 Z";

@@ -326,7 +326,7 @@ namespace FileExplorer
             // for example, 2 of 4 done gives 0.5.
             for (int i = 0; i < count; i++)
             {
-                await MoveCopySingleLocal(list[i], destinationPath, isCopy, false);
+                await MoveCopySingleLocal(list[i], destinationPath.Append(await AlternativeName(storageInterface, list[i].Path.Name, list[i].IsDirectory, destinationPath, false)), isCopy, false);
                 UpdateProgress((double)(i + 1) / count);
             }
 

@@ -137,6 +137,22 @@ public class ProjectsTests
         Assert.Equal(["Foul", "Goal", "Save"], both.VideoActions.Select(a => a.ActionName).Order());
     }
 
+    [AvaloniaFact]
+    public async Task SearchingAPlayerFindsTheProjectsWhoseActionsNameHim()
+    {
+        var repo = UseFolder(Dir());
+        var derby = Project("Derby", "Goal");
+        derby.VideoActions[0].PlayersAndLabels.Add("Rossi");
+        await repo.Save(derby, new StoragePath(["derby.xml"]));
+        await repo.Save(Project("Cup", "Goal"), new StoragePath(["cup.xml"]));
+        var (_, w) = Show();
+        await Row(w, "Cup");
+
+        (await Find<TextBox>(w, b => b.Watermark == "Search")).Text = "rossi";
+        await TestSetup.Until(() => w.GetVisualDescendants().OfType<Control>().Where(c => c.IsEffectivelyVisible)
+            .Select(c => (c.DataContext as FileEntry)?.DisplayName).OfType<string>().Distinct().SequenceEqual(["Derby"]));
+    }
+
     private static MenuItem Item(IEnumerable<object> items, string label) => items.OfType<MenuItem>().Single(m => (string)m.Header! == label);
 
     [AvaloniaFact]

@@ -1,5 +1,6 @@
 using System.IO;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
@@ -55,6 +56,43 @@ public class FileExplorerTests
         Assert.True(File.Exists(Path.Combine(root, ".trash", "a.mp4")));
         Assert.True(FileExplorer_.DeletesOutright(new StoragePath(".trash", "a.mp4")));
         Assert.False(FileExplorer_.DeletesOutright(new StoragePath("Games")));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task PastingInTheSameFolderCopiesAFileAndAFolderUnderFreeNames()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(root, "a.mp4"), "x");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(root, "Games")).FullName, "b.mp4"), "y");
+        var explorer = new FileExplorer_();
+        var w = new Window { Content = explorer, Width = 900, Height = 600 };
+        w.Show();
+        await explorer.LoadStorageInterface(new LocalInterface("Mine", root));
+
+        explorer.Copy([Row(w, "a.mp4"), Row(w, "Games")], true);
+        await explorer.Paste();
+        Assert.Equal("x", File.ReadAllText(Path.Combine(root, "a (2).mp4")));
+        Assert.Equal("y", File.ReadAllText(Path.Combine(root, "Games (2)", "b.mp4")));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task TheRenameBoxTakesTypedKeys()
+    {
+        var explorer = new FileExplorer_();
+        var w = new Window { Content = explorer, Width = 900, Height = 600 };
+        w.Show();
+        await explorer.LoadStorageInterface(new LocalInterface("Mine", Directory.CreateTempSubdirectory().FullName));
+
+        await explorer.CreateNewFolder();
+        Row(w, "New folder");
+        var box = w.GetVisualDescendants().OfType<TextBox>().Single(b => b.IsVisible && b.Text == "New folder");
+        // The desktop platforms turn a key into text only when nothing handled its KeyDown.
+        var key = new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.G };
+        box.RaiseEvent(key);
+        if (!key.Handled) w.KeyTextInput("G");
+        Assert.Equal("G", box.Text);
         w.Close();
     }
 }

@@ -961,8 +961,9 @@ namespace Once.VideoAnalyser.UI.Views.Projects
 				copySubmenu.Items.Add(AddToContextMenu(
 					repoName,
 					"",
-					() =>
+					async () =>
 					{
+						await repo.Connect();
 						projectExplorer.TransferSelectedFilesBetweenInterfaces(repo.GetStorageInterface());
 					}));
 
@@ -974,6 +975,7 @@ namespace Once.VideoAnalyser.UI.Views.Projects
 					{
 						// The source is deleted only when the transfer reports success. A failed
 						// move leaves the originals in place.
+						await repo.Connect();
 						if (await projectExplorer.TransferSelectedFilesBetweenInterfaces(repo.GetStorageInterface()))
 						{
 							projectExplorer.DeleteSelected();
@@ -1248,8 +1250,8 @@ namespace Once.VideoAnalyser.UI.Views.Projects
 		}
 
 		/// <summary>
-		/// Reads the header and stores the result in the entry's tag. Later menus, filters, search
-		/// and opening rely on that tag.
+		/// Reads the project with its actions and stores the result in the entry's tag. Later menus,
+		/// filters, search and opening rely on that tag.
 		/// </summary>
 		private async Task<bool> ProjectXMLTestAsync(FileEntry fileEntry)
 		{
@@ -1262,28 +1264,17 @@ namespace Once.VideoAnalyser.UI.Views.Projects
 			   return false;
 
 
-			// Read only the header block of the file
+			// Read the whole file: the search looks into its actions
 			try
 			{
-				var dbanalysis = await LoadDBVideoAnalysisFromPath(fileEntry.Item.Path, false);
+				var dbanalysis = await LoadDBVideoAnalysisFromPath(fileEntry.Item.Path, true);
 				fileEntry.Tag = dbanalysis;
 
 				return dbanalysis != null;
 			}
-			// If that fails, load the whole file
 			catch
 			{
-				try
-				{
-					var dbanalysis = await LoadDBVideoAnalysisFromPath(fileEntry.Item.Path, true);
-					fileEntry.Tag = dbanalysis;
-
-					return fileEntry.Tag != null;
-				}
-				catch
-				{
-					return false;
-				}
+				return false;
 			}
 		}
 
@@ -1740,7 +1731,7 @@ namespace Once.VideoAnalyser.UI.Views.Projects
 			{
 				Height = 64, // Fixed height
 				Background = this.FindResource("OnceColor-Grey") as IBrush,
-				ColumnDefinitions = new ColumnDefinitions("*, auto")
+				ColumnDefinitions = new ColumnDefinitions("*, auto, auto")
 			};
 
 			// ------------------------------
@@ -1826,6 +1817,7 @@ namespace Once.VideoAnalyser.UI.Views.Projects
 
 			actioGrid.Children.Add(openButton);
 			Grid.SetColumn(actioGrid, 2);
+			mainGrid.Children.Add(actioGrid);
 
 			return mainGrid;
 		}
@@ -2735,7 +2727,7 @@ namespace Once.VideoAnalyser.UI.Views.Projects
 		/// A drop onto the tab that is already selected is ignored, so files are never copied onto
 		/// their own location.
 		/// </summary>
-		private void OnTabDrop(object? sender, DragEventArgs e)
+		private async void OnTabDrop(object? sender, DragEventArgs e)
 		{
 			if (!e.DataTransfer.Formats.Contains(FileExplorer_.DragAndDropFormat))
 				return;
@@ -2752,6 +2744,7 @@ namespace Once.VideoAnalyser.UI.Views.Projects
 				return;
 
 
+			await ar.Connect();
 			var destInterface = ar?.GetStorageInterface();
 
 			if (destInterface != null)
