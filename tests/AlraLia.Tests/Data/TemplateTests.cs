@@ -45,7 +45,7 @@ public class TemplateTests
         string dir = Path.Combine(AnalysisFileTests.Dir(), "configurations");
 
         DBActionConfiguration seeded = Assert.Single(new ActionConfigurationRepository(dir).GetAll());
-        Assert.Equal("Shot:Attacking:StartStop:S,Tackle:Defending:AddPast:T,Timeout:Other:AddPast:",
+        Assert.Equal("Shot:Attacking:Continuous:S,Tackle:Defending:Singleclick:T,Timeout:Other:Singleclick:",
             string.Join(",", seeded.Actions.Select(a => $"{a.Name}:{a.ActionType}:{a.RecordingType}:{a.RecordingHotkey}")));
         Assert.Equal(["Anna"], seeded.PlayersAndLabels.Select(p => p.Name));
         Assert.Equal(3, seeded.CategoryNames.Count);

@@ -118,6 +118,21 @@ public class LiveAnalysisTests
     }
 
     [AvaloniaFact]
+    public async Task SeededTemplatesTagAClipOrRecordAtThePlayhead()
+    {
+        var config = Config(("Tackle", ActionType.Defending, "T"), ("Shot", ActionType.Attacking, "S"));
+        (config.Actions[0].RecordingType, config.Actions[1].RecordingType) = (ActionRecordingType.AddPast, ActionRecordingType.StartStop); // as the seed writes them
+        using var l = await Open(config);
+        await Seek(l, 5);
+        l.Window.KeyPress(Key.T, RawInputModifiers.None, PhysicalKey.T, "t");
+        l.Window.KeyPress(Key.S, RawInputModifiers.None, PhysicalKey.S, "s");
+        await Seek(l, 7);
+        l.Window.KeyPress(Key.S, RawInputModifiers.None, PhysicalKey.S, "s");
+
+        Assert.Equal([("Tackle", 1.0, 9.0), ("Shot", 5.0, 7.0)], l.Va.VideoActions.Select(a => (a.ActionName, Math.Round(a.StartTime, 2), Math.Round(a.EndTime, 2))));
+    }
+
+    [AvaloniaFact]
     public async Task EditingAnActionsNameAndTimesIsSavedWhenTheEditorCloses()
     {
         using var l = await Open(Goal, ("Goal", 1, 3));
@@ -155,6 +170,19 @@ public class LiveAnalysisTests
         Assert.Equal(other.Id, l.Va.ActionConfigurationId);
         Assert.Equal(["Shot", "Block"], l.Vm.ActionList.Select(t => t.Name));
         Assert.Equal("Goal", Assert.Single(l.Vm.TaggedVideoActions).ActionName);
+    }
+
+    [AvaloniaFact]
+    public async Task AfterReplacingTheConfigurationOnlyTheNewTemplatesHotkeysTag()
+    {
+        using var l = await Open(Config(("Goal", ActionType.Attacking, "G")));
+        var other = Config(("Shot", ActionType.Attacking, "S"));
+        VideoAnalyserApplication.ActionConfigRepo.AddOrUpdate(other);
+        new ReplaceAnalysisConfigurationDialogViewModel(l.Vm) { SelectedActionConfiguration = other }.ReplaceActionConfigurationCommand.Execute(null);
+        l.Window.KeyPress(Key.G, RawInputModifiers.None, PhysicalKey.G, "g");
+        l.Window.KeyPress(Key.S, RawInputModifiers.None, PhysicalKey.S, "s");
+
+        Assert.Equal("Shot", Assert.Single(l.Vm.NowRecordingActions).ActionName);
     }
 
     [AvaloniaFact]

@@ -19,11 +19,12 @@ public class EditStringControl : DialogBase
     private TextBox? textBox;
     private readonly string? startString;
     private readonly bool centerTextBoxText;
+    private readonly bool canSaveTest;
 
     // If the user presses Escape, the starting value is confirmed
     public EditStringControl(string title, string? startString, Action<string> onConfirm,
         Action<string> log, Action? onCancel = null, string onConfirmButtonText = "Done",
-        string onCloseButtonText = "Close", bool centerTextBoxText = false)
+        string onCloseButtonText = "Close", bool centerTextBoxText = false, bool canSaveTest = false)
         : base(title)
     {
         this.onConfirm = onConfirm;
@@ -33,6 +34,7 @@ public class EditStringControl : DialogBase
         this.onCloseButtonText = onCloseButtonText;
         this.startString = startString;
         this.centerTextBoxText = centerTextBoxText;
+        this.canSaveTest = canSaveTest;
     }
 
     protected override void OnCreated()
@@ -90,7 +92,8 @@ public class EditStringControl : DialogBase
                 // A trimmed value may be empty; startString is used only when the TextBox text is
                 // null. Enter does not mark the key as handled.
                 string? value = textBox?.Text?.Trim() ?? startString;
-                onConfirm(value);
+                if (CanSave(value))
+                    onConfirm(value);
             }
             else if (e.Key == Key.Escape)
             {
@@ -122,7 +125,8 @@ public class EditStringControl : DialogBase
         actionButton.Click += (s, e) =>
         {
             string? value = textBox?.Text?.Trim() ?? startString;
-            onConfirm(value);
+            if (CanSave(value))
+                onConfirm(value);
         };
         buttonsPanel.Children.Add(actionButton);
 
@@ -147,6 +151,9 @@ public class EditStringControl : DialogBase
             buttonsPanel.Children.Add(closeButton);
         }
     }
+
+    // With canSaveTest a blank text is not confirmed, and the dialog stays open.
+    private bool CanSave(string? value) => !canSaveTest || !string.IsNullOrWhiteSpace(value);
 
     protected override void SetDialogDimensions()
     {

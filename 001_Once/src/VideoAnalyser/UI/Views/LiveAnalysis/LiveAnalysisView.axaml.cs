@@ -215,6 +215,9 @@ public partial class LiveAnalysisView : UserControl
         _isDraggingGroup = false;
     }
 
+    // A Shift press reports the Shift modifier with it on Windows, but none under X11.
+    private static readonly KeyModifiers ShiftPressModifiers = OperatingSystem.IsLinux() ? KeyModifiers.None : KeyModifiers.Shift;
+
     /// <summary>
     /// Builds the tag-popup and play-toggle bindings from app settings. If either gesture is
     /// missing or set to Key.None, the result is empty, so the caller falls back to its defaults
@@ -246,19 +249,19 @@ public partial class LiveAnalysisView : UserControl
 			switch (binding.CommandName)
 			{
 			case "ShowTagActionPopupCommand":
-				// A configured LeftShift binding is bound on both Shift keys, with the Shift
-				// modifier, because pressing Shift reports that modifier too.
+				// A configured LeftShift binding is bound on both Shift keys, with the modifier that
+				// pressing Shift reports (see ShiftPressModifiers).
 				if (binding.KeyGesture.Key == Key.LeftShift)
 				{
 					result.Add(new KeyBinding
 					{
 						Command = vm.OpenTaggingPanelAsDialogCommand,
-						Gesture = new KeyGesture(Key.LeftShift, KeyModifiers.Shift)
+						Gesture = new KeyGesture(Key.LeftShift, ShiftPressModifiers)
 					});
 					result.Add(new KeyBinding
 					{
 						Command = vm.OpenTaggingPanelAsDialogCommand,
-						Gesture = new KeyGesture(Key.RightShift, KeyModifiers.Shift)
+						Gesture = new KeyGesture(Key.RightShift, ShiftPressModifiers)
 					});
 					break;
 				}
@@ -278,12 +281,12 @@ public partial class LiveAnalysisView : UserControl
 						result.Add(new KeyBinding
 						{
 							Command = vm.VideoPlayerTogglePlayCommand,
-							Gesture = new KeyGesture(Key.LeftShift, KeyModifiers.Shift)
+							Gesture = new KeyGesture(Key.LeftShift, ShiftPressModifiers)
 						});
 						result.Add(new KeyBinding
 						{
 							Command = vm.VideoPlayerTogglePlayCommand,
-							Gesture = new KeyGesture(Key.RightShift, KeyModifiers.Shift)
+							Gesture = new KeyGesture(Key.RightShift, ShiftPressModifiers)
 						});
 						break;
 					}
@@ -523,12 +526,12 @@ public partial class LiveAnalysisView : UserControl
             target.KeyBindings.Add(new KeyBinding
             {
                 Command = CreateCommand(viewModel.OpenTaggingPanelAsDialogCommand),
-                Gesture = new KeyGesture(Key.LeftShift, KeyModifiers.Shift)
+                Gesture = new KeyGesture(Key.LeftShift, ShiftPressModifiers)
             });
             target.KeyBindings.Add(new KeyBinding
             {
                 Command = CreateCommand(viewModel.OpenTaggingPanelAsDialogCommand),
-                Gesture = new KeyGesture(Key.RightShift, KeyModifiers.Shift)
+                Gesture = new KeyGesture(Key.RightShift, ShiftPressModifiers)
             });
         }
         target.KeyBindings.Add(new KeyBinding

@@ -142,7 +142,7 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
             // Invoked once here so the player list is filled at start-up, before any tracker
             // change raises a refresh.
             VM.RefreshPlayersAndLabelsListControl?.Invoke();
-            VM.EnableHotkeysEvent += (s, e) => EnableHotkeys();
+            VM.EnableHotkeysEvent += (s, e) => RefreshHotKeys();
             VM.DisableHotkeysEvent += (s, e) => DisableHotkeys();
             VM.FocusEvent += (s, e) => this.Focus();
             VM.CloseTaggingWindow = () => TaggingWindow?.Close();

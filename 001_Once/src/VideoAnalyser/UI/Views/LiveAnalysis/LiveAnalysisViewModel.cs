@@ -2028,7 +2028,7 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
                 },
                (s) => Logger.LogInfo(s),
                null,
-               "Save & Exit", "Close"
+               "Save & Exit", "Close", canSaveTest: true
            );
 
             DialogService.ShowDialog(renameDialog);
