@@ -8,12 +8,17 @@ using System.Reflection;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using Avalonia.Threading;
+using ClosedXML.Excel;
+using Once.Drawing.Serialization;
+using Once.Drawing.Symbols.Lines;
+using Once.Drawing.Timeline;
 using Once.VideoAnalyser.Database.db;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.Infrastructure.Enums;
 using Once.VideoAnalyser.UI.Controls;
 using Once.VideoAnalyser.UI.Core;
 using Once.VideoAnalyser.UI.Dialogs.EditPlaylistName;
+using Once.VideoAnalyser.UI.Dialogs.ExportAnalysisVideo;
 using Once.VideoAnalyser.UI.Dialogs.NewActionPlaylist;
 using Once.VideoAnalyser.UI.Dialogs.SearchAction;
 using Once.VideoAnalyser.UI.ViewModels;
@@ -170,5 +175,61 @@ public class DrawViewTests
         var pixels = shot.Pixels;
         Assert.Contains(pixels, p => p == SKColors.Red); // the drawing
         Assert.Contains(pixels, p => p == SKColors.Gray); // the frame around it
+    }
+
+    // A window whose dialogs show in its overlay and whose save picker answers with the file.
+    private static Grid Shown(DrawViewModel vm, string file)
+    {
+        TestSetup.Start();
+        var overlay = new Grid();
+        var window = new Window { Content = overlay, DataContext = vm };
+        window.Show();
+        TestSetup.Dialogs(window, overlay);
+        Projects.ProjectsTests.Picker.Target = new Uri(file);
+        typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(window, DispatchProxy.Create<IStorageProvider, Projects.ProjectsTests.Picker>());
+        return overlay;
+    }
+
+    [AvaloniaFact]
+    public async Task ExportWithoutDrawingsLeavesTheDrawnLineOut()
+    {
+        var analysis = Sample();
+        analysis.VideoActions.RemoveAt(0); // one action: the dialog has no ordering step
+        var goal = analysis.VideoActions.Single();
+        goal.DrawingDocument = SymbolJson.SerializeDocument([new LineSymbol { Start = new(0.1f, 0.5f), End = new(0.9f, 0.5f) }], new PauseTimeline());
+        VideoAnalyserApplication.DialogService = new DialogService();
+        var vm = Opened(analysis);
+        string output = Path.Combine(Directory.CreateTempSubdirectory("alralia-draw").FullName, "plain.mp4");
+        var overlay = Shown(vm, output);
+
+        vm.ExportAnalysisVideoCommand.Execute(new DrawViewModel.ExportFromSource(false, null)); // "Export without drawings"
+        await TestSetup.Until(() => overlay.Children.LastOrDefault()?.DataContext is ExportAnalysisVideoDialogViewModel);
+        ((ExportAnalysisVideoDialogViewModel)overlay.Children.Last().DataContext!).NextCommand.Execute(null);
+        await TestSetup.Until(() => File.Exists(output) && DrawViewModel.ProgressDialogViewModel.ExportFinished);
+
+        // Output frame i is source frame 25 + i (the action starts at 1 s): the line across the middle never shows.
+        byte[] source = Video.VideoExportTests.Rgb(goal.VideoFilepath), export = Video.VideoExportTests.Rgb(output);
+        int frames = export.Length / (160 * 120 * 3);
+        Assert.Equal(50, frames);
+        Assert.All(Enumerable.Range(0, frames), i =>
+            Assert.InRange(Math.Abs(export[(i * 19200 + 60 * 160 + 30) * 3] - source[((25 + i) * 19200 + 60 * 160 + 30) * 3]), 0, 4));
+    }
+
+    [AvaloniaFact]
+    public async Task StatisticsOfActionsWithoutPlaylistsWriteTheAnalysisActions()
+    {
+        VideoAnalyserApplication.DialogService = new DialogService();
+        var vm = Opened(Sample());
+        string xlsx = Path.Combine(Directory.CreateTempSubdirectory("alralia-draw").FullName, "Cup.xlsx");
+        Shown(vm, xlsx);
+
+        vm.ExportPlaylistActionsStatistics(false); // Statistics > Actions
+        await TestSetup.Until(() => File.Exists(xlsx));
+
+        using var book = new XLWorkbook(xlsx);
+        var texts = book.Worksheets.SelectMany(w => w.CellsUsed()).Select(c => c.GetString()).ToList();
+        Assert.Contains("Goal", texts);
+        Assert.Contains("Tackle", texts);
     }
 }

@@ -4,6 +4,7 @@ using Once.Drawing.Symbols.Lines;
 using Once.Drawing.Timeline;
 using Once.VideoAnalyser.Database.db;
 using Once.VideoAnalyser.VideoManager;
+using SkiaSharp;
 using Xunit;
 
 namespace AlraLia.Tests.Video;
@@ -66,7 +67,7 @@ public class VideoExportTests
     }
 
     // Every frame of a file as 160x120 rgb24.
-    private static byte[] Rgb(string file)
+    internal static byte[] Rgb(string file)
     {
         using var p = Process.Start(new ProcessStartInfo("ffmpeg", ["-v", "error", "-i", file, "-f", "rawvideo", "-pix_fmt", "rgb24", "-"])
             { RedirectStandardOutput = true })!;
@@ -97,5 +98,21 @@ public class VideoExportTests
         Assert.InRange(Math.Abs(Grey(export, 5, 30, 60) - Grey(source, 10, 30, 60)), 0, 2);
         File.Delete(output);
         File.Delete(clip);
+    }
+
+    [Fact]
+    public async Task Callers_of_one_image_at_once_get_one_video()
+    {
+        string png = Path.Combine(Directory.CreateTempSubdirectory("alralia-image").FullName, "board.png");
+        using (var green = new SKBitmap(64, 48))
+        {
+            green.Erase(SKColors.Green);
+            File.WriteAllBytes(png, green.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        }
+
+        var videos = await Task.WhenAll(VideoExportManager.CreateVideoFromImage(png, null!), VideoExportManager.CreateVideoFromImage(png, null!));
+
+        Assert.Equal(videos[0], videos[1]);
+        Assert.Equal(100, Frames(videos[0]!));
     }
 }

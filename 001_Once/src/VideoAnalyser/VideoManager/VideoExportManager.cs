@@ -97,20 +97,31 @@ public class VideoExportManager : IDisposable
         string dir = Path.Combine(Path.GetTempPath(), "AlraLia", "images");
         Directory.CreateDirectory(dir);
         string output = Path.Combine(dir, key + ".mp4");
-        if (File.Exists(output))
-            return output;
-        string partial = output + ".part.mp4";
-        var (ok, err) = await ManagedProcess.RunAsync(FFmpeg, ["-hide_banner", "-loglevel", "error", "-y", "-nostdin", "-loop", "1", "-framerate", "25", "-t", "4",
-            "-i", imagePath, "-vf", "scale=trunc(iw/2)*2:trunc(ih/2)*2,format=yuv420p", "-c:v", "libx264", "-preset", "veryfast", partial], Timeout.InfiniteTimeSpan);
-        if (!ok)
+        // The player and the range slider ask for the same image at once: one makes the video, the others wait for it.
+        await ImageVideoLock.WaitAsync();
+        try
         {
-            log?.Invoke("CreateVideoFromImage: " + err);
-            File.Delete(partial);
-            return null;
+            if (File.Exists(output))
+                return output;
+            string partial = output + ".part.mp4";
+            var (ok, err) = await ManagedProcess.RunAsync(FFmpeg, ["-hide_banner", "-loglevel", "error", "-y", "-nostdin", "-loop", "1", "-framerate", "25", "-t", "4",
+                "-i", imagePath, "-vf", "scale=trunc(iw/2)*2:trunc(ih/2)*2,format=yuv420p", "-c:v", "libx264", "-preset", "veryfast", partial], Timeout.InfiniteTimeSpan);
+            if (!ok)
+            {
+                log?.Invoke("CreateVideoFromImage: " + err);
+                File.Delete(partial);
+                return null;
+            }
+            File.Move(partial, output, true);
+            return output;
         }
-        File.Move(partial, output, true);
-        return output;
+        finally
+        {
+            ImageVideoLock.Release();
+        }
     }
+
+    private static readonly SemaphoreSlim ImageVideoLock = new(1, 1);
 
     /// <returns>whether the duration could be read, and the duration in seconds</returns>
     public async Task<(bool, double)> GetVideoDuration(string path)

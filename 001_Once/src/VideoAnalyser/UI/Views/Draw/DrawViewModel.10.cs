@@ -477,15 +477,10 @@ public partial class DrawViewModel : ViewModelBase
         return created;
     }
 
-    /// <summary>Writes the statistics of the playlists' clips (or of the selected ones) to a spreadsheet.</summary>
-    public async void ExportPlaylistActionsStatistics(bool selectedOnly)
+    /// <summary>Writes the statistics of the shown actions, or of the playlists' clips, to a spreadsheet.</summary>
+    public async void ExportPlaylistActionsStatistics(bool playlists)
     {
-        var clips = SourceActions(true);
-        if (selectedOnly)
-        {
-            clips = clips.Where(a => a.IsSelected).ToList();
-        }
-
+        var clips = SourceActions(playlists);
         if (clips.Count == 0)
         {
             return;

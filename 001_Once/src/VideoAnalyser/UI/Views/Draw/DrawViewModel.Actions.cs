@@ -211,7 +211,7 @@ async (CancellationToken cancellationToken) =>
          // Close progress dialog (UI thread)
          Dispatcher.UIThread.InvokeAsync(() => ProgressDialogViewModel.Complete());
      },
-     true, true, cancellationToken);
+     parameter as string == "drawings", vm.CopyAudioIfAvailable, cancellationToken);
 });
         }
 
