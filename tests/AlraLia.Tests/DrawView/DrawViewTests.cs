@@ -2,6 +2,9 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Platform;
+using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using System.Reflection;
@@ -14,8 +17,10 @@ using Once.VideoAnalyser.Infrastructure.Enums;
 using Once.VideoAnalyser.UI.Controls;
 using Once.VideoAnalyser.UI.Core;
 using Once.VideoAnalyser.UI.Dialogs.EditPlaylistName;
+using Once.VideoAnalyser.UI.Dialogs.ExportAnalysisVideo;
 using Once.VideoAnalyser.UI.Dialogs.NewActionPlaylist;
 using Once.VideoAnalyser.UI.Dialogs.SearchAction;
+using Once.VideoAnalyser.UI.DrawingSymbols.Migration;
 using Once.VideoAnalyser.UI.ViewModels;
 using Once.VideoAnalyser.UI.Views.Draw;
 using Once.VideoAnalyser.UI.Views.LiveAnalysis.Controls;
@@ -170,5 +175,115 @@ public class DrawViewTests
         var pixels = shot.Pixels;
         Assert.Contains(pixels, p => p == SKColors.Red); // the drawing
         Assert.Contains(pixels, p => p == SKColors.Gray); // the frame around it
+    }
+
+    // The platform's drag loop: it carries what the view hands it to where the pointer is let go.
+    public class DragLoop : DispatchProxy
+    {
+        public static IDataTransfer? Data;
+        public static readonly TaskCompletionSource<DragDropEffects> Done = new();
+        protected override object? Invoke(MethodInfo? m, object?[]? args)
+        {
+            Data = (IDataTransfer)args![1]!;
+            return Done.Task;
+        }
+    }
+
+    [AvaloniaFact]
+    public void APlaylistRowDraggedOntoAnotherTakesItsPlace()
+    {
+        TestSetup.Start();
+        VideoAnalyserApplication.DialogService ??= new DialogService();
+        var analysis = Sample();
+        foreach (var name in new[] { "Corners", "Free kicks" })
+            analysis.ActionPlaylists.Add(new DBActionPlaylist { Id = name, PlaylistName = name, Analysis = analysis });
+        var view = new Once.VideoAnalyser.UI.Views.Draw.DrawView();
+        var window = new Window { Content = view, Width = 1400, Height = 900 };
+        window.Show();
+        ((DrawViewModel)view.DataContext!).OnNavigatedTo(new List<object> { analysis });
+        view.GetLogicalDescendants().OfType<Button>()
+            .First(b => b.Content is Grid g && g.Children.OfType<TextBlock>().Any(t => t.Text?.StartsWith("DrawView_Sidebar_ActionsTab_Title") == true))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
+        Point Row(string name) => view.GetVisualDescendants().OfType<LabelControl>()
+            .First(l => l.Text?.StartsWith(name) == true).TranslatePoint(new Point(20, 5), window)!.Value;
+
+        var (from, to) = (Row("Free kicks"), Row("Corners"));
+        var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable")!.GetValue(null); // the headless platform has no drag loop
+        ((Dictionary<Type, Func<object>>)typeof(AvaloniaLocator).GetField("_registry", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .GetValue(locator)!)[typeof(IPlatformDragSource)] = () => DispatchProxy.Create<IPlatformDragSource, DragLoop>();
+        window.MouseDown(from, MouseButton.Left); // the first click closes the extra options the view opens with
+        window.MouseUp(from, MouseButton.Left);
+        window.MouseDown(from, MouseButton.Left); // as a user drags the row by its title
+        window.MouseMove(to);
+        Assert.NotNull(DragLoop.Data); // the row started a drag
+        window.DragDrop(to, RawDragEventType.DragOver, DragLoop.Data!, DragDropEffects.Link, RawInputModifiers.None);
+        window.DragDrop(to, RawDragEventType.Drop, DragLoop.Data!, DragDropEffects.Link, RawInputModifiers.None);
+        DragLoop.Done.SetResult(DragDropEffects.Link);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(["Free kicks", "Corners"], analysis.ActionPlaylists.Select(p => p.PlaylistName));
+    }
+
+    [AvaloniaFact]
+    public void AnIntroPickedInTheSidebarIsStoredInTheClipsDrawing()
+    {
+        var analysis = Sample();
+        var vm = Opened(analysis);
+        var canvas = new DrawingCanvasControl(vm) { Width = 320, Height = 240 };
+        vm.DCC = canvas;
+        var editor = (Border)typeof(DrawingCanvasControl).GetProperty("EditorPanel", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(canvas)!;
+        var window = new Window { Width = 800, Height = 600, Content = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Children = { canvas, editor } } };
+        window.Show();
+        canvas.ReloadDocumentNew(); // as the view does when the clip changes
+        canvas.UpdateVideoFrame(new SKBitmap(160, 120), 0, false, 25);
+        window.CaptureRenderedFrame()?.Dispose();
+        var badge = Path.Combine(Directory.CreateTempSubdirectory("alralia-draw").FullName, "badge.png");
+        using (var red = new SKBitmap(8, 8))
+            File.WriteAllBytes(badge, red.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        vm.ImportImageCommand.Execute(badge);
+        vm.SelectAllSymbolsCommand.Execute(null);
+        Wait(100);
+
+        editor.GetLogicalDescendants().OfType<Button>().First(b => Avalonia.Automation.AutomationProperties.GetName(b) == "DrawSidebar_Intro")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); // the intro's style picker
+        var tiles = (StackPanel)((Border)editor.GetLogicalDescendants().OfType<Avalonia.Controls.Primitives.Popup>().First(p => p.IsOpen).Child!).Child!;
+        foreach (var tile in tiles.Children.OfType<Button>())
+            tile.ApplyTemplate(); // the popup of the headless platform is not laid out
+        tiles.Children.OfType<Button>().First(t => t.GetVisualDescendants().OfType<TextBlock>().Any(x => x.Text == "fade"))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Wait(1600); // the canvas keeps an edit once the sidebar is quiet
+
+        var stored = ActionDocument.Load(vm.CurrentVideoAction.DBVideoAction, 1 / 25.0).Symbols;
+        Assert.Equal("fade", Assert.Single(stored).Intro.Style);
+    }
+
+    [AvaloniaFact]
+    public async Task AnExportSharedToTheCloudShowsTheProgramsUploadError()
+    {
+        TestSetup.Start();
+        var overlay = new Grid();
+        var window = new Window { Content = overlay };
+        window.Show();
+        VideoAnalyserApplication.DialogService = new DialogService();
+        TestSetup.Dialogs(window, overlay);
+        var output = Path.Combine(Directory.CreateTempSubdirectory("alralia-draw").FullName, "cup.mp4");
+        Projects.ProjectsTests.Picker.Target = new Uri(output); // the save picker answers with this file
+        typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(window, DispatchProxy.Create<IStorageProvider, Projects.ProjectsTests.Picker>());
+        var vm = Opened(Sample());
+        window.DataContext = vm;
+
+        vm.ExportAnalysisVideoCommand.Execute(null);
+        Wait(100);
+        var export = (ExportAnalysisVideoDialogViewModel)overlay.Children.Last().DataContext!;
+        export.IsUploadToCloudOptionSelected = true; // the export's upload switch
+        export.NextCommand.Execute(null);
+        export.NextCommand.Execute(null);
+
+        string[] Texts() => overlay.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToArray();
+        await TestSetup.Until(() => Texts().Contains("VideoExport_ErrorMessage_CheckInternetConnection"));
+        Assert.True(File.Exists(output)); // the file itself was written
+        VideoAnalyserApplication.DialogService.VideoExportProgressDialogWindow?.Close();
     }
 }

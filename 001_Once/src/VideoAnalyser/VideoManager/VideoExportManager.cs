@@ -10,11 +10,13 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using Once.CoachBoard.Cloud;
 using Once.Drawing.Rendering;
 using Once.Drawing.Timeline;
 using Once.VideoAnalyser.Communication.Mobile.Uploaders;
 using Once.VideoAnalyser.Database.db;
 using Once.VideoAnalyser.Infrastructure;
+using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.Infrastructure.Logging;
 using Once.VideoAnalyser.Infrastructure.Resources;
 using Once.VideoAnalyser.UI.DrawingSymbols.Migration;
@@ -156,14 +158,11 @@ public class VideoExportManager : IDisposable
         {
             if (!await Join(pieces, outputPath, cancellationToken))
                 return false;
-            if (isUploadToCloudOptionSelected)
-            {
-                // The cloud export service of the maker cannot be reached from here: the file stays
-                // local and no link is made.
-                Logger.LogInfo("VideoExport: no cloud export service is available, the upload is skipped");
-                return false;
-            }
-            return true;
+            if (!isUploadToCloudOptionSelected)
+                return true;
+            // The file is shared as a cloud link; the link is kept as soon as the cloud has made it.
+            var share = new ClipShare(VideoAnalyserApplication.UserBaseManager.CreateCloudClient());
+            return await share.Share(outputPath, () => generatedURL = share.Url, cancellationToken);
         });
 
     /// <summary>Writes one file per action into <paramref name="outputPath"/>.</summary>

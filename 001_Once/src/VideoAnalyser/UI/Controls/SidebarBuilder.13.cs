@@ -354,7 +354,7 @@ internal sealed partial class SidebarBuilder
         Into.Children.Add(EdgeTitles());
         BuildIntroOutro("", IntroStylesOffered(Symbol), () => Symbol.Intro, () => Symbol.Outro,
             () => Symbol.NaturalIntroSeconds, () => Symbol.NaturalOutroSeconds,
-            write =>
+            write => ApplyPlainEdit("intro/outro", () =>
             {
                 // Each write is applied to every member, and each member is invalidated so the
                 // change is redrawn.
@@ -363,7 +363,7 @@ internal sealed partial class SidebarBuilder
                     write(member.Intro, member.Outro);
                     member.Invalidate();
                 }
-            },
+            }),
             (intro, style, seconds, live) => PreviewEdge?.Invoke(Members.ToList(), null!, intro, style, seconds, live),
             (introStyle, introSeconds, outroStyle, outroSeconds, live) =>
                 PreviewWhole?.Invoke(Members.ToList(), null!, introStyle, introSeconds, outroStyle, outroSeconds, live));

@@ -56,81 +56,12 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             // handlers, because every command below needs parentVm.
             if (DataContext is not DrawViewModel parentVm) return grid;
 
-            // Set variables used for drag and drop of playlists
-            bool isDragging = false;
-            bool isPressed = false;
-            DataTransfer dragData = null;
-            // This holds the press that a drag is measured from and handed to DoDragDropAsync. It must
-            // be set before any move handling reads its position.
-            PointerPressedEventArgs dragStartEventArgs = null;
-            int clickCnt = 0;
-            
-            // Define event handlers as named methods for better readability and maintainability
-            void GridOnPointerPressed(object _, PointerPressedEventArgs args)
-            {
-                // Only double and triple clicks go past this point, and only while the row is
-                // marked as pressed. Single clicks change nothing here.
-                if (args.ClickCount != 2 && args.ClickCount != 3 || !isPressed)
-                    return;
-
-                // The click count is recorded and the pressed mark is cleared, so moving the
-                // pointer after a multi-click will not start a drag.
-                clickCnt = args.ClickCount;
-                isPressed = false;
-            }
-
-            // Drag and drop handling functions
-            void GridOnPointerMoved(object? _, PointerEventArgs args)
-            {
-
-
-                // If the user starts to drag while pressing the Playlist get ready to drag the playlist
-                if (isDragging == false && isPressed == true)
-                {
-                    // Only a left-button drag can move a playlist. Moves made with other buttons,
-                    // or with no button held, are ignored.
-                    if (!args.GetCurrentPoint(grid).Properties.IsLeftButtonPressed)
-                        return;
-
-                    PointerPoint currentPosition = args.GetCurrentPoint(grid);
-                    // A drag starts only once the pointer has moved at least 10 units along X or
-                    // along Y from the press point, both measured against the grid. For example, a
-                    // press at (50,20) and a move to (56,32) starts a drag, because Y changed by
-                    // 12, while a move to (58,28) does not.
-                    if (Math.Abs(currentPosition.Position.X - dragStartEventArgs.GetCurrentPoint(grid).Position.X) < 10 &&
-                        Math.Abs(currentPosition.Position.Y - dragStartEventArgs.GetCurrentPoint(grid).Position.Y) < 10)
-                        return;
-
-                    var item = new DataTransferItem();
-                    // Drop targets must read the data in this same format. The payload is the
-                    // row's view model instance.
-                    item.Set(PlaylistDragFormat, actionPlaylist);
-                    dragData = new DataTransfer();
-                    dragData.Add(item);
-                    // This flag is set before DoDragDropAsync so other handlers in the view can see
-                    // that a playlist drag is in progress. It is cleared again when the pointer is
-                    // released.
-                    runningDrag = true;
-                    // DoDragDropAsync is given the stored press event args, not the current move
-                    // args, so the drag is tied to the original press.
-                    _ = DragDrop.DoDragDropAsync(dragStartEventArgs, dragData, DragDropEffects.Move);
-                }
-            }
-
-            void GridOnPointerReleased(object _, PointerReleasedEventArgs __)
-            {
-                // Resets the mouse down position to ensure drag is only triggered when dragging and not clicking
-                isDragging = false;
-                isPressed = false;
-                runningDrag = false;
-            }
-
-            // Registration for the handlers after they are defined
-            grid.PointerPressed += GridOnPointerPressed;
-            // The handlers are local functions that capture this row's variables, so each playlist
-            // row keeps its own drag and click state.
-            grid.PointerMoved += GridOnPointerMoved;
-            grid.PointerReleased += GridOnPointerReleased;
+            // A left press on the row arms the drag of the playlist and the next move starts it;
+            // each row keeps its own drag state.
+            var handlers = new PlaylistItemHandlers { owner = this, parentVm = parentVm, actionPlaylist = actionPlaylist, grid = grid };
+            grid.PointerPressed += handlers.OnPointerPressed;
+            grid.PointerMoved += handlers.OnPointerMoved;
+            grid.PointerReleased += handlers.OnPointerReleased;
             grid.Children.Add(new UI.Controls.CheckboxControl
                 { [Grid.ColumnProperty] = 0, [!UI.Controls.CheckboxControl.IsCheckedProperty] = new Binding("IsSelected") { Source = actionPlaylist, Mode = BindingMode.TwoWay }, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Width = 16, Height = 16, Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType .Hand) });
 

@@ -45,9 +45,6 @@ public partial class DrawViewModel : ViewModelBase
         return SharedAccentColorNames[sharedAccentColorIndex];
     }
 
-    /// <summary>Cloud upload needs the maker's service, which this program cannot reach.</summary>
-    public bool IsCloudUploadEnabled => false;
-
     /// <summary>The clips shown on the seek bar as markers.</summary>
     public IEnumerable<VideoActionViewModel> VideoActionsListCollection => FilteredActions ?? Enumerable.Empty<VideoActionViewModel>();
 

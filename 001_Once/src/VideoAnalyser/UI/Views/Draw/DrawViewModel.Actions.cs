@@ -198,7 +198,7 @@ async (CancellationToken cancellationToken) =>
     }
 
     await Export(vm.SortedActionList.ToList(), vem, vm.ExportType, filepath,
-     bitrate, IsCloudUploadEnabled, framerateDouble,
+     bitrate, vm.IsUploadToCloudOptionSelected, framerateDouble,
      this, (title, message) =>
      {
          // Show error message (UI thread)
