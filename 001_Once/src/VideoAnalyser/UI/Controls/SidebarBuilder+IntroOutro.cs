@@ -315,6 +315,7 @@ internal sealed partial class SidebarBuilder
             {
                 var (tile, _) = EdgeFace(PickerLabel(StyleLabel(key)), new(4), new(4, 2),
                                          key == getStyle() ? EdgePill : null);
+                tile.Foreground = EdgeLabel;
                 tile.Click += (_, _) =>
                 {
                     // The popup is closed before the style is set, so the rebuild the change may
