@@ -125,12 +125,12 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                 runningDrag = false;
             }
 
-            // Registration for the handlers after they are defined
-            grid.PointerPressed += GridOnPointerPressed;
-            // The handlers are local functions that capture this row's variables, so each playlist
-            // row keeps its own drag and click state.
-            grid.PointerMoved += GridOnPointerMoved;
-            grid.PointerReleased += GridOnPointerReleased;
+            // A left press on the row arms the drag of the playlist and the next move starts it;
+            // each row keeps its own drag state.
+            var handlers = new PlaylistItemHandlers { owner = this, parentVm = parentVm, actionPlaylist = actionPlaylist, grid = grid };
+            grid.PointerPressed += handlers.OnPointerPressed;
+            grid.PointerMoved += handlers.OnPointerMoved;
+            grid.PointerReleased += handlers.OnPointerReleased;
             grid.Children.Add(new UI.Controls.CheckboxControl
                 { [Grid.ColumnProperty] = 0, [!UI.Controls.CheckboxControl.IsCheckedProperty] = new Binding("IsSelected") { Source = actionPlaylist, Mode = BindingMode.TwoWay }, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Width = 16, Height = 16, Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType .Hand) });
 
