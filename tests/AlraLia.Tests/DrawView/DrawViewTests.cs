@@ -286,6 +286,44 @@ public class DrawViewTests
     }
 
     [AvaloniaFact]
+    public void RightClickingAPlaylistTitleOpensItsMenuWhoseRenameAsksForTheName()
+    {
+        TestSetup.Start();
+        var analysis = Sample();
+        analysis.ActionPlaylists.Add(new DBActionPlaylist { Id = "Corners", PlaylistName = "Corners", Analysis = analysis });
+        VideoAnalyserApplication.DialogService = new DialogService();
+        var view = new Once.VideoAnalyser.UI.Views.Draw.DrawView();
+        var overlay = new Grid();
+        var window = new Window { Content = new Grid { Children = { view, overlay } }, Width = 1400, Height = 900 };
+        window.Show();
+        TestSetup.Dialogs(window, overlay);
+        var vm = (DrawViewModel)view.DataContext!;
+        window.DataContext = vm;
+        vm.OnNavigatedTo(new List<object> { analysis });
+        view.GetLogicalDescendants().OfType<Button>()
+            .First(b => b.Content is Grid g && g.Children.OfType<TextBlock>().Any(t => t.Text?.StartsWith("DrawView_Sidebar_ActionsTab_Title") == true))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
+        var title = view.GetVisualDescendants().OfType<LabelControl>().First(l => l.Text?.StartsWith("Corners") == true);
+        var at = title.TranslatePoint(new Point(10, 5), window)!.Value;
+        window.MouseDown(at, MouseButton.Left); // the first click closes the extra options the view opens with
+        window.MouseUp(at, MouseButton.Left);
+
+        window.MouseDown(at, MouseButton.Right);
+        window.MouseUp(at, MouseButton.Right);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(title.ContextMenu!.IsOpen);
+        var rename = title.ContextMenu.Items.OfType<MenuItem>().First(); // ActionPlaylist_Rename
+        var root = TopLevel.GetTopLevel(rename)!;
+        var point = rename.TranslatePoint(new Point(30, rename.Bounds.Height / 2), root)!.Value;
+        root.MouseDown(point, MouseButton.Left); // as a user picks Rename
+        root.MouseUp(point, MouseButton.Left);
+        Wait(50);
+        Assert.Contains(overlay.Children, c => c.DataContext is EditPlaylistNameDialogViewModel);
+    }
+
+    [AvaloniaFact]
     public void AnIntroPickedInTheSidebarIsStoredInTheClipsDrawing()
     {
         var analysis = Sample();

@@ -560,8 +560,8 @@ namespace Once.VideoAnalyser.UI.Views.Draw
 
         internal static IControlTemplate CreateMenuItemTemplate(PlacementMode submenuSide)
         {
-            // This template replaces the whole MenuItem visual with highlightBorder, which holds
-            // the chevron and the side notch.
+            // This template lays highlightBorder, which holds the chevron and the side notch, over
+            // the row of the icon item template.
             return new FuncControlTemplate<MenuItem>((menuItem, scope) =>
             {
                 var highlightBorder = new Border
@@ -651,9 +651,9 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                     }
                 };
 
-                // PART_LayoutRoot is looked up so its clipping can be turned off, which lets the
-                // notch draw outside the row.
-                var buttonTemplate = scope.Find<Grid>("PART_LayoutRoot");
+                // The row (icon, header, chevron and submenu popup) is the icon item template's. Its
+                // root grid's clipping is turned off, which lets the notch draw outside the row.
+                var buttonTemplate = (Grid)CreateIconMenuItemTemplate(submenuSide).Build(menuItem).Result;
                 buttonTemplate.ClipToBounds = false;
 
                 var panel = new Panel
@@ -705,6 +705,10 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                             {
                                 menuItem.Menu?.Close();
                             }
+
+                            // The menu closed before the release that would raise the item's
+                            // click, so the click, which runs its command, is raised here.
+                            menuItem.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
 
                             ApplyContextMenuHighlight(menuItem, true);
 
@@ -758,7 +762,8 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                     }
                 };
 
-                return highlightBorder;
+                buttonTemplate.Children.Add(highlightBorder);
+                return buttonTemplate;
             });
         }
 
