@@ -93,12 +93,11 @@ public partial class DrawView : UserControl
             HorizontalAlignment = HorizontalAlignment.Stretch,
             Margin = new Thickness(12, 32, 12, 0),
         };
-        // Hidden at first. SelectSidebarTab(false) below makes the drawing tab the initial
-        // selection.
+        // Hidden at first. SetupDrawingAndActionsPages below opens the actions tab.
         Panel drawingPage = new Panel { [Grid.RowProperty] = 1, IsVisible = false };
         ScrollViewer emptyScroll;
 
-        Panel emptyPage = new StackPanel
+        StackPanel emptyPage = new StackPanel
         {
             Children =
             {
@@ -139,9 +138,6 @@ public partial class DrawView : UserControl
                 [!TextBlock.TextProperty] = actionsTitleLabel[!LabelControl.TextProperty];
         }
 
-        drawingSegment.Click += (_, _) => SelectSidebarTab(false);
-        actionsSegment.Click += (_, _) => SelectSidebarTab(true);
-
         // The 1 px middle column holds a vertical divider between the two segments.
         Grid tabsGrid = new Grid()
         {
@@ -159,22 +155,11 @@ public partial class DrawView : UserControl
         grid.Children.Add(drawingPage);
         grid.Children.Add(actionsPage);
 
-        // Showing a selection on the canvas switches to the actions tab, and hiding it switches
-        // back to drawing.
-        canvasControl.SelectionShownChanged += showSelection => SelectSidebarTab(showSelection);
-        SelectSidebarTab(false);
+        // The segments switch the pages, and the canvas's selection shows its editor on the
+        // drawing page.
+        SetupDrawingAndActionsPages(emptyPage, drawingPage, actionsPage, drawingSegment, actionsSegment, editorPanel, emptyScroll);
 
         return grid;
-
-        // Only visibility and backgrounds change here. Both pages stay in the tree, so switching
-        // keeps their state.
-        void SelectSidebarTab(bool actions)
-        {
-            drawingPage.IsVisible = !actions;
-            actionsPage.IsVisible = actions;
-            drawingSegment.Background = actions ? Brushes.Transparent : GreyInputBackground;
-            actionsSegment.Background = actions ? GreyInputBackground : Brushes.Transparent;
-        }
     }
 
     private Grid CreateActionsAndPlaylistGridContent(int gridRow, int gridColumn, int rowSpan)

@@ -563,6 +563,9 @@ public partial class DrawView : UserControl
             HideOrShowDrawingView(shown);
         }
 
+        // A symbol selected on the canvas shows its editor, an empty selection the empty page.
+        canvasControl.SelectionShownChanged += updatePlaylistControls;
+
         // Starts with the editor hidden and the empty page shown, in the actions view.
         updatePlaylistControls(false);
     }
