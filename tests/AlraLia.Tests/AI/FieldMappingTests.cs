@@ -1,5 +1,15 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Once.VideoAnalyser.AI;
+using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.UI.Controls;
+using Once.VideoAnalyser.UI.Core;
 using SkiaSharp;
 using Xunit;
 
@@ -79,5 +89,39 @@ public class FieldMappingTests
                     || name.Contains("farther") && v >= .5 || name.Contains("closer") && v <= .5, name);
             }
         }
+    }
+
+    [AvaloniaFact]
+    public void AnAcceptedTerrainChangeDeletesTheOldTerrainsMapping()
+    {
+        TestSetup.Start();
+        var field = new FieldMapper("Football", 105, 68);
+        var football = new SimpleHomographyPointMapper();
+        football.LearnMapping(new[] { (0.1, 0.1), (0.9, 0.1), (0.9, 0.9), (0.1, 0.9) }, new[] { (3.0, 3.0), (108.0, 3.0), (108.0, 71.0), (3.0, 71.0) });
+        field.TemporalPointMapper.Add(football, 1);
+        var mapping = new FieldMappingToTerrainControl();
+        var overlay = new Grid { DataContext = field }; // dialogs build once they inherit a view model
+        var window = new Window { Width = 900, Height = 700, Content = new Grid { Children = { mapping.GetFieldMappingControls(), overlay } } };
+        window.Show();
+        VideoAnalyserApplication.DialogService = new DialogService();
+        TestSetup.Dialogs(window, overlay);
+        mapping.Refresh(1, field, () => { }, () => { }, new SKBitmap(640, 360)); // as the draw view hands over a frame
+        void Click(Control on)
+        {
+            Dispatcher.UIThread.RunJobs();
+            var at = on.TranslatePoint(new Point(5, 5), window)!.Value;
+            window.MouseDown(at, MouseButton.Left);
+            window.MouseUp(at, MouseButton.Left);
+        }
+
+        Click(window.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text == "FieldMapping_SettingsButton_Content"));
+        var settings = window.GetVisualDescendants().OfType<FieldMappingOptions>().Single();
+        settings.TerrainTypeSelector.SelectedItem = "Futsal";
+        Click(settings.btnAcceptChanges);
+        Click(overlay.GetLogicalDescendants().OfType<Button>().First(b => b.Classes.Contains("Once-ButtonGreen"))); // "change and delete?" yes
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(("Futsal", 40.0, 20.0), (field.Type, field.Width, field.Height));
+        Assert.Empty(field.TemporalPointMapper.MappedTimeValues);
     }
 }

@@ -21,11 +21,22 @@ public partial class FieldMapper
         Height = height;
     }
 
-    /// <summary>The terrain key, see FieldMappingTerrainRegistry.</summary>
-    public string Type { get; set; }
-    public double Width { get; set; }
-    public double Height { get; set; }
+    private string _type;
+    private double _width, _height;
+
+    /// <summary>The terrain key, see FieldMappingTerrainRegistry. Another terrain key or size drops
+    /// the mapped moments: they are in the old terrain's meters (the settings' "change and delete").</summary>
+    public string Type { get => _type; set => SetTerrain(ref _type, value); }
+    public double Width { get => _width; set => SetTerrain(ref _width, value); }
+    public double Height { get => _height; set => SetTerrain(ref _height, value); }
     public TemporalPointMapper TemporalPointMapper { get; } = new();
+
+    private void SetTerrain<T>(ref T field, T value)
+    {
+        if (!EqualityComparer<T>.Default.Equals(field, value))
+            TemporalPointMapper.RemoveAll();
+        field = value;
+    }
 
     /// <summary>The pairs (video x, video y, terrain x, terrain y) of the moment stored at videoTime;
     /// none when no moment is stored there.</summary>
