@@ -53,8 +53,8 @@ public class DrawViewTests
         Dispatcher.UIThread.PushFrame(frame);
     }
 
-    [AvaloniaFact]
-    public void OpeningTheViewWithAnAnalysisListsItsActions()
+    // The view in a window, opened as NavigationService.ShowView("Draw", [analysis]) does.
+    private static (Window Window, Once.VideoAnalyser.UI.Views.Draw.DrawView View, DrawViewModel Vm) Shown()
     {
         TestSetup.Start();
         VideoAnalyserApplication.DialogService ??= new DialogService();
@@ -62,7 +62,14 @@ public class DrawViewTests
         var window = new Window { Content = view, Width = 1400, Height = 900 };
         window.Show();
         var vm = (DrawViewModel)view.DataContext!;
-        vm.OnNavigatedTo(new List<object> { Sample() }); // as NavigationService.ShowView("Draw", [analysis]) does
+        vm.OnNavigatedTo(new List<object> { Sample() });
+        return (window, view, vm);
+    }
+
+    [AvaloniaFact]
+    public void OpeningTheViewWithAnAnalysisListsItsActions()
+    {
+        var (window, view, vm) = Shown();
         view.GetLogicalDescendants().OfType<Button>()
             .First(b => b.Content is Grid g && g.Children.OfType<TextBlock>().Any(t => t.Text?.StartsWith("DrawView_Sidebar_ActionsTab_Title") == true))
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -71,6 +78,44 @@ public class DrawViewTests
         var rows = view.GetVisualDescendants().OfType<TaggedActionMiniPanelControl>();
         Assert.Equal(["Goal", "Tackle"], rows.Select(r => ((VideoActionViewModel)r.DataContext!).ActionName));
         Assert.Equal("Goal", vm.CurrentVideoAction.ActionName);
+    }
+
+    [AvaloniaFact]
+    public void TheOpenedViewRendersItsSidebarWithNoDrawings()
+    {
+        var (window, _, _) = Shown(); // the sidebar's camera row: no drawings, so no common camera
+        Dispatcher.UIThread.RunJobs();
+        using var png = new MemoryStream();
+        window.CaptureRenderedFrame()!.Save(png);
+        png.Position = 0;
+        using var frame = SKBitmap.Decode(png);
+        Assert.Contains(frame.Pixels, p => p.Red + p.Green + p.Blue > 0); // a throw while rendering leaves the window black
+    }
+
+    [AvaloniaFact]
+    public async Task TheViewOpensPausedOnTheClipsFirstFrameStepsAndStaysOnItsLastFrame()
+    {
+        var (_, _, vm) = Shown();
+        var player = vm.VideoPlayer;
+        await TestSetup.Until(() => player.GetCurrentState() == VideoPlayerState.PAUSED && player.LastFrameTime == 1); // Goal starts at 1 s
+        vm.VideoPlayerFrameStepForwardCommand.Execute(0.04);
+        await TestSetup.Until(() => Math.Abs(player.LastFrameTime - 1.04) < 0.001);
+        vm.VideoPlayerTogglePlayCommand.Execute(null);
+        await TestSetup.Until(() => player.GetCurrentState() == VideoPlayerState.ENDED && player.LastFrameTime == 9); // on to Tackle, 8-9 s
+        Wait(2500);
+        Assert.Equal((VideoPlayerState.ENDED, 9.0), (player.GetCurrentState(), player.LastFrameTime));
+    }
+
+    [AvaloniaFact]
+    public async Task PlayPauseStopsThePlayingVideo()
+    {
+        var (_, _, vm) = Shown();
+        var player = vm.VideoPlayer;
+        await TestSetup.Until(() => player.GetCurrentState() == VideoPlayerState.PAUSED);
+        vm.VideoPlayerTogglePlayCommand.Execute(null);
+        await TestSetup.Until(() => vm.IsVideoPlaying && player.GetCurrentState() == VideoPlayerState.PLAYING);
+        vm.VideoPlayerTogglePlayCommand.Execute(null);
+        await TestSetup.Until(() => player.GetCurrentState() == VideoPlayerState.PAUSED);
     }
 
     [AvaloniaFact]
@@ -137,9 +182,10 @@ public class DrawViewTests
     }
 
     [AvaloniaFact]
-    public void TheScreenshotCommandWritesAPngOfTheFrameWithTheDrawings()
+    public async Task TheScreenshotCommandWritesAPngOfTheFrameWithTheDrawings()
     {
         var vm = Opened(Sample());
+        await TestSetup.Until(() => vm.VideoPlayer.GetCurrentState() == VideoPlayerState.PAUSED); // parked on the clip
         var canvas = new DrawingCanvasControl(vm) { Width = 320, Height = 240 };
         vm.DCC = canvas;
         var overlay = new Grid();

@@ -9,8 +9,8 @@ public enum PropertyValueKind { Float, Point, Size, Color, Bool, Text, Action }
 /// <summary>What the playhead asks of the player after a transition.</summary>
 public enum PlayheadCommand { None, Play, HoldFrame }
 
-/// <summary>What the player's transport is doing.</summary>
-public enum Transport { Idle, Playing, Paused, Interactive, Ended }
+/// <summary>What the player's transport is doing. A playing transport is the interactive one the playhead follows.</summary>
+public enum Transport { Idle, Playing, Paused, Ended, Interactive = Playing }
 
 /// <summary>How the symbols timeline is drawn.</summary>
 public enum TimelineLook { Basic, Electronic, Window }

@@ -553,7 +553,7 @@ internal sealed partial class SidebarBuilder
     /// <summary>
     /// A camera perspective together with whether there is any.
     /// </summary>
-    private readonly record struct CameraShown(CameraPerspective Camera, bool Any)
+    private readonly record struct CameraShown(CameraPerspective? Camera, bool Any)
     {
         public static CameraShown NoCamera => new(CameraPerspective.Default, false);
     }

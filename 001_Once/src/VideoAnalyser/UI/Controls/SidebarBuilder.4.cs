@@ -297,7 +297,7 @@ internal sealed partial class SidebarBuilder
         show = value =>
         {
             shown = value;
-            camera.Camera = value.Camera;
+            camera.Camera = value.Camera ?? CameraPerspective.Default;
             copy.IsEnabled = value.Any;
             // Paste is enabled once a copy exists, even with no targets. Copy and reset need at
             // least one target.

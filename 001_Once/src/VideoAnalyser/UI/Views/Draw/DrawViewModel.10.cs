@@ -91,7 +91,8 @@ public partial class DrawViewModel : ViewModelBase
         CurrentPlaylist = new List<VideoActionViewModel> { clip };
         CurrentVideoAction = clip;
         await OpenVideo(clip.VideoFilepath);
-        VideoPlayerSetTime(clip.StartTime);
+        // Playing the clip's window and pausing at once leaves the player parked on its first frame.
+        VideoPlayer.Play(clip.StartTime, clip.EndTime, null, null, () => VideoPlayer.Pause(null));
     }
 
     /// <summary>Leaving the view: its teardown runs and the video is closed.</summary>
@@ -311,7 +312,8 @@ public partial class DrawViewModel : ViewModelBase
         Dispatcher.UIThread.InvokeAsync(async () =>
         {
             await Task.Delay(TimeSpan.FromSeconds(2));
-            if (clip != CurrentVideoAction || VideoPlayer.GetCurrentState() != VideoPlayerState.ENDED)
+            // A frame that came meanwhile (the held last frame) means the clip did show.
+            if (clip != CurrentVideoAction || VideoPlayer.GetCurrentState() != VideoPlayerState.ENDED || VideoPlayer.CurrentPlaybackProducedFrame)
             {
                 return;
             }
