@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using System.Reflection;
@@ -116,6 +117,29 @@ public class DrawViewTests
         await TestSetup.Until(() => vm.IsVideoPlaying && player.GetCurrentState() == VideoPlayerState.PLAYING);
         vm.VideoPlayerTogglePlayCommand.Execute(null);
         await TestSetup.Until(() => player.GetCurrentState() == VideoPlayerState.PAUSED);
+    }
+
+    [AvaloniaFact]
+    public async Task ThePresentationWindowShowsTheFrameWithTheDrawings()
+    {
+        var (window, view, vm) = Shown();
+        await TestSetup.Until(() => vm.VideoPlayer.GetCurrentState() == VideoPlayerState.PAUSED && vm.DCC.VideoFrameAsSkia != null);
+        var badge = Path.Combine(Directory.CreateTempSubdirectory("alralia-draw").FullName, "badge.png");
+        using (var red = new SKBitmap(8, 8))
+        {
+            red.Erase(SKColors.Red);
+            File.WriteAllBytes(badge, red.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        }
+        vm.ImportImageCommand.Execute(badge); // the drawing: an imported picture
+        var button = view.GetVisualDescendants().OfType<ImageButtonControl>().First(b => ToolTip.GetTip(b) is "Toolbar_ToolPresentationMode_Tooltip");
+        vm.ShowExtraOptions = false; // the extra options menu, open at start, would take the press
+        window.MouseDown(button.TranslatePoint(new Point(16, 9), window)!.Value, MouseButton.Left);
+        using var png = new MemoryStream();
+        vm.PresentationWindow.CaptureRenderedFrame()!.Save(png);
+        png.Position = 0;
+        using var shot = SKBitmap.Decode(png);
+        Assert.Contains(shot.Pixels, p => p == SKColors.Red);
+        Assert.Contains(shot.Pixels, p => p.Green > 150 && p.Red < 100 && p.Blue < 100); // testsrc's green bar
     }
 
     [AvaloniaFact]

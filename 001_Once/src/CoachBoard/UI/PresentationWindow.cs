@@ -17,6 +17,9 @@ public class PresentationWindow : Window
     private Action<SKCanvas>? render;
     private int width, height;
     private readonly DispatcherTimer timer;
+    // The drawing is shown by the window's content: the window's own Render lies under the black
+    // background of its template.
+    private readonly Surface surface;
 
     public PresentationWindow(string title)
     {
@@ -24,7 +27,8 @@ public class PresentationWindow : Window
         Width = 1280;
         Height = 720;
         Background = Brushes.Black;
-        timer = new DispatcherTimer(TimeSpan.FromSeconds(1 / 30.0), DispatcherPriority.Render, (_, _) => InvalidateVisual());
+        Content = surface = new Surface(this);
+        timer = new DispatcherTimer(TimeSpan.FromSeconds(1 / 30.0), DispatcherPriority.Render, (_, _) => surface.InvalidateVisual());
         Opened += (_, _) => timer.Start();
         Closed += (_, _) => timer.Stop();
     }
@@ -34,21 +38,24 @@ public class PresentationWindow : Window
         this.render = render;
         this.width = width;
         this.height = height;
-        InvalidateVisual();
+        surface.InvalidateVisual();
     }
 
-    public override void Render(DrawingContext context)
+    private sealed class Surface(PresentationWindow window) : Control
     {
-        base.Render(context);
-        if (render == null || width <= 0 || height <= 0)
-            return;
-        double scale = Math.Min(Bounds.Width / width, Bounds.Height / height);
-        float x = (float)((Bounds.Width - width * scale) / 2), y = (float)((Bounds.Height - height * scale) / 2);
-        // Drawn at its own size on a bitmap first, since the drawing may set the canvas matrix.
-        var frame = new SKBitmap(width, height);
-        using (var canvas = new SKCanvas(frame))
-            render(canvas);
-        var target = new SKRect(x, y, x + (float)(width * scale), y + (float)(height * scale));
-        context.Custom(new CustomDrawOp(new Rect(Bounds.Size), canvas => canvas.DrawBitmap(frame, target)));
+        public override void Render(DrawingContext context)
+        {
+            var (render, width, height) = (window.render, window.width, window.height);
+            if (render == null || width <= 0 || height <= 0)
+                return;
+            double scale = Math.Min(Bounds.Width / width, Bounds.Height / height);
+            float x = (float)((Bounds.Width - width * scale) / 2), y = (float)((Bounds.Height - height * scale) / 2);
+            // Drawn at its own size on a bitmap first, since the drawing may set the canvas matrix.
+            var frame = new SKBitmap(width, height);
+            using (var canvas = new SKCanvas(frame))
+                render(canvas);
+            var target = new SKRect(x, y, x + (float)(width * scale), y + (float)(height * scale));
+            context.Custom(new CustomDrawOp(new Rect(Bounds.Size), canvas => canvas.DrawBitmap(frame, target)));
+        }
     }
 }
