@@ -26,8 +26,13 @@ using Xunit;
 
 namespace AlraLia.Tests.DrawView;
 
-public class DrawViewTests
+public class DrawViewTests : IDisposable
 {
+    // Left as the program leaves the view, so no player of a finished test still posts frames.
+    private readonly List<DrawViewModel> opened = [];
+
+    public void Dispose() => opened.ForEach(vm => vm.Dispose());
+
     private static DBVideoAnalysis Sample()
     {
         var va = DBVideoAnalysis.CreateNew();
@@ -39,10 +44,11 @@ public class DrawViewTests
     }
 
     // The view model as NavigationService.ShowView("Draw", [analysis]) hands it the analysis.
-    private static DrawViewModel Opened(DBVideoAnalysis analysis)
+    private DrawViewModel Opened(DBVideoAnalysis analysis)
     {
         VideoAnalyserApplication.DialogService ??= new DialogService();
         var vm = new DrawViewModel();
+        opened.Add(vm);
         vm.OnNavigatedTo(new List<object> { analysis });
         return vm;
     }
@@ -55,7 +61,7 @@ public class DrawViewTests
     }
 
     // The view in a window, opened as NavigationService.ShowView("Draw", [analysis]) does.
-    private static (Window Window, Once.VideoAnalyser.UI.Views.Draw.DrawView View, DrawViewModel Vm) Shown()
+    private (Window Window, Once.VideoAnalyser.UI.Views.Draw.DrawView View, DrawViewModel Vm) Shown()
     {
         TestSetup.Start();
         VideoAnalyserApplication.DialogService ??= new DialogService();
@@ -63,6 +69,7 @@ public class DrawViewTests
         var window = new Window { Content = view, Width = 1400, Height = 900 };
         window.Show();
         var vm = (DrawViewModel)view.DataContext!;
+        opened.Add(vm);
         vm.OnNavigatedTo(new List<object> { Sample() });
         return (window, view, vm);
     }
@@ -136,6 +143,7 @@ public class DrawViewTests
         window.MouseDown(button.TranslatePoint(new Point(16, 9), window)!.Value, MouseButton.Left);
         using var png = new MemoryStream();
         vm.PresentationWindow.CaptureRenderedFrame()!.Save(png);
+        vm.PresentationWindow.Close();
         png.Position = 0;
         using var shot = SKBitmap.Decode(png);
         Assert.Contains(shot.Pixels, p => p == SKColors.Red);
@@ -234,7 +242,7 @@ public class DrawViewTests
         Dispatcher.UIThread.RunJobs();
 
         vm.MakeScreenshotCommand.Execute(null);
-        Wait(200);
+        await TestSetup.Until(() => File.Exists(png));
         using var shot = SKBitmap.Decode(png);
         Assert.Equal((160, 120), (shot.Width, shot.Height));
         var pixels = shot.Pixels;
