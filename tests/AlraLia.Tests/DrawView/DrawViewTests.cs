@@ -34,8 +34,13 @@ using Xunit;
 
 namespace AlraLia.Tests.DrawView;
 
-public class DrawViewTests
+public class DrawViewTests : IDisposable
 {
+    // Left as the program leaves the view, so no player of a finished test still posts frames.
+    private readonly List<DrawViewModel> opened = [];
+
+    public void Dispose() => opened.ForEach(vm => vm.Dispose());
+
     private static DBVideoAnalysis Sample()
     {
         var va = DBVideoAnalysis.CreateNew();
@@ -47,10 +52,11 @@ public class DrawViewTests
     }
 
     // The view model as NavigationService.ShowView("Draw", [analysis]) hands it the analysis.
-    private static DrawViewModel Opened(DBVideoAnalysis analysis)
+    private DrawViewModel Opened(DBVideoAnalysis analysis)
     {
         VideoAnalyserApplication.DialogService ??= new DialogService();
         var vm = new DrawViewModel();
+        opened.Add(vm);
         vm.OnNavigatedTo(new List<object> { analysis });
         return vm;
     }
@@ -62,8 +68,8 @@ public class DrawViewTests
         Dispatcher.UIThread.PushFrame(frame);
     }
 
-    [AvaloniaFact]
-    public void OpeningTheViewWithAnAnalysisListsItsActions()
+    // The view in a window, opened as NavigationService.ShowView("Draw", [analysis]) does.
+    private (Window Window, Once.VideoAnalyser.UI.Views.Draw.DrawView View, DrawViewModel Vm) Shown()
     {
         TestSetup.Start();
         VideoAnalyserApplication.DialogService ??= new DialogService();
@@ -71,7 +77,15 @@ public class DrawViewTests
         var window = new Window { Content = view, Width = 1400, Height = 900 };
         window.Show();
         var vm = (DrawViewModel)view.DataContext!;
-        vm.OnNavigatedTo(new List<object> { Sample() }); // as NavigationService.ShowView("Draw", [analysis]) does
+        opened.Add(vm);
+        vm.OnNavigatedTo(new List<object> { Sample() });
+        return (window, view, vm);
+    }
+
+    [AvaloniaFact]
+    public void OpeningTheViewWithAnAnalysisListsItsActions()
+    {
+        var (window, view, vm) = Shown();
         view.GetLogicalDescendants().OfType<Button>()
             .First(b => b.Content is Grid g && g.Children.OfType<TextBlock>().Any(t => t.Text?.StartsWith("DrawView_Sidebar_ActionsTab_Title") == true))
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -112,6 +126,68 @@ public class DrawViewTests
             .First(b => b.Content is Grid g && g.Children.OfType<TextBlock>().Any(t => t.Text == "DrawView_Sidebar_DrawingTab_Title"))
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.True(Shown("DrawView_Sidebar_DrawingTab_Empty"));
+    }
+
+    [AvaloniaFact]
+    public void TheOpenedViewRendersItsSidebarWithNoDrawings()
+    {
+        var (window, _, _) = Shown(); // the sidebar's camera row: no drawings, so no common camera
+        Dispatcher.UIThread.RunJobs();
+        using var png = new MemoryStream();
+        window.CaptureRenderedFrame()!.Save(png);
+        png.Position = 0;
+        using var frame = SKBitmap.Decode(png);
+        Assert.Contains(frame.Pixels, p => p.Red + p.Green + p.Blue > 0); // a throw while rendering leaves the window black
+    }
+
+    [AvaloniaFact]
+    public async Task TheViewOpensPausedOnTheClipsFirstFrameStepsAndStaysOnItsLastFrame()
+    {
+        var (_, _, vm) = Shown();
+        var player = vm.VideoPlayer;
+        await TestSetup.Until(() => player.GetCurrentState() == VideoPlayerState.PAUSED && player.LastFrameTime == 1); // Goal starts at 1 s
+        vm.VideoPlayerFrameStepForwardCommand.Execute(0.04);
+        await TestSetup.Until(() => Math.Abs(player.LastFrameTime - 1.04) < 0.001);
+        vm.VideoPlayerTogglePlayCommand.Execute(null);
+        await TestSetup.Until(() => player.GetCurrentState() == VideoPlayerState.ENDED && player.LastFrameTime == 9); // on to Tackle, 8-9 s
+        Wait(2500);
+        Assert.Equal((VideoPlayerState.ENDED, 9.0), (player.GetCurrentState(), player.LastFrameTime));
+    }
+
+    [AvaloniaFact]
+    public async Task PlayPauseStopsThePlayingVideo()
+    {
+        var (_, _, vm) = Shown();
+        var player = vm.VideoPlayer;
+        await TestSetup.Until(() => player.GetCurrentState() == VideoPlayerState.PAUSED);
+        vm.VideoPlayerTogglePlayCommand.Execute(null);
+        await TestSetup.Until(() => vm.IsVideoPlaying && player.GetCurrentState() == VideoPlayerState.PLAYING);
+        vm.VideoPlayerTogglePlayCommand.Execute(null);
+        await TestSetup.Until(() => player.GetCurrentState() == VideoPlayerState.PAUSED);
+    }
+
+    [AvaloniaFact]
+    public async Task ThePresentationWindowShowsTheFrameWithTheDrawings()
+    {
+        var (window, view, vm) = Shown();
+        await TestSetup.Until(() => vm.VideoPlayer.GetCurrentState() == VideoPlayerState.PAUSED && vm.DCC.VideoFrameAsSkia != null);
+        var badge = Path.Combine(Directory.CreateTempSubdirectory("alralia-draw").FullName, "badge.png");
+        using (var red = new SKBitmap(8, 8))
+        {
+            red.Erase(SKColors.Red);
+            File.WriteAllBytes(badge, red.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        }
+        vm.ImportImageCommand.Execute(badge); // the drawing: an imported picture
+        var button = view.GetVisualDescendants().OfType<ImageButtonControl>().First(b => ToolTip.GetTip(b) is "Toolbar_ToolPresentationMode_Tooltip");
+        vm.ShowExtraOptions = false; // the extra options menu, open at start, would take the press
+        window.MouseDown(button.TranslatePoint(new Point(16, 9), window)!.Value, MouseButton.Left);
+        using var png = new MemoryStream();
+        vm.PresentationWindow.CaptureRenderedFrame()!.Save(png);
+        vm.PresentationWindow.Close();
+        png.Position = 0;
+        using var shot = SKBitmap.Decode(png);
+        Assert.Contains(shot.Pixels, p => p == SKColors.Red);
+        Assert.Contains(shot.Pixels, p => p.Green > 150 && p.Red < 100 && p.Blue < 100); // testsrc's green bar
     }
 
     [AvaloniaFact]
@@ -178,9 +254,10 @@ public class DrawViewTests
     }
 
     [AvaloniaFact]
-    public void TheScreenshotCommandWritesAPngOfTheFrameWithTheDrawings()
+    public async Task TheScreenshotCommandWritesAPngOfTheFrameWithTheDrawings()
     {
         var vm = Opened(Sample());
+        await TestSetup.Until(() => vm.VideoPlayer.GetCurrentState() == VideoPlayerState.PAUSED); // parked on the clip
         var canvas = new DrawingCanvasControl(vm) { Width = 320, Height = 240 };
         vm.DCC = canvas;
         var overlay = new Grid();
@@ -205,7 +282,7 @@ public class DrawViewTests
         Dispatcher.UIThread.RunJobs();
 
         vm.MakeScreenshotCommand.Execute(null);
-        Wait(200);
+        await TestSetup.Until(() => File.Exists(png));
         using var shot = SKBitmap.Decode(png);
         Assert.Equal((160, 120), (shot.Width, shot.Height));
         var pixels = shot.Pixels;
