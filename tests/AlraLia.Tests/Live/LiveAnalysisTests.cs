@@ -69,8 +69,9 @@ public class LiveAnalysisTests
         TestSetup.Dialogs(window, dialogs);
         window.Show();
         vm.OnNavigatedTo(va);
-        await TestSetup.Until(() => vm.VideoPlayerControl?.Player?.IsOpen == true);
-        vm.VideoPlayer.Pause();
+        await TestSetup.Until(() => vm.VideoPlayerControl?.Player?.IsOpen == true && vm.VideoPlayer.IsLoopActive);
+        vm.VideoPlayer.Pause(); // after the view's own start of playback, which would undo it
+        await TestSetup.Until(() => vm.VideoPlayer.GetCurrentState() == VideoPlayerState.PAUSED);
         return new Live(window, dialogs, vm, va, repo, Path.Combine(root, va.Id + ".xml"));
     }
 
