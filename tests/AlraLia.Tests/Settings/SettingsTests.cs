@@ -1,6 +1,7 @@
 using System.IO;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using Once.CoachBoard.DAL.Repositories;
@@ -10,6 +11,7 @@ using Once.VideoAnalyser.UI.Core;
 using Once.VideoAnalyser.UI.Dialogs.CoachBoardOptionsDialog;
 using Once.VideoAnalyser.UI.Views.Draw;
 using Avalonia.Input;
+using Avalonia.Threading;
 using Once.VideoAnalyser.DAL.Repositories;
 using Once.VideoAnalyser.Infrastructure;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
@@ -72,6 +74,28 @@ public class SettingsTests
             SettingsViewModel.DefaultPlaylists.Remove(name);
         }
         Assert.DoesNotContain(name, AppSettings.Get("DefaultPlaylists"));
+    }
+
+    [AvaloniaFact]
+    public void AFieldMappingTerrainAcceptedInSettingsIsThereWhenSettingsReopen()
+    {
+        string? saved = AppSettings.Get("FieldMappingOptions");
+        var view = OpenSettingsView();
+        var options = view.GetVisualDescendants().OfType<FieldMappingOptions>().Single();
+        Dispatcher.UIThread.RunJobs();
+        options.TerrainTypeSelector.SelectedItem = "IceHockey_IIHF";
+        options.btnAcceptChanges.BringIntoView();
+        var window = (Window)TopLevel.GetTopLevel(view)!;
+        window.UpdateLayout();
+        try
+        {
+            window.MouseDown(options.btnAcceptChanges.TranslatePoint(new Point(25, 12), window)!.Value, MouseButton.Left);
+
+            var reopened = OpenSettingsView().GetVisualDescendants().OfType<FieldMappingOptions>().Single();
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal("IceHockey_IIHF", reopened.TerrainTypeSelector.SelectedItem);
+        }
+        finally { AppSettings.Set("FieldMappingOptions", saved); }
     }
 
     [AvaloniaFact]

@@ -115,9 +115,10 @@ public partial class SettingsView : UserControl
         };
 
         // PointerPressed is used here instead of Click, so the accept logic runs on press rather
-        // than on release.
+        // than on release. The choice is validated and stored first, then written to the file.
         fieldMappingOptions?.btnAcceptChanges?.AddHandler(PointerPressedEvent, async (sender, e) =>
         {
+            SaveFieldMappingBtn_PointerPressed(sender, e);
             await FileDataManagerService.WriteFieldMapping();
             // Reaching two levels up the visual tree only works while this view sits at that exact
             // depth; if the parent at either level is null or is not a UserControl, this throws.
