@@ -38,6 +38,20 @@ public class TemplateTests
     }
 
     [Fact]
+    public void AFirstStartInAnOfferedLanguageSeedsTheShippedTemplate()
+    {
+        string? language = AppSettings.Get("CurrentLanguageCode");
+        AppSettings.Set("CurrentLanguageCode", "de-DE");
+        try
+        {
+            DBActionConfiguration seeded = Assert.Single(new ActionConfigurationRepository(Path.Combine(AnalysisFileTests.Dir(), "configurations")).GetAll());
+            Assert.Equal([ActionType.Attacking, ActionType.Defending, ActionType.Other], seeded.Actions.Select(a => a.ActionType));
+            Assert.Empty(seeded.PlayersAndLabels);
+        }
+        finally { AppSettings.Set("CurrentLanguageCode", language); }
+    }
+
+    [Fact]
     public void SeedingWritesTheDefaultsOnceAndASavedTemplateReloadsEqual()
     {
         DatabaseContext.Log = Console.WriteLine;
