@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using ClosedXML.Excel;
 using Once.VideoAnalyser.DAL;
@@ -37,7 +38,7 @@ public class TemplateTests
         }
     }
 
-    [Fact]
+    [AvaloniaFact] // settings listeners of the views touch their controls
     public void AFirstStartInAnOfferedLanguageSeedsTheShippedTemplate()
     {
         string? language = AppSettings.Get("CurrentLanguageCode");
