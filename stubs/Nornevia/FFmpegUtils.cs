@@ -3,6 +3,7 @@
 // ffmpeg/ffprobe programs on PATH (Debian's).
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace Nornevia;
 
@@ -52,6 +53,11 @@ public static class FFmpegUtils
             log?.Invoke($"{program}: {err.Result.Trim()}");
         return (p.ExitCode, outp.Result);
     }
+
+    /// <summary>Devices (a format is given), SDP files and stream addresses: sources read as they come.</summary>
+    internal static bool IsLive(string path, string? format) =>
+        !string.IsNullOrEmpty(format) || path.EndsWith(".sdp", StringComparison.OrdinalIgnoreCase)
+        || Regex.IsMatch(path, "^(rtmps?|rtsp|srt|udp|rtp|tcp)://", RegexOptions.IgnoreCase);
 
     /// <summary>Input options of the callers (avoptions, format) as ffmpeg arguments.</summary>
     internal static List<string> InputArgs(Dictionary<string, string>? options, string? format)

@@ -78,8 +78,7 @@ public class VideoPlayer
         var d = await Task.Run(() => FrameDecoder.Open(path, options, format, resizeResolution, 0, 0, Log));
         if (d is null)
             return false;
-        Live = !string.IsNullOrEmpty(format) || d.Duration <= 0 || path.EndsWith(".sdp", StringComparison.OrdinalIgnoreCase)
-            || Regex.IsMatch(path, "^(rtmps?|rtsp|srt|udp|rtp|tcp)://", RegexOptions.IgnoreCase);
+        Live = d.Duration <= 0 || FFmpegUtils.IsLive(path, format);
         SourceDuration = d.Duration;
         SourceFps = d.Fps;
         SourceStartTime = Live ? 0 : d.Start;
