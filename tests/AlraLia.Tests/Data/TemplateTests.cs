@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using ClosedXML.Excel;
 using Once.VideoAnalyser.DAL;
@@ -35,6 +36,20 @@ public class TemplateTests
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             book.SaveAs(path);
         }
+    }
+
+    [AvaloniaFact] // settings listeners of the views touch their controls
+    public void AFirstStartInAnOfferedLanguageSeedsTheShippedTemplate()
+    {
+        string? language = AppSettings.Get("CurrentLanguageCode");
+        AppSettings.Set("CurrentLanguageCode", "de-DE");
+        try
+        {
+            DBActionConfiguration seeded = Assert.Single(new ActionConfigurationRepository(Path.Combine(AnalysisFileTests.Dir(), "configurations")).GetAll());
+            Assert.Equal([ActionType.Attacking, ActionType.Defending, ActionType.Other], seeded.Actions.Select(a => a.ActionType));
+            Assert.Empty(seeded.PlayersAndLabels);
+        }
+        finally { AppSettings.Set("CurrentLanguageCode", language); }
     }
 
     [Fact]
