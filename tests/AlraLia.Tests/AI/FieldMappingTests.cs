@@ -9,6 +9,8 @@ using Avalonia.VisualTree;
 using Once.VideoAnalyser.AI;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.UI.Controls;
+using Once.VideoAnalyser.UI.Dialogs.CustomUserControl;
+using Once.VideoAnalyser.UI.Dialogs.MessageBox;
 using Once.VideoAnalyser.UI.Core;
 using SkiaSharp;
 using Xunit;
@@ -123,5 +125,27 @@ public class FieldMappingTests
 
         Assert.Equal(("Futsal", 40.0, 20.0), (field.Type, field.Width, field.Height));
         Assert.Empty(field.TemporalPointMapper.MappedTimeValues);
+    }
+
+    [AvaloniaFact]
+    public void AnAiNoticeWaitsForTheFieldMappingDialogInsteadOfReplacingIt()
+    {
+        TestSetup.Start();
+        var overlay = new Grid();
+        var window = new Window { Content = overlay };
+        window.Show();
+        VideoAnalyserApplication.DialogService = new DialogService();
+        var dialogs = TestSetup.Dialogs(window, overlay);
+        var mapping = new CustomUserControlDialog(new FieldMappingToTerrainControl().GetFieldMappingControls(), "FieldMapping_Title", () => { });
+        dialogs.ShowDialog(mapping); // as the draw view opens field mapping
+
+        // Player detection of a frame stepped to while mapping finds no AI (a key of its own: each notifies once a run).
+        Assert.False(VideoAnalyserApplication.EnsureAiAvailableOrNotifyOnce(nameof(AnAiNoticeWaitsForTheFieldMappingDialogInsteadOfReplacingIt)));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Same(mapping, overlay.Children.Single());
+
+        dialogs.CloseDialog();
+        Dispatcher.UIThread.RunJobs();
+        Assert.IsType<MessageBoxDialog>(overlay.Children.Single());
     }
 }

@@ -106,8 +106,29 @@ public static class VideoAnalyserApplication
         }
         if (first && DialogService != null)
         {
-            Dispatcher.UIThread.Post(() => DialogService.ShowOkMessageBox(Name, Labels.GetLabel(errorLabelKey)));
+            Dispatcher.UIThread.Post(() => ShowAiNotice(errorLabelKey));
         }
         return false;
+    }
+
+    /// <summary>
+    /// Shows the notice once no dialog is open. The dialog service shows one dialog at a time, so a
+    /// notice from a background run (player detection on a frame stepped to while field mapping is
+    /// open) would otherwise replace the dialog the user works in.
+    /// </summary>
+    private static void ShowAiNotice(string errorLabelKey)
+    {
+        if (!DialogService.IsDialogOpen)
+        {
+            DialogService.ShowOkMessageBox(Name, Labels.GetLabel(errorLabelKey));
+            return;
+        }
+        Action<object> closed = null;
+        closed = _ =>
+        {
+            DialogService.DialogClosed -= closed;
+            Dispatcher.UIThread.Post(() => ShowAiNotice(errorLabelKey));
+        };
+        DialogService.DialogClosed += closed;
     }
 }
