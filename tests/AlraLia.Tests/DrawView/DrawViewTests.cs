@@ -491,6 +491,7 @@ public class DrawViewTests : IDisposable
         string[] Texts() => overlay.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToArray();
         await TestSetup.Until(() => Texts().Contains("VideoExport_ErrorMessage_CheckInternetConnection"));
         Assert.True(File.Exists(output)); // the file itself was written
+        VideoAnalyserApplication.DialogService.CloseDialog(); // the user's OK: the export job ends, the next one runs
         VideoAnalyserApplication.DialogService.VideoExportProgressDialogWindow?.Close();
     }
 }
