@@ -9,9 +9,9 @@ using Avalonia.VisualTree;
 using Once.VideoAnalyser.AI;
 using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.UI.Controls;
+using Once.VideoAnalyser.UI.Core;
 using Once.VideoAnalyser.UI.Dialogs.CustomUserControl;
 using Once.VideoAnalyser.UI.Dialogs.MessageBox;
-using Once.VideoAnalyser.UI.Core;
 using SkiaSharp;
 using Xunit;
 
