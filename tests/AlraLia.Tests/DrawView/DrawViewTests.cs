@@ -468,18 +468,9 @@ public class DrawViewTests : IDisposable
     [AvaloniaFact]
     public async Task AnExportSharedToTheCloudShowsTheProgramsUploadError()
     {
-        TestSetup.Start();
-        var overlay = new Grid();
-        var window = new Window { Content = overlay };
-        window.Show();
-        VideoAnalyserApplication.DialogService = new DialogService();
-        TestSetup.Dialogs(window, overlay);
         var output = Path.Combine(Directory.CreateTempSubdirectory("alralia-draw").FullName, "cup.mp4");
-        Projects.ProjectsTests.Picker.Target = new Uri(output); // the save picker answers with this file
-        typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .SetValue(window, DispatchProxy.Create<IStorageProvider, Projects.ProjectsTests.Picker>());
         var vm = Opened(Sample());
-        window.DataContext = vm;
+        var overlay = Shown(vm, output);
 
         vm.ExportAnalysisVideoCommand.Execute(null);
         Wait(100);
