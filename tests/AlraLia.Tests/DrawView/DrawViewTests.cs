@@ -99,17 +99,11 @@ public class DrawViewTests : IDisposable
     [AvaloniaFact]
     public void ASelectedPictureShowsItsEditorAndAnEmptySelectionTheEmptyPage()
     {
-        TestSetup.Start();
-        VideoAnalyserApplication.DialogService ??= new DialogService();
-        var view = new Once.VideoAnalyser.UI.Views.Draw.DrawView();
-        var window = new Window { Content = view, Width = 1400, Height = 900 };
-        window.Show();
-        var vm = (DrawViewModel)view.DataContext!;
-        vm.OnNavigatedTo(new List<object> { Sample() });
+        var (window, view, vm) = Shown();
         var picture = Path.Combine(Directory.CreateTempSubdirectory("alralia-draw").FullName, "p.png");
         using (var bitmap = new SKBitmap(40, 30))
             File.WriteAllBytes(picture, bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
-        bool Shown(string text)
+        bool Visible(string text)
         {
             Dispatcher.UIThread.RunJobs();
             window.UpdateLayout();
@@ -119,13 +113,13 @@ public class DrawViewTests : IDisposable
         var canvas = view.GetVisualDescendants().OfType<DrawingCanvasControl>().Single();
         canvas.UpdateVideoFrame(new SKBitmap(640, 360), 0, false, 25); // as the view hands over a decoded frame
         vm.ImportImageCommand.Execute(picture); // placed and selected
-        Assert.True(Shown("DrawSidebar_Appearance"));
+        Assert.True(Visible("DrawSidebar_Appearance"));
         canvas.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Escape });
-        Assert.False(Shown("DrawSidebar_Appearance"));
+        Assert.False(Visible("DrawSidebar_Appearance"));
         view.GetLogicalDescendants().OfType<Button>()
             .First(b => b.Content is Grid g && g.Children.OfType<TextBlock>().Any(t => t.Text == "DrawView_Sidebar_DrawingTab_Title"))
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Assert.True(Shown("DrawView_Sidebar_DrawingTab_Empty"));
+        Assert.True(Visible("DrawView_Sidebar_DrawingTab_Empty"));
     }
 
     [AvaloniaFact]
