@@ -153,7 +153,7 @@ public class DrawViewTests : IDisposable
     {
         var (_, _, vm) = Shown();
         var player = vm.VideoPlayer;
-        await TestSetup.Until(() => player.GetCurrentState() == VideoPlayerState.PAUSED);
+        await TestSetup.Until(() => player.GetCurrentState() == VideoPlayerState.PAUSED && player.LastFrameTime == 1); // parked on Goal
         vm.VideoPlayerTogglePlayCommand.Execute(null);
         await TestSetup.Until(() => vm.IsVideoPlaying && player.GetCurrentState() == VideoPlayerState.PLAYING);
         vm.VideoPlayerTogglePlayCommand.Execute(null);
@@ -251,7 +251,7 @@ public class DrawViewTests : IDisposable
     public async Task TheScreenshotCommandWritesAPngOfTheFrameWithTheDrawings()
     {
         var vm = Opened(Sample());
-        await TestSetup.Until(() => vm.VideoPlayer.GetCurrentState() == VideoPlayerState.PAUSED); // parked on the clip
+        await TestSetup.Until(() => vm.VideoPlayer.GetCurrentState() == VideoPlayerState.PAUSED && vm.VideoPlayer.LastFrameTime == 1); // parked on the clip
         var canvas = new DrawingCanvasControl(vm) { Width = 320, Height = 240 };
         vm.DCC = canvas;
         var overlay = new Grid();
