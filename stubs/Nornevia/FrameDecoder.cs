@@ -39,8 +39,8 @@ internal sealed partial class FrameDecoder : IDisposable
     {
         var args = new List<string> { "-nostdin", "-hide_banner", "-nostats", "-loglevel", "info" };
         args.AddRange(FFmpegUtils.InputArgs(options, format));
-        // As the engine does: an SDP file names the RTP/UDP streams to read, and a live source is
-        // read at its own pace, however fast its sender pushes it.
+        // An SDP file names the RTP/UDP streams to read, and a live source is read at its own pace,
+        // however fast its sender pushes it.
         if (path.EndsWith(".sdp", StringComparison.OrdinalIgnoreCase))
             args.AddRange(["-protocol_whitelist", "file,udp,rtp"]);
         if (FFmpegUtils.IsLive(path, format))

@@ -8,6 +8,7 @@ using Once.VideoAnalyser.Infrastructure.AppEditions;
 using Once.VideoAnalyser.UI.Core;
 using Once.VideoAnalyser.UI.Windows.Main;
 using ReactiveUI.Builder;
+using SkiaSharp;
 using StorageInterfaces;
 using Xunit;
 
@@ -37,6 +38,16 @@ internal static class TestSetup
         return VideoAnalyserApplication.DialogService;
     }
 
+    // A shown window that is all overlay, with a fresh dialog service showing its dialogs there.
+    public static (Window Window, Grid Overlay, DialogService Dialogs) DialogWindow()
+    {
+        var overlay = new Grid();
+        var window = new Window { Content = overlay };
+        window.Show();
+        VideoAnalyserApplication.DialogService = new DialogService();
+        return (window, overlay, Dialogs(window, overlay));
+    }
+
     // The only analysis store, a local folder.
     public static AnalysisRepository Projects(string dir, double saveFreqSeconds = 4)
     {
@@ -57,6 +68,16 @@ internal static class TestSetup
             Dispatcher.UIThread.RunJobs();
         }
         Assert.True(done());
+    }
+
+    // A PNG picture of one colour, in a folder of its own.
+    public static string Picture(int width, int height, SKColor color)
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory("alralia-picture").FullName, "picture.png");
+        using var bitmap = new SKBitmap(width, height);
+        bitmap.Erase(color);
+        File.WriteAllBytes(path, bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        return path;
     }
 
     // An ffmpeg test picture video.

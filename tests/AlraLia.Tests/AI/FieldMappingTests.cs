@@ -131,11 +131,7 @@ public class FieldMappingTests
     public void AnAiNoticeWaitsForTheFieldMappingDialogInsteadOfReplacingIt()
     {
         TestSetup.Start();
-        var overlay = new Grid();
-        var window = new Window { Content = overlay };
-        window.Show();
-        VideoAnalyserApplication.DialogService = new DialogService();
-        var dialogs = TestSetup.Dialogs(window, overlay);
+        var (_, overlay, dialogs) = TestSetup.DialogWindow();
         var mapping = new CustomUserControlDialog(new FieldMappingToTerrainControl().GetFieldMappingControls(), "FieldMapping_Title", () => { });
         dialogs.ShowDialog(mapping); // as the draw view opens field mapping
 

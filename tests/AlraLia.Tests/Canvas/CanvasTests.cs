@@ -81,9 +81,7 @@ public class CanvasTests
     public void APictureIsSelectedCopiedPastedNudgedDeletedAndUndoAndRedoBringBackAndTakeAway()
     {
         var (window, canvas, vm) = Open();
-        var picture = Path.Combine(Directory.CreateTempSubdirectory("alralia-canvas").FullName, "p.png");
-        using (var bitmap = new SKBitmap(40, 30))
-            File.WriteAllBytes(picture, bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        var picture = TestSetup.Picture(40, 30, SKColors.Gray);
         vm.ImportImageCommand.Execute(picture); // a dropped file, which needs no licence
         Frame(window);
         // Select all takes only what is shown at the playhead (0 s).

@@ -100,9 +100,7 @@ public class DrawViewTests : IDisposable
     public void ASelectedPictureShowsItsEditorAndAnEmptySelectionTheEmptyPage()
     {
         var (window, view, vm) = Shown();
-        var picture = Path.Combine(Directory.CreateTempSubdirectory("alralia-draw").FullName, "p.png");
-        using (var bitmap = new SKBitmap(40, 30))
-            File.WriteAllBytes(picture, bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        var picture = TestSetup.Picture(40, 30, SKColors.Gray);
         bool Visible(string text)
         {
             Dispatcher.UIThread.RunJobs();
@@ -165,12 +163,7 @@ public class DrawViewTests : IDisposable
     {
         var (window, view, vm) = Shown();
         await TestSetup.Until(() => vm.VideoPlayer.GetCurrentState() == VideoPlayerState.PAUSED && vm.DCC.VideoFrameAsSkia != null);
-        var badge = Path.Combine(Directory.CreateTempSubdirectory("alralia-draw").FullName, "badge.png");
-        using (var red = new SKBitmap(8, 8))
-        {
-            red.Erase(SKColors.Red);
-            File.WriteAllBytes(badge, red.Encode(SKEncodedImageFormat.Png, 100).ToArray());
-        }
+        var badge = TestSetup.Picture(8, 8, SKColors.Red);
         vm.ImportImageCommand.Execute(badge); // the drawing: an imported picture
         var button = view.GetVisualDescendants().OfType<ImageButtonControl>().First(b => ToolTip.GetTip(b) is "Toolbar_ToolPresentationMode_Tooltip");
         vm.ShowExtraOptions = false; // the extra options menu, open at start, would take the press
@@ -188,11 +181,7 @@ public class DrawViewTests : IDisposable
     public async Task APlaylistIsCreatedRenamedFilledReorderedDeletedAndSavedWithTheAnalysis()
     {
         TestSetup.Start();
-        var overlay = new Grid();
-        var window = new Window { Content = overlay };
-        window.Show();
-        VideoAnalyserApplication.DialogService = new DialogService();
-        var dialogs = TestSetup.Dialogs(window, overlay);
+        var (window, overlay, dialogs) = TestSetup.DialogWindow();
         var dir = Directory.CreateTempSubdirectory("alralia-draw").FullName;
         var repo = TestSetup.Projects(dir);
         var analysis = Sample();
@@ -266,12 +255,7 @@ public class DrawViewTests : IDisposable
         frame.Erase(SKColors.Gray);
         canvas.UpdateVideoFrame(frame, 0, false, 25); // as the view hands over a decoded frame
         window.CaptureRenderedFrame()?.Dispose();
-        var badge = Path.ChangeExtension(png, ".badge.png");
-        using (var red = new SKBitmap(8, 8))
-        {
-            red.Erase(SKColors.Red);
-            File.WriteAllBytes(badge, red.Encode(SKEncodedImageFormat.Png, 100).ToArray());
-        }
+        var badge = TestSetup.Picture(8, 8, SKColors.Red);
         vm.ImportImageCommand.Execute(badge); // the drawing: an imported picture
         Dispatcher.UIThread.RunJobs();
 
@@ -439,9 +423,7 @@ public class DrawViewTests : IDisposable
         canvas.ReloadDocumentNew(); // as the view does when the clip changes
         canvas.UpdateVideoFrame(new SKBitmap(160, 120), 0, false, 25);
         window.CaptureRenderedFrame()?.Dispose();
-        var badge = Path.Combine(Directory.CreateTempSubdirectory("alralia-draw").FullName, "badge.png");
-        using (var red = new SKBitmap(8, 8))
-            File.WriteAllBytes(badge, red.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        var badge = TestSetup.Picture(8, 8, SKColors.Red);
         vm.ImportImageCommand.Execute(badge);
         vm.SelectAllSymbolsCommand.Execute(null);
         Wait(100);

@@ -144,11 +144,7 @@ public class SettingsTests
     public async Task CoachBoardOnAFrameCreatesATrainingNamedAfterTheAnalysis()
     {
         Prepare();
-        var overlay = new Grid();
-        var window = new Window { Content = overlay };
-        window.Show();
-        VideoAnalyserApplication.DialogService = new DialogService();
-        TestSetup.Dialogs(window, overlay);
+        TestSetup.DialogWindow();
         var draw = new DrawViewModel { Analysis = DBVideoAnalysis.CreateNew() };
         draw.Analysis.Title = "Derby " + Guid.NewGuid().ToString("N")[..6];
         var options = new CoachBoardOptionsDialogViewModel(draw);

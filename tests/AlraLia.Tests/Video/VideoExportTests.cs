@@ -103,12 +103,7 @@ public class VideoExportTests
     [Fact]
     public async Task Callers_of_one_image_at_once_get_one_video()
     {
-        string png = Path.Combine(Directory.CreateTempSubdirectory("alralia-image").FullName, "board.png");
-        using (var green = new SKBitmap(64, 48))
-        {
-            green.Erase(SKColors.Green);
-            File.WriteAllBytes(png, green.Encode(SKEncodedImageFormat.Png, 100).ToArray());
-        }
+        string png = TestSetup.Picture(64, 48, SKColors.Green);
 
         var videos = await Task.WhenAll(VideoExportManager.CreateVideoFromImage(png, null!), VideoExportManager.CreateVideoFromImage(png, null!));
 
