@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Media;
 using Once.Drawing;
 using Once.VideoAnalyser.UI.DrawingSymbols.Creation;
 using SkiaSharp;
@@ -25,9 +26,12 @@ public class DrawingSymbolPreviewControl : SkiaCanvas
         AffectsRender<DrawingSymbolPreviewControl>(SymbolProperty, DimmedProperty);
     }
 
-    public DrawingSymbolPreviewControl()
+    // The values drawn are taken here, on the UI thread: the draw itself runs on the render thread.
+    public override void Render(DrawingContext context)
     {
-        RenderToCanvas = DrawSymbol;
+        var (symbol, dimmed, size) = (Symbol, Dimmed, new SKSize((float)Bounds.Width, (float)Bounds.Height));
+        RenderToCanvas = canvas => DrawSymbol(canvas, symbol, dimmed, size);
+        base.Render(context);
     }
 
     public object? Symbol
@@ -42,18 +46,17 @@ public class DrawingSymbolPreviewControl : SkiaCanvas
         set => SetValue(DimmedProperty, value);
     }
 
-    private void DrawSymbol(SKCanvas canvas)
+    private static void DrawSymbol(SKCanvas canvas, object? shown, bool dimmed, SKSize size)
     {
-        var symbol = Symbol switch
+        var symbol = shown switch
         {
             DrawingSymbol drawing => drawing,
             SymbolTemplate template => template.Prototype,
             _ => null,
         };
-        var size = new SKSize((float)Bounds.Width, (float)Bounds.Height);
         if (symbol is null || size.Width <= 0 || size.Height <= 0) return;
         using var dim = new SKPaint { Color = SKColors.White.WithAlpha(DimmedAlpha) };
-        int saved = Dimmed ? canvas.SaveLayer(dim) : canvas.Save();
+        int saved = dimmed ? canvas.SaveLayer(dim) : canvas.Save();
         canvas.ClipRect(new SKRect(0, 0, size.Width, size.Height));
         symbol.DrawPreview(canvas, size);
         canvas.RestoreToCount(saved);
