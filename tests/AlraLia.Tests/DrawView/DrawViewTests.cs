@@ -133,6 +133,26 @@ public class DrawViewTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task TheRecentSymbolTileOfAFirstDrawingDrawsOnTheRenderThread()
+    {
+        var (window, view, vm) = Shown();
+        await TestSetup.Until(() => vm.VideoPlayer.GetCurrentState() == VideoPlayerState.PAUSED && vm.DCC.VideoFrameAsSkia != null);
+        vm.ShowExtraOptions = false; // the extra options menu, open at start, would take the press
+        vm.SelectedDrawingToolCategory = vm.DrawingToolCategories.First(category => category.Name == "PlayerHighlight");
+        var canvas = view.GetVisualDescendants().OfType<DrawingCanvasControl>().Single();
+        var at = canvas.TranslatePoint(new Point(canvas.Bounds.Width / 2, canvas.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        DrawingSymbolPreviewControl? tile = null;
+        await TestSetup.Until(() => (tile = view.GetVisualDescendants().OfType<DrawingSymbolPreviewControl>().FirstOrDefault(t => t.Symbol != null)) != null);
+        window.CaptureRenderedFrame()?.Dispose();
+        using var surface = new SKBitmap(30, 30);
+        using var target = new SKCanvas(surface);
+        await Task.Run(() => tile!.RenderToCanvas(target)); // as the render thread runs the tile's draw operation
+        Assert.Contains(surface.Pixels, p => p.Alpha > 0);
+    }
+
+    [AvaloniaFact]
     public async Task TheViewOpensPausedOnTheClipsFirstFrameStepsAndStaysOnItsLastFrame()
     {
         var (_, _, vm) = Shown();
