@@ -134,6 +134,21 @@ public class LiveAnalysisTests
     }
 
     [AvaloniaFact]
+    public async Task AFromTaggingTemplateRecordsFromStartToStop()
+    {
+        var config = Config(("Pass", ActionType.Attacking, "P"));
+        config.Actions[0].RecordingType = ActionRecordingType.FromTagging;
+        using var l = await Open(config);
+        await Seek(l, 2);
+        l.Window.KeyPress(Key.P, RawInputModifiers.None, PhysicalKey.P, "p");
+        await Seek(l, 4);
+        l.Window.KeyPress(Key.P, RawInputModifiers.None, PhysicalKey.P, "p");
+
+        var a = Assert.Single(l.Va.VideoActions);
+        Assert.Equal(("Pass", 2.0, 4.0), (a.ActionName, Math.Round(a.StartTime, 2), Math.Round(a.EndTime, 2)));
+    }
+
+    [AvaloniaFact]
     public async Task EditingAnActionsNameAndTimesIsSavedWhenTheEditorCloses()
     {
         using var l = await Open(Goal, ("Goal", 1, 3));
