@@ -336,8 +336,9 @@ public class DrawViewTests : IDisposable
         }
     }
 
-    [AvaloniaFact]
-    public void APlaylistRowDraggedOntoAnotherTakesItsPlace()
+    // The view showing the playlists Corners and Free kicks, with DragLoop as the platform's drag loop; Row is where a
+    // playlist's title is in the window.
+    private static (Window Window, DBVideoAnalysis Analysis, Func<string, Point> Row) PlaylistRows()
     {
         TestSetup.Start();
         VideoAnalyserApplication.DialogService ??= new DialogService();
@@ -353,13 +354,18 @@ public class DrawViewTests : IDisposable
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();
         window.UpdateLayout();
-        Point Row(string name) => view.GetVisualDescendants().OfType<LabelControl>()
-            .First(l => l.Text?.StartsWith(name) == true).TranslatePoint(new Point(20, 5), window)!.Value;
-
-        var (from, to) = (Row("Free kicks"), Row("Corners"));
         var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable")!.GetValue(null); // the headless platform has no drag loop
         ((Dictionary<Type, Func<object>>)typeof(AvaloniaLocator).GetField("_registry", BindingFlags.NonPublic | BindingFlags.Instance)!
             .GetValue(locator)!)[typeof(IPlatformDragSource)] = () => DispatchProxy.Create<IPlatformDragSource, DragLoop>();
+        return (window, analysis, name => view.GetVisualDescendants().OfType<LabelControl>()
+            .First(l => l.Text?.StartsWith(name) == true).TranslatePoint(new Point(20, 5), window)!.Value);
+    }
+
+    [AvaloniaFact]
+    public void APlaylistRowDraggedOntoAnotherTakesItsPlace()
+    {
+        var (window, analysis, Row) = PlaylistRows();
+        var (from, to) = (Row("Free kicks"), Row("Corners"));
         window.MouseDown(from, MouseButton.Left); // the first click closes the extra options the view opens with
         window.MouseUp(from, MouseButton.Left);
         window.MouseDown(from, MouseButton.Left); // as a user drags the row by its title
@@ -367,9 +373,26 @@ public class DrawViewTests : IDisposable
         Assert.NotNull(DragLoop.Data); // the row started a drag
         window.DragDrop(to, RawDragEventType.DragOver, DragLoop.Data!, DragDropEffects.Link, RawInputModifiers.None);
         window.DragDrop(to, RawDragEventType.Drop, DragLoop.Data!, DragDropEffects.Link, RawInputModifiers.None);
-        DragLoop.Done.SetResult(DragDropEffects.Link);
+        DragLoop.Done.TrySetResult(DragDropEffects.Link);
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(["Free kicks", "Corners"], analysis.ActionPlaylists.Select(p => p.PlaylistName));
+    }
+
+    [AvaloniaFact]
+    public void APlaylistRowCanBeDraggedAgainAfterADragThatMovedNothing()
+    {
+        var (window, _, Row) = PlaylistRows();
+        var (from, to) = (Row("Free kicks"), Row("Corners"));
+        window.MouseDown(from, MouseButton.Left); // the first click closes the extra options the view opens with
+        window.MouseUp(from, MouseButton.Left);
+        window.MouseDown(from, MouseButton.Left);
+        window.MouseMove(to);
+        DragLoop.Done.TrySetResult(DragDropEffects.None); // let go outside the list: the drag loop takes the release
+        Dispatcher.UIThread.RunJobs();
+        DragLoop.Data = null;
+        window.MouseDown(from, MouseButton.Left); // as a user drags the row again
+        window.MouseMove(to);
+        Assert.NotNull(DragLoop.Data);
     }
 
     [AvaloniaFact]
