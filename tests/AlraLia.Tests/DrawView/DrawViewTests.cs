@@ -442,6 +442,24 @@ public class DrawViewTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void AStartCapPickedInTheLineToolsStyleRowIsTheStyleItDrawsWith()
+    {
+        var (window, view, vm) = Shown();
+        // Armed as the toolbar does after its licence check passed; the canvas's own gate stays in force.
+        vm.SelectedDrawingToolCategory = vm.DrawingToolCategories.First(category => category.Name == "PlayerMovement");
+        Wait(100);
+        window.UpdateLayout();
+
+        view.GetLogicalDescendants().OfType<Button>().First(b => Avalonia.Automation.AutomationProperties.GetName(b)?.StartsWith("DrawSidebar_CapStart") == true)
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); // the style row's start cap
+        var tiles = view.GetVisualDescendants().OfType<Avalonia.Controls.Primitives.Popup>().First(p => p.IsOpen).Child!;
+        tiles.GetLogicalDescendants().OfType<Button>().First(t => Avalonia.Automation.AutomationProperties.GetName(t) == "Arrow")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        Assert.Equal("arrow", Assert.IsType<LineSymbol>(vm.SelectedDrawingToolCategory.Current).StartCap.Key);
+    }
+
+    [AvaloniaFact]
     public async Task AnExportSharedToTheCloudShowsTheProgramsUploadError()
     {
         var output = Path.Combine(Directory.CreateTempSubdirectory("alralia-draw").FullName, "cup.mp4");

@@ -249,6 +249,10 @@ internal sealed partial class SidebarBuilder
         Button button = new() { FocusAdorner = null, Padding = new Thickness(0),
             MinHeight = 0, MinWidth = 0, HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch,
             Cursor = new Cursor(StandardCursorType.Hand), Template = new FuncControlTemplate<Button>((_, _) => face) };
+        // The picker draws the shown style's glyph on the face and fills the popup with the
+        // part's tiles, whose pick is applied to every member.
+        var picker = new bdm { owner = this, part = part, face = face, content = content, button = button,
+            binding = binding, target = target, frame = frame };
         button.PointerEntered += (_, _) => binding.Hover = true;
         button.PointerExited += (_, _) => binding.Hover = false;
         button.GotFocus += (_, _) => binding.KeyFocus = true;
@@ -256,8 +260,7 @@ internal sealed partial class SidebarBuilder
         binding.Put = value =>
         {
             binding.Shown = value;
-            if (value is string key)
-                content.Child = ThumbFace(ToolbarThumb($"{part.Property.Key}/{key}", DesignSide), key);
+            picker.ShowValue(value);
         };
         binding.Put(binding.Shown);
         // A rebuild after a pick asks for focus to return to the same part's button. The request
@@ -270,21 +273,23 @@ internal sealed partial class SidebarBuilder
         }
         var popup = new Popup { PlacementTarget = button, Placement = PlacementMode.Bottom, VerticalOffset = 4,
             IsLightDismissEnabled = true, WindowManagerAddShadowHint = false };
+        picker.popup = popup;
         face.Child = new Avalonia.Controls.Panel { Children = { content, popup } };
         // Closing the popup, whether by a pick or by light dismiss, returns keyboard focus to the
         // button.
         popup.Closed += (_, _) => button.Focus();
+        popup.Closed += picker.OnPopupClosed;
         // Both watches are dropped when the frame leaves the tree, so a discarded sidebar stops
         // reacting to symbol changes.
         frame.DetachedFromVisualTree += (_, _) => { popup.IsOpen = false; binding.Unwatch(); target.Unwatch(); };
-        button.Click += (_, _) => popup.IsOpen = !popup.IsOpen;
+        button.Click += picker.OnButtonClick;
         // Handled on the tunnel route so Down opens the popup before the button or its parents can
         // treat the key as navigation. When the popup is already open, the key passes on.
         button.AddHandler(InputElement.KeyDownEvent, (_, e) =>
         {
             if (e.Key == Key.Down && !popup.IsOpen)
             {
-                popup.IsOpen = true;
+                picker.Toggle(NavigationMethod.Directional);
                 e.Handled = true;
             }
         }, RoutingStrategies.Tunnel);
