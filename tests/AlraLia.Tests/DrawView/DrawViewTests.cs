@@ -442,6 +442,27 @@ public class DrawViewTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task APicturesOpacityDraggedInTheSidebarIsStoredInTheClipsDrawing()
+    {
+        var (window, view, vm) = Shown();
+        var canvas = view.GetVisualDescendants().OfType<DrawingCanvasControl>().Single();
+        canvas.UpdateVideoFrame(new SKBitmap(640, 360), 0, false, 25);
+        vm.ImportImageCommand.Execute(TestSetup.Picture(8, 8, SKColors.Red)); // placed and selected
+        vm.ShowExtraOptions = false; // the extra options menu, open at start, would take the press
+        window.CaptureRenderedFrame()?.Dispose();
+
+        var row = view.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "DrawSidebar_Opacity").GetVisualParent()!;
+        var thumb = row.GetVisualDescendants().OfType<Avalonia.Controls.Primitives.Thumb>().Single();
+        var at = thumb.TranslatePoint(new Point(thumb.Bounds.Width / 2, thumb.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left); // as a user drags the opacity thumb to the left
+        window.MouseMove(at - new Point(40, 0));
+        window.MouseUp(at - new Point(40, 0), MouseButton.Left);
+
+        // the canvas keeps an edit once the sidebar is quiet
+        await TestSetup.Until(() => ActionDocument.Load(vm.CurrentVideoAction.DBVideoAction, 1 / 25.0).Symbols.Single().GlobalOpacity is > 0.05 and < 0.95);
+    }
+
+    [AvaloniaFact]
     public async Task AnExportSharedToTheCloudShowsTheProgramsUploadError()
     {
         var output = Path.Combine(Directory.CreateTempSubdirectory("alralia-draw").FullName, "cup.mp4");

@@ -332,15 +332,14 @@ internal sealed partial class SidebarBuilder {
         Show((float)binding.Shown);
         slider.PropertyChanged += (_, changed) => {
             if (changed.Property != RangeBase.ValueProperty || putting) return;
-            var step = FieldStep(part.Unit);
             // Quantise while dragging to the unit's step.
-            var stepped = Math.Clamp((float)(Math.Round(slider.Value / scale / step) * step), part.Min, part.Max);
+            var stepped = FillPartStep(slider.Value, part);
             // The guard flag stops the write-back of the quantised value from re-entering this
             // handler and putting or previewing a second time.
             putting = true;
             slider.Value = stepped * scale;
             putting = false;
-            binding.Put(stepped);
+            binding.Write(stepped);
             shown.Text = part.Unit == NumberUnit.Fraction ? (stepped * 100f).ToString("0") + " %" : stepped.ToString("0");
             Preview?.Invoke();
         };
@@ -350,7 +349,7 @@ internal sealed partial class SidebarBuilder {
             part.Unit == NumberUnit.Fraction ? (float)binding.Shown * 100f : (float)binding.Shown, (float)slider.Minimum, (float)slider.Maximum)
                 .ToString(CultureInfo.InvariantCulture),
             value => {
-                binding.Put(FillPartStep(value, part));
+                binding.Write(FillPartStep(value, part));
                 Update(); }, PercentColumn, null, 0.0001);
         ThinSlider(slider);
         var sliderRow = SliderWithPercent(slider, typed, part.Key);
