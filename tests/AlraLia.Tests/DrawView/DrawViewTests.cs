@@ -138,11 +138,12 @@ public class DrawViewTests : IDisposable
         var (window, view, vm) = Shown();
         await TestSetup.Until(() => vm.VideoPlayer.GetCurrentState() == VideoPlayerState.PAUSED && vm.DCC.VideoFrameAsSkia != null);
         vm.ShowExtraOptions = false; // the extra options menu, open at start, would take the press
-        vm.SelectedDrawingToolCategory = vm.DrawingToolCategories.First(category => category.Name == "PlayerHighlight");
+        vm.SelectedDrawingToolCategory = vm.DrawingToolCategories.First(category => category.Name == "PlayerMovement");
         var canvas = view.GetVisualDescendants().OfType<DrawingCanvasControl>().Single();
         var at = canvas.TranslatePoint(new Point(canvas.Bounds.Width / 2, canvas.Bounds.Height / 2), window)!.Value;
         window.MouseDown(at, MouseButton.Left);
-        window.MouseUp(at, MouseButton.Left);
+        window.MouseMove(at + new Point(40, 20));
+        window.MouseUp(at + new Point(80, 40), MouseButton.Left);
         DrawingSymbolPreviewControl? tile = null;
         await TestSetup.Until(() => (tile = view.GetVisualDescendants().OfType<DrawingSymbolPreviewControl>().FirstOrDefault(t => t.Symbol != null)) != null);
         window.CaptureRenderedFrame()?.Dispose();
@@ -358,7 +359,7 @@ public class DrawViewTests : IDisposable
 
     // The view showing the playlists Corners and Free kicks, with DragLoop as the platform's drag loop; Row is where a
     // playlist's title is in the window.
-    private static (Window Window, DBVideoAnalysis Analysis, Func<string, Point> Row) PlaylistRows()
+    private (Window Window, DBVideoAnalysis Analysis, Func<string, Point> Row) PlaylistRows()
     {
         TestSetup.Start();
         VideoAnalyserApplication.DialogService ??= new DialogService();
@@ -368,7 +369,8 @@ public class DrawViewTests : IDisposable
         var view = new Once.VideoAnalyser.UI.Views.Draw.DrawView();
         var window = new Window { Content = view, Width = 1400, Height = 900 };
         window.Show();
-        ((DrawViewModel)view.DataContext!).OnNavigatedTo(new List<object> { analysis });
+        opened.Add((DrawViewModel)view.DataContext!);
+        opened[^1].OnNavigatedTo(new List<object> { analysis });
         view.GetLogicalDescendants().OfType<Button>()
             .First(b => b.Content is Grid g && g.Children.OfType<TextBlock>().Any(t => t.Text?.StartsWith("DrawView_Sidebar_ActionsTab_Title") == true))
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -428,6 +430,7 @@ public class DrawViewTests : IDisposable
         window.Show();
         TestSetup.Dialogs(window, overlay);
         var vm = (DrawViewModel)view.DataContext!;
+        opened.Add(vm);
         window.DataContext = vm;
         vm.OnNavigatedTo(new List<object> { analysis });
         view.GetLogicalDescendants().OfType<Button>()
@@ -541,6 +544,7 @@ public class DrawViewTests : IDisposable
         await TestSetup.Until(() => Texts().Contains("VideoExport_ErrorMessage_CheckInternetConnection"));
         Assert.True(File.Exists(output)); // the file itself was written
         VideoAnalyserApplication.DialogService.CloseDialog(); // the user's OK: the export job ends, the next one runs
+        await TestSetup.Until(() => DrawViewModel.ProgressDialogViewModel.ExportFinished); // ended before the next test starts
         VideoAnalyserApplication.DialogService.VideoExportProgressDialogWindow?.Close();
     }
 }
