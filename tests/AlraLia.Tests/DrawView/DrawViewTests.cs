@@ -357,9 +357,9 @@ public class DrawViewTests : IDisposable
         }
     }
 
-    // The view showing the playlists Corners and Free kicks, with DragLoop as the platform's drag loop; Row is where a
-    // playlist's title is in the window.
-    private (Window Window, DBVideoAnalysis Analysis, Func<string, Point> Row) PlaylistRows()
+    // The view showing the playlists Corners and Free kicks, with DragLoop as the platform's drag loop and the extra options
+    // it opens with closed; From and To are where the titles of Free kicks and Corners are in the window.
+    private (Window Window, DBVideoAnalysis Analysis, Point From, Point To) PlaylistRows()
     {
         TestSetup.Start();
         VideoAnalyserApplication.DialogService ??= new DialogService();
@@ -379,17 +379,18 @@ public class DrawViewTests : IDisposable
         var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable")!.GetValue(null); // the headless platform has no drag loop
         ((Dictionary<Type, Func<object>>)typeof(AvaloniaLocator).GetField("_registry", BindingFlags.NonPublic | BindingFlags.Instance)!
             .GetValue(locator)!)[typeof(IPlatformDragSource)] = () => DispatchProxy.Create<IPlatformDragSource, DragLoop>();
-        return (window, analysis, name => view.GetVisualDescendants().OfType<LabelControl>()
-            .First(l => l.Text?.StartsWith(name) == true).TranslatePoint(new Point(20, 5), window)!.Value);
+        Point Row(string name) => view.GetVisualDescendants().OfType<LabelControl>()
+            .First(l => l.Text?.StartsWith(name) == true).TranslatePoint(new Point(20, 5), window)!.Value;
+        var (from, to) = (Row("Free kicks"), Row("Corners"));
+        window.MouseDown(from, MouseButton.Left); // the first click closes the extra options the view opens with
+        window.MouseUp(from, MouseButton.Left);
+        return (window, analysis, from, to);
     }
 
     [AvaloniaFact]
     public void APlaylistRowDraggedOntoAnotherTakesItsPlace()
     {
-        var (window, analysis, Row) = PlaylistRows();
-        var (from, to) = (Row("Free kicks"), Row("Corners"));
-        window.MouseDown(from, MouseButton.Left); // the first click closes the extra options the view opens with
-        window.MouseUp(from, MouseButton.Left);
+        var (window, analysis, from, to) = PlaylistRows();
         window.MouseDown(from, MouseButton.Left); // as a user drags the row by its title
         window.MouseMove(to);
         Assert.NotNull(DragLoop.Data); // the row started a drag
@@ -403,10 +404,7 @@ public class DrawViewTests : IDisposable
     [AvaloniaFact]
     public void APlaylistRowCanBeDraggedAgainAfterADragThatMovedNothing()
     {
-        var (window, _, Row) = PlaylistRows();
-        var (from, to) = (Row("Free kicks"), Row("Corners"));
-        window.MouseDown(from, MouseButton.Left); // the first click closes the extra options the view opens with
-        window.MouseUp(from, MouseButton.Left);
+        var (window, _, from, to) = PlaylistRows();
         window.MouseDown(from, MouseButton.Left);
         window.MouseMove(to);
         DragLoop.Done.TrySetResult(DragDropEffects.None); // let go outside the list: the drag loop takes the release
