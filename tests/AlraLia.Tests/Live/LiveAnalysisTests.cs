@@ -228,6 +228,9 @@ public class LiveAnalysisTests
         l.Window.MouseDown(at, MouseButton.Left);
         l.Window.MouseUp(at, MouseButton.Left);
         var box = l.Dialogs.GetVisualDescendants().OfType<SearchActionPlayerLabelBox>().Single();
+        at = box.SearchTextBox.TranslatePoint(new Point(10, box.SearchTextBox.Bounds.Height / 2), l.Window)!.Value;
+        l.Window.MouseDown(at, MouseButton.Left); // the chip took the focus: the user clicks into the search box to type
+        l.Window.MouseUp(at, MouseButton.Left);
         await TestSetup.Until(() => box.SearchTextBox.IsFocused);
         l.Window.KeyTextInput("oa");
         l.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
