@@ -132,18 +132,29 @@ public class DrawViewTests : IDisposable
         Assert.Contains(frame.Pixels, p => p.Red + p.Green + p.Blue > 0); // a throw while rendering leaves the window black
     }
 
+    // The view with its first frame, the tool armed as the toolbar does after its licence check passed, and the canvas's middle.
+    private static async Task<Point> Armed(Window window, Once.VideoAnalyser.UI.Views.Draw.DrawView view, DrawViewModel vm, string tool)
+    {
+        await TestSetup.Until(() => vm.VideoPlayer.GetCurrentState() == VideoPlayerState.PAUSED && vm.DCC.VideoFrameAsSkia != null);
+        vm.ShowExtraOptions = false; // the extra options menu, open at start, would take the press
+        vm.SelectedDrawingToolCategory = vm.DrawingToolCategories.First(category => category.Name == tool);
+        var canvas = view.GetVisualDescendants().OfType<DrawingCanvasControl>().Single();
+        return canvas.TranslatePoint(new Point(canvas.Bounds.Width / 2, canvas.Bounds.Height / 2), window)!.Value;
+    }
+
+    private static async Task DrawAnArrow(Window window, Once.VideoAnalyser.UI.Views.Draw.DrawView view, DrawViewModel vm)
+    {
+        var at = await Armed(window, view, vm, "PlayerMovement");
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseMove(at + new Point(40, 20));
+        window.MouseUp(at + new Point(80, 40), MouseButton.Left);
+    }
+
     [AvaloniaFact]
     public async Task TheRecentSymbolTileOfAFirstDrawingDrawsOnTheRenderThread()
     {
         var (window, view, vm) = Shown();
-        await TestSetup.Until(() => vm.VideoPlayer.GetCurrentState() == VideoPlayerState.PAUSED && vm.DCC.VideoFrameAsSkia != null);
-        vm.ShowExtraOptions = false; // the extra options menu, open at start, would take the press
-        vm.SelectedDrawingToolCategory = vm.DrawingToolCategories.First(category => category.Name == "PlayerMovement");
-        var canvas = view.GetVisualDescendants().OfType<DrawingCanvasControl>().Single();
-        var at = canvas.TranslatePoint(new Point(canvas.Bounds.Width / 2, canvas.Bounds.Height / 2), window)!.Value;
-        window.MouseDown(at, MouseButton.Left);
-        window.MouseMove(at + new Point(40, 20));
-        window.MouseUp(at + new Point(80, 40), MouseButton.Left);
+        await DrawAnArrow(window, view, vm);
         DrawingSymbolPreviewControl? tile = null;
         await TestSetup.Until(() => (tile = view.GetVisualDescendants().OfType<DrawingSymbolPreviewControl>().FirstOrDefault(t => t.Symbol != null)) != null);
         window.CaptureRenderedFrame()?.Dispose();
@@ -151,6 +162,43 @@ public class DrawViewTests : IDisposable
         using var target = new SKCanvas(surface);
         await Task.Run(() => tile!.RenderToCanvas(target)); // as the render thread runs the tile's draw operation
         Assert.Contains(surface.Pixels, p => p.Alpha > 0);
+    }
+
+    [AvaloniaFact]
+    public async Task TheDockedSymbolsTimelineRendersTheRowOfADrawing()
+    {
+        var (window, view, vm) = Shown();
+        await DrawAnArrow(window, view, vm);
+        var dock = view.GetLogicalDescendants().OfType<ToggleButtonControl>().First(b => ToolTip.GetTip(b) as string == "DrawView_ToolTip_DockTimeline");
+        if (dock.IsChecked != true)
+            dock.Command.Execute(null); // a view opens docked when the timeline was left docked
+        await TestSetup.Until(() => view.GetVisualDescendants().Any(v => v.GetType().Name == "SymbolsTimelineView" && v.Bounds.Height > 0));
+        window.CaptureRenderedFrame()?.Dispose(); // lays the timeline's rows out
+        using var png = new MemoryStream();
+        window.CaptureRenderedFrame()!.Save(png);
+        png.Position = 0;
+        using var frame = SKBitmap.Decode(png);
+        Assert.Contains(frame.Pixels, p => p.Red + p.Green + p.Blue > 0); // a throw while rendering leaves the window black
+    }
+
+    [AvaloniaFact]
+    public async Task WordsTypedAfterPlacingATextOrClickingIntoTheSidebarsTextBoxStayInTheBox()
+    {
+        var (window, view, vm) = Shown();
+        var at = await Armed(window, view, vm, "Text2D");
+        window.MouseDown(at, MouseButton.Left); // places a text, and the sidebar's text box takes the keys
+        window.MouseUp(at, MouseButton.Left);
+        window.KeyTextInput("Hi");
+        var box = view.GetVisualDescendants().OfType<TextBox>().Single(b => b.IsFocused);
+        Assert.Equal("Hi", box.Text);
+
+        var inBox = box.TranslatePoint(new Point(box.Bounds.Width / 2, box.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(inBox, MouseButton.Left);
+        window.MouseUp(inBox, MouseButton.Left);
+        window.KeyPress(Key.A, RawInputModifiers.Control, PhysicalKey.A, null);
+        window.KeyTextInput("Hello");
+        // the text tool's own text, which an unlicensed canvas keeps for the next text it places
+        Assert.Equal("Hello", Assert.IsType<Once.Drawing.Symbols.Text.TextSymbol>(vm.SelectedDrawingToolCategory.Current).Text);
     }
 
     [AvaloniaFact]

@@ -66,7 +66,7 @@ partial class SymbolsTimelineView
                 paint.Color = TimelineColors.Text;
                 canvas.DrawText(clip.Detail.Length > 0 ? clip.Detail : clip.Label, 6, top + rowHeight / 2 + 4, SKTextAlign.Left, LabelFont, paint);
             }
-            foreach (var effect in row.EffectClips)
+            foreach (var effect in row.EffectClips ?? []) // only effect rows have effect clips
             {
                 paint.Color = effect.Selected ? TimelineColors.ClipEffect : TimelineColors.ClipEffectCorner;
                 canvas.DrawRect(new SKRect((float)effect.X0, top + rowHeight - 6, (float)effect.X1, top + rowHeight - 3), paint);

@@ -135,7 +135,9 @@ namespace Once.VideoAnalyser.UI.Views.Draw
 
             Tapped += (sender, e) =>
             {
-                Focus();
+                // A text box of the view that has the focus, by a click into it or a placed text, keeps it.
+                if (TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement() is not TextBox)
+                    Focus();
             };
         }
 
