@@ -120,16 +120,22 @@ public class DrawViewTests : IDisposable
         Assert.True(Visible("DrawView_Sidebar_DrawingTab_Empty"));
     }
 
+    // A throw while rendering leaves the window black.
+    private static void AssertRendered(Window window)
+    {
+        using var png = new MemoryStream();
+        window.CaptureRenderedFrame()!.Save(png);
+        png.Position = 0;
+        using var frame = SKBitmap.Decode(png);
+        Assert.Contains(frame.Pixels, p => p.Red + p.Green + p.Blue > 0);
+    }
+
     [AvaloniaFact]
     public void TheOpenedViewRendersItsSidebarWithNoDrawings()
     {
         var (window, _, _) = Shown(); // the sidebar's camera row: no drawings, so no common camera
         Dispatcher.UIThread.RunJobs();
-        using var png = new MemoryStream();
-        window.CaptureRenderedFrame()!.Save(png);
-        png.Position = 0;
-        using var frame = SKBitmap.Decode(png);
-        Assert.Contains(frame.Pixels, p => p.Red + p.Green + p.Blue > 0); // a throw while rendering leaves the window black
+        AssertRendered(window);
     }
 
     // The view with its first frame, the tool armed as the toolbar does after its licence check passed, and the canvas's middle.
@@ -174,11 +180,7 @@ public class DrawViewTests : IDisposable
             dock.Command.Execute(null); // a view opens docked when the timeline was left docked
         await TestSetup.Until(() => view.GetVisualDescendants().Any(v => v.GetType().Name == "SymbolsTimelineView" && v.Bounds.Height > 0));
         window.CaptureRenderedFrame()?.Dispose(); // lays the timeline's rows out
-        using var png = new MemoryStream();
-        window.CaptureRenderedFrame()!.Save(png);
-        png.Position = 0;
-        using var frame = SKBitmap.Decode(png);
-        Assert.Contains(frame.Pixels, p => p.Red + p.Green + p.Blue > 0); // a throw while rendering leaves the window black
+        AssertRendered(window);
     }
 
     [AvaloniaFact]

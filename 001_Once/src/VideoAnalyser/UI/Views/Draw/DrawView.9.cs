@@ -345,10 +345,10 @@ namespace Once.VideoAnalyser.UI.Views.Draw
 
                 // Runs after the drag ends whether or not it was dropped, restoring the row and
                 // ending the sidebar drag state.
-                // The drag takes the pointer release, so the row's drag state is cleared here as a
-                // release would.
                 grid.Background = new SolidColorBrush(Colors.Transparent, 1);
                 owner.EndSidebarDrag();
+                // The drag takes the pointer release, so the row's drag state is cleared here as a
+                // release would.
                 OnPointerReleased(s, null);
             }
 
