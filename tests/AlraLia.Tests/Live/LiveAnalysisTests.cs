@@ -51,7 +51,7 @@ public class LiveAnalysisTests
         string root = Directory.CreateTempSubdirectory("alralia-live").FullName;
         TestSetup.Start();
         VideoAnalyserApplication.NavigationService ??= new NavigationService();
-        VideoAnalyserApplication.DialogService ??= new DialogService();
+        VideoAnalyserApplication.DialogService = new DialogService(); // none left open by an earlier test
         VideoAnalyserApplication.ActionConfigRepo = new ActionConfigurationRepository(Path.Combine(root, "cfg"));
         VideoAnalyserApplication.ActionConfigRepo.AddOrUpdate(config);
         var repo = TestSetup.Projects(root);
