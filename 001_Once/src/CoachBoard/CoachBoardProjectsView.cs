@@ -543,8 +543,8 @@ namespace Once.CoachBoard
 			var cbProjectViewmodel = DataContext as CoachBoardProjectsViewModel;
 			var cbViewModel = cm.DataContext as CoachBoardProjectViewModel;
 
-			// The menu is filled only on its first opening; later openings reuse the items, which
-			// stay tied to the row view model captured here.
+			// The menu is filled only on its first opening; later openings reuse the items and
+			// point their parameter at the row view model read here.
 			if (cm.Items == null || cm.Items.Count == 0)
 			{
 				AddToContextMenu(cm, Labels.GetLabel("TrainingList_Menu_RenameTraining"), "TextIcon", cbProjectViewmodel.EnterRenameModeCommand, cbViewModel);
@@ -563,6 +563,11 @@ namespace Once.CoachBoard
 						new Setter(TemplatedControl.TemplateProperty, CreateMenuItemTemplate()),
 					}
 				});
+			}
+			else
+			{
+				foreach (var item in cm.Items.OfType<MenuItem>())
+					item.CommandParameter = cbViewModel;
 			}
 		}
 
