@@ -354,15 +354,10 @@ public class CoachBoardProjectsViewModel : ViewModelBase, ITrainingDialogHost
                         if (CB_window == null)
                             return;
 
-                        // A new handler is added on every open, so handlers accumulate on the same
-                        // window and each double tap fires all of them.
-                        CB_window.DoubleTapped += (sender, e) =>
-                        {
-                            if (CB_window.WindowState != WindowState.FullScreen)
-                                CB_window.WindowState = WindowState.FullScreen;
-                            else
-                                CB_window.WindowState = WindowState.Normal;
-                        };
+                        // The handler is removed before it is added, so each window holds it
+                        // only once however often trainings are opened.
+                        CB_window.DoubleTapped -= ToggleFullScreenOnDoubleTap;
+                        CB_window.DoubleTapped += ToggleFullScreenOnDoubleTap;
                     }
                 }
             },
@@ -560,6 +555,18 @@ public class CoachBoardProjectsViewModel : ViewModelBase, ITrainingDialogHost
         }).WaitAsync(ct);
 #pragma warning restore VSTHRD110
     }
+    private static void ToggleFullScreenOnDoubleTap(object? sender, TappedEventArgs e)
+    {
+        if (sender is not Window window)
+            return;
+        if (window.WindowState != WindowState.FullScreen)
+            window.WindowState = WindowState.FullScreen;
+        else
+            window.WindowState = WindowState.Normal;
+    }
+
+    private readonly SemaphoreSlim refreshGate = new SemaphoreSlim(1, 1);
+
     private Panel? modalContainer;
     public void GetModalContainer(Panel modalContainer)
     {
@@ -840,45 +847,53 @@ public class CoachBoardProjectsViewModel : ViewModelBase, ITrainingDialogHost
     /// </summary>
     public async Task RefreshTrainingList(CancellationToken ct = default)
     {
-        TrainingList.Clear();
-
-        if (repository == null)
+        await refreshGate.WaitAsync();
+        try
         {
-            // Use the old file paths
-            repository = new TrainingRepository(Log);
-        }
+            TrainingList.Clear();
 
-        var sw = Stopwatch.StartNew();
-
-        if (repository != null)
-        {
-            // Each loaded item gets its own row view model. Null items from the repository are
-            // skipped.
-            await foreach (var item in repository.GetAll(ct))
+            if (repository == null)
             {
-                if (ct.IsCancellationRequested) break;
+                // Use the old file paths
+                repository = new TrainingRepository(Log);
+            }
 
-                if (item != null)
+            var sw = Stopwatch.StartNew();
+
+            if (repository != null)
+            {
+                // Each loaded item gets its own row view model. Null items from the repository are
+                // skipped.
+                await foreach (var item in repository.GetAll(ct))
                 {
-                    var vm = new CoachBoardProjectViewModel(item);
-                    TrainingList.Add(vm);
+                    if (ct.IsCancellationRequested) break;
 
-                    // attach events
-                    vm.PropertyChanged -= OnPropertyChanged;
-                    vm.PropertyChanged += OnPropertyChanged;
-
-                    // throttle notifications even for fast local loads (100-ish items)
-                    if (sw.ElapsedMilliseconds > 500)
+                    if (item != null)
                     {
-                        OnPropertyChanged(nameof(FilteredAndOrderedTrainingList));
-                        sw.Restart();
+                        var vm = new CoachBoardProjectViewModel(item);
+                        TrainingList.Add(vm);
+
+                        // attach events
+                        vm.PropertyChanged -= OnPropertyChanged;
+                        vm.PropertyChanged += OnPropertyChanged;
+
+                        // throttle notifications even for fast local loads (100-ish items)
+                        if (sw.ElapsedMilliseconds > 500)
+                        {
+                            OnPropertyChanged(nameof(FilteredAndOrderedTrainingList));
+                            sw.Restart();
+                        }
                     }
                 }
             }
-        }
 
-        // Always raised, even when the load was cancelled or empty, so the bound view reflects the
-        // cleared list.
-        OnPropertyChanged(nameof(FilteredAndOrderedTrainingList));
+            // Always raised, even when the load was cancelled or empty, so the bound view reflects the
+            // cleared list.
+            OnPropertyChanged(nameof(FilteredAndOrderedTrainingList));
+        }
+        finally
+        {
+            refreshGate.Release();
+        }
     }
 }
