@@ -44,8 +44,8 @@ public static class SnapAlignment
     public const int DefaultHeadingDivisions = 1;
 
     /// <summary>
-    /// Step used to measure each side's rate numerically and the tolerance for whether a side
-    /// landed on its line.
+    /// Step, relative to the pointer's magnitude when that exceeds 1, used to measure each
+    /// side's rate numerically, and the tolerance for whether a side landed on its line.
     /// </summary>
     private const float Probe = 0.0001f;
     /// <summary>
@@ -179,8 +179,15 @@ public static class SnapAlignment
         // Each side's movement per unit of pointer movement on X and on Y is found by finite
         // difference, so any resize handle and aspect lock in preview is handled without knowing
         // it.
-        Rates(at, preview(new SKPoint(pointer.X + Probe, pointer.Y)), rates);
-        Rates(at, preview(new SKPoint(pointer.X, pointer.Y + Probe)), rates1);
+        float probeX = pointer.X + Probe * Math.Max(1f, Math.Abs(pointer.X));
+        float probeY = pointer.Y + Probe * Math.Max(1f, Math.Abs(pointer.Y));
+        Rates(at, preview(new SKPoint(probeX, pointer.Y)), rates);
+        Rates(at, preview(new SKPoint(pointer.X, probeY)), rates1);
+        for (int e = 0; e < 4; e++)
+        {
+            rates[e] *= Probe / (probeX - pointer.X);
+            rates1[e] *= Probe / (probeY - pointer.Y);
+        }
 
         float run = Follow(at, rates, targets, canvas, tolerance.X, out int edge, out float line);
         float run1 = Follow(at, rates1, targets, canvas, tolerance.Y, out int edge1, out float line1);
