@@ -434,24 +434,27 @@ public abstract class MeasureLabelEffectBase : DrawingEffectBase, IPostDrawEffec
                     continue;
                 }
 
-                live.Position = position;
-                live.Text = Compose(text, value);
-
-
-                // The direct path is only taken when fully opaque and unscaled; any fade or scale
-                // goes through the wrapped layer around the label's absolute position.
-                if (alpha >= 1f && scale >= 1f)
+                lock (live)
                 {
-                    live.DrawMain(nested);
-                }
-                else
-                {
-                    LayeredRenderer.DrawWrapped(nested, nested.Canvas.TotalMatrix, alpha, scale, nested.ToAbsolute(position), wrapped => live.DrawMain(wrapped));
-                }
+                    live.Position = position;
+                    live.Text = Compose(text, value);
 
-                // The box is read after the draw, so it reflects this label's composed text and
-                // position; hit testing and leader lines rely on these boxes of the same frame.
-                boxes[i] = live.GetBoundingBox();
+
+                    // The direct path is only taken when fully opaque and unscaled; any fade or scale
+                    // goes through the wrapped layer around the label's absolute position.
+                    if (alpha >= 1f && scale >= 1f)
+                    {
+                        live.DrawMain(nested);
+                    }
+                    else
+                    {
+                        LayeredRenderer.DrawWrapped(nested, nested.Canvas.TotalMatrix, alpha, scale, nested.ToAbsolute(position), wrapped => live.DrawMain(wrapped));
+                    }
+
+                    // The box is read after the draw, so it reflects this label's composed text and
+                    // position; hit testing and leader lines rely on these boxes of the same frame.
+                    boxes[i] = live.GetBoundingBox();
+                }
             }
         }
         finally
