@@ -17,7 +17,7 @@ public sealed class FormationSymbol : NodedPolyBase
         // five men.
         SetCenters(new[]
         {
-            new SKPoint(0.4f, 0.45f), new SKPoint(0.5f, 0.45f), new SKPoint(ShineSpacingRel, 0.45f),
+            new SKPoint(0.4f, 0.45f), new SKPoint(0.5f, 0.45f), new SKPoint(0.6f, 0.45f),
             new SKPoint(0.45f, 0.58f), new SKPoint(0.55f, 0.58f)
         });
         // default node look = a player circle, not an anonymous dot.
