@@ -337,13 +337,9 @@ namespace FileExplorer
 
             if (!showAllFiles)
             {
-                // The empty list is put in the cache before enumeration and filled by reference.
-                // Dictionary.Add throws on a duplicate key, and LoadList only gets here when the
-                // path is not cached.
+                // The list is filled during enumeration and put in the cache only after the
+                // enumeration has finished, so an unfinished load never leaves a partial entry.
                 cashList = [];
-
-                // Cash OperationがDictionaryだということを利用して、allEntriesに追加したものをcashlistにも反映させる仕組み
-                cash.Add(direcoryPath, cashList);
             }
 
             // Either the caller's token or a newer load, which cancels cts, ends the enumeration.
@@ -353,6 +349,7 @@ namespace FileExplorer
             await foreach (var entry in entryFileList.WithCancellation(linkedCts.Token))
             {
                 var fileEntry = await BuildEntry(entry, additionalOperationList, internalAdditionalOperationList);
+                linkedCts.Token.ThrowIfCancellationRequested();
                 allEntries.Add(fileEntry);
 
                 if (showAllFiles)
@@ -365,6 +362,11 @@ namespace FileExplorer
                     
                 }
             }            
+
+            if (!showAllFiles)
+            {
+                cash[direcoryPath] = cashList;
+            }
         }
 
 
