@@ -7,6 +7,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
+using Avalonia.Threading;
 using StorageInterfaces;
 using System;
 using System.Collections.Generic;
@@ -307,6 +308,7 @@ public partial class FileExplorer_ : UserControl
         get => additionalFileOperations;
         set
         {
+            value ??= new List<(Func<FileEntry, Task<bool>>, Action<FileEntry>)>();
             foreach ((var condition, var execution) in value)
             {
                 if (execution == null || condition == null)
@@ -679,6 +681,6 @@ public partial class FileExplorer_ : UserControl
 
         // The event is raised only when at least one item was not removed cleanly.
         if (missing != 0 || notDeleted != 0 || errorDeleting != 0)
-            this.FileNotDeleted?.Invoke(this, new ErrorEventArgs(new Exception($"missing {missing}\nerror {errorDeleting}\nnot deleted {notDeleted}")));
+            Dispatcher.UIThread.Post(() => this.FileNotDeleted?.Invoke(this, new ErrorEventArgs(new Exception($"missing {missing}\nerror {errorDeleting}\nnot deleted {notDeleted}"))));
     }
 }
