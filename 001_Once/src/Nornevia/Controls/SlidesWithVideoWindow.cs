@@ -34,6 +34,7 @@ public class SlidesWithVideoWindow:Window
     private Button PreviousButton;
     private TextBlock SlideCounter;
     private Border VideoPlayerBorder;
+    private int SlideVersion;
 
     public SlidesWithVideoWindow(string title, IEnumerable<(string Title, string VideoFile, string SubtitleFile)> slideDefinitions, string backgroundColor = "#303133"){
         // Copied once, so later changes to the caller's sequence do not show. An empty list leaves
@@ -76,6 +77,7 @@ public class SlidesWithVideoWindow:Window
         this.Closing+=(object? s, WindowClosingEventArgs e)=>
 		{
             // Closes the current player so it does not keep running after the window closes.
+            SlideVersion++;
             if(VideoPlayer != null && VideoPlayer.IsOpen){
                 VideoPlayer.Close();
             }
@@ -209,13 +211,17 @@ public class SlidesWithVideoWindow:Window
         if(VideoPlayer != null && VideoPlayer.IsOpen) VideoPlayer.Close();
 
         // Player construction is async and posted to the UI thread. Fast navigation can post
-        // several of these, and whichever finishes last sets the Child and VideoPlayer, which may
-        // not be the slide now shown.
+        // several of these; only the one for the slide now shown sets the Child and VideoPlayer.
+        var version = ++SlideVersion;
         Avalonia.Threading.Dispatcher.UIThread.Post(async () => {
             var temp_track = slide.Item2;
             // The subtitle renderer ignores its argument and always returns this slide's third
             // item.
             var (control, player) = await VideoPlayerControl.ConstructVideoPlayerControlWithSlider(temp_track, Console.WriteLine, () => {}, false, null, "#00000000", VideoPlayerControl.MakeSubtitleRenderer(_=>slide.Item3));
+            if(version != SlideVersion){
+                if(player != null && player.IsOpen) player.Close();
+                return;
+            }
             // If no control is returned, the file-name text stays in place, but the player is
             // still stored.
             if(control!=null) VideoPlayerBorder.Child = control;
