@@ -82,6 +82,9 @@ namespace Nornevia.Controls
             // Checked before taking the lock. It only decides whether a single remeasure is posted
             // once the first frame exists.
             bool isfirst = Bitmap == null;
+            var player = Player;
+            if (player is null)
+                return;
 
             lock (Lock)
             {
@@ -89,11 +92,11 @@ namespace Nornevia.Controls
                 // Item1 as height. Every later frame is copied into it at the same byte count, so
                 // frames are assumed to keep the resolution that was current when it was created.
                 if (Bitmap == null)
-                    Bitmap = new SKBitmap(Player!.OutputResolution.Item2, Player.OutputResolution.Item1, SKColorType.Bgra8888, SKAlphaType.Premul);
+                    Bitmap = new SKBitmap(player.OutputResolution.Item2, player.OutputResolution.Item1, SKColorType.Bgra8888, SKAlphaType.Premul);
 
                 // Byte count of one BGRA frame, 4 bytes per pixel. For example, 1920x1080 gives
                 // 1920*1080*4 = 8,294,400 bytes.
-                int bytesPerPixel = Player.OutputResolution.Item1 * Player.OutputResolution.Item2 * 4;
+                int bytesPerPixel = player.OutputResolution.Item1 * player.OutputResolution.Item2 * 4;
                 Buffer.MemoryCopy(
                     bt.Item1.ToPointer(),
                     Bitmap.GetPixels().ToPointer(),
@@ -127,6 +130,9 @@ namespace Nornevia.Controls
             // would stall both threads.
             lock (Lock)
             {
+                if (Bitmap is null)
+                    return;
+
                 var canvasRect = new SKRect(0, 0, (float)Bounds.Width, (float)Bounds.Height);
 
                 // Uniform fit, centred. For example, bounds of 800x600 with a 1920x1080 bitmap
