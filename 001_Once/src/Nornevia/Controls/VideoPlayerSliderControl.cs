@@ -180,7 +180,7 @@ public class VideoPlayerSliderControl : UserControl
 			pMarker.Color = ResolveColor(markerAtPointer.Value.col);
 			canvas.DrawCircle(TimeToPosition(markerAtPointer.Value.time), cy - 16, 4, pMarker);
 			// Text description of the selected markers
-			var displayText = markerAtPointer.Value.text;
+			var displayText = markerAtPointer.Value.text ?? string.Empty;
 			var measure = font.MeasureText(displayText, pText);
 			// Marker text is capped at 300 px, or at the line width when the line is shorter.
 			var maxWidth = (SliderRange.maxX - SliderRange.minX) > 300 ? 300f : (SliderRange.maxX - SliderRange.minX);
