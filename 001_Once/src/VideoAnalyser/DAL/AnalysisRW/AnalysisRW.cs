@@ -49,6 +49,11 @@ namespace Once.VideoAnalyser.DAL.AnalysisRW
                 return null;
             }
 
+            // A root without dbVersion is treated as not being an analysis file.
+            if (xmlReader.GetAttribute("dbVersion") == null)
+            {
+                return null;
+            }
             DBVideoAnalysis result = new DBVideoAnalysis
             {
                 Id = xmlReader.GetAttribute("id"),
@@ -60,11 +65,6 @@ namespace Once.VideoAnalyser.DAL.AnalysisRW
                 VideoFilePath = xmlReader.GetAttribute("videoFilepath"),
                 ActionConfigurationId = xmlReader.GetAttribute("actionConfigurationId"),
             };
-            // A root without dbVersion is treated as not being an analysis file.
-            if (result.DbVersion == null)
-            {
-                return null;
-            }
             if (!loadAllData)
             {
                 return result;
