@@ -140,7 +140,7 @@ public static class Configuration
     {
         while (reader.Read())
         {
-            if (reader.Name == "action")
+            if (reader.NodeType == XmlNodeType.Element && reader.Name == "action")
             {
                 var action = new DBActionTemplate
                 {
@@ -209,7 +209,7 @@ public static class Configuration
     {
         while (reader.Read())
         {
-            if (reader.Name == "player")
+            if (reader.NodeType == XmlNodeType.Element && reader.Name == "player")
             {
                 var player = new DBPlayerOrLabel
                 {
