@@ -23,6 +23,8 @@ public class ActionConfigurationRepository
     ///  K <- (configuration.Id: 1)
     private readonly Dictionary<string, int> cacheDeleted; // deleted entities
 
+    private bool loaded; // files read into the list
+
     // -----------------------------------------------------------------------------------------------------------------------
 
     private readonly string? ActionConfigDirPath;
@@ -81,10 +83,11 @@ public class ActionConfigurationRepository
 
     public IEnumerable<DBActionConfiguration> GetAll()
     {
-        // Files are loaded only while the list is empty; after that the in-memory list, including
+        // Files are loaded only once; after that the in-memory list, including
         // unsaved changes, is the source.
-        if (list.Count == 0)
+        if (!loaded)
         {
+            loaded = true;
             var files = Directory.EnumerateFiles(GetConfigurationsDirectoryPath());
             foreach (var file in files)
             {
@@ -155,6 +158,7 @@ public class ActionConfigurationRepository
             list.Add(configuration);
         if (!cacheUnsaved.ContainsKey(configuration.Id))
             cacheUnsaved[configuration.Id] = 1;
+        cacheDeleted.Remove(configuration.Id);
     }
 
     public void Delete(DBActionConfiguration configuration)
