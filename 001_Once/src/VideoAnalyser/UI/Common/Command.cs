@@ -17,13 +17,13 @@ public abstract class Command : ICommand
 	/// <inheritdoc/>
 	public virtual void Execute(object parameter)
 	{
-		Execute(parameter);
+		return;
 	}
 
 	/// <inheritdoc/>
 	public virtual bool CanExecute(object parameter = null)
 	{
-		return CanExecute(parameter);
+		return true;
 	}
 
 	/// <summary>
