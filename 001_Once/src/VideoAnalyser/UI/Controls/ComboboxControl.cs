@@ -410,7 +410,7 @@ public class ComboboxControl : UserControl {
             Background = Brushes.Transparent,
             Padding = new Thickness(10, 5, 10, 5),
             VerticalAlignment = VerticalAlignment.Center,
-            [!TextBlock.ForegroundProperty] = new Binding("Foreground") { Source = this, FallbackValue = Brushes.Black, TargetNullValue = Brushes.Black },
+            [!TextBlock.ForegroundProperty] = new Binding("Foreground") { Source = this, FallbackValue = Brushes.Black, TargetNullValue = Brushes.Black, Priority = BindingPriority.Style },
             [!TextBlock.FontSizeProperty] = new Binding("FontSize") { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent) }
         };
 
