@@ -776,11 +776,15 @@ public class EyeDropColorPicker : UserControl
 
             // currentMousePoint is updated only by PointerMoved, so a release without any movement
             // samples the last recorded position.
-            var skColor = this.image.GetPixel((int)this.currentMousePoint.X, (int)this.currentMousePoint.Y);
-            // Alpha is always 255: the picker returns opaque colours only.
-            this.pickedColor = new Color(255, skColor.Red, skColor.Green, skColor.Blue);
+            if (this.currentMousePoint.X >= 0 && this.currentMousePoint.X < this.image.Width &&
+                this.currentMousePoint.Y >= 0 && this.currentMousePoint.Y < this.image.Height)
+            {
+                var skColor = this.image.GetPixel((int)this.currentMousePoint.X, (int)this.currentMousePoint.Y);
+                // Alpha is always 255: the picker returns opaque colours only.
+                this.pickedColor = new Color(255, skColor.Red, skColor.Green, skColor.Blue);
 
-            this.ColorChange?.Invoke(this, null!);
+                this.ColorChange?.Invoke(this, null!);
+            }
 
             // The snapshot is disposed after every pick, so the next pick always starts from a new
             // capture.
