@@ -648,7 +648,7 @@ public class FieldMappingOptions : UserControl
     }
 
     /// <summary>
-    /// Only keys whose symbol starts with a digit or with '.' or ',' reach the control. Enter,
+    /// Only Backspace, Delete and keys whose symbol starts with a digit or with '.' or ',' reach the control. Enter,
     /// Return and Escape move focus away so the entered value is committed, and keys without a
     /// symbol are swallowed.
     /// </summary>
@@ -656,9 +656,10 @@ public class FieldMappingOptions : UserControl
     {
         string symbol = e.KeySymbol;
 
-        // An empty symbol is handled first so the indexing into symbol below never sees an empty
-        // string.
-        if (string.IsNullOrEmpty(symbol)) e.Handled = true;
+        // An empty symbol is handled before the other keys so the indexing into symbol below never
+        // sees an empty string.
+        if (e.Key == Key.Back || e.Key == Key.Delete) e.Handled = false;
+        else if (string.IsNullOrEmpty(symbol)) e.Handled = true;
         else if (e.Key == Key.Enter || e.Key == Key.Return || e.Key == Key.Escape)
         {
             var control = e.Source;
