@@ -681,9 +681,9 @@ public class FieldMappingToTerrainControl : UserControl
     /// </returns>
     private (int, SKPoint) FindBestVideoFitPoint(SKPoint pt)
     {
-        // Render calls this whenever the mouse has moved, so it can throw while no FieldMapper is
-        // set.
-        if (FieldMapper == null) throw new Exception("FieldMapper must not be null here");
+        // Render calls this whenever the mouse has moved, so it finds nothing while no FieldMapper
+        // is set.
+        if (FieldMapper == null) return (-1, pt);
 
         var idx = -1;
         var best = pt;
