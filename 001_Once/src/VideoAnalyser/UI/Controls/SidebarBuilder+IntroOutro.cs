@@ -108,13 +108,21 @@ internal sealed partial class SidebarBuilder
             previewEdge(isIntro, style, seconds, bar.Alive);
         };
         // A pending seek is taken over only on the same page, with the same member sequence, while
-        // it has not run past its end by the bar's clock, and while the bar is attached.
+        // it has not run past its end by the bar's clock, and starts once the bar is attached.
         if (_seekNow is { } pending && pending.Page == OpenEffectPageIndex()
             && pending.Members.SequenceEqual(members)
-            && !pending.Seek.Over((bar.Clock() - pending.Seek.Start).TotalSeconds)
-            && bar.Alive())
+            && !pending.Seek.Over((bar.Clock() - pending.Seek.Start).TotalSeconds))
         {
-            bar.StartSeek(pending.Seek);
+            EventHandler<VisualTreeAttachmentEventArgs>? resume = null;
+            resume = (_, _) =>
+            {
+                bar.AttachedToVisualTree -= resume;
+                if (bar.Alive())
+                {
+                    bar.StartSeek(pending.Seek);
+                }
+            };
+            bar.AttachedToVisualTree += resume;
         }
         Into.Children.Add(grid);
     }
