@@ -298,9 +298,9 @@ internal sealed partial class SidebarBuilder
         {
             shown = value;
             camera.Camera = value.Camera ?? CameraPerspective.Default;
-            copy.IsEnabled = value.Any;
-            // Paste is enabled once a copy exists, even with no targets. Copy and reset need at
-            // least one target.
+            copy.IsEnabled = value.Any && value.Camera is not null;
+            // Paste is enabled once a copy exists, even with no targets. Reset needs at least one
+            // target, copy also a camera the targets share.
             paste.IsEnabled = _copiedCamera is not null;
             reset.IsEnabled = value.Any;
         };
