@@ -88,10 +88,13 @@ namespace Once.VideoAnalyser.UI.Controls
             }
             else
             {
-                // A non-'#' colour key is looked up as an application resource; the cast assumes
-                // it is a SolidColorBrush, and a missing key or app throws rather than falling
-                // back.
-                var resourceBrush = (SolidColorBrush)Application.Current?.FindResource(colorKey ?? "BelroZo-White")!;
+                // A non-'#' colour key is looked up as an application resource; a missing key or
+                // app, or a resource that is not a solid colour brush, gives the red question-mark
+                // icon instead.
+                if (Application.Current?.FindResource(colorKey ?? "BelroZo-White") is not ISolidColorBrush resourceBrush)
+                {
+                    return GetIcon("QuestionmarkIcon", "#FF0000");
+                }
                 // A copied theme brush gets a colour transition, so a later change to its Color
                 // animates over the given duration (250 ms by default).
                 brush = new SolidColorBrush(
