@@ -193,6 +193,8 @@ public class TabViewControl : Avalonia.Controls.UserControl
             Content = null;
 
             ConstructControl();
+
+            UpdateImage();
         }
     }
 
@@ -431,6 +433,8 @@ public class TabViewControl : Avalonia.Controls.UserControl
         // built skips this block.
         if (Image != null && bar != null && title != null && gridBackground != null)
         {
+            Image.Source = IconSource;
+
             // A selected tab shows a green bar on a dark background with a white title and icon.
             if (IsSelected)
             {
@@ -467,8 +471,6 @@ public class TabViewControl : Avalonia.Controls.UserControl
                 }
             }
         }
-
-        Image.Source = IconSource;
     }
 
     /// <summary>
