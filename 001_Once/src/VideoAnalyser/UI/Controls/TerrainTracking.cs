@@ -47,14 +47,14 @@ internal static class TerrainTracking
         var keys = new List<KeyFrame>();
         var terrain = target.Terrain;
         if (terrain != null)
-            keys.AddRange(terrain.Frames.Where(frame => frame.Time < from));
+            keys.AddRange(terrain.Frames.Where(frame => frame.Time < from && frame.Time < to));
         keys.Add(new KeyFrame(from, pitch));
         // A zero-length or reversed leg keys once, at from; e.g. from 3.0 and to 3.0 gives a
         // single key, not two at the same time.
         if (to > from)
             keys.Add(new KeyFrame(to, pitch));
         if (terrain != null)
-            keys.AddRange(terrain.Frames.Where(frame => frame.Time > to));
+            keys.AddRange(terrain.Frames.Where(frame => frame.Time > to && frame.Time > from));
         return keys;
     }
 
