@@ -261,7 +261,7 @@ public class ToggleButtonControl : UserControl
         }
 
         // An empty source collapses the control to zero width; otherwise MaxWidth follows a
-        // positive Width, and an unset Width (NaN) leaves MaxWidth as it was.
+        // positive Width, and an unset Width (NaN) lifts a collapsed MaxWidth back to its default.
         if (string.IsNullOrEmpty(Image.Source))
         {
             MaxWidth = 0;
@@ -271,6 +271,10 @@ public class ToggleButtonControl : UserControl
             if (Width > 0)
             {
                 MaxWidth = Width;
+            }
+            else if (MaxWidth == 0)
+            {
+                ClearValue(MaxWidthProperty);
             }
         }
     }
@@ -398,9 +402,10 @@ public class ToggleButtonControl : UserControl
             // runs; CanExecute is checked again after it because the command or its state may have
             // changed while waiting.
             await Task.Delay(100);
-            if (Command.CanExecute(CommandParameter))
+            var command = Command;
+            if (command is not null && command.CanExecute(CommandParameter))
             {
-                Command.Execute(CommandParameter);
+                command.Execute(CommandParameter);
             }
         }
     }
