@@ -156,6 +156,11 @@ namespace Once.VideoAnalyser.UI.Controls
             // changes, so a second GoBack call can see the old count.
             Dispatcher.UIThread.InvokeAsync(() =>
             {
+                if (_viewStack.Count < 2)
+                {
+                    return;
+                }
+
                 var lastView = _viewStack.Last();
 
                 RemoveView(lastView);
