@@ -64,7 +64,7 @@ namespace Once.VideoAnalyser.UI.Dialogs.CoachBoardOptionsDialog
 
         private static readonly SKColor TeamBlue = new SKColor(31, 95, 255, 255);
         private static readonly SKColor TeamRed = new SKColor(228, 47, 52, 255);
-        private static readonly SKColor RefYellow = new SKColor(0, 0, 0, 255);
+        private static readonly SKColor RefYellow = new SKColor(255, 255, 0, 255);
         private static readonly SKColor NeutralGrey = new SKColor(128, 128, 128, 255);
         public CoachBoardOptionsDialogViewModel(DrawViewModel viewModel)
         {
