@@ -63,8 +63,8 @@ public abstract class DialogBase : UserControl
         {
             Title = title;
         }
-        // The dialog stays invisible until the Loaded handler sets Opacity to 1, so it is never
-        // seen before its first layout pass.
+        // The dialog stays invisible until SetUpPosition sets Opacity to 1, on Loaded, or at once
+        // when a DataContext arrives after the dialog has loaded.
         Opacity = 0;
 
         // The whole visual tree is rebuilt every time a non-null DataContext arrives. When the
@@ -74,6 +74,10 @@ public abstract class DialogBase : UserControl
             if (DataContext is not null)
             {
                 ConstructControl();
+                if (IsLoaded)
+                {
+                    SetUpPosition();
+                }
                 Loaded += (_, _) =>
                 {
                     SetUpPosition();
