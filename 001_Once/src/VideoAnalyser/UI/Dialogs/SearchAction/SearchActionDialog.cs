@@ -304,7 +304,7 @@ namespace Once.VideoAnalyser.UI.Dialogs.SearchAction
                         }
                     });
 
-                    // The eye toggle is bound one way to ShowActions, and the child list row below
+                    // The eye toggle is bound two way to ShowActions, and the child list row below
                     // uses the same ShowActions value to decide whether it is visible.
                     filterGrid.Children.Add(new ToggleButtonControl
                     {
@@ -316,7 +316,7 @@ namespace Once.VideoAnalyser.UI.Dialogs.SearchAction
                         VerticalAlignment = VerticalAlignment.Center,
                         [!ToggleButtonControl.IsCheckedProperty] = new Binding("ShowActions")
                         {
-                            Mode = BindingMode.OneWay,
+                            Mode = BindingMode.TwoWay,
                             Source = vm
                         }
                     });
@@ -375,7 +375,7 @@ namespace Once.VideoAnalyser.UI.Dialogs.SearchAction
                         };
 
                         // The child checkbox uses the default binding mode, not the one-way mode
-                        // used for the group and player checkboxes.
+                        // used for the group checkbox.
                         actionsGrid.Children.Add(new CheckboxControl
                         {
                             [Grid.ColumnProperty] = 0,
@@ -551,8 +551,8 @@ namespace Once.VideoAnalyser.UI.Dialogs.SearchAction
 
                     mainFilterGrid.Child = filterGrid;
 
-                    // The player checkbox mirrors the item's IsChecked one way, in the same way as
-                    // the group checkbox.
+                    // The player checkbox is bound two way to the item's IsChecked, so a click updates
+                    // the item and select-all changes keep showing.
                     filterGrid.Children.Add(new CheckboxControl
                     {
                         [Grid.ColumnProperty] = 0,
@@ -561,7 +561,7 @@ namespace Once.VideoAnalyser.UI.Dialogs.SearchAction
                         VerticalAlignment = VerticalAlignment.Center,
                         [!CheckboxControl.IsCheckedProperty] = new Binding("IsChecked")
                         {
-                            Mode = BindingMode.OneWay,
+                            Mode = BindingMode.TwoWay,
                             Source = vm
                         }
                     });
