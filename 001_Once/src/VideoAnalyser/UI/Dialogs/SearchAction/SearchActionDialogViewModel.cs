@@ -312,7 +312,10 @@ public class SearchActionDialogViewModel : DialogViewModelBase
   {
     // Assigning through the setter restarts the search timer, so the same text is written back to
     // the DrawViewModel 500 ms later.
-    SearchText = drawViewModel.FilterText;
+    if (_searchDelayTimer == null || !_searchDelayTimer.IsEnabled)
+    {
+      SearchText = drawViewModel.FilterText;
+    }
     IsGoodFilterOn = drawViewModel.IsGoodFilterOn;
     IsBadFilterOn = drawViewModel.IsBadFilterOn;
     IsFavoriteFilterOn = drawViewModel.IsFavoriteFilterOn;
