@@ -140,7 +140,7 @@ public sealed class FieldProjectionAdapter : IFieldProjection
 
     /// <summary>
     /// Assumes MappedTimeValues ascend. Moments whose hold windows touch, i.e. at most 3 s apart,
-    /// join a span; e.g. stamps 1, 3, 10 with time 2 give span 1 to 3.
+    /// join a span; e.g. stamps 1, 3, 10 with time 2 give span -0.5 to 4.5.
     /// </summary>
     public bool MappedSpan(double time, out double from, out double to)
     {
@@ -173,10 +173,9 @@ public sealed class FieldProjectionAdapter : IFieldProjection
         if (any && first - HoldSeconds <= time && time <= last + HoldSeconds)
         {
             // A single moment gets its full hold window, e.g. a lone stamp 5 yields 3.5 to 6.5; a
-            // joined span is returned without the hold on either end.
-            var single = first == last;
-            from = single ? first - HoldSeconds : first;
-            to = single ? last + HoldSeconds : last;
+            // joined span likewise keeps the hold on either end.
+            from = first - HoldSeconds;
+            to = last + HoldSeconds;
             return true;
         }
 
