@@ -151,6 +151,7 @@ namespace Once.VideoAnalyser.UI.DrawingSymbols.Migration
                 finally
                 {
                     ((MediaSetInterface)trackProducer).Stop();
+                    frameProducer.Stop(null);
                 }
 
                 // A cancelled run returns null even if some keys were collected, so partial tracks
