@@ -344,7 +344,7 @@ namespace Once.VideoAnalyser.UI.VideoPlayer
 
         public VideoPlayerState GetCurrentState()
         {
-            PassthroughPlayer?.GetCurrentState();
+            if (PassthroughPlayer is not null) return PassthroughPlayer.GetCurrentState();
 
             if (!LMVP.IsOpen)
             {
@@ -646,7 +646,8 @@ namespace Once.VideoAnalyser.UI.VideoPlayer
             {
                 // With the loop running, Close is deferred to its exit callback, so it runs after
                 // the loop thread is done.
-                OnLoopExit = () => { LMVP.Close(); };
+                var previousExit = OnLoopExit;
+                OnLoopExit = () => { LMVP.Close(); previousExit?.Invoke(); };
                 LMVP.QueueMessages([new VideoPlayerMessage_ExitLoop()]);
             }
             else
