@@ -121,7 +121,7 @@ public static class Downloader {
 
             var psi = new ProcessStartInfo {
                 FileName = "/bin/bash",
-                RedirectStandardOutput = true,
+                RedirectStandardOutput = false,
                 UseShellExecute = false,
                 CreateNoWindow = true,
             };
