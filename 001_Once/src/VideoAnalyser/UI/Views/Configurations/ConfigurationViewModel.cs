@@ -315,7 +315,7 @@ public class ConfigurationViewModel : ViewModelBase
         var oldIndex = ActionConfiguration.Actions.IndexOf(source.Action);
         var target_index = ActionConfiguration.Actions.IndexOf(target.Action);
         
-        if (oldIndex < 0 || target_index < 0)
+        if (oldIndex < 0 || target_index < 0 || oldIndex == target_index)
             return;
 
         // remove then insert and subtract 1 because the index of the source will be off by 1 if the source is before
