@@ -250,8 +250,8 @@ public class ActionGroupNode : INotifyPropertyChanged {
     }
 
     /// <summary>
-    /// When there are children, their result overwrites the one from the clips, so the clips only
-    /// decide for a group without children. With neither, the result is false.
+    /// Favourite is true only when every clip and every child is favourite. With neither, the
+    /// result is false.
     /// </summary>
     private void ReconcileIsFavorite() {
         var allTrue = false;
@@ -260,7 +260,7 @@ public class ActionGroupNode : INotifyPropertyChanged {
             allTrue = !Actions.Any(a => !a.IsFavorite);
         }
         if (Children is not null && Children.Count > 0) {
-            allTrue = !Children.Any(c => !c.IsFavorite);
+            allTrue = (allTrue || Actions is null || !Actions.Any()) && !Children.Any(c => !c.IsFavorite);
         }
 
         if (isFavorite != allTrue) {
@@ -270,7 +270,7 @@ public class ActionGroupNode : INotifyPropertyChanged {
     }
 
     /// <summary>
-    /// Same rule as favourite: children, when present, decide; empty means false.
+    /// Same rule as favourite: every clip and every child must be included; empty means false.
     /// </summary>
     private void ReconcileUseInFilter() {
         var allTrue = false;
@@ -279,7 +279,7 @@ public class ActionGroupNode : INotifyPropertyChanged {
             allTrue = !Actions.Any(a => !a.UseInFilter);
         }
         if (Children is not null && Children.Count > 0) {
-            allTrue = !Children.Any(c => !c.UseInFilter);
+            allTrue = (allTrue || Actions is null || !Actions.Any()) && !Children.Any(c => !c.UseInFilter);
         }
 
         if (useInFilter != allTrue) {
