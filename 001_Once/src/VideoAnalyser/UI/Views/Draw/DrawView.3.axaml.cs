@@ -71,7 +71,11 @@ public partial class DrawView : UserControl
             _ = Task.Run(action);
 
             // This call is not marshalled, so it runs on whichever thread raised OnPixelsRefreshed.
-            fieldMappingToTerrainControl.Refresh(time, vm.CurrentVideoAction.FieldMapper, closeDialog, () => { }, bitmap);
+            VideoActionViewModel currentAction = vm.CurrentVideoAction;
+            if (currentAction != null)
+            {
+                fieldMappingToTerrainControl.Refresh(time, currentAction.FieldMapper, closeDialog, () => { }, bitmap);
+            }
         };
 
         SimpleActionRangeSlider.Log = message => vm.Logger.LogInfo("[SimpleRangeSliderControl] " + message);
