@@ -113,13 +113,21 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             _hoverStopped = false;
             hoverPlayer.OnNewFrame += t => OnHoverFrame(hoverPlayer, t);
 
-            _ = Task.Run(() =>
+            _ = Task.Run(async () =>
             {
                 // The loop stops when either the token is cancelled or _hoverStopped is set, so
                 // either one is enough to end it.
                 while (!cts.IsCancellationRequested && !_hoverStopped)
                 {
-                    hoverPlayer.ReadFrameAsync();
+                    try
+                    {
+                        await hoverPlayer.ReadFrameAsync();
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine($"[HoverPlayer] {ex.Message}");
+                        break;
+                    }
 
                     // Sleeping 33 ms between reads gives about 30 reads per second, for example
                     // 1000 / 33 ≈ 30.
