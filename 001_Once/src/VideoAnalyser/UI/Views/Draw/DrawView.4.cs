@@ -279,7 +279,7 @@ public partial class DrawView : UserControl
             // the view model at hover time.
             RefreshSubmenu();
             // With no hasSubmenu predicate the submenu always opens; otherwise it opens only when
-            // the predicate holds, and the row then acts through the direct action on press.
+            // the predicate holds, and when it does not the row acts through the direct action on press.
             subMenuPopup.IsOpen = hasSubmenu == null || hasSubmenu();
         };
 
@@ -312,11 +312,11 @@ public partial class DrawView : UserControl
             }
         };
 
-        // Pressing the row itself runs the direct action if one was given; rows without it act
-        // only through their submenu items.
+        // Pressing the row itself runs the direct action if one was given and the predicate does
+        // not offer the submenu; otherwise the row acts only through its submenu items.
         borderOption.PointerPressed += (s, e) =>
         {
-            if (direct != null)
+            if (direct != null && !(hasSubmenu?.Invoke() ?? false))
             {
                 direct();
             }
