@@ -415,11 +415,16 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             headerGrid.AddHandler(DragDrop.DropEvent, (sender, e) =>
             {
                 var draggedNode = e.DataTransfer.TryGetValue(ActionGroupNodeDragFormat);
-                if (draggedNode != null && draggedNode != node)
+                if (draggedNode != null && draggedNode != node && !IsChildOf(node, draggedNode))
                 {
                     // Remove from old place
                     if (draggedNode.Parent == node)
+                    {
+                        border.Background = Brushes.Transparent;
+                        border.BorderBrush = Brushes.Transparent;
+                        e.Handled = true;
                         return;
+                    }
 
                     var oldParentNode = draggedNode.Parent;
                     var oldIndex = oldParentNode?.Children.IndexOf(draggedNode) ?? -1;
