@@ -123,9 +123,9 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                     var targetVideoAction = dropTarget.DataContext as VideoActionViewModel;
                     var targetDbPlaylist = targetVideoAction!.DBVideoAction.Playlist;
                     if (targetDbPlaylist == null) return;
-                    // First throws when no playlist matches, so the null check below only covers a
-                    // null element in the list.
-                    targetPL = vm!.ActionPlaylists.First(a => a.DBPlaylist == targetDbPlaylist);
+                    // FirstOrDefault returns null when no playlist matches, and the drop is then
+                    // ignored by the null check below.
+                    targetPL = vm!.ActionPlaylists.FirstOrDefault(a => a.DBPlaylist == targetDbPlaylist);
                     if (targetPL == null) return;
                 }
                 else if (targetType.Name == nameof(ActionPlaylistViewModel))
