@@ -214,8 +214,9 @@ public partial class DrawView : UserControl
 					VideoPlayerSliderControl.HandlePointerWheel(e.Delta.X, e.Delta.Y);
 				}
 			};
-			child2.Children.Add(canvasControl);
 		}
+		(canvasControl.Parent as Panel)?.Children.Remove(canvasControl);
+		child2.Children.Add(canvasControl);
 		if (fieldMappingToTerrainControl == null)
 		{
 			FieldMappingToTerrainControl fieldMappingToTerrainControl = new()
