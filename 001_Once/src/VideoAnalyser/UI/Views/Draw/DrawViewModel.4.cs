@@ -223,9 +223,9 @@ public partial class DrawViewModel : ViewModelBase
 
 
     /// <summary>
-    /// An action passes when the number of (player, part) substring matches equals the number of
-    /// comma-separated parts. Parts are trimmed but not lowercased, so an uppercase part never
-    /// matches the lowercased player name. An empty filter gives zero parts, so every action
+    /// An action passes when every comma-separated part is a substring of at least one of its
+    /// player names. Parts are trimmed and lowercased, and matched against the lowercased player
+    /// name. An empty filter gives zero parts, so every action
     /// passes.
     /// </summary>
     private IEnumerable<VideoActionViewModel> FilterActionsByPlayerName(IEnumerable<VideoActionViewModel> list = null, string filter = "")
@@ -237,26 +237,22 @@ public partial class DrawViewModel : ViewModelBase
 
             var filterParts = filter.Split(",")
                .Where(f => f.Trim().Count() > 0)
-               .Select(f => f.Trim())
+               .Select(f => f.Trim().ToLower())
                .ToList();
 
             foreach (var item in list)
             {
                 int found = 0;
-                foreach (var player in item.Players)
+                foreach (var filterPart in filterParts)
                 {
-                    var lowerPlayer = player.ToLower();
-                    foreach (var filterPart in filterParts)
+                    if (item.Players.Any(player => player.ToLower().Contains(filterPart)))
                     {
-                        if (lowerPlayer.Contains(filterPart))
-                        {
-                            found++;
-                        }
+                        found++;
                     }
                 }
 
-                // The count is compared, not the set of parts matched, so one part matching two
-                // players can stand in for a different part that matched nothing.
+                // Each part is counted at most once, so the count equals the number of parts
+                // only when every part matched some player.
                 if (found == filterParts.Count())
                 {
                     yield return item;
