@@ -64,14 +64,17 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             // Filled by the save-file callback before the export runs, so the local function reads
             // the chosen path, not this empty start value.
             var filepath = string.Empty;
-            // Read before the dialog opens, so later dialog changes to bitrate or frame rate do
-            // not reach the export, while the overlay flags are read live.
+            // Start values only; bitrate and frame rate are read again from the dialog when the
+            // export runs, and the overlay flags are read live.
             var bitrate = vm.Bitrate;
             var framerateDouble = vm.Framerate;
 
             async Task ExportProcessFunc(CancellationToken cancellationToken)
             {
                 if (cancellationToken.IsCancellationRequested) return;
+
+                bitrate = vm.Bitrate;
+                framerateDouble = vm.Framerate;
 
                 ProgressDialogViewModel.ProgressTitle = Labels.GetLabel("VideoExportProgressDialog_ExportingVideo");
 
