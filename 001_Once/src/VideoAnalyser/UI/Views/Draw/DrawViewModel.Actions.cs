@@ -565,9 +565,9 @@ async (CancellationToken cancellationToken) =>
             string? currentVideoFilepath = CurrentVideoAction?.VideoFilepath;
             CurrentVideoAction = videoActions[newIndex];
             // The file is reopened only when the source changes. Clips from the same file reuse
-            // the open player, which avoids a reload. When there is no previous path, the else
-            // branch is taken and the file is not opened.
-            if (!string.IsNullOrEmpty(currentVideoFilepath) && currentVideoFilepath != CurrentVideoAction.VideoFilepath)
+            // the open player, which avoids a reload. When there is no previous path, the file is
+            // opened.
+            if (string.IsNullOrEmpty(currentVideoFilepath) || currentVideoFilepath != CurrentVideoAction.VideoFilepath)
             {
                 await OpenVideo(CurrentVideoAction.VideoFilepath);
             }
