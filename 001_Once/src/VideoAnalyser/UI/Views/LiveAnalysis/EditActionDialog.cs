@@ -131,13 +131,11 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
       };
       searchGrid.Children.Add(searchBorder);
 
-      // CommandParameter is read once here, while SelectedAction is still null. A click on this
-      // button therefore passes null unless the binding is refreshed elsewhere.
+      // A click confirms the highlighted template like Enter does, so the dialog returns it.
       var applyButton = new Button()
       {
         [Grid.ColumnProperty] = 3,
-        Command = this.vm.CloseDialogCommand,
-        CommandParameter = this.vm.SelectedAction,
+        Command = new RelayCommand(() => { if (!this.vm.ConfirmSelection()) this.vm.CloseDialogCommand.Execute(this.vm.SelectedAction); }),
         Classes = { "Once-ButtonGreen" },
         Cursor = new Cursor(StandardCursorType.Hand),
         Content = Labels.GetLabel("EditActionDialog_Button_Replace"),
