@@ -347,6 +347,8 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
             CleanupHoverPlayer();
         }
 
+        private float _recordingPanelsLastCanvasWidth;
+
         /// <summary>
         /// Per-frame overlay: recording action rows, the current clip timer at the bottom left, and
         /// the live delay at the top left.
@@ -357,9 +359,15 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
                 return;
 
             float canvasWidth = canvas.LocalClipBounds.Width;
-            // The group offset is computed once, on the first frame with a nonzero width. For
-            // example, a width of 1920 gives 1920 - 370 - 4 - 40 = 1506. Rows then start at x = 40
-            // + 1506 = 1546, and the 350-wide panel ends at 1896.
+            // The group offset is computed on the first frame with a nonzero width, and moves with
+            // the right edge whenever the width changes. For example, a width of 1920 gives
+            // 1920 - 370 - 4 - 40 = 1506. Rows then start at x = 40 + 1506 = 1546, and the
+            // 350-wide panel ends at 1896.
+            if (_recordingPanelsOffsetInitialized && canvasWidth != _recordingPanelsLastCanvasWidth && canvasWidth > 0)
+            {
+                _recordingPanelsGroupOffsetX = Math.Max(-36f, _recordingPanelsGroupOffsetX + canvasWidth - _recordingPanelsLastCanvasWidth);
+                _recordingPanelsLastCanvasWidth = canvasWidth;
+            }
             if (!_recordingPanelsOffsetInitialized && canvasWidth > 0)
             {
                 // Use fixed panel width so recording rows stay on the left even before ActionsPanel layout completes.
@@ -369,6 +377,7 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
 
                 _recordingPanelsGroupOffsetX = canvasWidth - recordingPanelWidth - recordingPanelsRightInset - recordingPanelLeftPadding;
                 _recordingPanelsGroupOffsetY = 0f;
+                _recordingPanelsLastCanvasWidth = canvasWidth;
                 _recordingPanelsOffsetInitialized = true;
             }
 
