@@ -342,6 +342,7 @@ public partial class LiveAnalysisView : UserControl
     if (PlayerListContainer == null) PlayerListContainer = new ContentControl();
     
     ConstructLabelsAndPlayersListContainer();
+    if (PlayerListContainer.Parent is Panel previousPanel) previousPanel.Children.Remove(PlayerListContainer);
     
     backButtonAndPlayerList.Children.Add(
       new Grid
