@@ -1799,8 +1799,9 @@ namespace Once.VideoAnalyser.UI.Views.LiveAnalysis
             }
 
             // An action that is not currently recording, such as one already stopped, is ignored.
-            // This makes a repeated stop harmless.
-            if (!NowRecordingActions.Remove(videoAction))
+            // This makes a repeated stop harmless. A clip that is already tagged and only shown
+            // briefly as recording is ignored too.
+            if (TaggedVideoActions.Contains(videoAction) || !NowRecordingActions.Remove(videoAction))
             {
                 return;
             }
