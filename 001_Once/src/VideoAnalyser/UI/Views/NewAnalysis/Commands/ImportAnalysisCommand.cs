@@ -1,6 +1,7 @@
 using System.IO;
 using Once.VideoAnalyser.Localization;
 using System.Xml.Linq;
+using System.Linq;
 using Once.VideoAnalyser.UI.Common;
 using Avalonia.Threading;
 
@@ -32,8 +33,12 @@ namespace Once.VideoAnalyser.UI.Views.NewAnalysis.Commands
                 var filepaths = await viewModel.DialogService.ShowImportAnalysisXmlDialog(
                     Labels.GetLabel("AnalysisImportXmlDialog_Title"));
 
-                // This line runs outside the try block, so if the dialog returns null or an empty
-                // list, the exception is not caught here.
+                // Nothing to import when the dialog was cancelled.
+                if (filepaths == null || !filepaths.Any())
+                {
+                    return;
+                }
+
                 viewModel.ImportAnalysisFilepath = filepaths[0];
 
                 try
