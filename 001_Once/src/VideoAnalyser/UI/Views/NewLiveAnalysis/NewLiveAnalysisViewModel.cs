@@ -481,13 +481,15 @@ namespace Once.VideoAnalyser.UI.Views.NewLiveAnalysis
             // pseudo entries are appended after the real devices.
             _ = System.Threading.Tasks.Task.Run(async () =>
             {
-                VideoCaptureDevices = await videoExportManager.GetVideoCaptureDevices();
-                VideoCaptureDevices.Add(FAKE_CAPTURE);
-                VideoCaptureDevices.Add(LINK_CAPTURE);
-                VideoCaptureDevices.Add(STREAM_DESCRIPTION_FILE);
+                var videoDevices = await videoExportManager.GetVideoCaptureDevices();
+                videoDevices.Add(FAKE_CAPTURE);
+                videoDevices.Add(LINK_CAPTURE);
+                videoDevices.Add(STREAM_DESCRIPTION_FILE);
+                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { VideoCaptureDevices = videoDevices; });
                 //Offer CAPTURE DEVICES TO USERS ALONG WITH Type of Device capture MENU ABOVE
-                AudioCaptureDevices = await videoExportManager.GetAudioCaptureDevices();
-                AudioCaptureDevices.Add(AUDIO_NONE);
+                var audioDevices = await videoExportManager.GetAudioCaptureDevices();
+                audioDevices.Add(AUDIO_NONE);
+                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { AudioCaptureDevices = audioDevices; });
             });
         }
 
