@@ -302,11 +302,11 @@ namespace Once.VideoAnalyser.UI.Views.Projects
 
 				if (project != null && !InBackup(item))
 				{
-					OpenSingleProject(item.Item.Path);
 					// The explorer stays disabled while the project opens. It is enabled again
-					// only when the backup step stops the opening.
+					// when the opening stops before a view is shown.
 					projectExplorer.IsEnabled = false;
 					projectExplorer.ListenToKeyBoardInput = false;
+					OpenSingleProject(item.Item.Path);
 				}
 			};
 
@@ -1846,6 +1846,8 @@ namespace Once.VideoAnalyser.UI.Views.Projects
 			}
 			catch (Exception)
 			{
+				projectExplorer.IsEnabled = true;
+				projectExplorer.ListenToKeyBoardInput = true;
 				return;
 			}
 				
@@ -1880,6 +1882,8 @@ namespace Once.VideoAnalyser.UI.Views.Projects
 				else
 				{
 					// Any other type stops the opening with an exception.
+					projectExplorer.IsEnabled = true;
+					projectExplorer.ListenToKeyBoardInput = true;
 					throw new Exception();
 				}
 			}
@@ -1891,6 +1895,8 @@ namespace Once.VideoAnalyser.UI.Views.Projects
 				if (project?.VideoActions.Count == 0)
 				{
 					await viewModel.DialogService.ShowOkMessageBox("", Labels.GetLabel("PreviewPlayError"));
+					projectExplorer.IsEnabled = true;
+					projectExplorer.ListenToKeyBoardInput = true;
 					return;
 				}
 			}
