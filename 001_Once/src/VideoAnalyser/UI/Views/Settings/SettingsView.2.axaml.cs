@@ -291,6 +291,12 @@ public partial class SettingsView : UserControl
                         // Both values are set by the press handler before isPressed becomes true,
                         // which is what makes the null-forgiving operators hold here.
                         await DragDrop.DoDragDropAsync(dragStartEventArgs!, dragData!, DragDropEffects.Link);
+                        // The drag loop consumes the button release, so the gesture state is
+                        // cleared here once the drag completes.
+                        isPressed = false;
+                        isDragging = false;
+                        dragData = null;
+                        dragStartEventArgs = null;
                     }
                 };
 
