@@ -262,12 +262,13 @@ namespace Once.VideoAnalyser.UI.Views.Settings
                         // so every subcategory's link name must match a named control.
                         var subcategoryToScrollTo = this.GetControl<Control>(settingsSubcategory.SubcategoryLinkControlName);
 
-                        // The section's position relative to this view becomes the vertical scroll
+                        // The section's position in the scrolled content (its position relative to
+                        // the scroll viewer plus the current offset) becomes the vertical scroll
                         // offset; the horizontal offset is kept.
-                        var subcategoryControlToScrollTo = subcategoryToScrollTo.TranslatePoint(new Avalonia.Point(0, 0), this);
+                        var subcategoryControlToScrollTo = subcategoryToScrollTo.TranslatePoint(new Avalonia.Point(0, 0), settingsContentScroll);
                         if (subcategoryControlToScrollTo != null)
                         {
-                            settingsContentScroll.Offset = new Avalonia.Vector(settingsContentScroll.Offset.X, subcategoryControlToScrollTo.Value.Y);
+                            settingsContentScroll.Offset = new Avalonia.Vector(settingsContentScroll.Offset.X, settingsContentScroll.Offset.Y + subcategoryControlToScrollTo.Value.Y);
                         }
 
                         // Only one subcategory stays selected: all are cleared before the tapped
