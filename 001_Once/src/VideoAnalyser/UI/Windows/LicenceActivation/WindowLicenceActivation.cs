@@ -81,10 +81,10 @@ public class WindowLicenceActivation : Window
 
     private void ConstructControl()
     {
-        // Sizing depends on the screen this window is on, so construction has to run on an
-        // attached window that has a screen. The border is kept between 50% and 80% of the working
+        // Sizing depends on the screen this window is on; before the window is shown the primary
+        // screen is used instead. The border is kept between 50% and 80% of the working
         // area.
-        var screen = this.Screens.ScreenFromTopLevel(TopLevel.GetTopLevel(this));
+        var screen = this.Screens.ScreenFromTopLevel(TopLevel.GetTopLevel(this)) ?? this.Screens.Primary;
         var workingArea = screen.WorkingArea;
 
         backgroundBorder = new Border
