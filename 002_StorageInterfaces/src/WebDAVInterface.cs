@@ -332,7 +332,12 @@ namespace StorageInterfaces
 			);
 			var response = await client.PostAsync(ServerUrl + "/ocs/v2.php/apps/files_sharing/api/v1/shares", data, ct);
 			var result = await response.Content.ReadAsStringAsync(ct);
-			return result;
+			if (!response.IsSuccessStatusCode)
+				ThrowWebDavError(path, result);
+			var url = XDocument.Parse(result).Root?.Element("data")?.Element("url")?.Value;
+			if (string.IsNullOrEmpty(url))
+				ThrowWebDavError(path, result);
+			return url!;
 		}
 
 		public async Task DirectoryCreate_one(StoragePath path, CancellationToken ct = default)
