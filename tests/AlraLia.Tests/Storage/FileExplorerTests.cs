@@ -34,6 +34,8 @@ public class FileExplorerTests
         var other = Directory.CreateTempSubdirectory().FullName;
         File.WriteAllText(Path.Combine(root, "a.mp4"), "x");
         var explorer = new FileExplorer_();
+        // Without extra file operations the folder still lists.
+        explorer.AdditionalFileOperations = null;
         var w = new Window { Content = explorer, Width = 900, Height = 600 };
         w.Show();
         await explorer.LoadStorageInterface(new LocalInterface("Mine", root));
