@@ -92,5 +92,18 @@ public class TemplateTests
         DBActionConfiguration old = ActionConfigurationRepository.ImportConfiguration(exported)!;
         Assert.Equal([ActionType.Attacking, ActionType.Defending, ActionType.Other], old.CategoryNames.Keys.Order());
         Assert.Equal(ActionRecordingType.Singleclick, old.Actions.Single().RecordingType);
+
+        // actions and players written with end tags load as the self-closed ones do
+        File.WriteAllText(exported, "<actionconfiguration dbVersion=\"4.0.0\" id=\"o\" name=\"Old\"><actions><action id=\"1\" name=\"Run\" type=\"Other\" ordinal=\"0\" active=\"True\"></action></actions><players><player id=\"p\" name=\"Anna\" active=\"True\"></player></players></actionconfiguration>");
+        DBActionConfiguration tagged = ActionConfigurationRepository.ImportConfiguration(exported)!;
+        Assert.Equal("Run|Anna", tagged.Actions.Single().Name + "|" + tagged.PlayersAndLabels.Single().Name);
+
+        // deleted templates stay out of the list, and one added again before Save stays on disk
+        var again = new ActionConfigurationRepository(dir);
+        foreach (var c in again.GetAll().ToList()) again.Delete(c);
+        Assert.Empty(again.GetAll());
+        again.AddOrUpdate(edited);
+        again.Save();
+        Assert.Equal(Text(edited), Text(new ActionConfigurationRepository(dir).GetById(edited.Id)!));
     }
 }
