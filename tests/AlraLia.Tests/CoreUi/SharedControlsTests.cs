@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Once.VideoAnalyser.UI.Common;
 using Once.VideoAnalyser.UI.Controls;
@@ -23,6 +24,27 @@ public class SharedControlsTests
         }
         var missing = Assert.IsType<DrawingImage>(StringToIImageResolver.Resolve("avares://AlraLia/Resources/none.png"));
         Assert.Equal(Colors.Red, ((ISolidColorBrush)((GeometryDrawing)missing.Drawing!).Brush!).Color);
+        var unknownColour = Assert.IsType<DrawingImage>(StringToIImageResolver.Resolve("PlayIcon|NoSuchColour"));
+        Assert.Equal(Colors.Red, ((ISolidColorBrush)((GeometryDrawing)unknownColour.Drawing!).Brush!).Color);
+    }
+
+    [AvaloniaFact]
+    public void ToggleButtonShowsAgainOnceItsImageArrives()
+    {
+        TestSetup.Start();
+        var toggle = new ToggleButtonControl { CheckedImage = "PlayIcon|OnceColor-Green" };
+        Assert.Equal(0, toggle.MaxWidth);
+        toggle.UncheckedImage = "PlayIcon|OnceColor-Grey";
+        Assert.True(toggle.MaxWidth > 0);
+    }
+
+    [AvaloniaFact]
+    public void TabKeepsItsIconWhenItsBarMovesOnTop()
+    {
+        TestSetup.Start();
+        var tab = new TabViewControl { IconSource = (DrawingImage)StringToIImageResolver.Resolve("PlayIcon|OnceColor-Green") };
+        tab.IsBarHorizontal = false;
+        Assert.Same(tab.IconSource, tab.GetLogicalDescendants().OfType<Image>().Single().Source);
     }
 
     [AvaloniaFact]
