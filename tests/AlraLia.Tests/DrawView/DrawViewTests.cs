@@ -305,6 +305,11 @@ public class DrawViewTests : IDisposable
         search.SearchText = "corner";
         Wait(700);
         Assert.Empty(vm.FilteredActions);
+        search.SearchText = "goal";
+        search.IsGoodFilterOn = true; // a tag toggled while the typed text still waits
+        search.IsGoodFilterOn = false;
+        Wait(700);
+        Assert.Equal(["Goal"], vm.FilteredActions.Select(a => a.ActionName));
     }
 
     [AvaloniaFact]
