@@ -230,6 +230,31 @@ public class DrawViewTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void PressingThePreviewRowWhileItOffersTheSourceChoicePreviewsNothingYet()
+    {
+        TestSetup.Start();
+        VideoAnalyserApplication.DialogService ??= new DialogService();
+        var analysis = Sample();
+        var corners = new DBActionPlaylist { Id = "Corners", PlaylistName = "Corners", Analysis = analysis };
+        corners.VideoActions.Add(DBVideoAction.CreateCopy(analysis.VideoActions[1]));
+        analysis.ActionPlaylists.Add(corners); // a playlist clip: the row offers actions or playlists
+        var view = new Once.VideoAnalyser.UI.Views.Draw.DrawView();
+        var window = new Window { Content = view, Width = 1400, Height = 900 };
+        window.Show();
+        var vm = (DrawViewModel)view.DataContext!;
+        opened.Add(vm);
+        vm.OnNavigatedTo(new List<object> { analysis });
+        Dispatcher.UIThread.RunJobs();
+        var row = view.GetLogicalDescendants().OfType<LabelControl>().First(l => l.Text == "PreviewPreview"); // in the extra options, open at start
+        foreach (var action in vm.Actions)
+            action.IsSelected = false;
+        var root = TopLevel.GetTopLevel(row)!;
+        root.MouseDown(row.TranslatePoint(new Point(5, 5), root)!.Value, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.DoesNotContain(vm.Actions, a => a.IsSelected); // not all actions picked and played behind the choice
+    }
+
+    [AvaloniaFact]
     public async Task ThePresentationWindowShowsTheFrameWithTheDrawings()
     {
         var (window, view, vm) = Shown();
