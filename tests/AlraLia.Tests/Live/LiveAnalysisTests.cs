@@ -131,6 +131,12 @@ public class LiveAnalysisTests
         l.Window.KeyPress(Key.S, RawInputModifiers.None, PhysicalKey.S, "s");
 
         Assert.Equal([("Tackle", 1.0, 9.0), ("Shot", 5.0, 7.0)], l.Va.VideoActions.Select(a => (a.ActionName, Math.Round(a.StartTime, 2), Math.Round(a.EndTime, 2))));
+
+        // Stopping all recordings while a new clip is briefly shown as recording leaves it tagged once.
+        l.Window.KeyPress(Key.T, RawInputModifiers.None, PhysicalKey.T, "t");
+        await TestSetup.Until(() => l.Vm.NowRecordingActions.Any());
+        l.Vm.StopActionRecording(null);
+        Assert.Equal(3, l.Va.VideoActions.Count);
     }
 
     [AvaloniaFact]
