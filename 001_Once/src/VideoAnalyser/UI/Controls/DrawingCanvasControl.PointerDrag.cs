@@ -38,7 +38,7 @@ public partial class DrawingCanvasControl : UserControl
     /// <summary>Presses an effect drawn on <paramref name="symbol"/>: a hit on one of
     /// the effect's parts starts dragging its handle, any other hit opens the effect's
     /// page.</summary>
-    private bool TryPressEffect(DrawingSymbol symbol, SKPoint rel, bool sentinelOnly, bool turdletsFirst = false)
+    private bool TryPressEffect(DrawingSymbol symbol, SKPoint rel, bool sentinelOnly, bool handlesFirst = false)
     {
         var (effectIndex, partIndex) = HitEffect(symbol, rel, sentinelOnly);
         if (effectIndex < 0)
@@ -64,9 +64,9 @@ public partial class DrawingCanvasControl : UserControl
             }
         }
 
-        // With turdletsFirst set, a hit that finds no part handle is not taken, so the caller can
+        // With handlesFirst set, a hit that finds no part handle is not taken, so the caller can
         // treat the press some other way.
-        if (turdletsFirst && handle == null)
+        if (handlesFirst && handle == null)
         {
             return false;
         }

@@ -383,7 +383,7 @@ public partial class DrawingCanvasControl : UserControl
         if (childHits && TryStartRegionHandleDrag(selected, rel, offsetWins: false))
             return true;
         // Effect handles are tried before sentinels on a selected symbol.
-        if (TryPressEffect(selected, rel, sentinelOnly: false, turdletsFirst: true)) return true;
+        if (TryPressEffect(selected, rel, sentinelOnly: false, handlesFirst: true)) return true;
         if (TryPressEffect(selected, rel, sentinelOnly: true)) return true;
         var hitsBody = HitsShown(selected, rel);
         var overInteriorOnly = hitsBody && InteriorOnlyHit(selected, rel);

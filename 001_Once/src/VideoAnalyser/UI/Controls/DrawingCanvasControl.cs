@@ -66,7 +66,7 @@ namespace Once.VideoAnalyser.UI.Controls
 
         private int _frameArrival;
 
-        private Segmentator? sgm;
+        private Segmentator? segmentator;
 
         private bool sgmLoadFail;
 
@@ -612,7 +612,7 @@ namespace Once.VideoAnalyser.UI.Controls
                 // After one failure to load or run the model, every later call returns null at
                 // once, and no error dialog repeats.
                 if (sgmLoadFail) return null;
-                if (sgm is null)
+                if (segmentator is null)
                 {
                     if (!VideoAnalyserApplication.EnsureAiAvailableOrNotifyOnce("ChromaKeyingError"))
                     {
@@ -620,13 +620,13 @@ namespace Once.VideoAnalyser.UI.Controls
                         return null;
                     }
                     var vktModelFilePath = ResourceManager.GetPlaySegmentatorOnnxPath();
-                    sgm = new Segmentator(vktModelFilePath);
+                    segmentator = new Segmentator(vktModelFilePath);
                     // A non-empty InitError means the model cannot be used. The instance is
                     // disposed and the failure recorded, so the load is not retried on every
                     // frame.
-                    if (!string.IsNullOrEmpty(sgm.InitError))
+                    if (!string.IsNullOrEmpty(segmentator.InitError))
                     {
-                        VideoAnalyserApplication.Log("Failed to initialize Once.VideoAnalyser.AI.Segmentator:\n" + sgm.InitError);
+                        VideoAnalyserApplication.Log("Failed to initialize Once.VideoAnalyser.AI.Segmentator:\n" + segmentator.InitError);
                         // The dialog is posted because this runs on the chroma worker thread, not
                         // the UI thread.
                         Dispatcher.UIThread.Post(() =>
@@ -634,8 +634,8 @@ namespace Once.VideoAnalyser.UI.Controls
                                 Labels.GetLabel("ChromaKeyingError"),
                                 Labels.GetLabel("FailedToInitializeOnceVideoAnalyserAISegmentator")));
                         sgmLoadFail = true;
-                        sgm.Dispose();
-                        sgm = null;
+                        segmentator.Dispose();
+                        segmentator = null;
                         return null;
                     }
                 }
@@ -655,7 +655,7 @@ namespace Once.VideoAnalyser.UI.Controls
                 var pixPointer = (byte*)pixels.ToPointer();
                 // Row stride is passed separately from the width because RowBytes can be larger
                 // than width * 4.
-                sgm.ReplaceImageChannel(pixPointer, dstBmp.Height, dstBmp.Width, dstBmp.RowBytes, 3, 1); // 3 = alpha channel, 1 = R channel
+                segmentator.ReplaceImageChannel(pixPointer, dstBmp.Height, dstBmp.Width, dstBmp.RowBytes, 3, 1); // 3 = alpha channel, 1 = R channel
                 return dstBmp;
             }
             return null;
@@ -795,8 +795,8 @@ namespace Once.VideoAnalyser.UI.Controls
                     {
                         PublishMask(null);
                         sgmLoadFail = true;
-                        sgm?.Dispose();
-                        sgm = null;
+                        segmentator?.Dispose();
+                        segmentator = null;
                         VideoAnalyserApplication.Log(ex.ToString());
                         VideoAnalyserApplication.LogToRemote("DrawingCanvas.ChromaKey.Error", ex.ToString());
                     }
@@ -806,8 +806,8 @@ namespace Once.VideoAnalyser.UI.Controls
             // on the queue throw.
             Q.CompleteAdding();
             PublishMask(null); // nothing reads past teardown
-            sgm?.Dispose();
-            sgm = null;
+            segmentator?.Dispose();
+            segmentator = null;
         }
 
         public void UpdateVideoFrame(SKBitmap vf, double time, bool isPlayerPlaying, double videoFramerate)

@@ -251,7 +251,7 @@ internal sealed partial class SidebarBuilder
             Cursor = new Cursor(StandardCursorType.Hand), Template = new FuncControlTemplate<Button>((_, _) => face) };
         // The picker draws the shown style's glyph on the face and fills the popup with the
         // part's tiles, whose pick is applied to every member.
-        var picker = new bdm { owner = this, part = part, face = face, content = content, button = button,
+        var picker = new StylePartPicker { owner = this, part = part, face = face, content = content, button = button,
             binding = binding, target = target, frame = frame };
         button.PointerEntered += (_, _) => binding.Hover = true;
         button.PointerExited += (_, _) => binding.Hover = false;

@@ -525,7 +525,7 @@ internal sealed partial class SidebarBuilder
 		}
 	}
 
-	private sealed partial class bdm
+	private sealed partial class StylePartPicker
 	{
 		public SidebarBuilder owner;
 		public SidebarBuilder.StylePart part;

@@ -18,7 +18,7 @@ using Once.Drawing.Editing;
 namespace Once.VideoAnalyser.UI.Controls;
 
 internal sealed partial class SidebarBuilder {
-	sealed partial class bdm {
+	sealed partial class StylePartPicker {
 		/// <summary>Applies the picked style key to every selected member as one edit.</summary>
 		internal void Pick (string key, NavigationMethod how, List<HeldStyle>? preview)
 		{
@@ -410,7 +410,7 @@ internal sealed partial class SidebarBuilder {
 		}
 	}
 
-	sealed partial class beb {
+	sealed partial class SizeSlider {
 		public float min;
 		public float max;
 		public bool putting;

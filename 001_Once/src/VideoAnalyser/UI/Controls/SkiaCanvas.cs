@@ -536,19 +536,19 @@ namespace Once.VideoAnalyser.UI.Controls
                 }
             };
 
-            float selectedHeklip = 8f;
+            float selectedIconSize = 8f;
             selectedLeft = new Image();
             selectedLeft.Source = DI;
-            selectedLeft.Width = selectedHeklip;
-            selectedLeft.Height = selectedHeklip;
+            selectedLeft.Width = selectedIconSize;
+            selectedLeft.Height = selectedIconSize;
             selectedLeft.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
             selectedLeft.IsVisible = true;
             selectedLeft.Margin = new Thickness(0, 0, 5, 0);
 
             selectedRight = new Image();
             selectedRight.Source = DI;
-            selectedRight.Width = selectedHeklip;
-            selectedRight.Height = selectedHeklip;
+            selectedRight.Width = selectedIconSize;
+            selectedRight.Height = selectedIconSize;
             selectedRight.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
             selectedRight.IsVisible = true;
             selectedRight.Margin = new Thickness(5, 0);

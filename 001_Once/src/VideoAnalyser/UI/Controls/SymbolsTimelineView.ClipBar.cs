@@ -29,12 +29,12 @@ internal sealed partial class SymbolsTimelineView : UserControl
 
     // Paints the pieces of one repaint onto its canvas: the clip bars, the row
     // rail's icons, the selected row's rail and the hover pill.
-    private sealed partial class bhf
+    private sealed partial class Painter
     {
         internal void DrawClipBar(ClipSnap clip, SKRect rect, bool alone = false)
         {
             SKColor barColour = BarColour(clip.Color);
-            paint.Color = SelectedBarFill(barColour, clip.Selected, obt.Options.SelectedBarShade);
+            paint.Color = SelectedBarFill(barColour, clip.Selected, owner.Options.SelectedBarShade);
             if (clip.Locked)
             {
                 // Locked clips draw at alpha 90 for the fill and again for the outline.
@@ -52,7 +52,7 @@ internal sealed partial class SymbolsTimelineView : UserControl
             {
                 foreach (var (from, to) in InPauseParts(rect.Left, rect.Right, openBoxes))
                 {
-                    paint.Color = SelectedBarFill(pausedColour, clip.Selected, obt.Options.SelectedBarShade);
+                    paint.Color = SelectedBarFill(pausedColour, clip.Selected, owner.Options.SelectedBarShade);
                     canvas.Save();
                     // Each paused stretch redraws the whole rounded bar clipped to that stretch,
                     // so the corners keep their rounding where a stretch meets a bar end.
@@ -66,7 +66,7 @@ internal sealed partial class SymbolsTimelineView : UserControl
             bool edgesUnderGrips = PauseEdgesUnderGrips(clip.Selected, clip.Hovered);
             if (edgesUnderGrips || alone)
             {
-                occ(rect, radius);
+                DrawOpenPauseEdges(rect, radius);
             }
             // A lone bar stops after its fill and pause edges: no fades, grips, outline or label.
             if (alone)
@@ -75,7 +75,7 @@ internal sealed partial class SymbolsTimelineView : UserControl
             }
             // A fade under one pixel is not drawn.
             bool fades = clip.IntroPx >= 1d || clip.OutroPx >= 1d;
-            bool grips = ShowsGrips(rect.Width, obt.Options.Look == TimelineLook.Basic, clip.Hovered, clip.Selected);
+            bool grips = ShowsGrips(rect.Width, owner.Options.Look == TimelineLook.Basic, clip.Hovered, clip.Selected);
             if (fades || grips)
             {
                 using SKRoundRect rounded = new(rect, 5f, 5f);
@@ -85,8 +85,8 @@ internal sealed partial class SymbolsTimelineView : UserControl
                 canvas.ClipRoundRect(rounded, SKClipOperation.Intersect, true);
                 if (fades)
                 {
-                    oca(new SKRect(rect.Left, rect.Top, rect.Left + (float)clip.IntroPx, rect.Bottom), true);
-                    oca(new SKRect(rect.Right - (float)clip.OutroPx, rect.Top, rect.Right, rect.Bottom), false);
+                    DrawEdgeFade(new SKRect(rect.Left, rect.Top, rect.Left + (float)clip.IntroPx, rect.Bottom), true);
+                    DrawEdgeFade(new SKRect(rect.Right - (float)clip.OutroPx, rect.Top, rect.Right, rect.Bottom), false);
                 }
                 if (grips)
                 {
@@ -94,8 +94,8 @@ internal sealed partial class SymbolsTimelineView : UserControl
                     // With CutEndGrips set, grips are held between the rail's right edge and the
                     // view's width, so a bar that runs past either side still shows both grips in
                     // sight.
-                    float gripLeft = obt.CutEndGrips ? Math.Max(rect.Left, (float)obt.RailWidthPx) : rect.Left;
-                    float gripRight = obt.CutEndGrips ? Math.Min(rect.Right, widthPx) : rect.Right;
+                    float gripLeft = owner.CutEndGrips ? Math.Max(rect.Left, (float)owner.RailWidthPx) : rect.Left;
+                    float gripRight = owner.CutEndGrips ? Math.Min(rect.Right, widthPx) : rect.Right;
                     canvas.DrawRect(new SKRect(gripLeft, rect.Top, gripLeft + 7f, rect.Bottom), paint);
                     canvas.DrawRect(new SKRect(gripRight - 7f, rect.Top, gripRight, rect.Bottom), paint);
                 }
@@ -105,7 +105,7 @@ internal sealed partial class SymbolsTimelineView : UserControl
             // fill below.
             paint.Style = SKPaintStyle.Stroke;
             paint.StrokeWidth = 2f;
-            paint.Color = OutlineColour(ocd(clip), clip.Selected, clip.Hovered, obt.Options.Look == TimelineLook.Basic);
+            paint.Color = OutlineColour(IsTrackingBar(clip), clip.Selected, clip.Hovered, owner.Options.Look == TimelineLook.Basic);
             if (clip.Locked)
             {
                 paint.Color = paint.Color.WithAlpha(90);
@@ -146,13 +146,13 @@ internal sealed partial class SymbolsTimelineView : UserControl
             }
             if (!edgesUnderGrips)
             {
-                occ(SKRect.Inflate(rect, 1f, 1f), 6f);
+                DrawOpenPauseEdges(SKRect.Inflate(rect, 1f, 1f), 6f);
             }
         }
 
         internal void DrawRowsToggle(float midY, bool open, bool dimmed)
         {
-            DrawRailIcon(open ? obt._rowsOpenPath : obt._rowsClosedPath, midY, dimmed);
+            DrawRailIcon(open ? owner._rowsOpenPath : owner._rowsClosedPath, midY, dimmed);
         }
 
         internal void DrawRailIcon(SKPath icon, float midY, bool dimmed)
@@ -161,7 +161,7 @@ internal sealed partial class SymbolsTimelineView : UserControl
             canvas.Save();
             // Icons are 24-unit paths: scaled by 2/3 to 16 px and centred 13 px in from the rail's
             // right edge.
-            canvas.Translate((float)obt.RailWidthPx - 13f, midY);
+            canvas.Translate((float)owner.RailWidthPx - 13f, midY);
             canvas.Scale(2f / 3f);
             canvas.Translate(-12f, -12f);
             canvas.DrawPath(icon, paint);
@@ -192,10 +192,10 @@ internal sealed partial class SymbolsTimelineView : UserControl
         internal void DrawSelectedRowRail(float top, float height)
         {
             paint.Color = TimelineColors.RowSelected;
-            canvas.DrawRect(new SKRect(0f, top, (float)obt.RailWidthPx, top + height), paint);
+            canvas.DrawRect(new SKRect(0f, top, (float)owner.RailWidthPx, top + height), paint);
             // The basic look shows the selected row by its fill alone, with no 3 px accent stripe
             // on the left.
-            if (obt.Options.Look == TimelineLook.Basic)
+            if (owner.Options.Look == TimelineLook.Basic)
             {
                 return;
             }

@@ -14,9 +14,9 @@ partial class SymbolsTimelineView
     private void PaintSnapshot(SKCanvas canvas, Snapshot snap)
     {
         using var paint = new SKPaint { IsAntialias = true };
-        var painter = new bhf
+        var painter = new Painter
         {
-            obt = this,
+            owner = this,
             canvas = canvas,
             paint = paint,
             font = LabelFont,
@@ -132,9 +132,9 @@ partial class SymbolsTimelineView
     }
 
     /// <summary>The painter's state for one repaint, and the bar details it draws.</summary>
-    private sealed partial class bhf
+    private sealed partial class Painter
     {
-        public SymbolsTimelineView obt;
+        public SymbolsTimelineView owner;
         public SKCanvas canvas;
         public SKPaint paint;
         public SKFont font;
@@ -142,7 +142,7 @@ partial class SymbolsTimelineView
         public List<(double X0, double X1)> openBoxes;
 
         /// <summary>The open pauses' edges across a bar, as thin dark lines.</summary>
-        internal void occ(SKRect rect, float radius)
+        internal void DrawOpenPauseEdges(SKRect rect, float radius)
         {
             paint.Color = TimelineColors.OutsideAxis;
             foreach (var (from, to) in InPauseParts(rect.Left, rect.Right, openBoxes))
@@ -153,7 +153,7 @@ partial class SymbolsTimelineView
         }
 
         /// <summary>An intro (left) or outro (right) fade over a bar: a gradient from the backdrop to clear.</summary>
-        internal void oca(SKRect rect, bool intro)
+        internal void DrawEdgeFade(SKRect rect, bool intro)
         {
             if (rect.Width < 1) return;
             var dark = TimelineColors.Backdrop.WithAlpha(170);
@@ -164,6 +164,6 @@ partial class SymbolsTimelineView
         }
 
         /// <summary>Whether a clip's bar is a tracking bar (its colour is the tracking one).</summary>
-        internal bool ocd(ClipSnap clip) => clip.Color is { } colour && colour == TimelineColors.TrackingBar;
+        internal bool IsTrackingBar(ClipSnap clip) => clip.Color is { } colour && colour == TimelineColors.TrackingBar;
     }
 }

@@ -232,25 +232,25 @@ public partial class SettingsView : UserControl
     /// <summary>
     /// Holds a border and its earlier brush so a temporary highlight can be undone after a delay.
     /// </summary>
-    private sealed class wj
+    private sealed class BorderHighlight
     {
-        public Border b;
+        public Border border;
         public IBrush originalBrush;
-        public wj()
+        public BorderHighlight()
         {
         }
-        internal async Task ggf()
+        internal async Task RestoreAfterDelay()
         {
             // After one second, the brush is restored and the thickness reset to zero; the null
             // checks allow the border to be cleared meanwhile.
             await Task.Delay(1000);
-            if (b != null)
+            if (border != null)
             {
-                b.BorderBrush = originalBrush;
+                border.BorderBrush = originalBrush;
             }
-            if (b != null)
+            if (border != null)
             {
-                b.BorderThickness = new Avalonia.Thickness(0.0);
+                border.BorderThickness = new Avalonia.Thickness(0.0);
             }
         }
     }
