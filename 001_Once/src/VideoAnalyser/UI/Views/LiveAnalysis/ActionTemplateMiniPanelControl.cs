@@ -242,11 +242,11 @@ public class ActionTemplateMiniPanelControl : Border
     Control control = this.ContructActionLableInfo(child, addTime, addLable);
     Grid.SetColumn(control, 1);
     ((Panel) child).Children.Add(control);
-    int val4 = 12;
+    int iconSize = 12;
     Once.VideoAnalyser.UI.Controls.ImageControl isActionVisibleImage = new Once.VideoAnalyser.UI.Controls.ImageControl()
     {
-      Width = (double) val4,
-      Height = (double) val4,
+      Width = (double) iconSize,
+      Height = (double) iconSize,
       IsHitTestVisible = false,
       VerticalAlignment = VerticalAlignment.Center,
       HorizontalAlignment = HorizontalAlignment.Center
@@ -266,8 +266,8 @@ public class ActionTemplateMiniPanelControl : Border
     Once.VideoAnalyser.UI.Controls.ImageControl contextMenuImage = new Once.VideoAnalyser.UI.Controls.ImageControl()
     {
       Source = "SettingsTabIcon" + this.iconOutlineBrush,
-      Width = (double) val4,
-      Height = (double) val4,
+      Width = (double) iconSize,
+      Height = (double) iconSize,
       IsHitTestVisible = false,
       VerticalAlignment = VerticalAlignment.Center,
       HorizontalAlignment = HorizontalAlignment.Center
@@ -287,26 +287,26 @@ public class ActionTemplateMiniPanelControl : Border
       VerticalAlignment = VerticalAlignment.Stretch,
       Margin = new Thickness(0.0, 6.0, 0.0, 6.0)
     };
-    Grid val3 = this.ContructActionLableName(mainGrid);
-    ((Panel) child).Children.Add((Control) val3);
+    Grid nameGrid = this.ContructActionLableName(mainGrid);
+    ((Panel) child).Children.Add((Control) nameGrid);
     if (addTime)
     {
-      Control val6 = this.ContructActionTimeInfo(mainGrid);
-      Grid.SetRow(val6, 1);
-      ((Panel) child).Children.Add(val6);
+      Control timeInfo = this.ContructActionTimeInfo(mainGrid);
+      Grid.SetRow(timeInfo, 1);
+      ((Panel) child).Children.Add(timeInfo);
     }
     if (addLable)
     {
-      Control val4 = this.ContructActionLabels(mainGrid);
-      Grid.SetRow(val4, 2);
-      ((Panel) child).Children.Add(val4);
+      Control labelChips = this.ContructActionLabels(mainGrid);
+      Grid.SetRow(labelChips, 2);
+      ((Panel) child).Children.Add(labelChips);
     }
     return (Control) child;
   }
 
   private Grid ContructActionLableName(Grid mainGrid)
   {
-    int val2 = 12;
+    int fontSize = 12;
     TextBlock hotkeyTextBlock = new TextBlock()
     {
       Text = string.IsNullOrEmpty(this.Item.RecordingHotkey) ? "" : string.Format("({0})", (object) this.Item.RecordingHotkeyDisplay),
@@ -315,7 +315,7 @@ public class ActionTemplateMiniPanelControl : Border
       VerticalAlignment = VerticalAlignment.Center,
       Background = (IBrush) Brushes.Transparent,
       MinHeight = 0.0,
-      FontSize = (double) val2,
+      FontSize = (double) fontSize,
       Margin = new Thickness(4.0, 0.0, 0.0, 0.0)
     };
     ToolTip.SetTip((Control) hotkeyTextBlock, (object) Labels.GetLabel("AnalyseWindow_Hotkey_ToolTip"));
@@ -350,7 +350,7 @@ public class ActionTemplateMiniPanelControl : Border
         Source = (object) this.Item,
         Mode = BindingMode.OneWay
       },
-      FontSize = (double) val2,
+      FontSize = (double) fontSize,
       Margin = new Thickness(5.0, 0.0, 0.0, 0.0),
       Foreground = Brush.Parse("#DDE0E1")
     };
@@ -469,7 +469,7 @@ public class ActionTemplateMiniPanelControl : Border
       Margin = new Thickness(0.0, 0.0, 10.0, 0.0),
       CornerRadius = new CornerRadius(0.0)
     };
-    int num1 = 12;
+    int fontSize = 12;
     TextBlock hotkeyTextBlock = new TextBlock()
     {
       Text = string.IsNullOrEmpty(this.Item.RecordingHotkey) ? "" : string.Format("({0})", (object) this.Item.RecordingHotkeyDisplay),
@@ -478,7 +478,7 @@ public class ActionTemplateMiniPanelControl : Border
       VerticalAlignment = VerticalAlignment.Center,
       Background = Brushes.Transparent,
       MinHeight = 0.0,
-      FontSize = (double) num1,
+      FontSize = (double) fontSize,
       Margin = new Thickness(0.0, 0.0, 5.0, 0.0)
     };
     ToolTip.SetTip((Control) hotkeyTextBlock, (object) Labels.GetLabel("AnalyseWindow_Hotkey_ToolTip"));
@@ -517,7 +517,7 @@ public class ActionTemplateMiniPanelControl : Border
     {
       HorizontalAlignment = HorizontalAlignment.Stretch,
       VerticalAlignment = VerticalAlignment.Center,
-      FontSize = (Double)num1,
+      FontSize = (Double)fontSize,
       Margin = new Thickness(5.0, 0.0, 5.0, 0.0),
       TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis,
       Foreground = Brush.Parse("#DDE0E1"),
@@ -585,12 +585,12 @@ public class ActionTemplateMiniPanelControl : Border
     ToolTip.SetTip((Control) button3, (object) Labels.GetLabel("AnalyseWindow_ThumbsDown_ToolTip"));
     Button button4 = this.CreateToggleButton(this.ToggleIsFavoriteCommand, (object) this.Item, "IsFavorite", "FavoritesFillIcon|#FFC124", "FavoritesOutlineIcon" + this.iconOutlineBrush);
     ToolTip.SetTip((Control) button4, (object) Labels.GetLabel("AnalyseWindow_Favorite_ToolTip"));
-    int val6 = 12;
+    int iconSize = 12;
     Once.VideoAnalyser.UI.Controls.ImageControl launchActionWithOpenDialogImage = new Once.VideoAnalyser.UI.Controls.ImageControl()
     {
       Source = "PopupIcon" + this.iconOutlineBrush,
-      Width = (double) val6,
-      Height = (double) val6,
+      Width = (double) iconSize,
+      Height = (double) iconSize,
       VerticalAlignment = VerticalAlignment.Center,
       HorizontalAlignment = HorizontalAlignment.Center
     };
@@ -730,12 +730,12 @@ public class ActionTemplateMiniPanelControl : Border
       Command = cmd,
       CommandParameter = cmdParam
     };
-    int val2 = 12;
+    int iconSize = 12;
     Once.VideoAnalyser.UI.Controls.ImageControl imageControl = new Once.VideoAnalyser.UI.Controls.ImageControl()
     {
       Source = (string) null,
-      Width = (double) val2,
-      Height = (double) val2
+      Width = (double) iconSize,
+      Height = (double) iconSize
     };
     // The binding has no Source, so it resolves against the button's inherited DataContext rather
     // than against cmdParam.

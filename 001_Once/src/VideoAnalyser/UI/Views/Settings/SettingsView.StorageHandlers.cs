@@ -42,18 +42,18 @@ public partial class SettingsView : UserControl
             return;
         // Reuse the first empty slot before creating a new one, so repeated clicks do not pile
         // up blank entries.
-        StorageInterfaceInAppSettingsViewModel val2 = vm.CloudStorageSettings.FirstOrDefault((StorageInterfaceInAppSettingsViewModel x) => !x.HasValue);
-        if (val2 == null)
+        StorageInterfaceInAppSettingsViewModel emptySlot = vm.CloudStorageSettings.FirstOrDefault((StorageInterfaceInAppSettingsViewModel x) => !x.HasValue);
+        if (emptySlot == null)
         {
             // The new slot takes the highest existing Order plus one, e.g. orders 1,2,5 give
             // 6. Max throws on an empty list, so at least one storage entry must already
             // exist.
-            val2 = new StorageInterfaceInAppSettingsViewModel(vm.CloudStorageSettings.Max((StorageInterfaceInAppSettingsViewModel f) => f.Order) + 1);
-            vm.CloudStorageSettings.Add(val2);
+            emptySlot = new StorageInterfaceInAppSettingsViewModel(vm.CloudStorageSettings.Max((StorageInterfaceInAppSettingsViewModel f) => f.Order) + 1);
+            vm.CloudStorageSettings.Add(emptySlot);
         }
-        if (val2 != null && vm.AddNewStorageInterfaceCommand.CanExecute((object)val2))
+        if (emptySlot != null && vm.AddNewStorageInterfaceCommand.CanExecute((object)emptySlot))
         {
-            vm.AddNewStorageInterfaceCommand.Execute((object)val2);
+            vm.AddNewStorageInterfaceCommand.Execute((object)emptySlot);
         }
     }
 
