@@ -49,8 +49,7 @@ internal sealed partial class SidebarBuilder
 			this.builder.HoldRun(this.run, true);
 			// The picker and swatches are built once, on the first opening; later openings only
 			// push the current colour into the existing picker.
-			bool flag3 = this.picker == null;
-			if (flag3)
+			if (this.picker == null)
 			{
 				SidebarBuilder.PickerFill pickerFill = new SidebarBuilder.PickerFill();
 				pickerFill.state = this;
@@ -94,8 +93,7 @@ internal sealed partial class SidebarBuilder
 					this.palette.Add((swatch.choice, button, TimelineUi.Brush(swatch.choice)));
 					// A new horizontal row starts at every sixth swatch, so the palette wraps six
 					// per row; for example 14 colours give rows of 6, 6 and 2.
-					bool flag4 = j % 6 == 0;
-					if (flag4)
+					if (j % 6 == 0)
 					{
 						stackPanel2.Children.Add(new StackPanel
 						{
@@ -133,11 +131,9 @@ internal sealed partial class SidebarBuilder
 		{
 			// When CancelRun succeeds the run's edits are already gone, and only the flyout is
 			// hidden; the manual restore runs only when the run could not be cancelled.
-			bool flag = this.builder.CancelRun(this.run);
-			if (!flag)
+			if (!this.builder.CancelRun(this.run))
 			{
-				bool flag2 = this.key != SidebarBuilder.FillShineKey;
-				if (flag2)
+				if (this.key != SidebarBuilder.FillShineKey)
 				{
 					this.Apply(this.before);
 				}
@@ -159,13 +155,11 @@ internal sealed partial class SidebarBuilder
 				DrawingSymbol item = tuple.symbol;
 				// A null snapshot means the property was missing or held null when the flyout
 				// opened, so it is skipped and left as it is now.
-				bool flag = tuple.value != null;
-				if (flag)
+				if (tuple.value != null)
 				{
 					item.FindEditProperty(this.key)?.SetBoxed(tuple.value);
 				}
-				bool flag2 = tuple.ambient != null;
-				if (flag2)
+				if (tuple.ambient != null)
 				{
 					item.FindEditProperty(SidebarBuilder.AmbientKey)?.SetBoxed(tuple.ambient);
 				}
@@ -183,8 +177,7 @@ internal sealed partial class SidebarBuilder
 			this.Show(sklColor);
 			// Do not overwrite the picker while the user is typing in one of its text boxes, or
 			// the input would be replaced mid-edit; the swatch highlight is still updated.
-			bool flag = this.picker == null || (this.picker.IsKeyboardFocusWithin && TopLevel.GetTopLevel(this.picker)?.FocusManager?.GetFocusedElement() is TextBox);
-			if (!flag)
+			if (!(this.picker == null || (this.picker.IsKeyboardFocusWithin && TopLevel.GetTopLevel(this.picker)?.FocusManager?.GetFocusedElement() is TextBox)))
 			{
 				this.picker.ShowColor(this.key, sklColor);
 			}
@@ -198,8 +191,7 @@ internal sealed partial class SidebarBuilder
 			{
 				control.Width = (control.Height = num);
 			}
-			bool flag = this.inBlock;
-			if (flag)
+			if (this.inBlock)
 			{
 				// Inside a block the row is kept 8 pixels taller than a swatch.
 				this.row.Height = num + 8.0;
@@ -208,8 +200,7 @@ internal sealed partial class SidebarBuilder
 
 		internal void RowSizeChanged(object a, SizeChangedEventArgs args)
 		{
-			bool flag = args.WidthChanged;
-			if (flag)
+			if (args.WidthChanged)
 			{
 				this.Fit(args.NewSize.Width);
 			}
@@ -223,8 +214,7 @@ internal sealed partial class SidebarBuilder
 
 		internal void OnPicked(string a, SKColor color)
 		{
-			bool flag = this.filling;
-			if (!flag)
+			if (!this.filling)
 			{
 				this.state.Preview(color);
 			}
@@ -264,8 +254,7 @@ internal sealed partial class SidebarBuilder
 		{
 			// Remove returns false when the key was not collapsed, so a single click toggles the
 			// key in or out of the set.
-			bool flag = !this.owner._collapsed.Remove(this.section.Key);
-			if (flag)
+			if (!this.owner._collapsed.Remove(this.section.Key))
 			{
 				this.owner._collapsed.Add(this.section.Key);
 			}
@@ -295,14 +284,12 @@ internal sealed partial class SidebarBuilder
 		internal void OpenPage()
 		{
 			DrawingSymbol current = this.scope.owner.Current;
-			bool flag = current == null;
-			if (!flag)
+			if (current != null)
 			{
 				// The page is opened by the effect's position in the current symbol's list; when
 				// no effect of this kind is present, nothing happens.
 				int num = current.Effects.ToList<IDrawingEffect>().FindIndex(this.indexMatch ?? (this.indexMatch = new Predicate<IDrawingEffect>(this.MatchesKind)));
-				bool flag2 = num < 0;
-				if (!flag2)
+				if (num >= 0)
 				{
 					this.scope.owner.OpenEffectPage(num);
 					SidebarBuilder.NewLog.Info("EFFECT page open " + this.kind);
@@ -348,8 +335,7 @@ internal sealed partial class SidebarBuilder
 			// the image never points at a disposed bitmap.
 			this.thumb = SidebarBuilder.EffectThumb(first as IDrawingEffect ?? this.effect.scope.registry.Create(this.effect.kind));
 			this.image.Source = this.thumb;
-			bool flag = bitmap == null;
-			if (!flag)
+			if (bitmap != null)
 			{
 				bitmap.Dispose();
 			}
@@ -367,8 +353,7 @@ internal sealed partial class SidebarBuilder
 
 		internal void OnCheckedChanged(object a, AvaloniaPropertyChangedEventArgs args)
 		{
-			bool flag = args.Property != ToggleButton.IsCheckedProperty;
-			if (!flag)
+			if (args.Property == ToggleButton.IsCheckedProperty)
 			{
 				bool value = this.checkBox.IsChecked.GetValueOrDefault();
 				DrawingSymbol drawingSymbol;
@@ -376,8 +361,7 @@ internal sealed partial class SidebarBuilder
 				// added or removed.
 				if (this.effect.scope.owner.Take(this.binding, value) && (drawingSymbol = this.effect.scope.owner.Current) != null)
 				{
-					bool flag3 = value;
-					if (flag3)
+					if (value)
 					{
 						this.effect.scope.owner.AddEffectKind(this.effect.kind);
 					}
@@ -406,8 +390,7 @@ internal sealed partial class SidebarBuilder
 			foreach ((string choice, Button button) in this.buttons)
 			{
 				bool flag = object.Equals(choice, current);
-				bool flag2 = this.rim;
-				if (flag2)
+				if (this.rim)
 				{
 					SidebarBuilder.SetRim(button, flag, this.normalThickness);
 				}
@@ -468,8 +451,7 @@ internal sealed partial class SidebarBuilder
 
 		internal void OnSliderChanged(object a, AvaloniaPropertyChangedEventArgs args)
 		{
-			bool flag = this.putting || args.Property != RangeBase.ValueProperty;
-			if (!flag)
+			if (!(this.putting || args.Property != RangeBase.ValueProperty))
 			{
 				// Slider moves are converted back to a property value through FillPartStep before
 				// they are committed.
@@ -668,26 +650,22 @@ internal sealed partial class SidebarBuilder
 		internal void Preview(string key)
 		{
 			// A null key means the pointer left every option, so the preview is undone.
-			bool flag = key == null;
-			if (flag)
+			if (key == null)
 			{
 				this.EndPreview();
 			}
 			else
 			{
-				bool flag2 = !this.owner.Live(this.binding);
-				if (!flag2)
+				if (this.owner.Live(this.binding))
 				{
 					string partKey = this.part.Property.Key;
 					// The snapshot is taken only on the first preview step; later hovers reuse it
 					// so restore always returns to the pre-preview state.
-					bool flag3 = this.held == null;
-					if (flag3)
+					if (this.held == null)
 					{
 						// Open a held run with an empty edit so the preview steps join one run;
 						// previewRun records that EndPreviewRun must release it.
-						bool flag4 = !this.owner.OnStyle && this.owner.CanEdit();
-						if (flag4)
+						if (!this.owner.OnStyle && this.owner.CanEdit())
 						{
 							this.owner.HoldRun(partKey, true);
 							this.owner.CommitEdit(null, delegate()
@@ -696,8 +674,7 @@ internal sealed partial class SidebarBuilder
 							this.previewRun = true;
 						}
 						this.held = new List<HeldStyle>();
-						bool flag5 = this.undoEnd == null;
-						if (flag5)
+						if (this.undoEnd == null)
 						{
 							this.undoEnd = new Action(this.EndPreview);
 						}
@@ -748,8 +725,7 @@ internal sealed partial class SidebarBuilder
 							// previewed value is drawn instead of the keyframes; members already
 							// pending are left unmarked so their unmark does not clear an earlier
 							// edit.
-							bool flag6 = ((propertyTrack != null) ? propertyTrack.Frames : null) != null && propertyTrack.Frames.Count > 0 && !member.HasPendingEdit(partKey);
-							if (flag6)
+							if (((propertyTrack != null) ? propertyTrack.Frames : null) != null && propertyTrack.Frames.Count > 0 && !member.HasPendingEdit(partKey))
 							{
 								member.MarkPendingEdit(partKey);
 								unmark = delegate()
@@ -797,8 +773,7 @@ internal sealed partial class SidebarBuilder
 			this.held = null;
 			// Clear the undo hook only when it is still this preview's own, so another picker's
 			// hook is never removed.
-			bool flag = this.undoEnd != null && DocumentUndo.OpenPreview == this.undoEnd;
-			if (flag)
+			if (this.undoEnd != null && DocumentUndo.OpenPreview == this.undoEnd)
 			{
 				DocumentUndo.OpenPreview = null;
 			}
@@ -807,8 +782,7 @@ internal sealed partial class SidebarBuilder
 
 		internal void EndPreviewRun()
 		{
-			bool flag = !this.previewRun;
-			if (!flag)
+			if (this.previewRun)
 			{
 				this.previewRun = false;
 				this.owner.HoldRun(this.part.Property.Key, false);
@@ -820,8 +794,7 @@ internal sealed partial class SidebarBuilder
 			// TakeHeld clears held first, so a second call to EndPreview finds null and does
 			// nothing.
 			List<HeldStyle> list = this.TakeHeld();
-			bool flag = list == null;
-			if (!flag)
+			if (list != null)
 			{
 				this.Restore(list);
 				this.EndPreviewRun();
