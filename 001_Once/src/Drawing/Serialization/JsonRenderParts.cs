@@ -98,7 +98,7 @@ internal sealed class LineFillJsonConverter : JsonConverter<ILineFill>
         writer.WritePropertyName("data");
         // The component options are used instead of the caller's options. This keeps the fill's
         // fields from being routed back through this converter.
-        JsonSerializer.Serialize(writer, (object)value, value.GetType(), SymbolJson.ComponentOptions);
+        JsonSerializer.Serialize(writer, value, value.GetType(), SymbolJson.ComponentOptions);
         writer.WriteEndObject();
     }
 }
@@ -135,7 +135,7 @@ internal sealed class AreaFillJsonConverter : JsonConverter<IAreaFill>
         writer.WriteStartObject();
         writer.WriteString("key", value.Key);
         writer.WritePropertyName("data");
-        JsonSerializer.Serialize(writer, (object)value, value.GetType(), SymbolJson.ComponentOptions);
+        JsonSerializer.Serialize(writer, value, value.GetType(), SymbolJson.ComponentOptions);
         writer.WriteEndObject();
     }
 }
@@ -166,7 +166,7 @@ internal sealed class AreaAmbientJsonConverter : JsonConverter<IAreaAmbient>
         writer.WriteStartObject();
         writer.WriteString("key", value.Key);
         writer.WritePropertyName("data");
-        JsonSerializer.Serialize(writer, (object)value, value.GetType(), SymbolJson.ComponentOptions);
+        JsonSerializer.Serialize(writer, value, value.GetType(), SymbolJson.ComponentOptions);
         writer.WriteEndObject();
     }
 }
@@ -259,7 +259,7 @@ internal sealed class DrawingSymbolJsonConverter : JsonConverter<DrawingSymbol>
         // The cast to object together with the runtime type makes the serializer write the
         // concrete symbol's fields. Serializing as `DrawingSymbol` would come back to this
         // converter and loop.
-        JsonSerializer.Serialize(writer, (object)value, value.GetType(), options);
+        JsonSerializer.Serialize(writer, value, value.GetType(), options);
         writer.WriteEndObject();
     }
 }
@@ -484,7 +484,7 @@ internal sealed class EffectJsonConverter : JsonConverter<IDrawingEffect>
         writer.WriteStartObject();
         writer.WriteString("kind", kind);
         writer.WritePropertyName("data");
-        JsonSerializer.Serialize(writer, (object)value, value.GetType(), options);
+        JsonSerializer.Serialize(writer, value, value.GetType(), options);
         writer.WriteEndObject();
     }
 }
@@ -534,7 +534,7 @@ internal sealed class LineCapJsonConverter : JsonConverter<ILineCap>
         writer.WriteStartObject();
         writer.WriteString("key", value.Key);
         writer.WritePropertyName("data");
-        JsonSerializer.Serialize(writer, (object)value, value.GetType(), SymbolJson.ComponentOptions);
+        JsonSerializer.Serialize(writer, value, value.GetType(), SymbolJson.ComponentOptions);
         writer.WriteEndObject();
     }
 }

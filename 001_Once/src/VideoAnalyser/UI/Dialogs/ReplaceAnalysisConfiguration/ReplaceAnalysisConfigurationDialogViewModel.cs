@@ -26,7 +26,7 @@ namespace Once.VideoAnalyser.UI.Dialogs.ReplaceAnalysisConfiguration
 
             if (allConfigurations != null && allConfigurations.Count > 0)
             {
-                ActionConfigurations.AddRange(allConfigurations.ToArray());
+                ActionConfigurations.AddRange(allConfigurations);
             }
 
             // The preselection only happens when an analysis already has a configuration id;
@@ -47,7 +47,7 @@ namespace Once.VideoAnalyser.UI.Dialogs.ReplaceAnalysisConfiguration
             {
                 if (ParentViewModel == null) return;
 
-                DBActionConfiguration config = SelectedActionConfiguration as DBActionConfiguration;
+                DBActionConfiguration config = SelectedActionConfiguration;
 
                 // With no selection the command returns silently and the dialog stays open.
                 if (config == null) return;

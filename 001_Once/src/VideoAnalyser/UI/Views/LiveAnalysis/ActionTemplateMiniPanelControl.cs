@@ -138,7 +138,7 @@ public class ActionTemplateMiniPanelControl : Border
         return;
       if (this._pressOnControlButton)
         return;
-      if (!this._pressReceived || (object) this._pressEventArgs == null)
+      if (!this._pressReceived || this._pressEventArgs == null)
         return;
       Point vector = e.GetCurrentPoint((Visual) this).Position - this._pressOrigin;
       // The drag only starts once the pointer has moved 5 or more pixels on either axis from the
@@ -309,7 +309,7 @@ public class ActionTemplateMiniPanelControl : Border
     int fontSize = 12;
     TextBlock hotkeyTextBlock = new TextBlock()
     {
-      Text = string.IsNullOrEmpty(this.Item.RecordingHotkey) ? "" : string.Format("({0})", (object) this.Item.RecordingHotkeyDisplay),
+      Text = string.IsNullOrEmpty(this.Item.RecordingHotkey) ? "" : string.Format("({0})", this.Item.RecordingHotkeyDisplay),
       Foreground = Brush.Parse("#DDE0E1"),
       HorizontalAlignment = HorizontalAlignment.Center,
       VerticalAlignment = VerticalAlignment.Center,
@@ -318,7 +318,7 @@ public class ActionTemplateMiniPanelControl : Border
       FontSize = (double) fontSize,
       Margin = new Thickness(4.0, 0.0, 0.0, 0.0)
     };
-    ToolTip.SetTip((Control) hotkeyTextBlock, (object) Labels.GetLabel("AnalyseWindow_Hotkey_ToolTip"));
+    ToolTip.SetTip((Control) hotkeyTextBlock, Labels.GetLabel("AnalyseWindow_Hotkey_ToolTip"));
     // Both the hotkey and its modifier are watched, because either one changes the display text.
     // An empty hotkey hides the text rather than showing "()".
     this.WhenAnyValue(x => x.Item.RecordingHotkey,
@@ -335,7 +335,7 @@ public class ActionTemplateMiniPanelControl : Border
       HorizontalAlignment = HorizontalAlignment.Center,
       VerticalAlignment = VerticalAlignment.Center
     };
-    ToolTip.SetTip((Control) div, (object) Labels.GetLabel("AnalyseWindow_RecordedAction_ToolTip"));
+    ToolTip.SetTip((Control) div, Labels.GetLabel("AnalyseWindow_RecordedAction_ToolTip"));
     // The dot colour follows the same hover state as the pointer handlers: red while the pointer
     // is over the row and recording is continuous, dark red otherwise, and transparent for
     // non-continuous recording.
@@ -347,15 +347,15 @@ public class ActionTemplateMiniPanelControl : Border
       VerticalAlignment = VerticalAlignment.Center,
       [!TextBlock.TextProperty] = new Binding("Name")
       {
-        Source = (object) this.Item,
+        Source = this.Item,
         Mode = BindingMode.OneWay
       },
       FontSize = (double) fontSize,
       Margin = new Thickness(5.0, 0.0, 0.0, 0.0),
       Foreground = Brush.Parse("#DDE0E1")
     };
-    ToolTip.SetTip((Control) label, (object) string.Format("{0} ({1})", (object) this.Item.Name, (object) this.Item.RecordingHotkeyDisplay));
-    this.Item.ObservableForProperty<ActionTemplateViewModel, string>(x => x.RecordingHotkeyDisplay).Subscribe(_ => ToolTip.SetTip((Control) label, (object) string.Format("{0} ({1})", (object) this.Item.Name, (object) this.Item.RecordingHotkeyDisplay)));
+    ToolTip.SetTip((Control) label, string.Format("{0} ({1})", this.Item.Name, this.Item.RecordingHotkeyDisplay));
+    this.Item.ObservableForProperty<ActionTemplateViewModel, string>(x => x.RecordingHotkeyDisplay).Subscribe(_ => ToolTip.SetTip((Control) label, string.Format("{0} ({1})", this.Item.Name, this.Item.RecordingHotkeyDisplay)));
     Grid child = new Grid()
     {
       HorizontalAlignment = HorizontalAlignment.Left,
@@ -472,7 +472,7 @@ public class ActionTemplateMiniPanelControl : Border
     int fontSize = 12;
     TextBlock hotkeyTextBlock = new TextBlock()
     {
-      Text = string.IsNullOrEmpty(this.Item.RecordingHotkey) ? "" : string.Format("({0})", (object) this.Item.RecordingHotkeyDisplay),
+      Text = string.IsNullOrEmpty(this.Item.RecordingHotkey) ? "" : string.Format("({0})", this.Item.RecordingHotkeyDisplay),
       Foreground = Brush.Parse("#DDE0E1"),
       HorizontalAlignment = HorizontalAlignment.Center,
       VerticalAlignment = VerticalAlignment.Center,
@@ -481,7 +481,7 @@ public class ActionTemplateMiniPanelControl : Border
       FontSize = (double) fontSize,
       Margin = new Thickness(0.0, 0.0, 5.0, 0.0)
     };
-    ToolTip.SetTip((Control) hotkeyTextBlock, (object) Labels.GetLabel("AnalyseWindow_Hotkey_ToolTip"));
+    ToolTip.SetTip((Control) hotkeyTextBlock, Labels.GetLabel("AnalyseWindow_Hotkey_ToolTip"));
     Border div = new Border()
     {
       Background = this.Item.RecordingTypeIsContinuous ? Brush.Parse("#ad4a4a") : (IBrush) Brushes.Transparent,
@@ -491,7 +491,7 @@ public class ActionTemplateMiniPanelControl : Border
       HorizontalAlignment = HorizontalAlignment.Center,
       VerticalAlignment = VerticalAlignment.Center
     };
-    ToolTip.SetTip((Control) div, (object) Labels.GetLabel("AnalyseWindow_RecordedAction_ToolTip"));
+    ToolTip.SetTip((Control) div, Labels.GetLabel("AnalyseWindow_RecordedAction_ToolTip"));
     Border border2 = new Border()
     {
       Background = this.Item.RecordingTypeIsContinuous ? Brush.Parse("#ad4a4a") : (IBrush) Brushes.Transparent,
@@ -506,7 +506,7 @@ public class ActionTemplateMiniPanelControl : Border
     // shown while it is recording and pulses if the recording is continuous. SetupBindings
     // switches between them by IsRecording.
     Border redCircle = (Border) border2;
-    ToolTip.SetTip((Control) redCircle, (object) Labels.GetLabel("AnalyseWindow_RecordedAction_ToolTip"));
+    ToolTip.SetTip((Control) redCircle, Labels.GetLabel("AnalyseWindow_RecordedAction_ToolTip"));
 
     // The pulse style is attached only once, at construction, based on the current recording type.
     // A later change to RecordingTypeIsContinuous does not add or remove it.
@@ -523,12 +523,12 @@ public class ActionTemplateMiniPanelControl : Border
       Foreground = Brush.Parse("#DDE0E1"),
       [!TextBlock.TextProperty] = new Binding("Name")
     {
-      Source = (object)this.Item,
+      Source = this.Item,
       Mode = BindingMode.OneWay
     }
     };
-    ToolTip.SetTip((Control) label, (object) string.Format("{0} ({1})", (object) this.Item.Name, (object) this.Item.RecordingHotkeyDisplay));
-    this.Item.ObservableForProperty<ActionTemplateViewModel, string>(x => x.RecordingHotkeyDisplay).Subscribe(_ => ToolTip.SetTip((Control) label, (object) string.Format("{0} ({1})", (object) this.Item.Name, (object) this.Item.RecordingHotkeyDisplay)));
+    ToolTip.SetTip((Control) label, string.Format("{0} ({1})", this.Item.Name, this.Item.RecordingHotkeyDisplay));
+    this.Item.ObservableForProperty<ActionTemplateViewModel, string>(x => x.RecordingHotkeyDisplay).Subscribe(_ => ToolTip.SetTip((Control) label, string.Format("{0} ({1})", this.Item.Name, this.Item.RecordingHotkeyDisplay)));
     Grid child1 = new Grid()
     {
       Background = (IBrush)Brushes.Transparent,
@@ -557,7 +557,7 @@ public class ActionTemplateMiniPanelControl : Border
 
     Button actionButton = new Button()
     {
-      Content = (object) child1,
+      Content = child1,
       CornerRadius = new CornerRadius(5.0, 3.0, 3.0, 5.0),
       Background = (IBrush) Brushes.Transparent,
       Focusable = false,
@@ -567,7 +567,7 @@ public class ActionTemplateMiniPanelControl : Border
       Padding = new Thickness(0.0),
       BorderThickness = new Thickness(0.0),
       Command = (ICommand) new RelayCommand<ActionTemplateViewModel>((Action<ActionTemplateViewModel>) (avm => this.OnActionClicked(avm))),
-      CommandParameter = (object) this.Item
+      CommandParameter = this.Item
     };
     Button button1 = actionButton;
     // The pointer-over style keeps the template's ContentPresenter at the button's transparent
@@ -576,15 +576,15 @@ public class ActionTemplateMiniPanelControl : Border
     button1.Styles.Add((IStyle) new Avalonia.Styling.Style((Func<Selector, Selector>) (x => x.OfType<Button>().Class(":pointerover").Template().OfType<ContentPresenter>()))
     {
       Setters = {
-        new Setter((AvaloniaProperty) Button.BackgroundProperty, (object) button1.Background)
+        new Setter((AvaloniaProperty) Button.BackgroundProperty, button1.Background)
       }
     });
-    Button button2 = this.CreateToggleButton(this.ToggleIsGoodCommand, (object) this.Item, "IsGood", "ThumbsUpFillIcon|BelroZo-Green", "ThumbsUpOutlineIcon" + this.iconOutlineBrush);
-    ToolTip.SetTip((Control) button2, (object) Labels.GetLabel("AnalyseWindow_ThumbsUp_ToolTip"));
-    Button button3 = this.CreateToggleButton(this.ToggleIsBadCommand, (object) this.Item, "IsBad", "ThumbsDownFillIcon|#EC2310", "ThumbsDownOutlineIcon" + this.iconOutlineBrush);
-    ToolTip.SetTip((Control) button3, (object) Labels.GetLabel("AnalyseWindow_ThumbsDown_ToolTip"));
-    Button button4 = this.CreateToggleButton(this.ToggleIsFavoriteCommand, (object) this.Item, "IsFavorite", "FavoritesFillIcon|#FFC124", "FavoritesOutlineIcon" + this.iconOutlineBrush);
-    ToolTip.SetTip((Control) button4, (object) Labels.GetLabel("AnalyseWindow_Favorite_ToolTip"));
+    Button button2 = this.CreateToggleButton(this.ToggleIsGoodCommand, this.Item, "IsGood", "ThumbsUpFillIcon|BelroZo-Green", "ThumbsUpOutlineIcon" + this.iconOutlineBrush);
+    ToolTip.SetTip((Control) button2, Labels.GetLabel("AnalyseWindow_ThumbsUp_ToolTip"));
+    Button button3 = this.CreateToggleButton(this.ToggleIsBadCommand, this.Item, "IsBad", "ThumbsDownFillIcon|#EC2310", "ThumbsDownOutlineIcon" + this.iconOutlineBrush);
+    ToolTip.SetTip((Control) button3, Labels.GetLabel("AnalyseWindow_ThumbsDown_ToolTip"));
+    Button button4 = this.CreateToggleButton(this.ToggleIsFavoriteCommand, this.Item, "IsFavorite", "FavoritesFillIcon|#FFC124", "FavoritesOutlineIcon" + this.iconOutlineBrush);
+    ToolTip.SetTip((Control) button4, Labels.GetLabel("AnalyseWindow_Favorite_ToolTip"));
     int iconSize = 12;
     Once.VideoAnalyser.UI.Controls.ImageControl launchActionWithOpenDialogImage = new Once.VideoAnalyser.UI.Controls.ImageControl()
     {
@@ -597,7 +597,7 @@ public class ActionTemplateMiniPanelControl : Border
 
     Button launchActionWithOpenDialogButton = new Button()
     {
-      Content = (object) launchActionWithOpenDialogImage,
+      Content = launchActionWithOpenDialogImage,
       Foreground = (IBrush) Brushes.White,
       Background = (IBrush) Brushes.Transparent,
       Focusable = false,
@@ -606,11 +606,11 @@ public class ActionTemplateMiniPanelControl : Border
       HorizontalContentAlignment = HorizontalAlignment.Center,
       Padding = new Thickness(0.0),
       Command = (ICommand)new RelayCommand<ActionTemplateViewModel>((Action<ActionTemplateViewModel>)(avm => this.OnActionWithDialogClicked(avm))),
-      CommandParameter = (object)this.Item
+      CommandParameter = this.Item
     };
     launchActionWithOpenDialogButton.PointerEntered += (EventHandler<PointerEventArgs>) ((s, e) => launchActionWithOpenDialogImage.SetSourceBrushFromResourcesIfGeometryDrawingIconColor("BelroZo-White"));
     launchActionWithOpenDialogButton.PointerExited += (EventHandler<PointerEventArgs>) ((s, e) => launchActionWithOpenDialogImage.SetSourceBrushFromResourcesIfGeometryDrawingIconColor("BelroZo-BlueGreyLight"));
-    ToolTip.SetTip((Control) launchActionWithOpenDialogButton, (object) Labels.GetLabel("AnalyseWindow_EditAndTagAction_ToolTip"));
+    ToolTip.SetTip((Control) launchActionWithOpenDialogButton, Labels.GetLabel("AnalyseWindow_EditAndTagAction_ToolTip"));
     Grid grid2 = new Grid()
     {
       Background = (IBrush) Brushes.Transparent,
@@ -665,19 +665,19 @@ public class ActionTemplateMiniPanelControl : Border
   {
     this.Bind(BackgroundProperty, new Binding("IsRecording")
     {
-      Source = (object) this.Item,
+      Source = this.Item,
       Converter = (IValueConverter) new FuncValueConverter<bool, IBrush>(b => b ? Brush.Parse("#19191A") : (IBrush) Brushes.Transparent)
     });
 
     _redCircle.Bind(IsVisibleProperty, new Binding("IsRecording")
     {
-      Source = (object) this.Item,
+      Source = this.Item,
       Converter = (IValueConverter) new FuncValueConverter<bool, bool>(b => !b)
     });
 
     _animatedRedCircle.Bind(IsVisibleProperty, new Binding("IsRecording")
     {
-      Source = (object) this.Item,
+      Source = this.Item,
       Converter = (IValueConverter) new FuncValueConverter<bool, bool>(b => b)
     });
   }
@@ -691,16 +691,16 @@ public class ActionTemplateMiniPanelControl : Border
     ItemCollection items = (contextMenu).Items;
     MenuItem menuItem = new MenuItem()
     {
-      Header = (object) "Edit template",
+      Header = "Edit template",
       Command = (ICommand) new RelayCommand<ActionTemplateMiniPanelControl>((Action<ActionTemplateMiniPanelControl>) (c =>
       {
         var handler = c.OnEditTemplate;
         if (handler != null)
           handler(c);
       })),
-      CommandParameter = (object) this
+      CommandParameter = this
     };
-    items.Add((object) menuItem);
+    items.Add(menuItem);
     this.ContextMenu = contextMenu;
     // A right press opens the menu at once and is marked handled, so the row's left-click and drag
     // logic never sees it.
@@ -733,7 +733,7 @@ public class ActionTemplateMiniPanelControl : Border
     int iconSize = 12;
     Once.VideoAnalyser.UI.Controls.ImageControl imageControl = new Once.VideoAnalyser.UI.Controls.ImageControl()
     {
-      Source = (string) null,
+      Source = null,
       Width = (double) iconSize,
       Height = (double) iconSize
     };
@@ -765,7 +765,7 @@ public class ActionTemplateMiniPanelControl : Border
         }
       }))
     });
-    button.Content = (object) imageControl;
+    button.Content = imageControl;
     return button;
   }
 
@@ -802,14 +802,14 @@ public class ActionTemplateMiniPanelControl : Border
             {
               Cue = new Avalonia.Animation.Cue(0.0),
               Setters = {
-                (IAnimationSetter) new Setter((AvaloniaProperty)Border.BackgroundProperty, (object)Brushes.Red)
+                (IAnimationSetter) new Setter((AvaloniaProperty)Border.BackgroundProperty, Brushes.Red)
               }
             },
             new KeyFrame()
             {
               Cue = new Avalonia.Animation.Cue(1.0),
               Setters = {
-                (IAnimationSetter) new Setter((AvaloniaProperty)Border.BackgroundProperty, (object)Brush.Parse("#ad4a4a"))
+                (IAnimationSetter) new Setter((AvaloniaProperty)Border.BackgroundProperty, Brush.Parse("#ad4a4a"))
               }
             }
           }

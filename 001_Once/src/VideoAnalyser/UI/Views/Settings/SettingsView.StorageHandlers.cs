@@ -51,9 +51,9 @@ public partial class SettingsView : UserControl
             emptySlot = new StorageInterfaceInAppSettingsViewModel(vm.CloudStorageSettings.Max((StorageInterfaceInAppSettingsViewModel f) => f.Order) + 1);
             vm.CloudStorageSettings.Add(emptySlot);
         }
-        if (emptySlot != null && vm.AddNewStorageInterfaceCommand.CanExecute((object)emptySlot))
+        if (emptySlot != null && vm.AddNewStorageInterfaceCommand.CanExecute(emptySlot))
         {
-            vm.AddNewStorageInterfaceCommand.Execute((object)emptySlot);
+            vm.AddNewStorageInterfaceCommand.Execute(emptySlot);
         }
     }
 
@@ -83,7 +83,7 @@ public partial class SettingsView : UserControl
         // The folder picker needs the window's storage provider; if the view is not attached
         // to a window there is nothing to open it from, so the click does nothing.
         TopLevel topLevel = TopLevel.GetTopLevel(this);
-        if ((object)topLevel == null)
+        if (topLevel == null)
         {
             return;
         }
@@ -182,9 +182,9 @@ public partial class SettingsView : UserControl
 
     private void DeleteCloudStorageRepoPointerPressed(StorageInterfaceInAppSettingsViewModel storageInterface, PointerPressedEventArgs e)
     {
-        if (DataContext is SettingsViewModel vm && vm.DeleteStorageInterfaceCommand.CanExecute((object)storageInterface))
+        if (DataContext is SettingsViewModel vm && vm.DeleteStorageInterfaceCommand.CanExecute(storageInterface))
         {
-            vm.DeleteStorageInterfaceCommand.Execute((object)storageInterface);
+            vm.DeleteStorageInterfaceCommand.Execute(storageInterface);
         }
     }
 

@@ -427,7 +427,7 @@ public class SettingsViewModel : ViewModelBase
             // Sorting puts the saved default first, so choosing the first item keeps the default
             // that was saved.
             SortConfigurations(items);
-            ActionConfigurations.AddRange(items.ToArray());
+            ActionConfigurations.AddRange(items);
             SelectedActionConfiguration = ActionConfigurations.First();
         }
     }
