@@ -1155,7 +1155,7 @@ public sealed class LineSymbol : StaticSymbol, IEdgePointIterator, IMotionSubjec
                 plain.EndCap = EndCap();
                 // Lines drawn right to left bend the other way, so the curve always bulges to the
                 // same screen side as a left-to-right line would.
-                float bend = end.X < start.X ? -GentleBend : 0.15f;
+                float bend = end.X < start.X ? -GentleBend : GentleBend;
                 plain.Through = new( (start.X + end.X) / 2 + (end.Y - start.Y) * bend,
                     (start.Y + end.Y) / 2 - (end.X - start.X) * bend );
             }

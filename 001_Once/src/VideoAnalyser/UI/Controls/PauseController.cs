@@ -49,7 +49,7 @@ internal sealed class PauseController(List<DrawingSymbol> symbols, object symbol
                 out var value) || !double.IsFinite(value))
             return BuiltinPauseSeconds;
         // Stored lengths are kept between 0.2s and 600s; unreadable or non-finite values use 5s.
-        return Math.Clamp(value, 0.2, MaxPauseSeconds);
+        return Math.Clamp(value, PauseTimeline.MinDuration, MaxPauseSeconds);
     }
 
     private static string? Stored(string key)
@@ -89,7 +89,7 @@ internal sealed class PauseController(List<DrawingSymbol> symbols, object symbol
                 out var seconds) || !double.IsFinite(seconds))
             return NewPartBuiltin(kind);
         // a pause's floor is 0.2s, a speed segment's 0.4s
-        return Math.Clamp(seconds, kind == BandKind.Pause ? 0.2 : 0.4, MaxPauseSeconds);
+        return Math.Clamp(seconds, kind == BandKind.Pause ? PauseTimeline.MinDuration : SpeedSegment.MinDuration, MaxPauseSeconds);
     }
 
     public static double NewPartSeconds(BandKind kind) => NewPartSecondsOf(kind, Stored(NewPartKey(kind)));
@@ -389,7 +389,7 @@ internal sealed class PauseController(List<DrawingSymbol> symbols, object symbol
     /// With no hosts it is the before-length.
     /// </summary>
     public static double PauseEndAfterHostLeft(double duration, double lengthBeforeSymbols, IEnumerable<double> hostEnds) =>
-        Math.Clamp(Math.Max(lengthBeforeSymbols, hostEnds.DefaultIfEmpty(0).Max()), 0.2, duration);
+        Math.Clamp(Math.Max(lengthBeforeSymbols, hostEnds.DefaultIfEmpty(0).Max()), PauseTimeline.MinDuration, duration);
 
     public void PutOnVideo(DrawingSymbol symbol, TimelineTime now)
     {
@@ -564,7 +564,7 @@ internal sealed class PauseController(List<DrawingSymbol> symbols, object symbol
             return false;
         }
         // Hand-placed pauses are never auto-deleted and last at least 0.2s.
-        Timeline.Insert(new PauseInterval { Video = video, Duration = Math.Max(0.2, duration), AutoDelete = false });
+        Timeline.Insert(new PauseInterval { Video = video, Duration = Math.Max(PauseTimeline.MinDuration, duration), AutoDelete = false });
         Invalidate();
         return true;
     }
@@ -585,9 +585,9 @@ internal sealed class PauseController(List<DrawingSymbol> symbols, object symbol
         if (TimeTaken(Timeline, start, kind))
             return new TimePlan(TimeAdd.Taken, kind, start, 0, rate, TimeCut.None);
         if (kind == BandKind.Pause)
-            return new TimePlan(TimeAdd.Added, kind, start, Math.Max(0.2, duration), 0, TimeCut.None);
+            return new TimePlan(TimeAdd.Added, kind, start, Math.Max(PauseTimeline.MinDuration, duration), 0, TimeCut.None);
         // Speed segments are at least 0.4s long.
-        const double floor = 0.4;
+        const double floor = SpeedSegment.MinDuration;
         var asked = Math.Max(floor, duration);
         var length = asked;
         // a pause inside the span cuts the segment at its video
@@ -626,7 +626,7 @@ internal sealed class PauseController(List<DrawingSymbol> symbols, object symbol
         }
         // The end is capped at the action's end and, in the loop, at the start of any later
         // segment.
-        var ends = Math.Min(at + Math.Max(0.4, duration), last);
+        var ends = Math.Min(at + Math.Max(SpeedSegment.MinDuration, duration), last);
         var toEnd = ends >= last;
         foreach (var existing in Timeline.Segments)
             if (existing.Video > at && existing.Video < ends)
@@ -636,7 +636,7 @@ internal sealed class PauseController(List<DrawingSymbol> symbols, object symbol
             }
         // The end is snapped after the cuts, so it can land slightly past a cut.
         ends = OnFrameGrid(ends);
-        if (ends - at < 0.4 - Timeline.AtTolerance)
+        if (ends - at < SpeedSegment.MinDuration - Timeline.AtTolerance)
         {
             NewLog.Info($"Speed segment not added @{at:F2}s: {ends - at:F2}s is under the minimum");
             return null;
@@ -648,7 +648,7 @@ internal sealed class PauseController(List<DrawingSymbol> symbols, object symbol
 
     public void SetAllDurations(double duration)
     {
-        var seconds = Math.Max(0.2, duration);
+        var seconds = Math.Max(PauseTimeline.MinDuration, duration);
         foreach (var pause in Timeline.Pauses)
         {
             lock (_symbolsLock)
@@ -679,7 +679,7 @@ internal sealed class PauseController(List<DrawingSymbol> symbols, object symbol
     /// <summary>How many symbols setting every pause to this length would restart at the pause's start.</summary>
     public int CountCutAway(double duration)
     {
-        var seconds = Math.Max(0.2, duration);
+        var seconds = Math.Max(PauseTimeline.MinDuration, duration);
         var n = 0;
         lock (_symbolsLock)
             foreach (var pause in Timeline.Pauses)
@@ -754,7 +754,7 @@ internal sealed class PauseController(List<DrawingSymbol> symbols, object symbol
     {
         var pause = Timeline.Find(id);
         if (pause == null) return;
-        var clamped = Math.Max(0.2, duration);
+        var clamped = Math.Max(PauseTimeline.MinDuration, duration);
 
         var oldDuration = pause.Duration;
         // Only a non-user resize keeps LengthBeforeSymbols, so a later shrink can fall back to it;
@@ -912,7 +912,7 @@ internal sealed class PauseController(List<DrawingSymbol> symbols, object symbol
         if (SegmentSpan(video, duration) is not (double start, double ends, _)) return false;
         // The 0.4s floor is applied again because grid snapping in SegmentSpan can shorten the
         // span.
-        return Insert(start, Math.Max(0.4, ends - start), rate);
+        return Insert(start, Math.Max(SpeedSegment.MinDuration, ends - start), rate);
     }
 
     private bool Insert(double start, double length, double rate)
@@ -978,7 +978,7 @@ internal sealed class PauseController(List<DrawingSymbol> symbols, object symbol
             if (other.Id != segment.Id && other.Video >= segment.End - 1e-9)
                 ends = Math.Min(ends, other.Video);
         // Never under 0.4s, even when a neighbour or the action's end leaves less.
-        return Math.Max(0.4, ends - segment.Video);
+        return Math.Max(SpeedSegment.MinDuration, ends - segment.Video);
     }
 
     public bool SetSegmentRate(Guid id, double rate)

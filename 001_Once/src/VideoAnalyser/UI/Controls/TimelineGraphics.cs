@@ -197,7 +197,7 @@ internal static class Bands
         // else is clamped to 0.1..32, so "100" gives 32 and "0.01" gives 0.1.
         return double.TryParse(t, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v)
             && double.IsFinite(v) && v > 0
-            ? Math.Abs(Math.Clamp(v, 0.1, 32) - 1) < 1e-9 ? null : Math.Clamp(v, 0.1, 32)
+            ? Math.Abs(Math.Clamp(v, SpeedSegment.MinRate, SpeedSegment.MaxRate) - 1) < 1e-9 ? null : Math.Clamp(v, SpeedSegment.MinRate, SpeedSegment.MaxRate)
             : null;
     }
 
