@@ -42,18 +42,18 @@ public partial class SettingsView : UserControl
             return;
         // Reuse the first empty slot before creating a new one, so repeated clicks do not pile
         // up blank entries.
-        StorageInterfaceInAppSettingsViewModel val2 = vm.CloudStorageSettings.FirstOrDefault((StorageInterfaceInAppSettingsViewModel x) => !x.HasValue);
-        if (val2 == null)
+        StorageInterfaceInAppSettingsViewModel emptySlot = vm.CloudStorageSettings.FirstOrDefault((StorageInterfaceInAppSettingsViewModel x) => !x.HasValue);
+        if (emptySlot == null)
         {
             // The new slot takes the highest existing Order plus one, e.g. orders 1,2,5 give
             // 6. Max throws on an empty list, so at least one storage entry must already
             // exist.
-            val2 = new StorageInterfaceInAppSettingsViewModel(vm.CloudStorageSettings.Max((StorageInterfaceInAppSettingsViewModel f) => f.Order) + 1);
-            vm.CloudStorageSettings.Add(val2);
+            emptySlot = new StorageInterfaceInAppSettingsViewModel(vm.CloudStorageSettings.Max((StorageInterfaceInAppSettingsViewModel f) => f.Order) + 1);
+            vm.CloudStorageSettings.Add(emptySlot);
         }
-        if (val2 != null && vm.AddNewStorageInterfaceCommand.CanExecute((object)val2))
+        if (emptySlot != null && vm.AddNewStorageInterfaceCommand.CanExecute(emptySlot))
         {
-            vm.AddNewStorageInterfaceCommand.Execute((object)val2);
+            vm.AddNewStorageInterfaceCommand.Execute(emptySlot);
         }
     }
 
@@ -83,7 +83,7 @@ public partial class SettingsView : UserControl
         // The folder picker needs the window's storage provider; if the view is not attached
         // to a window there is nothing to open it from, so the click does nothing.
         TopLevel topLevel = TopLevel.GetTopLevel(this);
-        if ((object)topLevel == null)
+        if (topLevel == null)
         {
             return;
         }
@@ -182,9 +182,9 @@ public partial class SettingsView : UserControl
 
     private void DeleteCloudStorageRepoPointerPressed(StorageInterfaceInAppSettingsViewModel storageInterface, PointerPressedEventArgs e)
     {
-        if (DataContext is SettingsViewModel vm && vm.DeleteStorageInterfaceCommand.CanExecute((object)storageInterface))
+        if (DataContext is SettingsViewModel vm && vm.DeleteStorageInterfaceCommand.CanExecute(storageInterface))
         {
-            vm.DeleteStorageInterfaceCommand.Execute((object)storageInterface);
+            vm.DeleteStorageInterfaceCommand.Execute(storageInterface);
         }
     }
 
@@ -232,25 +232,25 @@ public partial class SettingsView : UserControl
     /// <summary>
     /// Holds a border and its earlier brush so a temporary highlight can be undone after a delay.
     /// </summary>
-    private sealed class wj
+    private sealed class BorderHighlight
     {
-        public Border b;
+        public Border border;
         public IBrush originalBrush;
-        public wj()
+        public BorderHighlight()
         {
         }
-        internal async Task ggf()
+        internal async Task RestoreAfterDelay()
         {
             // After one second, the brush is restored and the thickness reset to zero; the null
             // checks allow the border to be cleared meanwhile.
             await Task.Delay(1000);
-            if (b != null)
+            if (border != null)
             {
-                b.BorderBrush = originalBrush;
+                border.BorderBrush = originalBrush;
             }
-            if (b != null)
+            if (border != null)
             {
-                b.BorderThickness = new Avalonia.Thickness(0.0);
+                border.BorderThickness = new Avalonia.Thickness(0.0);
             }
         }
     }
