@@ -536,7 +536,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
         {
             // The field is cleared before Close so code that checks _hoverPlayer no longer sees a
             // player that is shutting down.
-            var hp = _hoverPlayer;
+            var player = _hoverPlayer;
             _hoverPlayer = null;
             _hoverPlayerVideoPath = null;
             _hoverCts?.Cancel();
@@ -550,12 +550,12 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                 _hoverBitmap = null;
                 _hoverFraction = null;
             }
-            if (hp is { })
+            if (player is { })
             {
                 // The frame callback is detached before Close so the closed player does not
                 // deliver frames into this view.
-                hp.OnNewFrame = null;
-                hp.Close();
+                player.OnNewFrame = null;
+                player.Close();
             }
         }
 

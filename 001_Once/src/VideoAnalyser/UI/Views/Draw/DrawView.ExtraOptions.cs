@@ -137,7 +137,7 @@ public partial class DrawView : UserControl
                         Height = 16,
                         HorizontalAlignment = HorizontalAlignment.Center,
                         VerticalAlignment = VerticalAlignment.Center,
-                        [Grid.ColumnProperty] = (int)0
+                        [Grid.ColumnProperty] = 0
                     }),
 
                     (optionLabel = new LabelControl
@@ -199,7 +199,7 @@ public partial class DrawView : UserControl
                         Height = 16,
                         HorizontalAlignment = HorizontalAlignment.Center,
                         VerticalAlignment = VerticalAlignment.Center,
-                        [Grid.ColumnProperty] = (int)0
+                        [Grid.ColumnProperty] = 0
                     }),
 
                     (optionLabel = new LabelControl
@@ -208,7 +208,7 @@ public partial class DrawView : UserControl
                         FontSize = 13,
                         VerticalAlignment = VerticalAlignment.Center,
                         Foreground = GreyLightColor,
-                        [Grid.ColumnProperty] = (int)1
+                        [Grid.ColumnProperty] = 1
                     }),
 
                     (chevron = new Path
@@ -220,7 +220,7 @@ public partial class DrawView : UserControl
                         Stretch = Stretch.Uniform,
                         HorizontalAlignment = HorizontalAlignment.Center,
                         VerticalAlignment = VerticalAlignment.Center,
-                        [Grid.ColumnProperty] = (int)2
+                        [Grid.ColumnProperty] = 2
                     }),
 
                     (subMenuPopup = new Popup

@@ -631,7 +631,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
         private sealed class HoverPreview
         {
             public DrawView owner;
-            public Nornevia.VideoPlayer hp;
+            public Nornevia.VideoPlayer player;
             public CancellationTokenSource cts;
 
             internal unsafe void OnFrame((nint, double) frame)
@@ -649,10 +649,10 @@ namespace Once.VideoAnalyser.UI.Views.Draw
                     // later frames are assumed to keep that size.
                     if (owner._hoverBitmap == null)
                     {
-                        owner._hoverBitmap = new SKBitmap(hp.OutputResolution.Item2, hp.OutputResolution.Item1, SKColorType.Bgra8888, SKAlphaType.Premul);
+                        owner._hoverBitmap = new SKBitmap(player.OutputResolution.Item2, player.OutputResolution.Item1, SKColorType.Bgra8888, SKAlphaType.Premul);
                     }
 
-                    int size = hp.OutputResolution.Item1 * hp.OutputResolution.Item2 * 4;
+                    int size = player.OutputResolution.Item1 * player.OutputResolution.Item2 * 4;
                     // Copies height * width * 4 bytes, matching the Bgra8888 bitmap built from the
                     // same resolution with its parts swapped (Item2 as width, Item1 as height), so
                     // a 1080 by 1920 output copies 8,294,400 bytes; the frame pointer must hold at
@@ -676,11 +676,11 @@ namespace Once.VideoAnalyser.UI.Views.Draw
             /// </summary>
             internal void RunLoop()
             {
-                while (!cts.IsCancellationRequested && hp.IsOpen)
+                while (!cts.IsCancellationRequested && player.IsOpen)
                 {
-                    hp.StartLoop([new VideoPlayerMessage_Pause()]);
+                    player.StartLoop([new VideoPlayerMessage_Pause()]);
                 }
-                hp.Close();
+                player.Close();
             }
         }
 

@@ -51,7 +51,7 @@ namespace Once.VideoAnalyser.UI.Views.Draw
 
         /// <summary>A hover preview frame is copied into the preview bitmap and the canvas repainted.</summary>
         private void OnHoverFrame(Nornevia.VideoPlayer player, (nint, double) frame) =>
-            new HoverPreview { owner = this, hp = player }.OnFrame(frame);
+            new HoverPreview { owner = this, player = player }.OnFrame(frame);
 
         /// <summary>Whether node lies in the subtree of ancestor.</summary>
         private static bool IsChildOf(ActionGroupNode node, ActionGroupNode ancestor)

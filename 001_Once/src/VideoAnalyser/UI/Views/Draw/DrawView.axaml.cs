@@ -133,10 +133,10 @@ public partial class DrawView : UserControl
 	{
 		// This callback is the one place that sets the host's visibility, the button state and the
 		// saved flag, so they follow the canvas even when it undocks itself.
-		bool flag = place == DrawingCanvasControl.TimelinePlace.Docked;
-		this.timelineDockHost.IsVisible = flag;
-		timelineDockButton.IsChecked = flag;
-		AppSettings.Set("Draw.TimelineDocked", flag ? "1" : "0");
+		bool docked = place == DrawingCanvasControl.TimelinePlace.Docked;
+		this.timelineDockHost.IsVisible = docked;
+		timelineDockButton.IsChecked = docked;
+		AppSettings.Set("Draw.TimelineDocked", docked ? "1" : "0");
 	}
 
 	private void RestoreTimelineDock()
