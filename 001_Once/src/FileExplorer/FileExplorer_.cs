@@ -935,9 +935,10 @@ namespace FileExplorer
 
             try
             {
-                // A probe that the destination can be created and written. DeleteOnClose removes
-                // the empty file at once, so nothing is left behind.
-                using (File.Create(destinationPath, 1, FileOptions.DeleteOnClose))
+                // A probe that the destination can be created and written. An existing file is
+                // opened for writing without truncating it; a new one is created with
+                // DeleteOnClose, so nothing is left behind.
+                using (File.Exists(destinationPath) ? File.OpenWrite(destinationPath) : File.Create(destinationPath, 1, FileOptions.DeleteOnClose))
                 {
                 }
             }

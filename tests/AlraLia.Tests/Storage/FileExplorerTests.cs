@@ -53,6 +53,11 @@ public class FileExplorerTests
         Row(w, "a.mp4").IsSelected = true;
         Assert.True(await explorer.TransferSelectedFilesBetweenInterfaces(new LocalInterface("Other", other)));
         Assert.True(File.Exists(Path.Combine(other, "a.mp4")));
+        // A zip that keeps nothing leaves an existing destination file as it was.
+        var zip = Path.Combine(other, "old.zip");
+        File.WriteAllText(zip, "old");
+        Assert.Equal(-2, await explorer.ZipFileList(null, new LocalInterface("Other", other), new StoragePath(""), zip, _ => true, _ => false));
+        Assert.Equal("old", File.ReadAllText(zip));
 
         await explorer.MoveSelectedToTrash();
         Assert.True(File.Exists(Path.Combine(root, ".trash", "a.mp4")));
