@@ -970,10 +970,14 @@ namespace FileExplorer
             }
             catch
             {
-                if (Directory.Exists(tempDir))
+                try
                 {
-                    Directory.Delete(tempDir, true);
+                    if (Directory.Exists(tempDir))
+                    {
+                        Directory.Delete(tempDir, true);
+                    }
                 }
+                catch { }
                 return -5;
             }
 
@@ -1037,10 +1041,14 @@ namespace FileExplorer
             }
             catch
             {
-                if (Directory.Exists(tempDir))
+                try
                 {
-                    Directory.Delete(tempDir, true);
+                    if (Directory.Exists(tempDir))
+                    {
+                        Directory.Delete(tempDir, true);
+                    }
                 }
+                catch { }
                 return -6;
             }
 
@@ -1057,10 +1065,14 @@ namespace FileExplorer
             }
             catch
             {
-                if (Directory.Exists(tempDir))
+                try
                 {
-                    Directory.Delete(tempDir, true);
+                    if (Directory.Exists(tempDir))
+                    {
+                        Directory.Delete(tempDir, true);
+                    }
                 }
+                catch { }
                 return -1;
             }
 
@@ -1077,10 +1089,14 @@ namespace FileExplorer
             }
             catch
             {
-                if (Directory.Exists(tempDir))
+                try
                 {
-                    Directory.Delete(tempDir, true);
+                    if (Directory.Exists(tempDir))
+                    {
+                        Directory.Delete(tempDir, true);
+                    }
                 }
+                catch { }
                 return -6;
             }
 
