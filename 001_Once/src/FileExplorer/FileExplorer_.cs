@@ -935,9 +935,10 @@ namespace FileExplorer
 
             try
             {
-                // A probe that the destination can be created and written. DeleteOnClose removes
-                // the empty file at once, so nothing is left behind.
-                using (File.Create(destinationPath, 1, FileOptions.DeleteOnClose))
+                // A probe that the destination can be created and written. An existing file is
+                // opened for writing without truncating it; a new one is created with
+                // DeleteOnClose, so nothing is left behind.
+                using (File.Exists(destinationPath) ? File.OpenWrite(destinationPath) : File.Create(destinationPath, 1, FileOptions.DeleteOnClose))
                 {
                 }
             }
@@ -969,10 +970,14 @@ namespace FileExplorer
             }
             catch
             {
-                if (Directory.Exists(tempDir))
+                try
                 {
-                    Directory.Delete(tempDir, true);
+                    if (Directory.Exists(tempDir))
+                    {
+                        Directory.Delete(tempDir, true);
+                    }
                 }
+                catch { }
                 return -5;
             }
 
@@ -1036,10 +1041,14 @@ namespace FileExplorer
             }
             catch
             {
-                if (Directory.Exists(tempDir))
+                try
                 {
-                    Directory.Delete(tempDir, true);
+                    if (Directory.Exists(tempDir))
+                    {
+                        Directory.Delete(tempDir, true);
+                    }
                 }
+                catch { }
                 return -6;
             }
 
@@ -1056,10 +1065,14 @@ namespace FileExplorer
             }
             catch
             {
-                if (Directory.Exists(tempDir))
+                try
                 {
-                    Directory.Delete(tempDir, true);
+                    if (Directory.Exists(tempDir))
+                    {
+                        Directory.Delete(tempDir, true);
+                    }
                 }
+                catch { }
                 return -1;
             }
 
@@ -1076,10 +1089,14 @@ namespace FileExplorer
             }
             catch
             {
-                if (Directory.Exists(tempDir))
+                try
                 {
-                    Directory.Delete(tempDir, true);
+                    if (Directory.Exists(tempDir))
+                    {
+                        Directory.Delete(tempDir, true);
+                    }
                 }
+                catch { }
                 return -6;
             }
 
