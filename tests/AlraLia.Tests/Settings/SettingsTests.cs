@@ -11,6 +11,9 @@ using Once.VideoAnalyser.UI.Core;
 using Once.VideoAnalyser.UI.Dialogs.CoachBoardOptionsDialog;
 using Once.VideoAnalyser.UI.Views.Draw;
 using Avalonia.Input;
+using Avalonia.Interactivity;
+using Nornevia.Controls;
+using Once.VideoAnalyser.Localization;
 using Avalonia.Threading;
 using Once.VideoAnalyser.DAL.Repositories;
 using Once.VideoAnalyser.Infrastructure;
@@ -108,6 +111,30 @@ public class SettingsTests
             Assert.Contains(OpenSettingsView().GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "02.01.2001 09:00:00");
         }
         finally { File.Delete(log); }
+    }
+
+    [AvaloniaFact]
+    public void TheTutorialSlidesNameNoVideoMissingHere()
+    {
+        var view = OpenSettingsView();
+        SlidesWithVideoWindow? tutorial = null;
+        using var _ = Window.WindowOpenedEvent.AddClassHandler<SlidesWithVideoWindow>((w, e) => tutorial = w);
+        var help = view.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text == Labels.GetLabel("SettingsView_ShowTutorial"));
+        help.BringIntoView();
+        var window = (Window)TopLevel.GetTopLevel(view)!;
+        window.UpdateLayout();
+        window.MouseDown(help.TranslatePoint(new Point(5, 5), window)!.Value, MouseButton.Left);
+        var next = tutorial!.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == ">");
+        try
+        {
+            // The tagging and drawing slides: their video area shows no path of a file that is not here.
+            for (int i = 0; i < 2; i++)
+            {
+                next.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                Assert.DoesNotContain(tutorial.GetVisualDescendants().OfType<TextBlock>(), t => Path.IsPathRooted(t.Text) && !File.Exists(t.Text));
+            }
+        }
+        finally { tutorial.Close(); }
     }
 
     [AvaloniaFact]

@@ -97,12 +97,12 @@ namespace Once.VideoAnalyser.UI.Views.Settings
                 ),
                 (
                     Labels.GetLabel("ApplicationTutorial_TaggingActions_Title"),
-                    "/Users/exampleuser/Desktop/Videos/talk.mkv",
+                    string.Empty,
                     Labels.GetLabel("ApplicationTutorial_TaggingActions_Description").Replace("\\n", Environment.NewLine)
                 ),
                 (
                     Labels.GetLabel("ApplicationTutorial_Drawing_Title"),
-                    "/Users/exampleuser/Desktop/Videos/talk.mkv",
+                    string.Empty,
                     Labels.GetLabel("ApplicationTutorial_Drawing_Description").Replace("\\n", Environment.NewLine)
                 ),
                 (
