@@ -19,6 +19,7 @@ using Once.VideoAnalyser.UI.Dialogs.NewAnalysisProject;
 using Once.VideoAnalyser.UI.Dialogs.ReplaceVideoSource;
 using Once.VideoAnalyser.UI.ViewModels;
 using Once.VideoAnalyser.UI.Views.Settings;
+using Once.VideoAnalyser.UI.Views.Main;
 using Once.VideoAnalyser.UI.Views.Projects;
 using Once.VideoAnalyser.UI.Windows.Main;
 using StorageInterfaces;
@@ -248,5 +249,11 @@ public class ProjectsTests
         VideoAnalyserApplication.NavigationService.ShowView("Projects");
         await Find<ProjectsView>(wnd);
         Assert.Equal("Projects", VideoAnalyserApplication.NavigationService.GetCurrentView());
+
+        // Choosing Vikon without the projects feature opens Vikon and leaves the trainings selected.
+        var main = (MainViewModel)modules.DataContext!;
+        main.SelectedModule = list.Single(m => m.Type == ViewType.VIKON);
+        Assert.Equal(ViewType.COACHBOARD_PROJECTS, main.SelectedModule.Type);
+        Assert.IsType<Vikon.WndVikon>(VideoAnalyserApplication.NavigationService.GetCurrentWindow()).Close();
     }
 }
