@@ -370,8 +370,21 @@ namespace StorageInterfaces
                 long position = 0;
                 const long maxPartSize = 512 * 1024 * 1024; // 512 MB as specified
 
-                // A zero-byte source copies no parts, so the complete request is sent with an
-                // empty part list.
+                // A zero-byte source has no range to copy, and an upload must be completed with at
+                // least one part, so one empty part is uploaded for it.
+                if (objectSize == 0)
+                {
+                    var partResponse = await this.S3Client.UploadPartAsync(new UploadPartRequest
+                    {
+                        BucketName = this.BucketName,
+                        Key = dstKey,
+                        UploadId = uploadId,
+                        PartNumber = 1,
+                        InputStream = new MemoryStream()
+                    }, ct);
+                    partETags.Add(new PartETag(1, partResponse.ETag));
+                }
+
                 while (position < objectSize)
                 {
                     var copyRequest = new CopyPartRequest

@@ -32,6 +32,9 @@ public class S3StorageTests(MotoServer moto) : IClassFixture<MotoServer>
         using var range = new StreamReader(await s.StreamRange(P("c.txt"), 1, 3));
         Assert.Equal("ell", await range.ReadToEndAsync());
 
+        await s.Upload(new MemoryStream(), P("none.txt"));
+        await s.FileMove(P("none.txt"), P("games", "none.txt"));
+
         await s.FileDelete(P("c.txt"));
         await s.DirectoryDelete(P("games"), recursive: true);
         await s.DirectoryDelete(P("empty"));
