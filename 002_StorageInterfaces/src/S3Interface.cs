@@ -654,7 +654,7 @@ namespace StorageInterfaces
             if (!recursive)
             {
                 // In non-recursive mode, check if directory is empty (has only the placeholder file)
-                bool hasNonPlaceholderFiles = objects.Any(o => !o.Item1.EndsWith(PLACEHOLDER));
+                bool hasNonPlaceholderFiles = objects.Any(o => o.Item1 != fullPrefix + PLACEHOLDER);
 
                 if (hasNonPlaceholderFiles)
                 {
@@ -663,7 +663,7 @@ namespace StorageInterfaces
                 else
                 {
                     // Only has the placeholder, delete it
-                    var placeholderObject = objects.FirstOrDefault(o => o.Item1.EndsWith(PLACEHOLDER));
+                    var placeholderObject = objects.FirstOrDefault(o => o.Item1 == fullPrefix + PLACEHOLDER);
                     // The tuple is a default value when there is no placeholder, and its Item1 is
                     // then null. In that case nothing is deleted and no error is raised.
                     if (placeholderObject.Item1 != null)
@@ -717,8 +717,9 @@ namespace StorageInterfaces
             {
                 ct.ThrowIfCancellationRequested();
 
-                // Skip directory placeholder if it exists
-                if (key.EndsWith(PLACEHOLDER)) continue;
+                // Skip this directory's own placeholder; one in a subdirectory is copied so an
+                // empty subdirectory is kept
+                if (key == srcPrefix + PLACEHOLDER) continue;
 
                 // Compute relative path from source
                 string relativePath = key.Substring(srcPrefix.Length);

@@ -34,9 +34,16 @@ public class S3StorageTests(MotoServer moto) : IClassFixture<MotoServer>
 
         await s.Upload(new MemoryStream(), P("none.txt"));
         await s.FileMove(P("none.txt"), P("games", "none.txt"));
+        await s.DirectoryCreate(P("games", "day 1"));
+        await s.DirectoryMove(P("games"), P("old"));
+        await s.DirectoryMove(P("old"), P("games"));
+        Assert.True(await s.DirectoryExists(P("games", "day 1")));
 
         await s.FileDelete(P("c.txt"));
         await s.DirectoryDelete(P("games"), recursive: true);
+        await s.DirectoryCreate(P("empty", "sub"));
+        await Assert.ThrowsAsync<IOException>(() => s.DirectoryDelete(P("empty")));
+        await s.DirectoryDelete(P("empty", "sub"));
         await s.DirectoryDelete(P("empty"));
         Assert.Empty(await s.DirectoryList(P()).ToListAsync());
     }
