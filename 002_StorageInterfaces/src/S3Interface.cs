@@ -713,7 +713,7 @@ namespace StorageInterfaces
             var objects = await ListObjectsWithPrefix(srcPrefix, ct);
 
             // Copy each object to the destination
-            foreach (var (key, _, __) in objects)
+            foreach (var (key, size, __) in objects)
             {
                 ct.ThrowIfCancellationRequested();
 
@@ -724,6 +724,13 @@ namespace StorageInterfaces
                 // Compute relative path from source
                 string relativePath = key.Substring(srcPrefix.Length);
                 string destinationKey = dstPrefix + relativePath;
+
+                // A single copy is refused above 5 GB, so larger objects take the multipart copy
+                if (size > 5UL * 1024 * 1024 * 1024)
+                {
+                    await FileCopy(InverseMapPath(key), InverseMapPath(destinationKey), ct);
+                    continue;
+                }
 
                 // Copy the object
                 var copyRequest = new CopyObjectRequest
