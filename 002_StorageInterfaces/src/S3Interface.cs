@@ -159,6 +159,10 @@ namespace StorageInterfaces
                 copyRequest.Metadata.Add(item.Key, item.Value);
             }
 
+            // REPLACE also resets the content type unless it is sent again, so the object's own is
+            // kept
+            copyRequest.ContentType = (await this.S3Client.GetObjectMetadataAsync(this.BucketName, key, ct)).Headers.ContentType;
+
             // Execute the copy operation with the new metadata
             await this.S3Client.CopyObjectAsync(copyRequest, ct);
         }

@@ -38,6 +38,10 @@ public class S3StorageTests(MotoServer moto) : IClassFixture<MotoServer>
         await s.DirectoryMove(P("games"), P("old"));
         await s.DirectoryMove(P("old"), P("games"));
         Assert.True(await s.DirectoryExists(P("games", "day 1")));
+        await s.Upload(new MemoryStream("v"u8.ToArray()), P("v.mp4"));
+        await s.SetMetadata(P("v.mp4"), new Dictionary<string, string> { ["game"] = "1" });
+        Assert.Equal("video/mp4", (await s.GetMetadata(P("v.mp4")))["ContentType"]);
+        await s.FileDelete(P("v.mp4"));
 
         await s.FileDelete(P("c.txt"));
         await s.DirectoryDelete(P("games"), recursive: true);
