@@ -159,6 +159,10 @@ namespace StorageInterfaces
                 copyRequest.Metadata.Add(item.Key, item.Value);
             }
 
+            // REPLACE also resets the content type unless it is sent again, so the object's own is
+            // kept
+            copyRequest.ContentType = (await this.S3Client.GetObjectMetadataAsync(this.BucketName, key, ct)).Headers.ContentType;
+
             // Execute the copy operation with the new metadata
             await this.S3Client.CopyObjectAsync(copyRequest, ct);
         }
@@ -370,8 +374,21 @@ namespace StorageInterfaces
                 long position = 0;
                 const long maxPartSize = 512 * 1024 * 1024; // 512 MB as specified
 
-                // A zero-byte source copies no parts, so the complete request is sent with an
-                // empty part list.
+                // A zero-byte source has no range to copy, and an upload must be completed with at
+                // least one part, so one empty part is uploaded for it.
+                if (objectSize == 0)
+                {
+                    var partResponse = await this.S3Client.UploadPartAsync(new UploadPartRequest
+                    {
+                        BucketName = this.BucketName,
+                        Key = dstKey,
+                        UploadId = uploadId,
+                        PartNumber = 1,
+                        InputStream = new MemoryStream()
+                    }, ct);
+                    partETags.Add(new PartETag(1, partResponse.ETag));
+                }
+
                 while (position < objectSize)
                 {
                     var copyRequest = new CopyPartRequest
@@ -641,7 +658,7 @@ namespace StorageInterfaces
             if (!recursive)
             {
                 // In non-recursive mode, check if directory is empty (has only the placeholder file)
-                bool hasNonPlaceholderFiles = objects.Any(o => !o.Item1.EndsWith(PLACEHOLDER));
+                bool hasNonPlaceholderFiles = objects.Any(o => o.Item1 != fullPrefix + PLACEHOLDER);
 
                 if (hasNonPlaceholderFiles)
                 {
@@ -650,7 +667,7 @@ namespace StorageInterfaces
                 else
                 {
                     // Only has the placeholder, delete it
-                    var placeholderObject = objects.FirstOrDefault(o => o.Item1.EndsWith(PLACEHOLDER));
+                    var placeholderObject = objects.FirstOrDefault(o => o.Item1 == fullPrefix + PLACEHOLDER);
                     // The tuple is a default value when there is no placeholder, and its Item1 is
                     // then null. In that case nothing is deleted and no error is raised.
                     if (placeholderObject.Item1 != null)
@@ -700,16 +717,24 @@ namespace StorageInterfaces
             var objects = await ListObjectsWithPrefix(srcPrefix, ct);
 
             // Copy each object to the destination
-            foreach (var (key, _, __) in objects)
+            foreach (var (key, size, __) in objects)
             {
                 ct.ThrowIfCancellationRequested();
 
-                // Skip directory placeholder if it exists
-                if (key.EndsWith(PLACEHOLDER)) continue;
+                // Skip this directory's own placeholder; one in a subdirectory is copied so an
+                // empty subdirectory is kept
+                if (key == srcPrefix + PLACEHOLDER) continue;
 
                 // Compute relative path from source
                 string relativePath = key.Substring(srcPrefix.Length);
                 string destinationKey = dstPrefix + relativePath;
+
+                // A single copy is refused above 5 GB, so larger objects take the multipart copy
+                if (size > 5UL * 1024 * 1024 * 1024)
+                {
+                    await FileCopy(InverseMapPath(key), InverseMapPath(destinationKey), ct);
+                    continue;
+                }
 
                 // Copy the object
                 var copyRequest = new CopyObjectRequest

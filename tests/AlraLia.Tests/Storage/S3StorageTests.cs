@@ -32,8 +32,22 @@ public class S3StorageTests(MotoServer moto) : IClassFixture<MotoServer>
         using var range = new StreamReader(await s.StreamRange(P("c.txt"), 1, 3));
         Assert.Equal("ell", await range.ReadToEndAsync());
 
+        await s.Upload(new MemoryStream(), P("none.txt"));
+        await s.FileMove(P("none.txt"), P("games", "none.txt"));
+        await s.DirectoryCreate(P("games", "day 1"));
+        await s.DirectoryMove(P("games"), P("old"));
+        await s.DirectoryMove(P("old"), P("games"));
+        Assert.True(await s.DirectoryExists(P("games", "day 1")));
+        await s.Upload(new MemoryStream("v"u8.ToArray()), P("v.mp4"));
+        await s.SetMetadata(P("v.mp4"), new Dictionary<string, string> { ["game"] = "1" });
+        Assert.Equal("video/mp4", (await s.GetMetadata(P("v.mp4")))["ContentType"]);
+        await s.FileDelete(P("v.mp4"));
+
         await s.FileDelete(P("c.txt"));
         await s.DirectoryDelete(P("games"), recursive: true);
+        await s.DirectoryCreate(P("empty", "sub"));
+        await Assert.ThrowsAsync<IOException>(() => s.DirectoryDelete(P("empty")));
+        await s.DirectoryDelete(P("empty", "sub"));
         await s.DirectoryDelete(P("empty"));
         Assert.Empty(await s.DirectoryList(P()).ToListAsync());
     }
