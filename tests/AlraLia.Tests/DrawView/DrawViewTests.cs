@@ -294,6 +294,17 @@ public class DrawViewTests : IDisposable
             Wait(50);
         }
 
+        void Typed(string name, Key key) // the focused name box takes the name, then the key
+        {
+            vm.CreateNewPlaylistCommand.Execute(null);
+            Wait(50);
+            window.KeyTextInput(name);
+            window.KeyPress(key, RawInputModifiers.None, key == Key.Enter ? PhysicalKey.Enter : PhysicalKey.Escape, null);
+            Wait(50);
+        }
+
+        Typed("Drills", Key.Escape);
+        Assert.Empty(vm.ActionPlaylists);
         vm.CreateNewPlaylistCommand.Execute(null);
         Answer<NewActionPlaylistDialogViewModel>(d => d.PlaylistName = "Set pieces");
         var playlist = Assert.Single(vm.ActionPlaylists);
@@ -317,6 +328,8 @@ public class DrawViewTests : IDisposable
         Assert.Empty(analysis.ActionPlaylists);
         Assert.True(await repo.SaveNow());
         Assert.DoesNotContain("Corners", File.ReadAllText(Path.Combine(dir, analysis.Id + ".xml")));
+        Typed("Drills", Key.Enter);
+        Assert.Equal("Drills", Assert.Single(vm.ActionPlaylists).PlaylistName);
     }
 
     [AvaloniaFact]

@@ -120,19 +120,19 @@ public class NewActionPlaylistDialog : DialogBase
             Height = ButtonMinHeight
         });
 
-        // Escape sends the view model as parameter, the same as the OK button, not the Cancel one.
+        // Escape sends no parameter, the same as the Cancel button.
         contentGrid.KeyBindings.Add(new KeyBinding()
         {
             Gesture = new KeyGesture(Key.Escape, KeyModifiers.None),
-            Command = vm.CloseDialogCommand,
-            CommandParameter = vm
+            Command = vm.CloseDialogCommand
         });
 
-        // Enter sends no parameter, the same as the Cancel button.
+        // Enter sends the view model as parameter, the same as the OK button.
         contentGrid.KeyBindings.Add(new KeyBinding()
         {
             Gesture = new KeyGesture(Key.Enter, KeyModifiers.None),
-            Command = vm.CloseDialogCommand
+            Command = vm.CloseDialogCommand,
+            CommandParameter = vm
         });
     }
 
