@@ -348,6 +348,28 @@ public class DrawViewTests : IDisposable
         search.IsGoodFilterOn = false;
         Wait(700);
         Assert.Equal(["Goal"], vm.FilteredActions.Select(a => a.ActionName));
+
+        TestSetup.Start();
+        var (window, overlay, dialogs) = TestSetup.DialogWindow();
+        window.DataContext = vm; // as the main window's, inherited by the dialog
+        void Click(Func<Control, bool> which) // in the dialog, opened anew once closed
+        {
+            if (overlay.Children.Count == 0)
+                _ = dialogs.ShowSearchActionDialog(search);
+            Wait(50);
+            var at = overlay.GetLogicalDescendants().OfType<Control>().First(which).TranslatePoint(new Point(5, 5), window)!.Value;
+            window.MouseDown(at, MouseButton.Left);
+            window.MouseUp(at, MouseButton.Left);
+            Wait(700);
+        }
+        Click(c => c is Button { Content: "SearchActionDialog_Button_Close" });
+        Assert.Empty(overlay.Children);
+        Assert.Equal(["Goal"], vm.FilteredActions.Select(a => a.ActionName));
+        Click(c => c is Button { Content: "SearchActionDialog_Button_ClearAll" });
+        Assert.Empty(overlay.Children);
+        Assert.Equal(["Goal", "Tackle"], vm.FilteredActions.Select(a => a.ActionName));
+        Click(c => c is CheckboxControl { DataContext: ActionGroupNode { ActionType: ActionType.Attacking } });
+        Assert.Equal(["Goal"], vm.FilteredActions.Select(a => a.ActionName));
     }
 
     [AvaloniaFact]

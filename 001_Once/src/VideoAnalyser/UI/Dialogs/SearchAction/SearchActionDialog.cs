@@ -214,8 +214,8 @@ namespace Once.VideoAnalyser.UI.Dialogs.SearchAction
 
             mainFilterGrid.Children.Add(buttonGrid);
 
-            // This button is bound to CloseDialogCommand only, so it closes the dialog without
-            // calling ClearAllFilters.
+            // This button clears the filters before closing, through ClearAllAndCloseBtn_Click
+            // (attached below).
             var clearButton = new Button
             {
                 [Grid.ColumnProperty] = 0,
@@ -227,7 +227,6 @@ namespace Once.VideoAnalyser.UI.Dialogs.SearchAction
                 Height = ButtonMinHeight,
                 HorizontalAlignment = HorizontalAlignment.Left,
                 VerticalAlignment = VerticalAlignment.Center,
-                Command = vm.CloseDialogCommand,
             };
 
             buttonGrid.Children.Add(clearButton);
@@ -244,12 +243,13 @@ namespace Once.VideoAnalyser.UI.Dialogs.SearchAction
                 Height = ButtonMinHeight,
                 HorizontalAlignment = HorizontalAlignment.Right,
                 VerticalAlignment = VerticalAlignment.Center,
+                Command = vm.CloseDialogCommand,
             };
 
             buttonGrid.Children.Add(closeBtn);
-            // The Close button clears the filters before closing, through
+            // The Clear all button clears the filters before closing, through
             // ClearAllAndCloseBtn_Click.
-            closeBtn.Click += ClearAllAndCloseBtn_Click;
+            clearButton.Click += ClearAllAndCloseBtn_Click;
 
             return border;        
         }
@@ -288,9 +288,8 @@ namespace Once.VideoAnalyser.UI.Dialogs.SearchAction
 
                     mainFilterGrid.Children.Add(filterGrid);
 
-                    // The group checkbox is bound one way, so the displayed state follows
-                    // UseInFilter on the node. Toggling it through OnLabelPointerPressed sets
-                    // IsChecked on the control directly.
+                    // The group checkbox is bound two way to UseInFilter on the node, so a click,
+                    // or a toggle through OnLabelPointerPressed, updates the node's filter.
                     filterGrid.Children.Add(new CheckboxControl
                     {
                         [Grid.ColumnProperty] = 0,
@@ -299,7 +298,7 @@ namespace Once.VideoAnalyser.UI.Dialogs.SearchAction
                         VerticalAlignment = VerticalAlignment.Center,
                         [!CheckboxControl.IsCheckedProperty] = new Binding("UseInFilter")
                         {
-                            Mode = BindingMode.OneWay,
+                            Mode = BindingMode.TwoWay,
                             Source = vm
                         }
                     });
@@ -374,8 +373,8 @@ namespace Once.VideoAnalyser.UI.Dialogs.SearchAction
                             Margin = new Avalonia.Thickness(0, 5, 0, 5)
                         };
 
-                        // The child checkbox uses the default binding mode, not the one-way mode
-                        // used for the group checkbox.
+                        // The child checkbox uses the default binding mode, which for
+                        // CheckboxControl is two way.
                         actionsGrid.Children.Add(new CheckboxControl
                         {
                             [Grid.ColumnProperty] = 0,
