@@ -294,6 +294,17 @@ public class DrawViewTests : IDisposable
             Wait(50);
         }
 
+        void Typed(string name, Key key) // the focused name box takes the name, then the key
+        {
+            vm.CreateNewPlaylistCommand.Execute(null);
+            Wait(50);
+            window.KeyTextInput(name);
+            window.KeyPress(key, RawInputModifiers.None, key == Key.Enter ? PhysicalKey.Enter : PhysicalKey.Escape, null);
+            Wait(50);
+        }
+
+        Typed("Drills", Key.Escape);
+        Assert.Empty(vm.ActionPlaylists);
         vm.CreateNewPlaylistCommand.Execute(null);
         Answer<NewActionPlaylistDialogViewModel>(d => d.PlaylistName = "Set pieces");
         var playlist = Assert.Single(vm.ActionPlaylists);
@@ -317,6 +328,8 @@ public class DrawViewTests : IDisposable
         Assert.Empty(analysis.ActionPlaylists);
         Assert.True(await repo.SaveNow());
         Assert.DoesNotContain("Corners", File.ReadAllText(Path.Combine(dir, analysis.Id + ".xml")));
+        Typed("Drills", Key.Enter);
+        Assert.Equal("Drills", Assert.Single(vm.ActionPlaylists).PlaylistName);
     }
 
     [AvaloniaFact]
@@ -334,6 +347,28 @@ public class DrawViewTests : IDisposable
         search.IsGoodFilterOn = true; // a tag toggled while the typed text still waits
         search.IsGoodFilterOn = false;
         Wait(700);
+        Assert.Equal(["Goal"], vm.FilteredActions.Select(a => a.ActionName));
+
+        TestSetup.Start();
+        var (window, overlay, dialogs) = TestSetup.DialogWindow();
+        window.DataContext = vm; // as the main window's, inherited by the dialog
+        void Click(Func<Control, bool> which) // in the dialog, opened anew once closed
+        {
+            if (overlay.Children.Count == 0)
+                _ = dialogs.ShowSearchActionDialog(search);
+            Wait(50);
+            var at = overlay.GetLogicalDescendants().OfType<Control>().First(which).TranslatePoint(new Point(5, 5), window)!.Value;
+            window.MouseDown(at, MouseButton.Left);
+            window.MouseUp(at, MouseButton.Left);
+            Wait(700);
+        }
+        Click(c => c is Button { Content: "SearchActionDialog_Button_Close" });
+        Assert.Empty(overlay.Children);
+        Assert.Equal(["Goal"], vm.FilteredActions.Select(a => a.ActionName));
+        Click(c => c is Button { Content: "SearchActionDialog_Button_ClearAll" });
+        Assert.Empty(overlay.Children);
+        Assert.Equal(["Goal", "Tackle"], vm.FilteredActions.Select(a => a.ActionName));
+        Click(c => c is CheckboxControl { DataContext: ActionGroupNode { ActionType: ActionType.Attacking } });
         Assert.Equal(["Goal"], vm.FilteredActions.Select(a => a.ActionName));
     }
 
