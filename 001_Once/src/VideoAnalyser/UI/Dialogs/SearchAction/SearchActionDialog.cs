@@ -214,8 +214,6 @@ namespace Once.VideoAnalyser.UI.Dialogs.SearchAction
 
             mainFilterGrid.Children.Add(buttonGrid);
 
-            // This button clears the filters before closing, through ClearAllAndCloseBtn_Click
-            // (attached below).
             var clearButton = new Button
             {
                 [Grid.ColumnProperty] = 0,
